@@ -1,0 +1,35 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using AlteTor.App.Hosting;
+using AlteTor.App.StructuredRegions;
+using AlteTor.App.Universe;
+using AlteTor.App.Windowing;
+using AlteTor.Contracts.Workspaces;
+using AlteTor.Contracts.Feedback;
+using AlteTor.Core.Screens;
+using AlteTor.Domain.Preferences;
+using AlteTor.Session;
+
+namespace AlteTor.App.Feedback;
+
+/// <summary>
+/// Serializable copy of PixelRect. Of and ToRect copy the same four fields unchanged, so any new
+/// field must be added to both.
+/// </summary>
+internal sealed record RectFile(int X, int Y, int Width, int Height)
+{
+    public static RectFile Of(PixelRect rect) => new(rect.X, rect.Y, rect.Width, rect.Height);
+    public PixelRect ToRect() => new(X, Y, Width, Height);
+}
+
+internal sealed record QueuedFile(
+    Guid Id,
+    DateTimeOffset CreatedAt,
+    string Kind,
+    string Summary,
+    string Payload,
+    IReadOnlyList<QueuedImage> Images,
+    bool Anonymous,
+    string AccountId);
+
+internal sealed record QueuedImage(string Format);

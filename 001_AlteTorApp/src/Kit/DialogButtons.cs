@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace AlteTor.App.Kit;
+
+// VIS-03.4: the decision-affecting rules of the button row that KitDialog
+// cannot prove by drawing. Kept separate so the MAUI level stays
+// dependency-free (ADR-044) and the rules run on the gate.
+public static class DialogButtons
+{
+    // The display order of a dialog's buttons (VIS-03.4.3).
+    public static IReadOnlyList<T> Order<T>(IEnumerable<(T Button, DialogRole Role)> buttons)
+    {
+        ArgumentNullException.ThrowIfNull(buttons);
+        var list = buttons.ToList();
+        // Submit, Copy and Save all count as main, so any two of them together throw.
+        if (list.Count(b => IsMain(b.Role)) > 1)
+        {
+            throw new ArgumentException(
+                "A dialog has at most one main action (VIS-03).", nameof(buttons));
+        }
+        // OrderBy is stable, so buttons of equal rank keep their given order. Every role other
+        // than Cancel and Secondary ranks last.
+        return [.. list.OrderBy(b => Rank(b.Role)).Select(b => b.Button)];
+    }
+
+    // VIS-03.4.6: when the row holds one of these main actions, focus starts
+    // on Cancel rather than on the action.
+    public static bool FocusStartsOnCancel(IEnumerable<DialogRole> roles)
+    {
+        ArgumentNullException.ThrowIfNull(roles);
+        // Submit is a main action but is not in this set, so a Submit row returns false.
+        return roles.Any(role => role is DialogRole.Copy or DialogRole.Save);
+    }
+
+    static bool IsMain(DialogRole role) =>
+        role is DialogRole.Submit or DialogRole.Copy or DialogRole.Save;
+
+    // Cancel first, then the non-main actions, the main action last (VIS-03.4.3).
+    static int Rank(DialogRole role) => role switch
+    {
+        DialogRole.Cancel => 0,
+        DialogRole.Secondary => 1,
+        _ => 2,
+    };
+}

@@ -1,0 +1,6 @@
+using AlteTor.Workspace;
+
+namespace AlteTor.App.Layouts;
+
+// A window the shell moved because the monitor set changed (VIS-15.3.6).
+public sealed record WindowMove(WindowId Id, ScreenRect Bounds);

@@ -1,0 +1,6 @@
+using AlteTor.Contracts.Players;
+
+namespace AlteTor.App.Transparency;
+
+/// <summary>The one disclosure, or the phase without it.</summary>
+public enum SummaryLoad { Idle, Loading, Ready, Failed }

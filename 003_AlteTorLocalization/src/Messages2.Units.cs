@@ -1,0 +1,40 @@
+#pragma warning disable CA1310, CA1863
+using AlteTor.Localization.Msgs;
+
+namespace AlteTor.Localization;
+
+public static partial class Messages2
+{
+    /// <summary>
+    /// No conversion happens here: each method expects the number already in its own unit. A radius
+    /// of 6371 km passed to Au would read as 6371 AU. Integer values widen to double implicitly.
+    /// </summary>
+    public static class Units
+    {
+        public static global::AlteTor.Localization.Msgs.Msg Km(double value) => new("units.km", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Au(double value) => new("units.au", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Days(double value) => new("units.days", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Hours(double value) => new("units.hours", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Ly(double value) => new("units.ly", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Kelvin(double value) => new("units.kelvin", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        /// <summary>
+        /// Kelvin and Celsius are separate keys with no link between them. A kelvin reading must be
+        /// reduced by 273.15 before it goes here, so 300 K becomes 26.85.
+        /// </summary>
+        public static global::AlteTor.Localization.Msgs.Msg Celsius(double value) => new("units.celsius", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Tonnes(double value) => new("units.tonnes", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Kilograms(double value) => new("units.kilograms", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg Grams(double value) => new("units.grams", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+
+        public static global::AlteTor.Localization.Msgs.Msg CubicMetres(double value) => new("units.cubicMetres", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+    }
+}
