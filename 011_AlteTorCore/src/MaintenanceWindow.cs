@@ -13,6 +13,9 @@ public sealed record MaintenanceWindow(
     string MessageEn,
     string MessagePtBr)
 {
+    /// <summary>Whether the downtime has begun, rather than only being scheduled.</summary>
+    public bool Started => StartedAt is not null;
+
     /// <summary>The message shown in the games, in the locale the player plays in; a blank one falls back to the other language.</summary>
     public string MessageIn(string locale)
     {

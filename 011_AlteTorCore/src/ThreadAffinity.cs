@@ -22,7 +22,7 @@ public sealed class ThreadAffinity
         {
             throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"State written on thread {Environment.CurrentManagedThreadId}; only the main thread ({_owner}) writes state. "
-                + "Hand the result over with IMainThread.Post."));
+                + $"Hand the result over with IMainThread.Post."));
         }
     }
 }

@@ -4,7 +4,7 @@ namespace AlteTor.Core.Logging;
 
 /// <summary>The log written to the player's machine: one file per day, UTF-8 without a byte-order mark,
 /// kept for a week and capped in total size.</summary>
-public sealed class DailyLogFiles : ILogSink
+public sealed class DailyLogFiles : ILogSink, IDisposable
 {
     private const string Prefix = "client-";
     private const string Extension = ".log";

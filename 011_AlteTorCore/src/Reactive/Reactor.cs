@@ -89,8 +89,7 @@ public sealed class Reactor
                 {
                     _looping = true;
                     _onError(new InvalidOperationException(global::System.FormattableString.Invariant(
-                        $"Effects were still changing state after {MaxRounds} rounds of one flush: an effect keeps changing what it reads. "
-                        + "The rest waits for the next frame.")));
+                        $"Effects were still changing state after {MaxRounds} rounds of one flush: an effect keeps changing what it reads. The rest waits for the next frame.")));
                 }
 
                 return runs;
