@@ -1,6 +1,6 @@
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     /// <summary>
     /// Every member in these classes returns a new Msg. Each Msg is built from a fixed key plus

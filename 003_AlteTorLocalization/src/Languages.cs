@@ -60,7 +60,7 @@ public static class Languages
                 StringComparer.Ordinal);
         // The pseudo-language reuses the source's locale data under PseudoTag, so numbers and
         // plurals still format as in the source.
-        return source.WithCatalog(PseudoTag, Catalog.FromMessages(PseudoTag, messages), isPseudo: true);
+        return source.WithCatalog(PseudoTag, Catalog.FromMessages(PseudoTag, messages), pseudo: true);
     }
     private static IReadOnlyList<Language> LoadEmbedded()
     {

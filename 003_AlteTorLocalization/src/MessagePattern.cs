@@ -161,11 +161,11 @@ public sealed class MessagePattern
 
             case ArgumentKind.Date:
                 // Without a style written in the pattern, a date uses the medium style.
-                text.Append(language.Dates.Format(ToInstant(argument.Name, value), context.Dates, dateStyle: argument.DateStyle ?? DateStyle.Medium));
+                text.Append(language.Dates.Format(ToInstant(argument.Name, value), context.Dates, argument.DateStyle ?? DateStyle.Medium, null));
                 break;
 
             case ArgumentKind.Time:
-                text.Append(language.Dates.Format(ToInstant(argument.Name, value), context.Dates, timeStyle: argument.TimeStyle ?? TimeStyle.Medium));
+                text.Append(language.Dates.Format(ToInstant(argument.Name, value), context.Dates, null, argument.TimeStyle ?? TimeStyle.Medium));
                 break;
 
             default:

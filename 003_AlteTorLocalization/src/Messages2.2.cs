@@ -6,10 +6,10 @@ namespace AlteTor.Localization;
 /// The catalogue. Every string the game or backend prints reaches the player through a `Msg` defined
 /// here.
 ///
-/// Stay shallow: `Messages2.<Surface>.<Name>` up to three groups, because the key is the path joined with
+/// Stay shallow: `L.<Surface>.<Name>` up to three groups, because the key is the path joined with
 /// dots.
 /// </summary>
-public static partial class Messages2
+public static partial class L
 {
     /// <summary>Staff console wordings.</summary>
     public static partial class Admin

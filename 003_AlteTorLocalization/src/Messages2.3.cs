@@ -4,7 +4,7 @@ using System;
 
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     /// <summary>
     /// Catalogue translation keys.

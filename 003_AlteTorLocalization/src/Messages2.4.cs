@@ -2,7 +2,7 @@ using System;
 
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
   #region Admin
   public static partial class Admin

@@ -1,6 +1,6 @@
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     public static partial class Planner
     {
@@ -11,7 +11,7 @@ public static partial class Messages2
         public static class Environment
         {
             /// <summary>
-            /// Every key is the dotted path of the nested classes and the member below Messages2,
+            /// Every key is the dotted path of the nested classes and the member below L,
             /// each with a lower-case first letter. For example, Planner.Environment.Fertile gives
             /// planner.environment.fertile, so the key can be read off the member path.
             /// </summary>
@@ -108,7 +108,7 @@ public static partial class Messages2
     }
 
     /// <summary>
-    /// This class is unrelated to ArgumentKind.Time. Inside Messages2, an unqualified Time names
+    /// This class is unrelated to ArgumentKind.Time. Inside L, an unqualified Time names
     /// this class.
     /// </summary>
     public static class Time

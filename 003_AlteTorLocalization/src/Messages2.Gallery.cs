@@ -1,9 +1,8 @@
 #pragma warning disable CA1310, CA1863
-using AlteTor.Localization.Msgs;
 
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     /// <summary>
     /// Gallery keys all start with "gallery.", and each nested class adds one segment. Sample.Star
@@ -15,7 +14,7 @@ public static partial class Messages2
         /// This top-level title is "gallery.title". It is a different key from Sample.Title, which
         /// is "gallery.sample.title".
         /// </summary>
-        public static global::AlteTor.Localization.Msgs.Msg Title => new("gallery.title");
+        public static Msg Title => new("gallery.title");
 
         /// <summary>
         /// These entries label the toolbar controls. The choices offered under them sit in the
@@ -24,78 +23,78 @@ public static partial class Messages2
         /// </summary>
         public static class Toolbar
         {
-            public static global::AlteTor.Localization.Msgs.Msg Page => new("gallery.toolbar.page");
+            public static Msg Page => new("gallery.toolbar.page");
 
-            public static global::AlteTor.Localization.Msgs.Msg Density => new("gallery.toolbar.density");
+            public static Msg Density => new("gallery.toolbar.density");
 
-            public static global::AlteTor.Localization.Msgs.Msg Adjustment => new("gallery.toolbar.adjustment");
+            public static Msg Adjustment => new("gallery.toolbar.adjustment");
 
-            public static global::AlteTor.Localization.Msgs.Msg Scale => new("gallery.toolbar.scale");
+            public static Msg Scale => new("gallery.toolbar.scale");
 
-            public static global::AlteTor.Localization.Msgs.Msg Backdrop => new("gallery.toolbar.backdrop");
+            public static Msg Backdrop => new("gallery.toolbar.backdrop");
         }
 
         public static class Density
         {
-            public static global::AlteTor.Localization.Msgs.Msg Comfortable => new("gallery.density.comfortable");
+            public static Msg Comfortable => new("gallery.density.comfortable");
 
-            public static global::AlteTor.Localization.Msgs.Msg Compact => new("gallery.density.compact");
+            public static Msg Compact => new("gallery.density.compact");
         }
 
         public static class Adjustment
         {
-            public static global::AlteTor.Localization.Msgs.Msg Standard => new("gallery.adjustment.standard");
+            public static Msg Standard => new("gallery.adjustment.standard");
 
-            public static global::AlteTor.Localization.Msgs.Msg Looser => new("gallery.adjustment.looser");
+            public static Msg Looser => new("gallery.adjustment.looser");
 
-            public static global::AlteTor.Localization.Msgs.Msg Tighter => new("gallery.adjustment.tighter");
+            public static Msg Tighter => new("gallery.adjustment.tighter");
         }
 
         public static class Backdrop
         {
-            public static global::AlteTor.Localization.Msgs.Msg Live => new("gallery.backdrop.live");
+            public static Msg Live => new("gallery.backdrop.live");
 
-            public static global::AlteTor.Localization.Msgs.Msg Flat => new("gallery.backdrop.flat");
+            public static Msg Flat => new("gallery.backdrop.flat");
 
-            public static global::AlteTor.Localization.Msgs.Msg White => new("gallery.backdrop.white");
+            public static Msg White => new("gallery.backdrop.white");
 
             /// <summary>
             /// Star and Stars below are two separate keys that differ by one letter, so keep both
             /// strings exactly as written. Backdrop.Star is a single key and has nothing to do with
             /// the Sample.Star class of names.
             /// </summary>
-            public static global::AlteTor.Localization.Msgs.Msg Star => new("gallery.backdrop.star");
+            public static Msg Star => new("gallery.backdrop.star");
 
-            public static global::AlteTor.Localization.Msgs.Msg Flash => new("gallery.backdrop.flash");
+            public static Msg Flash => new("gallery.backdrop.flash");
 
-            public static global::AlteTor.Localization.Msgs.Msg Stars => new("gallery.backdrop.stars");
+            public static Msg Stars => new("gallery.backdrop.stars");
         }
 
         public static class Page
         {
-            public static global::AlteTor.Localization.Msgs.Msg Text => new("gallery.page.text");
+            public static Msg Text => new("gallery.page.text");
 
-            public static global::AlteTor.Localization.Msgs.Msg Buttons => new("gallery.page.buttons");
+            public static Msg Buttons => new("gallery.page.buttons");
 
-            public static global::AlteTor.Localization.Msgs.Msg Inputs => new("gallery.page.inputs");
+            public static Msg Inputs => new("gallery.page.inputs");
 
-            public static global::AlteTor.Localization.Msgs.Msg Choices => new("gallery.page.choices");
+            public static Msg Choices => new("gallery.page.choices");
 
-            public static global::AlteTor.Localization.Msgs.Msg List => new("gallery.page.list");
+            public static Msg List => new("gallery.page.list");
 
-            public static global::AlteTor.Localization.Msgs.Msg Display => new("gallery.page.display");
+            public static Msg Display => new("gallery.page.display");
 
-            public static global::AlteTor.Localization.Msgs.Msg Forms => new("gallery.page.forms");
+            public static Msg Forms => new("gallery.page.forms");
 
-            public static global::AlteTor.Localization.Msgs.Msg Status => new("gallery.page.status");
+            public static Msg Status => new("gallery.page.status");
 
-            public static global::AlteTor.Localization.Msgs.Msg Menu => new("gallery.page.menu");
+            public static Msg Menu => new("gallery.page.menu");
 
-            public static global::AlteTor.Localization.Msgs.Msg Tooltip => new("gallery.page.tooltip");
+            public static Msg Tooltip => new("gallery.page.tooltip");
 
-            public static global::AlteTor.Localization.Msgs.Msg Dialog => new("gallery.page.dialog");
+            public static Msg Dialog => new("gallery.page.dialog");
 
-            public static global::AlteTor.Localization.Msgs.Msg Confirm => new("gallery.page.confirm");
+            public static Msg Confirm => new("gallery.page.confirm");
         }
 
         /// <summary>
@@ -104,27 +103,27 @@ public static partial class Messages2
         /// </summary>
         public static class State
         {
-            public static global::AlteTor.Localization.Msgs.Msg Normal => new("gallery.state.normal");
+            public static Msg Normal => new("gallery.state.normal");
 
-            public static global::AlteTor.Localization.Msgs.Msg Hover => new("gallery.state.hover");
+            public static Msg Hover => new("gallery.state.hover");
 
-            public static global::AlteTor.Localization.Msgs.Msg Pressed => new("gallery.state.pressed");
+            public static Msg Pressed => new("gallery.state.pressed");
 
-            public static global::AlteTor.Localization.Msgs.Msg Focus => new("gallery.state.focus");
+            public static Msg Focus => new("gallery.state.focus");
 
-            public static global::AlteTor.Localization.Msgs.Msg Disabled => new("gallery.state.disabled");
+            public static Msg Disabled => new("gallery.state.disabled");
 
-            public static global::AlteTor.Localization.Msgs.Msg Loading => new("gallery.state.loading");
+            public static Msg Loading => new("gallery.state.loading");
 
-            public static global::AlteTor.Localization.Msgs.Msg Error => new("gallery.state.error");
+            public static Msg Error => new("gallery.state.error");
 
-            public static global::AlteTor.Localization.Msgs.Msg Empty => new("gallery.state.empty");
+            public static Msg Empty => new("gallery.state.empty");
 
-            public static global::AlteTor.Localization.Msgs.Msg Filled => new("gallery.state.filled");
+            public static Msg Filled => new("gallery.state.filled");
 
-            public static global::AlteTor.Localization.Msgs.Msg On => new("gallery.state.on");
+            public static Msg On => new("gallery.state.on");
 
-            public static global::AlteTor.Localization.Msgs.Msg Off => new("gallery.state.off");
+            public static Msg Off => new("gallery.state.off");
         }
 
         /// <summary>
@@ -133,29 +132,29 @@ public static partial class Messages2
         /// </summary>
         public static class Kind
         {
-            public static global::AlteTor.Localization.Msgs.Msg Primary => new("gallery.kind.primary");
+            public static Msg Primary => new("gallery.kind.primary");
 
-            public static global::AlteTor.Localization.Msgs.Msg Secondary => new("gallery.kind.secondary");
+            public static Msg Secondary => new("gallery.kind.secondary");
 
-            public static global::AlteTor.Localization.Msgs.Msg Ghost => new("gallery.kind.ghost");
+            public static Msg Ghost => new("gallery.kind.ghost");
 
-            public static global::AlteTor.Localization.Msgs.Msg Danger => new("gallery.kind.danger");
+            public static Msg Danger => new("gallery.kind.danger");
 
-            public static global::AlteTor.Localization.Msgs.Msg Icon => new("gallery.kind.icon");
+            public static Msg Icon => new("gallery.kind.icon");
 
-            public static global::AlteTor.Localization.Msgs.Msg Toggle => new("gallery.kind.toggle");
+            public static Msg Toggle => new("gallery.kind.toggle");
 
-            public static global::AlteTor.Localization.Msgs.Msg Text => new("gallery.kind.text");
+            public static Msg Text => new("gallery.kind.text");
 
-            public static global::AlteTor.Localization.Msgs.Msg Checkbox => new("gallery.kind.checkbox");
+            public static Msg Checkbox => new("gallery.kind.checkbox");
 
-            public static global::AlteTor.Localization.Msgs.Msg Switch => new("gallery.kind.switch");
+            public static Msg Switch => new("gallery.kind.switch");
 
-            public static global::AlteTor.Localization.Msgs.Msg Select => new("gallery.kind.select");
+            public static Msg Select => new("gallery.kind.select");
 
-            public static global::AlteTor.Localization.Msgs.Msg Radio => new("gallery.kind.radio");
+            public static Msg Radio => new("gallery.kind.radio");
 
-            public static global::AlteTor.Localization.Msgs.Msg Slider => new("gallery.kind.slider");
+            public static Msg Slider => new("gallery.kind.slider");
         }
 
         /// <summary>
@@ -168,121 +167,121 @@ public static partial class Messages2
             /// A member named System inside Sample hides the System namespace for code in this
             /// class. Anything from that namespace written here needs global::System.
             /// </summary>
-            public static global::AlteTor.Localization.Msgs.Msg System => new("gallery.sample.system");
+            public static Msg System => new("gallery.sample.system");
 
-            public static global::AlteTor.Localization.Msgs.Msg Title => new("gallery.sample.title");
+            public static Msg Title => new("gallery.sample.title");
 
-            public static global::AlteTor.Localization.Msgs.Msg Heading => new("gallery.sample.heading");
+            public static Msg Heading => new("gallery.sample.heading");
 
-            public static global::AlteTor.Localization.Msgs.Msg Body => new("gallery.sample.body");
+            public static Msg Body => new("gallery.sample.body");
 
-            public static global::AlteTor.Localization.Msgs.Msg Label => new("gallery.sample.label");
+            public static Msg Label => new("gallery.sample.label");
 
-            public static global::AlteTor.Localization.Msgs.Msg Caption => new("gallery.sample.caption");
+            public static Msg Caption => new("gallery.sample.caption");
 
-            public static global::AlteTor.Localization.Msgs.Msg Cut => new("gallery.sample.cut");
+            public static Msg Cut => new("gallery.sample.cut");
 
-            public static global::AlteTor.Localization.Msgs.Msg Save => new("gallery.sample.save");
+            public static Msg Save => new("gallery.sample.save");
 
-            public static global::AlteTor.Localization.Msgs.Msg Export => new("gallery.sample.export");
+            public static Msg Export => new("gallery.sample.export");
 
-            public static global::AlteTor.Localization.Msgs.Msg Details => new("gallery.sample.details");
+            public static Msg Details => new("gallery.sample.details");
 
-            public static global::AlteTor.Localization.Msgs.Msg Delete => new("gallery.sample.delete");
+            public static Msg Delete => new("gallery.sample.delete");
 
-            public static global::AlteTor.Localization.Msgs.Msg Pin => new("gallery.sample.pin");
+            public static Msg Pin => new("gallery.sample.pin");
 
-            public static global::AlteTor.Localization.Msgs.Msg DisabledReason => new("gallery.sample.disabledReason");
+            public static Msg DisabledReason => new("gallery.sample.disabledReason");
 
-            public static global::AlteTor.Localization.Msgs.Msg FleetName => new("gallery.sample.fleetName");
+            public static Msg FleetName => new("gallery.sample.fleetName");
 
-            public static global::AlteTor.Localization.Msgs.Msg FleetPlaceholder => new("gallery.sample.fleetPlaceholder");
+            public static Msg FleetPlaceholder => new("gallery.sample.fleetPlaceholder");
 
-            public static global::AlteTor.Localization.Msgs.Msg Password => new("gallery.sample.password");
+            public static Msg Password => new("gallery.sample.password");
 
-            public static global::AlteTor.Localization.Msgs.Msg Amount => new("gallery.sample.amount");
+            public static Msg Amount => new("gallery.sample.amount");
 
-            public static global::AlteTor.Localization.Msgs.Msg Notes => new("gallery.sample.notes");
+            public static Msg Notes => new("gallery.sample.notes");
 
-            public static global::AlteTor.Localization.Msgs.Msg Accept => new("gallery.sample.accept");
+            public static Msg Accept => new("gallery.sample.accept");
 
-            public static global::AlteTor.Localization.Msgs.Msg Notify => new("gallery.sample.notify");
+            public static Msg Notify => new("gallery.sample.notify");
 
-            public static global::AlteTor.Localization.Msgs.Msg Small => new("gallery.sample.small");
+            public static Msg Small => new("gallery.sample.small");
 
-            public static global::AlteTor.Localization.Msgs.Msg Medium => new("gallery.sample.medium");
+            public static Msg Medium => new("gallery.sample.medium");
 
-            public static global::AlteTor.Localization.Msgs.Msg Large => new("gallery.sample.large");
+            public static Msg Large => new("gallery.sample.large");
 
-            public static global::AlteTor.Localization.Msgs.Msg Iron => new("gallery.sample.iron");
+            public static Msg Iron => new("gallery.sample.iron");
 
-            public static global::AlteTor.Localization.Msgs.Msg Copper => new("gallery.sample.copper");
+            public static Msg Copper => new("gallery.sample.copper");
 
-            public static global::AlteTor.Localization.Msgs.Msg Carbon => new("gallery.sample.carbon");
+            public static Msg Carbon => new("gallery.sample.carbon");
 
-            public static global::AlteTor.Localization.Msgs.Msg Water => new("gallery.sample.water");
+            public static Msg Water => new("gallery.sample.water");
 
-            public static global::AlteTor.Localization.Msgs.Msg Volume => new("gallery.sample.volume");
+            public static Msg Volume => new("gallery.sample.volume");
 
-            public static global::AlteTor.Localization.Msgs.Msg Mining => new("gallery.sample.mining");
+            public static Msg Mining => new("gallery.sample.mining");
 
-            public static global::AlteTor.Localization.Msgs.Msg Logistics => new("gallery.sample.logistics");
+            public static Msg Logistics => new("gallery.sample.logistics");
 
-            public static global::AlteTor.Localization.Msgs.Msg Operating => new("gallery.sample.operating");
+            public static Msg Operating => new("gallery.sample.operating");
 
-            public static global::AlteTor.Localization.Msgs.Msg LowFuel => new("gallery.sample.lowFuel");
+            public static Msg LowFuel => new("gallery.sample.lowFuel");
 
-            public static global::AlteTor.Localization.Msgs.Msg Down => new("gallery.sample.down");
+            public static Msg Down => new("gallery.sample.down");
 
-            public static global::AlteTor.Localization.Msgs.Msg Scheduled => new("gallery.sample.scheduled");
+            public static Msg Scheduled => new("gallery.sample.scheduled");
 
-            public static global::AlteTor.Localization.Msgs.Msg Idle => new("gallery.sample.idle");
+            public static Msg Idle => new("gallery.sample.idle");
 
-            public static global::AlteTor.Localization.Msgs.Msg Guide => new("gallery.sample.guide");
+            public static Msg Guide => new("gallery.sample.guide");
 
-            public static global::AlteTor.Localization.Msgs.Msg Site => new("gallery.sample.site");
+            public static Msg Site => new("gallery.sample.site");
 
-            public static global::AlteTor.Localization.Msgs.Msg Code => new("gallery.sample.code");
+            public static Msg Code => new("gallery.sample.code");
 
-            public static global::AlteTor.Localization.Msgs.Msg Email => new("gallery.sample.email");
+            public static Msg Email => new("gallery.sample.email");
 
-            public static global::AlteTor.Localization.Msgs.Msg EmailHint => new("gallery.sample.emailHint");
+            public static Msg EmailHint => new("gallery.sample.emailHint");
 
-            public static global::AlteTor.Localization.Msgs.Msg Info => new("gallery.sample.info");
+            public static Msg Info => new("gallery.sample.info");
 
-            public static global::AlteTor.Localization.Msgs.Msg Success => new("gallery.sample.success");
+            public static Msg Success => new("gallery.sample.success");
 
-            public static global::AlteTor.Localization.Msgs.Msg Warning => new("gallery.sample.warning");
+            public static Msg Warning => new("gallery.sample.warning");
 
-            public static global::AlteTor.Localization.Msgs.Msg Error => new("gallery.sample.error");
+            public static Msg Error => new("gallery.sample.error");
 
-            public static global::AlteTor.Localization.Msgs.Msg TabsClosed => new("gallery.sample.tabsClosed");
+            public static Msg TabsClosed => new("gallery.sample.tabsClosed");
 
-            public static global::AlteTor.Localization.Msgs.Msg Saved => new("gallery.sample.saved");
+            public static Msg Saved => new("gallery.sample.saved");
 
-            public static global::AlteTor.Localization.Msgs.Msg Open => new("gallery.sample.open");
+            public static Msg Open => new("gallery.sample.open");
 
-            public static global::AlteTor.Localization.Msgs.Msg OpenWindow => new("gallery.sample.openWindow");
+            public static Msg OpenWindow => new("gallery.sample.openWindow");
 
-            public static global::AlteTor.Localization.Msgs.Msg Rename => new("gallery.sample.rename");
+            public static Msg Rename => new("gallery.sample.rename");
 
-            public static global::AlteTor.Localization.Msgs.Msg Follow => new("gallery.sample.follow");
+            public static Msg Follow => new("gallery.sample.follow");
 
-            public static global::AlteTor.Localization.Msgs.Msg SendTo => new("gallery.sample.sendTo");
+            public static Msg SendTo => new("gallery.sample.sendTo");
 
-            public static global::AlteTor.Localization.Msgs.Msg Aurora => new("gallery.sample.aurora");
+            public static Msg Aurora => new("gallery.sample.aurora");
 
-            public static global::AlteTor.Localization.Msgs.Msg Borealis => new("gallery.sample.borealis");
+            public static Msg Borealis => new("gallery.sample.borealis");
 
-            public static global::AlteTor.Localization.Msgs.Msg Scrap => new("gallery.sample.scrap");
+            public static Msg Scrap => new("gallery.sample.scrap");
 
-            public static global::AlteTor.Localization.Msgs.Msg ScrapReason => new("gallery.sample.scrapReason");
+            public static Msg ScrapReason => new("gallery.sample.scrapReason");
 
-            public static global::AlteTor.Localization.Msgs.Msg RenameTitle => new("gallery.sample.renameTitle");
+            public static Msg RenameTitle => new("gallery.sample.renameTitle");
 
-            public static global::AlteTor.Localization.Msgs.Msg ScrapTitle => new("gallery.sample.scrapTitle");
+            public static Msg ScrapTitle => new("gallery.sample.scrapTitle");
 
-            public static global::AlteTor.Localization.Msgs.Msg ScrapMessage => new("gallery.sample.scrapMessage");
+            public static Msg ScrapMessage => new("gallery.sample.scrapMessage");
 
             /// <summary>
             /// Each star name is its own key, listed alphabetically. A new one keeps the same
@@ -290,29 +289,29 @@ public static partial class Messages2
             /// </summary>
             public static class Star
             {
-                public static global::AlteTor.Localization.Msgs.Msg Achernar => new("gallery.sample.star.achernar");
+                public static Msg Achernar => new("gallery.sample.star.achernar");
 
-                public static global::AlteTor.Localization.Msgs.Msg Aldebaran => new("gallery.sample.star.aldebaran");
+                public static Msg Aldebaran => new("gallery.sample.star.aldebaran");
 
-                public static global::AlteTor.Localization.Msgs.Msg Altair => new("gallery.sample.star.altair");
+                public static Msg Altair => new("gallery.sample.star.altair");
 
-                public static global::AlteTor.Localization.Msgs.Msg Antares => new("gallery.sample.star.antares");
+                public static Msg Antares => new("gallery.sample.star.antares");
 
-                public static global::AlteTor.Localization.Msgs.Msg Arcturus => new("gallery.sample.star.arcturus");
+                public static Msg Arcturus => new("gallery.sample.star.arcturus");
 
-                public static global::AlteTor.Localization.Msgs.Msg Betelgeuse => new("gallery.sample.star.betelgeuse");
+                public static Msg Betelgeuse => new("gallery.sample.star.betelgeuse");
 
-                public static global::AlteTor.Localization.Msgs.Msg Canopus => new("gallery.sample.star.canopus");
+                public static Msg Canopus => new("gallery.sample.star.canopus");
 
-                public static global::AlteTor.Localization.Msgs.Msg Capella => new("gallery.sample.star.capella");
+                public static Msg Capella => new("gallery.sample.star.capella");
 
-                public static global::AlteTor.Localization.Msgs.Msg Deneb => new("gallery.sample.star.deneb");
+                public static Msg Deneb => new("gallery.sample.star.deneb");
 
-                public static global::AlteTor.Localization.Msgs.Msg Polaris => new("gallery.sample.star.polaris");
+                public static Msg Polaris => new("gallery.sample.star.polaris");
 
-                public static global::AlteTor.Localization.Msgs.Msg Procyon => new("gallery.sample.star.procyon");
+                public static Msg Procyon => new("gallery.sample.star.procyon");
 
-                public static global::AlteTor.Localization.Msgs.Msg Sirius => new("gallery.sample.star.sirius");
+                public static Msg Sirius => new("gallery.sample.star.sirius");
             }
         }
     }

@@ -2,7 +2,7 @@ using System;
 
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     public static partial class Panels
     {

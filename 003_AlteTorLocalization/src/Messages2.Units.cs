@@ -1,9 +1,8 @@
 #pragma warning disable CA1310, CA1863
-using AlteTor.Localization.Msgs;
 
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     /// <summary>
     /// No conversion happens here: each method expects the number already in its own unit. A radius
@@ -11,30 +10,30 @@ public static partial class Messages2
     /// </summary>
     public static class Units
     {
-        public static global::AlteTor.Localization.Msgs.Msg Km(double value) => new("units.km", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Km(double value) => new("units.km", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Au(double value) => new("units.au", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Au(double value) => new("units.au", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Days(double value) => new("units.days", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Days(double value) => new("units.days", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Hours(double value) => new("units.hours", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Hours(double value) => new("units.hours", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Ly(double value) => new("units.ly", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Ly(double value) => new("units.ly", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Kelvin(double value) => new("units.kelvin", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Kelvin(double value) => new("units.kelvin", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
         /// <summary>
         /// Kelvin and Celsius are separate keys with no link between them. A kelvin reading must be
         /// reduced by 273.15 before it goes here, so 300 K becomes 26.85.
         /// </summary>
-        public static global::AlteTor.Localization.Msgs.Msg Celsius(double value) => new("units.celsius", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Celsius(double value) => new("units.celsius", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Tonnes(double value) => new("units.tonnes", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Tonnes(double value) => new("units.tonnes", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Kilograms(double value) => new("units.kilograms", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Kilograms(double value) => new("units.kilograms", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg Grams(double value) => new("units.grams", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg Grams(double value) => new("units.grams", new SingleArgs<MsgArg>(new MsgArg("value", value)));
 
-        public static global::AlteTor.Localization.Msgs.Msg CubicMetres(double value) => new("units.cubicMetres", new SingleArgs<MsgArg>(new MsgArg("value", value)));
+        public static Msg CubicMetres(double value) => new("units.cubicMetres", new SingleArgs<MsgArg>(new MsgArg("value", value)));
     }
 }

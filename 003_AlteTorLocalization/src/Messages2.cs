@@ -3,7 +3,7 @@ using AlteTor.Localization;
 
 namespace AlteTor.Localization;
 
-public static partial class Messages2
+public static partial class L
 {
     public static partial class Update
     {
@@ -421,7 +421,7 @@ public static partial class Messages2
         public static class Update
         {
             /// <summary>
-            /// Inside Notifications, Update names this nested class and hides Messages2.Update. The
+            /// Inside Notifications, Update names this nested class and hides L.Update. The
             /// banner and indicator messages need a qualified name from anywhere in Notifications.
             /// </summary>
             public static Msg Title(string version) => new("notifications.update.title", [new MsgArg("version", version)]);
@@ -515,7 +515,7 @@ public static partial class Messages2
     }
 
     /// <summary>
-    /// Inside Messages2, an unqualified Object means this class, not System.Object. The lowercase
+    /// Inside L, an unqualified Object means this class, not System.Object. The lowercase
     /// object keyword still means System.Object, so code written here should use the keyword for
     /// the base type.
     /// </summary>
@@ -561,7 +561,7 @@ public static partial class Messages2
             public static Msg Hint => new("panels.stageList.hint");
         }
         /// <summary>
-        /// Inside Panels, this Notifications hides Messages2.Notifications. An unqualified
+        /// Inside Panels, this Notifications hides L.Notifications. An unqualified
         /// Notifications written anywhere in Panels means this class, so reaching the notification
         /// messages needs the full name.
         /// </summary>
@@ -581,7 +581,7 @@ public static partial class Messages2
             public static Msg Stage => new("panels.shortcuts.stage");
             /// <summary>
             /// Inside Shortcuts, Panels names this property and hides the enclosing Panels class.
-            /// From here that class is reachable only as Messages2.Panels, so code added to this
+            /// From here that class is reachable only as L.Panels, so code added to this
             /// class that means the class must qualify it.
             /// </summary>
             public static Msg Panels => new("panels.shortcuts.panels");
@@ -726,8 +726,8 @@ public static partial class Messages2
         public static Msg ReturnToMain => new("window.returnToMain");
         public static Msg KeepInFront => new("window.keepInFront");
         /// <summary>
-        /// Inside Window, Stage names this property and hides the Messages2.Stage class. Code added
-        /// here that wants the stage messages must write Messages2.Stage, or it binds to this Msg
+        /// Inside Window, Stage names this property and hides the L.Stage class. Code added
+        /// here that wants the stage messages must write L.Stage, or it binds to this Msg
         /// instead.
         /// </summary>
         public static Msg Stage => new("window.stage");
