@@ -36,7 +36,7 @@ public sealed class TabGroup : LayoutNode
 {
     internal List<Tab> TabList { get; } = new();
 
-    internal TabGroup(GroupId id, GroupRole role)
+    internal TabGroup(GroupId id, GroupRole role = GroupRole.None)
     {
         Id = id;
         Role = role;

@@ -4,4 +4,8 @@ namespace AlteTor.Workspace;
 public sealed record PanelState(int Version, string Json);
 
 /// <summary>The opaque stage state of the targeted stage, stamped with its version.</summary>
-public sealed record StageState(int Version, string Json);
+public sealed record StageState(int Version, string Json)
+{
+    /// <summary>The version this client writes its stage states at.</summary>
+    public const int CurrentVersion = 1;
+}

@@ -600,9 +600,7 @@ public sealed class WindowLayout
     public void MoveFloating(GroupId id, LogicalPoint position)
     {
         if (FloatingOf(id) is not { } floating) return;
-        var bounds = floating.Bounds;
-        bounds.X = position.X;
-        bounds.Y = position.Y;
+        var bounds = floating.Bounds with { X = position.X, Y = position.Y };
         var kept = KeepReachable(bounds);
         // An unchanged position neither restacks the group nor raises an event.
         if (kept == floating.Bounds) return;
@@ -1170,10 +1168,10 @@ public sealed class WindowLayout
     private void InsertBeside(TabGroup target, TabGroup fresh, SplitEdge edge)
     {
         var zone = _zones[ZoneOf(target.Id)!.Value];
-        // Left and Right edges divide along the vertical axis, and Top and Bottom divide along the
-        // horizontal axis. Any other parent axis gets a fresh two-way split put in place of the
-        // target.
-        var axis = edge is SplitEdge.Left or SplitEdge.Right ? SplitAxis.Vertical : SplitAxis.Horizontal;
+        // Left and Right edges put the two side by side (a horizontal split, as geometry places
+        // it), and Top and Bottom stack them (vertical). Any other parent axis gets a fresh two-way
+        // split put in place of the target.
+        var axis = edge is SplitEdge.Left or SplitEdge.Right ? SplitAxis.Horizontal : SplitAxis.Vertical;
         var before = edge is SplitEdge.Left or SplitEdge.Top;
         var (parent, where) = ParentOf(zone.Root, target);
         if (parent is not null && parent.Axis == axis)
