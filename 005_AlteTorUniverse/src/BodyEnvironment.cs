@@ -51,7 +51,7 @@ public static class BodyEnvironment
 
         // No temperature bound; Ice above 1.5 pressure ends as Hostile.
         if (body.Type == PlanetType.Ice && body.Pressure <= 1.5)
-            return EnvironmentClass.Ice;
+            return EnvironmentClass.Icy;
 
         return EnvironmentClass.Hostile;
     }

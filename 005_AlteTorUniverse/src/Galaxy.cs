@@ -1,27 +1,5 @@
 namespace AlteTor.Universe;
 
-/// <summary>A component of the galaxy model.</summary>
-public enum GalaxyComponent : byte
-{
-    Disk = 0,
-    Bulge = 1,
-    Bar = 2,
-}
-
-/// <summary>A generated star's class.</summary>
-/// <remarks>
-/// Four classes only, an O/B, an A, an F and the rest.
-/// </remarks>
-public enum StarClass : byte
-{
-    /// <summary>Visually O or B.</summary>
-    ObOrB = 0,
-
-    A = 1,
-    F = 2,
-    Other = 3,
-}
-
 /// <summary>One generated star.</summary>
 public readonly record struct GalaxyStar(
     string Code, int Number, double X, double Y, double Z,
@@ -171,11 +149,11 @@ public static class Galaxy
         return count;
     }
 
-    /// <summary>The class a uniform draw in <c>0..1</c> picks, weighted 0.7 %,
-    /// 10.5 %, 12.5 %, and the rest.</summary>
+    /// <summary>The class a uniform draw in <c>0..1</c> picks: OB 0.7 %, G
+    /// 10.5 %, K 12.5 %, and M the rest.</summary>
     private static StarClass StarClassOf(double u) =>
-        u < 0.007 ? StarClass.ObOrB
-        : u < 0.112 ? StarClass.A
-        : u < 0.237 ? StarClass.F
-        : StarClass.Other;
+        u < 0.007 ? StarClass.OB
+        : u < 0.112 ? StarClass.G
+        : u < 0.237 ? StarClass.K
+        : StarClass.M;
 }

@@ -125,7 +125,7 @@ public sealed class PlanetarySystem
 
     // inferred moon type: ice below 170 K equilibrium, else bare rock
     private static PlanetType MoonType(Planet planet) =>
-        planet.Teq >= 170 ? PlanetType.Airless : PlanetType.Ice;
+        planet.Teq >= 170 ? PlanetType.Rocky : PlanetType.Ice;
 
     private static SystemPlanet PlanetOf(
         StarSystem system,

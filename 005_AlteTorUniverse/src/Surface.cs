@@ -204,10 +204,10 @@ public sealed class Surface
             var (temperature, light, solar) = climate[i];
             // Neighbour entries are 1-based Numbers. Ocean cells are never coastal.
             var coastal = terrain != Terrain.Ocean && hex.Neighbours.Any(neighbour => terrains[neighbour - 1] == Terrain.Ocean);
-            // A coastal Habitable plain at 290 scores 2 + 1 + 1 = 4, which is capped to 3.
+            // A coastal Garden plain at 290 scores 2 + 1 + 1 = 4, which is capped to 3.
             var fertility = !fertile || terrain != Terrain.Plain
                 ? 0
-                : Math.Min(FertilityCap, WarmthFertility(temperature) + (coastal ? 1 : 0) + (environment == EnvironmentClass.Habitable ? 1 : 0));
+                : Math.Min(FertilityCap, WarmthFertility(temperature) + (coastal ? 1 : 0) + (environment == EnvironmentClass.Garden ? 1 : 0));
             var (slots, costMultiplier) = Construction(terrain, environment);
             cells[i] = new SurfaceCell(
                 hex.Number, terrain, elevation[i],
@@ -244,7 +244,7 @@ public sealed class Surface
         return value;
     }
 
-    private static bool IsFertileWorld(EnvironmentClass environment) => environment is EnvironmentClass.Habitable or EnvironmentClass.Temperate;
+    private static bool IsFertileWorld(EnvironmentClass environment) => environment is EnvironmentClass.Garden or EnvironmentClass.Fertile;
 
     /// <summary>MurmurHash3's 32-bit finaliser (specification.md §1.2).</summary>
     private static uint Fmix32(uint h)

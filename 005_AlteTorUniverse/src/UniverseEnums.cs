@@ -38,7 +38,7 @@ public enum EnvironmentClass
   Minor
 }
 
-/// <summary>The part of the galaxy a star lies in.</summary>
+/// <summary>The part of the galaxy a star lies in; the values are the density grid's tags.</summary>
 public enum GalaxyComponent
 {
   Core,
@@ -73,7 +73,8 @@ public enum PlanetType
   Volcanic,
   Ocean,
   Ice,
-  Gas
+  Gas,
+  Belt
 }
 
 /// <summary>The class of a star.</summary>

@@ -27,12 +27,12 @@ public static class CoreHighlight
     /// </summary>
     public static double HaloPixels(double distanceM, double pxPerRad) =>
         Math.Max(MinimumHaloPixels,
-                 Math.Atan(RadiusLy * Dimensions.LightYear / Math.Max(distanceM, 1)) * pxPerRad);
+                 Math.Atan(RadiusLy * Units.MetersPerLightYear / Math.Max(distanceM, 1)) * pxPerRad);
 
     /// <summary>The galaxy-frame position the home star is looked for near.</summary>
     public static readonly Double3 ProvisionalLy = new(29052, 0, 7483);
 
-    /// <summary>The spectral star nearest the provisional position, or the first star if there is none.</summary>
+    /// <summary>The G star nearest the provisional position, or the first star if there is none.</summary>
     public static GalaxyStar HomeStar(SectorCache cache)
     {
         ArgumentNullException.ThrowIfNull(cache);
@@ -44,14 +44,14 @@ public static class CoreHighlight
         double bestDistance = double.PositiveInfinity;
         foreach (var star in field.Stars)
         {
-            // Only spectral stars can be home. Distance is full 3D, not in the plane.
-            if (star.Class != StarClass.Spectral) continue;
+            // Only G stars can be home. Distance is full 3D, not in the plane.
+            if (star.Class != StarClass.G) continue;
             double distance = (GalaxyField.PositionOf(star) - ProvisionalLy).Length;
             // Strict less-than keeps the first of equally near stars in field order, which is
             // nearest sector first.
             if (distance < bestDistance) { bestDistance = distance; best = star; }
         }
-        // With no spectral star, the first star stands in; an empty field makes this index throw.
+        // With no G star, the first star stands in; an empty field makes this index throw.
         return best ?? field.Stars[0];
     }
 }

@@ -22,7 +22,7 @@ public sealed class FloatingOrigin
     public bool Update(SplitLocation eye)
     {
         // At exactly 1000 light-years the frame stays put; it moves only beyond that.
-        if (eye.OffsetFrom(Origin).Length <= RebaseLightYears * Dimensions.LightYear)
+        if (eye.OffsetFrom(Origin).Length <= RebaseLightYears * Units.MetersPerLightYear)
             return false;
 
         // The eye's position is snapped to whole light-years, so the origin moves in exact steps.
@@ -32,8 +32,8 @@ public sealed class FloatingOrigin
 
     /// <summary>A galaxy-frame point, in light-years from the origin.</summary>
     public Double3 LightYearsTo(Double3 galaxyLy) =>
-        galaxyLy - Origin.GalaxyLy - Origin.LocalM / Dimensions.LightYear;
+        galaxyLy - Origin.GalaxyLy - Origin.LocalM / Units.MetersPerLightYear;
 
     /// <summary>A located point, in light-years from the origin.</summary>
-    public Double3 LightYearsTo(SplitLocation location) => location.OffsetFrom(Origin) / Dimensions.LightYear;
+    public Double3 LightYearsTo(SplitLocation location) => location.OffsetFrom(Origin) / Units.MetersPerLightYear;
 }

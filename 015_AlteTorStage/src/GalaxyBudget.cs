@@ -12,8 +12,9 @@ public readonly record struct GalaxyBudget(int Stars, int Links, int CloudRadius
     /// <summary>The budget of a quality tier.</summary>
     public static GalaxyBudget For(QualityTier tier) => tier switch
     {
-        QualityTier.Low => new(Stars: 12000, Links: 6000, CloudRadius: 8),
-        QualityTier.Medium => new(Stars: 24000, Links: 20000, CloudRadius: 12),
+        QualityTier.Low or QualityTier.Lite or QualityTier.Software or QualityTier.Off
+            => new(Stars: 12000, Links: 6000, CloudRadius: 8),
+        QualityTier.Medium or QualityTier.Standard => new(Stars: 24000, Links: 20000, CloudRadius: 12),
         QualityTier.High => new(Stars: 48000, Links: 50000, CloudRadius: 16),
         _ => throw new ArgumentOutOfRangeException(nameof(tier), tier, null),
     };

@@ -71,9 +71,9 @@ public static class GalaxyImpostor
     /// <summary>The colour each component's density is dyed with.</summary>
     public static (double R, double G, double B) Tint(GalaxyComponent component) => component switch
     {
-        GalaxyComponent.Bulge => (1.00, 0.80, 0.52),
-        GalaxyComponent.Disc => (1.00, 0.66, 0.38),
-        GalaxyComponent.Jet => (0.50, 0.68, 1.00),
+        GalaxyComponent.Core => (1.00, 0.80, 0.52),
+        GalaxyComponent.Disk => (1.00, 0.66, 0.38),
+        GalaxyComponent.Arm => (0.50, 0.68, 1.00),
         _ => (0.86, 0.86, 0.86),
     };
 }

@@ -18,4 +18,49 @@ public sealed class GraphicsPreparation
     private double _shown;
 
     public bool Preparing { get; private set; }
+
+    /// <summary>
+    /// Called once a frame with the tier the player chose; answers the tier to apply now, or
+    /// null to keep the one on screen.
+    /// </summary>
+    /// <param name="tier">The chosen tier.</param>
+    /// <param name="holding">Whether the stage is still warming up the last tier applied.</param>
+    /// <param name="delta">Seconds since the last call.</param>
+    public QualityTier? Next(QualityTier tier, bool holding, double delta)
+    {
+        // The first tier has no previous picture to keep, so it applies at once.
+        if (_applied is not { } applied)
+        {
+            _applied = tier;
+            return tier;
+        }
+
+        if (tier == applied)
+        {
+            // Nothing to build: the notice stays up only while the applied tier warms up.
+            _pending = null;
+            Preparing = Preparing && holding;
+            return null;
+        }
+
+        // A new choice shows the notice and starts its count again.
+        if (_pending != tier)
+        {
+            _pending = tier;
+            _frames = 0;
+            _shown = 0;
+            Preparing = true;
+            return null;
+        }
+
+        // The notice must have been drawn for NoticeFrames and on screen for MinimumSeconds
+        // before the hitch.
+        _frames++;
+        _shown += delta;
+        if (_frames < NoticeFrames || _shown < MinimumSeconds)
+            return null;
+        _applied = tier;
+        _pending = null;
+        return tier;
+    }
 }

@@ -42,8 +42,8 @@ public static class StageBudget
     public static double PixelBudget(QualityTier tier) => tier switch
     {
         QualityTier.High => 2_100_000,
-        QualityTier.Medium => 500_000,
-        QualityTier.Low => 300_000,
+        QualityTier.Medium or QualityTier.Standard => 500_000,
+        QualityTier.Low or QualityTier.Lite or QualityTier.Software or QualityTier.Off => 300_000,
         _ => throw new ArgumentOutOfRangeException(nameof(tier), tier, null),
     };
 

@@ -32,10 +32,10 @@ public static class StageQuality
     }
 
     /// <summary>
-    /// Exact, case-sensitive match; any other name, including null, maps to Vulkan.
+    /// Exact, case-sensitive match; any other name, including null, maps to ForwardPlus.
     /// </summary>
     public static StageRenderer RendererOf(string renderingMethod) =>
         string.Equals(renderingMethod, CompatibilityMethod, StringComparison.Ordinal)
             ? StageRenderer.Compatibility
-            : StageRenderer.Vulkan;
+            : StageRenderer.ForwardPlus;
 }

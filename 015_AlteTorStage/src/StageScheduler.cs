@@ -67,7 +67,7 @@ public sealed class StageScheduler(QualityTier tier) {
     /// </summary>
     private double _sinceRender = double.PositiveInfinity;
     /// <summary>
-    /// Starts as Always, so the first still frame writes Disabled. After that, still frames write
+    /// Starts as Always, so the first still frame writes Once. After that, still frames write
     /// nothing.
     /// </summary>
     private StageUpdate _written = StageUpdate.Always;
@@ -152,7 +152,7 @@ public sealed class StageScheduler(QualityTier tier) {
 
         // Only a stage that is actually moving advances it, so an orbit never
         // speeds up or slows down as the frame rate does.
-        if (rate is StageRate.Idle or StageRate.Cruising or StageRate.MostlyCovered) {
+        if (rate is StageRate.Idle or StageRate.Slow or StageRate.MostlyCovered) {
             _animation += input.DeltaSeconds;
         }
 
@@ -175,10 +175,10 @@ public sealed class StageScheduler(QualityTier tier) {
             if (!warming) {
                 Observe(rate, cap, input.RefreshHz, input.EngineMaxFps);
             }
-            // Only a target of 60 fps or more asks for Enabled. Even then a warm-up frame asks for
-            // Disabled.
+            // Only a target of 60 fps or more asks for Always. Below it, and on a warm-up frame,
+            // the output draws this one frame.
             update = StageBudget.TargetFps(rate, cap) >= 60
-                ? (warming ? StageUpdate.Disabled : StageUpdate.Enabled) : StageUpdate.Disabled;
+                ? (warming ? StageUpdate.Once : StageUpdate.Always) : StageUpdate.Once;
             _sinceRender = 0;
             _lastRenderedRate = rate;
         } else if (_written == StageUpdate.Always) {
@@ -186,7 +186,7 @@ public sealed class StageScheduler(QualityTier tier) {
             // output can stop presenting. A second one is silence, and silence
             // also keeps doing the last work; where the picture wants to move,
             // the first line above has already written its enabling request.
-            update = StageUpdate.Disabled;
+            update = StageUpdate.Once;
         }
 
         // The last request handed out is remembered. This is what lets the still-frame branch
@@ -258,7 +258,7 @@ public sealed class StageScheduler(QualityTier tier) {
         // A fixed scale has no estimate that warm-up could fit, and therefore no
         // step to advance.
         if (FixedScale is not null || _resolution is null
-            || rate is not (StageRate.Idle or StageRate.Cruising or StageRate.MostlyCovered)
+            || rate is not (StageRate.Idle or StageRate.Slow or StageRate.MostlyCovered)
             || _lastRenderedRate != rate || !double.IsFinite(_sinceRender)
             || engineMaxFps > 0 && engineMaxFps < StageBudget.TargetFps(rate, cap)) {
             // Only a second consecutive render at the same moving rate is measured. An engine

@@ -6,6 +6,4 @@ namespace AlteTor.Universe.Flight
     public readonly record struct CircleData(double Radius, Double3 Normal, Double3 Ref);
 
     public readonly record struct SpinData(Double3 Axis, Double3 X0, double Period);
-
-    public sealed record SystemData(string Id, string Star, System.Collections.Generic.IReadOnlyList<string> Gravity);
 }

@@ -57,7 +57,7 @@ public sealed class DataWorld : IFlightWorld {
 
     public SurfaceFrame SurfaceFrame(string body, double t) {
         // The body must have spin data; without it, reading the axis throws.
-        var spin = Lookup(bodies, body, "body").Spin!;
+        var spin = Lookup(bodies, body, "body").Spin!.Value;
         var a = Vec3.Unit(spin.Axis);
         // Project x0 on to the equatorial plane so the frame is orthonormal
         // whatever the data wrote.

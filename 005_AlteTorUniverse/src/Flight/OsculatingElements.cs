@@ -1,5 +1,3 @@
-using AlteTor.Universe.Vectors;
-
 namespace AlteTor.Universe.Flight;
 
 /// <summary>Два тела: r/v относительно M.</summary>

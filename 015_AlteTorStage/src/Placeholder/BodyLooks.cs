@@ -81,7 +81,7 @@ public static class BodyLooks
     /// <summary>A star's body colour by its class (hot to cool).</summary>
     public static Rgb StarColor(StarClass starClass) => starClass switch
     {
-        StarClass.O => new(0.66, 0.78, 1.00),
+        StarClass.OB => new(0.66, 0.78, 1.00),
         StarClass.G => new(1.00, 0.93, 0.78),
         StarClass.K => new(1.00, 0.74, 0.45),
         _ => new(1.00, 0.52, 0.36), // M
@@ -90,7 +90,7 @@ public static class BodyLooks
     /// <summary>A star's brightness knob — how far the glow's "bright limit" is pushed.</summary>
     public static double StarLuminosity(StarClass starClass) => starClass switch
     {
-        StarClass.O => 30,
+        StarClass.OB => 30,
         StarClass.G => 1,
         StarClass.K => 0.4,
         _ => 0.08, // M

@@ -62,7 +62,7 @@ public sealed class PlaceholderGalaxy
             // Cumulative split: 12% bulge, 20% bar, 53% arms, 15% halo.
             if (select < 0.12)
             {
-                component = GalaxyComponent.CoreBulge;
+                component = GalaxyComponent.Core;
                 x = 30 * ringX;
                 y = 30 * ringY;
                 z = 10 * height;
@@ -92,7 +92,7 @@ public sealed class PlaceholderGalaxy
             }
             else
             {
-                component = GalaxyComponent.Halo;
+                component = GalaxyComponent.Disk;
                 // The square root spreads halo stars evenly over the disk's area.
                 var radius = DiskRadius * Math.Sqrt(along);
                 var angle = 2 * Math.PI * across;
@@ -172,14 +172,14 @@ public sealed class PlaceholderGalaxy
         // Most stars are K and M, and blue stars are rare.
         var (a, g, k) = component switch
         {
-            GalaxyComponent.CoreBulge => (0.02, 0.15, 0.50),
+            GalaxyComponent.Core => (0.02, 0.15, 0.50),
             GalaxyComponent.Bar => (0.04, 0.20, 0.52),
             GalaxyComponent.Arm => (0.14, 0.36, 0.62),
             _ => (0.05, 0.25, 0.55),
         };
 
-        // The thresholds are cumulative: in the arms A 14%, G 22%, K 26%, M 38%.
-        return u < a ? StarClass.A
+        // The thresholds are cumulative: in the arms OB 14%, G 22%, K 26%, M 38%.
+        return u < a ? StarClass.OB
             : u < g ? StarClass.G
             : u < k ? StarClass.K
             : StarClass.M;

@@ -56,7 +56,7 @@ public sealed class PlaceholderSystem
 
         bodies.AddRange(_bodies.Select(body => new DisplayBody(body.Parent, body.RadiusM, body.OrbitRadiusM)));
 
-        return new SystemDisplay(domain, new d<DisplayBody>(bodies));
+        return new SystemDisplay(domain, bodies);
     }
 
     /// <summary>

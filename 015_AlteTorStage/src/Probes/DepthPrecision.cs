@@ -155,7 +155,7 @@ public static class DepthPrecision
         // Reversed formats store 1 at near and 0 at far; Unorm24 stores 0 at near and 1 at far.
         return buffer switch
         {
-            DepthBuffer.Float32D or DepthBuffer.Unorm24Reversed => near * (far - z) / (z * (far - near)),
+            DepthBuffer.ReverseFloat32 or DepthBuffer.ReverseUnorm24 => near * (far - z) / (z * (far - near)),
             DepthBuffer.Unorm24 => far * (z - near) / (z * (far - near)),
             _ => throw new ArgumentOutOfRangeException(nameof(buffer), buffer, null)
         };
@@ -168,8 +168,8 @@ public static class DepthPrecision
         double stored = Stored(buffer, z, near, far);
         double step = buffer switch
         {
-            DepthBuffer.Float32D => FloatSpacing(stored),
-            DepthBuffer.Unorm24Reversed or DepthBuffer.Unorm24 => Math.Max(Unorm24Step, FloatSpacing(stored)),
+            DepthBuffer.ReverseFloat32 => FloatSpacing(stored),
+            DepthBuffer.ReverseUnorm24 or DepthBuffer.Unorm24 => Math.Max(Unorm24Step, FloatSpacing(stored)),
             _ => throw new ArgumentOutOfRangeException(nameof(buffer), buffer, null)
         };
         // Divides by the slope of the stored value, |d stored/dz| = near·far / (z²·(far − near)),
