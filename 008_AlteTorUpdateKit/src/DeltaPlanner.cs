@@ -59,7 +59,7 @@ public static class DeltaPlanner
             // Reused files are never fetched, so their compression method does not matter.
             if (reused.Contains(file.Path)) continue;
 
-            if (entry.Method is not (ZipEntry.Stored or ZipEntry.Deflate))
+            if (entry.Method is not (ZipEntry.Stored or ZipEntry.Deflated))
                 return Declined($"The archive stores '{file.Path}' with compression method {entry.Method}");
 
             wanted.Add(new DeltaFetch(file, entry));

@@ -46,7 +46,7 @@ public static class InstalledVersion
 
     /// <summary>Reads one selected version's manifest and confirms files against their exact sizes and, when requested, hashes.</summary>
     public static PackageManifest ReadIntact(
-        InstallLayout layout, string version, MinisignPublicKey? key, bool hashes, CancellationToken cancel)
+        InstallLayout layout, string version, MinisignPublicKey? key, bool hashes = true, CancellationToken cancel = default)
     {
         PackageManifest manifest = ReadManifest(layout, version, key);
         IReadOnlyList<string> damaged = Damaged(layout, manifest, hashes, cancel);
@@ -54,7 +54,7 @@ public static class InstalledVersion
         {
             // With hashes on, every listed file is reported as a hash mismatch, including files
             // that were missing or the wrong size.
-            throw new PackageRejectedException(hashes ? PackageProblem.HashMismatch : PackageProblem.SizeMismatch,
+            throw new PackageRejectedException(hashes ? PackageProblem.Hash : PackageProblem.Size,
                 $"Version {version} differs from its manifest: {string.Join(", ", damaged)}.", null);
         }
         return manifest;

@@ -265,17 +265,17 @@ public sealed class Bootstrapper
             // token.
             var token = _env.NewHelloName();
             var arguments = new GameArguments(
-                Root: _layout.Root,
+                InstallRoot: _layout.Root,
                 Channel: _env.Channel.Name,
                 Bootstrapper: _env.Executable,
-                BootstrapperFormat: _env.FormatVersion,
+                BootstrapVersion: _env.FormatVersion,
                 Hello: token,
                 UpdatedFrom: next.UpdatedFrom,
                 UpdateFailed: next.UpdateFailed,
                 Repair: next.Repair,
-                FallbackFrom: next.FallbackFrom?.Name,
-                PublicKey: _env.Channel.Key is null ? _env.Key?.Line : null,
-                Vulkan: _env.DisplayDriver?.On(_env.Target));
+                DriverFallback: next.FallbackFrom?.Name,
+                UpdateKey: _env.Channel.Key is null ? _env.Key?.Line : null,
+                DisplayDriver: _env.DisplayDriver?.On(_env.Target));
             _env.Log($"Starting {intended} with {driver.Name}.");
             var outcome = await _env.Launcher.LaunchAsync(executable, arguments.ToCommandLine(driver), versionFolder, token, cancel).ConfigureAwait(false);
             if (outcome.Hello is { } hello)

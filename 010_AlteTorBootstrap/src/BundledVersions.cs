@@ -9,7 +9,7 @@ public static class BundledVersions
 	/// <returns>The versions installed. A version that fails gets no complete marker, and its folder is
 	/// removed again.</returns>
 	[System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "CA1031", Justification = "Every install-root failure is just one game open that is skipped: the game picks what is installed either way.")]
-	public static IReadOnlyList<string> Seed(string payload, InstallLayout layout, MinisignPublicKey key,
+	public static IReadOnlyList<string> Seed(string payload, InstallLayout layout, MinisignPublicKey? key,
 		IInstallFiles files, TimeProvider time, Action<string> removeQuarantine, Action<string> log)
 	{
 		ArgumentNullException.ThrowIfNull(layout);

@@ -16,5 +16,15 @@ public sealed class NativeDialogs : INativeDialogs
 
 	/// <inheritdoc />
 	public bool Ask(string title, string message, string question, string yes, string no)
-		=> MessageBoxW(nint.Zero, message + "\n\n" + question, title, 0x00000004u /* MB_YESNO */ | 0x00000030u /* MB_ICONWARNING */ | 0x00010000u /* MB_SETFOREGROUND */ | 0x00040000u /* MB_TOPMOST */) == 6 /* IDYES */;
+	{
+		try
+		{
+			return MessageBoxW(nint.Zero, message + "\n\n" + question, title, 0x00000004u /* MB_YESNO */ | 0x00000030u /* MB_ICONWARNING */ | 0x00010000u /* MB_SETFOREGROUND */ | 0x00040000u /* MB_TOPMOST */) == 6 /* IDYES */;
+		}
+		catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
+		{
+			// No user32 here: the box cannot be shown.
+			return false;
+		}
+	}
 }

@@ -13,8 +13,7 @@ public sealed class ProcessGameLauncher(TimeProvider time, TimeSpan? helloTimeou
 	public async Task<LaunchOutcome> LaunchAsync(string executable, IReadOnlyList<string> arguments, string workingDirectory,
 		string helloPipe, CancellationToken cancel)
 	{
-		using NamedPipeServerStream listener = new(helloPipe, PipeDirection.In, 1, PipeTransmissionMode.Message,
-			PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+		using NamedPipeServerStream listener = LocalPipe.Listen(helloPipe);
 
 		using Process? game = Process.Start(GameLauncher.Info(executable, arguments, workingDirectory));
 		// The pipe server already exists here, so a game that connects at once finds it listening.
