@@ -50,7 +50,7 @@ public sealed class ClientVersionGate
     public static RefusalAction Decide(string body, string clientVersion)
         => Read(body) is { } refusal && MustUpdate(refusal.RequiredVersion, clientVersion)
             ? RefusalAction.Update
-            : RefusalAction.None;
+            : RefusalAction.Ignore;
 
     /// <summary>A forma usual, para quem só entregou a resposta.</summary>
     public void Report(string body)

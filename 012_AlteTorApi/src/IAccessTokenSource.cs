@@ -4,7 +4,8 @@ namespace AlteTor.Api;
 public interface IAccessTokenSource
 {
     /// <summary>
-    /// Pass true for forceRefresh to get a new token even when the one held still looks valid.
+    /// Pass true for forceRefresh to get a new token even when the one held still looks valid. Null when
+    /// there is no session to ask for one.
     /// </summary>
-    Task<string> GetValidAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken);
+    Task<string?> GetValidAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken);
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AlteTor.Core.AlteTor;
 
 namespace AlteTor.Api.Admin;
 

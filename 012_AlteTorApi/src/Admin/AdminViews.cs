@@ -1,4 +1,3 @@
-using AlteTor.Core.Feedback;
 
 namespace AlteTor.Api.Admin;
 

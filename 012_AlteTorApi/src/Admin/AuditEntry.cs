@@ -1,7 +1,6 @@
 namespace AlteTor.Api.Admin;
 
 using System.Text.Json;
-using AlteTor.Core.Persistence;
 
 /// <summary>
 /// One audit log entry: the hashed body plus its <see cref="Hash"/>.

@@ -8,7 +8,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using AlteTor.Contracts.Admin;
-using AlteTor.Contracts.Common;
 
 namespace AlteTor.Api.Admin;
 

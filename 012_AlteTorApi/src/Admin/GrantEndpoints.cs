@@ -1,14 +1,5 @@
 using System.Security.Claims;
 using AlteTor.Api.Auth;
-using AlteTor.Api.Connectivity;
-using AlteTor.Contracts.Companies;
-using AlteTor.Core.Database;
-using AlteTor.Core.Economy;
-using AlteTor.Core.Prototypes;
-using AlteTor.Shared.Sim;
-using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AlteTor.Api.Admin;
 

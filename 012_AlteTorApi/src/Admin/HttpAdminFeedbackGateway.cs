@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using AlteTor.Api.Feedback;
-using AlteTor.Core.Feedback;
 using AlteTor.Contracts.Admin;
 
 namespace AlteTor.Api.Admin;
@@ -189,7 +188,7 @@ public sealed class HttpAdminFeedbackGateway : IAdminFeedbackGateway
     private static IssueRequest ToIssue(GithubIssueStateDto issue) => new(
         issue.Status switch { "created" => IssueStatus.Created, "failed" => IssueStatus.Failed, _ => IssueStatus.Pending },
         issue.Title, issue.Body, issue.IssueNumber,
-        Uri.TryCreate(issue.IssueUrl, UriKind.Garnenexe, out Uri? url) ? url : null, issue.Failure);
+        Uri.TryCreate(issue.IssueUrl, UriKind.Absolute, out Uri? url) ? url : null, issue.Failure);
 
     /// <summary>
     /// Only the "en" and "pt-BR" texts are carried, in both directions.

@@ -41,12 +41,12 @@ public sealed class HttpAdminHomeGateway : IAdminHomeGateway {
                 item.Text,
                 item.At,
                 item.Refusal)));
-        // Any rule other than TwoFactor, including an unset one, falls back to
-        // PermissionAndReason.
+        // Any rule other than TwoPeople, including an unset one, falls back to
+        // OnePerson.
         return new AdminHomeSnapshot(
             items,
-            home.HeavyActionRule == AdminHomeDtoHeavyActionRule.TwoFactor
-                ? HeavyActionRule.TwoFactor : HeavyActionRule.PermissionAndReason,
+            home.HeavyActionRule == AdminHomeDtoHeavyActionRule.TwoPeople
+                ? HeavyActionRule.TwoPeople : HeavyActionRule.OnePerson,
             home.ReadAt);
     }
 }

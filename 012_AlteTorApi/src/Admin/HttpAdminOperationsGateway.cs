@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AlteTor.Contracts.Admin;
-using AlteTor.Contracts.Roadmap;
 
 namespace AlteTor.Api.Admin;
 

@@ -1,4 +1,3 @@
-using AlteTor.Api.Passwordless.Http;
 using AlteTor.Contracts.Admin;
 
 namespace AlteTor.Api.Admin;

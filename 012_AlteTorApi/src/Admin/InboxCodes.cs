@@ -21,7 +21,7 @@ public static class InboxCodes
 
     /// <summary>Whether <paramref name="status"/> is a resolved one.</summary>
     public static bool Resolved(InternalStatus status) => status is
-        InternalStatus.Filed or InternalStatus.Forwarded or InternalStatus.Actioned or InternalStatus.Declined;
+        InternalStatus.Fixed or InternalStatus.WontFix or InternalStatus.Duplicate or InternalStatus.CannotReproduce;
 
     private static string Snake(InternalStatus status)
     {

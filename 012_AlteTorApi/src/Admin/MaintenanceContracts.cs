@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using AlteTor.Contracts.Json;
 
 namespace AlteTor.Api.Admin;
 

@@ -1,5 +1,4 @@
 using AlteTor.Api.Feedback;
-using AlteTor.Api.Validation;
 
 namespace AlteTor.Api.Admin;
 

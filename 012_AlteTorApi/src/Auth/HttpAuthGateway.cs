@@ -152,7 +152,7 @@ public sealed class HttpAuthGateway : IAuthGateway
             _ => "en",
         },
         EmailVerified: dto.EmailVerified,
-        Kind: dto.Kind == Contracts.Api.AccountKind.Admin ? AccountKind.Admin : AccountKind.Player,
+        Kind: dto.Kind == Contracts.Api.AccountKind.Admin ? AccountKind.Staff : AccountKind.Player,
         StaffRole: dto.StaffRole switch
         {
             Contracts.Api.StaffRole.Owner => StaffRole.Owner,
@@ -171,7 +171,7 @@ public sealed class HttpAuthGateway : IAuthGateway
     /// </summary>
     private AuthTokens ToTokens(AuthTokensDto dto) => new(
         AccessToken: dto.AccessToken,
-        Lifetime: AccessTokenLifetime.Of(dto.AccessToken, dto.AccessTokenExpiresAt, _time.GetUtcNow()),
+        AccessTokenLifetime: AccessTokenLifetime.Of(dto.AccessToken, dto.AccessTokenExpiresAt, _time.GetUtcNow()),
         RefreshToken: dto.RefreshToken,
         RefreshTokenExpiresAt: dto.RefreshTokenExpiresAt);
 

@@ -66,7 +66,6 @@ public sealed class HttpCompanyGateway : ICompanyGateway
             Name = request.Name,
             Ticker = request.Ticker,
             CeoName = request.CeoName,
-            Branch = request.Branch,
         };
         // The key is formatted once, outside the lambda, so every replay sends the identical
         // string, such as 32 hex digits in 8-4-4-4-12 hyphenated groups.
@@ -75,13 +74,13 @@ public sealed class HttpCompanyGateway : ICompanyGateway
         {
             var company = await _caller.CallAsync(token => _client.CreateCompanyAsync(key, body, token), cancel)
                 .ConfigureAwait(false);
-            return new CompanyFounding(ToCompany(company));
+            return new CompanyFounding(ToCompany(company), null);
         }
         catch (ApiRequestException refusal)
         {
             // Every ApiRequestException becomes a refusal result instead of propagating.
             // Cancellation and any other exception still propagate.
-            return ToRefusal(refusal);
+            return new CompanyFounding(null, ToRefusal(refusal));
         }
     }
 

@@ -5,7 +5,7 @@ namespace AlteTor.Api.Companies;
 /// </summary>
 public interface ICompanyGateway
 {
-    Task<Company> MineAsync(CancellationToken cancel);
+    Task<Company?> MineAsync(CancellationToken cancel);
 
     /// <summary>
     /// Name and ticker are checked together in one request, not in one call each.

@@ -42,7 +42,7 @@ public sealed class HttpPlannerGateway : IPlannerGateway
             // "invalidQuantity" means a bad quantity. Both matches are ordinal and case-sensitive.
             // Any other status, code or a missing problem becomes GameDataUnavailableException.
             return problem?.Status is NotFound && string.Equals(problem.Error, "itemNotFound", StringComparison.Ordinal)
-                ? new PlanAnswer((ProductionPlan?)null)
+                ? new PlanAnswer(null, PlanFailure.ItemNotFound)
                 : problem?.Status is BadRequest && string.Equals(problem.Error, "invalidQuantity", StringComparison.Ordinal)
                     ? new PlanAnswer(null, PlanFailure.InvalidQuantity)
                     : throw new GameDataUnavailableException("planning failed", error);
@@ -51,7 +51,7 @@ public sealed class HttpPlannerGateway : IPlannerGateway
 
     /// <summary>
     /// Periods other than Minute read back as Hour, unlisted bottleneck kinds as Unknown, and any
-    /// money reason but Total as NotApplicable. Bottleneck environment names FromName does not
+    /// money reason but Total as NoMarkets. Bottleneck environment names FromName does not
     /// recognise are dropped.
     /// </summary>
     private static ProductionPlan Plan(ProductionPlanDto plan) =>
@@ -83,17 +83,17 @@ public sealed class HttpPlannerGateway : IPlannerGateway
                 bottleneck.Recipe,
                 bottleneck.Share,
                 [.. (bottleneck.Environments ?? []).Select(FromName).OfType<PlanEnvironment>()]))],
-            plan.Money.Reason == global::AlteTor.Contracts.Api.PlanMoneyReason.Total ? PlanMoney.Total : PlanMoney.NotApplicable);
+            plan.Money.Reason == global::AlteTor.Contracts.Api.PlanMoneyReason.Total ? PlanMoney.Total : PlanMoney.NoMarkets);
 
     /// <summary>
     /// Recurses once per input, so the call depth equals the depth of the recipe tree. Any unit
-    /// other than Item counts as a machine, and a null leaf stays null.
+    /// other than Item counts in tonnes, and a null leaf stays null.
     /// </summary>
     private static PlanNode Node(PlanNodeDto node) =>
         new(
             node.Item,
             new LocalizedName(node.Name.En, node.Name.PtBR),
-            IsMachine: node.Unit != PlanUnit.Item,
+            Tonnes: node.Unit != PlanUnit.Item,
             node.Quantity,
             node.Recipe,
             node.Building,

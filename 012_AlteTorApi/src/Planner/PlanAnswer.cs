@@ -1,8 +1,10 @@
 namespace AlteTor.Api.Planner;
 
-public enum PlanRefusalKind { NotFound, Invalid }
+/// <summary>Api is the API's own not-found.</summary>
+public enum PlanRefusalKind { NotFound, Invalid, Api = NotFound }
 
-public enum PlanPeriod { Hour, Day }
+/// <summary>PerHour and PerDay are Hour and Day.</summary>
+public enum PlanPeriod { Hour, Day, Minute, PerHour = Hour, PerDay = Day }
 
 public enum PlanEnvironment { Fertile, Garden, Airless, Icy }
 
@@ -14,4 +16,4 @@ public enum PlanBottleneckKind { Energy, Workers, Environment, NoRecipe, Unknown
 /// </summary>
 public enum PlanLeaf { Source, NoRecipe, Cycle, Unknown }
 
-public enum PlanMoney { NoMarkets, Unknown }
+public enum PlanMoney { NoMarkets, Unknown, Total }

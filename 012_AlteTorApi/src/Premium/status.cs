@@ -1,4 +1,3 @@
-using AlteTor.Api.Support;
 using AlteTor.Contracts.Api;
 
 namespace AlteTor.Api.Premium;

@@ -57,7 +57,7 @@ public sealed class HttpClientReportGateway : IClientReportGateway
         {
             // no status, a server error or too many requests: worth sending again later
             return error.Status is not { } status || status >= 500 || status == 429
-                ? ClientReportOutcome.Unavailable
+                ? ClientReportOutcome.Later
                 : ClientReportOutcome.Refused;
         }
     }
@@ -72,7 +72,7 @@ public sealed class HttpClientReportGateway : IClientReportGateway
         {
             Kind = report.Kind switch
             {
-                ClientReportKind.Exception => ClientReportRequestDtoKind.Field0,
+                ClientReportKind.Crash => ClientReportRequestDtoKind.Field0,
                 _ => ClientReportRequestDtoKind.Field1,
             },
             InstallId = report.InstallId,

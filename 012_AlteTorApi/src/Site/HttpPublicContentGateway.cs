@@ -54,7 +54,7 @@ public sealed class HttpPublicContentGateway : IPublicContentGateway
 
         var phases = new List<RoadmapPhaseInfo>();
         // Each phase's items are listed eagerly and Refs are copied into a new collection. A
-        // design other than Confirmed becomes Draft. Area is lower-cased with invariant rules, so
+        // design other than Confirmed becomes Open. Area is lower-cased with invariant rules, so
         // the text is the same under any culture.
         phases.AddRange(
             from phase in roadmap.Phases
@@ -68,7 +68,7 @@ public sealed class HttpPublicContentGateway : IPublicContentGateway
                     select new RoadmapItemInfo(
                     item.Id,
                     StatusOf(item.Status.ToString()),
-                    item.Design == RoadmapItemDtoDesign.Confirmed ? RoadmapDesign.Confirmed : RoadmapDesign.Draft,
+                    item.Design == RoadmapItemDtoDesign.Confirmed ? RoadmapDesign.Decided : RoadmapDesign.Open,
                     item.Area.ToString().ToLowerInvariant(),
                     TextOf(item.Title),
                     TextOf(item.Description),
@@ -79,10 +79,10 @@ public sealed class HttpPublicContentGateway : IPublicContentGateway
 
     /// <summary>
     /// The status crosses enums by name, case-sensitively, and an unknown name falls back to
-    /// Planning. A numeric string also parses, giving a value RoadmapStatus may not name.
+    /// Planned. A numeric string also parses, giving a value RoadmapStatus may not name.
     /// </summary>
     private static RoadmapStatus StatusOf(string status)
-        => Enum.TryParse<RoadmapStatus>(status, out var parsed) ? parsed : RoadmapStatus.Planning;
+        => Enum.TryParse<RoadmapStatus>(status, out var parsed) ? parsed : RoadmapStatus.Planned;
 
     private static Bilingual TextOf(LocalizedTextDto text) => new(text.En, text.PtBR);
 }

@@ -8,5 +8,5 @@ public interface IGameUpdateFeed
     /// <summary>
     /// The client asks with its own target, arch and current version, all three passed as strings.
     /// </summary>
-    Task<GameUpdateOffer> LatestAsync(string target, string arch, string currentVersion, CancellationToken cancel);
+    Task<GameUpdateOffer?> LatestAsync(string target, string arch, string currentVersion, CancellationToken cancel);
 }

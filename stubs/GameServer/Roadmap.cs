@@ -1,0 +1,19 @@
+// A stand-in for the game's backend: the public roadmap's latest revision; revision 0 has no phases.
+using AlteTor.Contracts.Api;
+
+namespace AlteTor.Stubs.GameServer;
+
+public sealed partial class GameState
+{
+    /// <summary>The roadmap as published; each edit raises the revision.</summary>
+    public RoadmapDto Roadmap { get; set; } = new();
+}
+
+public sealed partial class GameServerApp
+{
+    private static void MapRoadmap(WebApplication app, GameState state) =>
+        app.MapGet("/v1/roadmap", () =>
+        {
+            lock (state.Gate) return Json(state.Roadmap);
+        });
+}
