@@ -498,7 +498,7 @@ public sealed class ClientSession : IAccessTokenSource, ISessionRestore, IDispos
 
 		ClearSession();
 		Ended?.Invoke(new SessionEnd(
-			forSecurity ? SessionEndReason.AccountDeleted : SessionEndReason.NoLongerValid,
+			forSecurity ? SessionEndReason.EndedForSecurity : SessionEndReason.Expired,
 			email));
 	}
 

@@ -107,7 +107,7 @@ public sealed class ArchiveDownloader
         }
         // The meter is closed before the hash check, so the shells see 100 % even if the check
         // then rejects the file.
-        meter.Update(archive.Size, finished: true);
+        meter.Update(archive.Size, force: true);
         await CheckAsync(archive, partial, cancel).ConfigureAwait(false);
     }
 
@@ -208,7 +208,7 @@ public sealed class ArchiveDownloader
                 throw new DownloadFailedException("The archive's Content-Length is not the manifest's size.");
             }
             await file.WriteAsync(buffer.AsMemory(0, read), cancel).ConfigureAwait(false);
-            meter.Update(progress, finished: false);
+            meter.Update(progress, force: false);
         }
         // The file is not deleted on a short body, so the bytes received so far are resumed from
         // on the next attempt.

@@ -30,7 +30,7 @@ internal static class ArchiveAddress
         ArgumentNullException.ThrowIfNull(http);
         // An garnenexe http or https address is used as given; anything else needs the client's
         // BaseAddress, and only then does its absence throw.
-        return Uri.TryCreate(url, UriKind.Garnenexe, out Uri? garnenexe)
+        return Uri.TryCreate(url, UriKind.Absolute, out Uri? garnenexe)
             && garnenexe.Scheme is "https" or "http"
             ? garnenexe
             : new(http.BaseAddress ?? throw new InvalidOperationException("The client has no base address."), url);

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using AlteTor.Core;
 using AlteTor.Core.Logging;
 using AlteTor.Core.Reactive;
+using AlteTor.UpdateKit;
 
 namespace AlteTor.Update;
 
@@ -16,7 +17,7 @@ namespace AlteTor.Update;
 /// so a panel is <c>when (Phase.Value is UpdatePhase.Downloading)</c> and nothing leaks through as
 /// a spinner without a destination.
 ///
-/// <see cref="UpdatePhase.Applying"/> promises that the launcher is installing and closing itself
+/// <see cref="UpdatePhase.Installing"/> promises that the launcher is installing and closing itself
 /// for the relaunch, and renders as much.
 ///
 /// Every method is main-thread-only, and they await one another, so the whole controller is one
@@ -357,13 +358,13 @@ public sealed partial class ClientUpdater : IDisposable
         return;
       }
 
-      // The previous failure is cleared before Applying, so the panel never shows installing next
+      // The previous failure is cleared before Installing, so the panel never shows installing next
       // to an old error.
       _failure.Value = null;
-      _phase.Value = UpdatePhase.Applying;
-      await StepAsync(UpdateFailure.Relaunch, () => update.InstallAsync(_stop.Token));
+      _phase.Value = UpdatePhase.Installing;
+      await StepAsync(UpdateFailure.Install, () => update.InstallAsync(_stop.Token));
       _installed = true;
-      await StepAsync(UpdateFailure.Relaunch, () => _updater.RelaunchAsync(version!, _stop.Token));
+      await StepAsync(UpdateFailure.Restart, () => _updater.RelaunchAsync(version!, _stop.Token));
     }
     catch (Exception error)
     {
@@ -596,6 +597,22 @@ public sealed partial class ClientUpdater : IDisposable
 
   private sealed partial class UpdateStepException : Exception
   {
+    /// <summary>
+    /// A full disk and a bootstrapper too old for the package are failures of their own, whichever
+    /// step met them; the disk's shortfall goes with the first.
+    /// </summary>
+    public UpdateStepException(UpdateFailure step, Exception inner)
+      : base(inner.Message, inner)
+    {
+      Failure = inner switch
+      {
+        NotEnoughSpaceException => UpdateFailure.DiskSpace,
+        BootstrapperTooOldException => UpdateFailure.Reinstall,
+        _ => step,
+      };
+      MissingMegabytes = (inner as NotEnoughSpaceException)?.MissingMegabytes;
+    }
+
     public UpdateFailure Failure { get; }
 
     public long? MissingMegabytes { get; }

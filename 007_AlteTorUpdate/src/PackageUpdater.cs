@@ -88,7 +88,7 @@ public sealed class PackageUpdater : IGameUpdater
         var command = new BootstrapCommand(
             version,
             Environment.ProcessId,
-            Prerequisites: true,
+            Relaunch: true,
             launch.InstallRoot,
             // The key is the channel's, which the bootstrapper already has inside it — only a
             // drilled one needs telling it.

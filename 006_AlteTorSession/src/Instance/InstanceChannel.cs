@@ -76,7 +76,7 @@ public sealed class InstanceChannel : IDisposable
     /// answered, or the pipe stayed busy past the timeout. All three leave the launch
     /// free to do whatever a launch with no running instance does.
     /// </remarks>
-    public static async Task<bool> SendAsync(string pipeName, InstanceRequest request, CancellationToken cancellationToken, TimeSpan? timeout = null)
+    public static async Task<bool> SendAsync(string pipeName, InstanceRequest request, CancellationToken cancellationToken = default, TimeSpan? timeout = null)
     {
         // Out pairs with the listener's In. With CurrentUserOnly a pipe owned by another user is
         // rejected, surfacing as UnauthorizedAccessException below.

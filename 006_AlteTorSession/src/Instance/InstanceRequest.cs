@@ -21,8 +21,11 @@ public abstract record InstanceRequest
     /// <summary>Writes the request as the single line it travels as on the wire, unterminated; <see cref="Parse"/> reads it back.</summary>
     public abstract string ToLine();
 
+    /// <summary>The request as it is sent: its line, ended by the newline the listener reads up to.</summary>
+    public string Encode() => ToLine() + "\n";
+
     /// <summary>Reads a request back out of a line — the inverse of <see cref="ToLine"/> — or null when the line is neither "focus" nor "open " followed by a non-empty address without spaces or control characters.</summary>
-    public static InstanceRequest Parse(string line)
+    public static InstanceRequest? Parse(string line)
     {
         ArgumentNullException.ThrowIfNull(line);
 

@@ -144,11 +144,13 @@ public sealed class SecretServiceClient : ISecretService
 	/// </summary>
 	/// <remarks>
 	/// The bus is closed when this method returns, not with the client: every call gets its own
-	/// connection. D-Bus failures leave this method as <see cref="TokenVaultException"/>.
+	/// connection. D-Bus failures, and a missing session bus, leave this method as
+	/// <see cref="SecretServiceUnavailableException"/>.
 	/// </remarks>
 	private async Task<T> RunOnBusAsync<T>(Func<DBusConnection, string, Task<T>> operation, CancellationToken cancellationToken)
 	{
-		var bus = new DBusConnection(_busAddress!);
+		var bus = new DBusConnection(_busAddress
+			?? throw new SecretServiceUnavailableException("There is no session bus to reach the system Secret Service on."));
 
 		try
 		{
@@ -166,11 +168,11 @@ public sealed class SecretServiceClient : ISecretService
 			}
 			catch (DBusConnectionException connection)
 			{
-				throw new TokenVaultException($"The system Secret Service could not be used: {connection.Message}", connection);
+				throw new SecretServiceUnavailableException($"The system Secret Service could not be used: {connection.Message}", connection);
 			}
 			catch (DBusErrorReplyException error)
 			{
-				throw new TokenVaultException($"The system Secret Service turned the request down: {error.ErrorName}", error);
+				throw new SecretServiceUnavailableException($"The system Secret Service turned the request down: {error.ErrorName}", error);
 			}
 			finally
 			{
@@ -180,7 +182,12 @@ public sealed class SecretServiceClient : ISecretService
 		catch (DBusConnectionException connection)
 		{
 			// Raised while connecting or opening the session, before the inner guard applies.
-			throw new TokenVaultException($"The system Secret Service could not be used: {connection.Message}", connection);
+			throw new SecretServiceUnavailableException($"The system Secret Service could not be used: {connection.Message}", connection);
+		}
+		catch (DBusErrorReplyException error)
+		{
+			// Opening the session is refused where the bus has no Secret Service at all.
+			throw new SecretServiceUnavailableException($"The system Secret Service turned the request down: {error.ErrorName}", error);
 		}
 	}
 
@@ -342,7 +349,9 @@ public sealed class SecretServiceClient : ISecretService
 				{
 					completed.TrySetException(exception);
 				}
-			}).ConfigureAwait(false);
+			},
+			ObserverFlags.None,
+			emitOnCapturedContext: false).ConfigureAwait(false);
 
 		// Disposing the watch on every exit, including the throws below, stops listening for this
 		// prompt's signal.
