@@ -259,7 +259,7 @@ public sealed class ArchiveDownloader
             // The file is closed before Discard deletes it.
             await file.DisposeAsync().ConfigureAwait(false);
             Discard(partial);
-            throw new PackageRejectedException(PackageProblem.IntegrityFailure,
+            throw new PackageRejectedException(PackageProblem.Size,
                 $"The archive has {length} bytes, not {archive.Size}.");
         }
         // The hash is lowercase hex, but the comparison ignores case, so a manifest with uppercase
@@ -268,7 +268,7 @@ public sealed class ArchiveDownloader
         if (!string.Equals(hash, archive.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             Discard(partial);
-            throw new PackageRejectedException(PackageProblem.IntegrityFailure,
+            throw new PackageRejectedException(PackageProblem.Hash,
                 "The archive's SHA-256 is not the manifest's: a captive portal, a proxy's page or a broken download.");
         }
     }

@@ -71,5 +71,5 @@ public sealed class ManifestDownloader
     /// The message names the manifest size limit as 1048576 bytes.
     /// </summary>
     private static PackageRejectedException TooLarge() =>
-        new(PackageProblem.TooLarge, "The manifest is larger than 1048576 bytes.");
+        new(PackageProblem.Manifest, "The manifest is larger than 1048576 bytes.");
 }

@@ -35,10 +35,4 @@ public enum PackageProblem
 
     /// <summary>The manifest is not of the version the feed offered.</summary>
     WrongVersion,
-
-    /// <summary>A downloaded archive is not the size or hash its manifest names: <see cref="Archive"/>.</summary>
-    IntegrityFailure = Archive,
-
-    /// <summary>A manifest larger than the updater reads: <see cref="Manifest"/>.</summary>
-    TooLarge = Manifest,
 }

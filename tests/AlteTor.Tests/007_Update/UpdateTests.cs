@@ -60,7 +60,7 @@ public sealed class UpdateTests : IDisposable
 
         _host.Publish(_server.State, UpdatePlatform.Current!.Target, UpdatePlatform.Current.Arch, "0.7.0", "", new byte[1048577], "");
         update = await Updater("0.5.4").CheckAsync(default);
-        Assert.Equal(PackageProblem.TooLarge, (await Assert.ThrowsAsync<PackageRejectedException>(() => update!.DownloadAsync(_ => { }, default))).Problem);
+        Assert.Equal(PackageProblem.Manifest, (await Assert.ThrowsAsync<PackageRejectedException>(() => update!.DownloadAsync(_ => { }, default))).Problem);
         Assert.False(Directory.Exists(_layout.Versions));
     }
 
