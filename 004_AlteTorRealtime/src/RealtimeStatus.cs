@@ -7,5 +7,10 @@ public enum RealtimeStatus
     /// </summary>
     Disconnected,
     Connecting,
-    Connected
+    Connected,
+
+    /// <summary>
+    /// The connection was lost or refused and waits out its backoff before the next attempt.
+    /// </summary>
+    Reconnecting
 }

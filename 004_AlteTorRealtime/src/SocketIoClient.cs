@@ -70,7 +70,7 @@ public sealed class SocketIoClient : ISocketIoClient
         IWebSocketConnection connected;
         // When the caller cancels, the filter lets the exception through instead of reporting it.
         // A connect stopped by the handshake deadline is reported as TransportLost.
-        try { connected = await _transport.ConnectAsync(endpoint, Headers(clientVersion), link.Token).ConfigureAwait(false); }
+        try { connected = await _transport.OpenAsync(endpoint, Headers(clientVersion), link.Token).ConfigureAwait(false); }
         catch (Exception error) when (!cancellationToken.IsCancellationRequested) { Report(new RealtimeOutcome.TransportLost(Describe(error))); return; }
         // Declared before run, so run is disposed first and its buffers go back to the pool while
         // the socket still exists.
