@@ -10,6 +10,21 @@ public static class AppIdentity
     /// <summary>The product name.</summary>
     public const string ProductName = "AlteTor";
 
+    /// <summary>The running build's version, from <see cref="BuildInfo"/>.</summary>
+    public static string Version => BuildInfo.Version;
+
+    /// <summary>The running build's channel, from <see cref="BuildInfo"/>.</summary>
+    public static BuildChannel Channel => BuildInfo.Channel;
+
+    /// <summary>The commit the running build was compiled from.</summary>
+    public static string Commit => BuildInfo.Commit;
+
+    /// <summary>The running build, named by its commit.</summary>
+    public static string Build => BuildInfo.Commit;
+
+    /// <summary>When the running build was made.</summary>
+    public static string BuildDate => BuildInfo.BuiltAt;
+
     /// <summary>The client window's title bar: the product name, with a Beta suffix on the Beta channel.</summary>
     public static string WindowTitle(BuildChannel channel) =>
         channel == BuildChannel.Beta ? $"{ProductName} Beta" : ProductName;
@@ -57,10 +72,8 @@ public static class AppIdentity
         // and bare forms.
         if (launch is not null)
         {
-            // Only the update key carries over. Elevation, parent, force and offer file stay unset
-            // on every relaunch.
-            var command = new BootstrapCommand(Elevation: null, Parent: null, Force: false, OfferFile: null,
-                UpdateKey: launch.UpdateKey).ToArguments();
+            // Only the update key carries over. Every other switch stays unset on every relaunch.
+            var command = new BootstrapCommand(UpdateKey: launch.UpdateKey).ToArguments();
             // Only the bootstrapper path is quoted here, so a path with spaces stays one argument.
             // The command's own arguments are joined as ToArguments returns them.
             var quoted = "\"" + launch.Bootstrapper + "\"";

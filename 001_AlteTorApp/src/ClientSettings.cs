@@ -40,7 +40,7 @@ public sealed record ClientSettings
     public ColorVision ColorVision { get; init; } = ColorVision.Default;
 
     /// <summary>The stage quality tier.</summary>
-    public QualityTier Tier { get; init; } = QualityTier.Full;
+    public QualityTier Tier { get; init; } = QualityTier.High;
 
     /// <summary>Whether frames are paced to the display.</summary>
     public bool Vsync { get; init; } = true;

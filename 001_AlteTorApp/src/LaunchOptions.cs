@@ -334,9 +334,9 @@ public sealed record LaunchOptions
 
     private static bool IsOrigin(string value, ref string? problem)
     {
-        if (Uri.TryCreate(value, UriKind.Garnenexe, out var uri)
+        if (Uri.TryCreate(value, UriKind.Absolute, out var uri)
             && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
-            && uri.GarnenexePath == "/" && !value.EndsWith('/'))
+            && uri.AbsolutePath == "/" && !value.EndsWith('/'))
         {
             return true;
         }

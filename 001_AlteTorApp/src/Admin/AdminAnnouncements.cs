@@ -138,7 +138,7 @@ public sealed class AdminAnnouncements : IDisposable
   public IReadOnlyState<AnnouncementsView> View => _view;
 
   /// <summary>What stands in the way of a write while this screen is open.</summary>
-  public Msg? Refusal => AdminTexts.Refusal(StaffPermission.ManageAnnouncements, _options.Admin.May(StaffPermission.ManageAnnouncements));
+  public Msg? Refusal => AdminTexts.Refusal(StaffPermission.AnnouncementsManage, _options.Admin.May(StaffPermission.AnnouncementsManage));
 
   public async Task OpenAsync()
   {
@@ -255,7 +255,7 @@ public sealed class AdminAnnouncements : IDisposable
     // The send's error is kept on success, so the read-back after a failed write does not wipe it.
     _view.Value = announcements is not null
       ? _view.Value with { Load = AdminLoad.Ready, Announcements = announcements, Error = _view.Value.Error }
-      : _view.Value with { Load = _view.Value.Load == AdminLoad.Ready ? AdminLoad.Degraded : AdminLoad.Failed, Error = error };
+      : _view.Value with { Load = _view.Value.Load == AdminLoad.Ready ? AdminLoad.Stale : AdminLoad.Failed, Error = error };
   }
 
   private void Clear()

@@ -64,6 +64,9 @@ public enum AdminLoad
     /// <summary>The data is here.</summary>
     Ready,
 
+    /// <summary>The data shown was loaded earlier; the last reload of it failed.</summary>
+    Stale,
+
     /// <summary>The request did not produce data.</summary>
     Failed,
 }

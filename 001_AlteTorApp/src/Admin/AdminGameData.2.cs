@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using AlteTor.Api;
 using AlteTor.Api.Admin;
-using AlteTor.App.Play;
 using AlteTor.Core;
 using AlteTor.Core.Reactive;
 using AlteTor.Localization;
@@ -43,15 +42,15 @@ public sealed class AdminGameData : IDisposable
     }
 
     public IReadOnlyState<GameDataView> View => _view;
-    public StaffDecision May => _options.Admin.May(StaffPermission.GameDataAuthor);
-    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.GameDataAuthor, May);
+    public StaffDecision May => _options.Admin.May(StaffPermission.DataPublish);
+    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.DataPublish, May);
     public GameDataBundleInfo? Active => _view.Value.Bundles.FirstOrDefault(
         bundle => bundle.State == GameDataBundleState.Active);
 
     public static HeavyAction PublishAction(string hash) =>
-        new(true, ShortHash(hash), Touches: true);
+        new(true, ShortHash(hash), LinkRequired: true);
     public static HeavyAction CancelAction { get; } =
-        new(true, Touches: true);
+        new(true, LinkRequired: true);
     public static string ShortHash(string hash)
     {
         ArgumentNullException.ThrowIfNull(hash);
@@ -206,7 +205,7 @@ public sealed class AdminGameData : IDisposable
     private IReadOnlyList<string> FailedValidators(GameDataBundleInfo bundle) =>
         _view.Value.Detail is { } detail && detail.Bundle.Hash == bundle.Hash
             ? detail.Rows
-                .Where(row => row.Blocks && row.State == ValidatorState.Fail)
+                .Where(row => row.Blocks && row.State == ValidatorState.Failed)
                 .Select(row => row.Validator).ToArray()
             : Array.Empty<string>();
     private static AdminReason ReasonOf(HeavyActionRequest request) => new(

@@ -1,6 +1,5 @@
 using AlteTor.Api.Admin;
 using AlteTor.Contracts.Admin;
-using AlteTor.Contracts.Common;
 using AlteTor.Core;
 using AlteTor.Core.Reactive;
 using AlteTor.Localization;

@@ -108,6 +108,9 @@ public sealed class AdminGrants : IDisposable
     private bool _disposed;
     private readonly CancellationTokenSource _stop = new();
 
+    /// <summary>The cursor the server gave for the page after the last one shown.</summary>
+    private long? _next;
+
     public AdminGrants(AdminLedgerOptions options)
     {
         _options = options ?? throw new System.ArgumentNullException(nameof(options));
@@ -116,11 +119,11 @@ public sealed class AdminGrants : IDisposable
     }
 
     public IReadOnlyState<GrantsView> View => _view;
-    public StaffDecision May => _options.Admin.May(StaffPermission.TreasuryGrant);
-    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.TreasuryGrant, May);
+    public StaffDecision May => _options.Admin.May(StaffPermission.ItemsGrant);
+    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.ItemsGrant, May);
 
     public Msg? ListRefusal(System.Guid? company) =>
-        AdminTexts.Refusal(StaffPermission.AdminLedgerRead, _options.Admin.May(StaffPermission.AdminLedgerRead, new StaffActionFacts { ManyCompanies = company is null }));
+        AdminTexts.Refusal(StaffPermission.LedgerRead, _options.Admin.May(StaffPermission.LedgerRead, new StaffActionFacts { ManyCompanies = company is null }));
 
     public System.Threading.Tasks.Task OpenAsync() => ApplyAsync(_view.Value.Company);
 
@@ -130,20 +133,21 @@ public sealed class AdminGrants : IDisposable
         // A newer Apply, LoadMore or Clear moves _generation on, and an older answer that returns
         // later is then dropped.
         var generation = ++_generation;
-        _view.Value = _view.Value with { Company = company, Load = GrantLoad.Loading };
-        var (page, error) = await AttemptAsync(_options.Grants.GrantsAsync(company, page: null, count: PageSize, _stop.Token));
+        _view.Value = _view.Value with { Company = company, Load = AdminLoad.Loading };
+        var (page, error) = await AttemptAsync(_options.Grants.ListAsync(company, null, PageSize, _stop.Token));
         if (generation != _generation || _disposed)
         {
             return;
         }
-        // On failure the list is emptied and NextPage is null, so LoadMore stays idle until the
-        // next Apply.
+        // On failure the list is emptied and there is no next page, so LoadMore stays idle until
+        // the next Apply.
+        _next = page?.NextBefore;
         _view.Value = _view.Value with
         {
-            Load = error is null ? GrantLoad.Ready : GrantLoad.Failed,
+            Load = error is null ? AdminLoad.Ready : AdminLoad.Failed,
             Error = error,
-            Grants = page is null ? [] : [.. page.Items],
-            NextPage = page?.NextPage,
+            Grants = page is null ? [] : [.. page.Grants],
+            HasMore = _next is not null,
         };
     }
 
@@ -151,27 +155,28 @@ public sealed class AdminGrants : IDisposable
     {
         var before = _view.Value;
         // Only one page load at a time, and none once the server has given no next page.
-        if (before.Load is GrantLoad.Loading || before.NextPage is null)
+        if (before.Load is AdminLoad.Loading || before.LoadingMore || !before.HasMore || _next is not { } next)
         {
             return;
         }
         var generation = ++_generation;
-        _view.Value = before with { Load = GrantLoad.Loading };
-        var (page, error) = await AttemptAsync(_options.Grants.GrantsAsync(before.Company, before.NextPage, count: PageSize, _stop.Token));
+        _view.Value = before with { LoadingMore = true };
+        var (page, error) = await AttemptAsync(_options.Grants.ListAsync(before.Company, next, PageSize, _stop.Token));
         if (generation != _generation || _disposed)
         {
             return;
         }
-        // On failure the grants already shown and NextPage are kept, so LoadMore can be tried
+        // On failure the grants already shown and the cursor are kept, so LoadMore can be tried
         // again. A grant already listed, matched by TransactionId, is not added twice.
+        _next = page is null ? _next : page.NextBefore;
         _view.Value = page is null
-            ? before with { Load = error is null ? before.Load : GrantLoad.Failed, Error = error }
+            ? before with { Load = error is null ? before.Load : AdminLoad.Failed, Error = error }
             : before with
             {
-                Load = GrantLoad.Ready,
+                Load = AdminLoad.Ready,
                 Error = null,
-                Grants = [.. before.Grants, .. page.Items.Where(grant => _view.Value.Grants.All(known => known.TransactionId != grant.TransactionId))],
-                NextPage = page.NextPage,
+                Grants = [.. before.Grants, .. page.Grants.Where(grant => _view.Value.Grants.All(known => known.TransactionId != grant.TransactionId))],
+                HasMore = _next is not null,
             };
     }
 

@@ -43,7 +43,7 @@ public sealed class AdminLedger : IDisposable
         ArgumentNullException.ThrowIfNull(filter);
         // A filter without a company asks for the ledger across companies, which is judged as its
         // own fact.
-        return _options.Admin.May(StaffPermission.Ledger, new StaffActionFacts
+        return _options.Admin.May(StaffPermission.LedgerRead, new StaffActionFacts
         {
             ManyCompanies = filter.Company is null
         });
@@ -60,7 +60,7 @@ public sealed class AdminLedger : IDisposable
     public async Task ApplyAsync(LedgerFilter filter)
     {
         ArgumentNullException.ThrowIfNull(filter);
-        if (May(filter).IsRefused)
+        if (May(filter).Allowed is false)
         {
             return;
         }
@@ -71,7 +71,7 @@ public sealed class AdminLedger : IDisposable
         _view.Value = _view.Value with
         {
             Filter = filter,
-            Loading = true,
+            Load = AdminLoad.Loading,
             LoadingMore = false,
             Transactions = [],
             HasMore = false,
@@ -81,19 +81,19 @@ public sealed class AdminLedger : IDisposable
         };
         // The typed user is remembered across the filters applied afterwards, so the next
         // filter does not need to name them.
-        if (filter.User is not null)
+        if (filter.Company is not null)
         {
-            _options.Admin.RememberInput(_options.Admin.RememberedInput with { User = filter.User });
+            _options.Admin.RememberInput(_options.Admin.RememberedInput with { User = filter.Company });
         }
         (LedgerPage? page, AppError? failure) = await AttemptAsync(
-            _options.Ledger.LedgerAsync(filter, PageSize, null, null, _stop.Token));
+            _options.Ledger.TransactionsAsync(filter, null, PageSize, _stop.Token));
         if (generation != _generation || _disposed)
         {
             return;
         }
         _view.Value = _view.Value with
         {
-            Loading = false,
+            Load = page is null ? AdminLoad.Failed : AdminLoad.Ready,
             Transactions = page?.Transactions ?? [],
             HasMore = page is { Transactions.Count: PageSize },
             Error = failure
@@ -106,7 +106,7 @@ public sealed class AdminLedger : IDisposable
     /// </summary>
     public async Task LoadMoreAsync()
     {
-        if (May(_view.Value.Filter).IsRefused)
+        if (May(_view.Value.Filter).Allowed is false)
         {
             return;
         }
@@ -124,7 +124,7 @@ public sealed class AdminLedger : IDisposable
         HashSet<long> known = new(shown.Transactions.Select(transaction => transaction.Id));
         _view.Value = _view.Value with { LoadingMore = true, Error = null };
         (LedgerPage? page, AppError? failure) = await AttemptAsync(
-            _options.Ledger.LedgerAsync(shown.Filter, PageSize, before, null, _stop.Token));
+            _options.Ledger.TransactionsAsync(shown.Filter, before, PageSize, _stop.Token));
         if (generation != _generation || _disposed)
         {
             return;
@@ -132,7 +132,7 @@ public sealed class AdminLedger : IDisposable
         // The filter may have been applied again or the screen left and reopened while this
         // was in flight: an answer to a filter no longer on the screen is dropped, so a later
         // page never lands inside a list it was never asked for.
-        if (_view.Value.Loading || _view.Value.Filter != shown.Filter)
+        if (_view.Value.Load == AdminLoad.Loading || _view.Value.Filter != shown.Filter)
         {
             // Lowered even when the page is dropped, so the spinner does not stay up.
             _view.Value = _view.Value with { LoadingMore = false };
@@ -155,7 +155,7 @@ public sealed class AdminLedger : IDisposable
     /// <summary>Opens one transaction's timeline.</summary>
     public async Task OpenTransactionAsync(long id)
     {
-        if (May(_view.Value.Filter).IsRefused)
+        if (May(_view.Value.Filter).Allowed is false)
         {
             return;
         }
@@ -190,7 +190,7 @@ public sealed class AdminLedger : IDisposable
     /// </summary>
     public async Task<LedgerExportFile?> ExportAsync()
     {
-        if (May(_view.Value.Filter).IsRefused)
+        if (May(_view.Value.Filter).Allowed is false)
         {
             return null;
         }

@@ -76,14 +76,14 @@ public sealed class AdminLedgerCheck : IDisposable
             Error = null
         };
         (LedgerCheckPage? page, AppError? failure) = await AttemptAsync(
-            _options.Ledger.CheckRunsAsync(PageSize, null, includeOnDemand: _view.Value.WithOnDemand, _stop.Token));
+            _options.Ledger.ChecksAsync(_view.Value.WithOnDemand, null, PageSize, _stop.Token));
         if (generation != _generation || _disposed)
         {
             return;
         }
         _view.Value = _view.Value with
         {
-            Load = AdminLoad.Loaded,
+            Load = AdminLoad.Ready,
             Runs = page?.Runs ?? [],
             // The newest run that was not started on demand is the one the alert follows.
             Scheduled = (page?.Runs ?? []).FirstOrDefault(run => run.Kind != LedgerCheckKind.OnDemand),
@@ -121,7 +121,7 @@ public sealed class AdminLedgerCheck : IDisposable
         long before = shown.Runs[^1].Id!.Value;
         _view.Value = _view.Value with { LoadingMore = true, Error = null };
         (LedgerCheckPage? page, AppError? failure) = await AttemptAsync(
-            _options.Ledger.CheckRunsAsync(PageSize, before, includeOnDemand: shown.WithOnDemand, _stop.Token));
+            _options.Ledger.ChecksAsync(shown.WithOnDemand, before, PageSize, _stop.Token));
         if (generation != _generation || _disposed)
         {
             return;
@@ -136,7 +136,7 @@ public sealed class AdminLedgerCheck : IDisposable
         _view.Value = _view.Value with
         {
             LoadingMore = false,
-            Runs = [.. _view.Value.Runs, .. (page?.Runs).OrEmpty().Where(NotShown)],
+            Runs = [.. _view.Value.Runs, .. (page?.Runs ?? []).Where(NotShown)],
             HasMore = page is { Runs.Count: PageSize },
             Error = failure
         };

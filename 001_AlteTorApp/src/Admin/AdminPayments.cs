@@ -27,10 +27,10 @@ public sealed class AdminPayments : IDisposable
     public IReadOnlyState<PaymentsView> View => _view;
 
     /// <summary>One capability refusal shared by Account lookup and queue work.</summary>
-    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.Payments, _options.Admin.May(StaffPermission.Payments));
+    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.PaymentsRead, _options.Admin.May(StaffPermission.PaymentsRead));
 
     /// <summary>Decision refusal; approve and refuse both mutate.</summary>
-    public Msg? DecisionRefusal => AdminTexts.Refusal(StaffPermission.PaymentsApprove, _options.Admin.May(StaffPermission.PaymentsApprove));
+    public Msg? DecisionRefusal => AdminTexts.Refusal(StaffPermission.PaymentsRefund, _options.Admin.May(StaffPermission.PaymentsRefund));
 
     /// <summary>Whether reconciliation shows work that still has to be applied.</summary>
     public bool UnappliedAlert => Refusal is null && _view.Value.Reconciliation?.Unapplied.Count > 0;
@@ -39,8 +39,8 @@ public sealed class AdminPayments : IDisposable
     public static HeavyAction RefundAction(StaffCharge charge)
     {
         ArgumentNullException.ThrowIfNull(charge);
-        // Only Slow refund access asks for the second-factor step.
-        return charge.Refund is StaffRefundAccess.Slow ? new HeavyAction(false, null, true) : new HeavyAction(false, null, false);
+        // Only OwnerOnly refund access (the late window) asks for the second-factor step.
+        return charge.Refund is StaffRefundAccess.OwnerOnly ? new HeavyAction(false, null, true) : new HeavyAction(false, null, false);
     }
 
     /// <summary>Whether one Charge may be refunded by the signed-in role and age.</summary>
@@ -48,9 +48,9 @@ public sealed class AdminPayments : IDisposable
     {
         ArgumentNullException.ThrowIfNull(charge);
         if (charge.Refund is StaffRefundAccess.None) return L.Admin.Payments.NotRefundable;
-        // The permission check receives an age of 0 hours for Owner access and 169 hours for any
+        // The permission check receives an age of 0 hours for Within7Days access and 169 hours for any
         // other access; the charge's real age is never passed.
-        var facts = new StaffActionFacts { ChargeAgeHours = charge.Refund is StaffRefundAccess.Owner ? 0 : 169 };
+        var facts = new StaffActionFacts { ChargeAgeHours = charge.Refund is StaffRefundAccess.Within7Days ? 0 : 169 };
         return AdminTexts.Refusal(StaffPermission.PaymentsRefund, _options.Admin.May(StaffPermission.PaymentsRefund, facts));
     }
 
@@ -116,8 +116,8 @@ public sealed class AdminPayments : IDisposable
         {
             // The Account tab loads nothing here, because it needs an id through LoadAccountAsync.
             case PaymentsTab.Account: break;
-            case PaymentsTab.Queue: await ReadAsync(generation, token => _options.Gateway.QueueAsync(token), (view, queue) => view with { Queue = queue }); return;
-            case PaymentsTab.Events: await ReadAsync(generation, token => _options.Gateway.EventsAsync(token: token), (view, events) => view with { Events = events }); return;
+            case PaymentsTab.Queue: await ReadAsync(generation, token => _options.Gateway.RefundQueueAsync(token), (view, queue) => view with { Queue = queue }); return;
+            case PaymentsTab.Events: await ReadAsync(generation, token => _options.Gateway.FailingEventsAsync(token), (view, events) => view with { Events = events }); return;
             default: _view.Value = PaymentsView.Idle with { Load = AdminLoad.Ready }; return;
         }
     }

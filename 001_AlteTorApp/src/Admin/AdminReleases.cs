@@ -85,12 +85,12 @@ public sealed class AdminReleases : IDisposable
     /// What registering a release asks the operator to explain.
     /// </summary>
     public static HeavyAction RegisterAction { get; } =
-        new(IsDestructive: true, TargetName: null, RequiresTwoFactor: true, IsUncancellable: false);
+        new(Irreversible: true, Target: null, StepUp: true, LinkRequired: false);
 
     /// <summary>
     /// What ending a release asks the operator to explain.
     /// </summary>
-    public static HeavyAction CancelAction(string version) => new(true, version, RequiresTwoFactor: true, false);
+    public static HeavyAction CancelAction(string version) => new(true, version, StepUp: true, false);
 
     private readonly AdminReleasesOptions _options;
     private readonly State<ReleasesView> _view;
@@ -114,12 +114,12 @@ public sealed class AdminReleases : IDisposable
     /// <summary>
     /// What the account's permission says - <see cref="StaffDecision.Allowed"/>, or why not.
     /// </summary>
-    public StaffDecision May => _options.Admin.May(StaffPermission.ManageReleases);
+    public StaffDecision May => _options.Admin.May(StaffPermission.ReleasesManage);
 
     /// <summary>
     /// The message to show instead of the screen, if any.
     /// </summary>
-    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.ManageReleases, May);
+    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.ReleasesManage, May);
 
     /// <summary>
     /// Where a release is right now, entirely judged off its own clock - see <see cref="ReleasePhase"/>.
@@ -176,7 +176,7 @@ public sealed class AdminReleases : IDisposable
     /// </summary>
     public async Task PollAsync()
     {
-        // Polls run only from Ready. After a failed poll the load becomes ReloadFailed, so polling
+        // Polls run only from Ready. After a failed poll the load becomes Stale, so polling
         // stays off until OpenAsync succeeds again.
         if (_view.Value.Load != AdminLoad.Ready || _polling)
         {
@@ -270,11 +270,11 @@ public sealed class AdminReleases : IDisposable
 
         if (releases is null)
         {
-            // A failed reload keeps the list already on screen (ReloadFailed). Only a failure with
+            // A failed reload keeps the list already on screen (Stale). Only a failure with
             // nothing loaded yet reads as Failed.
             _view.Value = _view.Value with
             {
-                Load = _view.Value.Load == AdminLoad.Ready ? AdminLoad.ReloadFailed : AdminLoad.Failed,
+                Load = _view.Value.Load == AdminLoad.Ready ? AdminLoad.Stale : AdminLoad.Failed,
                 Error = fetchError,
             };
 

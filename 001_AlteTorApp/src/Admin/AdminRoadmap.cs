@@ -32,7 +32,7 @@ public sealed class AdminRoadmap : IDisposable
     public IReadOnlyState<RoadmapView> View => _view;
 
     /// <summary>Okuma iznini reddeden neden; kapı açıkken <see langword="null"/>.</summary>
-    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.RoadmapRead, _options.Admin.May(StaffPermission.RoadmapRead));
+    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.RoadmapManage, _options.Admin.May(StaffPermission.RoadmapManage));
 
     /// <summary>
     /// Aşamadaki değişen alanlar, değilse <see langword="null"/> — kaydetme düğmesi bununla kararır,

@@ -39,10 +39,10 @@ public sealed class AdminTransparency : IDisposable
 
     public IReadOnlyState<TransparencyView> View { get => _view; }
 
-    /// <summary><see cref="StaffPermission.Transparency"/>: managing is Owner-only (§1.4).</summary>
-    public StaffDecision May => _options.Admin.May(StaffPermission.Transparency);
+    /// <summary><see cref="StaffPermission.TransparencyPublish"/>: managing is Owner-only (§1.4).</summary>
+    public StaffDecision May => _options.Admin.May(StaffPermission.TransparencyPublish);
 
-    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.Transparency, May);
+    public Msg? Refusal => AdminTexts.Refusal(StaffPermission.TransparencyPublish, May);
 
     /// <summary>
     /// The newest draft still awaiting its write-up, which is what the alert counts as one (§2.3).
@@ -73,7 +73,7 @@ public sealed class AdminTransparency : IDisposable
         ArgumentNullException.ThrowIfNull(item);
         // Multiplied in decimal before converting, so a quantum of 0.001 stays exact: 2500 quanta
         // give 2.5.
-        double each = (double)((decimal)quanta * item.Quantum);
+        double each = (double)((decimal)quanta * (decimal)item.Quantum);
         return item.Unit == "t" ? L.Admin.Transparency.AmountTonnes(each) : L.Admin.Transparency.AmountUnits(each);
     }
 

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 using AlteTor.Api;
 using AlteTor.Api.Admin;
-using AlteTor.App.Play;
-using AlteTor.App.Update;
-using AlteTor.AppBoot;
 using AlteTor.Contracts;
 using AlteTor.Core;
 using AlteTor.Core.Reactive;

@@ -160,7 +160,7 @@ public sealed class AdminMaintenance : IDisposable
     public MaintenanceWindowInfo? OpenWindow =>
         View.Value.Overview?.Windows
             .FirstOrDefault(window => window.State is
-                MaintenanceWindowState.Scheduled or MaintenanceWindowState.Active);
+                MaintenanceWindowState.Scheduled or MaintenanceWindowState.Started);
 
     /// <summary>The board's one up-front read.</summary>
     public async Task OpenAsync()

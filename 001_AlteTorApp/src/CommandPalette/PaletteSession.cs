@@ -85,7 +85,7 @@ public sealed class PaletteSession
             case PaletteTarget.Open(var address):
                 OpenPanel(address, opening);
                 break;
-            case PaletteTarget.Focus(var address, var tab):
+            case PaletteTarget.Focus(var tab, var address):
                 // Here, or a settings page, activates the open tab; otherwise the panel opens
                 // beside what is up.
                 if (opening == PaletteOpening.Here || PanelCatalog.IsSettings(address))

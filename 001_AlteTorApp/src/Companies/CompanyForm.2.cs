@@ -153,7 +153,7 @@ public sealed class CompanyForm : IDisposable
 
         IReadOnlyList<NameIssue> issues = field switch
         {
-            CompanyField.Name => CompanyNames.NameIssues(text, NameKind.Name),
+            CompanyField.Name => CompanyNames.NameIssues(text, NameKind.CompanyName),
             CompanyField.Ticker => CompanyNames.TickerIssues(CompanyNames.NormalizeTicker(text)),
             _ => CompanyNames.NameIssues(text, NameKind.Ceo)
         };

@@ -17,10 +17,16 @@ public sealed record FieldCheck(
     IReadOnlyList<NameIssue> Issues,
     DateTimeOffset? FreeAt = null)
 {
+    /// <summary>A check that found no issue.</summary>
+    public FieldCheck(FieldState State, DateTimeOffset? FreeAt = null)
+        : this(State, Array.Empty<NameIssue>(), FreeAt)
+    {
+    }
+
     /// <summary>Whether this check keeps the form from sending.</summary>
     public bool Blocks =>
         State is FieldState.Empty or FieldState.Invalid
-            or FieldState.Taken or FieldState.Cooling;
+            or FieldState.Taken or FieldState.Reserved;
 
     /// <summary>The check of a field nobody has typed into yet.</summary>
     public static FieldCheck Empty { get; } =

@@ -30,10 +30,10 @@ public static class CompanyTexts
     public static Msg Issue(CompanyField field, NameIssue issue)
         => (field, issue) switch
         {
-            (CompanyField.Ticker, NameIssue.Empty or NameIssue.Length) => L.Company.Issues.TickerLength(3, 5),
+            (CompanyField.Ticker, NameIssue.TooShort or NameIssue.TooLong) => L.Company.Issues.TickerLength(3, 5),
             (CompanyField.Ticker, NameIssue.Characters) => L.Company.Issues.TickerCharacters,
-            (CompanyField.Name, NameIssue.Empty or NameIssue.Length) => L.Company.Issues.Length(3, 32),
-            (_, NameIssue.Empty or NameIssue.Length) => L.Company.Issues.Length(2, 32),
+            (CompanyField.Name, NameIssue.TooShort or NameIssue.TooLong) => L.Company.Issues.Length(3, 32),
+            (_, NameIssue.TooShort or NameIssue.TooLong) => L.Company.Issues.Length(2, 32),
             (_, NameIssue.Characters) => L.Company.Issues.Characters,
             (_, NameIssue.NoLetter) => L.Company.Issues.NoLetter,
             (_, NameIssue.Edges) => L.Company.Issues.Edges,

@@ -40,7 +40,7 @@ public sealed record CrashRecoveryOptions(
     string? EngineLog,
     string Version,
     BuildChannel Channel,
-    UpdatePlatform Platform,
+    UpdatePlatform? Platform,
     DateTimeOffset StartedAt,
     IClientReportGateway Gateway,
     Func<bool> SendAllowed,

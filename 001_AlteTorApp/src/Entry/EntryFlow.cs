@@ -1,6 +1,5 @@
 using AlteTor.Api.Auth;
 using AlteTor.Api;
-using AlteTor.Contracts.Shared;
 using AlteTor.Core;
 using AlteTor.Core.Logging;
 using AlteTor.Core.Reactive;
@@ -48,7 +47,16 @@ public enum EntryScreen
     /// <summary>
     /// Set only by SignedIn, once no enrolment offer is due.
     /// </summary>
-    SignedIn
+    SignedIn,
+
+    // The game's words for the same screens.
+    Splash = Boot,
+    Menu = SignIn,
+    Login = SignIn,
+    SignUp = Register,
+    Active = SignedIn,
+    Workspace = SignedIn,
+    Vanished = SignedIn,
 }
 
 /// <summary>
@@ -521,9 +529,9 @@ public sealed class EntryFlow : IDisposable
         {
             _options.Remembered.Remember(account.Email);
 
-            // Only the email kind can turn two-step verification on in this client,
+            // Only a player account can turn two-step verification on in this client,
             // and an account already using it has nothing left to offer.
-            if (account.Kind == AccountKind.Email && !account.TwoFactorEnabled)
+            if (account.Kind == AccountKind.Player && !account.TwoFactorEnabled)
             {
                 // Open clears the notice. Returning here means the SignedIn screen comes later,
                 // through FinishEnrolment.
@@ -571,8 +579,8 @@ public sealed class EntryFlow : IDisposable
         // Any other reason ends with no notice, which also clears an old one.
         _notice.Value = end.Reason switch
         {
-            SessionEndReason.SessionExpired => EntryNotice.SessionExpired,
-            SessionEndReason.Revoked => EntryNotice.SessionEndedForSecurity,
+            SessionEndReason.Expired => EntryNotice.SessionExpired,
+            SessionEndReason.EndedForSecurity => EntryNotice.SessionEndedForSecurity,
             _ => null
         };
         // During boot the screen is left for StartCoreAsync, which decides after the session
@@ -584,7 +592,7 @@ public sealed class EntryFlow : IDisposable
     // is one an account may be filed under, English otherwise, matching what the
     // window already addresses the signed-out visitor in.
     private string RegistrationLocale()
-        => Locales.Match([_options.InterfaceLocale()], LocaleCodes.Supported);
+        => Locales.Match([_options.InterfaceLocale()], Locales.Supported);
 
     /// <summary>
     /// Null means success, or an error the page move already handled. A server error comes back as

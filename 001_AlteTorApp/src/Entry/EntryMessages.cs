@@ -1,6 +1,6 @@
 using AlteTor.Api.Auth;
 using AlteTor.Api;
-using AlteTor.Contracts.Shared;
+using AlteTor.Core;
 using AlteTor.Session;
 using AlteTor.Localization;
 using AlteTor.App.Startup;

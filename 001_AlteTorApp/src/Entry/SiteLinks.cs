@@ -1,4 +1,3 @@
-using AlteTor.Contracts.Shared;
 using AlteTor.Core;
 
 namespace AlteTor.App.Entry;
@@ -82,11 +81,11 @@ public static class SiteLinks
         // An origin with the path "/game" becomes "/game/", so "terms" resolves to "/game/terms"
         // instead of replacing "game" and giving "/terms". An origin that already ends in a slash
         // is used as it is.
-        var folder = origin.GarnenexeUri.EndsWith('/') ? origin : new Uri(origin.GarnenexeUri + "/");
+        var folder = origin.AbsoluteUri.EndsWith('/') ? origin : new Uri(origin.AbsoluteUri + "/");
 
         // The normalised one rather than the raw value, so the address is never
         // built from something the validator would not accept.
-        string code = Locales.Match([locale], LocaleCodes.Supported);
+        string code = Locales.Match([locale], Locales.Supported);
         // Home passes an empty page, which gives the folder itself with only the query. The code
         // is escaped, so the query holds exactly one lang value.
         return new Uri(folder, page + "?lang=" + Uri.EscapeDataString(code));

@@ -5,7 +5,7 @@ using AlteTor.Workspace;
 
 namespace AlteTor.App.Feedback;
 
-public sealed record OriginPlace(bool AfterCrash, string ErrorCode)
+public sealed record OriginPlace(bool AfterCrash, string? ErrorCode)
 {
     public static OriginPlace Of(FeedbackOrigin origin)
     {

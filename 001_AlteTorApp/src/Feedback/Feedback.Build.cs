@@ -3,7 +3,7 @@ using System.Collections.Frozen;
 namespace AlteTor.App.Feedback;
 
 public sealed record SystemFacts(
-    string Name, string Version, string Alias, string Distribution,
+    string Name, string Version, string? Alias, string? Distribution,
     string Architecture, string Locale, string KeyboardLayout, string KeyboardLanguage);
 
 /// <summary>
@@ -12,7 +12,7 @@ public sealed record SystemFacts(
 public sealed record HardwareFacts(
     string Cpu, int Threads,
     double? RamTotalMb, double? RamAvailableMb,
-    string Gpu, string GpuVendor, string GpuType, string Driver,
+    string Gpu, string GpuVendor, string GpuType, string? Driver,
     double? VideoMemoryUsedMb, string RenderingMethod, string GraphicsApi);
 
 /// <summary>

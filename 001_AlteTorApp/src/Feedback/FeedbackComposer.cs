@@ -1,13 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using AlteTor.App.Hosting;
-using AlteTor.App.StructuredRegions;
-using AlteTor.App.Universe;
-using AlteTor.App.Windowing;
-using AlteTor.Contracts.Workspaces;
-using AlteTor.Contracts.Feedback;
-using AlteTor.Core.Screens;
-using AlteTor.Domain.Preferences;
 using AlteTor.Session;
 
 namespace AlteTor.App.Feedback;

@@ -20,6 +20,6 @@ public sealed record GameFacts(
     string Channel,
     string Commit,
     string BuiltAt,
-    string DataVersion,
+    string? DataVersion,
     string Language,
     double UptimeSeconds);

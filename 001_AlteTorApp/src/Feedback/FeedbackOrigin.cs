@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 
+using AlteTor.Api.Feedback;
 using AlteTor.Workspace;
 
 namespace AlteTor.App.Feedback;
@@ -29,4 +30,9 @@ public sealed record FeedbackOrigin(bool AfterCrash = false, string? ErrorCode =
     /// True for any plain origin, not only the None instance.
     /// </summary>
     public bool IsNone => !AfterCrash && ErrorCode is null;
+
+    /// <summary>
+    /// What a form opened from here is about: a crash or an error is a problem; a plain origin says nothing.
+    /// </summary>
+    public FeedbackKind? Kind => IsNone ? null : FeedbackKind.Problem;
 }

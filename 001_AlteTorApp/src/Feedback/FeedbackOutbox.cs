@@ -292,16 +292,16 @@ public sealed partial class FeedbackOutbox : IDisposable
         string? signedIn = _options.AccountId();
 
         List<OutboxLine> lines = [];
-        // Sending comes first, then Waiting for another account's line, then RateLimited while a
-        // limit is set, else Queued.
+        // Sending comes first, then NeedsAccount for another account's line, then RateLimited while
+        // a limit is set, else Waiting.
         lines.AddRange(_queue.Select(entry => new OutboxLine(
             entry.Id,
             entry.Kind,
             entry.Summary,
             entry.CreatedAt,
             entry.Id == _sending ? OutboxStatus.Sending
-                : !entry.Anonymous && entry.AccountId != signedIn ? OutboxStatus.Waiting
-                : _limitedUntil is null ? OutboxStatus.Queued : OutboxStatus.RateLimited,
+                : !entry.Anonymous && entry.AccountId != signedIn ? OutboxStatus.NeedsAccount
+                : _limitedUntil is null ? OutboxStatus.Waiting : OutboxStatus.RateLimited,
             entry.Id == _sending ? _progress : 0,
             _limitedUntil)));
         _lines.Value = lines.AsReadOnly();

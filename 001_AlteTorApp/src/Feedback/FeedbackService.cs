@@ -1,5 +1,4 @@
 using AlteTor.Api.Auth;
-using AlteTor.Api.Client;
 using AlteTor.Api.Feedback;
 using AlteTor.App.Shell;
 using AlteTor.Contracts.Realtime;
@@ -81,7 +80,7 @@ public sealed class FeedbackService : IDisposable
             Mine.Sent(feedback);
             Notice?.Invoke(new FeedbackNotice(FeedbackNoticeKind.Sent, Id: feedback.Id));
         };
-        Outbox.Refused += (_, error) => Notice?.Invoke(new FeedbackNotice(FeedbackNoticeKind.Rejected,
+        Outbox.Refused += (_, error) => Notice?.Invoke(new FeedbackNotice(FeedbackNoticeKind.Refused,
             ErrorCode: error.Code));
 
         // The account moving is what decides what is listed and whether what waits can be sent. The store fires
@@ -125,7 +124,7 @@ public sealed class FeedbackService : IDisposable
         FeedbackNotice? notice = result?.Outcome switch
         {
             SendOutcome.Queued => new FeedbackNotice(FeedbackNoticeKind.Queued),
-            SendOutcome.RateLimited => new FeedbackNotice(FeedbackNoticeKind.RateLimited, RetryAt: result.RetryAt),
+            SendOutcome.RateLimited => new FeedbackNotice(FeedbackNoticeKind.RateLimited, Until: result.RetryAt),
             _ => null
         };
         if (notice is not null)
@@ -163,9 +162,9 @@ public sealed class FeedbackService : IDisposable
         // A status this client does not know is passed on as null rather than dropping the update.
         var state = status switch
         {
-            AlteTor.Contracts.Realtime.FeedbackStatus.New => AlteTor.Api.Feedback.FeedbackStatus.New,
-            AlteTor.Contracts.Realtime.FeedbackStatus.Read => AlteTor.Api.Feedback.FeedbackStatus.Read,
-            AlteTor.Contracts.Realtime.FeedbackStatus.Closed => AlteTor.Api.Feedback.FeedbackStatus.Closed,
+            AlteTor.Contracts.Realtime.FeedbackStatus.New => AlteTor.Api.Feedback.FeedbackStatus.Received,
+            AlteTor.Contracts.Realtime.FeedbackStatus.Read => AlteTor.Api.Feedback.FeedbackStatus.InAnalysis,
+            AlteTor.Contracts.Realtime.FeedbackStatus.Closed => AlteTor.Api.Feedback.FeedbackStatus.Resolved,
             _ => (AlteTor.Api.Feedback.FeedbackStatus?)null
         };
 
@@ -272,7 +271,7 @@ public sealed record QueuedFeedback(
 /// What the player was last writing.
 /// <param name="Draft">What the form holds.</param>
 /// <param name="Snapshot">The game as the player last saw it, so the description carries what is on the screen.</param>
-public sealed record SavedDraft(FeedbackDraft Draft, FeedbackSnapshot Snapshot);
+public sealed record SavedDraft(FeedbackDraft Draft, FeedbackSnapshot? Snapshot);
 
 /// A store that keeps nothing between process launches: platforms, builds and tests that have no place to put it.
 public sealed class MemoryFeedbackStore : IFeedbackStore

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization.Metadata;
+using AlteTor.Core.Logging;
 
 namespace AlteTor.App.Feedback;
 
@@ -127,7 +128,7 @@ public sealed class FeedbackSnapshot
         // Scrubbing runs before the cut, so a line is measured after scrubbing. A 2,500-character
         // result keeps its first 2,000 characters.
         foreach (var line in lines.Skip(Math.Max(0, lines.Count - count))
-                     .Select(FeedbackScrubber.Scrub)
+                     .Select(LogScrubber.Text)
                      .Select(line => JsonValue.Create(line.Length <= length ? line : line[..length])))
             values.Add(line);
         return values;
@@ -142,7 +143,7 @@ public sealed class FeedbackSnapshot
             property => KeyValuePair.Create<string, JsonNode?>(property.Key, Scrubbed(property.Value)))),
         JsonArray value => new JsonArray([.. value.Select(Scrubbed)]),
         JsonValue value when value.GetValueKind() is JsonValueKind.String
-            => JsonValue.Create(FeedbackScrubber.Scrub(value.GetValue<string>())),
+            => JsonValue.Create(LogScrubber.Text(value.GetValue<string>())),
         _ => node.DeepClone(),
     };
 }

@@ -30,10 +30,19 @@ public enum SendOutcome
     Refused,
     /// <summary>The user cancelled during preparation — nothing was sent.</summary>
     Cancelled,
+    /// <summary>Preparing failed; the form keeps the draft.</summary>
+    Failed,
+    /// <summary>The upload was stopped before it finished; the form keeps the draft.</summary>
+    Interrupted,
 }
 
 /// <summary>What a notice after sending reports.</summary>
 public enum FeedbackNoticeKind { Sent, Queued, RateLimited, Refused }
+
+/// <summary>One notice after sending: its kind, the feedback it is about, the refusal's code, and when a rate
+/// limit ends.</summary>
+public sealed record FeedbackNotice(
+    FeedbackNoticeKind Kind, Guid? Id = null, string? ErrorCode = null, DateTimeOffset? Until = null);
 
 /// <summary>Where the "my feedback" list is.</summary>
 public enum MineLoad { Idle, Loading, Ready, Failed, SignedOut }

@@ -6,7 +6,7 @@ namespace AlteTor.App.Feedback;
 public interface IFeedbackScene
 {
     /// <summary>Take a screenshot.</summary>
-    Task<CapturedShot> CaptureAsync();
+    Task<CapturedShot?> CaptureAsync();
 
     /// <summary>Collect the facts sent along with the feedback.</summary>
     Task<FeedbackSnapshot> SnapshotAsync();

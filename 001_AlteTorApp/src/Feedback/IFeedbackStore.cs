@@ -6,7 +6,7 @@ namespace AlteTor.App.Feedback;
 /// <summary>Where the draft, its captures and the outbox are kept on disk.</summary>
 public interface IFeedbackStore
 {
-    SavedDraft LoadDraft();
+    SavedDraft? LoadDraft();
     void SaveDraft(SavedDraft draft);
     void DeleteDraft();
 
@@ -15,7 +15,7 @@ public interface IFeedbackStore
     /// just saved.
     /// </summary>
     void SaveCapture(Guid id, byte[] png);
-    byte[] LoadCapture(Guid id);
+    byte[]? LoadCapture(Guid id);
 
     /// <summary>Keep these captures and remove the rest.</summary>
     void KeepCaptures(IReadOnlyCollection<Guid> ids);

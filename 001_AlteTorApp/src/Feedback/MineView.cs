@@ -13,4 +13,7 @@ public sealed record MineView(
 {
     /// <summary>Nothing read yet.</summary>
     public static MineView Idle { get; } = new(MineLoad.Idle, Array.Empty<FeedbackLine>(), false, false, null);
+
+    /// <summary>Why the last older page did not load; the lines already shown stay.</summary>
+    public AppError? LoadMoreError { get; init; }
 }

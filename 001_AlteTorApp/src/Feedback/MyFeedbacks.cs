@@ -201,12 +201,6 @@ public sealed class MyFeedbacks : IDisposable
     // The newest page, read again. Older pages already loaded stay below it.
     private async Task ReadNewestAsync()
     {
-        // Nothing is asked while disconnected; Reconnected asks again.
-        if (!_options.Connection.State.Value.IsConnected)
-        {
-            return;
-        }
-
         int generation = _generation;
         int refresh = ++_refreshes;
         (FeedbackPage? page, AppError? error) = await ReadAsync(null);
@@ -256,15 +250,15 @@ public sealed class MyFeedbacks : IDisposable
     {
         try
         {
-            return (await _options.Client.MineAsync(_options.Connection.CheckedState(), after, _stop.Token), null);
+            return (await _options.Main.OnMainAsync(_options.Gateway.ListMineAsync(after, _stop.Token)), null);
         }
         catch (ApiRequestException error)
         {
-            return (null, Mapping.FromApi(error));
+            return (null, error.Error);
         }
         catch (Exception error)
         {
-            return (null, Mapping.Unexpected(error));
+            return (null, new AppError("UNKNOWN", null, error.GetType().Name));
         }
     }
 

@@ -1,9 +1,7 @@
 using System.Globalization;
 using AlteTor.App.Performance;
 using AlteTor.Api;
-using AlteTor.Contracts.Overlay;
 using AlteTor.Core;
-using AlteTor.Overlay;
 using AlteTor.Realtime;
 using AlteTor.Session;
 using AlteTor.Universe;
@@ -46,7 +44,7 @@ public sealed record PerformanceFacts(
     double MemoryMb,
     double ManagedMb,
     double ProcessMb,
-    string StageRate)
+    string? StageRate)
 {
     /// <summary>Builds the record from what the frame loop measured.</summary>
     public static PerformanceFacts Of(
@@ -55,7 +53,7 @@ public sealed record PerformanceFacts(
         double memoryMb,
         double managedMb,
         double processMb,
-        string stageRate)
+        string? stageRate)
     {
         // Fails at the call with the argument's name, before any field is read, rather than with a
         // NullReferenceException partway through building the record.

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace AlteTor.App.GameData;
 
-/// <summary>What it is.</summary>
-public enum CatalogEntryKind { Item, Recipe, Building }
-
 /// <summary>Where the reading stands. Idle: nothing acquired has ever loaded. Ready: the catalogue is in hand.</summary>
 public enum GameDataLoad { Idle, Loading, Ready, Failed }
 

@@ -14,7 +14,7 @@ public static class DialogButtons
     {
         ArgumentNullException.ThrowIfNull(buttons);
         var list = buttons.ToList();
-        // Submit, Copy and Save all count as main, so any two of them together throw.
+        // Primary, Costly and Danger all count as main, so any two of them together throw.
         if (list.Count(b => IsMain(b.Role)) > 1)
         {
             throw new ArgumentException(
@@ -30,12 +30,12 @@ public static class DialogButtons
     public static bool FocusStartsOnCancel(IEnumerable<DialogRole> roles)
     {
         ArgumentNullException.ThrowIfNull(roles);
-        // Submit is a main action but is not in this set, so a Submit row returns false.
-        return roles.Any(role => role is DialogRole.Copy or DialogRole.Save);
+        // Primary is a main action but is not in this set, so a Primary row returns false.
+        return roles.Any(role => role is DialogRole.Costly or DialogRole.Danger);
     }
 
     static bool IsMain(DialogRole role) =>
-        role is DialogRole.Submit or DialogRole.Copy or DialogRole.Save;
+        role is DialogRole.Primary or DialogRole.Costly or DialogRole.Danger;
 
     // Cancel first, then the non-main actions, the main action last (VIS-03.4.3).
     static int Rank(DialogRole role) => role switch

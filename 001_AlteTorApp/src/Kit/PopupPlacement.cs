@@ -85,16 +85,17 @@ public static class PopupPlacement
     private static LogicalSize Fit(LogicalSize popup, LogicalRect bounds)
     {
         // Only the height is fitted; the width is left to the clamp.
-        popup.Height = Math.Min(popup.Height, bounds.Height - 2 * Margin);
-        return popup;
+        return popup with { Height = Math.Min(popup.Height, bounds.Height - 2 * Margin) };
     }
 
     private static double Horizontal(double x, double width, LogicalRect bounds) => Math.Max(bounds.X + Margin, Math.Min(x, bounds.Right - Margin - width));
 
     private static LogicalRect Clamp(LogicalRect rect, LogicalRect bounds)
     {
-        rect.X = Math.Max(bounds.X + Margin, Math.Min(rect.X, bounds.Right - Margin - rect.Width));
-        rect.Y = Math.Max(bounds.Y + Margin, Math.Min(rect.Y, bounds.Bottom - Margin - rect.Height));
-        return rect;
+        return rect with
+        {
+            X = Math.Max(bounds.X + Margin, Math.Min(rect.X, bounds.Right - Margin - rect.Width)),
+            Y = Math.Max(bounds.Y + Margin, Math.Min(rect.Y, bounds.Bottom - Margin - rect.Height)),
+        };
     }
 }

@@ -2,6 +2,7 @@ using AlteTor.Workspace;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Monitor = AlteTor.Workspace.Monitor;
 
 namespace AlteTor.App.Layouts;
 

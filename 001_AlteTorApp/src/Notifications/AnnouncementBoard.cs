@@ -271,7 +271,7 @@ public sealed class AnnouncementCatchUp : IDisposable
             Form = announcement.Form switch
             {
                 Api.Admin.AnnouncementForm.Banner => AnnouncementPayloadForm.Banner,
-                Api.Admin.AnnouncementForm.Notice => AnnouncementPayloadForm.Notice,
+                Api.Admin.AnnouncementForm.Toast  => AnnouncementPayloadForm.Notice,
                 _                                 => AnnouncementPayloadForm.Text,
             },
             Text = new AlteTor.Contracts.Realtime.LocalizedText

@@ -79,7 +79,7 @@ public static class PerformanceBudget
         var c = process.Pipelines;
         // Only "draw" compilations fail the check. The other kinds appear in the detail for
         // reference.
-        Add("zero \"draw\" pipeline compilations after the warm-up",
+        Add($"zero \"draw\" pipeline compilations after the warm-up",
             AuditOk(c.Draw == 0),
             $"canvas {c.Canvas}, mesh {c.Mesh}, surface {c.Surface}, draw {c.Draw}, specialization {c.Specialization}");
 
@@ -88,7 +88,7 @@ public static class PerformanceBudget
             $"longest {l.GcPauseMaxMs:0.00} ms, {l.GcPauseMs:0.00} ms in all");
 
         // Idle loops are the loops that drew nothing, that is, Loops minus Drawn.
-        Add("idle loops allocate nothing managed",
+        Add($"idle loops allocate nothing managed",
             AuditOk(l.IdleAllocatedBytes == 0),
             $"{l.IdleAllocatedBytes} bytes over {l.Loops - l.Drawn} loops that drew nothing");
 
@@ -107,8 +107,8 @@ public static class PerformanceBudget
             var cap = QuietFps * stage.Seconds + 1;
             Add($"a quiet stage renders {QuietFps} FPS or less",
                 AuditOk(stage.Frames <= cap),
-                $"{stage.Frames} stage frames in {stage.Seconds:0.0} s (at most {cap:0}), ended {stage.Rate.Name()}");
-            Add("no frame drawn between its ticks (no RenderingServer writes)",
+                $"{stage.Frames} stage frames in {stage.Seconds:0.0} s (at most {cap:0}), ended {MetricsText.Name(stage.Rate)}");
+            Add($"no frame drawn between its ticks (no RenderingServer writes)",
                 AuditOk(l.DrawnWithoutStageFrame == 0),
                 $"{l.DrawnWithoutStageFrame} of {l.Drawn} frames drawn without a stage frame");
             Add($"the game under {QuietCpuPercent:0}% CPU",
@@ -124,12 +124,9 @@ public static class PerformanceBudget
         // 1366x768 (1.049 Mpx) gives sqrt(0.4766), about 0.690.
         var reachable = Math.Sqrt(budget.PixelsPerFrame / ((double)window.Width * window.Height));
         // The 1e-6 lets a scale that lands on the top step pass despite floating-point rounding.
-        Add($"the {measurement.Tier} tier's pixel budget, {budget.PixelsPerFrame / 1e6:0.00} Mpx per frame" +
-            $"{(budget.HalfRate ? " at half rate" : "")}, to the {0.05:0.00} scale grid",
+        Add($"the {measurement.Tier} tier's pixel budget, {budget.PixelsPerFrame / 1e6:0.00} Mpx per frame{(budget.HalfRate ? " at half rate" : "")}, to the {0.05:0.00} scale grid",
             AuditOk(stage.ScaleMax <= budget.Top + 1e-6),
-            $"its scale {Math.Min(1, reachable):0.000} at {window.Width}x{window.Height}, top step {budget.Top:0.00} " +
-            $"({Pixels(budget.Top):0.00} Mpx); the stage reached {stage.ScaleMax:0.00} ({Pixels(stage.ScaleMax):0.00} Mpx), ended at " +
-            $"{stage.Scale:0.00}");
+            $"its scale {Math.Min(1, reachable):0.000} at {window.Width}x{window.Height}, top step {budget.Top:0.00} ({Pixels(budget.Top):0.00} Mpx); the stage reached {stage.ScaleMax:0.00} ({Pixels(stage.ScaleMax):0.00} Mpx), ended at {stage.Scale:0.00}");
 
         Add($"no frame over {HitchMs:0} ms",
             SoftwareCheck(l.Hitches == 0),
@@ -143,12 +140,9 @@ public static class PerformanceBudget
         var target = TargetStageFps(measurement.Tier, window.Width, window.Height);
         // A run with no deadlines counts as none late rather than dividing 0 by 0.
         var missed = stage.Deadlines == 0 ? 0 : (double)stage.MissedDeadlines / stage.Deadlines;
-        Add($"the stage at {target} FPS{(target < 60 ? ", the tier's rate at this size" : "")}: at least " +
-            $"{RateShare * 100:0}% of its frames, at most {MissedShare * 100:0}% of them late",
+        Add($"the stage at {target} FPS{(target < 60 ? ", the tier's rate at this size" : "")}: at least {RateShare * 100:0}% of its frames, at most {MissedShare * 100:0}% of them late",
             ReferenceTierOk(stage.FramesPerSecond >= target * RateShare && missed <= MissedShare),
-            $"{stage.FramesPerSecond:0.0} FPS, {stage.MissedDeadlines} of {stage.Deadlines} late ({missed:P1}); the " +
-            $"windows drew {l.DrawnPerSecond:0.0} FPS, frames p50 {l.FrameP50Ms:0.0} ms, p99 {l.FrameP99Ms:0.0} ms" +
-            $"{why}");
+            $"{stage.FramesPerSecond:0.0} FPS, {stage.MissedDeadlines} of {stage.Deadlines} late ({missed:P1}); the windows drew {l.DrawnPerSecond:0.0} FPS, frames p50 {l.FrameP50Ms:0.0} ms, p99 {l.FrameP99Ms:0.0} ms{why}");
 
         // The frame's CPU: the main thread's and the engine's, added together while the engine is on the render thread.
         var cpu = process.MainThreadMs is { } mainThread ? mainThread + (process.EngineOnRenderThread ? process.EngineMs : 0) : double.NaN;
@@ -189,7 +183,7 @@ public static class PerformanceBudget
             // Growth is measured from the run's start and may be negative. The format shows its
             // sign either way.
             var growth = process.Memory.PrivateMb - measurement.PrivateMbStart;
-            Add("memory growth (50 MB at most over 8 hours)",
+            Add($"memory growth (50 MB at most over 8 hours)",
                 BudgetOutcome.Measured,
                 $"{growth:+0.0;-0.0} MB over {l.Seconds / 60:0.0} min ({growth / hours:0.0} MB per hour)");
         }

@@ -32,7 +32,7 @@ public sealed class StageMeter
 
     // The rate of the sample measured last: whether the World is keeping
     // its own pace or running dry.
-    private StageRate _rate = StageRate.Out;
+    private StageRate _rate = StageRate.Stopped;
 
     public void Add(StageSample sample)
     {

@@ -1,33 +1,10 @@
 using AlteTor.Api;
+using AlteTor.Api.GameData;
 using AlteTor.Api.Planner;
 using AlteTor.Core;
 using AlteTor.Core.Reactive;
 
 namespace AlteTor.App.Planner;
-
-/// <summary>The last answer the planner gave a request — the actual sun, the actual built office, a
-/// refusal in plain words — or the failure that left everything showing instead. Keyed to the inputs
-/// because the request changes while the last answer still belongs to the old one; anything less
-/// would briefly show a fresh "Locust ×30" beside six runs of doors and tiles nobody asked for.</summary>
-public sealed record PlannerState(
-    PlannerLoad Load,
-    PlannerForm? Form,
-    IReadOnlyDictionary<string, string> Routes,
-    ProductionPlan? Plan,
-    PlanRefusal? Refusal,
-    AppError? Error)
-{
-    /// <summary>Before anything has been asked, or after an answer that asked for more — the pick
-    /// tab is in front, the sketch hidden. A failure is never idle: it stays, so there is always
-    /// something to look at and a button that says why it did not work and keeps asking.</summary>
-    public static readonly PlannerState Idle = new(
-        PlannerLoad.Idle,
-        null,
-        new Dictionary<string, string>(),
-        null,
-        null,
-        null);
-}
 
 public enum PlannerLoad
 {
@@ -147,9 +124,10 @@ public sealed class PlannerSession : IDisposable
         // is cleared. Form and Routes already hold the new question.
         _state.Value = new PlannerState(PlannerLoad.Loading, form, routes,
             _state.Value.Plan, null, null);
-        // If neither an answer nor an ApiRequestException arrives, the result below is Failed with
-        // UNKNOWN. Other exceptions, and a cancellation that comes before Dispose, leave this
-        // method.
+        // The gateway wraps a refusal it does not read as a plan answer in a
+        // GameDataUnavailableException. If neither an answer nor a refusal arrives, the result
+        // below is Failed with UNKNOWN. Other exceptions, and a cancellation that comes before
+        // Dispose, leave this method.
         PlanAnswer? answered = null;
         AppError? failure = null;
         try
@@ -167,6 +145,7 @@ public sealed class PlannerSession : IDisposable
         }
         catch (OperationCanceledException) when (_disposed) { return; }
         catch (ApiRequestException error) { failure = error.Error; }
+        catch (GameDataUnavailableException error) { failure = (error.InnerException as ApiRequestException)?.Error; }
 
         if (turn != _turn || _disposed) return; // a later click, or gone with the window
         // Only a plan moves the shown form and routes. A refusal or failure leaves them on the

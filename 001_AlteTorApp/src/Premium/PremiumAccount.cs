@@ -231,7 +231,7 @@ public sealed class PremiumAccount : IDisposable
         var account = _options.Account.Value;
         // Signed-out, missing or non-logged accounts all map to null, so they count as the same
         // "none".
-        var accountId = _options.SignedIn.Value && account?.Kind == AccountKind.Logged ? account.Id : null;
+        var accountId = _options.SignedIn.Value && account?.Kind == AccountKind.Player ? account.Id : null;
         // The same id, including none to none, leaves the view, badge and generation untouched.
         if (accountId == _accountId)
         {

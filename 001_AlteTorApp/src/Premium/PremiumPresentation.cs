@@ -1,5 +1,3 @@
-using AlteTor.Api.System;
-
 namespace AlteTor.App.Premium;
 
 /// <summary>Why the account page is opened.</summary>

@@ -56,7 +56,7 @@ public sealed class RealtimeChannel : IDisposable
 		ArgumentNullException.ThrowIfNull(options.UniverseClock, "options.UniverseClock");
 		ArgumentNullException.ThrowIfNull(options.Reactor, "options.Reactor");
 		_options = options;
-		_status = options.Reactor.State(RealtimeStatus.Stopped);
+		_status = options.Reactor.State(RealtimeStatus.Disconnected);
 		_tokens = new AccessTokens(options.Tokens);
 	}
 
@@ -127,14 +127,14 @@ public sealed class RealtimeChannel : IDisposable
 		var current = _current;
 		if (current is not null)
 		{
-			// Cleared and retired before Close, so the Stopped the connection reports while
-			// closing is ignored and the channel sets Stopped itself below.
+			// Cleared and retired before Close, so the status the connection reports while
+			// closing is ignored and the channel sets Disconnected itself below.
 			_current = null;
 			current.Retired = true;
 			current.Connection?.Close();
 		}
-		// Set even when nothing was running, so after Stop the status is always Stopped.
-		_status.Value = RealtimeStatus.Stopped;
+		// Set even when nothing was running, so after Stop the status is always Disconnected.
+		_status.Value = RealtimeStatus.Disconnected;
 	}
 
 	/// <summary>
@@ -278,7 +278,7 @@ public sealed class RealtimeChannel : IDisposable
 			// a newer connection, and the next Start builds a fresh one.
 			Retired = true;
 			owner._current = null;
-			owner._status.Value = RealtimeStatus.Stopped;
+			owner._status.Value = RealtimeStatus.Disconnected;
 		}
 	}
 

@@ -1,5 +1,3 @@
-using AlteTor.Api.Watcher;
-
 namespace AlteTor.App.Roadmap;
 
 /// <summary>

@@ -117,7 +117,7 @@ public static class LinkFollow
     /// </summary>
     public static Msg Describe(EntityRef entity) => entity.Kind switch
     {
-        EntityKind.Star => L.Link.Entity.Star(entity.Id),
+        EntityKind.System => L.Link.Entity.Star(entity.Id),
         EntityKind.Body => L.Link.Entity.Body(PanelCatalog.CodeOf(entity.Id)),
         EntityKind.Station => L.Link.Entity.Station(entity.Id),
         EntityKind.Base => L.Link.Entity.Base(entity.Id),

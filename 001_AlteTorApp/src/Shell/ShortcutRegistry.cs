@@ -152,7 +152,7 @@ public sealed class ShortcutRegistry
     }
 
     /// <summary>Every chord still bound to the action — empty when the shortcut was removed, several for a doubled binding.</summary>
-    public IReadOnlyList<KeyChord> Keys(ShellAction action, ShortcutScope context)
+    public IReadOnlyList<KeyChord> Keys(ShellAction action, ShortcutScope context = ShortcutScope.Window)
         => [.. Shortcuts.Where(shortcut => shortcut.Action == action && shortcut.Context == context).Select(shortcut => shortcut.Chord)];
 
     /// <summary>Visible accelerator label; empty when the action has no such shortcut. An action without a default anywhere shows its one shortcut in any context.</summary>

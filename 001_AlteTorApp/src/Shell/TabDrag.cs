@@ -62,6 +62,75 @@ public sealed class TabDrag
     public bool Dragging { get; private set; }
     public DropTarget? Target { get; private set; }
 
+    /// <summary>
+    /// Follows the pointer. A press becomes a drag once it has travelled <see cref="Threshold"/>; from
+    /// then on the target is whatever lies under the point in the front-most window it is over:
+    /// a strip's slot, a zone handle, a window edge, a panel, or the window's free area. Outside
+    /// every window the tab would become a window of its own.
+    /// </summary>
+    /// <param name="at">The pointer, in screen pixels.</param>
+    /// <param name="windows">The windows' drop maps, front to back.</param>
+    public void Move(ScreenPoint at, IReadOnlyList<DropWindow> windows)
+    {
+        ArgumentNullException.ThrowIfNull(windows);
+        if (_done)
+            return;
+        if (!Dragging)
+        {
+            // The threshold is logical, the points are screen pixels.
+            var (dx, dy) = ((double)at.X - _pressAt.X, (double)at.Y - _pressAt.Y);
+            if (Math.Sqrt(dx * dx + dy * dy) < Threshold * _scale)
+                return;
+            Dragging = true;
+        }
+        Target = Under(at, windows);
+    }
+
+    private DropTarget? Under(ScreenPoint at, IReadOnlyList<DropWindow> windows)
+    {
+        foreach (var window in windows)
+        {
+            if (!window.Bounds.Contains(at))
+                continue;
+            // A window in front hides those behind it, and another window than the tab's own takes
+            // it only when drags may cross windows.
+            if (window.Id != _source && !_acrossWindows)
+                return null;
+            var point = window.ToLogical(at);
+            // Groups come bottom-most first, so the last one holding the point is the one seen.
+            var groups = window.Groups.Reverse().ToList();
+            foreach (var group in groups)
+            {
+                if (group.Strip.Contains(point))
+                    return Slot(window.Id, group, point);
+            }
+            foreach (var (side, handle) in window.Handles)
+            {
+                if (handle.Contains(point))
+                    return new DropTarget.Dock(window.Id, side, DockPreview(window, side), IntoZone: true);
+            }
+            if (NearEdge(window.Content, point) is { } edge)
+                return new DropTarget.Dock(window.Id, edge, DockPreview(window, edge), IntoZone: false);
+            foreach (var group in groups)
+            {
+                if (group.Bounds.Contains(point))
+                    return OverGroup(window.Id, group, point);
+            }
+            return new DropTarget.Float(window.Id,
+                new LogicalRect(point.X - Grip.X, point.Y - Grip.Y, FloatSize.Width, FloatSize.Height));
+        }
+        // Held where it was gripped, at the scale of the window it left.
+        return _acrossWindows
+            ? new DropTarget.NewWindow(new ScreenRect(
+                (int)Math.Round(at.X - Grip.X * _scale), (int)Math.Round(at.Y - Grip.Y * _scale),
+                (int)Math.Round(FloatSize.Width * _scale), (int)Math.Round(FloatSize.Height * _scale)))
+            : null;
+    }
+
+    /// <summary>The zone a dock would make: the window's own preview for the side, else the edge's.</summary>
+    private LogicalRect DockPreview(DropWindow window, ZoneSide side) =>
+        window.Docks is { } docks && docks.TryGetValue(side, out var preview) ? preview : EdgePreview(window.Content, side);
+
     /// <summary>Ends the drag and returns the target, or null when it moves nothing.</summary>
     public DropTarget? Drop()
     {

@@ -219,7 +219,7 @@ public sealed class StartupFlow : IDisposable
             _log.Error(LogCategory, "Restoring the session failed; continuing signed out.", error);
             // A restore that throws is treated as no session, and so leads to Ready rather than to
             // another retry.
-            outcome = RestoreOutcome.NoSession;
+            outcome = RestoreOutcome.SignedOut;
         }
 
         if (outcome is not RestoreOutcome.Unavailable)

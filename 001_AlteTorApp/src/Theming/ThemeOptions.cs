@@ -16,7 +16,7 @@ public sealed record ThemeOptions(
     bool ReducedMotion = false,
     ColorVision ColorVision = ColorVision.Default,
     bool ReduceTransparency = false,
-    QualityTier Tier = QualityTier.Balanced,
+    QualityTier Tier = QualityTier.Medium,
     DensityAdjustment Adjustment = DensityAdjustment.Standard)
 {
     /// <summary>The theme a settings value asks for, over the platform's own reduced-motion answer.</summary>

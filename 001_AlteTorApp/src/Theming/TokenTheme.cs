@@ -9,7 +9,9 @@ namespace AlteTor.App.Theming;
 public enum ColorVision { Default, ColorBlindSafe }
 public enum Density { Comfortable, Compact }
 public enum DensityAdjustment { Standard, Looser, Tighter }
-public enum StageFrame { WhiteBlowOut, BrightStar, BattleFlash, DenseStarField }
+/// <summary>The still stage sources a surface is checked over; Screen, Panel, Window and Plain name the
+/// frame a gallery page sits in, which paints as the bare background.</summary>
+public enum StageFrame { WhiteBlowOut, BrightStar, BattleFlash, DenseStarField, Screen, Panel, Window, Plain }
 public enum SurfaceKind { Glass, Opaque }
 public enum SurfaceLayer { DockZone, FloatingGroup, Hud, Plate }
 public enum TextStyle { Display, Title, Heading, Body, Label, Mono, Caption }

@@ -1,5 +1,3 @@
-using AlteTor.Contracts.Players;
-
 namespace AlteTor.App.Transparency;
 
 /// <summary>The one disclosure, or the phase without it.</summary>

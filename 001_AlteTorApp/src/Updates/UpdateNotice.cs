@@ -54,10 +54,10 @@ public static class UpdateNotice
 
         switch (updates.Phase.Value)
         {
-            case UpdatePhase.Confirmation:
-                // Only an Unsupported install gets the dev-build copy without a download page;
-                // every other support value in confirmation points to the download page.
-                return updates.Support is UpdateSupport.Unsupported
+            case UpdatePhase.Unsupported:
+                // Only a development build gets the dev-build copy without a download page;
+                // every other support value points to the download page.
+                return updates.Support is UpdateSupport.DevelopmentBuild
                     ? new UpdateOverlay(L.Update.Overlay.DevBuild(required), null, null,
                         Busy: false, CanRetry: false, OffersDownloadPage: false, CanReport: false)
                     : new UpdateOverlay(L.Update.Overlay.CannotUpdateHere(required), null, null,
@@ -73,11 +73,11 @@ public static class UpdateNotice
                 return new UpdateOverlay(status, target,
                     progress is { Total: > 0 } ? progress.Percent : null, Busy: true,
                     CanRetry: false, OffersDownloadPage: false, CanReport: false);
-            case UpdatePhase.Preparing:
-            case UpdatePhase.Applying:
-                // Preparing and applying share one installing message and both count as busy.
+            case UpdatePhase.Ready:
+            case UpdatePhase.Installing:
+                // Ready and installing share one installing message and both count as busy.
                 return Working(L.Update.Overlay.Installing, target);
-            case UpdatePhase.AppShutdown:
+            case UpdatePhase.Restarting:
                 return Working(L.Update.Overlay.Restarting, target);
             case UpdatePhase.Unavailable:
                 return new UpdateOverlay(L.Update.Overlay.Unavailable, target, null,
@@ -117,7 +117,7 @@ public static class UpdateNotice
             ? L.Update.Indicator.LastMinute
             : L.Update.Indicator.Scheduled(UpdateCountdown.Format(remaining));
 
-        // Preparing shows the ready copy even inside the last minute; only the default arm
+        // Ready shows the ready copy even inside the last minute; only the default arm
         // switches to the last-minute text.
         var text = updates.Phase.Value switch
         {
@@ -131,7 +131,7 @@ public static class UpdateNotice
                         : L.Update.Banner.DownloadingEstimate(version,
                             UpdateCountdown.Format(eta))
                     : L.Update.Banner.Downloading(version),
-            UpdatePhase.Preparing => L.Update.Banner.Ready(version),
+            UpdatePhase.Ready => L.Update.Banner.Ready(version),
             _ => lastMinute
                 ? L.Update.Banner.LastMinute(version)
                 : L.Update.Banner.Scheduled(version,
@@ -162,23 +162,23 @@ public static class UpdateNotice
     {
         switch (updates.Failure.Value)
         {
-            case UpdateFailure.CheckFailed:
+            case UpdateFailure.Check:
                 return Retry(L.Update.Overlay.Failed.Check, target);
-            case UpdateFailure.DownloadFailed:
+            case UpdateFailure.Download:
                 return Retry(L.Update.Overlay.Failed.Download, target);
-            case UpdateFailure.RestartFailed:
+            case UpdateFailure.Restart:
                 return Retry(L.Update.Overlay.Failed.Restart, target);
-            case UpdateFailure.InsufficientSpace:
+            case UpdateFailure.DiskSpace:
                 // An unknown shortfall falls back to 1 MB so the message still names an amount.
                 return Retry(L.Update.Overlay.Failed.DiskSpace(
                     updates.MissingMegabytes.Value ?? 1), target);
-            case UpdateFailure.UpdateTooOld:
+            case UpdateFailure.Reinstall:
                 return new UpdateOverlay(L.Update.Overlay.Failed.Reinstall, target,
                     null, Busy: false, CanRetry: false,
                     OffersDownloadPage: true, CanReport: false);
             // The application start failure drops the target version and offers both retry and the
             // download page.
-            case UpdateFailure.ApplicationStartFailed:
+            case UpdateFailure.StartFailed:
                 return new UpdateOverlay(L.Update.Overlay.Failed.StartFailed(required),
                     null, null, Busy: false, CanRetry: true,
                     OffersDownloadPage: true, CanReport: false);

@@ -13,7 +13,7 @@ public static class StaffPermissions
 
     static StaffAccess W(StaffLimit limit) => StaffAccess.Within(limit);
 
-    static readonly StaffAccess Y = StaffAccess.Granted();
+    static readonly StaffAccess Y = StaffAccess.Allowed;
     static readonly StaffAccess N = StaffAccess.Denied;
 
     /// <summary>The longest span, in hours, a seven-day limit admits.</summary>
@@ -29,23 +29,43 @@ public static class StaffPermissions
         // Rows are indexed by the StaffPermission value and columns by the
         // StaffRole value, so order the rows, never sort them.
         // Column order is Owner, Admin, Moderator, Support.
-        [Y, Y, Y, Y],             // CreateRoom
-        [Y, Y, Y, W(StaffLimit.WithLinkedFeedback)],          // ShutoffRoom
-        [Y, Y, W(StaffLimit.UnderLiveGrant), W(StaffLimit.OneCompanyAtATime)],// LeaveRoom
-        [Y, Y, W(StaffLimit.PersonalDataMasked), W(StaffLimit.UpTo7DaysForContent)],// ViewRecording
-        [Y, Y, W(StaffLimit.PersonalDataMasked), W(StaffLimit.UpTo7DaysForContent)],// DeleteRecording
-        [Y, Y, Y, Y],      // ReportSupport
-        [Y, Y, W(StaffLimit.AccountFeedbackOnly), W(StaffLimit.AccountFeedbackOnly)],// RespondFeedback
-        [Y, Y, W(StaffLimit.AccountFeedbackOnly), W(StaffLimit.Within7Days)],// RefundPurchase
-        [Y, Y, Y, Y],                    // ReadMyJournal
-        [W(StaffLimit.UpTo7Days), W(StaffLimit.UpTo7Days), W(StaffLimit.UpTo7Days), N],// SuspendAccount
-        [Y, Y, W(StaffLimit.UnderLiveGrant), W(StaffLimit.OneCompanyAtATime)],// ReadActiveCompany
-        [Y, Y, N, W(StaffLimit.AccountFeedbackOnly)],// ReadCompanyHistory
-        [Y, Y, W(StaffLimit.PersonalDataMasked), W(StaffLimit.UpTo7DaysForContent)],// ReadPastRoom
-        [Y, Y, Y, N],                // ReadLivePlayers
-        [Y, Y, W(StaffLimit.ModerationMetrics), W(StaffLimit.ServerAndSupportMetrics)],// ReadServerMetrics
-        [Y, Y, W(StaffLimit.ModerationMetrics), W(StaffLimit.ServerAndSupportMetrics)],// ReadUsageMetrics
-        [Y, Y, N, N]                 // AssignStaff
+        [Y, Y, N, N],             // WorldGodView
+        [Y, Y, W(StaffLimit.PersonalDataMasked), N],// WorldViewAs
+        [Y, Y, N, N],             // SecretDataGrant
+        [W(StaffLimit.UnderLiveGrant), W(StaffLimit.UnderLiveGrant), N, N],// SecretDataRead
+        [Y, Y, Y, Y],             // AccountsRead
+        [Y, W(StaffLimit.UnderLiveGrant), N, N],// AccountsRevealPersonalData
+        [Y, Y, W(StaffLimit.UpTo7DaysForContent), N],// AccountsSuspend
+        [Y, Y, N, N],             // AccountsBan
+        [Y, Y, Y, N],             // AccountsForceRename
+        [Y, Y, N, N],             // PremiumManual
+        [Y, Y, N, Y],             // PaymentsRead
+        [Y, Y, N, W(StaffLimit.Within7Days)],// PaymentsRefund
+        [Y, Y, N, N],             // PaymentsReviewSecondRefund
+        [Y, Y, N, W(StaffLimit.OneCompanyAtATime)],// LedgerRead
+        [Y, Y, N, N],             // LedgerCheck
+        [Y, N, N, N],             // LedgerCorrect
+        [Y, Y, N, N],             // ItemsGrant
+        [Y, Y, N, N],             // FreezesManage
+        [Y, N, N, N],             // TransparencyPublish
+        [Y, Y, N, N],             // DataPrepare
+        [Y, Y, N, N],             // DataPublish
+        [Y, Y, Y, N],             // ModerationRead
+        [Y, Y, Y, N],             // ModerationAct
+        [Y, Y, Y, N],             // NamesManage
+        [Y, Y, Y, N],             // ChannelsModerate
+        [Y, Y, Y, Y],             // FeedbackRead
+        [Y, Y, W(StaffLimit.AccountFeedbackOnly), W(StaffLimit.AccountFeedbackOnly)],// FeedbackTriage
+        [Y, Y, N, W(StaffLimit.WithLinkedFeedback)],// FeedbackGithubIssue
+        [Y, Y, N, N],             // ReleasesManage
+        [Y, Y, N, N],             // AnnouncementsManage
+        [Y, Y, N, N],             // MaintenanceManage
+        [Y, Y, N, N],             // RoadmapManage
+        [Y, Y, N, N],             // ApprovalsDecide
+        [Y, Y, W(StaffLimit.ModerationMetrics), W(StaffLimit.ServerAndSupportMetrics)],// MetricsRead
+        [Y, N, N, N],             // StaffManage
+        [Y, Y, W(StaffLimit.OwnActions), W(StaffLimit.OwnActions)],// AuditRead
+        [Y, N, N, N]              // ScriptTokensManage
     ];
 
     /// <summary>
@@ -54,42 +74,56 @@ public static class StaffPermissions
     /// </summary>
     static readonly string[] Ids =
     [
-        "room.create",
-        "room.shutoff",
-        "room.leave",
-        "room.viewRecording",
-        "room.deleteRecording",
-        "room.reportSupport",
-        "room.respondFeedback",
-        "room.refundPurchase",
-        "room.readMyJournal",
-        "account.suspend",
-        "account.read.company.active",
-        "account.read.company.history",
-        "account.read.room.history",
-        "account.read.room.live",
-        "operations.server",
-        "operations.server.usage",
-        "staff.assign",
+        "worldGodView",
+        "worldViewAs",
+        "secretDataGrant",
+        "secretDataRead",
+        "accountsRead",
+        "accountsRevealPersonalData",
+        "accountsSuspend",
+        "accountsBan",
+        "accountsForceRename",
+        "premiumManual",
+        "paymentsRead",
+        "paymentsRefund",
+        "paymentsReviewSecondRefund",
+        "ledgerRead",
+        "ledgerCheck",
+        "ledgerCorrect",
+        "itemsGrant",
+        "freezesManage",
+        "transparencyPublish",
+        "dataPrepare",
+        "dataPublish",
+        "moderationRead",
+        "moderationAct",
+        "namesManage",
+        "channelsModerate",
+        "feedbackRead",
+        "feedbackTriage",
+        "feedbackGithubIssue",
+        "releasesManage",
+        "announcementsManage",
+        "maintenanceManage",
+        "roadmapManage",
+        "approvalsDecide",
+        "metricsRead",
+        "staffManage",
+        "auditRead",
+        "scriptTokensManage",
     ];
 
     /// <summary>
     /// LimitId indexes this by the limit's value, so its order follows StaffLimit. These strings
     /// reach the wire as StaffDecision.RefusalId.
     /// </summary>
-    static readonly string[] LimitIds = ["audit", "owner", "admin", "moderator", "support", "feedback", "grant", "personalData", "content", "models", "company", "feedbackReasons", "feedbackAccount", "metricsModeration", "metricsServer", "days", "hours", "7days", "7daysContent", "unanswered"];
+    static readonly string[] LimitIds = ["feedback", "grant", "personalData", "7daysContent", "7days", "company", "feedbackAccount", "metricsModeration", "metricsServer", "audit"];
 
     /// <summary>Roles in seniority order, most privileged first.</summary>
     public static IReadOnlyList<StaffRole> Roles { get; } = [StaffRole.Owner, StaffRole.Admin, StaffRole.Moderator, StaffRole.Support];
 
     /// <summary>Every permission, in the order the matrix is written in.</summary>
-    public static IReadOnlyList<StaffPermission> All { get; } =
-        [StaffPermission.CreateRoom, StaffPermission.ShutoffRoom, StaffPermission.LeaveRoom,
-         StaffPermission.ViewRecording, StaffPermission.DeleteRecording,
-         StaffPermission.ReportSupport, StaffPermission.RespondFeedback, StaffPermission.RefundPurchase, StaffPermission.ReadMyJournal, StaffPermission.SuspendAccount,
-         StaffPermission.ReadActiveCompany, StaffPermission.ReadCompanyHistory, StaffPermission.ReadPastRoom,
-         StaffPermission.ReadLivePlayers, StaffPermission.ReadServerMetrics, StaffPermission.ReadUsageMetrics,
-         StaffPermission.AssignStaff];
+    public static IReadOnlyList<StaffPermission> All { get; } = Enum.GetValues<StaffPermission>();
 
     /// <summary>Stable wire id of a permission.</summary>
     public static string Id(StaffPermission permission) => Ids[(int)permission];
@@ -151,7 +185,7 @@ public static class StaffPermissions
     public static IReadOnlyList<StaffRole> RolesThatMay(StaffPermission permission)
     {
         var roles = new List<StaffRole>();
-        // Limited grants count as granted here. For SuspendAccount this gives Owner, Admin and
+        // Limited grants count as granted here. For AccountsSuspend this gives Owner, Admin and
         // Moderator, and leaves out Support, which is denied.
         roles.AddRange(Roles.Where(role => Access(role, permission).Granted));
         return roles.AsReadOnly();

@@ -16,6 +16,9 @@ public sealed class InboxList
     /// <summary>Onde continua a fila; null é o fim.</summary>
     public Guid? Cursor { get; private set; }
 
+    /// <summary>Whether an older page remains to be asked for.</summary>
+    public bool HasMore => Cursor is not null;
+
     /// <summary>
     /// Troca por página 1 (mudou filtro ou pediu refresh).
     /// </summary>

@@ -9,15 +9,15 @@ namespace AlteTor.App.Admin.Inbox;
 public static class IssueFlow
 {
     /// <summary>
-    /// The issuesOn flag only matters when there is no request or its status is unknown. An Open,
+    /// The issuesOn flag only matters when there is no request or its status is unknown. A Created,
     /// Pending or Failed request shows even with issues off.
     /// </summary>
     public static IssueStep StepOf(IssueRequest? request, bool issuesOn) =>
         request?.Status switch
         {
-            IssueStatus.Open => IssueStep.Open,
+            IssueStatus.Created => IssueStep.Open,
             IssueStatus.Pending => IssueStep.Pending,
             IssueStatus.Failed => IssueStep.Failed,
-            _ => issuesOn ? IssueStep.Create : IssueStep.Disabled,
+            _ => issuesOn ? IssueStep.Create : IssueStep.Off,
         };
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using AlteTor.App.Feedback;
-using AlteTor.Contracts.Protocol;
 using AlteTor.Workspace;
 
 namespace AlteTor.App.Admin.Inbox;
@@ -67,7 +66,7 @@ public static class PlaceReplay
         var floating = (window.Floating ?? [])
             .Select(entry => Group(entry.Group, groups, skipped) is { } group
                 ? new SavedFloating(group, new LogicalRect(entry.X, entry.Y, entry.Width, entry.Height),
-                                    entry.Collapsed, ToTab: null) // a pop-back is a layout move, not state
+                                    entry.Collapsed, Home: null) // a pop-back is a layout move, not state
                 : null)
             .OfType<SavedFloating>()
             .ToList();
@@ -138,6 +137,6 @@ public static class PlaceReplay
         return new SavedGroup(id,
                               string.Equals(group.Role, "inspector", StringComparison.OrdinalIgnoreCase)
                                   ? GroupRole.Inspector : GroupRole.Main,
-                              built, Math.Max(0, active));
+                              built, Math.Max(0, active), LinkGroup.None);
     }
 }

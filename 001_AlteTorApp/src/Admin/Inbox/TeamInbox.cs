@@ -1,3 +1,4 @@
+using AlteTor.Api;
 using AlteTor.Api.Admin;
 using AlteTor.Core;
 using AlteTor.Core.Logging;

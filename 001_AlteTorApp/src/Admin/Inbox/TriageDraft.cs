@@ -107,9 +107,9 @@ public sealed partial record TriageDraft
         {
             switch (status)
             {
-                // Resolved and Rejected cannot be set without a note, and a blank box counts as no
+                // Fixed and WontFix cannot be set without a note, and a blank box counts as no
                 // note.
-                case InternalStatus.Resolved or InternalStatus.Rejected when note is null:
+                case InternalStatus.Fixed or InternalStatus.WontFix when note is null:
                     issues.Add(TriageIssue.NoteRequired);
                     break;
                 // InboxCodes.Resolved decides which statuses may carry a note,
@@ -120,7 +120,7 @@ public sealed partial record TriageDraft
                 // The length is checked after trimming, and only when the earlier cases did not
                 // match. An unresolved status with any note reports NoteNotAllowed, never
                 // NoteTooLong.
-                case _ when note is not null && note.Length > NoteMaxLength:
+                case var _ when note is not null && note.Length > NoteMaxLength:
                     issues.Add(TriageIssue.NoteTooLong);
                     break;
             }
