@@ -53,12 +53,12 @@ public sealed partial class GameServerApp
             }
         });
 
-        companies.MapGet("/availability", (string name, string ticker, HttpContext http) =>
+        companies.MapGet("/availability", (string? name, string? ticker, HttpContext http) =>
         {
             lock (state.Gate)
             {
                 var (_, _, refusal) = state.Caller(http);
-                return refusal ?? Json(new CompanyAvailabilityDto { Name = NameOf(name), Ticker = TickerOf(ticker) });
+                return refusal ?? Json(new CompanyAvailabilityDto { Name = name is null ? null : NameOf(name), Ticker = ticker is null ? null : TickerOf(ticker) });
             }
         });
 

@@ -58,8 +58,9 @@ public sealed partial class GameServerApp
             }
             lock (state.Gate)
             {
+                // A signed-out player's feedback comes anonymous, without a bearer.
                 var (owner, _, refusal) = state.Caller(http);
-                if (refusal is not null) return refusal;
+                if (refusal is not null && form["anonymous"] != "true") return refusal;
                 var item = new FeedbackItem
                 {
                     AccountId = form["anonymous"] == "true" ? null : owner!.Id,

@@ -50,7 +50,7 @@ public sealed class HttpCompanyGateway : ICompanyGateway
         }
     }
 
-    public async Task<NameAvailability> CheckAsync(string name, string ticker, CancellationToken cancel)
+    public async Task<NameAvailability> CheckAsync(string? name, string? ticker, CancellationToken cancel)
     {
         var answer = await _caller.CallAsync(
                 token => _client.CheckCompanyNameAvailabilityAsync(name, ticker, token), cancel)

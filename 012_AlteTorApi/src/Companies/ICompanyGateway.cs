@@ -10,7 +10,7 @@ public interface ICompanyGateway
     /// <summary>
     /// Name and ticker are checked together in one request, not in one call each.
     /// </summary>
-    Task<NameAvailability> CheckAsync(string name, string ticker, CancellationToken cancel);
+    Task<NameAvailability> CheckAsync(string? name, string? ticker, CancellationToken cancel);
 
     /// <summary>
     /// The one request that starts a company. The same <paramref name="idempotencyKey"/>

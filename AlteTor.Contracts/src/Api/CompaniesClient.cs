@@ -10,7 +10,7 @@ public sealed class CompaniesClient(HttpClient http)
     public Task<CompanyDto> GetMyCompanyAsync(CancellationToken cancel) =>
         _wire.SendAsync<CompanyDto>(HttpMethod.Get, "/v1/companies/mine", null, cancel);
 
-    public Task<CompanyAvailabilityDto> CheckCompanyNameAvailabilityAsync(string name, string ticker, CancellationToken cancel) =>
+    public Task<CompanyAvailabilityDto> CheckCompanyNameAvailabilityAsync(string? name, string? ticker, CancellationToken cancel) =>
         _wire.SendAsync<CompanyAvailabilityDto>(
             HttpMethod.Get, Wire.Path("/v1/companies/availability", ("name", name), ("ticker", ticker)), null, cancel);
 
