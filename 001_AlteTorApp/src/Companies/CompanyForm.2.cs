@@ -61,7 +61,7 @@ public sealed class CompanyForm : IDisposable
         // An error is kept while the view is paused and cleared by any edit otherwise.
         _view.Value = view with { Error = view.Paused ? view.Error : null };
         // The CEO name is only checked locally.
-        if (field == CompanyField.Ceo)
+        if (field == CompanyField.CeoName)
             return;
 
         if (check.State == FieldState.Checking)
@@ -159,7 +159,7 @@ public sealed class CompanyForm : IDisposable
         };
         return issues.Count > 0
             ? new FieldCheck(FieldState.Invalid, issues)
-            : new FieldCheck(field == CompanyField.Ceo ? FieldState.Available : FieldState.Checking);
+            : new FieldCheck(field == CompanyField.CeoName ? FieldState.Available : FieldState.Checking);
     }
 
     private static string Text(CompanyFormView view, CompanyField field)
@@ -278,7 +278,7 @@ public sealed class CompanyForm : IDisposable
         {
             NameCheck = TypedCheck(CompanyField.Name, view.NameCheck),
             TickerCheck = TypedCheck(CompanyField.Ticker, view.TickerCheck),
-            CeoCheck = TypedCheck(CompanyField.Ceo, view.CeoCheck)
+            CeoCheck = TypedCheck(CompanyField.CeoName, view.CeoCheck)
         };
     }
 }

@@ -111,13 +111,13 @@ public static class PlanTexts
     {
         ArgumentNullException.ThrowIfNull(refusal);
         ArgumentNullException.ThrowIfNull(sent);
-        // The rate check comes first for every refusal except an Api one. An Api refusal always
+        // The rate check comes first for every refusal except a NotFound one. A NotFound refusal always
         // lands on the Item field.
-        if (refusal.Kind != PlanRefusalKind.Api && sent.Qty <= 0)
+        if (refusal.Kind != PlanRefusalKind.NotFound && sent.Qty <= 0)
             return new PlanProblem(PlanField.Quantity, L.Planner.Error.Rate);
         // Without a catalogue, an unknown item cannot be told apart from a bad form, so the
         // refusal falls to Form.
-        return refusal.Kind == PlanRefusalKind.Api || (index is not null && index.Item(sent.Item) is null)
+        return refusal.Kind == PlanRefusalKind.NotFound || (index is not null && index.Item(sent.Item) is null)
             ? new PlanProblem(PlanField.Item, L.Planner.Error.NotFound(sent.Item))
             : new PlanProblem(PlanField.Form, L.Planner.Error.Invalid);
     }

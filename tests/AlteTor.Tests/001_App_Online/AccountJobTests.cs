@@ -74,7 +74,7 @@ public sealed class AccountJobTests : IDisposable
         using var form = new CompanyForm(new CompanyFormOptions(gateway, company, _app.Reactor, _app.Main, TimeProvider.System, Guid.NewGuid));
         form.Edit(CompanyField.Name, "Dove Freight");
         form.Edit(CompanyField.Ticker, "DOVE");
-        form.Edit(CompanyField.Ceo, "Dov Ramos");
+        form.Edit(CompanyField.CeoName, "Dov Ramos");
         Assert.False(await _app.Run(form.SendAsync()));
         Assert.Equal("company.new.tickerReserved", CompanyTexts.Check(CompanyField.Ticker, form.View.Value.TickerCheck)?.Key);
 
