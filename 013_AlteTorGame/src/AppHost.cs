@@ -15,6 +15,7 @@ using AlteTor.Api.Companies;
 using AlteTor.Api.GameData;
 using AlteTor.Api.Planner;
 using AlteTor.Api.Premium;
+using AlteTor.Api.Reports;
 using AlteTor.Api.Site;
 using AlteTor.Api.Transparency;
 using AlteTor.Api.Updates;
@@ -338,7 +339,7 @@ public partial class AppHost : Node
         }
 
         // The log is started before anything that reports to it, including the handlers below.
-        Log = GameLog.Start(BuildChannel.Release, Options.Automated, RecentLog);
+        Log = GameLog.Start(BuildChannel.Production, Options.Automated, RecentLog);
         Bootstrapper = new BootstrapperLink(GameArguments.Parse(args), Log, null);
         _ = Bootstrapper.SayHelloAsync("0.5.4", RenderingServer.GetCurrentRenderingDriverName());
         // Every unhandled exception is logged. It is also recorded as a crash once crash reports
@@ -362,7 +363,7 @@ public partial class AppHost : Node
         // Thread-affinity checks run only in debug builds.
         Reactor = new Reactor(
             onError: error => Log.Error("reactive", "A reactive update failed.", error),
-            affinity: OS.IsDebugBuild() ? new ThreadAffinity() : null);
+            writeThread: OS.IsDebugBuild() ? new ThreadAffinity() : null);
 
         // Null on a normal launch. When present, the fixture supplies the clock, vault, transports
         // and API origin.
@@ -382,8 +383,8 @@ public partial class AppHost : Node
             ? new MemoryTokenVault()
             : TokenVaults.ForThisSystem(
                 ProjectSettings.GlobalizePath("user://"),
-                AppIdentity.AppUserModelId(BuildChannel.Release),
-                AppIdentity.WindowTitle(BuildChannel.Release),
+                AppIdentity.AppUserModelId(BuildChannel.Production),
+                AppIdentity.WindowTitle(BuildChannel.Production),
                 Log,
                 TimeProvider.System));
 
@@ -391,7 +392,7 @@ public partial class AppHost : Node
             origin, version, vault, (api, caller) => new PackageUpdater(new PackageUpdaterOptions(
                 api,
                 new HttpGameUpdateFeed(api, caller),
-                AppIdentity.UpdateChannelOf(BuildChannel.Release),
+                AppIdentity.UpdateChannelOf(BuildChannel.Production),
                 UpdatePlatform.Current,
                 version,
                 installedBy: fixture is null ? Bootstrapper.Launch : null,
@@ -642,7 +643,7 @@ public partial class AppHost : Node
         Feedback.Service.StartAsync();
         // Runs after ClaimInstance, so the pipe name is known here; in automated runs it is null.
         SaveBootstrapSettings();
-        IdentityProblem = AppIcon.Apply(GetTree().Root, BuildChannel.Release, Bootstrapper.Launch);
+        IdentityProblem = AppIcon.Apply(GetTree().Root, BuildChannel.Production, Bootstrapper.Launch);
         if (IdentityProblem is not null)
         {
             Log.Warning("identity", IdentityProblem);
@@ -947,6 +948,28 @@ public partial class AppHost : Node
         Log.Dispose();
     }
 
+    /// <summary>Marks this run as started, so that a crash is found at the next start, and looks at what the previous run left.</summary>
+    private void StartCrashReports()
+    {
+        _crashes = new CrashRecovery(new CrashRecoveryOptions(
+            ProjectSettings.GlobalizePath("user://"),
+            GameLog.Folder(BuildChannel.Production),
+            // The engine's own log file, when it keeps one; the rotated copy of the previous run's is read beside it.
+            ProjectSettings.GlobalizePath(ProjectSettings.GetSetting("debug/file_logging/log_path", "user://logs/godot.log").AsString()),
+            BuildInfo.Version,
+            BuildChannel.Production,
+            UpdatePlatform.Current,
+            _startedAt,
+            new HttpClientReportGateway(Online!.Api.Anonymous, Online.Caller),
+            () => Settings.SendDiagnostics,
+            TimeProvider.System,
+            Log,
+            Guid.NewGuid));
+        // The marker is written before anything else can crash; the look back is not awaited.
+        _crashes.Begin();
+        _ = RecoverCrashAsync(_crashes);
+    }
+
     // Finding what the previous run logged, and sending it.
     private async Task RecoverCrashAsync(CrashRecovery crashes)
     {
@@ -1216,14 +1239,14 @@ public partial class AppHost : Node
     // A build only runs with its own feature tag.
     private void CheckChannelFeature()
     {
-        foreach (var channel in new[] { BuildChannel.Release, BuildChannel.Ptr })
+        foreach (var channel in new[] { BuildChannel.Production, BuildChannel.Beta })
         {
             var set = OS.HasFeature(AppIdentity.FeatureTag(channel));
-            // The Release tag must be set and the Ptr tag absent. Each mismatch is logged as an
+            // The Production tag must be set and the Beta tag absent. Each mismatch is logged as an
             // error and startup carries on.
-            if (set != (channel == BuildChannel.Release))
+            if (set != (channel == BuildChannel.Production))
             {
-                Log.Error("identity", $"The build is {BuildChannel.Release} but the feature tag {AppIdentity.FeatureTag(channel)} is {(set ? "set" : "missing")}.");
+                Log.Error("identity", $"The build is {BuildChannel.Production} but the feature tag {AppIdentity.FeatureTag(channel)} is {(set ? "set" : "missing")}.");
             }
         }
     }

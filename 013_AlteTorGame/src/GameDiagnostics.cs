@@ -50,23 +50,23 @@ public static class GameDiagnostics
                 $"{size.X}×{size.Y} at {Math.Round(scale * 100)}%{(i == window.CurrentScreen ? " (this window)" : "")}"));
         }
 
-        // InternalScale is null when the stage is off, so the report can show that no 3D scale
-        // applies. Captured is in UTC.
+        // StageScale is null when the stage is off, so the report can show that no 3D scale
+        // applies. Now is in UTC.
         var facts = new DiagnosticsFacts(
             Version: AppIdentity.Version,
             Channel: AppIdentity.Channel,
-            Build: AppIdentity.Build,
-            BuildDate: AppIdentity.BuildDate,
-            Os: $"{Godot.OS.GetName()} {Godot.OS.GetVersion()}, {Godot.Engine.GetArchitectureName()}",
-            Gpu: gpu,
+            Commit: AppIdentity.Build,
+            BuiltAt: AppIdentity.BuildDate,
+            System: $"{Godot.OS.GetName()} {Godot.OS.GetVersion()}, {Godot.Engine.GetArchitectureName()}",
+            Graphics: gpu,
             Renderer: Godot.RenderingServer.GetCurrentRenderingMethod() + " on " + Godot.RenderingServer.GetCurrentRenderingDriverName(),
-            QualityTier: host.ThemeOptions.Tier,
-            InternalScale: stage.Off ? null : stage.Scale3D,
-            ThemeMultiplier: host.ThemeOptions.Scale,
+            Tier: host.ThemeOptions.Tier,
+            StageScale: stage.Off ? null : stage.Scale3D,
+            InterfaceScale: host.ThemeOptions.Scale,
             ContentScale: host.ContentScale,
-            Monitors: monitors,
+            Screens: monitors,
             Locale: host.Localizer.Locale,
-            Captured: DateTimeOffset.UtcNow);
+            Now: DateTimeOffset.UtcNow);
 
         // Flush so what the sinks have taken is on disk, then attach the
         // ring buffer's recent lines.

@@ -62,9 +62,9 @@ public static class GameLog
     /// </summary>
     public static ClientLog Start(BuildChannel channel, bool automated, RecentLogLines recent)
     {
-        // Only editor runs are verbose. Debug entries are dropped on every other channel,
+        // Only development (editor) runs are verbose. Debug entries are dropped on every other channel,
         // automated runs included.
-        bool verbose = channel == BuildChannel.Editor;
+        bool verbose = channel == BuildChannel.Development;
         // The ring buffer is always a sink, so the report has recent lines even when nothing
         // reaches the disk or the console.
         var sinks = new List<ILogSink> { recent };

@@ -118,7 +118,7 @@ public partial class Main : Godot.Control
         layout.ApplyPreset(LayoutPresets.Explore);
         host.Workspace.Main.StageView = null;
         host.Workspace.Main.StageCamera = null;
-        var shortcuts = layout.Open(PanelAddress.Create("help.shortcuts"), addToActive: false, preferredSide: ZoneSide.Center);
+        var shortcuts = layout.Open(PanelAddress.Create("help.shortcuts"));
         var center = layout.Geometry.Unobstructed;
         // The floated panel is 360×300 with a 16-unit margin. Its top sits at center.Bottom − 316.
         if (center.Width >= 900)

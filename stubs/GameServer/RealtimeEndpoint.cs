@@ -164,8 +164,9 @@ public sealed partial class GameServerApp
                 return;
             }
 
-            await client.SendAsync("40" + Namespace + "," + JsonSerializer.Serialize(new { sid = GameState.Token(15) }), ended);
+            // Joined before the ack, so no event that follows the client's "connected" can miss it.
             _joined[client] = account!.Id;
+            await client.SendAsync("40" + Namespace + "," + JsonSerializer.Serialize(new { sid = GameState.Token(15) }), ended);
             UniverseClockPayload clock;
             lock (state.Gate) clock = Clock();
             await client.SendAsync(Event("universe.clock", clock), ended);

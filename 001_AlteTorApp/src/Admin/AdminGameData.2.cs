@@ -97,6 +97,11 @@ public sealed class AdminGameData : IDisposable
     }
     public static Msg? LeadProblem(int minutes) => minutes < MinLeadMinutes
         ? L.Admin.Data.LeadTooSoon(MinLeadMinutes) : null;
+    /// <summary>The lead typed into the desk, in whole minutes: blank is the default lead, and
+    /// text that is not a whole number reads as 0, which LeadProblem refuses.</summary>
+    public int LeadMinutes(string? text) => string.IsNullOrWhiteSpace(text) ? DefaultLeadMinutes
+        : int.TryParse(text.Trim(), System.Globalization.NumberStyles.None,
+            System.Globalization.CultureInfo.InvariantCulture, out int minutes) ? minutes : 0;
 
     public PublishCheck CanPublish(GameDataBundleInfo bundle)
     {

@@ -59,6 +59,7 @@ public partial class ArtViewer : Control
         SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         _host = AppHost.Of(this);
         _environment = ArtStage.Environment();
+        var spec = ThemeSpec.For(_host.ThemeOptions);
 
         var backdrop = new ColorRect { Color = GamePalette.Background, MouseFilter = MouseFilterEnum.Ignore };
         backdrop.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
@@ -69,18 +70,18 @@ public partial class ArtViewer : Control
         var margin = new MarginContainer();
         foreach (var side in new[] { "left", "top", "right", "bottom" })
         {
-            margin.AddThemeConstantOverride($"margin_{side}", GamePalette.Space24);
+            margin.AddThemeConstantOverride($"margin_{side}", spec.Space(24));
         }
 
         var column = new VBoxContainer();
-        column.AddThemeConstantOverride("separation", GamePalette.Space16);
-        column.AddChild(KitText.Make(TextStyle.LargeTitle, () => UiText.From(L.Art.Viewer.Title)));
+        column.AddThemeConstantOverride("separation", spec.Space(16));
+        column.AddChild(KitText.Make(TextStyle.Display, () => UiText.From(L.Art.Viewer.Title)));
 
         // Five columns match what AddRow adds per asset (name, three levels, impostor), so each
         // asset fills exactly one row.
         var grid = new GridContainer { Columns = 5 };
-        grid.AddThemeConstantOverride("h_separation", GamePalette.Space12);
-        grid.AddThemeConstantOverride("v_separation", GamePalette.Space16);
+        grid.AddThemeConstantOverride("h_separation", spec.Space(12));
+        grid.AddThemeConstantOverride("v_separation", spec.Space(16));
 
         var library = ArtLibrary.Load();
         foreach (var asset in library.Catalog.Assets)
@@ -141,7 +142,7 @@ public partial class ArtViewer : Control
     {
         var asset = model.Asset;
         var name = new VBoxContainer { CustomMinimumSize = new Vector2(96, 0) };
-        name.AddChild(KitText.Make(TextStyle.ScreenTitle, () => UiText.Verbatim(asset.Name)));
+        name.AddChild(KitText.Make(TextStyle.Title, () => UiText.Verbatim(asset.Name)));
         if (asset.Provisional)
         {
             name.AddChild(KitText.Make(TextStyle.Caption, () => UiText.From(L.Art.Viewer.Provisional)));

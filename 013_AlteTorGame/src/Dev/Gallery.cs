@@ -237,7 +237,7 @@ public partial class Gallery : Control
             MouseFilter = MouseFilterEnum.Stop,
         };
         var row = new HFlowContainer { ThemeTypeVariation = Variations.FlowGap, MouseFilter = MouseFilterEnum.Pass };
-        row.AddChild(GalleryPages.Text(TextStyle.CaptionLabel, () => L.Gallery.Title));
+        row.AddChild(GalleryPages.Text(TextStyle.Label, () => L.Gallery.Title));
         var pages = new KitSelect(GalleryPages.All
             .Select(page => new ChoiceOption(page.Id, () => page.Title())).ToList(), _page.Id);
         pages.Changed += () =>
@@ -248,7 +248,7 @@ public partial class Gallery : Control
         row.AddChild(Labelled(() => L.Gallery.Toolbar.Page, pages));
 
         var language = new LanguageChoice();
-        language.Build(app.Localizer, app.Localizer.Languages);
+        language.Build(app.Localizer, app.Localizer.Languages, BoxContainer.AlignmentMode.Begin);
         row.AddChild(language);
 
         var chosenDensity = new KitSelect(
@@ -312,9 +312,9 @@ public partial class Gallery : Control
         _ when backdrop.IsLive => L.Gallery.Backdrop.Live,
         _ => backdrop.Stage switch
         {
-            StageFrame.White => L.Gallery.Backdrop.White,
-            StageFrame.Star => L.Gallery.Backdrop.Star,
-            StageFrame.Flash => L.Gallery.Backdrop.Flash,
+            AlteTor.App.Theming.StageFrame.WhiteBlowOut => L.Gallery.Backdrop.White,
+            AlteTor.App.Theming.StageFrame.BrightStar => L.Gallery.Backdrop.Star,
+            AlteTor.App.Theming.StageFrame.BattleFlash => L.Gallery.Backdrop.Flash,
             null => L.Gallery.Backdrop.Flat,
             _ => L.Gallery.Backdrop.Stars,
         },
@@ -324,7 +324,7 @@ public partial class Gallery : Control
     private static HBoxContainer Labelled(Func<Msg> label, Control control)
     {
         var row = new HBoxContainer { ThemeTypeVariation = Variations.GapSm, MouseFilter = MouseFilterEnum.Pass };
-        row.AddChild(GalleryPages.Text(TextStyle.SmallLabel, () => label()));
+        row.AddChild(GalleryPages.Text(TextStyle.Label, () => label()));
         // Every choice gets the same 220-pixel minimum width so the toolbar columns line up.
         control.CustomMinimumSize = new Vector2(220, 0);
         row.AddChild(control);

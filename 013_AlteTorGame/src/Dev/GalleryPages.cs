@@ -69,7 +69,7 @@ public static class GalleryPages {
         // The root and the backdrop ignore the mouse, so only the page's own controls take input.
         Control root = new() { Name = "Page-" + page.Id, CustomMinimumSize = Size, MouseFilter = Control.MouseFilterEnum.Ignore };
         // DESIGN.md's notes surface, with one cut.
-        GlassSurface backdrop = new() { Layer = SurfaceLayer.Notes, CutSize = 14, MouseFilter = Control.MouseFilterEnum.Ignore };
+        GlassSurface backdrop = new() { Layer = SurfaceLayer.FloatingGroup, CutSize = 14, MouseFilter = Control.MouseFilterEnum.Ignore };
         backdrop.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         // The backdrop is added before the content, so it draws beneath it.
         root.AddChild(backdrop);
@@ -90,18 +90,18 @@ public static class GalleryPages {
         column.AddChild(Text(TextStyle.Display, () => UiText.Verbatim("AlteTor")));
         column.AddChild(Text(TextStyle.Heading, () => L.Gallery.Sample.Title));
         column.AddChild(Text(TextStyle.Title, () => L.Gallery.Sample.Heading));
-        Label body = KitText.Make(TextStyle.UI, () => L.Gallery.Sample.Body, wrap: true);
+        Label body = KitText.Make(TextStyle.Body, () => L.Gallery.Sample.Body, wrap: true);
         // With wrap on, the body's line length comes from this 440 width. ShrinkBegin stops it
         // from stretching to the column.
         body.CustomMinimumSize = new Godot.Vector2(440, 0);
         body.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
         column.AddChild(body);
         HBoxContainer row = Row(Variations.GapLg);
-        row.AddChild(Text(TextStyle.Micro, () => L.Gallery.Sample.Label));
-        row.AddChild(Text(TextStyle.Code, () => UiText.Verbatim("KX7-447")));
+        row.AddChild(Text(TextStyle.Label, () => L.Gallery.Sample.Label));
+        row.AddChild(Text(TextStyle.Mono, () => UiText.Verbatim("KX7-447")));
         row.AddChild(Text(TextStyle.Caption, () => L.Gallery.Sample.Caption));
         column.AddChild(row);
-        Label flow = KitText.Make(TextStyle.UI, () => L.Gallery.Sample.Cut, wrap: false);
+        Label flow = KitText.Make(TextStyle.Body, () => L.Gallery.Sample.Cut, wrap: false);
         // This run does not wrap. It is held to a 220 floor and kept from stretching with the
         // column.
         flow.CustomMinimumSize = new Godot.Vector2(220, 0);
@@ -111,18 +111,18 @@ public static class GalleryPages {
         HBoxContainer keys = Row(Variations.GapSm);
         // The chord's label follows ShellInput.IsMac, so the shot differs between macOS and other
         // platforms.
-        keys.AddChild(new KitKbd(() => UiText.Verbatim(new KeyChord("W", ctrl: true).Label(ShellInput.IsMac))));
-        keys.AddChild(new KitKbd(() => UiText.Verbatim(new KeyChord("T", ctrl: true, shift: true).Label(ShellInput.IsMac))));
+        keys.AddChild(new KitKbd(() => UiText.Verbatim(new KeyChord("W", Command: true).Label(ShellInput.IsMac))));
+        keys.AddChild(new KitKbd(() => UiText.Verbatim(new KeyChord("T", Command: true, Shift: true).Label(ShellInput.IsMac))));
         keys.AddChild(new KitKbd(() => UiText.Verbatim("Esc")));
         keys.AddChild(new KitKbd(() => L.Panels.Shortcuts.Wheel));
         column.AddChild(keys);
         HFlowContainer flow2 = Flow();
         // The links cover an action with no address, an address with no action, the focused look,
         // and the disabled one with its reason.
-        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, run: () => { }));
-        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Site, url: "https://studio.example", run: null));
-        flow2.AddChild(GalleryStates.Show(new KitLink(() => L.Gallery.Sample.Guide, url: null, run: () => { }), GalleryState.Focus));
-        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, run: () => { }) { Off = true, DisabledReason = () => L.Gallery.Sample.DisabledReason });
+        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }));
+        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Site, url: "https://studio.example", action: null));
+        flow2.AddChild(GalleryStates.Show(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }), GalleryState.Focus));
+        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }) { Off = true, DisabledReason = () => L.Gallery.Sample.DisabledReason });
         column.AddChild(flow2);
         return column;
     }
@@ -462,7 +462,7 @@ public static class GalleryPages {
     private static Control StatusPage(GalleryPageContext context) {
         VBoxContainer statuses = Column(Variations.GapSm);
         statuses.AddChild(new KitAlert(AlertKind.Info, () => L.Gallery.Sample.Info));
-        statuses.AddChild(new KitAlert(AlertKind.Success, () => L.Gallery.Sample.Success, dismiss: () => { }));
+        statuses.AddChild(new KitAlert(AlertKind.Success, () => L.Gallery.Sample.Success, dismissed: () => { }));
         statuses.AddChild(new KitAlert(AlertKind.Warning, () => L.Gallery.Sample.Warning));
         statuses.AddChild(new KitAlert(AlertKind.Error, () => L.Gallery.Sample.Error, (() => L.Common.Retry, () => { }), () => { }));
         HBoxContainer toasts = Row(Variations.GapLg);
@@ -471,7 +471,7 @@ public static class GalleryPages {
         toasts.AddChild(new KitToast(() => L.Gallery.Sample.TabsClosed, action: (() => L.Kit.Edit.Undo, Icon.Undo, () => { })) { CustomMinimumSize = new Godot.Vector2(320, 0), SizeFlagsVertical = Control.SizeFlags.ShrinkBegin });
         statuses.AddChild(toasts);
         HBoxContainer connection = Row(Variations.GapXl);
-        foreach (RealtimeStatus state in new[] { RealtimeStatus.Connected, RealtimeStatus.Reconnecting, RealtimeStatus.Offline }) {
+        foreach (RealtimeStatus state in new[] { RealtimeStatus.Connected, RealtimeStatus.Reconnecting, RealtimeStatus.Disconnected }) {
             connection.AddChild(new KitConnectionIndicator(state));
         }
         statuses.AddChild(connection);
@@ -528,7 +528,7 @@ public static class GalleryPages {
         bool following = true;
         return KitMenu.OpenBelow(anchor, [
             new MenuEntry { Label = () => L.Gallery.Sample.Open, Icon = Icon.Planet, Run = () => { } },
-            new MenuEntry { Label = () => L.Gallery.Sample.OpenWindow, Shortcut = new KeyChord("N", ctrl: true, shift: true), Icon = Icon.Float, Run = () => { } },
+            new MenuEntry { Label = () => L.Gallery.Sample.OpenWindow, Shortcut = new KeyChord("N", Command: true, Shift: true), Icon = Icon.Float, Run = () => { } },
             MenuEntry.Separator,
             new MenuEntry { Label = () => L.Gallery.Sample.Rename, Shortcut = new KeyChord("F2"), Run = () => { } },
             new MenuEntry { Label = () => L.Gallery.Sample.Follow, Checked = () => following, Run = () => following = !following },
@@ -577,10 +577,10 @@ public static class GalleryPages {
         KitTextInput name = new(() => L.Gallery.Sample.FleetPlaceholder) { Text = "Aurora" };
         VBoxContainer body = Column(Variations.GapMd);
         body.AddChild(new KitFormField(() => L.Gallery.Sample.FleetName, name));
-        body.AddChild(KitText.Make(TextStyle.UI, () => L.Gallery.Sample.Body, wrap: true));
+        body.AddChild(KitText.Make(TextStyle.Body, () => L.Gallery.Sample.Body, wrap: true));
         // A new dialog and name input are built on each call, so reopening doesn't carry over an
         // earlier edit.
-        _ = new KitDialog(() => L.Gallery.Sample.RenameTitle, body, [(new KitButton(ButtonKind.Secondary, () => L.Kit.Dialog.Cancel), DialogRole.Cancel), (new KitButton(ButtonKind.Primary, () => L.Gallery.Sample.Save), DialogRole.Accept)], true).Open(owner);
+        new KitDialog(() => L.Gallery.Sample.RenameTitle, body, [(new KitButton(ButtonKind.Secondary, () => L.Kit.Dialog.Cancel), DialogRole.Cancel), (new KitButton(ButtonKind.Primary, () => L.Gallery.Sample.Save), DialogRole.Primary)], true).Open(owner);
     }
 
     private static Control ConfirmPage(GalleryPageContext context) {
@@ -595,7 +595,7 @@ public static class GalleryPages {
     /// <summary>
     /// The answer is discarded, since the page only shows the question.
     /// </summary>
-    private static void Confirm(Godot.Control owner) => KitConfirmDialog.Ask(owner, () => L.Gallery.Sample.ScrapTitle, () => L.Gallery.Sample.ScrapMessage, () => L.Gallery.Sample.Scrap, DialogRole.Destructive, _ => { });
+    private static void Confirm(Godot.Control owner) => KitConfirmDialog.Ask(owner, () => L.Gallery.Sample.ScrapTitle, () => L.Gallery.Sample.ScrapMessage, () => L.Gallery.Sample.Scrap, DialogRole.Danger, _ => { });
 
     /// <summary>A run of text laid in its <paramref name="style"/>, bound so it follows the language when it changes.</summary>
     /// <param name="style">The set the run is displayed in, through its theme variation.</param>

@@ -3,10 +3,8 @@ using AlteTor.App.Entry;
 using AlteTor.App.Feedback;
 using AlteTor.App.Harness;
 using AlteTor.App.Notifications;
-using AlteTor.Api.Online.Body;
 using AlteTor.Api.Feedback;
 using AlteTor.Contracts.Realtime;
-using AlteTor.Core.Json;
 using AlteTor.Game.Shell;
 using AlteTor.Game.Stage;
 using AlteTor.Realtime;
@@ -76,7 +74,7 @@ public partial class Screenshots : Node
         {
             // The script is built only once the entry screen is first reached, so the shell and
             // stage it looks up already exist.
-            if (_host.Entry.Screen.Value == EntryScreen.Splash)
+            if (_host.Entry.Screen.Value == EntryScreen.Boot)
             {
                 _started = true;
                 Start();
@@ -211,7 +209,7 @@ public partial class Screenshots : Node
         _script.Add((null, 0.1, () =>
         {
             stage.Select(giant);
-            _shell.Context.Inspect(giant, LinkGroup.Local);
+            _shell.Context.Inspect(giant, LinkGroup.None);
             stage.Overview();
         }));
         _script.Add((Frame("system"), 2.4, () => stage.RequestRender()));
@@ -264,7 +262,7 @@ public partial class Screenshots : Node
         {
             // The local function Frame(string) hides this method, so `this.` is needed to reach
             // it.
-            _script.Add((null, 0.1, () => { SetLocale("pt-BR"); stage.Select(giant); _shell.Context.Inspect(giant, LinkGroup.Local); this.Frame(stage.AddressOf(giant), GiantWithMoons); }));
+            _script.Add((null, 0.1, () => { SetLocale("pt-BR"); stage.Select(giant); _shell.Context.Inspect(giant, LinkGroup.None); this.Frame(stage.AddressOf(giant), GiantWithMoons); }));
             _script.Add(("giant", 1.2, () => stage.RequestRender()));
         }
 
@@ -291,7 +289,7 @@ public partial class Screenshots : Node
         }));
         // The item list is read only after it has loaded. The next step opens its last item, so at
         // least one must exist by then.
-        Until(() => _host.Feedback.Service.Mine.View.Value.Load == MineLoad.Loaded);
+        Until(() => _host.Feedback.Service.Mine.View.Value.Load == MineLoad.Ready);
         _script.Add((null, 0.1, () =>
         {
             var workspace = _shell.Context.Workspace;
@@ -320,7 +318,7 @@ public partial class Screenshots : Node
         _script.Add((null, 0.1, () => { SetLocale("pt-BR"); stage.Select(null); _host.Online.Session.LogoutAsync(); }));
         // Signing out completes between frames, so this holds until the menu is both current and
         // shown.
-        Until(() => _host.Entry.Screen.Value == EntryScreen.Menu && _shell.Entry.Visible);
+        Until(() => _host.Entry.Screen.Value == EntryScreen.SignIn && _shell.Entry.Visible);
 
         _script.Add((null, 0.1, () => GetViewport().GuiReleaseFocus()));
         _script.Add((Frame("sign-in"), 1.2, () => stage.RequestRender()));
@@ -354,7 +352,7 @@ public partial class Screenshots : Node
         sources.FeedbackUpdated(new FeedbackUpdatedPayload
         {
             Id = "screenshot",
-            Status = FeedbackStatus.Resolved,
+            Status = AlteTor.Contracts.Realtime.FeedbackStatus.Closed,
             UpdatedAt = now - TimeSpan.FromHours(2),
         });
         sources.UpdateScheduled(new ClientUpdateScheduledPayload
@@ -458,7 +456,7 @@ public partial class Screenshots : Node
         if (_index >= _script.Count)
         {
             GD.Print($"[screenshot] {_written} written to {_folder}");
-            _host.Quit();
+            _host.Quit(0);
             return;
         }
 

@@ -190,7 +190,7 @@ public partial class SelfTest : Node
             // time (AUT-08, EST-07) — sitting on the entry screen past the
             // patience period fails the run instead of burning frames
             // against an absent session.
-            if (_host!.Entry.Screen.Value == EntryScreen.Workspace)
+            if (_host!.Entry.Screen.Value == EntryScreen.SignedIn)
             {
                 _entered = true;
             }
@@ -248,7 +248,7 @@ public partial class SelfTest : Node
     private void CheckIdentity()
     {
         Window window = GetTree().Root;
-        BuildChannel channel = ThisBuild.Channel;
+        BuildChannel channel = AppIdentity.Channel;
 
         _shell = window.GetNode<Main>("Main").Shell;
         // The title is accepted either exactly or as the title followed by " · " and more. The
@@ -429,14 +429,14 @@ public partial class SelfTest : Node
             ? _host.Localizer.Text(L.StatusBar.Universe(DateTimeOffset.FromUnixTimeMilliseconds(nowUt)))
             : "unknown";
         Check("on the fixture the status bar is online with the universe clock and the real clock (EST-07, Q110)",
-            bar.Connection.Status == RealtimeStatus.Live && !bar.RetryIn.Visible
+            bar.Connection.Status == RealtimeStatus.Connected && !bar.RetryIn.Visible
             && bar.UniverseClock.Text == expectedUniverse
             && bar.RealClock.Text == _host.Localizer.Text(L.StatusBar.Real(_host.ServerClock.Now)),
             $"{bar.Connection.Status}, universe \"{bar.UniverseClock.Text}\" (expected \"{expectedUniverse}\"), real \"{bar.RealClock.Text}\"");
 
         // The two things only the test build shows (ATU-08): Feedback and
         // the channel's mark. The production preset keeps both hidden.
-        BuildChannel channel = ThisBuild.Channel;
+        BuildChannel channel = AppIdentity.Channel;
         bool test = StatusLine.AsksForFeedback(channel);
         Check("a test build shows Feedback and its channel's tag; production shows neither (ATU-08)",
             (bar.FeedbackButton?.IsVisibleInTree() ?? false) == test
@@ -696,10 +696,10 @@ public partial class SelfTest : Node
         {
             // Each body opens outside the active group, so all of them pile into the group whose
             // strip is measured.
-            Layout!.Open(PanelCatalog.BodyAddress(body.AddressArg), toActiveGroup: false);
+            Layout!.Open(PanelCatalog.BodyAddress(body.AddressArg));
         }
 
-        Layout!.Open(PanelAddress.Create("notifications"), toActiveGroup: false);
+        Layout!.Open(PanelAddress.Create("notifications"));
         TabGroup group = Layout.GroupOf(Layout.FindOpen(PanelAddress.Create("notifications"))!.Id)!;
         TabStrip strip = _shell.Workspace.Groups[group.Id].Strip;
 
@@ -746,7 +746,7 @@ public partial class SelfTest : Node
         // Atenção is reopened for the steps that follow.
         int closed = Layout.CloseOthers(keeper);
         bool suggested = _shell!.Toasts.Toasts.Any();
-        Layout.Open(PanelAddress.Create("attention"), toActiveGroup: false);
+        Layout.Open(PanelAddress.Create("attention"));
         Check("closing the others closes 11 tabs (Undo is offered from the menu path)",
             closed >= 11, $"{closed}, toast {suggested}");
     }
@@ -878,10 +878,10 @@ public partial class SelfTest : Node
     {
         if (Layout!.Floating.Count == 0)
         {
-            Tab? shortcuts = Layout.Open(PanelAddress.Create("help.shortcuts"), toActiveGroup: false);
+            PanelId shortcuts = Layout.Open(PanelAddress.Create("help.shortcuts"));
             // The panel is floated at (24, 80) with a 320 × 300 size, so a floating group always
             // exists for the drag.
-            Layout.Float(shortcuts!, new LogicalRect(24, 80, 320, 300));
+            Layout.Float(shortcuts, new LogicalRect(24, 80, 320, 300));
         }
 
         FloatingGroup group = Layout!.Floating[0];
@@ -941,7 +941,7 @@ public partial class SelfTest : Node
         bool opened = menu.Tab == tab.Id;
         // The action runs directly rather than through a click on the menu item; `opened` already
         // shows the right click opened the menu.
-        menu.Run((int)ContextAction.MoveLeft);
+        menu.Run(TabMenu.Items.MoveLeft);
         bool moved = Layout.ZoneOf(Layout.GroupOf(tab.Id)!.Id) == ZoneSide.Left;
         double share = Layout.Geometry.VisibleStageShare;
 
@@ -981,7 +981,7 @@ public partial class SelfTest : Node
     {
         PopOutWindow? window = PopOuts.Windows.Values.FirstOrDefault();
         // The expected title is built from the panel's title in the current locale.
-        string title = AppIdentity.WindowTitle(ThisBuild.Channel, _host!.Localizer.Text(PanelCatalog.Title(_poppedOut!)));
+        string title = AppIdentity.WindowTitle(AppIdentity.Channel, _host!.Localizer.Text(PanelCatalog.Title(_poppedOut!)));
         Check("the pop-out has its own shell and stage on the shared world (architecture 7.12)",
             window is not null && !ReferenceEquals(window.Shell.Stage, _shell!.Stage)
             && window.Shell.Stage.PopOut == StageSetting.Minimal
@@ -1002,7 +1002,7 @@ public partial class SelfTest : Node
             bool floats = host is { Engine: true };
 
             Check("the pop-out is AlteTor on the taskbar, with a dark title bar (JAN-03, JAN-16, JAN-17)",
-                appId == AppIdentity.AppUserModelId(ThisBuild.Channel) && dark == true && floats,
+                appId == AppIdentity.AppUserModelId(AppIdentity.Channel) && dark == true && floats,
                 $"id {appId ?? "none"}, dark {dark}, taskbar {host}");
         }
         else
@@ -1040,7 +1040,7 @@ public partial class SelfTest : Node
     private void ReturnThePopOut()
     {
         PopOutWindow? window = PopOuts.Windows.Values.FirstOrDefault();
-        window?.Shell.WindowMenu.Run((int)WindowCommand.ReturnToMain);
+        window?.Shell.WindowMenu.Run(WindowMenu.Items.Return);
 
         Check("\"Devolver à janela principal\" brings its tabs back and closes it (JAN-05)",
             window is not null && PopOuts.Windows.Count == 0 && Layout!.FindOpen(_poppedOut!) is not null,
@@ -1081,7 +1081,7 @@ public partial class SelfTest : Node
         }
 
         Check("the main menu starts with Settings and its gear, and holds no language switch",
-            open && first == (int)MainMenuCommand.OpenSettings
+            open && first == MainMenu.Items.Settings
             && firstLabel == _host!.Localizer.Text(L.Shell.Settings) && firstHasGear && languages == 0,
             $"opened {open}, first item {first} \"{firstLabel}\", icon {firstHasGear}, language menus {languages}");
     }
@@ -1405,7 +1405,7 @@ public partial class SelfTest : Node
         // Negociar is open and saved as Bolsa; Logística replaces it, Bolsa
         // opens from its own item, and the Último layout brings Logística back.
         _shell!.MainMenu.Run(FirstPresetItem + 2);
-        session.SaveAs("Bolsa");
+        session.SaveAs("Bolsa", camera: false);
         _shell.MainMenu.Run(FirstPresetItem + 3);
         // 300 is the first saved layout, which is Bolsa when it is the only one.
         _shell.MainMenu.Run(FirstNamedLayoutItem);
@@ -1482,7 +1482,7 @@ public partial class SelfTest : Node
             // its resource, the editor binary's is a runtime call the shell
             // makes for itself.
             string? appId = AppIcon.ReadAppUserModelId(window);
-            Check("taskbar identity (AppUserModelID)", appId == AppIdentity.AppUserModelId(ThisBuild.Channel), appId ?? "none");
+            Check("taskbar identity (AppUserModelID)", appId == AppIdentity.AppUserModelId(AppIdentity.Channel), appId ?? "none");
 
             // ADR-0011, §10.2: the two icons Windows derives from its name,
             // played by the logo's own maths, match the D1 renders — proof

@@ -33,7 +33,7 @@ public partial class StartupProbe : Node
         return new StartupMark(
             uptime.TotalMilliseconds,
             Time.GetTicksUsec() / 1000.0,
-            new PipelineCompilations(
+            new AlteTor.App.Performance.PipelineCounts(
                 Count(Performance.Monitor.PipelineCompilationsCanvas),
                 Count(Performance.Monitor.PipelineCompilationsMesh),
                 Count(Performance.Monitor.PipelineCompilationsSurface),

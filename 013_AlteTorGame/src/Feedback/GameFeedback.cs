@@ -53,7 +53,7 @@ public sealed class GameFeedback : IDisposable
             host.Reactor,
             host.MainThread,
             TimeProvider.System,
-            log: host.Log)
+            host.Log)
         {
             CrashedRun = new LastCrashLog(host)
         });
@@ -92,7 +92,7 @@ public sealed class GameFeedback : IDisposable
             Game: GameFacts(),
             System: SystemFacts(),
             Hardware: HardwareFacts(),
-            Screen: ScreenFacts(),
+            Screens: ScreenFacts(),
             Settings: SettingsFacts.Of(
                 _host.Settings, _host.ContentScale, _host.ThemeOptions.ReducedMotion, stage.Off ? null : stage.Scale3D),
             Performance: PerformanceFacts.Of(
@@ -201,17 +201,17 @@ public sealed class GameFeedback : IDisposable
         // The detail text appears only when there is both an action and a place to open. Clicking
         // does nothing when there is no target.
         toasts.Show(
-            message: localizer.Text(FeedbackTexts.Notice(notice)),
+            text: localizer.Text(FeedbackTexts.Notice(notice)),
             kind: notice.Kind switch
             {
                 FeedbackNoticeKind.Sent => AlertKind.Success,
-                FeedbackNoticeKind.Answered => AlertKind.Warning,
-                FeedbackNoticeKind.Failed => AlertKind.Error,
+                FeedbackNoticeKind.RateLimited => AlertKind.Warning,
+                FeedbackNoticeKind.Refused => AlertKind.Error,
                 _ => AlertKind.Info,
             },
-            detail: action is null || target is null ? null : localizer.Text(action.Value),
+            action: action is null || target is null ? null : localizer.Text(action.Value),
             icon: Theme.Icon.Feedback,
-            onClick: target is null ? null : () => _host.Workspace.Open(target, false));
+            onAction: target is null ? null : () => _host.Workspace.Open(target, false));
     }
 
     /// <summary>Counts the connection coming back and lets the service know.</summary>

@@ -134,7 +134,7 @@ public partial class KitButton : Button
             Icon = Icons.Get(icon, Kind == ButtonKind.Icon && !_small ? 20 : 16);
         else
             Icon = (Texture2D?)null!;
-        AccessibilityName = resolved;
+        this.AccessibilityName = resolved;
         // A loading button is disabled too, so it cannot be clicked again while its work runs.
         Disabled = _disabled || _loading;
         MouseDefaultCursorShape = _loading ? CursorShape.Busy

@@ -55,7 +55,7 @@ public partial class KitCheckbox : CheckBox, IKitField
     /// The label is ignored because the checkbox shows its own words; only the description is
     /// applied.
     /// </summary>
-    void IKitField.Describe(string label, string description) => AccessibilityDescription = description;
+    void IKitField.Describe(string label, string description) => this.AccessibilityDescription = description;
 
     public override void _Notification(int what)
     {
@@ -66,6 +66,6 @@ public partial class KitCheckbox : CheckBox, IKitField
     private void ApplyText(Localizer localizer)
     {
         Text = _text().Resolve(localizer);
-        AccessibilityName = Text;
+        this.AccessibilityName = Text;
     }
 }

@@ -48,8 +48,8 @@ internal static class ChoiceLook
 				continue;
 			}
 			box.AddThemeIconOverride(icon, Marks.Get(
-				isSwitch ? (isChecked ? Mark.CheckSwitchChecked : Mark.CheckSwitchUnchecked)
-				         : isChecked ? Mark.Checked : Mark.Unchecked,
+				isSwitch ? (isChecked ? Mark.SwitchOn : Mark.SwitchOff)
+				         : isChecked ? Mark.CheckboxOn : Mark.CheckboxOff,
 				MarkState.Error, color));
 		}
 	}
@@ -232,7 +232,7 @@ public partial class KitAlert : PanelContainer
 		ThemeTypeVariation = AlertLook.Variation(kind);
 		MouseFilter = MouseFilterEnum.Pass;
 		// An error is announced the moment it lands; any other note waits its turn.
-		AccessibilityLive = kind == AlertKind.Error
+		this.AccessibilityLive = kind == AlertKind.Error
 			? AccessibilityServer.AccessibilityLiveMode.Assertive
 			: AccessibilityServer.AccessibilityLiveMode.Polite;
 		// The row passes mouse events on, so the alert's buttons still get presses while the panel
@@ -278,10 +278,10 @@ public partial class KitAlert : PanelContainer
 			_label.Text = _text().Resolve(localizer);
 			// A screen reader is told the kind first, then the wording, so a status is
 			// never heard as bare text.
-			AccessibilityName = localizer.Text(AlertLook.Name(kind));
+			this.AccessibilityName = localizer.Text(AlertLook.Name(kind));
 			// Reads the label after it is set above, so the description always carries the wording
 			// just resolved. Swapping these two lines would lag the description one locale behind.
-			AccessibilityDescription = _label.Text;
+			this.AccessibilityDescription = _label.Text;
 		});
 	}
 	/// <summary>The alert's severity, exactly as built.</summary>

@@ -150,8 +150,8 @@ public partial class KitCodeInput : HBoxContainer, IKitField
     /// <inheritdoc/>
     void IKitField.Describe(string label, string? description)
     {
-        AccessibilityName = label;
-        AccessibilityDescription = description;
+        this.AccessibilityName = label;
+        this.AccessibilityDescription = description;
         foreach (var box in _boxes)
             box.AccessibilityDescription = description;
     }

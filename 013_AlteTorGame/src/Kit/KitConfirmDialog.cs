@@ -26,16 +26,16 @@ public static class KitConfirmDialog
         ArgumentNullException.ThrowIfNull(owner);
         ArgumentNullException.ThrowIfNull(answered);
         // A confirmation's action is its main one.
-        if (role is not (DialogRole.Accent or DialogRole.Primary or DialogRole.Destructive))
+        if (role is not (DialogRole.Costly or DialogRole.Primary or DialogRole.Danger))
             throw new ArgumentOutOfRangeException(nameof(role),
                 role, "A confirmation's action is its main one.");
-        var cancel = new KitButton(ButtonKind.Cancel, () => L.Kit.Dialog.Cancel)
+        var cancel = new KitButton(ButtonKind.Secondary, () => L.Kit.Dialog.Cancel)
         {
             Name = "Cancel",
         };
-        // Accent and Primary both give a primary button; only Destructive changes its look.
+        // Costly and Primary both give a primary button; only Danger changes its look.
         var confirm = new KitButton(
-            role is DialogRole.Destructive ? ButtonKind.Destructive : ButtonKind.Primary, action)
+            role is DialogRole.Danger ? ButtonKind.Danger : ButtonKind.Primary, action)
         {
             Name = "Confirm",
         };

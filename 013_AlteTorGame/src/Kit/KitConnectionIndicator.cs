@@ -34,7 +34,7 @@ public partial class KitConnectionIndicator : HBoxContainer
         // Passes the pointer on while still showing its own tooltip.
         MouseFilter = MouseFilterEnum.Pass;
         // Polite: a screen reader announces a status change without cutting off what it is saying.
-        AccessibilityLive = AccessibilityServer.AccessibilityLiveMode.Polite;
+        this.AccessibilityLive = AccessibilityServer.AccessibilityLiveMode.Polite;
         AddChild(_dot);
         this.BindLocale(Refresh);
     }
@@ -76,7 +76,7 @@ public partial class KitConnectionIndicator : HBoxContainer
         var text = localizer.Text(words);
         // A status word on its own ("Connected") isn't a name for the
         // indicator - "Connection: Connected" is.
-        AccessibilityName = localizer.Text(L.Kit.Connection.Label(text));
+        this.AccessibilityName = localizer.Text(L.Kit.Connection.Label(text));
         // The tooltip carries the same full wording.
         KitTooltip.Set(this, () => L.Kit.Connection.Label(text));
     }

@@ -54,7 +54,7 @@ public partial class KitDialog : PanelContainer
 		MouseFilter = MouseFilterEnum.Stop;
 		var column = new VBoxContainer { Name = "Column", ThemeTypeVariation = Variations.GapLg };
 		var header = new HBoxContainer { Name = "Header", ThemeTypeVariation = Variations.GapSm };
-		_titleLabel = KitText.Make(TextStyle.Headline, title, wrap: true);
+		_titleLabel = KitText.Make(TextStyle.Title, title, wrap: true);
 		_titleLabel.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		header.AddChild(_titleLabel);
 		if (closable)
@@ -94,16 +94,16 @@ public partial class KitDialog : PanelContainer
 		AddChild(column);
 		Content = content;
 		// Rebound on locale change, so the accessibility name follows the current language.
-		this.BindLocale(localizer => AccessibilityName = _title().Resolve(localizer));
+		this.BindLocale(localizer => this.AccessibilityName = _title().Resolve(localizer));
 		NodeBindings.Bind(
 			this,
-			attach: () =>
+			subscribe: () =>
 			{
 				_window = GetViewport();
 				_window.SizeChanged += Layout;
 				Content.MinimumSizeChanged += QueueLayout;
 			},
-			detach: () =>
+			unsubscribe: () =>
 			{
 				if (_window is not null)
 				{
@@ -205,7 +205,7 @@ public partial class KitDialog : PanelContainer
 		var first = fields.FirstOrDefault();
 		if (first is not null)
 			return first;
-		var confirm = _buttons.FirstOrDefault(pair => pair.Role == DialogRole.Confirm).Button;
+		var confirm = _buttons.FirstOrDefault(pair => pair.Role == DialogRole.Primary).Button;
 		if (confirm is not null)
 			return confirm;
 		return Buttons.LastOrDefault() ?? CloseButton;

@@ -96,7 +96,7 @@ public partial class KitMenu : PanelContainer
         }
 
         // A menu is a container; the roles below it carry the meaning.
-        AccessibilityName = "";
+        this.AccessibilityName = "";
 
         this.Bind(
             () =>

@@ -74,6 +74,9 @@ public partial class KitMenuItem : Button
     /// <summary>The model the row runs.</summary>
     public MenuEntry Entry => _entry;
 
+    /// <summary>Whether the model is disabled: the row stays focusable, but choosing it does nothing.</summary>
+    public bool Off => _entry.Disabled is not null;
+
     /// <summary>Rewrites the row when its theme or its visibility changes while it is in the tree.</summary>
     public override void _Notification( int what )
     {
@@ -160,7 +163,7 @@ public partial class KitMenuItem : Button
         string resolved = _entry.Label().Resolve( localizer );
 
         Text = resolved;
-        AccessibilityName = resolved;
+        this.AccessibilityName = resolved;
 
         // A disabled row takes the resting theme's own disabled color in every state, the
         // pressed and hover states included.

@@ -72,7 +72,7 @@ public partial class KitNumberInput : HBoxContainer, IKitField
         {
             if( rules.Maximum is not null )
             {
-                _maximum = new( ButtonKind.Rounded, () => L.Kit.Number.Maximum )
+                _maximum = new( ButtonKind.Ghost, () => L.Kit.Number.Maximum )
                 {
                     Name = "Maximum",
                 };

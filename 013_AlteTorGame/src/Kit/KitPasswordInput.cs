@@ -37,7 +37,7 @@ public partial class KitPasswordInput : VBoxContainer, IKitField
 
         _caps = new HBoxContainer { ThemeTypeVariation = Variations.GapXs, Name = "CapsLock", Visible = false };
         _caps.AddChild(new KitIcon(Icon.CapsLock, 16, ThemeKeys.Warning));
-        Label warning = KitText.Make(TextStyle.Small, () => L.Kit.Password.CapsLock);
+        Label warning = KitText.Make(TextStyle.Caption, () => L.Kit.Password.CapsLock);
         warning.ThemeTypeVariation = Variations.TextWarning;
         _caps.AddChild(warning);
         AddChild(_caps);

@@ -91,12 +91,12 @@ public partial class KitProgress : HBoxContainer
         if (_value is double held)
         {
             _label.Text = language.Language.Numbers.Percent(held);
-            AccessibilityName = language.Text(L.Kit.Progress.Done(_label.Text));
+            this.AccessibilityName = language.Text(L.Kit.Progress.Done(_label.Text));
         }
         else
         {
             _label.Text = language.Text(L.Kit.Progress.Working);
-            AccessibilityName = _label.Text;
+            this.AccessibilityName = _label.Text;
         }
         _bar.QueueRedraw();
     }

@@ -134,7 +134,7 @@ public partial class KitRadioGroup : VBoxContainer, IKitField
 
     void IKitField.Describe(string label, string description)
     {
-        AccessibilityName = label;
+        this.AccessibilityName = label;
         var name = description.Length > 0
             ? AppHost.Of(this).Localizer.Text(L.Kit.Field.Described(label, description))
             : label;

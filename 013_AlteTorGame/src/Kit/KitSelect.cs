@@ -113,7 +113,7 @@ public partial class KitSelect : Button, IKitField
 
     void IKitField.Describe(string label, string description)
     {
-        AccessibilityName = label;
+        this.AccessibilityName = label;
         // Kept for Refresh, which joins it to the caption.
         _hint = description ?? "";
         Refresh();
@@ -177,7 +177,7 @@ public partial class KitSelect : Button, IKitField
         // A null selection and a key absent from the options both show the prompt.
         Text = chosen is null ? localizer.Text(L.Kit.Select.Choose) : chosen.Label().Resolve(localizer);
         // Screen readers hear the caption alone, or joined with the hint when Describe gave one.
-        AccessibilityDescription = _hint.Length == 0
+        this.AccessibilityDescription = _hint.Length == 0
             ? Text
             : localizer.Text(L.Kit.Field.Described(Text, _hint));
     }

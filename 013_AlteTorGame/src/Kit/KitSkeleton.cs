@@ -19,7 +19,7 @@ public partial class KitSkeleton : Control
     {
         MouseFilter = MouseFilterEnum.Ignore;
         KitBindings.BindLocale(this,
-            localizer => AccessibilityName = localizer.Text(L.Common.Loading));
+            localizer => this.AccessibilityName = localizer.Text(L.Common.Loading));
     }
 
     public double? FixedTime { get; set; }

@@ -33,7 +33,7 @@ public partial class KitSlider : HBoxContainer, IKitField
         }
 
         Name = "SliderInput";
-        ThemeTypeVariation = Theme.Variations.GapMd;
+        ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapMd;
 
         _slider = new HSlider
         {
@@ -130,14 +130,14 @@ public partial class KitSlider : HBoxContainer, IKitField
             if (value)
             {
                 // The grabber area takes the track's own stylebox.
-                var held = _slider.GetThemeStylebox(Theme.ThemeItems.Slider);
-                _slider.AddThemeStyleboxOverride(Theme.ThemeItems.GrabberArea, held);
-                _slider.AddThemeStyleboxOverride(Theme.ThemeItems.GrabberAreaHighlight, held);
+                var held = _slider.GetThemeStylebox(AlteTor.Game.Theme.ThemeItems.Slider);
+                _slider.AddThemeStyleboxOverride(AlteTor.Game.Theme.ThemeItems.GrabberArea, held);
+                _slider.AddThemeStyleboxOverride(AlteTor.Game.Theme.ThemeItems.GrabberAreaHighlight, held);
             }
             else
             {
-                _slider.RemoveThemeStyleboxOverride(Theme.ThemeItems.GrabberArea);
-                _slider.RemoveThemeStyleboxOverride(Theme.ThemeItems.GrabberAreaHighlight);
+                _slider.RemoveThemeStyleboxOverride(AlteTor.Game.Theme.ThemeItems.GrabberArea);
+                _slider.RemoveThemeStyleboxOverride(AlteTor.Game.Theme.ThemeItems.GrabberAreaHighlight);
             }
         }
     }

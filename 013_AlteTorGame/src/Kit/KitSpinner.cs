@@ -24,7 +24,7 @@ public partial class KitSpinner : Control
         MouseFilter = MouseFilterEnum.Ignore;
         CustomMinimumSize = new(_diameter, _diameter);
         KitBindings.BindLocale(this, localizer =>
-            AccessibilityName = localizer.Text(L.Common.Loading));
+            this.AccessibilityName = localizer.Text(L.Common.Loading));
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ public partial class KitSpinner : Control
         }
     }
 
-    public Color Drawn => _tint ?? GetThemeColor(Theme.ThemeKeys.Accent, Theme.ThemeKeys.Palette);
+    public Color Drawn => _tint ?? GetThemeColor(AlteTor.Game.Theme.ThemeKeys.Accent, AlteTor.Game.Theme.ThemeKeys.Palette);
 
     public override void _Process(double delta)
     {

@@ -11,7 +11,7 @@ public partial class KitStatusDot : HBoxContainer
     private readonly StatusMark _mark = new();
     private readonly Label _label = new()
     {
-        ThemeTypeVariation = Theme.Variations.TextLabel,
+        ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextLabel,
     };
 
     // The text the label shows, resolved again whenever the language changes.
@@ -23,7 +23,7 @@ public partial class KitStatusDot : HBoxContainer
         _status = status;
         _mark.Status = status;
         _text = text ?? throw new System.ArgumentNullException(nameof(text));
-        ThemeTypeVariation = Theme.Variations.GapXs;
+        ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapXs;
         MouseFilter = MouseFilterEnum.Ignore;
         _label.MouseFilter = MouseFilterEnum.Ignore;
         _label.VerticalAlignment = VerticalAlignment.Center;

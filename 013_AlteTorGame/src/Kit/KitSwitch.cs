@@ -76,7 +76,7 @@ public partial class KitSwitch : CheckButton, IKitField
     /// The label argument is dropped because the button text already shows it (see
     /// CarriesItsLabel); only the description is kept.
     /// </summary>
-    void IKitField.Describe(string label, string description) => AccessibilityDescription = description;
+    void IKitField.Describe(string label, string description) => this.AccessibilityDescription = description;
 
     /// <summary>Identity redrew (font trio, so a larger font can grow it).</summary>
     public override void _Notification(int what)
@@ -90,6 +90,6 @@ public partial class KitSwitch : CheckButton, IKitField
     {
         Text = _text().Resolve(localizer);
         // The accessible name copies the resolved text, so it follows each language change.
-        AccessibilityName = Text;
+        this.AccessibilityName = Text;
     }
 }

@@ -73,8 +73,8 @@ public partial class KitTextArea : TextEdit, IKitField
 
 	void IKitField.Describe(string label, string description)
 	{
-		AccessibilityName = label;
-		AccessibilityDescription = description;
+		this.AccessibilityName = label;
+		this.AccessibilityDescription = description;
 	}
 
 	public KitTextArea(Func<UiText>? placeholder = null, int lines = 6)

@@ -178,8 +178,8 @@ public partial class KitTextInput : LineEdit, IKitField
 
     void IKitField.Describe(string label, string description)
     {
-        AccessibilityName = label;
-        AccessibilityDescription = description;
+        this.AccessibilityName = label;
+        this.AccessibilityDescription = description;
     }
 
     /// <summary>
@@ -298,7 +298,7 @@ public partial class KitTextInput : LineEdit, IKitField
             new()
             {
                 Label = () => L.Kit.Edit.Undo,
-                Shortcut = new KeyChord("Z", Ctrl: true),
+                Shortcut = new KeyChord("Z", Command: true),
                 DisabledReason = () =>
                     NotEditable()
                     ?? (!HasUndo() ? (UiText?)L.Kit.Edit.NothingToUndo : null),
@@ -307,7 +307,7 @@ public partial class KitTextInput : LineEdit, IKitField
             new()
             {
                 Label = () => L.Kit.Edit.Redo,
-                Shortcut = mac ? new KeyChord("Z", Ctrl: true, Shift: true) : new KeyChord("Y", Ctrl: true),
+                Shortcut = mac ? new KeyChord("Z", Command: true, Shift: true) : new KeyChord("Y", Command: true),
                 DisabledReason = () =>
                     NotEditable()
                     ?? (!HasRedo() ? (UiText?)L.Kit.Edit.NothingToRedo : null),
@@ -317,7 +317,7 @@ public partial class KitTextInput : LineEdit, IKitField
             new()
             {
                 Label = () => L.Kit.Edit.Cut,
-                Shortcut = new KeyChord("X", Ctrl: true),
+                Shortcut = new KeyChord("X", Command: true),
                 DisabledReason = () =>
                     NotEditable()
                     ?? (Secret ? (UiText?)L.Kit.Edit.Secret : NeedsSelection()),
@@ -326,14 +326,14 @@ public partial class KitTextInput : LineEdit, IKitField
             new()
             {
                 Label = () => L.Kit.Edit.Copy,
-                Shortcut = new KeyChord("C", Ctrl: true),
+                Shortcut = new KeyChord("C", Command: true),
                 DisabledReason = () => Secret ? (UiText?)L.Kit.Edit.Secret : NeedsSelection(),
                 Run = () => MenuOption(1) // COPY
             },
             new()
             {
                 Label = () => L.Kit.Edit.Paste,
-                Shortcut = new KeyChord("V", Ctrl: true),
+                Shortcut = new KeyChord("V", Command: true),
                 DisabledReason = () =>
                     NotEditable()
                     ?? (!DisplayServer.ClipboardHas() ? (UiText?)L.Kit.Edit.EmptyClipboard : null),
@@ -343,7 +343,7 @@ public partial class KitTextInput : LineEdit, IKitField
             new()
             {
                 Label = () => L.Kit.Edit.SelectAll,
-                Shortcut = new KeyChord("A", Ctrl: true),
+                Shortcut = new KeyChord("A", Command: true),
                 Run = SelectAll
             }
         ];

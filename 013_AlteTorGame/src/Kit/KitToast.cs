@@ -27,7 +27,7 @@ public partial class KitToast : PanelContainer
         ThemeTypeVariation = Variations.PanelToast;
         // The toast takes the pointer and is announced politely as it appears.
         MouseFilter = MouseFilterEnum.Stop;
-        AccessibilityLive = AccessibilityServer.AccessibilityLiveMode.Polite;
+        this.AccessibilityLive = AccessibilityServer.AccessibilityLiveMode.Polite;
         // The row lets the pointer through to the panel, which stops it.
         var row = new HBoxContainer { ThemeTypeVariation = Variations.GapSm, MouseFilter = MouseFilterEnum.Pass };
         // No kind, no icon. The row runs icon, copy, action, close from left to right.
@@ -64,7 +64,7 @@ public partial class KitToast : PanelContainer
             _label.Text = _text().Resolve(localizer);
             // The accessible name is set from the same resolved text as the label, so both change
             // together.
-            AccessibilityName = _label.Text;
+            this.AccessibilityName = _label.Text;
         });
     }
 

@@ -14,7 +14,7 @@ public partial class TooltipSource : Godot.Node
     /// <summary>
     /// Where a manager finds its tooltip from the control it manages.
     /// </summary>
-    public static readonly Godot.NodePath PathFromControl = NodeName;
+    public static readonly Godot.NodePath PathFromControl = new(NodeName);
 
     private Godot.Control? _control;
     private KitOverlay? _overlay;

@@ -41,7 +41,7 @@ public partial class AllClosedCard : Control
         ThemeSpec spec = shell.Spec;
 
         _surface.SetAnchorsPreset(Control.LayoutPreset.FullRect);
-        _surface.Layer = SurfaceLayer.High;
+        _surface.Layer = SurfaceLayer.FloatingGroup;
         _surface.Cut = Corners.TopLeft | Corners.BottomRight;
         _surface.CutSize = 14f;
         _surface.Border = GamePalette.WithAlpha(GamePalette.Accent, 0.5f);
@@ -100,7 +100,7 @@ public partial class AllClosedCard : Control
             MouseDefaultCursorShape = CursorShape.PointingHand,
         };
         NodeBindings.BindText(_reopen, shell.Localizer, () => L.Shell.AllClosed.Reopen);
-        _reopen.Pressed += () => shell.Run(AlteTor.App.Shell.ShellAction.ShowRecentlyClosed);
+        _reopen.Pressed += () => shell.Run(AlteTor.App.Shell.ShellAction.ReopenClosed);
         buttons.AddChild(_reopen);
 
         _column.AddChild(buttons);

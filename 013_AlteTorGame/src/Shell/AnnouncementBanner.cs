@@ -30,7 +30,7 @@ public partial class AnnouncementBanner : MarginContainer
         AddThemeConstantOverride("margin_top", 48);
         CustomMinimumSize = new Vector2(560f, 0f);
 
-        Timer timer = new()
+        Godot.Timer timer = new()
         {
             Name      = "Tick",
             WaitTime  = 1.0,
@@ -75,7 +75,7 @@ public partial class AnnouncementBanner : MarginContainer
         Alert = new KitAlert(
             AlertKind.Info,
             () => UiText.Verbatim(shown.TextIn(_localizer!.Locale)),
-            close: () => _board!.Close(shown.Id))
+            dismissed: () => _board!.Close(shown.Id))
         {
             Name = "Banner",
         };

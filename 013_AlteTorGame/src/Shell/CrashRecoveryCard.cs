@@ -36,7 +36,7 @@ public partial class CrashRecoveryCard : Control
         ThemeSpec spec = shell.Spec;
 
         _surface.SetAnchorsPreset(LayoutPreset.FullRect);
-        _surface.Layer = SurfaceLayer.Raised;
+        _surface.Layer = SurfaceLayer.FloatingGroup;
         _surface.Cut   = Corners.TopLeft | Corners.BottomRight;
         _surface.CutSize = 14f;
         _surface.Border  = GamePalette.WithAlpha(GamePalette.Warning, 0.5f);
@@ -170,7 +170,7 @@ public partial class CrashRecoveryCard : Control
         {
             // Sits at the top-right of the unobstructed area, inset by Margin. A right edge of
             // 1280 and a Y of 0 give (904, 16).
-            Position = new Vector2(_area.Right - Margin - Size.X, _area.Y + Margin);
+            Position = new Vector2((float)_area.Right - Margin - Size.X, (float)_area.Y + Margin);
         }
     }
 }

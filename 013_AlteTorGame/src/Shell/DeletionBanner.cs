@@ -5,7 +5,6 @@ using AlteTor.App.Entry;
 using AlteTor.App.Theming;
 using AlteTor.Core;
 using AlteTor.Core.Reactive;
-using AlteTor.Core.Support;
 using AlteTor.Game.Kit;
 using AlteTor.Game.Theme;
 using AlteTor.Localization;
@@ -190,7 +189,7 @@ public partial class DeletionBanner : Control
             return;
 
         var spec = _shell!.Spec;
-        var top = spec.Space(16);
+        float top = spec.Space(16);
         var above = _above!();
         // Without a shown control above, the note sits 16 units from the top. With one, it sits 8
         // units below that control's bottom edge.

@@ -77,5 +77,5 @@ public partial class DropPreview : Control
         DrawLine(rect.Position, rect.Position + new Vector2(tab * 2, 0), GamePalette.Text, 2);
     }
 
-    private static Rect2 Rect(LogicalRect rect) => new(rect.X, rect.Y, rect.Width, rect.Height);
+    private static Rect2 Rect(LogicalRect rect) => new((float)rect.X, (float)rect.Y, (float)rect.Width, (float)rect.Height);
 }

@@ -62,7 +62,7 @@ public partial class FirstRunCard : Control
 		AddChild(scrim);
 
 		_surface.Name = "Card";
-		_surface.Layer = SurfaceLayer.Glass;
+		_surface.Layer = SurfaceLayer.FloatingGroup;
 		_surface.Cut = Corners.TopLeft | Corners.BottomRight;
 		_surface.CutSize = 14f;
 		_surface.Border = GamePalette.WithAlpha(GamePalette.Accent, 0.5f);

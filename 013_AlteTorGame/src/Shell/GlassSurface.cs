@@ -8,7 +8,7 @@ namespace AlteTor.Game.Shell;
 public partial class GlassSurface : Control
 {
     private readonly GlassOutline _outline = new();
-    private SurfaceLayer _layer = SurfaceLayer.Dialog;
+    private SurfaceLayer _layer = SurfaceLayer.Plate;
     private static ShaderMaterial? _glass;   // one shared material for every glass panel
 
     /// <summary>The corner(s) cut diagonally (HUD panels); none square.</summary>
@@ -46,7 +46,7 @@ public partial class GlassSurface : Control
         set { _outline.Accent = value; _outline.QueueRedraw(); }
     }
 
-    public SurfaceLook Look { get; private set; } = SurfaceRules.Look(SurfaceLayer.Dialog, transparent: false, solidBody: false);
+    public SurfaceLook Look { get; private set; } = SurfaceRules.Look(SurfaceLayer.Plate, blurAllowed: false, solidBody: false);
 
     public override void _Ready()
     {

@@ -104,7 +104,7 @@ public partial class GroupView : Control
         SyncPanels(group);
 
         bool floating = placement == GroupPlacement.Floating;
-        _surface.Layer = floating ? SurfaceLayer.Overlay : SurfaceLayer.Glass;
+        _surface.Layer = floating ? SurfaceLayer.FloatingGroup : SurfaceLayer.DockZone;
         _surface.Cut = floating ? Corners.TopRight : Corners.None;
         _surface.CutSize = 14f;                                                                  // el recorte del flotante
         _surface.Border = floating ? GamePalette.WithAlpha(GamePalette.Accent, 0.5f) : GamePalette.LineStrong;
@@ -113,12 +113,12 @@ public partial class GroupView : Control
 
         // El botón fijar/mover sólo existe en el flotante, a la izquierda de los demás.
         _float.Visible = floating;
-        _float.Icon = Icons.Get(floating ? Icon.Float : Icon.Dock);
+        _float.Icon = Icons.Get(floating ? Icon.Float : Icon.Dock, 16);
         // Maximize is hidden for Floating, Sticky and Peek.
         _maximize.Visible = placement is GroupPlacement.Docked or GroupPlacement.Maximized;
-        _maximize.Icon = Icons.Get(placement == GroupPlacement.Maximized ? Icon.Restore : Icon.Maximize);
+        _maximize.Icon = Icons.Get(placement == GroupPlacement.Maximized ? Icon.Restore : Icon.Maximize, 16);
         _collapse.Visible = placement != GroupPlacement.Maximized;                                    // el maximizado no se colapsa
-        _collapse.Icon = Icons.Get(CollapseIcon());
+        _collapse.Icon = Icons.Get(CollapseIcon(), 16);
 
         Translate();
         Arrange();
@@ -213,7 +213,7 @@ public partial class GroupView : Control
         var button = new Button
         {
             ThemeTypeVariation = Variations.ButtonIcon,
-            Icon = Icons.Get(icon),
+            Icon = Icons.Get(icon, 16),
             IconAlignment = HorizontalAlignment.Center,
             CustomMinimumSize = new Vector2(28f, 28f),
             FocusMode = FocusModeEnum.None,

@@ -141,7 +141,7 @@ public sealed class LayoutCommands
 		KitFormField field = new KitFormField(() => L.Layouts.ImportField, text, (string _) => problem, () => L.Layouts.ImportHint);
 		KitButton cancel = new KitButton(ButtonKind.Secondary, () => L.Kit.Dialog.Cancel);
 		KitButton import = new KitButton(ButtonKind.Primary, () => L.Layouts.ImportAction) { Name = "Import" };
-		KitDialog dialog = new KitDialog(() => L.Layouts.ImportTitle, field, [(cancel, DialogRole.Cancel), (import, DialogRole.Confirm)], true);
+		KitDialog dialog = new KitDialog(() => L.Layouts.ImportTitle, field, [(cancel, DialogRole.Cancel), (import, DialogRole.Primary)], true);
 		cancel.Pressed += dialog.Cancel;
 		text.Changed += delegate
 		{
@@ -223,7 +223,7 @@ public sealed class LayoutCommands
 				Label = () => L.Layouts.Delete,
 				Run = delegate
 				{
-					KitConfirmDialog.Ask(_shell.Stage, () => L.Layouts.DeleteTitle, () => L.Layouts.DeleteMessage(name), () => L.Layouts.Delete, DialogRole.Destructive, delegate(bool yes)
+					KitConfirmDialog.Ask(_shell.Stage, () => L.Layouts.DeleteTitle, () => L.Layouts.DeleteMessage(name), () => L.Layouts.Delete, DialogRole.Danger, delegate(bool yes)
 					{
 						if (yes)
 						{
@@ -256,7 +256,7 @@ public sealed class LayoutCommands
 		}
 		KitButton cancel = new KitButton(ButtonKind.Secondary, () => L.Kit.Dialog.Cancel);
 		KitButton confirm = new KitButton(ButtonKind.Primary, action) { Name = "Confirm" };
-		KitDialog dialog = new KitDialog(title, content, [(cancel, DialogRole.Cancel), (confirm, DialogRole.Confirm)], true);
+		KitDialog dialog = new KitDialog(title, content, [(cancel, DialogRole.Cancel), (confirm, DialogRole.Primary)], true);
 		cancel.Pressed += dialog.Cancel;
 		input.Submitted += Submit;
 		confirm.Pressed += Submit;
@@ -289,7 +289,7 @@ public sealed class LayoutCommands
 	{
 		return problem switch
 		{
-			ShareProblem.NotAShare => L.Layouts.NotALayout,
+			ShareProblem.NotALayout => L.Layouts.NotALayout,
 			ShareProblem.TooNew => L.Layouts.TooNew,
 			ShareProblem.Damaged => L.Layouts.Damaged,
 			ShareProblem.TooLarge => L.Layouts.TooLarge,

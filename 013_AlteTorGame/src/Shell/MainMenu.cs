@@ -103,7 +103,7 @@ public partial class MainMenu : Node
         var closed = _shell.Workspace.Closed;
         _menu.Clear();
 
-        _menu.AddIconItem(Icons.Get(Icon.Settings), _shell.Text(L.Shell.Settings), SettingsId,
+        _menu.AddIconItem(Icons.Get(Icon.Settings, 16), _shell.Text(L.Shell.Settings), SettingsId,
             Accelerator(ShellAction.OpenSettings));
         _menu.AddSeparator();
         _menu.AddItem(_shell.Text(L.Shell.SendFeedback), SendFeedbackId,
@@ -120,8 +120,8 @@ public partial class MainMenu : Node
         // The label names the opposite of the current state: "Restore all" while everything is
         // collapsed.
         _menu.AddItem(_shell.Text(layout.CollapsedAll ? L.Shell.RestoreAll : L.Shell.CollapseAll),
-            CollapseId, Accelerator(ShellAction.ToggleCollapse));
-        _menu.AddItem(_shell.Text(L.Shell.ReopenLast), ReopenLastId, Accelerator(ShellAction.ReopenLastClosed));
+            CollapseId, Accelerator(ShellAction.CollapseAll));
+        _menu.AddItem(_shell.Text(L.Shell.ReopenLast), ReopenLastId, Accelerator(ShellAction.ReopenClosed));
         // The item index is looked up after adding it, because separators also take indices.
         _menu.SetItemDisabled(_menu.GetItemIndex(ReopenLastId), closed.Count == 0);
 
@@ -140,7 +140,7 @@ public partial class MainMenu : Node
                 System.Globalization.CultureInfo.InvariantCulture);
             if (entry is ClosedWindow window)
             {
-                _closed.AddIconItem(Icons.Get(Icon.External), $"{WindowText(window)}    {when}",
+                _closed.AddIconItem(Icons.Get(Icon.External, 16), $"{WindowText(window)}    {when}",
                     ClosedBase + i);
                 continue;
             }
@@ -151,7 +151,7 @@ public partial class MainMenu : Node
                 ClosedBase + i);
         }
         _menu.AddSubmenuNodeItem(_shell.Text(L.Shell.ReopenClosed), _closed);
-        _menu.AddIconItem(Icons.Get(Icon.External), _shell.Text(L.Window.NewStageWindow), StageWindowId);
+        _menu.AddIconItem(Icons.Get(Icon.External, 16), _shell.Text(L.Window.NewStageWindow), StageWindowId);
 
         _menu.AddSeparator();
         _menu.AddItem(_shell.Text(L.Shell.About), AboutId);
@@ -227,9 +227,9 @@ public partial class MainMenu : Node
             case ManageLayoutsId: _shell.Layouts.AskManage(); break;
             case ShareLayoutId: _shell.Layouts.CopyShare(); break;
             case ImportLayoutId: _shell.Layouts.AskImport(); break;
-            case CollapseId: _shell.Run(ShellAction.ToggleCollapse); break;
-            case ReopenLastId: _shell.Run(ShellAction.ReopenLastClosed); break;
-            case StageWindowId: _shell.Run(ShellAction.OpenExternalWindow); break;
+            case CollapseId: _shell.Run(ShellAction.CollapseAll); break;
+            case ReopenLastId: _shell.Run(ShellAction.ReopenClosed); break;
+            case StageWindowId: _shell.Run(ShellAction.NewStageWindow); break;
             case RestoreLayoutId: _shell.Run(ShellAction.RestoreLayout); break;
             case ShortcutsId:
                 _shell.Layout.Open(PanelAddress.Create("help.shortcuts"));

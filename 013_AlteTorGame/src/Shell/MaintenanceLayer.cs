@@ -103,7 +103,7 @@ public partial class MaintenanceLayer : Control
         BuildBanner();
 
         // While the screen is up the read is asked again on the timer, which is what brings the world back once the window is over.
-        var timer = new Timer { Name = "Retry", WaitTime = RetrySeconds, Autostart = true };
+        var timer = new Godot.Timer { Name = "Retry", WaitTime = RetrySeconds, Autostart = true };
         timer.Timeout += () =>
         {
             if (Blocking) retry();
@@ -280,7 +280,7 @@ public partial class MaintenanceLayer : Control
         Overlay.AddChild(scrim);
 
         _surface.Name = "Card";
-        _surface.Layer = SurfaceLayer.Chrome;
+        _surface.Layer = SurfaceLayer.FloatingGroup;
         _surface.Cut = Corners.TopLeft | Corners.BottomRight;
         _surface.CutSize = 14f;
         _surface.Border = GamePalette.WithAlpha(GamePalette.Warning, 0.5f);

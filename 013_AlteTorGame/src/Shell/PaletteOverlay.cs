@@ -65,11 +65,11 @@ public partial class PaletteOverlay : Node
             return;
         }
 
-        ShellAction? action = _shell.Shortcuts.Match(ShortcutScope.Global, ShellInput.ChordOf(key));
+        ShellAction? action = _shell.Shortcuts.Match(ShortcutScope.Window, ShellInput.ChordOf(key));
 
         // Repeats the gate in Open so the key is marked handled only when Open acts. An already
         // open palette always passes, so the shortcut reselects its query.
-        if (action != ShellAction.OpenFilePalette || !(IsOpen || (_allowed() && !KitOverlay.Of(this).ModalOpen)))
+        if (action != ShellAction.OpenPalette || !(IsOpen || (_allowed() && !KitOverlay.Of(this).ModalOpen)))
         {
             return;
         }

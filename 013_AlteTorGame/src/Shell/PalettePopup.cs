@@ -112,8 +112,8 @@ public partial class PalettePopup : PanelContainer
     KitBindings.BindLocale(this, Translate);
 
     NodeBindings.Bind(this,
-        onReady: () => { },
-        onExit: () =>
+        subscribe: () => { },
+        unsubscribe: () =>
         {
           // Leaving the tree drops the overlay, so IsOpen reads false, and frees the popup. A
           // popup is not reused after it closes.
@@ -174,7 +174,7 @@ public partial class PalettePopup : PanelContainer
   }
 
   /// <summary>Runs the selected row. Returns whether it ran something.</summary>
-  public bool Choose(PaletteOpening opening = PaletteOpening.Replace)
+  public bool Choose(PaletteOpening opening = PaletteOpening.Here)
   {
     // With no rows nothing runs and false is returned, so Enter on an empty result list does
     // nothing.
@@ -196,8 +196,8 @@ public partial class PalettePopup : PanelContainer
 
     // Only an in-place opening of these targets hands focus back to the workspace. Splits, new
     // windows and settings addresses keep whatever focus the action gave.
-    if (opening == PaletteOpening.Replace &&
-        row.Entry.Target is PaletteTarget.Focus or PaletteTarget.Layout or PaletteTarget.Run { Action: ShellAction.ChangeLayout } or PaletteTarget.Open { Address.Type: not "settings" })
+    if (opening == PaletteOpening.Here &&
+        row.Entry.Target is PaletteTarget.Focus or PaletteTarget.Layout or PaletteTarget.Run { Action: ShellAction.RestoreLayout } or PaletteTarget.Open { Address.Type: not "settings" })
     {
       // The overlay layer comes off display before the content grabs.
       Callable.From(FocusPanel).CallDeferred();
@@ -238,6 +238,42 @@ public partial class PalettePopup : PanelContainer
       // A language change re-runs the search so the rows show the new text.
       Search();
     }
+  }
+
+  /// <summary>Runs the query and rebuilds the rows under their group headings, or the empty state.</summary>
+  private void Search()
+  {
+    _results = _session.Search(_field.Text);
+
+    foreach (Node child in _list.GetChildren())
+    {
+      _list.RemoveChild(child);
+      child.QueueFree();
+    }
+    _rows.Clear();
+
+    PaletteGroup? shown = null;
+    foreach (PaletteRow row in _results.Rows)
+    {
+      // A heading opens each group that has one; plain results have none.
+      if (row.Group != shown && Heading(row.Group) is { } heading)
+      {
+        _list.AddChild(new Label { Name = "Heading", Text = _shell.Text(heading), ThemeTypeVariation = Variations.TextCaption, MouseFilter = MouseFilterEnum.Ignore });
+      }
+      shown = row.Group;
+      var view = new RowView(this, row, _rows.Count);
+      _rows.Add(view);
+      _list.AddChild(view);
+    }
+
+    _scroll.Visible = _rows.Count > 0;
+    _empty.Visible = _results.Empty != null;
+    _emptyTitle.Text = _results.Empty is { } empty ? _shell.Text(empty) : "";
+    _emptyHint.Text = _results.EmptyHint is { } hint ? _shell.Text(hint) : "";
+    _emptyHint.Visible = _results.EmptyHint != null;
+
+    Select(0);
+    Fit();
   }
 
   private static Msg? Heading(PaletteGroup group)
@@ -343,7 +379,7 @@ public partial class PalettePopup : PanelContainer
     {
       return PaletteOpening.NewWindow;
     }
-    return shift ? PaletteOpening.Split : PaletteOpening.Replace;
+    return shift ? PaletteOpening.NewTab : PaletteOpening.Here;
   }
 
   private void Pressed(RowView view, InputEventMouseButton button)
@@ -411,7 +447,7 @@ public partial class PalettePopup : PanelContainer
 
       if (entry.Shortcut is { } shortcut)
       {
-        string keys = owner._shell.Shortcuts.Label(shortcut, ShortcutScope.Application);
+        string keys = owner._shell.Shortcuts.Label(shortcut, ShortcutScope.Window);
         // A shortcut whose label comes back empty shows no key cap.
         if (!string.IsNullOrEmpty(keys))
         {
@@ -429,7 +465,7 @@ public partial class PalettePopup : PanelContainer
 
       string suffix = (entry.Unavailable ?? entry.Context) is { } context ? owner._shell.Text(context) : "";
       Spoken = suffix.Length > 0 ? owner._shell.Text(L.Palette.Spoken(row.Title, suffix)) : row.Title;
-      AccessibilityName = Spoken;
+      this.AccessibilityName = Spoken;
     }
 
     /// <summary>A flat section: no fill, the same margins as KitPanelSurface, one focus outline for whichever row holds it.</summary>
@@ -486,8 +522,8 @@ public partial class PalettePopup : PanelContainer
           ? Icons.For(icon)
           : entry.Kind switch
           {
-            PaletteKind.Surface => Icon.Layout,
-            PaletteKind.Unavailable => Icon.Unavailable,
+            PaletteKind.Layout => Icon.Layout,
+            PaletteKind.Address => Icon.Unavailable,
             PaletteKind.Link => Icon.External,
             _ => Icon.ChevronRight,
           };

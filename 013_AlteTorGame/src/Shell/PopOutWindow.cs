@@ -27,7 +27,7 @@ public partial class PopOutWindow : Window
 		Model = model;
 
 		Name = $"PopOut {model.Id}";
-		Title = AppIdentity.WindowTitle(BuildChannel.Stable);
+		Title = AppIdentity.WindowTitle(BuildChannel.Production);
 		WrapControls = false;
 
 		ScreenRect bounds = model.Bounds;
@@ -111,7 +111,7 @@ public partial class PopOutWindow : Window
 		{
 			// Topmost is cleared before going fullscreen, matching KeepInFront, which never keeps
 			// a fullscreen window in front.
-			NativeWindows.KeepInFront(this, _host.GetTree().Root, applyTopmost: false);
+			NativeWindows.KeepInFront(this, _host.GetTree().Root, keepInFront: false);
 			Mode = Window.ModeEnum.Fullscreen;
 			return;
 		}
@@ -164,7 +164,7 @@ public partial class PopOutWindow : Window
 		NativeWindows.ShowInTaskbar(this);
 		KeepInFront();
 		ApplyVsync();
-		string? iconError = AppIcon.Apply(this, BuildChannel.Stable, _host.Bootstrapper.Launch);
+		string? iconError = AppIcon.Apply(this, BuildChannel.Production, _host.Bootstrapper.Launch);
 		if (iconError != null)
 		{
 			_host.Log.Warning("window", $"Pop-out {Model.Id}: {iconError}.");

@@ -113,7 +113,7 @@ public partial class SashView : Control
             {
                 ZoneSide.Left => delta.X,
                 ZoneSide.Right => -delta.X,
-                ZoneSide.Up => delta.Y,
+                ZoneSide.Top => delta.Y,
                 _ => -delta.Y,
             };
             _shell.Layout.ResizeZone(side, _startSize + change);

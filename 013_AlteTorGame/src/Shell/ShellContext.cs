@@ -72,7 +72,7 @@ public sealed partial class ShellContext : IPaletteCommands
     public TabDragging TabDrags { get; set; }
 
     /// <summary>Opens a web address outside the game; the system browser unless replaced.</summary>
-    public Action<Uri> Browser { get; set; } = address => OS.ShellOpen(address.GarnenexeUri);
+    public Action<Uri> Browser { get; set; } = address => OS.ShellOpen(address.AbsoluteUri);
 
     /// <summary>The application's one shared stage.</summary>
     public StageHost Stage { get; }
@@ -89,14 +89,14 @@ public sealed partial class ShellContext : IPaletteCommands
     /// <summary>The words in Geist italic, cut once: tabs slant their addresses, to mark one that's unsent.</summary>
     private Font _italic;
 
-    public Font TabFont => Host.Fonts.Sans();
+    public Font TabFont => Host.Fonts.Sans(ThemeSpec.Token(TextStyle.Body).Weight);
     /// <summary>
     /// Tabs use the Body size less one point.
     /// </summary>
     public int TabFontSize => Spec.FontSize(TextStyle.Body) - 1;
 
     /// <summary>The tab font, obliqued.</summary>
-    public Font ItalicFont => _italic ??= new FontVariation { BaseFont = Host.Fonts.Sans(), VariationTransform = new Transform2D(new Vector2(1, 0), new Vector2(0.2f, 1), Vector2.Zero) };
+    public Font ItalicFont => _italic ??= new FontVariation { BaseFont = Host.Fonts.Sans(ThemeSpec.Token(TextStyle.Body).Weight), VariationTransform = new Transform2D(new Vector2(1, 0), new Vector2(0.2f, 1), Vector2.Zero) };
 
     /// <summary>The transient words overlay, or null if This window has no stage.</summary>
     public ToastLayer Toasts { get; set; }
@@ -122,7 +122,7 @@ public sealed partial class ShellContext : IPaletteCommands
     /// <summary>
     /// <paramref name="text"/>, with the keys that run <paramref name="action"/> appended when it has any.
     /// </summary>
-    public string WithKeys(string text, ShellAction action, ShortcutScope context = ShortcutScope.Application) => WithKeys(text, Shortcuts.Label(action, context));
+    public string WithKeys(string text, ShellAction action, ShortcutScope context = ShortcutScope.Window) => WithKeys(text, Shortcuts.Label(action, context));
 
     /// <summary>An explicit key moment with the same affordance rule.</summary>
     public string WithKeys(string text, string keys) => keys.Length == 0 ? text : Text(L.Common.WithShortcut(text, keys));
@@ -159,7 +159,7 @@ public sealed partial class ShellContext : IPaletteCommands
             case CloseResult.Pinned:
                 Toasts?.Show(Text(L.Tab.UnpinToClose));
                 return false;
-            case CloseResult.HoldsUnsent:
+            case CloseResult.Dirty:
                 AskToCloseUnsent(id);
                 return false;
             default: return false;
@@ -185,14 +185,14 @@ public sealed partial class ShellContext : IPaletteCommands
         var discard = new KitButton(ButtonKind.Danger, () => L.Tab.Unsent.Discard) { Name = "Discard" };
         var words = KitText.Make(TextStyle.Body, () => L.Tab.Unsent.Body(title), wrap: true);
         words.CustomMinimumSize = new Vector2(280, 0);
-        var dialog = new KitDialog(() => L.Tab.Unsent.Title, words, [(keep, DialogRole.Cancel), (close, DialogRole.Primary), (discard, DialogRole.Destructive)]);
-        // Both choices close the dialog first and then close the tab with discarded set. Passing
-        // discarded is what lets the layout close a tab it would otherwise answer with HoldsUnsent
+        var dialog = new KitDialog(() => L.Tab.Unsent.Title, words, [(keep, DialogRole.Cancel), (close, DialogRole.Primary), (discard, DialogRole.Danger)]);
+        // Both choices close the dialog first and then close the tab with evenIfDirty set. Passing
+        // evenIfDirty is what lets the layout close a tab it would otherwise answer with Dirty
         // again.
-        close.Pressed += () => { dialog.Close(); Layout.Close(id, discarded: true); };
+        close.Pressed += () => { dialog.Close(); Layout.Close(id, evenIfDirty: true); };
         // The panel is told to drop its unsent words before the tab leaves the layout, while its
         // view can still be reached by id.
-        discard.Pressed += () => { dialog.Close(); Views?.PanelOf(id)?.DiscardUnsent(); Layout.Close(id, discarded: true); };
+        discard.Pressed += () => { dialog.Close(); Views?.PanelOf(id)?.DiscardUnsent(); Layout.Close(id, evenIfDirty: true); };
         _unsent = dialog;
         dialog.Open(Views);
     }
@@ -465,38 +465,38 @@ public sealed partial class ShellContext : IPaletteCommands
             case ShellAction.ReopenClosed: ReopenLast(); break;
             case ShellAction.CollapseAll: Layout.ToggleCollapseAll(); break;
             case ShellAction.NextTab: Layout.CycleTab(1); break;
-            case ShellAction.PrevTab: Layout.CycleTab(-1); break;
+            case ShellAction.PreviousTab: Layout.CycleTab(-1); break;
             case ShellAction.MoveTabRight: case ShellAction.MoveTabLeft:
                 if (Layout.FocusedGroupId is { } group && Layout.Group(group)?.ActiveId is { } held)
                     Layout.MoveTabInStrip(held, action == ShellAction.MoveTabRight ? 1 : -1);
                 break;
-            case ShellAction.SwitchRegion: Escape(); break;
-            case ShellAction.CycleRegionNext: Regions?.Cycle(reversed: false); break;
-            case ShellAction.CycleRegionBack: Regions?.Cycle(reversed: true); break;
+            case ShellAction.Escape: Escape(); break;
+            case ShellAction.NextRegion: Regions?.Cycle(back: false); break;
+            case ShellAction.PreviousRegion: Regions?.Cycle(back: true); break;
             case ShellAction.OpenSettings: OpenSettings(); break;
-            case ShellAction.OpenFeedback: OpenFeedback(); break;
-            case ShellAction.SwitchTabNext: case ShellAction.SwitchTabBack: SwitcherView?.Step(back: action == ShellAction.SwitchTabBack); break;
+            case ShellAction.SendFeedback: OpenFeedback(); break;
+            case ShellAction.RecentTab: case ShellAction.RecentTabBack: SwitcherView?.Step(back: action == ShellAction.RecentTabBack); break;
             case ShellAction.ToggleFullscreen: ToggleFullscreen(); break;
-            case ShellAction.OpenTabMenu:
+            case ShellAction.TabMenu:
                 if (Stage.HasFocus() && StageMenu is { } stageMenu) stageMenu.OpenFromKeyboard();
                 else ShowActiveTabMenu(); break;
-            case ShellAction.OpenStageObject: OpenStageSelection(newWindow: false); break;
-            case ShellAction.OpenStageObjectInWindow: OpenStageSelection(newWindow: true); break;
-            case ShellAction.MaximizeGroup:
+            case ShellAction.OpenInNewTab: OpenStageSelection(newWindow: false); break;
+            case ShellAction.OpenInNewWindow: OpenStageSelection(newWindow: true); break;
+            case ShellAction.ToggleMaximize:
                 if (Layout.FocusedGroupId is { } maximized) Layout.ToggleMaximize(maximized);
                 break;
-            case ShellAction.Palette: Palette?.Open(); break;
-            case ShellAction.OpenMyFeedback: Workspace.Open(FeedbackAddresses.Mine); break;
-            case ShellAction.OpenHelp: Layout.Open(PanelCatalog.SettingsAddress("help")); break;
-            case ShellAction.OpenHelpArticle: Layout.Open(PanelAddress.Create("encyclopedia")); break;
+            case ShellAction.OpenPalette: Palette?.Open(); break;
+            case ShellAction.MyFeedback: Workspace.Open(FeedbackAddresses.Mine); break;
+            case ShellAction.Help: Layout.Open(PanelCatalog.SettingsAddress("help")); break;
+            case ShellAction.Encyclopedia: Layout.Open(PanelAddress.Create("encyclopedia")); break;
             case ShellAction.RestoreLayout: Layouts.RestoreDefault(); break;
             case ShellAction.SignOut: SignOut(); break;
-            case ShellAction.Quit: Host.Quit(); break;
+            case ShellAction.Quit: Host.Quit(0); break;
             case ShellAction.MoveTabToNewWindow:
                 if (Layout.FocusedGroupId is { } moved && Layout.Group(moved)?.ActiveId is { } moving)
                     MoveToNewWindow(moving);
                 break;
-            case ShellAction.OpenStageWindow: OpenStageWindow(); break;
+            case ShellAction.NewStageWindow: OpenStageWindow(); break;
             default:
                 // Every other action belongs to the stage.
                 Stage.Act(action);
@@ -561,6 +561,30 @@ public sealed partial class ShellContext : IPaletteCommands
         for (Node node = Stage.GetViewport()?.GuiGetFocusOwner(); node != null; node = node.GetParent())
             if (node is PanelView panel) return panel;
         return null;
+    }
+
+    /// <summary>
+    /// Undo one step, the first that applies in <see cref="EscapeOrder"/>: the gesture in flight,
+    /// the focused panel's own, a maximized group, what shows over the stage, then the stage's
+    /// selection.
+    /// </summary>
+    public void Escape()
+    {
+        var panel = FocusedPanel();
+        switch (EscapeOrder.Next(new EscapeState(
+            Dragging: Drags.Active,
+            PanelTakesEscape: panel?.CanEscape ?? false,
+            Maximized: Layout.MaximizedGroupId is not null,
+            OverStage: Layout.OverStage,
+            StageFocused: Stage.HasFocus(),
+            StageSelection: Stage.Selected.Count > 0)))
+        {
+            case EscapeStep.CancelDrag: Drags.Cancel(); break;
+            case EscapeStep.Panel: panel.Escape(); break;
+            case EscapeStep.RestoreMaximized: Layout.RestoreMaximized(); break;
+            case EscapeStep.HideOverStage: Layout.HideOverStage(); break;
+            case EscapeStep.ClearSelection: Stage.SetSelection([]); break;
+        }
     }
     /// <summary>Settings opens as settings, not as a document to read.</summary>
     public void OpenAddress(PanelAddress address)

@@ -36,24 +36,24 @@ public partial class StageFocusRing : Control
         MouseFilter = MouseFilterEnum.Ignore;
 
         _keysSurface.Name = "KeysPlate";
-        _keysSurface.Layer = SurfaceLayer.Transient;
-        _keysSurface.Cut = Theme.Corners.TopLeft | Theme.Corners.BottomRight;
+        _keysSurface.Layer = SurfaceLayer.Hud;
+        _keysSurface.Cut = AlteTor.Game.Theme.Corners.TopLeft | AlteTor.Game.Theme.Corners.BottomRight;
         _keysSurface.CutSize = 8;
-        _keysSurface.Border = Theme.GamePalette.WithAlpha(Theme.GamePalette.Accent, 0.6f);
+        _keysSurface.Border = AlteTor.Game.Theme.GamePalette.WithAlpha(AlteTor.Game.Theme.GamePalette.Accent, 0.6f);
         _keysSurface.MouseFilter = MouseFilterEnum.Ignore;
         _keysSurface.Visible = false;
         AddChild(_keysSurface);
 
-        _keys.ThemeTypeVariation = Theme.Variations.TextLabel;
+        _keys.ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextLabel;
         _keys.MouseFilter = MouseFilterEnum.Ignore;
         _keys.Position = new Vector2(12, 6);
         NodeBindings.BindText(_keys, shell, () => Lx.Stage.FocusKeys(
             CameraKeys.Turn(shell.Shortcuts) ?? shell.Text(Lx.Panels.Shortcuts.Arrows),
             CameraKeys.Move(shell.Shortcuts),
-            shell.Shortcuts.Label(ShellAction.Focus, ShortcutScope.Stage),
-            shell.Shortcuts.Label(ShellAction.TimeRewind, ShortcutScope.Stage),
-            shell.Shortcuts.Label(ShellAction.StageSearch, ShortcutScope.Stage),
-            shell.Shortcuts.Label(ShellAction.ToggleShortcuts)));
+            shell.Shortcuts.Label(ShellAction.ZoomIn, ShortcutScope.Stage),
+            shell.Shortcuts.Label(ShellAction.ZoomOut, ShortcutScope.Stage),
+            shell.Shortcuts.Label(ShellAction.FrameSelection, ShortcutScope.Stage),
+            shell.Shortcuts.Label(ShellAction.NextRegion)));
         _keysSurface.AddChild(_keys);
 
         var stage = shell.Stage;
@@ -96,7 +96,7 @@ public partial class StageFocusRing : Control
         // Inset by one pixel so the 2-pixel stroke, centred on the edge, stays inside the area: a
         // 100×50 area at 0,0 draws at 1,1 sized 98×48.
         var rect = new Rect2((float)_area.X + 1, (float)_area.Y + 1, (float)_area.Width - 2, (float)_area.Height - 2);
-        DrawRect(rect, Theme.GamePalette.Accent, filled: false, width: 2);
+        DrawRect(rect, AlteTor.Game.Theme.GamePalette.Accent, filled: false, width: 2);
     }
 
     void OnFocusExited()

@@ -90,15 +90,15 @@ public partial class StageHud : Control
         _crumbs.AddChild(_body);
 
         Plate(_controlsSurface, _controls);
-        ControlButton(Icon.Overview, () => shell.Run(ShellAction.StageFrameSelection), () => L.Stage.Overview,
-            ShellAction.StageFrameSelection);
-        ControlButton(Icon.Frame, () => shell.Run(ShellAction.StageZoomFit), () => L.Stage.Frame, ShellAction.StageZoomFit);
-        ControlButton(Icon.TopDown, () => shell.Run(ShellAction.GalaxyTopDown), () => L.Stage.GalaxyLevel.TopDown,
-            ShellAction.GalaxyTopDown);
+        ControlButton(Icon.Overview, () => shell.Run(ShellAction.Overview), () => L.Stage.Overview,
+            ShellAction.Overview);
+        ControlButton(Icon.Frame, () => shell.Run(ShellAction.FrameSelection), () => L.Stage.Frame, ShellAction.FrameSelection);
+        ControlButton(Icon.TopDown, () => shell.Run(ShellAction.TopDownView), () => L.Stage.GalaxyLevel.TopDown,
+            ShellAction.TopDownView);
         // Separators ignore the mouse so clicks on them fall through to the stage.
         _controls.AddChild(new VSeparator { MouseFilter = MouseFilterEnum.Ignore });
-        ControlButton(Icon.Minus, () => shell.Run(ShellAction.StageZoomOut), () => L.Stage.ZoomOut, ShellAction.StageZoomOut);
-        ControlButton(Icon.Plus, () => shell.Run(ShellAction.StageZoomIn), () => L.Stage.ZoomIn, ShellAction.StageZoomIn);
+        ControlButton(Icon.Minus, () => shell.Run(ShellAction.ZoomOut), () => L.Stage.ZoomOut, ShellAction.ZoomOut);
+        ControlButton(Icon.Plus, () => shell.Run(ShellAction.ZoomIn), () => L.Stage.ZoomIn, ShellAction.ZoomIn);
         _controls.AddChild(new VSeparator { MouseFilter = MouseFilterEnum.Ignore });
         // Folded into the pill, its own chrome gone: icon state drives the glyph.
         _collapse = new Button
@@ -110,10 +110,10 @@ public partial class StageHud : Control
             SizeFlagsVertical = SizeFlags.ShrinkCenter,
             CustomMinimumSize = new Vector2(0, 30),
         };
-        _collapse.Pressed += () => shell.Run(ShellAction.TogglePanesCollapsed);
+        _collapse.Pressed += () => shell.Run(ShellAction.CollapseAll);
         _controls.AddChild(_collapse);
 
-        _hintSurface.Layer = SurfaceLayer.Window;
+        _hintSurface.Layer = SurfaceLayer.Hud;
         _hintSurface.Cut = Corners.TopLeft | Corners.BottomRight;
         _hintSurface.CutSize = 8;
         _hintSurface.Border = GamePalette.Line;
@@ -153,7 +153,7 @@ public partial class StageHud : Control
         Visible = !hidden;  // the backdrop ignores input whether shown or not
         // The glyph follows the state passed in here, while the text and tooltip come from
         // Layout.CollapsedAll in Refresh.
-        _collapse.Icon = Icons.Get(collapsedAll ? Icon.ExpandPanes : Icon.CollapsePanes, 16);
+        _collapse.Icon = Icons.Get(collapsedAll ? Icon.RestoreAll : Icon.CollapseAll, 16);
         Refresh();
         Place();
     }
@@ -199,8 +199,8 @@ public partial class StageHud : Control
         // if both are empty the joined key text is empty.
         _collapse.TooltipText = _shell.WithKeys(action, string.Join(" · ", new[]
         {
-            _shell.Shortcuts.Label(ShellAction.TogglePanesCollapsed, ShortcutScope.Region),
-            _shell.Shortcuts.Label(ShellAction.TogglePanesCollapsed, ShortcutScope.Global),
+            _shell.Shortcuts.Label(ShellAction.CollapseAll, ShortcutScope.Stage),
+            _shell.Shortcuts.Label(ShellAction.CollapseAll, ShortcutScope.Window),
         }.Where(keys => keys.Length > 0).Distinct(StringComparer.Ordinal)));
         // A new label changes the button's minimum width; placing on a later idle frame lets the
         // row remeasure first, and also covers the call from Build before any area is known.
@@ -234,7 +234,7 @@ public partial class StageHud : Control
         // CentredLeft returns a left edge for the given width; adding half the width turns it into
         // the shared centre.
         float centre = (float)(OpenSpan.CentredLeft(_area, lift, floor + _controlsSurface.Size.Y,
-            width, _floating, margin: Gap) + width / 2);
+            width, _floating, gap: Gap) + width / 2);
         _controlsSurface.Position = new Vector2(centre - _controlsSurface.Size.X / 2, floor);
         _hintSurface.Position = new Vector2(centre - _hintSurface.Size.X / 2, lift);
     }
@@ -256,7 +256,7 @@ public partial class StageHud : Control
 
     private void Plate(GlassSurface surface, HBoxContainer row)
     {
-        surface.Layer = SurfaceLayer.Window;
+        surface.Layer = SurfaceLayer.Hud;
         surface.Cut = Corners.TopLeft | Corners.BottomRight;
         surface.CutSize = 8;
         surface.Border = GamePalette.LineStrong;
@@ -331,7 +331,7 @@ public partial class StageHud : Control
         button.Pressed += pressed;
         // Rebuilt from the name and action on each locale or shortcut change, so the tooltip never
         // keeps an old key.
-        void Tip() => button.TooltipText = _shell!.WithKeys(_shell.Text(name()), action, ShortcutScope.Region);
+        void Tip() => button.TooltipText = _shell!.WithKeys(_shell.Text(name()), action, ShortcutScope.Stage);
         Tip();
         NodeBindings.Bind(button, () =>
         {

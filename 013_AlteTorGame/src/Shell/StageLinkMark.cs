@@ -28,7 +28,7 @@ public partial class StageLinkMark : Control
         MouseFilter = MouseFilterEnum.Ignore;
 
         _plate.Name = "LinkPlate";
-        _plate.Layer = App.Theming.SurfaceLayer.Container;
+        _plate.Layer = App.Theming.SurfaceLayer.Hud;
         _plate.Cut = Corners.TopLeft | Corners.BottomRight;
         _plate.CutSize = 8;
         _plate.Border = GamePalette.LineStrong;

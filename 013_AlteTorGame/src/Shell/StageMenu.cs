@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using AlteTor.App.Shell;
-using AlteTor.Game.Panels;
 using AlteTor.Game.Stage;
 using AlteTor.Localization;
 using AlteTor.Workspace;

@@ -594,7 +594,7 @@ public partial class StageShell : Control
             return;
         }
 
-        var action = Context.Shortcuts.Match(ShortcutScope.Application, ShellInput.ChordOf(key));
+        var action = Context.Shortcuts.Match(ShortcutScope.Window, ShellInput.ChordOf(key));
 
         // While the entry layer is up, only the settings and feedback shortcuts act. Any other key
         // returns unhandled, so the entry layer's own fields still receive it.
@@ -756,6 +756,52 @@ public partial class StageShell : Control
         _docks = null;
         Render(change);
     }
+
+    /// <summary>
+    /// Lays the window out from its layout: the workspace reconciled (only re-placed when just the
+    /// geometry moved), the status bar on its strip, and every layer over the stage handed the area
+    /// the panels leave it. Those layers hide while a card covers the window, a group is maximized
+    /// over the stage or the stage is off; a turned-off stage leaves the flat cover showing.
+    /// </summary>
+    private void Render(LayoutChange change = LayoutChange.Structure)
+    {
+        if (change == LayoutChange.Geometry) Workspace.Place();
+        else Workspace.Sync();
+
+        var geometry = Layout.Geometry;
+        var area = geometry.Unobstructed;
+        var covered = Covered;
+        var hidden = covered || geometry.Maximized is not null || Stage.Off;
+
+        StatusBar.Position = new Vector2((float)geometry.StatusBar.X, (float)geometry.StatusBar.Y);
+        StatusBar.Size = new Vector2((float)geometry.StatusBar.Width, (float)geometry.StatusBar.Height);
+
+        Stage.Unobstructed = area;
+        Stage.VisibleShare = geometry.VisibleStageShare;
+        Stage.Covered = geometry.Maximized is not null;
+        Labels.Obstacles = geometry.Obstacles;
+        Labels.Visible = !hidden;
+        Scrims.Sync(geometry.Zones, hidden);
+        Hud.Sync(area, geometry.Floating.Select(pair => pair.Value).ToList(), Layout.CollapsedAll, hidden);
+        FocusRing.Sync(area, Hud.TopRowBottom);
+        FocusRing.Visible = !hidden;
+        Peeks.Paused = covered;
+        _allClosed?.Sync(area);
+        _crashRecovery?.Sync(area, covered);
+
+        if (Stage.Off && _flat is null)
+        {
+            _flat = new ColorRect { Name = "FlatBackground", Color = AlteTor.Game.Theme.GamePalette.Background, MouseFilter = MouseFilterEnum.Ignore };
+            _flat.SetAnchorsPreset(LayoutPreset.FullRect);
+            AddChild(_flat);
+            // Beneath everything, the stage included.
+            MoveChild(_flat, 0);
+        }
+        if (_flat is not null) _flat.Visible = Stage.Off;
+    }
+
+    /// <summary>The flat colour behind a window whose stage is turned off; made the first time it is.</summary>
+    private ColorRect? _flat;
 
     /// <summary>The spacing settings last seen: the appearance save fires for light/dark and changed preferences too, and a rebuild
     /// that nothing asked for frees the cell a focus was waiting on (see HighContrastTest).</summary>

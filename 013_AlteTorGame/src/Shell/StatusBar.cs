@@ -89,7 +89,7 @@ public partial class StatusBar : Control
         // (`shell-foot-surfaces.md`), so the two bars never drift:
         // PROMPT 164 §6a.
         MouseFilter = MouseFilterEnum.Stop;
-        _surface.Layer = SurfaceLayer.LayoutFoot;
+        _surface.Layer = SurfaceLayer.DockZone;
         _surface.Cut = Corners.None;
         _surface.SetAnchorsPreset(LayoutPreset.FullRect);
         // Children draw in the order they are added: the surface at the back, the rule over it,
@@ -170,7 +170,7 @@ public partial class StatusBar : Control
 
         // PROMPT 111 §4.1: the chip asks for feedback on a preview build and on
         // nothing else. Opens the same drafting window the Help menu owns.
-        var channel = BuildChannel.Preview;
+        var channel = BuildChannel.Beta;
         // Without this the button is never created and FeedbackButton stays unassigned.
         if (StatusLine.AsksForFeedback(channel))
         {
@@ -182,9 +182,9 @@ public partial class StatusBar : Control
                 Small = true,
                 SizeFlagsVertical = SizeFlags.ShrinkCenter,
                 Hint = () => UiText.Verbatim(shell.WithKeys(shell.Text(L.StatusBar.FeedbackHint),
-                    ShellAction.ReportFeedback)),
+                    ShellAction.SendFeedback)),
             };
-            FeedbackButton.Pressed += () => shell.Run(ShellAction.ReportFeedback);
+            FeedbackButton.Pressed += () => shell.Run(ShellAction.SendFeedback);
             _row.AddChild(FeedbackButton);
         }
 

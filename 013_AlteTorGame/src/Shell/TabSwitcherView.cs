@@ -45,7 +45,7 @@ public partial class TabSwitcherView : Control
         var inset = spec.Space(12);
 
         _surface.SetAnchorsPreset(LayoutPreset.FullRect);
-        _surface.Layer = SurfaceLayer.Popup;
+        _surface.Layer = SurfaceLayer.FloatingGroup;
         _surface.Cut = Corners.TopLeft | Corners.BottomRight;
         _surface.CutSize = 14f;
         _surface.Border = GamePalette.WithAlpha(GamePalette.Accent, 0.5f);

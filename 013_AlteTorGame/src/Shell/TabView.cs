@@ -3,7 +3,6 @@ using AlteTor.App.Shell;
 using AlteTor.Localization;
 using AlteTor.Workspace;
 using Localized = AlteTor.Localization.L;
-using Theme = AlteTor.Game.Theme;
 
 namespace AlteTor.Game.Shell;
 
@@ -57,7 +56,7 @@ public partial class TabView : Control
         _icon.MouseFilter = MouseFilterEnum.Ignore;
         AddChild(_icon);
 
-        _title.ThemeTypeVariation = Theme.Variations.TextLabel;
+        _title.ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextLabel;
         _title.AddThemeFontSizeOverride("font_size", shell.TabFontSize);
         // The label must not trim on its own, because FitTitle already ellipsizes to the exact
         // width.
@@ -67,8 +66,8 @@ public partial class TabView : Control
         _title.MouseFilter = MouseFilterEnum.Ignore;
         AddChild(_title);
 
-        _close.ThemeTypeVariation = Theme.Variations.ButtonIcon;
-        _close.Icon = Theme.Icons.Get(Theme.Icon.Close, 14);
+        _close.ThemeTypeVariation = AlteTor.Game.Theme.Variations.ButtonIcon;
+        _close.Icon = AlteTor.Game.Theme.Icons.Get(AlteTor.Game.Theme.Icon.Close, 14);
         _close.ExpandIcon = false;
         _close.IconAlignment = HorizontalAlignment.Center;
         _close.CustomMinimumSize = new Vector2(CloseSize, CloseSize);
@@ -78,19 +77,19 @@ public partial class TabView : Control
         _close.Pressed += () => _shell.CloseTabFromButton(PanelId);
         AddChild(_close);
 
-        _pin.Texture = Theme.Icons.Get(Theme.Icon.Pin, 14);
+        _pin.Texture = AlteTor.Game.Theme.Icons.Get(AlteTor.Game.Theme.Icon.Pin, 14);
         _pin.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
         _pin.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
         _pin.MouseFilter = MouseFilterEnum.Ignore;
-        _pin.SelfModulate = Theme.GamePalette.TextMuted;
+        _pin.SelfModulate = AlteTor.Game.Theme.GamePalette.TextMuted;
         AddChild(_pin);
 
         _unsent.Name = "Unsent";
-        _unsent.Texture = Theme.Icons.Get(Theme.Icon.Unsent, 14);
+        _unsent.Texture = AlteTor.Game.Theme.Icons.Get(AlteTor.Game.Theme.Icon.Unsent, 14);
         _unsent.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
         _unsent.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
         _unsent.MouseFilter = MouseFilterEnum.Ignore;
-        _unsent.SelfModulate = Theme.GamePalette.Accent;
+        _unsent.SelfModulate = AlteTor.Game.Theme.GamePalette.Accent;
         _unsent.Visible = false;
         AddChild(_unsent);
 
@@ -116,11 +115,11 @@ public partial class TabView : Control
         GroupFocused = groupFocused;
 
         PanelKind kind = PanelCatalog.KindOf(tab.Address);
-        _icon.Texture = Theme.Icons.Get(tab.Preview ? Theme.Icon.Eye : Theme.Icons.For(kind.Icon), 16);
+        _icon.Texture = AlteTor.Game.Theme.Icons.Get(tab.Preview ? AlteTor.Game.Theme.Icon.Eye : AlteTor.Game.Theme.Icons.For(kind.Icon), 16);
         _pin.Visible = tab.Pinned;
         _title.AddThemeFontOverride("font", tab.Preview ? _shell.ItalicFont : _shell.TabFont);
-        _title.AddThemeColorOverride("font_color", active ? Theme.GamePalette.Text : Theme.GamePalette.TextSecondary);
-        _icon.SelfModulate = active ? Theme.GamePalette.Accent : Theme.GamePalette.TextSecondary;
+        _title.AddThemeColorOverride("font_color", active ? AlteTor.Game.Theme.GamePalette.Text : AlteTor.Game.Theme.GamePalette.TextSecondary);
+        _icon.SelfModulate = active ? AlteTor.Game.Theme.GamePalette.Accent : AlteTor.Game.Theme.GamePalette.TextSecondary;
         // Must be set before ShowCloseOrDot and Refresh, which do nothing while no tab is held.
         _tab = tab;
         ShowCloseOrDot();
@@ -218,18 +217,18 @@ public partial class TabView : Control
         // The active tab gets a wash of accent and a top edge; a hovered one a fainter wash.
         // The shape is chamfered on the top left.
         const int corner = 8;
-        var top = Theme.Chamfer.Shape(size, Theme.Corners.TopLeft, corner);
+        var top = AlteTor.Game.Theme.Chamfer.Shape(size, AlteTor.Game.Theme.Corners.TopLeft, corner);
         if (Active)
         {
-            DrawColoredPolygon(top, Theme.GamePalette.WithAlpha(
-                Theme.GamePalette.Accent, GroupFocused ? 0.16f : 0.08f));
-            Color edge = GroupFocused ? Theme.GamePalette.Accent : Theme.GamePalette.TextMuted;
+            DrawColoredPolygon(top, AlteTor.Game.Theme.GamePalette.WithAlpha(
+                AlteTor.Game.Theme.GamePalette.Accent, GroupFocused ? 0.16f : 0.08f));
+            Color edge = GroupFocused ? AlteTor.Game.Theme.GamePalette.Accent : AlteTor.Game.Theme.GamePalette.TextMuted;
             // Starts at the chamfer width so the edge does not cross the cut corner.
             DrawLine(new Vector2(corner, 1), new Vector2(size.X, 1), edge, 2f);
         }
         else if (_hover)
         {
-            DrawColoredPolygon(top, Theme.GamePalette.WithAlpha(Theme.GamePalette.Accent, 0.07f));
+            DrawColoredPolygon(top, AlteTor.Game.Theme.GamePalette.WithAlpha(AlteTor.Game.Theme.GamePalette.Accent, 0.07f));
         }
 
         // Hairline divider between neighbours, and none on the active tab.
@@ -237,7 +236,7 @@ public partial class TabView : Control
         {
             // The half-pixel offset puts the one-pixel line on a pixel centre at the right edge, 9
             // px short of top and bottom.
-            DrawLine(new Vector2(size.X - 0.5f, 9f), new Vector2(size.X - 0.5f, size.Y - 9f), Theme.GamePalette.Line);
+            DrawLine(new Vector2(size.X - 0.5f, 9f), new Vector2(size.X - 0.5f, size.Y - 9f), AlteTor.Game.Theme.GamePalette.Line);
         }
     }
 

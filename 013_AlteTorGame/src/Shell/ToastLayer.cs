@@ -45,8 +45,8 @@ public partial class ToastLayer : Godot.Control
     public void Show(string text, string action = null, System.Action onAction = null, double? seconds = null)
         => Show(text, kind: null, action, Icon.Undo, onAction, seconds);
 
-    public void Show(string text, AlertKind? kind, string action, Icon? icon,
-        System.Action onAction, double? seconds = null)
+    public void Show(string text, AlertKind? kind, string action = null, Icon? icon = null,
+        System.Action onAction = null, double? seconds = null)
     {
         ArgumentNullException.ThrowIfNull(text);
         var plate = new Plate(() => text) { Kind = kind };

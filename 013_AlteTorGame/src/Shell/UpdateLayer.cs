@@ -241,7 +241,7 @@ public partial class UpdateLayer : Control
         // The fill's alpha is forced to 1, so the banner is opaque over whatever is behind it.
         Banner.AddThemeStyleboxOverride("panel", ThemeFactory.Box(
             GamePalette.WithAlpha(GamePalette.SurfaceOverStage, 1f), GamePalette.WithAlpha(GamePalette.Accent, 0.55f),
-            border: 1, radius: 8, pad: spec.Space(12), padY: spec.Space(8)));
+            borderWidth: 1, cut: 8, padX: spec.Space(12), padY: spec.Space(8)));
 
         var row = new HBoxContainer
         {
@@ -318,7 +318,7 @@ public partial class UpdateLayer : Control
         Overlay.AddChild(scrim);
 
         _surface.Name = "Card";
-        _surface.Layer = SurfaceLayer.Raised;
+        _surface.Layer = SurfaceLayer.FloatingGroup;
         _surface.Cut = Corners.TopLeft | Corners.BottomRight;
         _surface.CutSize = 14f;
         _surface.Border = GamePalette.WithAlpha(GamePalette.Accent, 0.5f);
@@ -391,7 +391,7 @@ public partial class UpdateLayer : Control
         NodeBindings.BindText(DownloadPageButton, _shell.Localizer, () => L.Update.Overlay.DownloadPage);
         // This opens the download page of the channel the installed build belongs to.
         DownloadPageButton.Pressed += () => OS.ShellOpen(
-            AppIdentity.UpdateChannelOf(BuildChannel.Installed).DownloadPage);
+            AppIdentity.UpdateChannelOf(BuildChannel.Production).DownloadPage);
         buttons.AddChild(DownloadPageButton);
 
         ReportButton = new Button
@@ -408,6 +408,40 @@ public partial class UpdateLayer : Control
         buttons.AddChild(ReportButton);
 
         _column.AddChild(buttons);
+    }
+
+    /// <summary>
+    /// Reads the updater into the shared fold and the blocking card: the card shows while a
+    /// mandatory update has something to say, with its status, target, progress and the answers
+    /// it allows.
+    /// </summary>
+    private void Sync()
+    {
+        _shownSecond = SecondShown();
+        _fold.Banner = UpdateNotice.Banner(_updates, _updates.Now);
+
+        var overlay = UpdateNotice.Overlay(_updates);
+        // The keyboard moves onto the card only as it appears, not on every later Sync.
+        var appearing = overlay != null && !Overlay.Visible;
+        Overlay.Visible = overlay != null;
+        if (overlay != null)
+        {
+            SetText(_status, _shell.Text(overlay.Status));
+            SetText(_target, overlay.Target is { } target ? _shell.Text(target) : "");
+            _target.Visible = overlay.Target != null;
+            // Busy without a percentage runs the bar without a value.
+            _progress.Visible = overlay.Busy;
+            _progress.Indeterminate = overlay.Percent == null;
+            _progress.Value = overlay.Percent ?? 0;
+            RetryButton.Visible = overlay.CanRetry;
+            DownloadPageButton.Visible = overlay.OffersDownloadPage;
+            ReportButton.Visible = overlay.CanReport;
+        }
+        if (appearing)
+        {
+            Callable.From(TakeFocus).CallDeferred();
+        }
+        Arrange();
     }
 
     private Label Text(StringName variation, float width)

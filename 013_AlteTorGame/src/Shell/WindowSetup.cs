@@ -29,7 +29,7 @@ public static class WindowSetup
     /// </remarks>
     public static float Apply(Window window, LaunchOptions options, double userScale, SavedWindow? saved = null)
     {
-        window.Title = AppIdentity.WindowTitle(BuildChannel.Release);
+        window.Title = AppIdentity.WindowTitle(BuildChannel.Production);
 
         // With an OS scale of 1.0, a screenshot's size depends only on the user's scale.
         double osScale = options.ScreenshotFolder is null ? OsScale(window) : 1.0;
@@ -152,17 +152,17 @@ public static class WindowSetup
     /// <summary>
     /// Every screen with its full and usable rectangles, primary first.
     /// </summary>
-    public static Monitor[] Monitors()
+    public static AlteTor.Workspace.Monitor[] Monitors()
     {
         int count = DisplayServer.GetScreenCount();
         int primary = DisplayServer.GetPrimaryScreen();
-        var all = new List<Monitor>(count);
+        var all = new List<AlteTor.Workspace.Monitor>(count);
         for (int screen = 0; screen < count; screen++)
         {
             Vector2I position = DisplayServer.ScreenGetPosition(screen);
             Vector2I size = DisplayServer.ScreenGetSize(screen);
             Rect2I usable = DisplayServer.ScreenGetUsableRect(screen);
-            var monitor = new Monitor(
+            var monitor = new AlteTor.Workspace.Monitor(
                 new ScreenRect(position.X, position.Y, size.X, size.Y),
                 new ScreenRect(usable.Position.X, usable.Position.Y, usable.Size.X, usable.Size.Y));
             // The primary screen goes first; the others keep their screen-index order.

@@ -166,9 +166,9 @@ public partial class WorkspaceView : Control
             {
                 _ when layout.MaximizedGroupId == group.Id => GroupPlacement.Maximized,
                 (true, _) => GroupPlacement.Floating,
-                (false, not null) when layout.PeekedSide == zone => GroupPlacement.Peeked,
-                (false, not null) when layout.Zone(zone.Value).Collapsed => GroupPlacement.Collapsed,
-                (false, _) => GroupPlacement.InZone,
+                (false, not null) when layout.PeekedSide == zone => GroupPlacement.Peek,
+                (false, not null) when layout.Zone(zone.Value).Collapsed => GroupPlacement.Sticky,
+                (false, _) => GroupPlacement.Docked,
             };
 
             // Re-parenting is what moves a group between the dock and the

@@ -56,8 +56,8 @@ public partial class LabelLayer : Control
         _mono = host.Fonts.Mono(400);
         _sans = host.Fonts.Sans(500);
         var spec = ThemeSpec.For(host.ThemeOptions);
-        _monoSize = spec.FontSize(TextStyle.ReadoutLabel);
-        _sansSize = spec.FontSize(TextStyle.ControlSmall);
+        _monoSize = spec.FontSize(TextStyle.Mono);
+        _sansSize = spec.FontSize(TextStyle.Label);
         stage.Rendered += QueueRedraw;
         stage.SelectionChanged += QueueRedraw;
         _localizer.LocaleChanged += OnLocale;

@@ -11,6 +11,6 @@ public static class StageColors
     /// <summary>
     /// Channels are cast, not scaled, so Rgb values must already be in Godot's 0–1 range.
     /// </summary>
-    public static Color ToGodot(Rgb rgb, float alpha = 1f)
+    public static Color ToGodot(this Rgb rgb, float alpha = 1f)
         => new((float)rgb.R, (float)rgb.G, (float)rgb.B, alpha);
 }

@@ -107,7 +107,7 @@ public partial class StageHost : Control
     /// <summary>
     /// Starts at the rest for the fastest rate until the first tick sets it.
     /// </summary>
-    public int LoopSleepMicroseconds { get; private set; } = RenderScheduler.LoopSleepMicroseconds(StageRate.MaximumRefresh);
+    public int LoopSleepMicroseconds { get; private set; } = RenderScheduler.LoopSleepMicroseconds(StageRate.Full);
     public int FpsCap { get; private set; } = 60;
 
     public event Action<StageObject?> Picked;
@@ -271,7 +271,7 @@ public partial class StageHost : Control
     {
         Off = true;
         Visible = false;
-        Rate = StageRate.Off;
+        Rate = StageRate.Stopped;
         // The viewport stops updating and its GPU timing is switched off, and the global rest is
         // rewritten without this host.
         Viewport3D.RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled;
@@ -328,7 +328,7 @@ public partial class StageHost : Control
         foreach (var host in Live)
             if (!host.Off) least = Math.Min(least, host.LoopSleepMicroseconds);
         OS.LowProcessorUsageModeSleepUsec = least == int.MaxValue
-            ? RenderScheduler.LoopSleepMicroseconds(StageRate.Off) : least;
+            ? RenderScheduler.LoopSleepMicroseconds(StageRate.Stopped) : least;
     }
 
     /// <summary>
@@ -414,23 +414,23 @@ public partial class StageHost : Control
     {
         switch (action)
         {
-            case ShellAction.LevelOverview: LevelOverview(); return true;
-            case ShellAction.TopDown: ToggleTopDown(); return true;
+            case ShellAction.Overview: LevelOverview(); return true;
+            case ShellAction.TopDownView: ToggleTopDown(); return true;
             case ShellAction.FrameSelection: FrameSelection(); return true;
             case ShellAction.ZoomIn: Zoom(KeyZoomIn); return true;
             case ShellAction.ZoomOut: Zoom(KeyZoomOut); return true;
             case ShellAction.LevelUp: LevelUp(); return true;
-            case ShellAction.Back: Back(); return true;
-            case ShellAction.Forward: Forward(); return true;
-            case ShellAction.FindOnStage:
+            case ShellAction.CameraBack: Back(); return true;
+            case ShellAction.CameraForward: Forward(); return true;
+            case ShellAction.FlyToSelection:
                 if (Selection is not null) FlyTo(Selection.Value);
                 return true;
             case ShellAction.OrbitUp: Turn(OrbitStep, 0.0); return true;
             case ShellAction.OrbitDown: Turn(-OrbitStep, 0.0); return true;
             case ShellAction.OrbitRight: Turn(0.0, OrbitStep); return true;
             case ShellAction.OrbitLeft: Turn(0.0, -OrbitStep); return true;
-            case ShellAction.PanUp: Move(0.0, PanStep); return true;
-            case ShellAction.PanDown: Move(0.0, -PanStep); return true;
+            case ShellAction.PanForward: Move(0.0, PanStep); return true;
+            case ShellAction.PanBack: Move(0.0, -PanStep); return true;
             case ShellAction.PanLeft: Move(-PanStep, 0.0); return true;
             case ShellAction.PanRight: Move(PanStep, 0.0); return true;
             default: return false;
@@ -921,7 +921,7 @@ public partial class StageHost : Control
         if (Off) return;
         // A tier returned while graphics are still being prepared is applied before the scheduler
         // runs, so this frame's plan uses it.
-        if (_preparation.Next(Tier, _scheduler.WarmingUp && Rate != StageRate.Off, delta) is { } recovered)
+        if (_preparation.Next(Tier, _scheduler.WarmingUp && Rate != StageRate.Stopped, delta) is { } recovered)
             ApplyLook(recovered);
 
         // The size is checked every frame because a move to a screen with another content scale
@@ -968,8 +968,8 @@ public partial class StageHost : Control
         // A tick without an update mode leaves the viewport's mode as it was.
         if (tick.Update is { } update) Viewport3D.RenderTargetUpdateMode = update switch
         {
-            StageUpdate.Holding => SubViewport.UpdateMode.Always,
-            StageUpdate.OneFrame => SubViewport.UpdateMode.Once,
+            StageUpdate.Always => SubViewport.UpdateMode.Always,
+            StageUpdate.Once => SubViewport.UpdateMode.Once,
             _ => SubViewport.UpdateMode.Disabled,
         };
         if (!tick.Render) return;
@@ -1033,7 +1033,7 @@ public partial class StageHost : Control
 
             case MouseButton.Xbutton1 or MouseButton.Xbutton2:
                 if (button.Pressed)
-                    Act(button.ButtonIndex == MouseButton.Xbutton1 ? ShellAction.Back : ShellAction.Forward);
+                    Act(button.ButtonIndex == MouseButton.Xbutton1 ? ShellAction.CameraBack : ShellAction.CameraForward);
                 AcceptEvent();
                 return;
 
@@ -1088,7 +1088,7 @@ public partial class StageHost : Control
         switch (StageClick.Left(pointed is not null, ShellInput.Command(button),
             button.ShiftPressed, _dragging))
         {
-            case StageClickIntent.Focus or StageClickIntent.Command:
+            case StageClickIntent.Inspect or StageClickIntent.Clear:
                 // Selects what is under the pointer, or clears the selection over empty space.
                 Select(pointed);
                 Picked?.Invoke(pointed);
@@ -1141,7 +1141,7 @@ public partial class StageHost : Control
             return false;
         // Find on stage is left to the shell when nothing is selected; when something
         // is, it is acted on here.
-        if (action is ShellAction.FindOnStage && !Selection.HasValue) return false;
+        if (action is ShellAction.FlyToSelection && !Selection.HasValue) return false;
         // An action this window does not act on is passed to the shell.
         if (!Act(action)) ShortcutPressed?.Invoke(action);
         return true;
@@ -1319,18 +1319,18 @@ public partial class StageHost : Control
         var look = StageQuality.For(tier, StageQuality.RendererOf(RenderingServer.GetCurrentRenderingMethod()));
         Viewport3D.Msaa3D = look.Antialiasing switch
         {
-            StageAntialiasing.Msaa2x => Viewport.Msaa.Msaa2X,
-            StageAntialiasing.Msaa4x => Viewport.Msaa.Msaa4X,
+            StageAntialiasing.Msaa2X => Viewport.Msaa.Msaa2X,
+            StageAntialiasing.Msaa4X => Viewport.Msaa.Msaa4X,
             _ => Viewport.Msaa.Disabled,
         };
-        var screenAntialiasing = look.Antialiasing == StageAntialiasing.Fxaa2x
+        var screenAntialiasing = look.Antialiasing == StageAntialiasing.Fxaa
             ? Viewport.ScreenSpaceAAEnum.Fxaa : Viewport.ScreenSpaceAAEnum.Disabled;
         if (Viewport3D.ScreenSpaceAA != screenAntialiasing)
             Viewport3D.ScreenSpaceAA = screenAntialiasing;
         // Only the no-upscaler look maps to a scaling mode. Any other upscaler throws here.
         Viewport3D.Scaling3DMode = look.Upscaler switch
         {
-            StageUpscaler.None => Viewport.Scaling3DModeEnum.Bilinear,
+            StageUpscaler.Bilinear => Viewport.Scaling3DModeEnum.Bilinear,
             _ => throw new InvalidOperationException($"No 3D scaling mode for {look.Upscaler}."),
         };
         World.Glow = look.Glow;
@@ -1449,7 +1449,7 @@ public partial class StageHost : Control
         var body = StarSystem.Bodies[target.Index];
         _motion.Spin(sizePx, body.DayHours, _universeRate);
         var look = BodyLooks.For(body.Kind);
-        if (look.Shader < 0) _motion.Decorate(DecorativeSurface.Gas, sizePx);
+        if (look.Shader < 0) _motion.Decorate(DecorativeSurface.GasBands, sizePx);
         else if (look.CloudCover > 0.0) _motion.Decorate(DecorativeSurface.Clouds, sizePx);
     }
 

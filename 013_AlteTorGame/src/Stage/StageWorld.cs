@@ -4,6 +4,7 @@ using AlteTor.Game.Theme;
 using AlteTor.Session;
 using AlteTor.Stage;
 using AlteTor.Stage.Placeholder;
+using AlteTor.Universe;
 using Godot;
 
 namespace AlteTor.Game.Stage;
@@ -147,18 +148,18 @@ public partial class StageWorld : Node3D
         // focus is passed in light years, coarse part plus local metres.
         if (_galaxyOrigin.Update(pose.Eye) || frame.Galaxy.FieldChanged || Galaxy.NeedsRebuild)
             Galaxy.Rebuild(_field, _galaxyOrigin, frame.Pose.Focus.GalaxyLy
-                                                  + frame.Pose.Focus.LocalM / StageMath.LightYear);
+                                                  + frame.Pose.Focus.LocalM / Units.MetersPerLightYear);
         var eyeRelGalaxy = _galaxyOrigin.LightYearsTo(pose.Eye);
-        var eyeGalaxyLy = pose.Eye.GalaxyLy + pose.Eye.LocalM / StageMath.LightYear;
+        var eyeGalaxyLy = pose.Eye.GalaxyLy + pose.Eye.LocalM / Units.MetersPerLightYear;
         // lifted is 0 within 20 ly of the star and 1 beyond 250 ly. At 1 it gives points ×2.3,
         // haze ×1.5, no sky band and stars at 0.3.
         var lifted = Smoothstep.Between(20.0, 250.0,
-            pose.Eye.OffsetFrom(view.Star).Length / StageMath.LightYear);
+            pose.Eye.OffsetFrom(view.Star).Length / Units.MetersPerLightYear);
         var coreToEye = new SplitLocation(CoreHighlight.ProvisionalLy, Double3.Zero).OffsetFrom(pose.Eye);
         var galaxyState = frame.Galaxy;
         Galaxy.Render(ToVector(eyeRelGalaxy), ToVector(_galaxyOrigin.LightYearsTo(pose.Focus)),
             ToVector(eyeGalaxyLy), coreToEye, in galaxyState,
-            pointScale: (float)(0.9 + 1.4 * lifted), hazeScale: (float)(1.0 + 0.5 * lifted));
+            farSize: (float)(0.9 + 1.4 * lifted), farBrightness: (float)(1.0 + 0.5 * lifted));
         _sky.SetShaderParameter(BandBrightness, (float)(1.0 - lifted));
         _sky.SetShaderParameter(StarBrightness, (float)(1.0 - 0.7 * lifted));
 
@@ -298,7 +299,7 @@ public partial class StageWorld : Node3D
     /// to 0.84–6.72. The 1 m floor avoids division by zero.
     /// </summary>
     public static float SunIntensityAt(double distanceM)
-        => (float)(2.8 * Math.Clamp(Math.Pow(StageMath.AstronomicalUnit / Math.Max(distanceM, 1.0), 0.55), 0.3, 2.4));
+        => (float)(2.8 * Math.Clamp(Math.Pow(Units.MetersPerAstronomicalUnit / Math.Max(distanceM, 1.0), 0.55), 0.3, 2.4));
 
     /// <summary>
     /// For height 1080 and a 60° field of view this is 540 / tan 30° ≈ 935 px per radian.
@@ -347,7 +348,7 @@ public partial class StageWorld : Node3D
     private static Basis SpinBasis(PlaceholderBody body, double t)
     {
         // The tilt is in radians.
-        var tilt = body.Kind == BodyKind.ClassJ ? 0.41 : 0.12;
+        var tilt = body.Kind == BodyKind.Terran ? 0.41 : 0.12;
         var period = body.DayHours * 3600.0;
         // A DayHours of zero makes the angle NaN.
         var angle = (t / period % 1.0) * Math.PI * 2.0;
@@ -438,8 +439,8 @@ public partial class StageWorld : Node3D
         if (gas)
         {
             surface.SetShaderParameter("band_count", (float)look.Bands);
-            surface.SetShaderParameter("turbulence", body.Kind == BodyKind.ClassK ? 1f : 0.55f);
-            if (body.Kind == BodyKind.ClassK)
+            surface.SetShaderParameter("turbulence", body.Kind == BodyKind.GasGiant ? 1f : 0.55f);
+            if (body.Kind == BodyKind.GasGiant)
                 surface.SetShaderParameter("storm", new Vector4(-0.36f, 1.2f, 0.09f, 0.85f));
         }
         else

@@ -58,14 +58,14 @@ public static class Icons
         return icon switch
         {
             AlteTor.App.Shell.PanelIcon.Attention => Icon.Attention,
-            AlteTor.App.Shell.PanelIcon.EventLog => Icon.List,
-            AlteTor.App.Shell.PanelIcon.Notifications => Icon.Bell,
-            AlteTor.App.Shell.PanelIcon.Controls => Icon.Keyboard,
-            AlteTor.App.Shell.PanelIcon.CursorStory => Icon.Planet,
-            AlteTor.App.Shell.PanelIcon.Updates => Icon.Star,
+            AlteTor.App.Shell.PanelIcon.List => Icon.List,
+            AlteTor.App.Shell.PanelIcon.Bell => Icon.Bell,
+            AlteTor.App.Shell.PanelIcon.Keyboard => Icon.Keyboard,
+            AlteTor.App.Shell.PanelIcon.Planet => Icon.Planet,
+            AlteTor.App.Shell.PanelIcon.Star => Icon.Star,
             AlteTor.App.Shell.PanelIcon.Settings => Icon.Settings,
             AlteTor.App.Shell.PanelIcon.Feedback => Icon.Feedback,
-            AlteTor.App.Shell.PanelIcon.Status => Icon.Unavailable,
+            AlteTor.App.Shell.PanelIcon.Unavailable => Icon.Unavailable,
             _ => throw new ArgumentOutOfRangeException(nameof(icon), icon, null),
         };
     }

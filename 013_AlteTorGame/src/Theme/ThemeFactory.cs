@@ -1,6 +1,7 @@
 using AlteTor.App.Theming;
 using AlteTor.Contracts.Design.Tokens;
 using Godot;
+using Color = Godot.Color;
 
 namespace AlteTor.Game.Theme;
 
@@ -174,7 +175,7 @@ public static class ThemeFactory
         TextVariation(theme, Variations.TextBody, TextStyle.Body, GamePalette.Text, kit);
         TextVariation(theme, Variations.TextLabel, TextStyle.Caption, GamePalette.TextSecondary, kit);
         TextVariation(theme, Variations.TextMono, TextStyle.Mono, GamePalette.TextSecondary, kit);
-        TextVariation(theme, Variations.TextCaption, TextStyle.Small, GamePalette.TextMuted, kit);
+        TextVariation(theme, Variations.TextCaption, TextStyle.Caption, GamePalette.TextMuted, kit);
         TextVariation(theme, Variations.TextNumber, TextStyle.Body, GamePalette.Text, kit);
         // This replaces the font TextVariation just set. It keeps the Body token's weight but
         // passes true, so it must stay after the TextVariation call.

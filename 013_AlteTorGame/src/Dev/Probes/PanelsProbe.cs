@@ -105,7 +105,7 @@ public partial class PanelsProbe : ProbeScript
         // divisor keeps a zero-length phase from dividing by zero. For example, 0.12 s of CPU over
         // 4.0 s is 3 % of one core, or 0.375 % of 8 logical cores.
         var ownCpu = _quietCpu.TotalSeconds / Math.Max(1e-6, _quietSeconds);
-        var cores = Environment.ProcessorCount;
+        var cores = System.Environment.ProcessorCount;
         Report.Set("quietCpuPercent", ownCpu * 100 / cores);
         Report.Criterion(
             "a quiet stage under 3% CPU (the reference laptop's numbers count)",
@@ -359,7 +359,7 @@ public partial class PanelsProbe : ProbeScript
         Measure("four panels", () => glass.AddRange(Descendants(_shell!).OfType<GlassSurface>()));
         Measure("four panels without blur", () =>
         {
-            foreach (var surface in glass.Where(surface => surface.Look.Kind == SurfaceKind.Panel))
+            foreach (var surface in glass.Where(surface => surface.Look.Kind == SurfaceKind.Glass))
             {
                 // The tag marks exactly the surfaces switched to solid, so the next phase undoes
                 // only those.

@@ -101,7 +101,7 @@ public partial class PerformanceScenario : ProbeScript
 
         switch (_kind)
         {
-            case ScenarioKind.Startup:
+            case ScenarioKind.Busy:
                 // The classic timed a 151-star universe, which this application has no equivalent
                 // of. What stands in is the cost of standing up the window, the stage and the
                 // galaxy, which runs once on every launch.
@@ -109,15 +109,15 @@ public partial class PerformanceScenario : ProbeScript
                 Timed(Seconds(SettleTimeoutSeconds), Busy, measure: true);
                 break;
 
-            case ScenarioKind.Collapse:
+            case ScenarioKind.Watching:
                 // Startup leaves the universe expanded; collapse it so the five scenarios behind
                 // this one all see the same single-star root the classic stood every one of them on.
-                Then(() => _shell.Layout.ToggleCollapseAll(), until: 10);
+                Then(() => _shell.Layout.ToggleCollapseAll(), frames: 10);
                 Timed(seconds: WarmUpSeconds, load: Live, measure: false);
                 Timed(Seconds(30 * 60), Live, measure: true);
                 break;
 
-            case ScenarioKind.Orbit:
+            case ScenarioKind.Quiet:
                 Timed(seconds: WarmUpSeconds, load: RealTime, measure: false);
                 QueueSettle();
                 Timed(Seconds(600), RealTime, measure: true);
@@ -130,7 +130,7 @@ public partial class PerformanceScenario : ProbeScript
                 QueueZoom(measure: true);
                 break;
 
-            case ScenarioKind.Expand:
+            case ScenarioKind.Collapse:
                 QueueCollapse(measure: false);
                 QueueCollapse(measure: true);
                 break;
@@ -207,7 +207,7 @@ public partial class PerformanceScenario : ProbeScript
             // The until check measures the phase length from that start.
             Begin(measure);
         }, until: () => Now() - _phaseStart >= seconds,
-            then: () =>
+            look: () =>
             {
                 // The load is cleared before End, so nothing advances while the figures are read.
                 EveryFrame = null;
@@ -224,7 +224,7 @@ public partial class PerformanceScenario : ProbeScript
             EveryFrame = RealTime;
             FlyHome();
         },
-            until: () => Stage.Rate == StageRate.Near || Now() - started > SettleTimeoutSeconds);
+            until: () => Stage.Rate == StageRate.Quiet || Now() - started > SettleTimeoutSeconds);
     }
 
     /// <summary>The classic's scrolling scenario; see <c>PerformanceScenariosTest.zoomThroughTheUniverseAndBack</c>.</summary>
@@ -321,7 +321,7 @@ public partial class PerformanceScenario : ProbeScript
 
                 return false;
             },
-            then: () => EveryFrame = Live);
+            look: () => EveryFrame = Live);
     }
 
     private float Apart(StageObject body)
@@ -408,7 +408,7 @@ public partial class PerformanceScenario : ProbeScript
         // turns it into a share of the whole machine: 2 CPU seconds over 4 s on 8 processors gives
         // 0.5 × 100 / 8 = 6.25%.
         double cpuSeconds = (ProcessCpu() - _cpuStart).TotalSeconds / elapsed;
-        double cpu = cpuSeconds * 100.0 / Environment.ProcessorCount;
+        double cpu = cpuSeconds * 100.0 / System.Environment.ProcessorCount;
 
         // The main window is taken to be the first window that has a stage.
         WindowMetrics backdrop = windows.FirstOrDefault(window => window.Stage is not null)

@@ -85,7 +85,7 @@ public partial class PopOutProbe : ProbeScript
             var current = frame;
             // PixelScale follows the viewport's current 3D scale, so a Render after Resize uses
             // the new scale.
-            current.PixelScale = View.Scaling3DScale;
+            current = current with { PixelScale = View.Scaling3DScale };
             World.Render(current, Vector2.Zero);
         }
 
@@ -234,7 +234,7 @@ public partial class PopOutProbe : ProbeScript
         _window = new Window
         {
             Name = "PopOut",
-            Title = AppIdentity.WindowTitle(BuildChannel.Dev),
+            Title = AppIdentity.WindowTitle(BuildChannel.Development),
             Size = new Vector2I(GoldenWidth, GoldenHeight),
             Unresizable = true,
             Visible = false,

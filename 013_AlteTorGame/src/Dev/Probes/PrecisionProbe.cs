@@ -238,13 +238,13 @@ public partial class PrecisionProbe : ProbeScript
             // callback keeps its own position.
             SplitLocation ball = where with { LocalM = where.LocalM + new Double3(step * StepMeters - 0.5, 0, 0) };
             Then(
-                before: () =>
+                setup: () =>
                 {
                     (Godot.Vector3 position, Godot.Vector3 cameraLocal) = scheme.Place(eye, ball);
                     _ball.Position = position;
                     _camera.Transform = new Godot.Transform3D(Godot.Basis.Identity, cameraLocal);
                 },
-                after: () =>
+                look: () =>
                 {
                     _expected.Add(Project(ball.OffsetFrom(eye)));
                     // A missing centroid becomes NaN, which marks the whole track as not drawn
@@ -384,12 +384,12 @@ public partial class PrecisionProbe : ProbeScript
     {
         DepthCellReading[] columns = new DepthCellReading[Distances.Length];
         Then(
-            before: () =>
+            setup: () =>
             {
                 SetNear(near);
                 ShowPlanes(path, column => Distances[column]);
             },
-            after: () =>
+            look: () =>
             {
                 Godot.Image image = CaptureImage(_view);
                 // near formats as 1 or 0.05, giving names such as near1m and near0.05m.
@@ -427,12 +427,12 @@ public partial class PrecisionProbe : ProbeScript
     {
         double near = policy.For(depthCase.NearestDistance);
         Then(
-            before: () =>
+            setup: () =>
             {
                 SetNear(near);
                 ShowPlanes(path, _ => depthCase.PairDistance);
             },
-            after: () =>
+            look: () =>
             {
                 byte[] rgba = Capture();
                 List<DepthCellReading> cells = Enumerable.Range(0, Distances.Length).Select(column => ReadColumn(rgba, column)).ToList();

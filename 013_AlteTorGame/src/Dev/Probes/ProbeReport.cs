@@ -78,5 +78,3 @@ public sealed class ProbeReport
     public static JsonNode Number(double value) => double.IsFinite(value)
         ? JsonValue.Create(value)! : JsonValue.Create(value.ToString(CultureInfo.InvariantCulture))!;
 }
-
-public enum ProbeOutcome { Measured, Pass, Fail }

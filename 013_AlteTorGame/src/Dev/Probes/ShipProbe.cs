@@ -84,7 +84,7 @@ public partial class ShipProbe : ProbeScript
         _view.AddChild(_camera);
 
         _fleet = SyntheticFleet.Create(Station, BeltParticles);
-        _batcher = new ShipBatcher(_fleet.Traffic, _fleet.Designs);
+        _batcher = new ShipBatcher(_fleet.Traffic, _fleet.Designs, SyntheticFleet.MeshCount, AssembledShips);
 
         // Hidden until the correctness pass, so the empty frame is captured without them.
         _ships = new Node3D { Name = "Ships", Visible = false };
@@ -130,7 +130,7 @@ public partial class ShipProbe : ProbeScript
             _camera.Transform = Transform3D.Identity.LookingAt(ToVector((Station - Eye).Normalized * 100), Vector3.Up);
             _ships.Visible = false;
             _belt.Visible = false;
-        }, () => { _empty = Capture(); }, settle: 3);
+        }, () => { _empty = Capture(); }, frames: 3);
 
         Then(() => { _ships.Visible = true; _t = 0; _batcher.Resort(Eye, _t); Upload(); },
             () =>
@@ -138,9 +138,9 @@ public partial class ShipProbe : ProbeScript
                 var image = CaptureImage(_view);
                 image.SavePng(FilePath($"s18a-ships-{Report.Renderer}.png"));
                 _firstFrame = image.GetData();
-                _shipsShare = FrameDifference.Of(_firstFrame, _empty, floor: 24).Share;
+                _shipsShare = FrameDifference.Of(_firstFrame, _empty, tolerance: 24).Share;
                 _primitives = (long)Performance.GetMonitor(Performance.Monitor.RenderTotalPrimitivesInFrame);
-            }, settle: 3);
+            }, frames: 3);
         // Twenty re-sorts at 3 simulated seconds each make the minute; _droppedMost keeps the
         // worst drop across them, not the last one.
         Then(() => { _frame = 0; EveryFrame = _ =>
@@ -150,7 +150,7 @@ public partial class ShipProbe : ProbeScript
             _batcher.Resort(Eye, _t);
             Upload();
             _droppedMost = Math.Max(_droppedMost, _batcher.Modules.Dropped);
-        }; }, until: () => _frame >= 20, then: () => { EveryFrame = null; _movedShare = FrameDifference.Of(Capture(), _firstFrame, floor: 24).Share; });
+        }; }, until: () => _frame >= 20, look: () => { EveryFrame = null; _movedShare = FrameDifference.Of(Capture(), _firstFrame, tolerance: 24).Share; });
     }
 
     private void QueueBelt()
@@ -158,10 +158,10 @@ public partial class ShipProbe : ProbeScript
         // Rule 1: the shader displaces the particles past the mesh's own bound, so without a custom AABB the engine culls
         // them; with one covering the motion they show.
         Then(() => { _ships.Visible = false; _camera.Transform = Transform3D.Identity; _belt.CustomAabb = default; _belt.Visible = true; },
-            () => { _beltWithout = FrameDifference.Of(Capture(), _empty, floor: 64).Pixels; },
-            settle: 3);
+            () => { _beltWithout = FrameDifference.Of(Capture(), _empty, tolerance: 64).Pixels; },
+            frames: 3);
         // Re-captured with the camera now at identity, so the next difference compares like views.
-        Then(() => { _belt.Visible = false; }, () => { _empty = Capture(); }, settle: 3);
+        Then(() => { _belt.Visible = false; }, () => { _empty = Capture(); }, frames: 3);
         // A half-extent of 1550 covers the 1500 ring radius, its ±30 jitter and the 6-unit sphere;
         // a half-height of 60 covers the ±20 jitter.
         Then(() => { _belt.CustomAabb = new Aabb(BeltCenter - new Vector3(1550, 60, 1550), new Vector3(3100, 120, 3100)); _belt.Visible = true; },
@@ -169,16 +169,16 @@ public partial class ShipProbe : ProbeScript
             {
                 var image = CaptureImage(_view);
                 image.SavePng(FilePath($"s18a-belt-{Report.Renderer}.png"));
-                _beltWith = FrameDifference.Of(image.GetData(), _empty, floor: 64).Pixels;
+                _beltWith = FrameDifference.Of(image.GetData(), _empty, tolerance: 64).Pixels;
             },
-            settle: 3);
+            frames: 3);
     }
 
     private void QueueTimed()
     {
         // Ships alone, belt hidden, the camera where the correctness frames were taken. The numbers are reported for manual
         // review against the reference laptop's; they are not extrapolated from this machine.
-        Then(() => { _belt.Visible = false; _ships.Visible = true; _camera.Transform = Transform3D.Identity.LookingAt(ToVector((Station - Eye).Normalized * 100), Vector3.Up); RenderingServer.ViewportSetMeasureRenderTime(_view.GetViewportRid(), true); for (var i = 0; i < 300; i++) _batcher.Fill(Eye, _t + i); }, null, settle: 5);
+        Then(() => { _belt.Visible = false; _ships.Visible = true; _camera.Transform = Transform3D.Identity.LookingAt(ToVector((Station - Eye).Normalized * 100), Vector3.Up); RenderingServer.ViewportSetMeasureRenderTime(_view.GetViewportRid(), true); for (var i = 0; i < 300; i++) _batcher.Fill(Eye, _t + i); }, null, frames: 5);
         // Re-sorts every 15 frames, the same cadence as the timed phase.
         Soak(delta => { _t += delta; _frame++; if (_frame % ResortEvery == 0) _batcher.Resort(Eye, _t); Upload(); });
         Then(() =>
@@ -214,7 +214,7 @@ public partial class ShipProbe : ProbeScript
             };
             _mainStart = mainStart;
         }, until: () => Now() - _phaseStart >= TimedSeconds,
-            then: () =>
+            look: () =>
             {
                 EveryFrame = null;
                 _timedSeconds = Now() - _phaseStart;
@@ -235,7 +235,7 @@ public partial class ShipProbe : ProbeScript
                 _baselineEngineMs.Add(RenderingServer.ViewportGetMeasuredRenderTimeCpu(_view.GetViewportRid()));
             };
         }, until: () => Now() - _phaseStart >= BaselineSeconds,
-            then: () =>
+            look: () =>
             {
                 EveryFrame = null;
                 _baselineMainMs = MainThreadMs(_mainStart, baselineFrames);
@@ -289,7 +289,7 @@ public partial class ShipProbe : ProbeScript
     /// <summary>
     /// Module i's mesh: one of five simple primitives, varied by the index.
     /// </summary>
-    private static PrimitiveMesh ModuleMesh(int i) => i % 5 switch
+    private static PrimitiveMesh ModuleMesh(int i) => (i % 5) switch
     {
         0 => new BoxMesh { Size = Vector3.One },
         1 => new CylinderMesh { TopRadius = 0.5f, BottomRadius = 0.5f - i % 3 * 0.12f, Height = 1, RadialSegments = 8 + i % 4 * 4, Rings = 1 },

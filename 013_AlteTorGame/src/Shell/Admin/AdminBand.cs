@@ -65,7 +65,7 @@ public partial class AdminBand : PanelContainer
             row.AddChild(placed);
 
             // The way out of a temporary window, spelled out where it is still present.
-            CloseButton = new KitButton(ButtonKind.Tertiary, () => L.Admin.Feedback.Place.Close) { Name = "Close", Small = true };
+            CloseButton = new KitButton(ButtonKind.Ghost, () => L.Admin.Feedback.Place.Close) { Name = "Close", Small = true };
             // Captured once, so the close always targets the window this band was built in.
             var window = shell.Window.Id;
             CloseButton.Pressed += () => host.Workspace.CloseWindow(window);
@@ -83,12 +83,12 @@ public partial class AdminBand : PanelContainer
         Resized += Place;
 
         // Bound when shown: an instance on the closed floor follows nothing.
-        NodeBindings.Bind(this, bind: () =>
+        NodeBindings.Bind(this, subscribe: () =>
         {
             // Sync reads Active and, through BandText, Role; while bound, visibility, text and the
             // shell offset follow them.
             _follow = admin.Reactor.Effect(Sync);
-        }, unbind: () =>
+        }, unsubscribe: () =>
         {
             _follow?.Dispose();
             _follow = null;

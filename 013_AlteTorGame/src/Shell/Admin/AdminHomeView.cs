@@ -42,7 +42,7 @@ public sealed partial class AdminHomeView : VBoxContainer
         AddChild(_rows);
 
         // While shown, the page is read again on each tick.
-        var poll = new Timer { Name = "Poll", WaitTime = 5, Autostart = true };
+        var poll = new Godot.Timer { Name = "Poll", WaitTime = 5, Autostart = true };
         // Ticks every 5 seconds from entering the tree; a page in the tree but not visible reads
         // nothing.
         poll.Timeout += () => { if (IsVisibleInTree()) _home.ReadAsync(); };
@@ -112,7 +112,7 @@ public sealed partial class AdminHomeView : VBoxContainer
         {
             // Without a snapshot, a spinner shows only while loading; in any other state only the
             // error, if any, is left.
-            if (view.Load is AdminLoad.NotStarted or AdminLoad.InFlight)
+            if (view.Load is AdminLoad.Idle or AdminLoad.Loading)
                 _rows.AddChild(new KitSpinner { Name = "Loading" });
             return;
         }
@@ -122,7 +122,7 @@ public sealed partial class AdminHomeView : VBoxContainer
         // The rule line goes inside the Numbers block, so Blocks still lists only the three names.
         VBoxContainer numbers = Block("Numbers", L.Admin.Home.Numbers, view.In(AdminHomeBlock.Numbers));
         Msg rule = AdminHomeItems.Rule(home.Rule);
-        Rule = KitText.Make(TextStyle.BodySm, () => rule, true);
+        Rule = KitText.Make(TextStyle.Caption, () => rule, true);
         Rule.Name = "Rule";
         numbers.AddChild(Rule);
     }
@@ -150,7 +150,7 @@ public sealed partial class AdminHomeView : VBoxContainer
     {
         // A row that is not ready never opens anything; without a refusal it shows the Unavailable
         // text.
-        if (item.State != AdminHomeItemState.Ready)
+        if (item.State != AdminHomeItemState.Shown)
             return Dimmed(AdminHomeItems.Name(item), AdminHomeItems.Refusal(item) ?? L.Admin.Home.Unavailable);
 
         Msg line = AdminHomeItems.Line(item);
@@ -165,16 +165,16 @@ public sealed partial class AdminHomeView : VBoxContainer
         }
         // A row that is not an alert still opens its surface, as a plain link.
         if (opens)
-            return new KitLink(() => line, open: () => _open(item));
+            return new KitLink(() => line, action: () => _open(item));
 
-        return KitText.Make(TextStyle.BodySm, () => line, true);
+        return KitText.Make(TextStyle.Caption, () => line, true);
     }
 
     static HBoxContainer Dimmed(Msg name, Msg reason)
     {
         // Pass lets mouse events go on to the parents instead of stopping at the row.
         var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Pass };
-        Label label = KitText.Make(TextStyle.BodySm, () => name);
+        Label label = KitText.Make(TextStyle.Caption, () => name);
         label.Name = "Name";
         label.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         label.AddThemeColorOverride("font_color", GamePalette.TextMuted);

@@ -73,7 +73,7 @@ public partial class AdminLockOverlay : CanvasLayer
         };
         card.AddChild(_column);
 
-        _column.AddChild(KitText.Make(TextStyle.TitleSection, () => L.Admin.Lock.Title));
+        _column.AddChild(KitText.Make(TextStyle.Title, () => L.Admin.Lock.Title));
 
         Reason = KitText.Make(TextStyle.Caption, ReasonText);
         Reason.Name = "Reason";

@@ -95,11 +95,11 @@ public sealed partial class AnnouncementDeskView : VBoxContainer
         // The preview — the text each language will show, and what is still missing.
         AddChild(KitText.Make(TextStyle.Caption, () => L.Admin.Announcements.Preview));
         // Filled by Preview with the administrator's own text, so it is not localised.
-        _previewEn = KitText.Make(TextStyle.Body, () => default, skipLocalization: true);
+        _previewEn = KitText.Make(TextStyle.Body, () => default);
         _previewEn.Name = "PreviewEn";
-        _previewPt = KitText.Make(TextStyle.Body, () => default, skipLocalization: true);
+        _previewPt = KitText.Make(TextStyle.Body, () => default);
         _previewPt.Name = "PreviewPtBr";
-        _missing = KitText.Make(TextStyle.Caption, () => default, skipLocalization: true);
+        _missing = KitText.Make(TextStyle.Caption, () => default);
         _missing.Name = "Missing";
         _missing.ThemeTypeVariation = Variations.TextHint;
         AddChild(_previewEn);
@@ -111,7 +111,7 @@ public sealed partial class AnnouncementDeskView : VBoxContainer
         Save.Pressed += () => SaveAsync(publish: false);
         Publish = new KitButton(ButtonKind.Primary, () => L.Admin.Announcements.Publish) { Name = "Publish" };
         Publish.Pressed += () => SaveAsync(publish: true);
-        var fresh = new KitButton(ButtonKind.Text, () => L.Admin.Announcements.New) { Name = "New" };
+        var fresh = new KitButton(ButtonKind.Ghost, () => L.Admin.Announcements.New) { Name = "New" };
         fresh.Pressed += () => Edit(AnnouncementDraft.StartingAt(_now()));
         actions.AddChild(Save);
         actions.AddChild(Publish);
@@ -132,7 +132,7 @@ public sealed partial class AnnouncementDeskView : VBoxContainer
         _list = new VBoxContainer { Name = "List", ThemeTypeVariation = Variations.GapSm };
         AddChild(_list);
 
-        var poll = new Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
+        var poll = new Godot.Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
         poll.Timeout += () =>
         {
             // The timer keeps ticking while the page is hidden, but no request is made. The poll's
@@ -288,7 +288,7 @@ public sealed partial class AnnouncementDeskView : VBoxContainer
             // Must stay before the plain Ready case, or an empty list would never show its notice.
             case AdminLoad.Ready when view.Announcements.Count == 0:
             {
-                var empty = KitText.Make(TextStyle.Body, () => L.Admin.Announcements.Empty, skipLocalization: true);
+                var empty = KitText.Make(TextStyle.Body, () => L.Admin.Announcements.Empty);
                 empty.Name = "Empty";
                 _list.AddChild(empty);
                 break;
@@ -319,11 +319,11 @@ public sealed partial class AnnouncementDeskView : VBoxContainer
             _ => L.Admin.Announcements.Withdrawn,
         };
         var form = content.Form switch { AnnouncementForm.Toast => L.Admin.Announcements.Toast, AnnouncementForm.Centre => L.Admin.Announcements.Centre, _ => L.Admin.Announcements.Banner };
-        box.AddChild(KitText.Make(TextStyle.Body, () => UiText.Verbatim(string.Join(" · ", _shell.Text(state), _shell.Text(form), _shell.Text(L.Admin.Announcements.From(content.StartsAt)))), skipLocalization: true));
+        box.AddChild(KitText.Make(TextStyle.Body, () => UiText.Verbatim(string.Join(" · ", _shell.Text(state), _shell.Text(form), _shell.Text(L.Admin.Announcements.From(content.StartsAt))))));
         // A language with no text is skipped rather than shown as an empty line.
         foreach (var text in new[] { content.En, content.PtBr }.OfType<string>())
         {
-            var body = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(text), skipLocalization: true);
+            var body = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(text));
             body.ThemeTypeVariation = Variations.TextHint;
             box.AddChild(body);
         }

@@ -72,7 +72,7 @@ public sealed partial class AuditListView : VBoxContainer
         AddChild(strip);
         _list = new VBoxContainer { Name = "Entries", ThemeTypeVariation = Variations.GapSm };
         AddChild(_list);
-        var poll = new Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
+        var poll = new Godot.Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
         poll.Timeout += () =>
         {
             // Polls only while the screen is shown, though the timer keeps running while it is
@@ -235,7 +235,7 @@ public sealed partial class AuditListView : VBoxContainer
         switch (view.Load)
         {
             // Idle and Busy both show only the spinner, never old entries.
-            case AdminLoad.Idle or AdminLoad.Busy:
+            case AdminLoad.Idle or AdminLoad.Loading:
                 _list.AddChild(new KitSpinner { Name = "Loading" });
                 return;
             case AdminLoad.Failed:

@@ -54,7 +54,7 @@ public sealed partial class ClosingCheckView : VBoxContainer
 
         AddChild(KitText.Make(TextStyle.Title, () => L.Admin.LedgerCheck.RunTitle));
 
-        Label hint = KitText.Make(TextStyle.Hint, () => L.Admin.LedgerCheck.RunHint, wrap: true);
+        Label hint = KitText.Make(TextStyle.Caption, () => L.Admin.LedgerCheck.RunHint, wrap: true);
         hint.ThemeTypeVariation = Variations.TextHint;
         AddChild(hint);
 
@@ -160,10 +160,10 @@ public sealed partial class ClosingCheckView : VBoxContainer
     {
         (var options, LedgerField? reason) = LedgerInput.Check(Asset.Text, Company.Text, From.Text, To.Text);
 
-        Company.Invalid = reason is LedgerField.Company;
+        Company.Invalid = reason is LedgerField.Owner;
         From.Invalid = reason is LedgerField.From;
         // An empty window is reported on the To field.
-        To.Invalid = reason is LedgerField.To or LedgerField.EmptyWindow;
+        To.Invalid = reason is LedgerField.To or LedgerField.Window;
 
         // Any earlier alert is dropped before the result is examined, so a valid press clears it
         // and there is never more than one.
@@ -177,7 +177,7 @@ public sealed partial class ClosingCheckView : VBoxContainer
         {
             // A company problem gets the shared bad-id message; every other field uses the text
             // from LedgerInput.
-            Msg message = problem == LedgerField.Company ? L.Admin.Ledger.BadId : LedgerInput.Problem(problem);
+            Msg message = problem == LedgerField.Owner ? L.Admin.Ledger.BadId : LedgerInput.Problem(problem);
             _formAlert = new KitAlert(AlertKind.Error, () => message) { Name = "FormAlert" };
             AddChild(_formAlert);
             // Moving the alert to the Run button's current index places it directly above the
@@ -258,7 +258,7 @@ public sealed partial class ClosingCheckView : VBoxContainer
             case AdminLoad.Loading:
                 _list.AddChild(new KitSpinner { Name = "Loading" });
                 return;
-            case AdminLoad.Error:
+            case AdminLoad.Failed:
                 return;
         }
 
@@ -399,7 +399,7 @@ public sealed partial class ClosingCheckView : VBoxContainer
 
     private static Label Hint(Func<UiText> text)
     {
-        var label = KitText.Make(TextStyle.Hint, text, wrap: true);
+        var label = KitText.Make(TextStyle.Caption, text, wrap: true);
         label.ThemeTypeVariation = Variations.TextHint;
         return label;
     }

@@ -19,9 +19,9 @@ public sealed partial class GameDataDeskView
 		// The node name carries only the short hash. Lines is keyed by the full hash, so lookups
 		// do not depend on node names.
 		HBoxContainer row = new() { Name = $"Bundle {AdminGameData.ShortHash(bundle.Hash)}", ThemeTypeVariation = Variations.GapSm };
-		Label text = KitText.Make(selected ? TextStyle.Body : TextStyle.Caption, () => UiText.Verbatim(LineText(bundle)), bs: true);
+		Label text = KitText.Make(selected ? TextStyle.Body : TextStyle.Caption, () => UiText.Verbatim(LineText(bundle)), wrap: true);
 		text.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-		if (bundle.State is GameDataBundleState.Scheduled or GameDataBundleState.Current)
+		if (bundle.State is GameDataBundleState.Scheduled or GameDataBundleState.Active)
 		{
 			text.AddThemeColorOverride("font_color", GamePalette.Accent);
 		}
@@ -80,7 +80,7 @@ public sealed partial class GameDataDeskView
 		_detail.AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Data.CostTitle));
 		if (detail.Costs.Count == 0)
 		{
-			_detail.AddChild(KitText.Make(TextStyle.Body, () => L.Admin.Data.CostEmpty, bs: true));
+			_detail.AddChild(KitText.Make(TextStyle.Body, () => L.Admin.Data.CostEmpty, wrap: true));
 		}
 		else
 		{
@@ -118,7 +118,7 @@ public sealed partial class GameDataDeskView
 
 		Label against = KitText.Make(TextStyle.Caption, () => diff.Against is { } baseHash
 			? L.Admin.Data.DiffAgainst(AdminGameData.ShortHash(baseHash))
-			: L.Admin.Data.DiffAgainstNone, bs: true);
+			: L.Admin.Data.DiffAgainstNone, wrap: true);
 		_detail.AddChild(against);
 
 		// The changes as text — what a reviewer reads a bundle for is what is different, and
@@ -129,7 +129,7 @@ public sealed partial class GameDataDeskView
 		// DiffShown is resolved once, in the locale at draw time, while the label resolves again
 		// on its own.
 		DiffShown = summaryText().Resolve(_shell.Localizer);
-		Label summary = KitText.Make(TextStyle.Body, summaryText, bs: true);
+		Label summary = KitText.Make(TextStyle.Body, summaryText, wrap: true);
 		summary.Name = "DiffSummary";
 		_detail.AddChild(summary);
 
@@ -140,7 +140,7 @@ public sealed partial class GameDataDeskView
 			Label line = KitText.Make(
 				TextStyle.Caption,
 				() => L.Admin.Data.DiffChange(_shell.Text(KindName(change.Kind)), change.File, change.Path, change.Before ?? "∅", change.After ?? "∅"),
-				bs: true);
+				wrap: true);
 			line.ThemeTypeVariation = Variations.TextMono;
 			_detail.AddChild(line);
 		}
@@ -173,13 +173,13 @@ public sealed partial class GameDataDeskView
 		{
 			ValidatorState.Passed => L.Admin.Data.RowPassed,
 			ValidatorState.Failed => L.Admin.Data.RowFailed(row.Problems.Count),
-			ValidatorState.ReportedOnly => L.Admin.Data.RowReported,
+			ValidatorState.Reported => L.Admin.Data.RowReported,
 			_ => L.Admin.Data.RowNotRun,
 		};
 		Label line = KitText.Make(
 			TextStyle.Body,
 			() => UiText.Verbatim((name is { } resolved ? _shell.Text(resolved) : row.Validator) + " · " + _shell.Text(state)),
-			bs: true);
+			wrap: true);
 		line.Name = $"Row {row.Validator}";
 		if (row.State == ValidatorState.Failed)
 		{
@@ -192,7 +192,7 @@ public sealed partial class GameDataDeskView
 		_detail.AddChild(line);
 		foreach (ValidatorProblem problem in row.Problems)
 		{
-			Label detailLine = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(problem.Check + ": " + problem.Message), bs: true);
+			Label detailLine = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(problem.Check + ": " + problem.Message), wrap: true);
 			detailLine.ThemeTypeVariation = Variations.TextHint;
 			_detail.AddChild(detailLine);
 		}
@@ -229,7 +229,7 @@ public sealed partial class GameDataDeskView
 			int minutes = _data.LeadMinutes(Lead?.Text);
 			Msg? problem = AdminGameData.LeadProblem(minutes);
 			OpenForm(
-				AdminGameData.PublishAction,
+				AdminGameData.PublishAction(bundle.Hash),
 				() => L.Admin.Data.PublishTitle,
 				() => problem is { } shown ? shown : L.Admin.Data.PublishEffect(shortHash, minutes),
 				() => L.Admin.Data.PublishAction(shortHash),
@@ -262,7 +262,7 @@ public sealed partial class GameDataDeskView
 		// button's reason.
 		if (!check.Allowed)
 		{
-			Label refusalNote = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(RefusalText(check)), bs: true);
+			Label refusalNote = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(RefusalText(check)), wrap: true);
 			refusalNote.Name = "PublishRefusal";
 			refusalNote.ThemeTypeVariation = Variations.TextHint;
 			_detail.AddChild(refusalNote);

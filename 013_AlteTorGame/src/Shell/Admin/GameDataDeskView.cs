@@ -80,13 +80,13 @@ public sealed partial class GameDataDeskView : VBoxContainer
 			AddChild(new KitAlert(AlertKind.Info, () => refusal) { Name = "Refusal" });
 		}
 
-		Label later = KitText.Make(TextStyle.Caption, () => L.Admin.Data.Later, bs: true);
+		Label later = KitText.Make(TextStyle.Caption, () => L.Admin.Data.Later, wrap: true);
 		later.Name = "Later";
 		later.ThemeTypeVariation = Variations.TextHint;
 		AddChild(later);
 
 		HBoxContainer announceRow = new() { Name = "Announce", ThemeTypeVariation = Variations.GapSm };
-		Label announceHint = KitText.Make(TextStyle.Caption, () => L.Admin.Data.AnnounceHint, bs: true);
+		Label announceHint = KitText.Make(TextStyle.Caption, () => L.Admin.Data.AnnounceHint, wrap: true);
 		announceHint.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		announceRow.AddChild(announceHint);
 		Announce = new KitButton(ButtonKind.Primary, () => L.Admin.Data.Announce) { Name = "OpenAnnouncements" };
@@ -178,14 +178,14 @@ public sealed partial class GameDataDeskView : VBoxContainer
 
 		// On a failed load the list shows only the error alert, or nothing when the view carries
 		// no error.
-		if (view.Load == AdminLoad.Error)
+		if (view.Load == AdminLoad.Failed)
 		{
 			return;
 		}
 
 		if (view.Bundles.Count == 0)
 		{
-			Label empty = KitText.Make(TextStyle.Body, () => L.Admin.Data.Empty, bs: true);
+			Label empty = KitText.Make(TextStyle.Body, () => L.Admin.Data.Empty, wrap: true);
 			empty.Name = "Empty";
 			_list.AddChild(empty);
 			return;

@@ -57,7 +57,7 @@ public sealed partial class GrantsDeskView : VBoxContainer
         if (grants.Refusal is { } refusal)
             AddChild(new KitAlert(AlertKind.Info, () => refusal) { Name = "Refusal" });
 
-        AddChild(KitText.Make(TextStyle.H5, () => L.Admin.Grants.NewTitle));
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Grants.NewTitle));
 
         Direction = new KitSelect([
             new ChoiceOption("Give", () => L.Admin.Grants.Give),
@@ -103,12 +103,12 @@ public sealed partial class GrantsDeskView : VBoxContainer
         AddChild(Review);
         AddChild(Hint(() => L.Admin.Grants.MailLater));
 
-        _result = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(""), screenReader: true);
+        _result = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(""));
         _result.Name = "Result";
         AddChild(_result);
 
         AddChild(KitDivider.Horizontal());
-        AddChild(KitText.Make(TextStyle.H5, () => L.Admin.Grants.ListTitle));
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Grants.ListTitle));
 
         HBoxContainer filter = new() { ThemeTypeVariation = Variations.GapSm };
         FilterCompany = new KitTextInput(() => L.Admin.Grants.FilterCompany)
@@ -156,7 +156,7 @@ public sealed partial class GrantsDeskView : VBoxContainer
 
     private static Label Hint(Func<UiText> text)
     {
-        Label label = KitText.Make(TextStyle.Label, text, screenReader: true);
+        Label label = KitText.Make(TextStyle.Label, text);
         label.ThemeTypeVariation = Variations.TextHint;
         return label;
     }
@@ -287,7 +287,7 @@ public sealed partial class GrantsDeskView : VBoxContainer
             default:
                 if (view.Grants.Count == 0)
                 {
-                    Label label = KitText.Make(TextStyle.Caption, () => L.Admin.Grants.Empty, screenReader: true);
+                    Label label = KitText.Make(TextStyle.Caption, () => L.Admin.Grants.Empty);
                     label.Name = "Empty";
                     _list.AddChild(label);
                     break;
@@ -321,7 +321,7 @@ public sealed partial class GrantsDeskView : VBoxContainer
         string company = grant.CompanyId.ToString();
         row.AddChild(KitText.Make(TextStyle.Caption, () => grant.Direction == GrantDirection.Give
             ? L.Admin.Grants.LineGive(grant.At, grant.Quanta, grant.Item, company)
-            : L.Admin.Grants.LineTake(grant.At, grant.Quanta, grant.Item, company), screenReader: true));
+            : L.Admin.Grants.LineTake(grant.At, grant.Quanta, grant.Item, company)));
         row.AddChild(Hint(() => L.Admin.Grants.LineDetail(grant.Container.ToString(), grant.StaffAccountId,
             _shell.Text(CategoryText(grant.Category)), grant.TransactionId)));
         row.AddChild(KitDivider.Horizontal());

@@ -32,10 +32,10 @@ public sealed class HeavyActionForm
             ThemeTypeVariation = Variations.GapMd };
         // Последствия над полем, как у любой dangerous-модалки дизайн-системы.
         _content.AddChild(KitText.Make(TextStyle.Label, () => L.Admin.Heavy.Effect));
-        var effectLabel = KitText.Make(TextStyle.Body, effect, focusable: true);
+        var effectLabel = KitText.Make(TextStyle.Body, effect);
         effectLabel.Name = "Effect";
         _content.AddChild(effectLabel);
-        ActionButton = new KitButton(action.Irreversible ? ButtonKind.Dangerous : ButtonKind.Primary,
+        ActionButton = new KitButton(action.Irreversible ? ButtonKind.Danger : ButtonKind.Primary,
             actionLabel) { Name = "Act" };
         _form = new KitForm(ActionButton, SendAsync);
 
@@ -61,7 +61,7 @@ public sealed class HeavyActionForm
 
         Dialog = new KitDialog(title, _content, [
             (new KitButton(ButtonKind.Secondary, () => L.Kit.Dialog.Cancel), DialogRole.Cancel),
-            (ActionButton, DialogRole.Submit)
+            (ActionButton, DialogRole.Primary)
         ], true);
         // Subscribing only while in the tree means a closed dialog is not kept alive by the admin
         // event. Re-opening subscribes again.
@@ -102,7 +102,7 @@ public sealed class HeavyActionForm
         // or a success.
         ShowError(null);
         if (!_draft.Ready) return;
-        var error = await _draft.SendAsync(_send);
+        var error = await _draft.SendAsync(_send, CancellationToken.None);
         // The await may outlast the dialog, for example when admin access is dropped and the
         // dialog is cancelled mid-send, so stop before touching freed nodes.
         if (!GodotObject.IsInstanceValid(Dialog)) return;

@@ -81,7 +81,7 @@ public sealed partial class LedgerExplorerView : VBoxContainer
         }
         AddChild(filters);
         var row = new HBoxContainer { ThemeTypeVariation = Variations.GapSm };
-        Apply = new KitButton(ButtonKind.Filled, () => L.Admin.Ledger.Apply) { Name = "Apply" };
+        Apply = new KitButton(ButtonKind.Primary, () => L.Admin.Ledger.Apply) { Name = "Apply" };
         Apply.Pressed += ApplyFilters;
         var clear = new KitButton(ButtonKind.Secondary, () => L.Admin.Ledger.Clear) { Name = "Clear" };
         clear.Pressed += ClearFilters;
@@ -124,11 +124,11 @@ public sealed partial class LedgerExplorerView : VBoxContainer
         var (filter, field) = LedgerInput.Filter(
             OwnerInput.Text, Asset.Text, Place.Text, Kinds.Text,
             From.Text, To.Text, Parent.Text, Command.Text);
-        OwnerInput.Invalid = field == LedgerField.AccountIdentity;
-        Place.Invalid = field == LedgerField.Place;
+        OwnerInput.Invalid = field == LedgerField.Owner;
+        Place.Invalid = field == LedgerField.Container;
         From.Invalid = field == LedgerField.From;
         // A bad time range is reported on To, the same field as a bad To value.
-        To.Invalid = field is LedgerField.To or LedgerField.TimeRange;
+        To.Invalid = field is LedgerField.To or LedgerField.Window;
         Parent.Invalid = field == LedgerField.Parent;
         // The previous alert is dropped before the new result is shown, so there is at most one
         // filter alert, and none when the input is valid.
@@ -234,6 +234,19 @@ public sealed partial class LedgerExplorerView : VBoxContainer
             box.RemoveChild(child);
             child.QueueFree();
         }
+    }
+
+    /// <summary>
+    /// Redraws the list and the detail when the ledger holds a new view; the same view object
+    /// keeps every row as it is.
+    /// </summary>
+    void Sync()
+    {
+        LedgerView view = _ledger.View.Value;
+        if (ReferenceEquals(view, _shown)) return;
+        _shown = view;
+        SyncList(view);
+        SyncDetail(view);
     }
 
     void SyncList(LedgerView view)
@@ -385,7 +398,7 @@ public sealed partial class LedgerExplorerView : VBoxContainer
         var transaction = opened.Transaction;
         var header = new HBoxContainer { ThemeTypeVariation = Variations.GapSm };
         var title = KitText.Make(
-            TextStyle.Subtitle,
+            TextStyle.Heading,
             () => L.Admin.Ledger.DetailTitle(transaction.Id),
             false);
         title.SizeFlagsHorizontal = SizeFlags.ExpandFill;

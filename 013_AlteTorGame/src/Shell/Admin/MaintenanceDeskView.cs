@@ -7,7 +7,7 @@ using AlteTor.App.Admin;
 using AlteTor.App.Shell;
 using AlteTor.App.Theming;
 using AlteTor.Game.Kit;
-using AlteTor.Game.Shell.Ux;
+using AlteTor.Game.Theme;
 using AlteTor.Localization;
 using Godot;
 
@@ -46,7 +46,7 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
         _admin = admin ?? throw new ArgumentNullException(nameof(admin));
         _reactor = reactor ?? throw new ArgumentNullException(nameof(reactor));
         Name = "Maintenance";
-        ThemeTypeVariation = Theme.Variations.GapMd;
+        ThemeTypeVariation = Variations.GapMd;
         SizeFlagsHorizontal = SizeFlags.ExpandFill;
 
         // With a refusal the whole desk still renders, and the reason is shown at the top.
@@ -59,7 +59,7 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
         HBoxContainer clockActions = new()
         {
             Name = "ClockActions",
-            ThemeTypeVariation = Theme.Variations.GapSm,
+            ThemeTypeVariation = Variations.GapSm,
         };
         Pause = Button(ButtonKind.Danger, () => L.Admin.Maintenance.Pause, "Pause");
         Pause.Pressed += () => OpenForm(AdminMaintenance.PauseAction, () => L.Admin.Maintenance.PauseTitle,
@@ -74,16 +74,16 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
         AddChild(clockActions);
 
         AddChild(KitDivider.Horizontal());
-        AddChild(KitText.Make(TextStyle.SectionHeading, () => L.Admin.Maintenance.Current));
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Maintenance.Current));
         _current = new VBoxContainer
         {
             Name = "Current",
-            ThemeTypeVariation = Theme.Variations.GapSm,
+            ThemeTypeVariation = Variations.GapSm,
         };
         AddChild(_current);
 
         AddChild(KitDivider.Horizontal());
-        AddChild(KitText.Make(TextStyle.SectionHeading, () => L.Admin.Maintenance.NewTitle));
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Maintenance.NewTitle));
         MessagePtBr = new KitTextArea(null, 2) { Name = "MessagePtBr" };
         AddChild(new KitFormField(() => L.Admin.Maintenance.MessagePtBr, MessagePtBr, null, null));
         MessageEn = new KitTextArea(null, 2) { Name = "MessageEn" };
@@ -104,12 +104,12 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
         AddChild(Schedule);
 
         AddChild(KitDivider.Horizontal());
-        AddChild(KitText.Make(TextStyle.SectionHeading, () => L.Admin.Maintenance.Windows));
-        _windows = new VBoxContainer { Name = "Windows", ThemeTypeVariation = Theme.Variations.GapSm };
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Maintenance.Windows));
+        _windows = new VBoxContainer { Name = "Windows", ThemeTypeVariation = Variations.GapSm };
         AddChild(_windows);
 
-        AddChild(KitText.Make(TextStyle.SectionHeading, () => L.Admin.Maintenance.Pauses));
-        _pauses = new VBoxContainer { Name = "Pauses", ThemeTypeVariation = Theme.Variations.GapSm };
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Maintenance.Pauses));
+        _pauses = new VBoxContainer { Name = "Pauses", ThemeTypeVariation = Variations.GapSm };
         AddChild(_pauses);
 
         Godot.Timer poll = new() { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
@@ -151,6 +151,89 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
 
     public override void _Ready() => Sync();
 
+    /// <summary>
+    /// The clock lines follow every new view; the current window, the windows and the pauses are
+    /// rebuilt only when their <see cref="Fingerprint"/> changes, so a poll that brings the same
+    /// lists keeps every row and button.
+    /// </summary>
+    private void Sync()
+    {
+        MaintenanceView view = _maintenance.View.Value;
+        if (ReferenceEquals(view, _shown)) return;
+        _shown = view;
+
+        Api.Admin.MaintenanceClock? clock = view.Overview?.Clock;
+        var universe = DateTimeOffset.FromUnixTimeMilliseconds(clock?.Ut ?? 0);
+        _universe.Text = clock is null ? "" : _shell.Text(clock.Paused
+            ? L.Admin.Maintenance.UniversePaused(universe, clock.PausedSince ?? clock.ServerTime,
+                ReasonText(clock.Reason ?? ""))
+            : L.Admin.Maintenance.UniverseRunning(universe));
+        _real.Text = clock is null ? "" : _shell.Text(L.Admin.Maintenance.Real(clock.ServerTime));
+        _consecutive.Text = clock is null ? "" : _shell.Text(L.Admin.Maintenance.Consecutive(clock.ConsecutivePauses));
+        // A running universe offers the pause, a paused one the resume.
+        Pause.Visible = clock is not { Paused: true };
+        Resume.Visible = clock is { Paused: true };
+
+        string lists = Fingerprint(view, _maintenance.Refusal is not null);
+        if (lists == _shownLists) return;
+        _shownLists = lists;
+        Clear(_current);
+        Clear(_windows);
+        Clear(_pauses);
+        StartNow = CancelWindow = EndWindow = null;
+        WindowsShown = PausesShown = 0;
+
+        if (view.Error is { } error)
+            _current.AddChild(new KitAlert(AlertKind.Error, () => L.Errors.ForCode(error.Code)) { Name = "Error" });
+        if (view.Overview is not { } overview)
+        {
+            if (view.Load == AdminLoad.Loading) _current.AddChild(new KitSpinner { Name = "Loading" });
+            return;
+        }
+
+        if (_maintenance.OpenWindow is { } open)
+        {
+            _current.AddChild(Text(L.Admin.Maintenance.WindowLine(_shell.Text(StateOf(open)), MessageOf(open.Message))));
+            HBoxContainer actions = new() { Name = "WindowActions", ThemeTypeVariation = Variations.GapSm };
+            if (open.State == Api.Admin.MaintenanceWindowState.Scheduled)
+            {
+                StartNow = Button(ButtonKind.Danger, () => L.Admin.Maintenance.StartNow, "StartNow");
+                StartNow.Pressed += () => OpenForm(AdminMaintenance.StartAction, () => L.Admin.Maintenance.StartTitle,
+                    () => L.Admin.Maintenance.StartEffect, () => L.Admin.Maintenance.StartAction,
+                    (request, cancel) => _maintenance.StartAsync(open.Id, request, cancel));
+                actions.AddChild(StartNow);
+                CancelWindow = Button(ButtonKind.Secondary, () => L.Admin.Maintenance.Cancel, "CancelWindow");
+                CancelWindow.Pressed += () => OpenForm(AdminMaintenance.WindowedAction, () => L.Admin.Maintenance.CancelTitle,
+                    () => L.Admin.Maintenance.CancelEffect, () => L.Admin.Maintenance.CancelAction,
+                    (request, cancel) => _maintenance.CancelAsync(open.Id, request, cancel));
+                actions.AddChild(CancelWindow);
+            }
+            else
+            {
+                EndWindow = Button(ButtonKind.Primary, () => L.Admin.Maintenance.End, "EndWindow");
+                EndWindow.Pressed += () => OpenForm(AdminMaintenance.WindowedAction, () => L.Admin.Maintenance.EndTitle,
+                    () => L.Admin.Maintenance.EndEffect, () => L.Admin.Maintenance.EndAction,
+                    (request, cancel) => _maintenance.EndAsync(open.Id, request, cancel));
+                actions.AddChild(EndWindow);
+            }
+            _current.AddChild(actions);
+        }
+        else
+        {
+            _current.AddChild(Text(L.Admin.Maintenance.CurrentNone));
+        }
+
+        foreach (Api.Admin.MaintenanceWindowInfo window in overview.Windows)
+            _windows.AddChild(Text(L.Admin.Maintenance.WindowLine(_shell.Text(StateOf(window)), MessageOf(window.Message))));
+        if (overview.Windows.Count == 0) _windows.AddChild(Text(L.Admin.Maintenance.WindowsEmpty));
+        WindowsShown = overview.Windows.Count;
+
+        foreach (Api.Admin.UniversePauseInfo pause in overview.Pauses)
+            _pauses.AddChild(Text(L.Admin.Maintenance.PauseLine(ReasonText(pause.Reason), pause.PausedSince, pause.ResumedAt)));
+        if (overview.Pauses.Count == 0) _pauses.AddChild(Text(L.Admin.Maintenance.PausesEmpty));
+        PausesShown = overview.Pauses.Count;
+    }
+
     private static DateTimeOffset RoundUp(DateTimeOffset at)
     {
         // Rounds up to the next five-minute boundary so the default start reads cleanly.
@@ -166,7 +249,7 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
         Label label = new()
         {
             Name = name,
-            ThemeTypeVariation = Theme.Variations.TextBody,
+            ThemeTypeVariation = Variations.TextBody,
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
         };
         AddChild(label);
@@ -276,14 +359,14 @@ public sealed partial class MaintenanceDeskView : VBoxContainer
     {
         Api.Admin.MaintenanceWindowState.Scheduled => L.Admin.Maintenance.Scheduled(
             window.StartsAt, window.ExpectedEndAt),
-        Api.Admin.MaintenanceWindowState.Active => L.Admin.Maintenance.Started(
+        Api.Admin.MaintenanceWindowState.Started => L.Admin.Maintenance.Started(
             window.StartedAt ?? window.StartsAt, window.ExpectedEndAt),
-        Api.Admin.MaintenanceWindowState.Completed => L.Admin.Maintenance.Ended(
+        Api.Admin.MaintenanceWindowState.Ended => L.Admin.Maintenance.Ended(
             window.EndedAt ?? window.ExpectedEndAt),
         _ => L.Admin.Maintenance.Cancelled(window.CancelledAt ?? window.StartsAt),
     };
 
-    private static Label Text(UiText text, TextStyle style = TextStyle.Secondary) =>
+    private static Label Text(UiText text, TextStyle style = TextStyle.Label) =>
         KitText.Make(style, () => text, wrap: true);
 
     /// <summary>

@@ -184,14 +184,14 @@ public sealed partial class PaymentsDeskView : VBoxContainer
 
     private static Label Hint(Func<UiText> text)
     {
-        var label = KitText.Make(TextStyle.Caption, text, selectable: true);
+        var label = KitText.Make(TextStyle.Caption, text);
         label.ThemeTypeVariation = Variations.TextHint;
         return label;
     }
 
     private static Label Line(string name, Func<UiText> text)
     {
-        var label = KitText.Make(TextStyle.Body, text, selectable: true);
+        var label = KitText.Make(TextStyle.Body, text);
         label.Name = name;
         return label;
     }
@@ -345,7 +345,7 @@ public sealed partial class PaymentsDeskView : VBoxContainer
                 return;
 
             // The tabs and any alerts above stay, but the content is left empty.
-            case AdminLoad.Unavailable:
+            case AdminLoad.Failed:
                 return;
         }
 
@@ -447,7 +447,7 @@ public sealed partial class PaymentsDeskView : VBoxContainer
             };
 
             var approve = new KitButton(
-                ButtonKind.Success,
+                ButtonKind.Primary,
                 () => L.Admin.Payments.Approve)
             {
                 Name = "Approve",
@@ -503,9 +503,9 @@ public sealed partial class PaymentsDeskView : VBoxContainer
             this,
             title: () => L.Admin.Payments.ApproveTitle,
             message: () => L.Admin.Payments.ApproveMessage(request.ChargeId),
-            confirm: () => L.Admin.Payments.Approve,
-            role: AlteTor.App.Kit.DialogRole.Confirm,
-            asked: confirmed =>
+            action: () => L.Admin.Payments.Approve,
+            role: AlteTor.App.Kit.DialogRole.Primary,
+            answered: confirmed =>
             {
                 if (confirmed)
                 {
@@ -523,8 +523,8 @@ public sealed partial class PaymentsDeskView : VBoxContainer
             AdminPayments.RefuseAction,
             title: () => L.Admin.Payments.RefuseTitle(request.ChargeId),
             effect: () => L.Admin.Payments.RefuseEffect,
-            confirm: () => L.Admin.Payments.RefuseAction,
-            perform: (heavy, cancel) =>
+            actionLabel: () => L.Admin.Payments.RefuseAction,
+            send: (heavy, cancel) =>
                 _payments.RefuseAsync(request.RequestId, heavy, cancel));
         Form.Done += () => Form = null;
         Form.Open(this);
@@ -571,9 +571,8 @@ public sealed partial class PaymentsDeskView : VBoxContainer
         if (sheet.Charges is { } charges)
         {
             _content.AddChild(KitText.Make(
-                TextStyle.Subtitle,
-                () => L.Admin.Payments.Charges,
-                selectable: false));
+                TextStyle.Heading,
+                () => L.Admin.Payments.Charges));
 
             if (charges.Count == 0)
             {
@@ -622,7 +621,7 @@ public sealed partial class PaymentsDeskView : VBoxContainer
             Name = name,
             ThemeTypeVariation = Variations.GapSm,
         };
-        group.AddChild(KitText.Make(TextStyle.Subtitle, title, selectable: false));
+        group.AddChild(KitText.Make(TextStyle.Heading, title));
 
         if (items.Count == 0)
         {
@@ -693,9 +692,9 @@ public sealed partial class PaymentsDeskView : VBoxContainer
         // Formatted once, when the form opens. Later language changes do not reach the form's
         // text, unlike the row labels, which format inside their lambdas.
         var amount = Money(charge.Amount, charge.Currency);
-        // Negotiation access is the late window, and it switches the form to the late effect text,
+        // Owner-only access is the late window, and it switches the form to the late effect text,
         // which also names the charge.
-        var late = charge.Refund == StaffRefundAccess.Negotiation;
+        var late = charge.Refund == StaffRefundAccess.OwnerOnly;
 
         Form = new HeavyActionForm(
             _admin,
@@ -704,8 +703,8 @@ public sealed partial class PaymentsDeskView : VBoxContainer
             effect: () => late
                 ? L.Admin.Payments.RefundLateEffect(charge.ChargeId, amount)
                 : L.Admin.Payments.RefundEffect(amount),
-            confirm: () => L.Admin.Payments.RefundAction(amount),
-            perform: (heavy, cancel) =>
+            actionLabel: () => L.Admin.Payments.RefundAction(amount),
+            send: (heavy, cancel) =>
                 _payments.RefundAsync(charge, heavy, cancel));
         Form.Done += () => Form = null;
         Form.Open(this);

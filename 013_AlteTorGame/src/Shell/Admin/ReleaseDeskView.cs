@@ -10,7 +10,6 @@ using AlteTor.Core.Reactive;
 using AlteTor.Game.Kit;
 using AlteTor.Game.Theme;
 using AlteTor.Localization;
-using ILocalizer = AlteTor.Localization.ILocalizer;
 using Msg = AlteTor.Localization.Msg;
 
 namespace AlteTor.Game.Shell.Admin;
@@ -60,7 +59,7 @@ public sealed partial class ReleaseDeskView : VBoxContainer
         ThemeTypeVariation = Variations.GapMd;
         SizeFlagsHorizontal = SizeFlags.ExpandFill;
 
-        var channel = KitText.Make(TextStyle.Small, () => L.Admin.Releases.Channel);
+        var channel = KitText.Make(TextStyle.Caption, () => L.Admin.Releases.Channel);
         channel.Name = "Channel";
         channel.ThemeTypeVariation = Variations.TextHint;
         AddChild(channel);
@@ -97,7 +96,7 @@ public sealed partial class ReleaseDeskView : VBoxContainer
         _list = new VBoxContainer { Name = "List", ThemeTypeVariation = Variations.GapSm };
         AddChild(_list);
 
-        var poll = new Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
+        var poll = new Godot.Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
         // The timer keeps ticking while the view is hidden, but polling happens only while it is
         // visible. The poll task is not awaited.
         poll.Timeout += () => { if (IsVisibleInTree()) _ = _releases.PollAsync(); };
@@ -235,7 +234,7 @@ public sealed partial class ReleaseDeskView : VBoxContainer
         // CancelledAt falls back to EnforceAt.
         var state = phase switch
         {
-            ReleasePhase.Open => L.Admin.Releases.Pending(_releases.SecondsLeft(release) ?? 0),
+            ReleasePhase.Pending => L.Admin.Releases.Pending(_releases.SecondsLeft(release) ?? 0),
             ReleasePhase.Enforced => L.Admin.Releases.Enforced(release.EnforceAt),
             _ => L.Admin.Releases.Cancelled(release.CancelledAt ?? release.EnforceAt),
         };
@@ -243,13 +242,13 @@ public sealed partial class ReleaseDeskView : VBoxContainer
             UiText.Verbatim(_shell.Text(L.Admin.Releases.Line(release.Version, release.CreatedAt)) + " · " + _shell.Text(state))));
         if (release.Notes.Length > 0)
         {
-            var notes = KitText.Make(TextStyle.Small, () => UiText.Verbatim(release.Notes));
+            var notes = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(release.Notes));
             notes.Name = "Notes";
             wrap.AddChild(notes);
         }
         foreach (var package in release.Packages)
         {
-            var packageText = KitText.Make(TextStyle.Small, () => package.Signed
+            var packageText = KitText.Make(TextStyle.Caption, () => package.Signed
                 ? L.Admin.Releases.PackageSigned(package.Target + " " + package.Arch, package.Kind,
                     System.Math.Round(package.SizeBytes / (1024.0 * 1024.0), 1))
                 : L.Admin.Releases.PackageUnsigned(package.Target + " " + package.Arch, package.Kind,
@@ -257,7 +256,7 @@ public sealed partial class ReleaseDeskView : VBoxContainer
             packageText.ThemeTypeVariation = Variations.TextHint;
             wrap.AddChild(packageText);
         }
-        if (phase == ReleasePhase.Open)
+        if (phase == ReleasePhase.Pending)
         {
             var cancel = new KitButton(ButtonKind.Danger, () => L.Admin.Releases.Cancel)
             {

@@ -38,7 +38,7 @@ public sealed partial class ServerStatusView : VBoxContainer
 
         // The card reads as live without the screen doing anything: poll only
         // while visible (a plain timer - periodic polling isn't reactivity).
-        var poll = new Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
+        var poll = new Godot.Timer { Name = "Poll", WaitTime = PollSeconds, Autostart = true };
         poll.Timeout += () => { if (IsVisibleInTree()) _status.ReadAsync(); };
         AddChild(poll);
 
@@ -86,7 +86,7 @@ public sealed partial class ServerStatusView : VBoxContainer
         {
             // The spinner shows only before the first status arrives; other load states with no
             // status leave just the alert, if any.
-            if (v.Load is AdminLoad.NotLoaded or AdminLoad.Loading)
+            if (v.Load is AdminLoad.Idle or AdminLoad.Loading)
                 _rows.AddChild(new KitSpinner { Name = "Loading" });
             return;
         }
@@ -94,7 +94,7 @@ public sealed partial class ServerStatusView : VBoxContainer
         // Overall is the one row drawn in its own text style.
         Overall = Row("Overall",
             status.Healthy ? L.Admin.Status.Healthy : L.Admin.Status.Degraded,
-            TextStyle.Success);
+            TextStyle.Heading);
         Row("Build", L.Admin.Status.Build(status.Build));
         Row("ServerTime", L.Admin.Status.ServerTime(status.ServerTime));
         Row("Database", status.DatabaseUp ? L.Admin.Status.DatabaseUp
@@ -111,7 +111,7 @@ public sealed partial class ServerStatusView : VBoxContainer
 
     /// One overview row: a wrapping text label named for the row.
     private Label Row(string name, Msg text,
-        TextStyle style = TextStyle.Text)
+        TextStyle style = TextStyle.Body)
     {
         var label = KitText.Make(style, () => text, wrap: true);
         label.Name = name;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using AlteTor.Api.Admin;
 using AlteTor.Api.Auth;
 using AlteTor.App.Admin;
-using AlteTor.App.Session;
 using AlteTor.App.Theming;
 using AlteTor.Core;
 using AlteTor.Core.Reactive;
@@ -22,11 +21,10 @@ public sealed partial class StaffTeamView : VBoxContainer
     /// </summary>
     static readonly StaffRole[] Roles =
     [
-        StaffRole.Root,
         StaffRole.Owner,
-        StaffRole.Developer,
+        StaffRole.Admin,
+        StaffRole.Moderator,
         StaffRole.Support,
-        StaffRole.Lawyer,
     ];
     readonly ShellContext _shell;
     readonly AdminStaff _staff;
@@ -188,7 +186,7 @@ public sealed partial class StaffTeamView : VBoxContainer
         // the row do not change what is sent.
         var roleName = _shell.Text(AdminTexts.Role(role));
         OpenForm(
-            new HeavyAction(false, null, Totp: true, Supervision: false),
+            new HeavyAction(false, null, StepUp: true, LinkRequired: false),
             () => L.Admin.Staff.InviteTitle,
             () => L.Admin.Staff.InviteEffect(email, roleName),
             () => L.Admin.Staff.InviteAction(email),
@@ -243,7 +241,7 @@ public sealed partial class StaffTeamView : VBoxContainer
         var back = new KitButton(ButtonKind.Ghost, () => L.Admin.Staff.Back, Icon.ChevronLeft) { Name = "Back", SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
         back.Pressed += _staff.Deselect;
         _content.AddChild(back);
-        _content.AddChild(KitText.Make(TextStyle.Subtitle, () => L.Admin.Staff.Member(member.Email, RoleText(member.Role)), false));
+        _content.AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Staff.Member(member.Email, RoleText(member.Role)), false));
         var about = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(About(member)), true);
         about.ThemeTypeVariation = Variations.TextHint;
         _content.AddChild(about);
@@ -258,7 +256,7 @@ public sealed partial class StaffTeamView : VBoxContainer
             ChangeRole.Pressed += () => OpenChangeRole(member);
             Deactivate = new KitButton(ButtonKind.Danger, () => L.Admin.Staff.Deactivate) { Name = "Deactivate" };
             Deactivate.Pressed += () => OpenForm(
-                new HeavyAction(true, member.Email, Totp: true, Supervision: false),
+                new HeavyAction(true, member.Email, StepUp: true, LinkRequired: false),
                 () => L.Admin.Staff.DeactivateTitle,
                 () => L.Admin.Staff.DeactivateEffect(member.Email),
                 () => L.Admin.Staff.DeactivateAction(member.Email),
@@ -339,7 +337,7 @@ public sealed partial class StaffTeamView : VBoxContainer
     /// <summary>
     /// Any state other than Valid or Expired is shown as revoked.
     /// </summary>
-    static Msg TokenState(ScriptToken token) => token.State switch
+    static Msg TokenState(StaffToken token) => token.State switch
     {
         ScriptTokenState.Valid => L.Admin.Staff.TokenState.Valid(token.ExpiresAt),
         ScriptTokenState.Expired => L.Admin.Staff.TokenState.Expired,

@@ -49,7 +49,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
         ThemeTypeVariation = Variations.GapMd;
         SizeFlagsHorizontal = SizeFlags.ExpandFill;
 
-        AddChild(KitText.Make(TextStyle.TitleSm, () => L.Admin.Transparency.Months));
+        AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Transparency.Months));
         _months = new VBoxContainer { Name = "Months", ThemeTypeVariation = Variations.GapSm };
         AddChild(_months);
 
@@ -60,9 +60,9 @@ public sealed partial class TransparencyDeskView : VBoxContainer
 
         // O editor só aparece com um rascunho aberto.
         _editor = new VBoxContainer { Name = "Editor", ThemeTypeVariation = Variations.GapSm, Visible = false };
-        _editor.AddChild(KitText.Make(TextStyle.TitleSm, () => L.Admin.Transparency.TextTitle));
-        En = new KitTextArea(() => L.Admin.Transparency.TextEn, minLines: 6) { Name = "En" };
-        PtBr = new KitTextArea(() => L.Admin.Transparency.TextPtBr, minLines: 6) { Name = "PtBr" };
+        _editor.AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Transparency.TextTitle));
+        En = new KitTextArea(() => L.Admin.Transparency.TextEn, lines: 6) { Name = "En" };
+        PtBr = new KitTextArea(() => L.Admin.Transparency.TextPtBr, lines: 6) { Name = "PtBr" };
         _editor.AddChild(En);
         _editor.AddChild(PtBr);
 
@@ -75,7 +75,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
         act.AddChild(Publish);
         _editor.AddChild(act);
 
-        _state = KitText.Make(TextStyle.BodySm, () => UiText.Verbatim(""), true);
+        _state = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(""), true);
         _state.Name = "State";
         _editor.AddChild(_state);
         AddChild(_editor);
@@ -134,7 +134,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
         if (_formAlert is not null) { _editor.RemoveChild(_formAlert); _formAlert.QueueFree(); _formAlert = null; }
         // Only a summary that is still open can be published. Any other state returns without a
         // message.
-        if (_transparency.View.Value.Current is not { Status: SummaryStatus.Open } summary) return;
+        if (_transparency.View.Value.Current is not { Status: SummaryStatus.Draft } summary) return;
 
         // The texts are copied when the review opens, so the publish lambda sends these copies.
         // Edits made while the review is open are not published.
@@ -225,7 +225,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
 
         if (view.Summaries.Count == 0)
         {
-            Label empty = KitText.Make(TextStyle.BodySm, () => L.Admin.Transparency.Empty, true);
+            Label empty = KitText.Make(TextStyle.Caption, () => L.Admin.Transparency.Empty, true);
             empty.Name = "Empty";
             _months.AddChild(empty);
             return;
@@ -255,11 +255,11 @@ public sealed partial class TransparencyDeskView : VBoxContainer
 
     private void ShowNumbers(MonthlySummary summary)
     {
-        _numbers.AddChild(KitText.Make(TextStyle.TitleSm, () => L.Admin.Transparency.NumbersTitle));
+        _numbers.AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Transparency.NumbersTitle));
         _numbers.AddChild(Hint(() => L.Admin.Transparency.NumbersHint(summary.DraftedAt)));
         if (summary.Items.Count == 0)
         {
-            Label none = KitText.Make(TextStyle.BodySm, () => L.Admin.Transparency.NoItems, true);
+            Label none = KitText.Make(TextStyle.Caption, () => L.Admin.Transparency.NoItems, true);
             none.Name = "NoItems";
             _numbers.AddChild(none);
         }
@@ -267,7 +267,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
         {
             // The name follows the locale each time the text is evaluated. Any locale starting
             // with pt in any case uses the Portuguese name.
-            var line = KitText.Make(TextStyle.BodySm, () => L.Admin.Transparency.Item(
+            var line = KitText.Make(TextStyle.Caption, () => L.Admin.Transparency.Item(
                 Portuguese ? item.NamePtBr : item.NameEn, item.Item,
                 Amount(item, item.Given), Amount(item, item.Taken),
                 Amount(item, item.CorrectionAdded), Amount(item, item.CorrectionRemoved)), true);
@@ -277,7 +277,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
             _numbers.AddChild(line);
         }
         SummaryCounts counts = summary.Counts;
-        Label totals = KitText.Make(TextStyle.BodySm, () =>
+        Label totals = KitText.Make(TextStyle.Caption, () =>
             L.Admin.Transparency.Counts(counts.Corrections, counts.Freezes, counts.Bans, counts.Suspensions, counts.Refunds), true);
         totals.Name = "Counts";
         _numbers.AddChild(totals);
@@ -298,7 +298,7 @@ public sealed partial class TransparencyDeskView : VBoxContainer
         _editing = summary;
 
         // A closed summary is read-only: fields locked and both buttons hidden.
-        bool closed = summary.Status == SummaryStatus.Closed;
+        bool closed = summary.Status == SummaryStatus.Published;
         En.Editable = !closed;
         PtBr.Editable = !closed;
         Save.Visible = !closed;

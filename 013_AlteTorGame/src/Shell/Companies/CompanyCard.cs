@@ -111,7 +111,7 @@ public sealed partial class CompanyCard : VBoxContainer
         Name                 = "Title",
         ThemeTypeVariation   = Variations.GapSm
       };
-      Label name = KitText.Make(TextStyle.SubheadingStrong, () => UiText.Verbatim(company.Name));
+      Label name = KitText.Make(TextStyle.Heading, () => UiText.Verbatim(company.Name));
       name.Name               = "Name";
       name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
       titleRow.AddChild(name);
@@ -130,7 +130,7 @@ public sealed partial class CompanyCard : VBoxContainer
       foreach (Msg line in lines)
       {
         // A foreach variable is fresh on each pass, so each label's closure keeps its own message.
-        Label row = KitText.Make(TextStyle.BodyMedium, () => line);
+        Label row = KitText.Make(TextStyle.Body, () => line);
         AddChild(row);
         // Resolved with the same Msg as the row, so DetailsShown matches the screen line for line.
         drawn.Add(_shell.Text(line));
@@ -140,8 +140,8 @@ public sealed partial class CompanyCard : VBoxContainer
     }
     else if (view.None)
     {
-      AddChild(KitText.Make(TextStyle.SubheadingStrong, () => L.Company.None.Title));
-      AddChild(KitText.Make(TextStyle.BodyMedium, () => L.Company.None.Body));
+      AddChild(KitText.Make(TextStyle.Heading, () => L.Company.None.Title));
+      AddChild(KitText.Make(TextStyle.Body, () => L.Company.None.Body));
 
       Found       = new KitButton(ButtonKind.Primary, () => L.Company.None.Found) { Name                = "Found"
                                        , SizeFlagsHorizontal = SizeFlags.ShrinkBegin
@@ -160,6 +160,6 @@ public sealed partial class CompanyCard : VBoxContainer
       AddChild(retry);
     }
     else
-      AddChild(KitText.Make(TextStyle.BodyMedium, () => L.Company.Loading, false));
+      AddChild(KitText.Make(TextStyle.Body, () => L.Company.Loading, false));
   }
 }

@@ -189,7 +189,7 @@ public sealed partial class FoundingForm : VBoxContainer
         {
             // A paused service replaces the error-code message instead of adding to it.
             Alert = view.Paused
-                ? new KitAlert(AlertKind.Paused, () => Localization.L.Company.New.Paused) { Name = "Paused" }
+                ? new KitAlert(AlertKind.Warning, () => Localization.L.Company.New.Paused) { Name = "Paused" }
                 : new KitAlert(AlertKind.Error, () => Localization.L.Errors.ForCode(error.Code)) { Name = "Error" };
             alerts.AddChild(Alert);
         }
@@ -203,8 +203,8 @@ public sealed partial class FoundingForm : VBoxContainer
         // Any other state, including one with no verdict, gets the neutral hint style.
         label.ThemeTypeVariation = check.State switch
         {
-            FieldState.Ok => Variations.TextPositive,
-            FieldState.Taken or FieldState.TooShort or FieldState.Rejected => Variations.TextNegative,
+            FieldState.Available => Variations.TextPositive,
+            FieldState.Taken or FieldState.Invalid or FieldState.Reserved => Variations.TextNegative,
             _ => Variations.TextHint,
         };
     }

@@ -67,7 +67,7 @@ public partial class BootView : EntryView
 
         // Hazırlanma/hata metni buraya yazılır; değer yoklama başına bir kez değiştiğinden
         // (`SN/UI`): erişilebilir alan aynı sözü yeniden duyurmaz.
-        Phase = Line(() => EntryMessages.Phase(Flow.Startup.Phase.Value), TextStyle.Support);
+        Phase = Line(() => EntryMessages.Phase(Flow.Startup.Phase.Value), TextStyle.Caption);
         Phase.Name = "Phase";
         Phase.HorizontalAlignment = HorizontalAlignment.Center;
         Phase.AccessibilityLive = AccessibilityServer.AccessibilityLiveMode.Polite;
@@ -106,9 +106,9 @@ public partial class BootView : EntryView
         var phase = Flow.Startup.Phase.Value;
         Refresh(Phase, () => EntryMessages.Phase(phase));
 
-        bool stuck = phase == StartupPhase.Failed;
+        bool stuck = phase == StartupPhase.SessionUnavailable;
         // Read before the visibility writes below so it is true only on the Sync run where startup
-        // first turns Failed; later runs while still Failed leave it false.
+        // first turns SessionUnavailable; later runs while still unavailable leave it false.
         bool became = stuck && !RetryButton.Visible;
 
         RetryButton.Visible = stuck;

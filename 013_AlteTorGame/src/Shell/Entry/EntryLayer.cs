@@ -78,7 +78,7 @@ public partial class EntryLayer : Control
         InnerWidth = CardWidth - spec.Space(24) * 2;
 
         _surface.Name = "Card";
-        _surface.Layer = SurfaceLayer.Shell;
+        _surface.Layer = SurfaceLayer.FloatingGroup;
         _surface.Cut = Corners.TopLeft | Corners.BottomRight;
         _surface.CutSize = 14f;
         _surface.Border = GamePalette.WithAlpha(GamePalette.Accent, 0.5f);
@@ -151,7 +151,7 @@ public partial class EntryLayer : Control
             return;
         var view = new GeneralSettings();
         view.Build(Shell);
-        var dialog = new KitDialog(() => L.Panels.Settings.Title, view);
+        var dialog = new KitDialog(() => L.Panels.Settings.Title, view, []);
         dialog.TreeExited += () =>
         {
             // A dialog leaving the tree after a newer one opened must not clear the newer
@@ -203,7 +203,7 @@ public partial class EntryLayer : Control
     {
         // Open dialogs are closed before hiding. Once hidden, OpenSettings and OpenFeedback refuse
         // to open new ones.
-        if (screen == App.Entry.EntryScreen.Vanished)
+        if (screen == App.Entry.EntryScreen.SignedIn)
         {
             SettingsDialog?.Close();
             FeedbackDialog?.Close();

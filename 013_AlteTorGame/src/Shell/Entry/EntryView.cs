@@ -73,7 +73,7 @@ public abstract partial class EntryView : VBoxContainer
     // A secondary, read-only line that says what the screen is for. It takes the full width, like the
     // title - wrapping needs a width to wrap to.
     protected Label Line(Func<UiText> text,
-        TextStyle style = TextStyle.Help)
+        TextStyle style = TextStyle.Caption)
     {
         Label label = KitText.Make(style, text);
         label.CustomMinimumSize = new Vector2(Layer.InnerWidth, 0);
@@ -168,7 +168,7 @@ public abstract partial class EntryView : VBoxContainer
     // A question and the link that answers it, on one row.
     protected HBoxContainer Footer(Func<UiText> question, KitLink link)
     {
-        Label label = KitText.Make(TextStyle.Help, question, contain: false);
+        Label label = KitText.Make(TextStyle.Caption, question);
         // The question is never trimmed, so it keeps its full text beside the link.
         label.TextOverrunBehavior = TextServer.OverrunBehavior.NoTrimming;
         label.AddThemeColorOverride(ThemeItems.FontColor, GamePalette.TextSecondary);

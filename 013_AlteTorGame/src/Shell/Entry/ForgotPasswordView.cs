@@ -36,7 +36,7 @@ public partial class ForgotPasswordView : EntryView
         Field(() => L.Auth.Email, Email, EntryRules.Email);
         AddChild(SubmitButton);
 
-        Links(new KitLink(() => L.Auth.Forgot.BackToLogin, onActivate: () => Flow.Show(EntryScreen.SignIn))
+        Links(new KitLink(() => L.Auth.Forgot.BackToLogin, action: () => Flow.Show(EntryScreen.SignIn))
             { Name = "BackToSignIn" });
     }
 

@@ -39,7 +39,7 @@ public partial class RegisterView : EntryView
     protected override void Compose()
     {
         Title(() => L.Auth.Register.Title);
-        Line(() => L.Auth.Register.Subtitle, TextStyle.Secondary);
+        Line(() => L.Auth.Register.Subtitle, TextStyle.Label);
 
         AlertSlot();
         // KitForm takes the button at construction, so it is created before the fields.
@@ -82,7 +82,7 @@ public partial class RegisterView : EntryView
             PrivacyLink.Url = PrivacyUrl();
         });
 
-        var note = Line(() => L.Auth.Register.AgeNote, TextStyle.Secondary);
+        var note = Line(() => L.Auth.Register.AgeNote, TextStyle.Label);
         note.Name = "AgeNote";
         note.ThemeTypeVariation = Variations.TextHint;
 
@@ -90,7 +90,7 @@ public partial class RegisterView : EntryView
         // comes below them.
         AddChild(SubmitButton);
         Footer(() => L.Auth.Register.HaveAccount,
-            new KitLink(() => L.Auth.Register.Login, onPressed: () => Flow.Show(EntryScreen.Login))
+            new KitLink(() => L.Auth.Register.Login, action: () => Flow.Show(EntryScreen.SignIn))
             { Name = "SignIn" });
     }
 
@@ -101,8 +101,8 @@ public partial class RegisterView : EntryView
     }
 
     /// <summary>Adres dokumentu w wybranym języku.</summary>
-    private string TermsUrl() => SiteLinks.Terms(Layer.Site, Layer.Shell.Localizer.Locale).GarnenexeUri;
-    private string PrivacyUrl() => SiteLinks.Privacy(Layer.Site, Layer.Shell.Localizer.Locale).GarnenexeUri;
+    private string TermsUrl() => SiteLinks.Terms(Layer.Site, Layer.Shell.Localizer.Locale).AbsoluteUri;
+    private string PrivacyUrl() => SiteLinks.Privacy(Layer.Site, Layer.Shell.Localizer.Locale).AbsoluteUri;
 
     private Task SendAsync()
     {

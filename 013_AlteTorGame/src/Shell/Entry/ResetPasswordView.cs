@@ -37,7 +37,7 @@ public partial class ResetPasswordView : EntryView
     protected override void Compose()
     {
         Title(() => L.Auth.Reset.Title);
-        Subtitle = Line(SubtitleText, TextStyle.Secondary);
+        Subtitle = Line(SubtitleText, TextStyle.Label);
         Subtitle.Name = nameof(Subtitle);
         AlertSlot();
         SubmitButton = Submit(() => L.Auth.Reset.Submit);
@@ -50,7 +50,7 @@ public partial class ResetPasswordView : EntryView
         Password = new KitPasswordInput { Name = "NewPassword" };
         Field(() => L.Auth.Reset.NewPassword, Password, EntryRules.Password, () => EntryRules.PasswordHint);
         AddChild(SubmitButton);
-        Links(new KitLink(() => L.Auth.Forgot.BackToLogin, onPressed: () => Flow.Show(EntryScreen.Login))
+        Links(new KitLink(() => L.Auth.Forgot.BackToLogin, action: () => Flow.Show(EntryScreen.SignIn))
         { Name = "BackToSignIn" });
     }
 

@@ -26,9 +26,9 @@ public partial class SignInView : EntryView
 
         if (Flow.Notice.Value is { } notice)
         {
-            // A sent verification shows as a success; every other notice shows as plain
+            // A changed password shows as a success; every other notice shows as plain
             // information.
-            ShowAlert(notice is EntryNotice.VerificationSent ? AlertKind.Success : AlertKind.Info,
+            ShowAlert(notice is EntryNotice.PasswordChanged ? AlertKind.Success : AlertKind.Info,
                 EntryMessages.Notice(notice));
         }
     }
@@ -53,13 +53,13 @@ public partial class SignInView : EntryView
         AddChild(SubmitButton);
 
         Links(
-            new KitLink(() => L.Auth.Login.ForgotPassword, onPress: () => Flow.Show(EntryScreen.ForgotPassword))
+            new KitLink(() => L.Auth.Login.ForgotPassword, action: () => Flow.Show(EntryScreen.ForgotPassword))
             {
                 Name = "ForgotPassword",
             });
 
         Footer(() => L.Auth.Login.NoAccount,
-            new KitLink(() => L.Auth.Login.Register, onPress: () => Flow.Show(EntryScreen.SignUp))
+            new KitLink(() => L.Auth.Login.Register, action: () => Flow.Show(EntryScreen.Register))
             {
                 Name = "Register",
             });

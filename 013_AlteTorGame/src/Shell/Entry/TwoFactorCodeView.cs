@@ -115,12 +115,12 @@ public partial class TwoFactorCodeView : EntryView
 
         _recovery = [recoveryField, RecoverySubmitButton];
 
-        UseRecoveryLink = new KitLink(() => L.Auth.TwoFactor.UseRecovery, onPress: () => Use(true))
+        UseRecoveryLink = new KitLink(() => L.Auth.TwoFactor.UseRecovery, action: () => Use(true))
         {
             Name = "UseRecovery",
         };
 
-        UseAppLink = new KitLink(() => L.Auth.TwoFactor.UseApp, onPress: () => Use(false))
+        UseAppLink = new KitLink(() => L.Auth.TwoFactor.UseApp, action: () => Use(false))
         {
             Name = "UseApp",
         };
@@ -132,7 +132,7 @@ public partial class TwoFactorCodeView : EntryView
         Links(
             UseRecoveryLink,
             UseAppLink,
-            new KitLink(() => L.Auth.Forgot.BackToLogin, onPress: () => Flow.Show(EntryScreen.SignIn))
+            new KitLink(() => L.Auth.Forgot.BackToLogin, action: () => Flow.Show(EntryScreen.SignIn))
             {
                 Name = "BackToSignIn",
             });

@@ -74,7 +74,7 @@ public partial class TwoFactorEnrolView : EntryView
 
         var keyLabel = KitText.Make(TextStyle.Label, () => L.Auth.Enrol.Key);
         AddChild(keyLabel);
-        Key = KitText.Make(TextStyle.Mono, () => UiText.Verbatim(_shownKey), showPaste: true);
+        Key = KitText.Make(TextStyle.Mono, () => UiText.Verbatim(_shownKey));
         Key.Name = nameof(Key);
         AddChild(Key);
 
@@ -97,8 +97,7 @@ public partial class TwoFactorEnrolView : EntryView
 
         _scanStep = [Qr, keyLabel, Key, copyKey, codeField, TurnOnButton];
 
-        Codes = KitText.Make(TextStyle.Mono, () => UiText.Verbatim(string.Join('\n', Flow.RecoveryCodes.Value ?? [])),
-            showPaste: false);
+        Codes = KitText.Make(TextStyle.Mono, () => UiText.Verbatim(string.Join('\n', Flow.RecoveryCodes.Value ?? [])));
         Codes.Name = nameof(Codes);
         AddChild(Codes);
         var copyCodes = new KitButton(ButtonKind.Secondary, () => L.Auth.Enrol.CopyCodes) { Name = "CopyCodes" };
@@ -116,7 +115,7 @@ public partial class TwoFactorEnrolView : EntryView
 
         _codesStep = [Codes, copyCodes, DoneButton];
 
-        Links([new KitLink(() => L.Common.SignOut, pressed: () => LeaveAsync()) { Name = "SignOut" }]);
+        Links([new KitLink(() => L.Common.SignOut, action: () => LeaveAsync()) { Name = "SignOut" }]);
 
         // Sync runs again whenever the reactive values it reads change, and the effect is disposed
         // when the node is unbound.

@@ -78,13 +78,13 @@ public partial class VerifyEmailView : EntryView
         AddChild(ResendButton);
         Links(
             new KitLink(() => Verify.UseAnotherEmail, null,
-                () => Flow.Show(EntryScreen.SignUp)) { Name = "UseAnotherEmail" });
+                () => Flow.Show(EntryScreen.Register)) { Name = "UseAnotherEmail" });
 
         // The reactive effect lives only while the view is in the tree, so it never runs against a
         // detached view.
         NodeBindings.Bind(this,
-            onEnter: () => _follow = Layer.Reactor.Effect(Sync),
-            onExit: () =>
+            subscribe: () => _follow = Layer.Reactor.Effect(Sync),
+            unsubscribe: () =>
             {
                 _follow?.Dispose();
                 _follow = null;

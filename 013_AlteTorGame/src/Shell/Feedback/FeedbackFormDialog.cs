@@ -39,7 +39,7 @@ public sealed class FeedbackFormDialog(Control owner, ShellContext shell)
         var body = new FeedbackFormView
         {
             CustomMinimumSize = new Vector2(
-                FeedbackAddresses.FormSize.Width,
+                (float)FeedbackAddresses.FormSize.Width,
                 0),
         };
         var dialog = new KitDialog(

@@ -113,7 +113,7 @@ public partial class FeedbackFormView : VBoxContainer
         // The dismissal is remembered, so later syncs keep the notice hidden even while the draft
         // still counts as restored.
         _restored = new KitAlert(AlertKind.Info, () => L.Feedback.Form.DraftRestored,
-            dismiss: () => { _restoredDismissed = true; _restored!.Visible = false; })
+            dismissed: () => { _restoredDismissed = true; _restored!.Visible = false; })
         { Name = "Restored", Visible = false };
         _alerts.AddChild(_restored);
         AddChild(_alerts);
@@ -275,19 +275,19 @@ public partial class FeedbackFormView : VBoxContainer
         ShowShots(draft, preparing, editing);
         // The technical view needs the snapshot, so it waits until there is one.
         _payload.Off = snapshot is null;
-        SendButton.Loading = stage == FormStage.Sending;
+        SendButton.Loading = stage == FormStage.Preparing;
         // The send waits for every capture to finish preparing and for a snapshot to exist. Both
         // cases give the same reason.
         SendButton.Off = preparing.Count > 0 || snapshot is null;
         SendButton.DisabledReason = () => L.Feedback.Form.Preparing;
         // While uploading, the action row gives way to the progress row with its cancel button.
-        // During Sending the actions stay, with the send button loading.
-        _actions.Visible = stage != FormStage.Uploading;
+        // During Preparing the actions stay, with the send button loading.
+        _actions.Visible = stage != FormStage.Sending;
         DiscardButton.Off = !editing;
-        _sendingRow.Visible = stage == FormStage.Uploading;
+        _sendingRow.Visible = stage == FormStage.Sending;
         // Progress only moves while some outbox line is uploading. Otherwise the bar keeps its
         // last value.
-        if (lines.FirstOrDefault(line => line.Status == OutboxStatus.Uploading) is { } uploading)
+        if (lines.FirstOrDefault(line => line.Status == OutboxStatus.Sending) is { } uploading)
             _progress.Value = uploading.Progress;
         _dirty?.Invoke(draft.HasUnsentWork);
     }
@@ -424,7 +424,7 @@ public partial class FeedbackFormView : VBoxContainer
         // A draft with no unsent work closes without asking.
         if (!Form.Draft.Value.HasUnsentWork) { Discarded(); return; }
         KitConfirmDialog.Ask(this, () => L.Feedback.Form.Discard, () => L.Feedback.Form.DiscardConfirm,
-            () => L.Tab.Unsent.Discard, DialogRole.Destructive, confirmed => { if (confirmed) Discarded(); });
+            () => L.Tab.Unsent.Discard, DialogRole.Danger, confirmed => { if (confirmed) Discarded(); });
     }
 
     private void Discarded()
@@ -446,9 +446,8 @@ public partial class FeedbackFormView : VBoxContainer
         if (!GodotObject.IsInstanceValid(this) || send is null) return;
         switch (send.Outcome)
         {
-            // Sent, saved and queued all end the form's part, so it closes.
+            // Sent and queued (saved to the outbox) both end the form's part, so it closes.
             case SendOutcome.Sent:
-            case SendOutcome.Saved:
             case SendOutcome.Queued:
                 _close();
                 break;

@@ -43,7 +43,7 @@ public static class PayloadDialog
         json.AddThemeFontOverride(ThemeItems.Font, AppHost.Of(owner).Fonts.Mono());
         content.AddChild(json);
 
-        var copied = KitText.Make(TextStyle.Small, () => L.Feedback.Payload.Copied).Named("Copied");
+        var copied = KitText.Make(TextStyle.Caption, () => L.Feedback.Payload.Copied).Named("Copied");
         copied.Visible = false;
         content.AddChild(copied);
 
@@ -66,5 +66,15 @@ public static class PayloadDialog
         close.Pressed += dialog.Close;
         dialog.Open(owner);
         return dialog;
+    }
+}
+
+/// <summary>Names a label in the same expression that builds it.</summary>
+file static class LabelNames
+{
+    public static Label Named(this Label label, string name)
+    {
+        label.Name = name;
+        return label;
     }
 }

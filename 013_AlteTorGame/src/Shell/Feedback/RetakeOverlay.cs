@@ -52,7 +52,7 @@ public partial class RetakeOverlay : CanvasLayer
             _modulate = hidden.Modulate,
         };
         // The original modulate was saved above. Finish or _ExitTree puts it back.
-        hidden.Modulate = hidden.Modulate.WithAlpha(0F);
+        hidden.Modulate = GamePalette.WithAlpha(hidden.Modulate, 0F);
         // The overlay is attached to the window, so it sits outside the subtree being made
         // transparent.
         form.GetWindow().AddChild(overlay);

@@ -105,7 +105,7 @@ public static class ShotEditorDialog
                 {
                     Name = "Cancel"
                 }, DialogRole.Cancel),
-                (confirm, DialogRole.Confirm)
+                (confirm, DialogRole.Primary)
             },
             true);
 
@@ -191,7 +191,7 @@ public static class ShotEditorDialog
 
     private static Label Hint(string name, Func<UiText> text)
     {
-        Label label = KitText.Make(TextStyle.Small, text, true);
+        Label label = KitText.Make(TextStyle.Caption, text, true);
         label.Name = name;
         label.ThemeTypeVariation = Variations.TextHint;
         return label;

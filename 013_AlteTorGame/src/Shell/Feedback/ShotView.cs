@@ -13,7 +13,7 @@ namespace AlteTor.Game.Shell.Feedback;
 /// </summary>
 public partial class ShotView : Control
 {
-    private static readonly Color Cover = ShotPixels.Cover.ToGodot();
+    private static readonly Color Cover = GamePalette.ToGodot(ShotPixels.Cover);
 
     private ImageTexture? _texture;
     private PixelSize _size;

@@ -80,7 +80,7 @@ public sealed partial class BranchCardsView : VBoxContainer
         // library's whole answer.
         if (view.Error is { } error)
             AddChild(new KitAlert(
-                view.Cards.Count > 0 ? AlertKind.Warning : AlertKind.Danger,
+                view.Cards.Count > 0 ? AlertKind.Warning : AlertKind.Error,
                 () => L.Errors.ForCode(error.Code),
                 action: (() => L.Common.Retry, () => _data.OpenBranchesAsync()))
                 { Name = "Error" });
@@ -131,10 +131,10 @@ public sealed partial class BranchCardsView : VBoxContainer
         var fields = new VBoxContainer { ThemeTypeVariation = Variations.GapSm };
         panel.AddChild(fields);
 
-        fields.AddChild(Named("Name", TextStyle.TitleMedium, () => Verbatim(card.Name)));
+        fields.AddChild(Named("Name", TextStyle.Heading, () => Verbatim(card.Name)));
         fields.AddChild(Hint("Stage", () => BranchCardTexts.Stage(card, Locale)));
 
-        fields.AddChild(KitText.Make(TextStyle.LabelMedium, () => L.Branches.Buildings, false));
+        fields.AddChild(KitText.Make(TextStyle.Label, () => L.Branches.Buildings, false));
         // The number of lines is fixed when the card is built, and each label reads its own line
         // through the function by index.
         for (int i = 0, n = BranchCardTexts.Buildings(card, Locale).Count; i < n; i++)
@@ -148,7 +148,7 @@ public sealed partial class BranchCardsView : VBoxContainer
 
         fields.AddChild(Named("Ship", TextStyle.Body, () => BranchCardTexts.Ship(card, Locale)));
 
-        fields.AddChild(KitText.Make(TextStyle.LabelMedium, () => L.Branches.Stock, false));
+        fields.AddChild(KitText.Make(TextStyle.Label, () => L.Branches.Stock, false));
         for (int i = 0, n = BranchCardTexts.Stock(card, Locale).Count; i < n; i++)
         {
             int line = i;
@@ -156,7 +156,7 @@ public sealed partial class BranchCardsView : VBoxContainer
                 () => BranchCardTexts.Stock(card, Locale)[line]));
         }
 
-        fields.AddChild(KitText.Make(TextStyle.LabelMedium, () => L.Branches.Food, false));
+        fields.AddChild(KitText.Make(TextStyle.Label, () => L.Branches.Food, false));
         fields.AddChild(Named("Food", TextStyle.Body, () => Verbatim(card.Food)));
 
         fields.AddChild(KitDivider.Horizontal());
@@ -179,7 +179,7 @@ public sealed partial class BranchCardsView : VBoxContainer
 
     private static Label Hint(string name, System.Func<UiText> text)
     {
-        var label = Named(name, TextStyle.LabelMedium, text);
+        var label = Named(name, TextStyle.Label, text);
         label.ThemeTypeVariation = Variations.TextHint;
         return label;
     }

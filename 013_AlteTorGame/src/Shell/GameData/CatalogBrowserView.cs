@@ -179,7 +179,7 @@ public sealed partial class CatalogBrowserView : VBoxContainer
         {
             // The node name "Stale" is what StaleShown looks for. An alert is only drawn when
             // Error is set; Stale then picks a warning over a danger.
-            _status.AddChild(new KitAlert(view.Stale ? AlertKind.Warning : AlertKind.Danger, () => view.Stale ? L.Catalog.Stale : L.Catalog.LoadFailed, (() => L.Common.Retry, () => _ = _data.OpenCatalogAsync())) { Name = view.Stale ? "Stale" : "Error" });
+            _status.AddChild(new KitAlert(view.Stale ? AlertKind.Warning : AlertKind.Error, () => view.Stale ? L.Catalog.Stale : L.Catalog.LoadFailed, (() => L.Common.Retry, () => _ = _data.OpenCatalogAsync())) { Name = view.Stale ? "Stale" : "Error" });
         }
 
         // _shown is still updated on this path, so when an index arrives later it differs from the
@@ -193,7 +193,7 @@ public sealed partial class CatalogBrowserView : VBoxContainer
             // version still has it.
             Clear(_sheet);
 
-            if (view.Load is GameDataLoad.Downloading or GameDataLoad.Verifying)
+            if (view.Load is GameDataLoad.Loading)
             {
                 _results.AddChild(new KitSpinner { Name = "Loading" });
             }
@@ -282,7 +282,7 @@ public sealed partial class CatalogBrowserView : VBoxContainer
 
         var section = new VBoxContainer { Name = name, ThemeTypeVariation = Variations.GapXs };
 
-        section.AddChild(KitText.Make(TextStyle.Eyebrow, () => title(), false));
+        section.AddChild(KitText.Make(TextStyle.Label, () => title(), false));
 
         // Flows rather than stacks: it wraps to the column's width instead of forcing every row
         // onto its own line.
@@ -309,7 +309,7 @@ public sealed partial class CatalogBrowserView : VBoxContainer
     // function over the entry.
 
     private KitLink Link(CatalogEntry entry, AlteTor.Api.GameData.LocalizedName name, string? code) =>
-        new(() => code is null ? UiText.Verbatim(name.In(Locale)) : L.Catalog.WithCode(name.In(Locale), code), onActivated: () => Select(entry))
+        new(() => code is null ? UiText.Verbatim(name.In(Locale)) : L.Catalog.WithCode(name.In(Locale), code), action: () => Select(entry))
         {
             Name = $"{entry.Kind} {entry.Id}",
         };
@@ -425,7 +425,7 @@ public sealed partial class CatalogBrowserView : VBoxContainer
                 () => tonnes
                     ? L.Catalog.AmountTonnes(amount.Qty, name.In(Locale))
                     : L.Catalog.AmountUnits(amount.Qty, name.In(Locale)),
-                onActivated: () => Select(new CatalogEntry(CatalogEntryKind.Item, amount.Item))));
+                action: () => Select(new CatalogEntry(CatalogEntryKind.Item, amount.Item))));
         }
 
         _sheet.AddChild(flow);

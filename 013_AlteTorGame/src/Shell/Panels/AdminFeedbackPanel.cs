@@ -72,15 +72,15 @@ public partial class AdminFeedbackPanel : PanelView
     {
         SetHeading(() => L.Admin.Feedback.Title);
 
-        _filters = new VBoxContainer { Name = "Filters", ThemeTypeVariation = Theme.Variations.GapSm };
+        _filters = new VBoxContainer { Name = "Filters", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         Body.AddChild(_filters);
         BuildFilters();
 
-        _list = new VBoxContainer { Name = "List", ThemeTypeVariation = Theme.Variations.GapHair };
+        _list = new VBoxContainer { Name = "List", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapHair };
         Body.AddChild(_list);
         Body.AddChild(new HSeparator());
 
-        _case = new VBoxContainer { Name = "Case", ThemeTypeVariation = Theme.Variations.GapMd };
+        _case = new VBoxContainer { Name = "Case", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapMd };
         Body.AddChild(_case);
         // The load runs without waiting; Sync draws the state reached so far, and Idle and Loading
         // both show a spinner.
@@ -161,7 +161,7 @@ public partial class AdminFeedbackPanel : PanelView
     {
         Fields = new InboxFilterFields();
         var toggle = new KitButton(ButtonKind.Ghost, FiltersLabel) { Name = "ToggleFilters" };
-        var grid = new HFlowContainer { Name = "Fields", ThemeTypeVariation = Theme.Variations.FlowGap };
+        var grid = new HFlowContainer { Name = "Fields", ThemeTypeVariation = AlteTor.Game.Theme.Variations.FlowGap };
         grid.Visible = false;
         toggle.Pressed += () => grid.Visible = !grid.Visible;
         _filters!.AddChild(toggle);
@@ -199,7 +199,7 @@ public partial class AdminFeedbackPanel : PanelView
         grid.AddChild(Field(() => L.Admin.Feedback.AssigneeId, fields.AssigneeId));
         grid.AddChild(Field(() => L.Admin.Feedback.AccountId, fields.Account));
         grid.AddChild(fields.UnreadOnly);
-        var row = new HBoxContainer { ThemeTypeVariation = Theme.Variations.GapSm };
+        var row = new HBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         var apply = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Apply) { Name = "Apply" };
         apply.Pressed += () => _ = Inbox.FilterAsync(Fields.Filter());
         var clear = new KitButton(ButtonKind.Secondary, () => L.Admin.Feedback.ClearFilters) { Name = "Clear" };
@@ -248,7 +248,7 @@ public partial class AdminFeedbackPanel : PanelView
         }
         if (view.Lines.Count == 0)
         {
-            _list!.AddChild(Text(() => L.Admin.Feedback.Empty, Theme.Variations.TextHint, center: true));
+            _list!.AddChild(Text(() => L.Admin.Feedback.Empty, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
             return;
         }
         foreach (var item in view.Lines)
@@ -276,22 +276,22 @@ public partial class AdminFeedbackPanel : PanelView
         var button = new Button
         {
             Name = name,
-            ThemeTypeVariation = Theme.Variations.MenuItem,
+            ThemeTypeVariation = AlteTor.Game.Theme.Variations.MenuItem,
             FocusMode = Control.FocusModeEnum.All,
             MouseDefaultCursorShape = Control.CursorShape.PointingHand,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0, Shell.Spec.ControlHeight * 1.6f),
         };
         // Ignoring the mouse lets clicks on the texts reach the button underneath.
-        var row = new HBoxContainer { ThemeTypeVariation = Theme.Variations.GapSm, MouseFilter = Control.MouseFilterEnum.Ignore };
+        var row = new HBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm, MouseFilter = Control.MouseFilterEnum.Ignore };
         // A Button does not lay out children, so the row is anchored to fill it.
         row.SetAnchorsPreset(Control.LayoutPreset.FullRect);
-        var texts = new VBoxContainer { ThemeTypeVariation = Theme.Variations.GapHair, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Ignore };
+        var texts = new VBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapHair, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Ignore };
         var title = KitText.Make(TextStyle.Body, () => UiText.Verbatim(item.Summary));
         title.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
         texts.AddChild(title);
-        var meta = KitText.Make(TextStyle.Small, () => UiText.Verbatim(About(item)));
-        meta.ThemeTypeVariation = Theme.Variations.TextHint;
+        var meta = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(About(item)));
+        meta.ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextHint;
         meta.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
         texts.AddChild(meta);
         row.AddChild(texts);
@@ -350,7 +350,7 @@ public partial class AdminFeedbackPanel : PanelView
             // Three empty states: busy shows a spinner, no selection shows a hint, and a selected
             // case that failed to load shows nothing here because its error is in the errors box.
             if (current.Busy) _case!.AddChild(new KitSpinner { Name = "Loading" });
-            else if (current.Id is null) _case!.AddChild(Text(() => L.Admin.Feedback.Pick, Theme.Variations.TextHint, center: true));
+            else if (current.Id is null) _case!.AddChild(Text(() => L.Admin.Feedback.Pick, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
             return;
         }
         var feedback = view.Feedback;
@@ -372,7 +372,7 @@ public partial class AdminFeedbackPanel : PanelView
 
     private void ShowAbout(TeamFeedback feedback)
     {
-        var header = new HBoxContainer { Name = "About", ThemeTypeVariation = Theme.Variations.GapSm };
+        var header = new HBoxContainer { Name = "About", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         header.AddChild(new KitTag(() => FeedbackTexts.Kind(feedback.Kind)) { Name = "Kind" });
         header.AddChild(new KitTag(() => InboxTexts.Status(feedback.Status)) { Name = "Status" });
         header.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
@@ -381,17 +381,17 @@ public partial class AdminFeedbackPanel : PanelView
         // Resolved to text once here, so a new locale needs the case rebuilt, which
         // OnLocaleChanged forces.
         var sees = Shell.Text(FeedbackTexts.Status(feedback.PlayerStatus));
-        _case!.AddChild(Text(() => L.Admin.Feedback.PlayerSees(sees), Theme.Variations.TextHint));
-        _case!.AddChild(Paragraph("Summary", feedback.Summary, TextStyle.Subtitle));
-        _case!.AddChild(Text(() => L.Admin.Feedback.Description, Theme.Variations.TextLabel));
+        _case!.AddChild(Text(() => L.Admin.Feedback.PlayerSees(sees), AlteTor.Game.Theme.Variations.TextHint));
+        _case!.AddChild(Paragraph("Summary", feedback.Summary, TextStyle.Heading));
+        _case!.AddChild(Text(() => L.Admin.Feedback.Description, AlteTor.Game.Theme.Variations.TextLabel));
         _case!.AddChild(Paragraph("Description", feedback.Description, TextStyle.Body));
-        _case!.AddChild(Text(() => L.Admin.Feedback.Sender, Theme.Variations.TextLabel));
+        _case!.AddChild(Text(() => L.Admin.Feedback.Sender, AlteTor.Game.Theme.Variations.TextLabel));
         // Only whether a reply email exists is shown, never the email itself.
         Func<Msg> sender = feedback.AccountId is { } account
             ? () => L.Admin.Feedback.Account(account.ToString())
             : feedback.HasReplyEmail ? () => L.Admin.Feedback.WithReplyEmail
             : () => L.Admin.Feedback.WithoutReplyEmail;
-        var who = Text(sender, Theme.Variations.TextBody, true);
+        var who = Text(sender, AlteTor.Game.Theme.Variations.TextBody, true);
         who.Name = "Sender";
         _case!.AddChild(who);
     }
@@ -400,7 +400,7 @@ public partial class AdminFeedbackPanel : PanelView
     {
         var section = Section("Place", () => L.Admin.Feedback.Place.Title);
         var plan = PlaceReplay.Of(feedback.Place);
-        OpenPlace = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Place.Open, Theme.Icon.External)
+        OpenPlace = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Place.Open, AlteTor.Game.Theme.Icon.External)
         {
             Name = "OpenPlace",
             Hint = () => L.Admin.Feedback.Place.OpenHint,
@@ -417,7 +417,7 @@ public partial class AdminFeedbackPanel : PanelView
             var id = feedback.Id;
             OpenPlace.Pressed += () => OpenPlaceOf(id, plan);
         }
-        var actions = new HFlowContainer { ThemeTypeVariation = Theme.Variations.FlowGap };
+        var actions = new HFlowContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.FlowGap };
         actions.AddChild(OpenPlace);
         GodView = new KitButton(ButtonKind.Secondary, () => L.Admin.Feedback.Place.GodView)
         { Name = "GodView", Off = true, DisabledReason = () => L.Admin.Feedback.Place.GodViewLater };
@@ -426,7 +426,7 @@ public partial class AdminFeedbackPanel : PanelView
         { Name = "ViewAs", Off = true, DisabledReason = () => L.Admin.Feedback.Place.ViewAsLater };
         actions.AddChild(ViewAs);
         section.AddChild(actions);
-        section.AddChild(Text(() => L.Admin.Feedback.Place.OpenHint, Theme.Variations.TextHint, center: true));
+        section.AddChild(Text(() => L.Admin.Feedback.Place.OpenHint, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
         _case!.AddChild(section);
     }
 
@@ -469,7 +469,7 @@ public partial class AdminFeedbackPanel : PanelView
         tags.Changed += Store;
         duplicate.Changed += Store;
         assignee.Changed += Store;
-        var grid = new HFlowContainer { ThemeTypeVariation = Theme.Variations.FlowGap };
+        var grid = new HFlowContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.FlowGap };
         grid.AddChild(Field(() => L.Admin.Feedback.Status, StatusSelect));
         grid.AddChild(Field(() => L.Admin.Feedback.Triage.Note, note, () => L.Admin.Feedback.Triage.NoteHint));
         grid.AddChild(Field(() => L.Admin.Feedback.Triage.Tags, tags, () => L.Admin.Feedback.Triage.TagsHint));
@@ -487,7 +487,7 @@ public partial class AdminFeedbackPanel : PanelView
             assign.Pressed += () => { assignee.Text = mine.ToString(); Store(); };
             section.AddChild(assign);
         }
-        _triageIssues = new Label { Name = "TriageIssues", ThemeTypeVariation = Theme.Variations.TextHint, AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        _triageIssues = new Label { Name = "TriageIssues", ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextHint, AutowrapMode = TextServer.AutowrapMode.WordSmart };
         section.AddChild(_triageIssues);
         SaveTriage = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Triage.Save)
         { Name = "SaveTriage", SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
@@ -504,7 +504,7 @@ public partial class AdminFeedbackPanel : PanelView
         // A heavy change asks before saving, with the save marked destructive.
         if (draft.Heavy)
             KitConfirmDialog.Ask(this, () => L.Admin.Feedback.Triage.Title, () => L.Admin.Feedback.Triage.DuplicateReason,
-                () => L.Admin.Feedback.Triage.Save, DialogRole.Destructive,
+                () => L.Admin.Feedback.Triage.Save, DialogRole.Danger,
                 confirmed => { if (confirmed) _ = TriageAsync(); });
         else _ = TriageAsync();
     }
@@ -531,15 +531,15 @@ public partial class AdminFeedbackPanel : PanelView
     private void ShowReply(CaseFacts facts)
     {
         var section = Section("Reply", () => L.Admin.Feedback.Reply.Title);
-        _templates = new VBoxContainer { Name = "Templates", ThemeTypeVariation = Theme.Variations.GapSm };
+        _templates = new VBoxContainer { Name = "Templates", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         section.AddChild(_templates);
         ReplyBox = new KitTextArea(null, 5) { Name = "ReplyText" };
         section.AddChild(Field(() => L.Admin.Feedback.Reply.Label, ReplyBox, () => L.Admin.Feedback.Reply.Hint));
-        _placeholderLeft = Text(() => L.Admin.Feedback.Reply.PlaceholderLeft("{version}"), Theme.Variations.TextHint);
+        _placeholderLeft = Text(() => L.Admin.Feedback.Reply.PlaceholderLeft("{version}"), AlteTor.Game.Theme.Variations.TextHint);
         _placeholderLeft.Name = "PlaceholderLeft";
         _placeholderLeft.Visible = false;
         section.AddChild(_placeholderLeft);
-        SendReply = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Reply.Send, Theme.Icon.Send)
+        SendReply = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Reply.Send, AlteTor.Game.Theme.Icon.Send)
         { Name = "SendReply", SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin, Off = true };
         ReplyBox.Changed += ReplyChanged;
         SendReply.Pressed += () => _ = ReplyAsync();
@@ -571,12 +571,12 @@ public partial class AdminFeedbackPanel : PanelView
     {
         Clear(_templates!);
         UseTemplate.Clear();
-        _templates!.AddChild(Text(() => L.Admin.Feedback.Reply.Templates, Theme.Variations.TextLabel));
+        _templates!.AddChild(Text(() => L.Admin.Feedback.Reply.Templates, AlteTor.Game.Theme.Variations.TextLabel));
         if (templates.Count == 0)
-            _templates.AddChild(Text(() => L.Admin.Feedback.Reply.NoTemplates, Theme.Variations.TextHint));
+            _templates.AddChild(Text(() => L.Admin.Feedback.Reply.NoTemplates, AlteTor.Game.Theme.Variations.TextHint));
         foreach (var template in templates)
         {
-            var row = new HBoxContainer { Name = $"Template {template.Id:N}", ThemeTypeVariation = Theme.Variations.GapSm };
+            var row = new HBoxContainer { Name = $"Template {template.Id:N}", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
             var title = KitText.Make(TextStyle.Body,
                 () => UiText.Verbatim(ReplyComposer.TitleOf(template, Shell.Localizer.Locale)));
             title.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
@@ -589,16 +589,16 @@ public partial class AdminFeedbackPanel : PanelView
             var edit = new KitButton(ButtonKind.Ghost, () => L.Admin.Feedback.Reply.EditTemplate) { Name = "Edit", Small = true };
             edit.Pressed += () => EditTemplate(template);
             row.AddChild(edit);
-            var delete = new KitButton(ButtonKind.Ghost, () => L.Admin.Feedback.Reply.DeleteTemplate, Theme.Icon.Trash) { Name = "Delete", Small = true };
+            var delete = new KitButton(ButtonKind.Ghost, () => L.Admin.Feedback.Reply.DeleteTemplate, AlteTor.Game.Theme.Icon.Trash) { Name = "Delete", Small = true };
             // Cancel is the default for delete, so Enter does not delete.
             delete.Pressed += () => KitConfirmDialog.Ask(this, () => L.Admin.Feedback.Reply.DeleteTemplate,
                 () => UiText.Verbatim(ReplyComposer.TitleOf(template, Shell.Localizer.Locale)),
-                () => L.Admin.Feedback.Reply.DeleteTemplate, DialogRole.CancelDefault,
+                () => L.Admin.Feedback.Reply.DeleteTemplate, DialogRole.Costly,
                 confirmed => { if (confirmed) _ = Inbox.DeleteTemplateAsync(template.Id); });
             row.AddChild(delete);
             _templates.AddChild(row);
         }
-        var add = new KitButton(ButtonKind.Ghost, () => L.Admin.Feedback.Reply.NewTemplate, Theme.Icon.Plus)
+        var add = new KitButton(ButtonKind.Ghost, () => L.Admin.Feedback.Reply.NewTemplate, AlteTor.Game.Theme.Icon.Plus)
         { Name = "NewTemplate", Small = true, SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
         add.Pressed += () => EditTemplate(null);
         _templates.AddChild(add);
@@ -630,8 +630,8 @@ public partial class AdminFeedbackPanel : PanelView
         _templates.AddChild(Field(() => L.Admin.Feedback.Reply.TemplateTextEn, textEn));
         _templates.AddChild(Field(() => L.Admin.Feedback.Reply.TemplateTitlePt, titlePt));
         _templates.AddChild(Field(() => L.Admin.Feedback.Reply.TemplateTextPt, textPt));
-        _templates.AddChild(Text(() => L.Admin.Feedback.Reply.TemplateHint("{version}"), Theme.Variations.TextHint, center: true));
-        var bar = new HBoxContainer { ThemeTypeVariation = Theme.Variations.GapSm };
+        _templates.AddChild(Text(() => L.Admin.Feedback.Reply.TemplateHint("{version}"), AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+        var bar = new HBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         var save = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Reply.SaveTemplate) { Name = "SaveTemplate" };
         void Validate() => save.Off = !ReplyComposer.Complete(titleEn.Text, titlePt.Text, textEn.Text, textPt.Text);
         titleEn.Changed += Validate;
@@ -676,13 +676,13 @@ public partial class AdminFeedbackPanel : PanelView
         IssueButton = null;
         switch (current.IssueStep)
         {
-            case IssueStep.Created:
+            case IssueStep.Open:
                 if (current.Case?.Issue is { } done)
                 {
                     // An issue without a number shows an empty number.
                     var number = done.Number?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
                     IssueButton = new KitButton(ButtonKind.Secondary, () => L.Admin.Feedback.Issue.Open(number),
-                        Theme.Icon.External) { Name = "OpenIssue", SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
+                        AlteTor.Game.Theme.Icon.External) { Name = "OpenIssue", SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
                     var url = done.Url;
                     // Without a url the button does nothing when pressed.
                     if (url is not null) IssueButton.Pressed += () => global::Godot.OS.ShellOpen(url.ToString());
@@ -692,7 +692,7 @@ public partial class AdminFeedbackPanel : PanelView
                 // Created with no issue on the case falls through to the create button.
                 break;
             case IssueStep.Pending:
-                _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.Pending, Theme.Variations.TextHint));
+                _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.Pending, AlteTor.Game.Theme.Variations.TextHint));
                 IssueButton = new KitButton(ButtonKind.Secondary, () => L.Admin.Feedback.Retry) { Name = "ReloadIssue", SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
                 // A pending issue reloads the case rather than creating again.
                 IssueButton.Pressed += () => _ = Inbox.ReloadAsync();
@@ -710,7 +710,7 @@ public partial class AdminFeedbackPanel : PanelView
         }
         // Off still shows the create button below its hint.
         if (current.IssueStep == IssueStep.Off)
-            _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.Off, Theme.Variations.TextHint, center: true));
+            _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.Off, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
         var edit = current.Issue;
         if (edit is null)
         {
@@ -721,12 +721,12 @@ public partial class AdminFeedbackPanel : PanelView
             _issue!.AddChild(IssueButton);
             return;
         }
-        _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.PreviewHint, Theme.Variations.TextHint, center: true));
+        _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.PreviewHint, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
         var title = new KitTextInput { Name = "IssueTitle", Text = edit.Title };
         var body = new KitTextArea(null, 10) { Name = "IssueBody", Text = edit.Body };
         _issue!.AddChild(Field(() => L.Admin.Feedback.Issue.IssueTitle, title));
         _issue!.AddChild(Field(() => L.Admin.Feedback.Issue.IssueBody, body));
-        var bar = new HBoxContainer { ThemeTypeVariation = Theme.Variations.GapSm };
+        var bar = new HBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         IssueButton = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Issue.Confirm) { Name = "CreateIssue" };
         // With issues off, the editor shows but confirm stays disabled with the reason.
         if (current.IssueStep == IssueStep.Off)
@@ -754,8 +754,8 @@ public partial class AdminFeedbackPanel : PanelView
         // No pictures, no section.
         if (feedback.Images.Count == 0) return;
         var section = Section("Images", () => L.Admin.Feedback.ImagesTitle);
-        section.AddChild(Text(() => L.Admin.Feedback.Zoom, Theme.Variations.TextHint, center: true));
-        var row = new HFlowContainer { Name = "Thumbnails", ThemeTypeVariation = Theme.Variations.FlowGap };
+        section.AddChild(Text(() => L.Admin.Feedback.Zoom, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+        var row = new HFlowContainer { Name = "Thumbnails", ThemeTypeVariation = AlteTor.Game.Theme.Variations.FlowGap };
         _zoom = new TextureRect
         {
             Name = "Zoom",
@@ -820,14 +820,14 @@ public partial class AdminFeedbackPanel : PanelView
     {
         var section = Section("Technical", () => L.Admin.Feedback.Technical);
         section.AddChild(ReadOnly("TechnicalData", facts.Readable, 8));
-        section.AddChild(Text(() => L.Admin.Feedback.Log, Theme.Variations.TextLabel));
+        section.AddChild(Text(() => L.Admin.Feedback.Log, AlteTor.Game.Theme.Variations.TextLabel));
         if (feedback.LogLines.Count == 0)
-            section.AddChild(Text(() => L.Admin.Feedback.NoLog, Theme.Variations.TextHint));
+            section.AddChild(Text(() => L.Admin.Feedback.NoLog, AlteTor.Game.Theme.Variations.TextHint));
         else
             section.AddChild(ReadOnly("Log", string.Join("\n", feedback.LogLines), 8));
         if (feedback.RecentErrors.Count > 0)
         {
-            section.AddChild(Text(() => L.Admin.Feedback.RecentErrors, Theme.Variations.TextLabel));
+            section.AddChild(Text(() => L.Admin.Feedback.RecentErrors, AlteTor.Game.Theme.Variations.TextLabel));
             section.AddChild(ReadOnly("RecentErrors", string.Join("\n", feedback.RecentErrors), 4));
         }
         _case!.AddChild(section);
@@ -868,7 +868,7 @@ public partial class AdminFeedbackPanel : PanelView
         // A sender without an account has no other cases to list.
         if (view.Feedback.AccountId is null) return;
         var section = Section("Others", () => L.Admin.Feedback.Others);
-        if (view.Others.Count == 0) section.AddChild(Text(() => L.Admin.Feedback.NoOthers, Theme.Variations.TextHint));
+        if (view.Others.Count == 0) section.AddChild(Text(() => L.Admin.Feedback.NoOthers, AlteTor.Game.Theme.Variations.TextHint));
         foreach (var other in view.Others)
             section.AddChild(LineButton(other, $"Other {other.Id:N}"));
         _case!.AddChild(section);
@@ -876,12 +876,12 @@ public partial class AdminFeedbackPanel : PanelView
 
     private Control Event(Func<Msg> what, DateTimeOffset at, string? text)
     {
-        var row = new VBoxContainer { Name = "Event", ThemeTypeVariation = Theme.Variations.GapHair };
-        var head = new HBoxContainer { ThemeTypeVariation = Theme.Variations.GapSm };
-        var label = Text(what, Theme.Variations.TextLabel);
+        var row = new VBoxContainer { Name = "Event", ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapHair };
+        var head = new HBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
+        var label = Text(what, AlteTor.Game.Theme.Variations.TextLabel);
         label.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         head.AddChild(label);
-        head.AddChild(Text(() => L.Feedback.Mine.SentAt(at), Theme.Variations.TextHint));
+        head.AddChild(Text(() => L.Feedback.Mine.SentAt(at), AlteTor.Game.Theme.Variations.TextHint));
         row.AddChild(head);
         // An empty or missing text adds no paragraph.
         if (text is not null && text.Length > 0)
@@ -905,8 +905,8 @@ public partial class AdminFeedbackPanel : PanelView
 
     private VBoxContainer Section(string name, Func<Msg> title)
     {
-        var section = new VBoxContainer { Name = name, ThemeTypeVariation = Theme.Variations.GapSm };
-        section.AddChild(Text(title, Theme.Variations.TextTitle));
+        var section = new VBoxContainer { Name = name, ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
+        section.AddChild(Text(title, AlteTor.Game.Theme.Variations.TextTitle));
         return section;
     }
 

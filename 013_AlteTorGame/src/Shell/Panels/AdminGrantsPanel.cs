@@ -1,6 +1,5 @@
 using Godot;
 using AlteTor.Contracts.Admin;
-using AlteTor.Game.Components;
 using AlteTor.Game.Shell.Admin;
 
 namespace AlteTor.Game.Shell.Panels;

@@ -59,11 +59,11 @@ public partial class AdminHomePanel : PanelView
         Home = new AdminHomeView(Shell.Host.AdminHome, Shell.Host.Reactor, Open);
         Body.AddChild(Home);
 
-        var twoFactor = Text(() => L.Admin.Home.TwoFactorOn, Variations.TextBody, measure: true);
+        var twoFactor = Text(() => L.Admin.Home.TwoFactorOn, Variations.TextBody, wrap: true);
         twoFactor.AddThemeColorOverride("font_color", GamePalette.TextSecondary);
         Body.AddChild(twoFactor);
 
-        LockButton = ActionButton(() => L.Admin.Home.LockNow, onActivated: Shell.Host.Admin.Lock);
+        LockButton = ActionButton(() => L.Admin.Home.LockNow, null, pressed: Shell.Host.Admin.Lock);
         LockButton.Name = "LockNow";
         Body.AddChild(LockButton);
 
@@ -97,11 +97,11 @@ public partial class AdminHomePanel : PanelView
 
         var areas = new HBoxContainer { Name = "Areas" };
         areas.ThemeTypeVariation = Variations.GapSm;
-        AuditLink = ActionButton(() => L.Admin.Audit.Title, onActivated: () =>
+        AuditLink = ActionButton(() => L.Admin.Audit.Title, null, pressed: () =>
             Shell.Workspace.Open(PanelAddress.Create("admin.audit")));
         AuditLink.Name = "OpenAudit";
         areas.AddChild(AuditLink);
-        StaffLink = ActionButton(() => L.Admin.Staff.Title, onActivated: () =>
+        StaffLink = ActionButton(() => L.Admin.Staff.Title, null, pressed: () =>
             Shell.Workspace.Open(PanelAddress.Create("admin.staff")));
         StaffLink.Name = "OpenStaff";
         areas.AddChild(StaffLink);
@@ -123,7 +123,7 @@ public partial class AdminHomePanel : PanelView
         {
             // foreach gives each iteration its own type variable, so each button opens its own
             // panel rather than the last one in the list.
-            var open = ActionButton(title, onActivated: () =>
+            var open = ActionButton(title, null, pressed: () =>
                 Shell.Workspace.Open(PanelAddress.Create(type)));
             open.Name = button;
             operations.AddChild(open);
@@ -141,7 +141,7 @@ public partial class AdminHomePanel : PanelView
             ("admin.payments", "OpenPayments", () => L.Admin.Payments.Title),
         })
         {
-            var open = ActionButton(title, onActivated: () =>
+            var open = ActionButton(title, null, pressed: () =>
                 Shell.Workspace.Open(PanelAddress.Create(type)));
             open.Name = button;
             economy.AddChild(open);

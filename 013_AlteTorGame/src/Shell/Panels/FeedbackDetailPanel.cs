@@ -55,7 +55,7 @@ public partial class FeedbackDetailPanel : PanelView
             Name = "Comment",
             ThemeTypeVariation = Variations.GapSm,
         };
-        CommentBox = new(maxLines: 3) { Name = "CommentText" };
+        CommentBox = new(lines: 3) { Name = "CommentText" };
         SendComment = new(ButtonKind.Primary, () => L.Feedback.Detail.SendComment, Icon.Send)
         {
             Name = "SendComment",
@@ -85,8 +85,8 @@ public partial class FeedbackDetailPanel : PanelView
 
         // Repaints on every change of the view-model while the panel is in the tree.
         NodeBindings.Bind(this,
-            onEnter: () => _follow = Shell.Host.Reactor.Effect(Sync),
-            onLeave: () =>
+            subscribe: () => _follow = Shell.Host.Reactor.Effect(Sync),
+            unsubscribe: () =>
             {
                 _follow?.Dispose();
                 _follow = null;
@@ -218,7 +218,7 @@ public partial class FeedbackDetailPanel : PanelView
         _content.AddChild(about);
 
         if (detail.StatusNote is { Length: > 0 } why) _content.AddChild(
-            Paragraph("StatusNote", why, TextStyle.Hint));
+            Paragraph("StatusNote", why, TextStyle.Caption));
 
         _content.AddChild(Paragraph("Summary", detail.Summary, TextStyle.Label));
         _content.AddChild(Paragraph("Description", detail.Description, TextStyle.Body));

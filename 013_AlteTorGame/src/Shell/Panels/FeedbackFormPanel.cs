@@ -75,7 +75,7 @@ public partial class FeedbackFormPanel : PanelView
     }
 
     /// <summary>Closes this tab.</summary>
-    private void Close() => Shell.Layout.Close(Tab.Id, remember: true);
+    private void Close() => Shell.Layout.Close(Tab.Id, evenIfDirty: true);
 
     /// <summary>Another tab already has the form open.</summary>
     private bool OpenElsewhere() => Shell.Workspace.Windows.Any(window =>

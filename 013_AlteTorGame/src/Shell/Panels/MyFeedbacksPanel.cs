@@ -186,7 +186,7 @@ public partial class MyFeedbacksPanel : PanelView
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         texts.AddChild(KitText.Make(TextStyle.Body, () => UiText.Verbatim(line.Summary)));
-        var state = KitText.Make(TextStyle.Meta, () => FeedbackTexts.Waiting(line));
+        var state = KitText.Make(TextStyle.Caption, () => FeedbackTexts.Waiting(line));
         state.ThemeTypeVariation = Variations.TextHint;
         texts.AddChild(state);
         row.AddChild(new KitIcon(Icon.Unsent, 16, ThemeKeys.Accent) { SizeFlagsVertical = SizeFlags.ShrinkCenter });
@@ -234,7 +234,7 @@ public partial class MyFeedbacksPanel : PanelView
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
         texts.AddChild(KitText.Make(TextStyle.Body, () => UiText.Verbatim(item.Summary)));
-        var meta = KitText.Make(TextStyle.Meta,
+        var meta = KitText.Make(TextStyle.Caption,
             () => UiText.Verbatim(Shell.Text(FeedbackTexts.Kind(item.Kind)) + " · "
                                   + Shell.Text(L.Feedback.Mine.SentAt(item.CreatedAt))));
         meta.ThemeTypeVariation = Variations.TextHint;

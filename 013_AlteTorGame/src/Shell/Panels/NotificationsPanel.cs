@@ -127,7 +127,7 @@ public partial class NotificationsPanel : PanelView
             }
             AddChild(line);
 
-            AccessibilityName = notice.Body is { } mark
+            this.AccessibilityName = notice.Body is { } mark
                 ? shell.Text(L.Kit.Field.Described(shell.Text(notice.Title), shell.Text(mark)))
                 : shell.Text(notice.Title);
             MouseEntered += () => { _hover = true; Restyle(); };
@@ -261,8 +261,8 @@ public partial class NotificationsPanel : PanelView
         Body.AddChild(_list);
 
         NodeBindings.Bind(this,
-            attach: () => Centre.Changed += Render,
-            detach: () => Centre.Changed -= Render);
+            subscribe: () => Centre.Changed += Render,
+            unsubscribe: () => Centre.Changed -= Render);
         Render();
     }
 
@@ -315,7 +315,7 @@ public partial class NotificationsPanel : PanelView
                 ThemeTypeVariation = Variations.GapXs, MouseFilter = MouseFilterEnum.Pass,
             };
             // The title text is re-read on each use, but today is fixed at render time.
-            var heading = KitText.Make(TextStyle.Subtle, () => NotificationCenter.DayTitle(group.Day, today));
+            var heading = KitText.Make(TextStyle.Caption, () => NotificationCenter.DayTitle(group.Day, today));
             heading.Name = "Day";
             heading.Uppercase = true;
             day.AddChild(heading);

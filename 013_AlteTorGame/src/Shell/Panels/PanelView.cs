@@ -183,7 +183,7 @@ public abstract partial class PanelView : Control
             // The chip reads the group through a getter, so it always sees the tab's current
             // group. Choosing a group changes it for the tab's whole layout group, not just this
             // panel.
-            LinkMark.Build(shell, () => Link, SetLink, menu: false);
+            LinkMark.Build(shell, () => Link, SetLink, stage: false);
             LinkMark.SizeFlagsVertical = SizeFlags.ShrinkBegin;
             header.AddChild(LinkMark);
         }
@@ -362,6 +362,18 @@ public abstract partial class PanelView : Control
         // Deferred so the first attempt comes after the current frame's tree and layout changes
         // rather than inside Build.
         Callable.From(ApplyPendingScroll).CallDeferred();
+    }
+
+    /// <summary>Whether a restored position is still pursued: one is pending and its wait has not run out.</summary>
+    private bool WaitingToScroll()
+    {
+        // Past the deadline the restore gives up, and the live position counts from then on.
+        if (_pendingScroll is not null && Shell.Host.UiClock.Seconds > _pendingUntil)
+        {
+            _pendingScroll = null;
+        }
+
+        return _pendingScroll is not null;
     }
 
     private void ApplyPendingScroll()

@@ -3,7 +3,6 @@ using System.Linq;
 using AlteTor.App.Shell;
 using AlteTor.Game.Kit;
 using AlteTor.Game.Shell.Settings;
-using AlteTor.Game.UxMotion;
 using AlteTor.Localization;
 using AlteTor.Workspace;
 using Godot;
@@ -44,7 +43,7 @@ public partial class SettingsPanel : PanelView
 		if (control == null)
 			return false;
 
-		(control.Focusable().FirstOrDefault() ?? _chips[Section.Code]).GrabFocus();
+		(KitOverlay.Focusable(control).FirstOrDefault() ?? _chips[Section.Code]).GrabFocus();
 
 		// Only the nearest enclosing ScrollContainer is scrolled. Outer ones are left as they are.
 		for (var parent = control.GetParent(); parent != null; parent = parent.GetParent())

@@ -3,7 +3,6 @@ using System.Linq;
 using AlteTor.App.Shell;
 using AlteTor.Game.Kit;
 using AlteTor.Game.Theme;
-using AlteTor.Game.UxMotion;
 using AlteTor.Localization;
 using Godot;
 using V = AlteTor.Game.Theme.Variations;
@@ -42,40 +41,40 @@ public partial class ShortcutsPanel : PanelView
 			Gesture(() => L.Panels.Shortcuts.ShiftDrag), Key(CameraKeys.Move(Shell.Shortcuts)));
 		var zoom = new System.Collections.Generic.List<Control> { Gesture(() => L.Panels.Shortcuts.Wheel) };
 		// At most two Stage bindings are shown per zoom direction, after the wheel gesture.
-		zoom.AddRange(Keys(ShellAction.CameraInScope, 2));
-		zoom.AddRange(Keys(ShellAction.CameraOutScope, 2));
+		zoom.AddRange(Keys(ShellAction.ZoomIn, 2));
+		zoom.AddRange(Keys(ShellAction.ZoomOut, 2));
 		Row(L.Panels.Shortcuts.Zoom, zoom.ToArray());
 		Row(L.Panels.Shortcuts.Select, Gesture(() => L.Panels.Shortcuts.Click));
 		Row(L.Panels.Shortcuts.ToggleSelection,
 			Gesture(() => Shell.Shortcuts.Mac ? L.Panels.Shortcuts.CmdClick : L.Panels.Shortcuts.CtrlClick));
 		Row(L.Panels.Shortcuts.ObjectMenu, Gesture(() => L.Panels.Shortcuts.RightClick));
-		Row(L.Panels.Shortcuts.OpenNew, Key(Shell.Shortcuts.Label(ShellAction.BindPermanent, ShortcutScope.Stage)), Key(Shell.Shortcuts.Label(ShellAction.BindUnsaved, ShortcutScope.Stage)));
-		Row(L.Panels.Shortcuts.Fly, Gesture(() => L.Panels.Shortcuts.DoubleClick), Key(Shell.Shortcuts.Label(ShellAction.Constellations, ShortcutScope.Stage)));
+		Row(L.Panels.Shortcuts.OpenNew, Key(Shell.Shortcuts.Label(ShellAction.OpenInNewTab, ShortcutScope.Stage)), Key(Shell.Shortcuts.Label(ShellAction.OpenInNewWindow, ShortcutScope.Stage)));
+		Row(L.Panels.Shortcuts.Fly, Gesture(() => L.Panels.Shortcuts.DoubleClick), Key(Shell.Shortcuts.Label(ShellAction.FlyToSelection, ShortcutScope.Stage)));
 		Row(L.Panels.Shortcuts.Overview, Key(Shell.Shortcuts.Label(ShellAction.Overview, ShortcutScope.Stage)));
-		Row(L.Panels.Shortcuts.Frame, Key(Shell.Shortcuts.Label(ShellAction.Frame, ShortcutScope.Stage)));
+		Row(L.Panels.Shortcuts.Frame, Key(Shell.Shortcuts.Label(ShellAction.FrameSelection, ShortcutScope.Stage)));
 		Row(L.Panels.Shortcuts.LevelUp, Key(Shell.Shortcuts.Label(ShellAction.LevelUp, ShortcutScope.Stage)));
-		Row(L.Stage.GalaxyLevel.TopDown, Key(Shell.Shortcuts.Label(ShellAction.LayoutShift, ShortcutScope.Stage)));
-		Row(L.Panels.Shortcuts.Back, Key(Shell.Shortcuts.Label(ShellAction.Back, ShortcutScope.Stage)), Gesture(() => L.Panels.Shortcuts.MouseBack));
-		Row(L.Panels.Shortcuts.Forward, Key(Shell.Shortcuts.Label(ShellAction.Forward, ShortcutScope.Stage)), Gesture(() => L.Panels.Shortcuts.MouseForward));
-		// Collapse is listed under both its Stage and Global bindings.
-		Row(L.Panels.Shortcuts.Collapse, Key(Shell.Shortcuts.Label(ShellAction.Collapse, ShortcutScope.Stage)), Key(Shell.Shortcuts.Label(ShellAction.Collapse, ShortcutScope.Global)));
+		Row(L.Stage.GalaxyLevel.TopDown, Key(Shell.Shortcuts.Label(ShellAction.TopDownView, ShortcutScope.Stage)));
+		Row(L.Panels.Shortcuts.Back, Key(Shell.Shortcuts.Label(ShellAction.CameraBack, ShortcutScope.Stage)), Gesture(() => L.Panels.Shortcuts.MouseBack));
+		Row(L.Panels.Shortcuts.Forward, Key(Shell.Shortcuts.Label(ShellAction.CameraForward, ShortcutScope.Stage)), Gesture(() => L.Panels.Shortcuts.MouseForward));
+		// Collapse is listed under both its Stage and Window bindings.
+		Row(L.Panels.Shortcuts.Collapse, Key(Shell.Shortcuts.Label(ShellAction.CollapseAll, ShortcutScope.Stage)), Key(Shell.Shortcuts.Label(ShellAction.CollapseAll, ShortcutScope.Window)));
 
 		Section(() => L.Panels.Shortcuts.Panels);
-		Row(L.Panels.Shortcuts.Close, Key(Shell.Shortcuts.Label(ShellAction.Close, ShortcutScope.Global)), Gesture(() => L.Panels.Shortcuts.MiddleClick));
-		Row(L.Panels.Shortcuts.Reopen, Key(Shell.Shortcuts.Label(ShellAction.Reopen, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Next, Key(Shell.Shortcuts.Label(ShellAction.NextPanel, ShortcutScope.Global)), Key(Shell.Shortcuts.Label(ShellAction.PreviousPanel, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Recent, Key(Shell.Shortcuts.Label(ShellAction.RecentPanel, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.MoveTab, Key(Shell.Shortcuts.Label(ShellAction.MoveRight, ShortcutScope.Global)), Key(Shell.Shortcuts.Label(ShellAction.MoveLeft, ShortcutScope.Global)));
+		Row(L.Panels.Shortcuts.Close, Key(Shell.Shortcuts.Label(ShellAction.CloseTab, ShortcutScope.Window)), Gesture(() => L.Panels.Shortcuts.MiddleClick));
+		Row(L.Panels.Shortcuts.Reopen, Key(Shell.Shortcuts.Label(ShellAction.ReopenClosed, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Next, Key(Shell.Shortcuts.Label(ShellAction.NextTab, ShortcutScope.Window)), Key(Shell.Shortcuts.Label(ShellAction.PreviousTab, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Recent, Key(Shell.Shortcuts.Label(ShellAction.RecentTab, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.MoveTab, Key(Shell.Shortcuts.Label(ShellAction.MoveTabRight, ShortcutScope.Window)), Key(Shell.Shortcuts.Label(ShellAction.MoveTabLeft, ShortcutScope.Window)));
 		Row(L.Panels.Shortcuts.DragTab, Gesture(() => L.Panels.Shortcuts.DragATab));
-		Row(L.Panels.Shortcuts.TabMenu, Key(Shell.Shortcuts.Label(ShellAction.PaletteTab, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Maximize, Gesture(() => L.Panels.Shortcuts.DoubleClickTab), Key(Shell.Shortcuts.Label(ShellAction.Maximize, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Escape, Key(Shell.Shortcuts.Label(ShellAction.Escape, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Regions, Key(Shell.Shortcuts.Label(ShellAction.RegionInput, ShortcutScope.Global)), Key(Shell.Shortcuts.Label(ShellAction.RegionOutput, ShortcutScope.Global)));
+		Row(L.Panels.Shortcuts.TabMenu, Key(Shell.Shortcuts.Label(ShellAction.TabMenu, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Maximize, Gesture(() => L.Panels.Shortcuts.DoubleClickTab), Key(Shell.Shortcuts.Label(ShellAction.ToggleMaximize, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Escape, Key(Shell.Shortcuts.Label(ShellAction.Escape, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Regions, Key(Shell.Shortcuts.Label(ShellAction.NextRegion, ShortcutScope.Window)), Key(Shell.Shortcuts.Label(ShellAction.PreviousRegion, ShortcutScope.Window)));
 
 		Section(() => L.Panels.Shortcuts.General);
-		Row(L.Panels.Shortcuts.Palette, Key(Shell.Shortcuts.Label(ShellAction.Palette, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Settings, Key(Shell.Shortcuts.Label(ShellAction.Settings, ShortcutScope.Global)));
-		Row(L.Panels.Shortcuts.Fullscreen, Key(Shell.Shortcuts.Label(ShellAction.Fullscreen, ShortcutScope.Global)));
+		Row(L.Panels.Shortcuts.Palette, Key(Shell.Shortcuts.Label(ShellAction.OpenPalette, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Settings, Key(Shell.Shortcuts.Label(ShellAction.OpenSettings, ShortcutScope.Window)));
+		Row(L.Panels.Shortcuts.Fullscreen, Key(Shell.Shortcuts.Label(ShellAction.ToggleFullscreen, ShortcutScope.Window)));
 	}
 
 	private void Section(Func<Msg> title)
@@ -93,7 +92,7 @@ public partial class ShortcutsPanel : PanelView
 		row.Alignment = FlowContainer.AlignmentMode.End;
 		row.ThemeTypeVariation = V.FlowGapXs;
 
-		var label = Text(() => description, V.TextBody, autowrap: true);
+		var label = Text(() => description, V.TextBody, wrap: true);
 		label.SizeFlagsHorizontal = SizeFlags.Fill | SizeFlags.Expand;
 		label.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		// The minimum width keeps many caps from squeezing the description away; the flow wraps

@@ -60,7 +60,7 @@ public partial class StageListRow : Control
         FocusMode = FocusModeEnum.All;
 
         PlaceholderSystem system = shell.Stage.StarSystem;
-        _icon.Texture = Icons.Get(target.IsBody ? Icon.Body : Icon.Stars, 16);
+        _icon.Texture = Icons.Get(target.IsBody ? Icon.Planet : Icon.Star, 16);
         _icon.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
         _icon.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
         _icon.SelfModulate = target.IsBody ? GamePalette.Info : GamePalette.Warning;
@@ -135,10 +135,10 @@ public partial class StageListRow : Control
         // the plain keys below.
         switch (_shell.Shortcuts.Match(ShortcutScope.Stage, ShellInput.ChordOf(key)))
         {
-            case ShellAction.OpenTab:
+            case ShellAction.OpenInNewTab:
                 _shell.OpenInNewTab(Entity);
                 return true;
-            case ShellAction.OpenWindow:
+            case ShellAction.OpenInNewWindow:
                 _shell.OpenInNewWindow(Entity);
                 return true;
         }
@@ -167,8 +167,8 @@ public partial class StageListRow : Control
     {
         _menu.Clear();
         _menu.AddItem(_shell.Text(L.Object.Inspect), Items.Inspect);
-        _menu.AddItem(_shell.Text(L.Object.OpenNewTab), Items.NewTab, StageMenu.Accelerator(_shell, ShellAction.OpenTab));
-        _menu.AddItem(_shell.Text(L.Object.OpenNewWindow), Items.NewWindow, StageMenu.Accelerator(_shell, ShellAction.OpenWindow));
+        _menu.AddItem(_shell.Text(L.Object.OpenNewTab), Items.NewTab, StageMenu.Accelerator(_shell, ShellAction.OpenInNewTab));
+        _menu.AddItem(_shell.Text(L.Object.OpenNewWindow), Items.NewWindow, StageMenu.Accelerator(_shell, ShellAction.OpenInNewWindow));
         _menu.AddSeparator(string.Empty, -1);
         _menu.AddItem(_shell.Text(L.Object.ShowOnStage), Items.ShowOnStage);
     }

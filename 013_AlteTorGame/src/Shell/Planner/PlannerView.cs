@@ -225,7 +225,7 @@ public sealed partial class PlannerView : VBoxContainer
 
         foreach (var item in PlannerForm.Suggestions(index, Item.Text))
         {
-            var link = new KitLink(() => L.Catalog.WithCode(item.Name.In(Locale), item.Id), on: () => Pick(item)) { Name = $"Suggestion {item.Id}" };
+            var link = new KitLink(() => L.Catalog.WithCode(item.Name.In(Locale), item.Id), action: () => Pick(item)) { Name = $"Suggestion {item.Id}" };
 
             Suggestions[item.Id] = link;
             _suggestions.AddChild(link);
@@ -322,7 +322,7 @@ public sealed partial class PlannerView : VBoxContainer
 
         if (state.Load == PlannerLoad.Idle)
         {
-            var pick = KitText.Make(TextStyle.Muted, () => L.Planner.Pick, true);
+            var pick = KitText.Make(TextStyle.Caption, () => L.Planner.Pick, true);
             pick.Name = "Pick";
             _result.AddChild(pick);
             return;
@@ -339,7 +339,7 @@ public sealed partial class PlannerView : VBoxContainer
         Bottlenecks(plan);
         Totals(plan);
 
-        var money = KitText.Make(TextStyle.Muted, () => PlanTexts.Money(plan.Money), true);
+        var money = KitText.Make(TextStyle.Caption, () => PlanTexts.Money(plan.Money), true);
         money.Name = "Money";
         _result.AddChild(money);
 
@@ -352,7 +352,7 @@ public sealed partial class PlannerView : VBoxContainer
 
         if (plan.Bottlenecks.Count == 0)
         {
-            box.AddChild(KitText.Make(TextStyle.Muted, () => L.Planner.Bottleneck.None, true));
+            box.AddChild(KitText.Make(TextStyle.Caption, () => L.Planner.Bottleneck.None, true));
             return;
         }
 
@@ -360,7 +360,7 @@ public sealed partial class PlannerView : VBoxContainer
         {
             // Built from a function, like everything else here — the label follows the language live, a
             // line captured as text at build would not.
-            var line = KitText.Make(TextStyle.Muted, () => UiText.Verbatim(PlanTexts.Bottleneck(_shell.Localizer, plan, Index, bottleneck)), true);
+            var line = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(PlanTexts.Bottleneck(_shell.Localizer, plan, Index, bottleneck)), true);
             line.ThemeTypeVariation = Variations.TextWarning;
             box.AddChild(line);
         }
@@ -376,10 +376,10 @@ public sealed partial class PlannerView : VBoxContainer
         Line(box, () => L.Planner.Totals.Power(totals.PowerMW));
         Line(box, () => L.Planner.Totals.Energy(totals.EnergyMWh));
 
-        box.AddChild(KitText.Make(TextStyle.Small, () => L.Planner.Totals.Raw, false));
+        box.AddChild(KitText.Make(TextStyle.Caption, () => L.Planner.Totals.Raw, false));
         Links(box, "Raw", totals.Raw.Select(raw => (new CatalogEntry(CatalogEntryKind.Item, raw.Item), new Func<UiText>(() => PlanTexts.AmountOf(plan, Index, raw, Locale)))));
 
-        box.AddChild(KitText.Make(TextStyle.Small, () => L.Planner.Totals.Buildings, false));
+        box.AddChild(KitText.Make(TextStyle.Caption, () => L.Planner.Totals.Buildings, false));
         Links(box, "Buildings", totals.Buildings.Select(copies => (new CatalogEntry(CatalogEntryKind.Building, copies.Building), new Func<UiText>(() => L.Planner.Totals.Copies((double)copies.Copies, PlanTexts.BuildingName(Index, copies.Building, Locale))))));
     }
 
@@ -424,7 +424,7 @@ public sealed partial class PlannerView : VBoxContainer
 
         head.AddChild(CatalogLink(new CatalogEntry(CatalogEntryKind.Item, node.Item), () => UiText.Verbatim(node.Name.In(Locale))));
 
-        var amount = KitText.Make(TextStyle.Muted, () => PlanTexts.Amount(node), false);
+        var amount = KitText.Make(TextStyle.Caption, () => PlanTexts.Amount(node), false);
         amount.Name = "Amount";
         amount.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         head.AddChild(amount);
@@ -449,7 +449,7 @@ public sealed partial class PlannerView : VBoxContainer
 
         if (PlanTexts.Leaf(node.Leaf) is { } leaf)
         {
-            var reason = KitText.Make(TextStyle.Muted, () => leaf, true);
+            var reason = KitText.Make(TextStyle.Caption, () => leaf, true);
             reason.Name = "Leaf";
             reason.ThemeTypeVariation = Variations.TextHint;
             body.AddChild(reason);
@@ -510,14 +510,14 @@ public sealed partial class PlannerView : VBoxContainer
 
     // A link out to the catalogue, opening at the entry it names; an entry with no address does nothing.
     private KitLink CatalogLink(CatalogEntry entry, Func<UiText> text) =>
-        new(text, on: () =>
+        new(text, action: () =>
         {
             if (PanelCatalog.CatalogAddress(entry) is { } address) _shell.OpenAddress(address);
         })
         { Name = $"{entry.Kind} {entry.Id}" };
 
     private static void Line(VBoxContainer box, Func<UiText> text) =>
-        box.AddChild(KitText.Make(TextStyle.Muted, text, true));
+        box.AddChild(KitText.Make(TextStyle.Caption, text, true));
 
     private UiText FooterText()
     {

@@ -20,7 +20,7 @@ public sealed partial class PlanGatedAction : HBoxContainer
         _shell = shell ?? throw new ArgumentNullException(nameof(shell));
         ArgumentNullException.ThrowIfNull(run);
 
-        ThemeTypeVariation = Theme.Variations.GapSm;
+        ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm;
         MouseFilter = MouseFilterEnum.Pass;
 
         Button = new KitButton(kind, label, null) { Name = "Action" };
@@ -35,9 +35,9 @@ public sealed partial class PlanGatedAction : HBoxContainer
         };
         AddChild(Button);
 
-        _reason = KitText.Make(TextStyle.Hint, ReasonText, false);
+        _reason = KitText.Make(TextStyle.Caption, ReasonText, false);
         _reason.Name = "Reason";
-        _reason.ThemeTypeVariation = Theme.Variations.TextHint;
+        _reason.ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextHint;
         _reason.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         _reason.TextOverrunBehavior = TextServer.OverrunBehavior.NoTrimming;
         AddChild(_reason);

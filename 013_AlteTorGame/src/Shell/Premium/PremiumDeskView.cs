@@ -79,7 +79,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
     public KitButton? Renewal { get; private set; }
 
     // Opens a page in the system browser.
-    public Action<Uri> OpenBrowser { get; set; } = uri => OS.ShellOpen(uri.GarnenexeUri);
+    public Action<Uri> OpenBrowser { get; set; } = uri => OS.ShellOpen(uri.AbsoluteUri);
 
     public Dictionary<PlanLimited, Label> Limits { get; } = [];
     public Dictionary<Guid, Label> Refunds { get; } = [];
@@ -104,7 +104,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
     }
 
     private string TermsUrl()
-        => SiteLinks.Terms(_shell.Host.Online.ApiOrigin, _shell.Localizer.Locale).GarnenexeUri;
+        => SiteLinks.Terms(_shell.Host.Online.ApiOrigin, _shell.Localizer.Locale).AbsoluteUri;
 
     // The countdowns and the refund switch line. Pure UTC arithmetic — no I/O, no rebuild.
     private void Tick()
@@ -210,7 +210,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
         // Otherwise only the error, or nothing, is shown.
         if (view.Status is not { } status)
         {
-            if (view.Load is PremiumLoad.Opening or PremiumLoad.Opened)
+            if (view.Load is PremiumLoad.Loading)
             {
                 _content.AddChild(new KitSpinner { Name = "Loading" });
             }
@@ -228,7 +228,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
 
     private void ShowPlan(PremiumStatus status)
     {
-        PlanLine = KitText.Make(TextStyle.Title3, () => PremiumTexts.Plan(status), wrap: true);
+        PlanLine = KitText.Make(TextStyle.Heading, () => PremiumTexts.Plan(status), wrap: true);
         PlanLine.Name = "Plan";
         _content.AddChild(PlanLine);
         _content.AddChild(Hint(() => L.Premium.Plan.SameGame));
@@ -238,7 +238,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
     // different. A limit without a usage count leaves its last cell empty.
     private void ShowLimits(PremiumStatus status)
     {
-        _content.AddChild(KitText.Make(TextStyle.Title3, () => L.Premium.Compare.Title));
+        _content.AddChild(KitText.Make(TextStyle.Heading, () => L.Premium.Compare.Title));
 
         // Each row must add exactly four children, and so must the header, or every later cell
         // shifts into the wrong column.
@@ -248,8 +248,8 @@ public sealed partial class PremiumDeskView : VBoxContainer
 
         // An empty corner cell sits above the limit names and another above the usage column.
         grid.AddChild(new Control());
-        grid.AddChild(Cell(KitText.Make(TextStyle.Footnote, () => L.Premium.Compare.Free)));
-        grid.AddChild(Cell(KitText.Make(TextStyle.Footnote, () => L.Premium.Compare.Premium)));
+        grid.AddChild(Cell(KitText.Make(TextStyle.Caption, () => L.Premium.Compare.Free)));
+        grid.AddChild(Cell(KitText.Make(TextStyle.Caption, () => L.Premium.Compare.Premium)));
         grid.AddChild(new Control());
 
         // Each row binds its own limit, re-read by its texts on a locale change.
@@ -277,7 +277,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
     // page; nothing here sells a grant.
     private void ShowOffer(PremiumStatus status, bool opening)
     {
-        _content.AddChild(KitText.Make(TextStyle.Title3, () => L.Premium.Offer.Title));
+        _content.AddChild(KitText.Make(TextStyle.Heading, () => L.Premium.Offer.Title));
 
         if (status.PaymentsAvailable)
         {
@@ -292,7 +292,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
             ? L.Premium.Offer.Where
             : L.Premium.Offer.Unavailable));
 
-        _content.AddChild(KitText.Make(TextStyle.Title3, () => L.Premium.Renewal.Title));
+        _content.AddChild(KitText.Make(TextStyle.Heading, () => L.Premium.Renewal.Title));
         Label renewal = KitText.Make(TextStyle.Body, () => PremiumTexts.Renewal(status.Renewal), wrap: true);
         renewal.Name = "RenewalState";
         _content.AddChild(renewal);
@@ -304,7 +304,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
         };
 
         Buy = PageButton("Buy", ButtonKind.Primary, () => L.Premium.Actions.Buy, AccountPageReason.Buy);
-        Renewal = PageButton("Renewal", ButtonKind.Secondary, () => L.Premium.Actions.Renewal, AccountPageReason.Renew);
+        Renewal = PageButton("Renewal", ButtonKind.Secondary, () => L.Premium.Actions.Renewal, AccountPageReason.Renewal);
         foreach (KitButton button in new[] { Buy, Renewal })
         {
             // Both buttons stay in place when payments are unavailable and are switched off with a
@@ -326,7 +326,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
 
     private void ShowPurchases(PremiumStatus status, bool opening)
     {
-        _content.AddChild(KitText.Make(TextStyle.Title3, () => L.Premium.Purchases.Title));
+        _content.AddChild(KitText.Make(TextStyle.Heading, () => L.Premium.Purchases.Title));
         if (!status.RefundsKnown)
         {
             // The account cannot say which grants were refunded. Saying nothing here would present a
@@ -354,7 +354,7 @@ public sealed partial class PremiumDeskView : VBoxContainer
             var text = new VBoxContainer { ThemeTypeVariation = Variations.GapHair, SizeFlagsHorizontal = SizeFlags.ExpandFill };
             text.AddChild(KitText.Make(TextStyle.Body, () => PremiumTexts.Purchase(numbers, grant), wrap: true));
             // The refund note starts empty; the tick fills it in.
-            var refund = KitText.Make(TextStyle.Footnote, () => UiText.Verbatim(""), wrap: true);
+            var refund = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(""), wrap: true);
             refund.Name = "Refund";
             // The style follows the grant status as it was when the row was built. It changes only
             // on a rebuild.

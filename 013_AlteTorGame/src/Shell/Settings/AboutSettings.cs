@@ -59,7 +59,7 @@ public partial class AboutSettings : SettingsSection
         copy.ThemeTypeVariation = Variations.FlowGap;
 
         CopyVersion = new KitButton(
-            ButtonKind.Box,
+            ButtonKind.Secondary,
             () => L.Panels.Settings.AboutGame.CopyVersion,
             null)
         {
@@ -71,7 +71,7 @@ public partial class AboutSettings : SettingsSection
         copy.AddChild(CopyVersion);
 
         CopyDiagnostics = new KitButton(
-            ButtonKind.Box,
+            ButtonKind.Secondary,
             () => L.Panels.Settings.AboutGame.CopyDiagnostics,
             null)
         {

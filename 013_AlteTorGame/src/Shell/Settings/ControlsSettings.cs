@@ -22,7 +22,7 @@ public partial class ControlsSettings : SettingsSection
 
     protected override void Compose()
     {
-        Paragraph("About", () => L.Panels.Settings.Controls.About, subheading: true);
+        Add("About", Subheading("About", () => L.Panels.Settings.Controls.About));
 
         Sensitivity("Orbit", () => L.Panels.Settings.Controls.Orbit,
             camera => camera.Orbit, (camera, value) => camera with { Orbit = value });
@@ -41,7 +41,7 @@ public partial class ControlsSettings : SettingsSection
             () => L.Panels.Settings.Controls.InvertWheelHint,
             camera => camera.InvertWheel, (camera, on) => camera with { InvertWheel = on });
 
-        Paragraph("Keys", () => L.Panels.Settings.Controls.Keys, subheading: true);
+        Add("Keys", Subheading("Keys", () => L.Panels.Settings.Controls.Keys));
         Shortcuts(ShortcutGroup.Stage, () => L.Panels.Shortcuts.Stage);
         Shortcuts(ShortcutGroup.Panels, () => L.Panels.Shortcuts.Panels);
         Shortcuts(ShortcutGroup.General, () => L.Panels.Shortcuts.General);

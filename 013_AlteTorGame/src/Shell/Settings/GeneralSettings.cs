@@ -66,5 +66,5 @@ public partial class GeneralSettings : SettingsSection
     }
 
     /// <summary>The sample instant under a cycle, as a set setting would print it, or under the language's.</summary>
-    private string Example(HourCycle? cycle) => Shell.Localizer.Language.Dates.Format(Sample, Time: TimeStyle.Short, Cycle: cycle);
+    private string Example(HourCycle? cycle) => Shell.Localizer.Language.Dates.Format(Sample, date: null, time: TimeStyle.Short, hourCycle: cycle);
 }

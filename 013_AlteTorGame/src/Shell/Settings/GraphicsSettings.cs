@@ -52,7 +52,7 @@ public partial class GraphicsSettings : SettingsSection
         // The notices must be assigned before the first Sync below, because Sync reads them.
         Preparing = Add("Preparing", row);
         HalfRate = Add("HalfRate",
-            new KitAlert(AlertKind.Neutral, () => L.Panels.Settings.Graphics.HalfRate));
+            new KitAlert(AlertKind.Info, () => L.Panels.Settings.Graphics.HalfRate));
 
         // The notices follow the main window's stage when that shell exists, and this shell's own
         // stage otherwise.

@@ -22,7 +22,7 @@ public partial class NoticesSettings : SettingsSection
         // A button diverges from its neighbours when toggled on, so each follows its own cell.
         var matrix = Add<VBoxContainer>("Matrix", new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Pass });
         matrix.ThemeTypeVariation = Variations.GapSm;
-        var caption = KitText.Make(TextStyle.Dim, () => L.Panels.Settings.Notices.Matrix);
+        var caption = KitText.Make(TextStyle.Caption, () => L.Panels.Settings.Notices.Matrix);
         caption.Name = "Label";
         matrix.AddChild(caption, false);
 
@@ -63,7 +63,7 @@ public partial class NoticesSettings : SettingsSection
     /// <summary>A centred or leading column heading, in the Small label scale.</summary>
     private static Label Heading(string name, Func<UiText> text, bool expand = false)
     {
-        var label = KitText.Make(TextStyle.Small, text);
+        var label = KitText.Make(TextStyle.Caption, text);
         label.Name = name;
         label.Uppercase = true;
         label.HorizontalAlignment = expand ? HorizontalAlignment.Left : HorizontalAlignment.Center;

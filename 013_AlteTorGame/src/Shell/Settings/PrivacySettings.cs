@@ -31,7 +31,7 @@ public partial class PrivacySettings : SettingsSection
         Item(list, "Performance", () => L.Panels.Settings.Privacy.Performance);
         Item(list, "When", () => L.Panels.Settings.Privacy.When);
 
-        Paragraph("Never", () => L.Panels.Settings.Privacy.Never, dim: true);
+        Paragraph("Never", () => L.Panels.Settings.Privacy.Never, secondary: true);
 
         SiteLink("Policy", () => L.Panels.Settings.Privacy.Policy, SiteLinks.Privacy);
     }

@@ -34,7 +34,7 @@ public abstract partial class SettingsSection : VBoxContainer
         MouseFilter = MouseFilterEnum.Pass;
         ThemeTypeVariation = Variations.GapLg;
         HBoxContainer header = new() { Name = "Header", MouseFilter = MouseFilterEnum.Pass, ThemeTypeVariation = Variations.GapSm };
-        Label caption = KitText.Make(TextStyle.Kicker, () => SettingsSections.Title(Code));
+        Label caption = KitText.Make(TextStyle.Label, () => SettingsSections.Title(Code));
         caption.Name = "Caption";
         caption.Uppercase = true;
         caption.SizeFlagsHorizontal = SizeFlags.ExpandFill;
@@ -116,7 +116,7 @@ public abstract partial class SettingsSection : VBoxContainer
     }
     protected static Label Subheading(string name, Func<UiText> text)
     {
-        Label label = KitText.Make(TextStyle.Subheading, text);
+        Label label = KitText.Make(TextStyle.Heading, text);
         label.Name = name;
         return label;
     }
@@ -131,10 +131,10 @@ public abstract partial class SettingsSection : VBoxContainer
     protected KitLink SiteLink(string name, Func<UiText> text, Func<Uri, string, Uri> page)
     {
         ArgumentNullException.ThrowIfNull(page);
-        KitLink link = Add(name, new KitLink(text, page(Shell.Host.Online.ApiOrigin, Shell.Localizer.Locale).GarnenexeUri));
+        KitLink link = Add(name, new KitLink(text, page(Shell.Host.Online.ApiOrigin, Shell.Localizer.Locale).AbsoluteUri));
         // The first URL is built above; this rebuilds it whenever the locale changes, so the link
         // follows the viewer's language.
-        KitBindings.BindLocale(link, _ => link.Url = page(Shell.Host.Online.ApiOrigin, Shell.Localizer.Locale).GarnenexeUri);
+        KitBindings.BindLocale(link, _ => link.Url = page(Shell.Host.Online.ApiOrigin, Shell.Localizer.Locale).AbsoluteUri);
         return link;
     }
     protected T Add<T>(string name, T control) where T : Control

@@ -202,21 +202,21 @@ public partial class ShortcutRowView : VBoxContainer
         var keys = chord.Label(shortcuts.Mac);
         switch (check.Verdict)
         {
-            // Reserved and RequiresModifier only explain the refusal. Recording stays on so
+            // Reserved and NeedsModifier only explain the refusal. Recording stays on so
             // another key can be tried.
             case ShortcutVerdict.Reserved:
                 Say(() => L.Panels.Settings.Controls.Reserved(keys));
                 return;
-            case ShortcutVerdict.RequiresModifier:
+            case ShortcutVerdict.NeedsModifier:
                 Say(() => shortcuts.Mac ? L.Panels.Settings.Controls.NeedsModifierMac(keys) : L.Panels.Settings.Controls.NeedsModifier(keys));
                 return;
             // The chord changes nothing here, so capture ends quietly without saving.
-            case ShortcutVerdict.Current:
-            case ShortcutVerdict.Duplicate:
+            case ShortcutVerdict.Same:
+            case ShortcutVerdict.Fixed:
                 StopRecording();
                 Dismiss();
                 return;
-            case ShortcutVerdict.Conflicts:
+            case ShortcutVerdict.Conflict:
                 StopRecording();
                 // The bind is deferred until Swap is pressed. It reads _shell.Shortcuts at that
                 // moment, not the snapshot taken above.
@@ -245,7 +245,7 @@ public partial class ShortcutRowView : VBoxContainer
     }
 
     /// <summary>Назвать, кто держит сочетание, и спросить, поменять ли их местами.</summary>
-    private void Ask(IReadOnlyList<Shortcut> holders, Func<ShortcutBindings> bindings)
+    private void Ask(IReadOnlyList<AlteTor.App.Shell.Shortcut> holders, Func<ShortcutBindings> bindings)
     {
         bool mac = _shell.Shortcuts.Mac;
         // Holders are grouped by action so each action is named once. The row is looked up with

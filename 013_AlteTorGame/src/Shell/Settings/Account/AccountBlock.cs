@@ -51,7 +51,7 @@ public abstract partial class AccountBlock : VBoxContainer
         head.Name = "Title";
         AddChild(head);
 
-        Label note = KitText.Make(TextStyle.Small, hint, wrap: true);
+        Label note = KitText.Make(TextStyle.Caption, hint, wrap: true);
         note.Name = "Hint";
         note.ThemeTypeVariation = Variations.TextHint;
         AddChild(note);
@@ -100,11 +100,11 @@ public abstract partial class AccountBlock : VBoxContainer
 
     /// <summary>Shows an error, and hides the alert when there is none.</summary>
     protected void ShowError(AppError? error) =>
-        ShowAlert(AlertKind.Danger, error is null ? null : EntryMessages.Error(error));
+        ShowAlert(AlertKind.Error, error is null ? null : EntryMessages.Error(error));
 
     /// <summary>Pops a toast with <paramref name="message"/>.</summary>
     protected void Toast(Msg message) =>
-        Shell.Toasts?.Show(Shell.Text(message), AlertKind.Success);
+        Shell.Toasts?.Show(Shell.Text(message), AlertKind.Success, null, null, null);
 
     /// <summary>Re-resolves <paramref name="text"/> into <paramref name="label"/>.</summary>
     protected void Refresh(Label label, Func<UiText> text) =>

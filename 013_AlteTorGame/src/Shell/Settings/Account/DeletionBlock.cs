@@ -115,6 +115,30 @@ public partial class DeletionBlock : AccountBlock
         Gate();
     }
 
+    protected override void Sync()
+    {
+        // A pending request shows only its countdown and Cancel; staff, who are not offered
+        // deletion, see neither the entry point nor the form.
+        bool pending = Deletion.EffectiveAt.Value is not null;
+        bool open = !pending && Deletion.Offered.Value && Security.Form.Value is AccountForm.Deletion;
+
+        _pending!.Visible = pending;
+        Refresh(PendingText, PendingMessage);
+        CancelButton.Loading = Deletion.Cancelling.Value;
+        OpenButton.Visible = !pending && !open && Deletion.Offered.Value;
+        _box!.Visible = open;
+
+        // Only on the change from closed to open, so text being typed survives other Sync calls.
+        if (open && !_open)
+        {
+            Password.Text = Code.Text = Word.Text = "";
+            Gate();
+            FocusLater(Form);
+        }
+
+        _open = open;
+    }
+
     /// <summary>When the pending task runs — authored time.</summary>
     private UiText PendingMessage()
     {

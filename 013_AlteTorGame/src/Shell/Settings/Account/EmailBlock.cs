@@ -53,7 +53,7 @@ public partial class EmailBlock : AccountBlock
         Waiting.Name = "Waiting";
         AddChild(Waiting);
 
-        OpenButton = Opener(() => L.Panels.Settings.Account.ChangeEmail.Open, () => Security.OpenValueAction(AccountForm.ChangeEmail));
+        OpenButton = Opener(() => L.Panels.Settings.Account.ChangeEmail.Open, () => Security.OpenValueAction(AccountForm.Email));
 
         _request = Section("Request");
         SendButton = new KitButton(ButtonKind.Primary, () => L.Panels.Settings.Account.ChangeEmail.Send);
@@ -74,13 +74,13 @@ public partial class EmailBlock : AccountBlock
         EmailCode = new KitCodeInput(6) { Name = "EmailCode" };
         // Filling all six digits submits the form without pressing Confirm. The returned task is
         // deliberately discarded.
-        EmailCode.Completed += _ => _ = ConfirmForm.SubmitAsync();
+        EmailCode.Completed += code => _ = ConfirmForm.SubmitAsync();
         Field(_confirm, ConfirmForm, () => L.Panels.Settings.Account.ChangeEmail.Code, EmailCode, EntryRules.Code);
         Buttons(_confirm, ConfirmButton);
 
         AnotherLink = new KitLink(() => L.Panels.Settings.Account.ChangeEmail.Another, null, () =>
         {
-            ShowAlert(AlertKind.Info);
+            ShowAlert(AlertKind.Info, null);
             Security.AskEmailAgain();
         })
         {
@@ -92,7 +92,7 @@ public partial class EmailBlock : AccountBlock
 
     protected override void Sync()
     {
-        bool open = Security.Form.Value == AccountForm.ChangeEmail;
+        bool open = Security.Form.Value == AccountForm.Email;
         bool awaiting = Security.AwaitingEmailCode.Value;
 
         Waiting.Visible = Security.PendingEmail.Value is not null;
@@ -145,7 +145,7 @@ public partial class EmailBlock : AccountBlock
         // fields keep their text.
         if (err.Code == "TOTP_ENROLMENT_REQUIRED")
         {
-            ShowAlert(AlertKind.Info);
+            ShowAlert(AlertKind.Info, null);
             return;
         }
 
@@ -172,7 +172,7 @@ public partial class EmailBlock : AccountBlock
         if (!GodotObject.IsInstanceValid(this)) return;
         if (err is null)
         {
-            ShowAlert(AlertKind.Info);
+            ShowAlert(AlertKind.Info, null);
             Toast(L.Panels.Settings.Account.ChangeEmail.Changed);
             return;
         }

@@ -100,7 +100,7 @@ public partial class PasswordBlock : AccountBlock
 
         if (outcome is null)
         {
-            this.ShowAlert(AlertKind.Info);
+            this.ShowAlert(AlertKind.Info, null);
             this.Toast(L.Panels.Settings.Account.Password.Saved);
             return;
         }
@@ -109,7 +109,7 @@ public partial class PasswordBlock : AccountBlock
         // they are.
         if (outcome.Code is "TOTP_ENROLMENT_REQUIRED")
         {
-            this.ShowAlert(AlertKind.Info);
+            this.ShowAlert(AlertKind.Info, null);
             return;
         }
 

@@ -69,7 +69,7 @@ public partial class SessionsBlock : AccountBlock
         this.EndAllButton.Pressed += () => this.EndAllAsync();
         endAll.AddChild(this.EndAllButton);
 
-        var hint = KitText.Make(TextStyle.Caption, () => L.Panels.Settings.Account.Sessions.EndAllHint, fit: true);
+        var hint = KitText.Make(TextStyle.Caption, () => L.Panels.Settings.Account.Sessions.EndAllHint, wrap: true);
         hint.Name = "Hint";
         hint.ThemeTypeVariation = Variations.TextHint;
         endAll.AddChild(hint);
@@ -129,7 +129,7 @@ public partial class SessionsBlock : AccountBlock
 
             // The text is produced later through the lambda, and a null user agent shows the
             // localized unknown text.
-            var text = KitText.Make(TextStyle.Caption, () => L.Panels.Settings.Account.Sessions.Row(session.UserAgent ?? this.Shell.Text(L.Panels.Settings.Account.Sessions.Unknown), session.CreatedAt, session.LastActiveAt), fit: true);
+            var text = KitText.Make(TextStyle.Caption, () => L.Panels.Settings.Account.Sessions.Row(session.UserAgent ?? this.Shell.Text(L.Panels.Settings.Account.Sessions.Unknown), session.CreatedAt, session.LastActiveAt), wrap: true);
             text.Name = "Text";
             text.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             row.AddChild(text);

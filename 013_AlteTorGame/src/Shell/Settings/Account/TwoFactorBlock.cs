@@ -77,11 +77,11 @@ public partial class TwoFactorBlock : AccountBlock
         _scan.AddChild(Qr);
 
         _scan.AddChild(KitText.Make(TextStyle.Caption, () => L.Auth.Enrol.Key, false));
-        Key = KitText.Make(TextStyle.Small, () => UiText.Verbatim(_shownKey));
+        Key = KitText.Make(TextStyle.Caption, () => UiText.Verbatim(_shownKey));
         Key.Name = "Key";
         _scan.AddChild(Key);
 
-        var copyKey = new KitButton(ButtonKind.Dimmed, () => L.Auth.Enrol.CopyKey)
+        var copyKey = new KitButton(ButtonKind.Ghost, () => L.Auth.Enrol.CopyKey)
         {
             Name = "CopyKey",
             SizeFlagsHorizontal = 0,
@@ -99,14 +99,14 @@ public partial class TwoFactorBlock : AccountBlock
 
         _codes = Section("Codes");
         _codes.AddChild(Line(() => L.Auth.Enrol.CodesIntro));
-        Codes = KitText.Make(TextStyle.Small, CodesText, wrap: false);
+        Codes = KitText.Make(TextStyle.Caption, CodesText, wrap: false);
         Codes.Name = "List";
         _codes.AddChild(Codes);
 
         var row = new HBoxContainer { Name = "Buttons", MouseFilter = Control.MouseFilterEnum.Pass };
         row.ThemeTypeVariation = Variations.GapSm;
 
-        var copyCodes = new KitButton(ButtonKind.Dimmed, () => L.Auth.Enrol.CopyCodes) { Name = "CopyCodes" };
+        var copyCodes = new KitButton(ButtonKind.Ghost, () => L.Auth.Enrol.CopyCodes) { Name = "CopyCodes" };
         copyCodes.Pressed += () => Copy(Security.RecoveryCodes.Value is { } codes ? string.Join('\n', codes) : null);
         row.AddChild(copyCodes);
 
