@@ -6,12 +6,6 @@ public enum BuildChannel
     Development,
     Beta,
     Production,
-
-    /// <summary>The released build: <see cref="Production"/> under the host's word.</summary>
-    Release = Production,
-
-    /// <summary>The public test build: <see cref="Beta"/> under the host's word.</summary>
-    Ptr = Beta,
 }
 
 /// <summary>

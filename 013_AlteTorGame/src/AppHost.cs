@@ -534,7 +534,7 @@ public partial class AppHost : Node
         CompanyGateway = new HttpCompanyGateway(Online.Api, Online.Caller);
         Company = new PlayerCompany(new PlayerCompanyOptions(
             CompanyGateway,
-            Reactor.Computed(() => Entry.Screen.Value == EntryScreen.Active),
+            Reactor.Computed(() => Entry.Screen.Value == EntryScreen.SignedIn),
             Reactor,
             MainThread));
         // Settings is read through a delegate, so later settings changes are seen.

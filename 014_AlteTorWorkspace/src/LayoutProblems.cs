@@ -8,7 +8,6 @@ public enum ShareProblem
     TooNew,
     TooLarge,
     Damaged,
-    NotAShare = NotALayout,
 }
 
 /// <summary>Whether a name can be given to a saved layout.</summary>

@@ -48,15 +48,6 @@ public enum EntryScreen
     /// Set only by SignedIn, once no enrolment offer is due.
     /// </summary>
     SignedIn,
-
-    // The game's words for the same screens.
-    Splash = Boot,
-    Menu = SignIn,
-    Login = SignIn,
-    SignUp = Register,
-    Active = SignedIn,
-    Workspace = SignedIn,
-    Vanished = SignedIn,
 }
 
 /// <summary>

@@ -63,8 +63,8 @@ public static class PlanGate
 	private static Msg Reached(PlanLimited limited, bool premium, int used, int max) =>
 		limited switch
 		{
-			PlanLimited.Productive when premium => L.Premium.Gate.Premium.ProductiveBuildings(used, max),
-			PlanLimited.Productive => L.Premium.Gate.Free.ProductiveBuildings(used, max),
+			PlanLimited.ProductiveBuildings when premium => L.Premium.Gate.Premium.ProductiveBuildings(used, max),
+			PlanLimited.ProductiveBuildings => L.Premium.Gate.Free.ProductiveBuildings(used, max),
 			PlanLimited.Bases when premium => L.Premium.Gate.Premium.Bases(used, max),
 			PlanLimited.Bases => L.Premium.Gate.Free.Bases(used, max),
 			PlanLimited.OpenContracts when premium => L.Premium.Gate.Premium.OpenContracts(used, max),

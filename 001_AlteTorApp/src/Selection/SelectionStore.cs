@@ -15,7 +15,7 @@ public sealed class SelectionStore
     /// <summary>Groups a panel may follow. <see cref="LinkGroup.None"/> is not one of them.</summary>
     private static readonly LinkGroup[] Groups =
     [
-        LinkGroup.Red, LinkGroup.Blue, LinkGroup.Yellow, LinkGroup.Green,
+        LinkGroup.A, LinkGroup.B, LinkGroup.C, LinkGroup.D,
     ];
 
     private readonly WorkspaceModel? _workspace;

@@ -1,10 +1,9 @@
 namespace AlteTor.Api.Planner;
 
 /// <summary>Api is the API's own not-found.</summary>
-public enum PlanRefusalKind { NotFound, Invalid, Api = NotFound }
+public enum PlanRefusalKind { NotFound, Invalid }
 
-/// <summary>PerHour and PerDay are Hour and Day.</summary>
-public enum PlanPeriod { Hour, Day, Minute, PerHour = Hour, PerDay = Day }
+public enum PlanPeriod { Hour, Day, Minute }
 
 public enum PlanEnvironment { Fertile, Garden, Airless, Icy }
 

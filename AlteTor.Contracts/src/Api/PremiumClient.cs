@@ -20,11 +20,10 @@ public enum PremiumPriceRegion { Brazil, International }
 
 public enum PremiumPaymentMethod { Pix, Card }
 
-/// <summary>What a plan limits. <see cref="Productive"/> is the same limit as <see cref="ProductiveBuildings"/>.</summary>
+/// <summary>What a plan limits.</summary>
 public enum PlanLimited
 {
     ProductiveBuildings,
-    Productive = ProductiveBuildings,
     Bases,
     OpenOrders,
     OpenContracts,

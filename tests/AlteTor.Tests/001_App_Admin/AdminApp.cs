@@ -35,7 +35,7 @@ internal sealed class AdminApp : IDisposable, IRememberedEmail
         Log = new ClientLog(TimeProvider.System, []);
         Reactor = new Reactor(error => throw error);
         var serverClock = new ServerClock(TimeProvider.System);
-        var channel = AppIdentity.UpdateChannelOf(BuildChannel.Release);
+        var channel = AppIdentity.UpdateChannelOf(BuildChannel.Production);
         var launch = new GameArguments(_root, channel.Name, Path.Combine(_root, "AlteTor"), 1,
             UpdateKey: Convert.ToBase64String([(byte)'E', (byte)'d', .. RandomNumberGenerator.GetBytes(40)]));
         Online = new OnlineServices(new OnlineServicesOptions(

@@ -65,7 +65,7 @@ public sealed class AccountJobTests : IDisposable
         var gateway = new HttpCompanyGateway(_app.Online.Api, _app.Online.Caller);
         // Followed as AppHost follows it: read once the entry is through.
         using var company = new PlayerCompany(new PlayerCompanyOptions(
-            gateway, _app.Reactor.Computed(() => _app.Entry.Screen.Value == EntryScreen.Active), _app.Reactor, _app.Main));
+            gateway, _app.Reactor.Computed(() => _app.Entry.Screen.Value == EntryScreen.SignedIn), _app.Reactor, _app.Main));
         await _app.Until(() => company.View.Value.Load == CompanyLoad.Ready);
         Assert.True(company.View.Value.None);
 

@@ -54,7 +54,7 @@ public sealed class WorkspaceTests
         Assert.Equal(2, split.Children.Count);
 
         layout.SetDirty(notifications, true);
-        Assert.Equal(CloseResult.HoldsUnsent, layout.Close(notifications));
+        Assert.Equal(CloseResult.Dirty, layout.Close(notifications));
         Assert.Equal(CloseResult.Closed, layout.Close(notifications, evenIfDirty: true));
         Assert.Same(inspector, layout.Zone(ZoneSide.Right).Root);
 
@@ -116,7 +116,7 @@ public sealed class WorkspaceTests
         var shared = LayoutShare.Read(LayoutShare.Write(snapshot));
         Assert.Equal(ShareProblem.None, shared.Problem);
         Assert.Equal(WorkspaceJson.Write(snapshot.WithoutClosed()), WorkspaceJson.Write(shared.Workspace!));
-        Assert.Equal(ShareProblem.NotAShare, LayoutShare.Read("not a layout").Problem);
+        Assert.Equal(ShareProblem.NotALayout, LayoutShare.Read("not a layout").Problem);
 
         var library = LayoutLibrary.Empty.SaveNamed("pilot", "Night shift", snapshot, camera: false);
         var read = LayoutLibrary.Read(library.Write(), LayoutLibrary.SchemaVersion)!;

@@ -136,7 +136,7 @@ public static class PlaceReplay
         var active = built.FindIndex(tab => tab.Address.ToString() == group.Active);
         return new SavedGroup(id,
                               string.Equals(group.Role, "inspector", StringComparison.OrdinalIgnoreCase)
-                                  ? GroupRole.Inspector : GroupRole.Main,
+                                  ? GroupRole.Inspector : GroupRole.None,
                               built, Math.Max(0, active), LinkGroup.None);
     }
 }

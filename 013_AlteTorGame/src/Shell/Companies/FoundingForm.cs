@@ -38,7 +38,7 @@ public sealed partial class FoundingForm : VBoxContainer
             () => Localization.L.Company.New.NameHint);
         (TickerInput, TickerStatus) = Field(CompanyField.Ticker, () => Localization.L.Company.New.Ticker,
             () => Localization.L.Company.New.TickerHint);
-        (CeoInput, CeoStatus) = Field(CompanyField.Ceo, () => Localization.L.Company.New.CeoName,
+        (CeoInput, CeoStatus) = Field(CompanyField.CeoName, () => Localization.L.Company.New.CeoName,
             () => Localization.L.Company.New.CeoNameHint);
 
         Rules = new KitLink(() => RulesShown ? L.Company.New.RulesHide : L.Company.New.Rules, null, ToggleRules)
@@ -171,7 +171,7 @@ public sealed partial class FoundingForm : VBoxContainer
         shown = view;
         Show(NameStatus, CompanyField.Name, view.NameCheck);
         Show(TickerStatus, CompanyField.Ticker, view.TickerCheck);
-        Show(CeoStatus, CompanyField.Ceo, view.CeoCheck);
+        Show(CeoStatus, CompanyField.CeoName, view.CeoCheck);
 
         Submit.Off = !view.CanSend;
         Submit.Label = view.Sending ? new Func<UiText>(() => L.Company.New.Sending) : () => L.Company.New.Submit;

@@ -30,9 +30,9 @@ public static class FeedbackStatusView
         // caption still comes from FeedbackTexts.Status for that value.
         var (icon, colour) = status switch
         {
-            FeedbackStatus.New => (Icon.Inbox, ThemeKeys.Info),
-            FeedbackStatus.Review => (Icon.Clock, ThemeKeys.Warning),
-            FeedbackStatus.Done => (Icon.Check, ThemeKeys.Positive),
+            FeedbackStatus.Received => (Icon.Inbox, ThemeKeys.Info),
+            FeedbackStatus.InAnalysis => (Icon.Clock, ThemeKeys.Warning),
+            FeedbackStatus.Resolved => (Icon.Check, ThemeKeys.Positive),
             _ => (Icon.Info, ThemeKeys.Info),
         };
         line.AddChild(new KitIcon(icon, 16, colour));

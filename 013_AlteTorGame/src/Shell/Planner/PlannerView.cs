@@ -122,7 +122,7 @@ public sealed partial class PlannerView : VBoxContainer
                 new ChoiceOption("hour", () => L.Planner.Form.Hour),
                 new ChoiceOption("day", () => L.Planner.Form.Day),
             },
-            last.Per == PlanPeriod.PerHour ? "hour" : "day")
+            last.Per == PlanPeriod.Hour ? "hour" : "day")
         { Name = "Period" };
         numbers.AddChild(new KitFormField(() => L.Planner.Form.Period, Period));
 
@@ -195,7 +195,7 @@ public sealed partial class PlannerView : VBoxContainer
 
         // A null Number, meaning nothing readable in the field, is sent as 0.
         var form = new PlannerForm(PlannerForm.ItemOf(Index, Item.Text, _picked), Quantity.Number ?? 0,
-            Period.Selected == "hour" ? PlanPeriod.PerHour : PlanPeriod.PerDay, environment);
+            Period.Selected == "hour" ? PlanPeriod.Hour : PlanPeriod.Day, environment);
 
         // This compares against the form the session holds now, so it must run before PlanAsync is
         // called. Route switches and toggles survive a resend of the same tree.
@@ -385,7 +385,7 @@ public sealed partial class PlannerView : VBoxContainer
 
     private void Tree(ProductionPlan plan)
     {
-        var box = Section("Tree", () => plan.Per == PlanPeriod.PerHour ? L.Planner.Tree.TitleHour : L.Planner.Tree.TitleDay);
+        var box = Section("Tree", () => plan.Per == PlanPeriod.Hour ? L.Planner.Tree.TitleHour : L.Planner.Tree.TitleDay);
 
         // Whether each row is open comes from PlanTree reading the toggled paths, so the set
         // survives redraws and re-plans of the same tree.
