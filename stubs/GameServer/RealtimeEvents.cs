@@ -111,7 +111,9 @@ public sealed partial class GameServerApp
                     UpdatedAt = item.UpdatedAt,
                 }, item.Owner);
 
-            foreach (var (account, premium) in now.Premium.Where(one => seen.Premium.TryGetValue(one.Key, out var before) && before != one.Value))
+            // An account first seen since the last look stood on the free plan before, so a grant made
+            // between its sign-up and that look still counts as a change.
+            foreach (var (account, premium) in now.Premium.Where(one => seen.Premium.GetValueOrDefault(one.Key, (PremiumPlan.Free, null)) != one.Value))
                 await SendAsync("premium.changed", new PremiumChangedPayload { Plan = premium.Plan, EndsAt = premium.EndsAt }, account);
         }
 

@@ -1,7 +1,5 @@
-using System.Security.Cryptography;
 using AlteTor.Api.Admin;
 using AlteTor.Api.Auth;
-using AlteTor.Api.Updates;
 using AlteTor.App;
 using AlteTor.App.Admin;
 using AlteTor.App.Admin.Inbox;
@@ -12,8 +10,7 @@ using AlteTor.Core.Logging;
 using AlteTor.Core.Reactive;
 using AlteTor.Session;
 using AlteTor.Stubs.GameServer;
-using AlteTor.Update;
-using AlteTor.UpdateKit;
+using AlteTor.Tests.App.Online;
 
 namespace AlteTor.Tests.App.Admin;
 
@@ -22,36 +19,16 @@ namespace AlteTor.Tests.App.Admin;
 /// and every desk over the gateways of 012 — against the stand-in backend on loopback. The main thread and
 /// the reactor are pumped by the test, as the frame loop pumps them in the game.
 /// </summary>
-internal sealed class AdminApp : IDisposable, IRememberedEmail
+internal sealed class AdminApp : IDisposable
 {
-    public const string Password = "correct horse battery";
+    public const string Password = OnlineApp.Password;
     public const string Reason = "Asked for in the support case.";
 
-    private readonly string _root = Directory.CreateTempSubdirectory("appadmin-").FullName;
+    private readonly OnlineApp _app;
 
     public AdminApp(GameServerApp server, ITokenVault? vault = null)
     {
-        Server = server;
-        Log = new ClientLog(TimeProvider.System, []);
-        Reactor = new Reactor(error => throw error);
-        var serverClock = new ServerClock(TimeProvider.System);
-        var channel = AppIdentity.UpdateChannelOf(BuildChannel.Production);
-        var launch = new GameArguments(_root, channel.Name, Path.Combine(_root, "AlteTor"), 1,
-            UpdateKey: Convert.ToBase64String([(byte)'E', (byte)'d', .. RandomNumberGenerator.GetBytes(40)]));
-        Online = new OnlineServices(new OnlineServicesOptions(
-            server.Url, "0.5.4", vault ?? new MemoryTokenVault(), (api, caller) => new PackageUpdater(new PackageUpdaterOptions(
-                api, new HttpGameUpdateFeed(api, caller), channel, UpdatePlatform.Current, "0.5.4",
-                handOver: new ProcessHandOver(() => { }), clock: TimeProvider.System, log: Log, installedBy: launch)),
-            Reactor, Main, TimeProvider.System, Log, Random.Shared.NextDouble)
-        {
-            ServerClock = serverClock,
-            UniverseClock = new UniverseClock(serverClock),
-        });
-        Entry = new EntryFlow(new EntryFlowOptions(Online.Startup, Online.Session, Online.Auth, this, () => "en", Reactor, Main, TimeProvider.System, Log)
-        {
-            TwoFactor = Online.TwoFactor,
-        });
-
+        _app = new OnlineApp(server, vault);
         Admin = new AdminMode(new AdminModeOptions(Entry, Online.Session, Online.TwoFactor, Reactor, Main, TimeProvider.System));
         Audit = new AdminAudit(new AdminAuditOptions(new HttpAdminAuditGateway(Online.Api, Online.Caller), Admin, Reactor, Main));
         Staff = new AdminStaff(new AdminStaffOptions(new HttpAdminStaffGateway(Online.Api, Online.Caller), Admin, Reactor, Main));
@@ -74,12 +51,12 @@ internal sealed class AdminApp : IDisposable, IRememberedEmail
         Payments = new AdminPayments(new AdminPaymentsOptions(new HttpAdminPaymentsGateway(Online.Api, Online.Caller), Admin, Reactor, Main));
     }
 
-    public GameServerApp Server { get; }
-    public ManualMainThread Main { get; } = new();
-    public Reactor Reactor { get; }
-    public ClientLog Log { get; }
-    public OnlineServices Online { get; }
-    public EntryFlow Entry { get; }
+    public GameServerApp Server => _app.Server;
+    public ManualMainThread Main => _app.Main;
+    public Reactor Reactor => _app.Reactor;
+    public ClientLog Log => _app.Log;
+    public OnlineServices Online => _app.Online;
+    public EntryFlow Entry => _app.Entry;
     public AdminMode Admin { get; }
     public AdminAudit Audit { get; }
     public AdminStaff Staff { get; }
@@ -97,9 +74,9 @@ internal sealed class AdminApp : IDisposable, IRememberedEmail
     public AdminTransparency Transparency { get; }
     public AdminPayments Payments { get; }
 
-    public string Email { get; private set; } = "";
+    public string Email => _app.Email;
 
-    public void Remember(string email) => Email = email;
+    public void Remember(string email) => _app.Remember(email);
 
     /// <summary>The code the account's authenticator shows now.</summary>
     public string Code => Server.State.TotpCode(Email)!;
@@ -117,13 +94,7 @@ internal sealed class AdminApp : IDisposable, IRememberedEmail
     }
 
     /// <summary>A player signed up and verified through the entry flow.</summary>
-    public async Task PlayerAsync(string email)
-    {
-        await Run(Entry.StartAsync());
-        Assert.Null(await Run(Entry.RegisterAsync(email, Password, "")));
-        Assert.Null(await Run(Entry.VerifyAsync(Server.State.LastCode(email, "verification")!)));
-        Assert.True(Online.Session.IsSignedIn.Value);
-    }
+    public Task PlayerAsync(string email) => _app.SignUpAsync(email);
 
     /// <summary>A heavy action's confirmation, filled in as the panel asks for it, and sent.</summary>
     public Task<AppError?> Confirm(HeavyAction action, Func<HeavyActionRequest, CancellationToken, Task> send, string? link = "CASE-1")
@@ -134,35 +105,15 @@ internal sealed class AdminApp : IDisposable, IRememberedEmail
     }
 
     /// <summary>Turns the frame loop until <paramref name="done"/> holds.</summary>
-    public async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; waited < 4000; waited++)
-        {
-            Main.RunPending();
-            Reactor.Flush();
-            if (done()) return;
-            await Task.Delay(5);
-        }
-        Assert.Fail("The client never got there.");
-    }
+    public Task Until(Func<bool> done) => _app.Until(done);
 
-    public async Task<T> Run<T>(Task<T> work)
-    {
-        await Until(() => work.IsCompleted);
-        return await work;
-    }
+    public Task<T> Run<T>(Task<T> work) => _app.Run(work);
 
-    public async Task Run(Task work)
-    {
-        await Until(() => work.IsCompleted);
-        await work;
-    }
+    public Task Run(Task work) => _app.Run(work);
 
     public void Dispose()
     {
-        foreach (IDisposable desk in new IDisposable[] { Payments, Transparency, Grants, LedgerCheck, Ledger, Home, Status, Roadmap, Announcements, Maintenance, Releases, GameData, Inbox, Staff, Audit, Admin, Entry, Online })
+        foreach (IDisposable desk in new IDisposable[] { Payments, Transparency, Grants, LedgerCheck, Ledger, Home, Status, Roadmap, Announcements, Maintenance, Releases, GameData, Inbox, Staff, Audit, Admin, _app })
             desk.Dispose();
-        Log.Dispose();
-        Directory.Delete(_root, recursive: true);
     }
 }
