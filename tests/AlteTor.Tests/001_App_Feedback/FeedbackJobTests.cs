@@ -22,10 +22,10 @@ public sealed class FeedbackJobTests
         using var watch = stack.Reactor.Effect(() => progress.AddRange(
             service.Outbox.Lines.Value.Where(line => line.Status == OutboxStatus.Sending).Select(line => line.Progress)));
 
-        stack.Run(service.StartAsync());
-        stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [feedback] from ana@example.org")));
+        await stack.Run(service.StartAsync());
+        await stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [feedback] from ana@example.org")));
         service.Form.Edit(draft => draft with { Kind = FeedbackKind.Problem, Summary = "The mill stops", Description = "At dawn." });
-        var sent = stack.Run(service.SendAsync());
+        var sent = await stack.Run(service.SendAsync());
 
         Assert.Equal(SendOutcome.Sent, sent!.Outcome);
         Assert.Equal(1.0, progress[^1]);
@@ -41,20 +41,20 @@ public sealed class FeedbackJobTests
         // The backend's echo of this device's own send is not news.
         Assert.False(service.Updated(sent.Feedback!.Id.ToString(), AlteTor.Contracts.Realtime.FeedbackStatus.New, sent.Feedback.UpdatedAt));
 
-        stack.Run(service.Mine.OpenAsync());
+        await stack.Run(service.Mine.OpenAsync());
         Assert.Equal((sent.Feedback.Id, FeedbackStatus.Received), Mine(service));
 
         // Once the backend has been heard after the send, a change it makes is news to this device.
-        stack.Pump(() => channel.Status == RealtimeStatus.Connected);
+        await stack.Pump(() => channel.Status == RealtimeStatus.Connected);
         stack.Server.State.Pause(UniversePauseReason.Maintenance);
-        stack.Pump(() => channel.Paused);
+        await stack.Pump(() => channel.Paused);
         lock (stack.Server.State.Gate)
         {
             item.Status = "in_analysis";
             item.UpdatedAt = DateTimeOffset.UtcNow;
         }
 
-        stack.Pump(() => Mine(service).Status == FeedbackStatus.InAnalysis);
+        await stack.Pump(() => Mine(service).Status == FeedbackStatus.InAnalysis);
         Assert.Equal([true], channel.News);
         connection.Close();
     }
@@ -68,27 +68,27 @@ public sealed class FeedbackJobTests
         using (var service = stack.Service(new FileFeedbackStore(stack.Folder, TimeProvider.System)))
         {
             service.Notice += notice => notices.Add(notice.Kind);
-            stack.Run(service.StartAsync());
-            stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [shell] opened")));
+            await stack.Run(service.StartAsync());
+            await stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [shell] opened")));
 
             // An empty message is not sent.
-            Assert.Null(stack.Run(service.SendAsync()));
+            Assert.Null(await stack.Run(service.SendAsync()));
 
             stack.Network.Down = true;
             service.Form.Edit(draft => draft with { Kind = FeedbackKind.Suggestion, Summary = "Night mode", Description = "Please." });
-            Assert.Equal(SendOutcome.Queued, stack.Run(service.SendAsync())!.Outcome);
+            Assert.Equal(SendOutcome.Queued, (await stack.Run(service.SendAsync()))!.Outcome);
             Assert.Equal(OutboxStatus.Waiting, Assert.Single(service.Outbox.Lines.Value).Status);
             service.Flush(TimeSpan.FromSeconds(5));
         }
 
         // The next start reads it back from the disk, and the connection coming back sends it.
         using var next = stack.Service(new FileFeedbackStore(stack.Folder, TimeProvider.System));
-        stack.Run(next.StartAsync());
-        stack.Pump(() => next.Outbox.Lines.Value is [{ Status: OutboxStatus.Waiting }]);
+        await stack.Run(next.StartAsync());
+        await stack.Pump(() => next.Outbox.Lines.Value is [{ Status: OutboxStatus.Waiting }]);
         Assert.Equal("Night mode", next.Outbox.Lines.Value[0].Summary);
         stack.Network.Down = false;
         stack.Connection.Value = RealtimeStatus.Connected;
-        stack.Pump(() => next.Outbox.Lines.Value.Count == 0);
+        await stack.Pump(() => next.Outbox.Lines.Value.Count == 0);
 
         lock (stack.Server.State.Gate)
             Assert.Equal("Night mode", Assert.Single(stack.Server.State.Feedback).Summary);

@@ -14,16 +14,16 @@ public sealed class FeedbackRuleTests
         using var service = stack.Service(new MemoryFeedbackStore());
         var notices = new List<FeedbackNotice>();
         service.Notice += notices.Add;
-        stack.Run(service.StartAsync());
+        await stack.Run(service.StartAsync());
 
-        var refused = stack.Run(service.Outbox.SendAsync(Queued(stack, "not a document")));
+        var refused = await stack.Run(service.Outbox.SendAsync(Queued(stack, "not a document")));
         Assert.Equal((SendOutcome.Refused, "VALIDATION_FAILED"), (refused.Outcome, refused.Error!.Code));
         Assert.Equal([new FeedbackNotice(FeedbackNoticeKind.Refused, ErrorCode: "VALIDATION_FAILED")], notices);
         Assert.Empty(service.Outbox.Lines.Value);
 
         stack.Network.Answer = 429;
         var asked = DateTimeOffset.UtcNow;
-        var limited = stack.Run(service.Outbox.SendAsync(Queued(stack, "{}")));
+        var limited = await stack.Run(service.Outbox.SendAsync(Queued(stack, "{}")));
         Assert.Equal(SendOutcome.RateLimited, limited.Outcome);
         Assert.InRange(limited.RetryAt!.Value, asked + FeedbackOutbox.DefaultRateLimitWait, DateTimeOffset.UtcNow + FeedbackOutbox.DefaultRateLimitWait);
         Assert.Equal(OutboxStatus.RateLimited, Assert.Single(service.Outbox.Lines.Value).Status);

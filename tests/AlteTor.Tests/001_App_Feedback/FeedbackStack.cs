@@ -64,7 +64,7 @@ internal sealed class FeedbackStack : IDisposable
     }
 
     /// <summary>Runs the main thread until the condition holds; the deadline only ends a test that would hang.</summary>
-    public void Pump(Func<bool> done)
+    public async Task Pump(Func<bool> done)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         Reactor.Flush();
@@ -72,20 +72,20 @@ internal sealed class FeedbackStack : IDisposable
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             if (Main.RunPending() == 0)
-                Thread.Sleep(5);
+                await Task.Delay(5);
         }
     }
 
-    public T Run<T>(Task<T> task)
+    public async Task<T> Run<T>(Task<T> task)
     {
-        Pump(() => task.IsCompleted);
-        return task.GetAwaiter().GetResult();
+        await Pump(() => task.IsCompleted);
+        return await task;
     }
 
-    public void Run(Task task)
+    public async Task Run(Task task)
     {
-        Pump(() => task.IsCompleted);
-        task.GetAwaiter().GetResult();
+        await Pump(() => task.IsCompleted);
+        await task;
     }
 
     /// <summary>What the window's scene hands the form: a picture, and facts and log lines with private data in them.</summary>

@@ -56,8 +56,8 @@ public sealed class RealtimeJobTests : IDisposable
     {
         await SignUpAndSignInAsync();
         var connection = Connect();
-        Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Connected);
-        Pump(() => _handlers.Events.OfType<ServerEvent.UniverseClock>().Any());
+        await Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Connected);
+        await Pump(() => _handlers.Events.OfType<ServerEvent.UniverseClock>().Any());
         Assert.Equal(_server.State.UniverseTime, _handlers.Events.OfType<ServerEvent.UniverseClock>().Single().Payload.Ut);
 
         // A staff member with two-factor on drafts and publishes it through the admin desk.
@@ -77,7 +77,7 @@ public sealed class RealtimeJobTests : IDisposable
         }, default);
         await admin.AdminAnnouncementsPublishOneAsync(draft.Id.ToString(), default);
 
-        Pump(() => _handlers.Events.OfType<ServerEvent.Announcement>().Any());
+        await Pump(() => _handlers.Events.OfType<ServerEvent.Announcement>().Any());
         var announcement = _handlers.Events.OfType<ServerEvent.Announcement>().Single().Payload;
         Assert.Equal((draft.Id.ToString(), AnnouncementPayloadStatus.Live, AnnouncementPayloadForm.Banner, "Servers move tonight"),
             (announcement.Id, announcement.Status, announcement.Form, announcement.Text.En));
@@ -92,7 +92,7 @@ public sealed class RealtimeJobTests : IDisposable
         _server.State.LatestClientVersion = "2.1.0";
         var connection = Connect();
 
-        Pump(() => _handlers.Stopped);
+        await Pump(() => _handlers.Stopped);
         var refusal = Assert.Single(_handlers.Refusals);
         Assert.Equal(("CLIENT_OUTDATED", "2.0.0", "2.1.0"), (refusal.Code, refusal.RequiredVersion, refusal.LatestVersion));
         Assert.Null(connection.NextAttemptAt);
@@ -107,10 +107,10 @@ public sealed class RealtimeJobTests : IDisposable
         _serverTime.Advance(TimeSpan.FromMinutes(16));
         var connection = Connect();
 
-        Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Reconnecting);
+        await Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Reconnecting);
         Assert.Equal("AUTH_INVALID_ACCESS_TOKEN", Assert.Single(_handlers.Refusals).Code);
         _time.Advance(connection.NextAttemptAt!.Value - _time.GetUtcNow());
-        Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Connected);
+        await Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Connected);
         Assert.Single(_handlers.Refusals);
         connection.Close();
     }
@@ -133,7 +133,7 @@ public sealed class RealtimeJobTests : IDisposable
         using var http = new HttpClient { BaseAddress = _server.Url };
         await SignUpAsync(new AuthClient(http), Email);
         var login = _session.LoginAsync(Email, Password, CancellationToken.None);
-        Pump(() => login.IsCompleted);
+        await Pump(() => login.IsCompleted);
         await login;
         Assert.True(_session.IsSignedIn.Value);
     }
@@ -147,14 +147,14 @@ public sealed class RealtimeJobTests : IDisposable
     }
 
     /// <summary>Runs the main thread's queue until the condition holds; the deadline only ends a test that would hang.</summary>
-    private void Pump(Func<bool> done)
+    private async Task Pump(Func<bool> done)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!done())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             _main.RunPending();
-            Thread.Sleep(5);
+            await Task.Delay(5);
         }
     }
 
