@@ -19,9 +19,6 @@ public static class AppIdentity
     /// <summary>The commit the running build was compiled from.</summary>
     public static string Commit => BuildInfo.Commit;
 
-    /// <summary>The running build, named by its commit.</summary>
-    public static string Build => BuildInfo.Commit;
-
     /// <summary>When the running build was made.</summary>
     public static string BuildDate => BuildInfo.BuiltAt;
 

@@ -15,13 +15,8 @@ public sealed partial class RealtimeConnector
         {
             var delay = ReconnectBackoff.Delay(_retries++, _owner._random());
             var message = reason + "; retrying in " + Seconds(delay) + " s.";
-            switch (level)
-            {
-                case LogLevel.Error: _owner._log.Error(LogCategory, message); break;
-                case LogLevel.Warning: _owner._log.Warning(LogCategory, message); break;
-                case LogLevel.Info: _owner._log.Info(LogCategory, message); break;
-                default: _owner._log.Debug(LogCategory, message); break;
-            }
+            if (level == LogLevel.Error) _owner._log.Error(LogCategory, message);
+            else _owner._log.Warning(LogCategory, message);
 
             NextAttemptAt = _owner._time.GetUtcNow() + delay;
             SetStatus(RealtimeStatus.Reconnecting);

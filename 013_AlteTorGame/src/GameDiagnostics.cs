@@ -55,7 +55,7 @@ public static class GameDiagnostics
         var facts = new DiagnosticsFacts(
             Version: AppIdentity.Version,
             Channel: AppIdentity.Channel,
-            Commit: AppIdentity.Build,
+            Commit: AppIdentity.Commit,
             BuiltAt: AppIdentity.BuildDate,
             System: $"{Godot.OS.GetName()} {Godot.OS.GetVersion()}, {Godot.Engine.GetArchitectureName()}",
             Graphics: gpu,

@@ -24,9 +24,8 @@ public sealed class Fixture
     private readonly TimeProvider _time;
     private readonly long _started;
 
-    private Fixture(string name, DateTimeOffset? now, string? refreshToken, IReadOnlyList<FixtureResponse> responses, TimeProvider time)
+    private Fixture(DateTimeOffset? now, string? refreshToken, IReadOnlyList<FixtureResponse> responses, TimeProvider time)
     {
-        Name = name;
         _now = now;
         _refreshToken = refreshToken;
         _responses = responses;
@@ -37,9 +36,6 @@ public sealed class Fixture
     /// <summary>The origin every fixture answers on. The reserved <c>.invalid</c> host never resolves, so nothing
     /// leaves the machine.</summary>
     public static Uri ApiOrigin { get; } = new("http://fixture.invalid");
-
-    /// <summary>The fixture's folder name.</summary>
-    public string Name { get; }
 
     /// <summary>The fixture the launch names, or null on a normal launch.</summary>
     /// <param name="resourceRoot">The folder <c>fixtures</c> sits in.</param>
@@ -70,7 +66,7 @@ public sealed class Fixture
                     response.TryGetProperty("body", out var body) ? body.GetRawText() : "")).ToList()
                 : [];
             log.Info("fixture", "Replaying a recorded fixture.", new LogField("fixture", name), new LogField("responses", responses.Count));
-            return new Fixture(name, now, token, responses, time);
+            return new Fixture(now, token, responses, time);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException
             or KeyNotFoundException or InvalidOperationException or FormatException)

@@ -97,11 +97,8 @@ public sealed class NotificationCenter
         if (changed) Changed?.Invoke();
     }
 
-    /// <summary>Empties the centre.</summary>
-    public void Clear() => Clear(null);
-
     /// <summary>Drops the entries of one category, or all of them for null.</summary>
-    public void Clear(NotificationCategory? filter)
+    public void Clear(NotificationCategory? filter = null)
     {
         if (_entries.RemoveAll(entry => filter is null || entry.Notification.Category == filter) > 0)
         {

@@ -44,7 +44,7 @@ public static class KitConfirmDialog
         // collapsing into a narrow column.
         label.CustomMinimumSize = new Vector2(280, 0);
         var dialog = new KitDialog(title, label,
-            new[] { (cancel, DialogRole.Secondary), (confirm, role) });
+            new[] { (cancel, DialogRole.Cancel), (confirm, role) });
         // Cancel and any dismissal both end up here as false.
         dialog.Cancelled += () => answered(false);
         confirm.Pressed += () =>

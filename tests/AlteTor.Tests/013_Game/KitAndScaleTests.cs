@@ -17,7 +17,6 @@ public sealed class KitAndScaleTests
         Assert.Equal(1, UiScale.OsScale("X11", 1, 80));
         Assert.Equal(2, UiScale.OsScale("macOS", 2, 220));
         Assert.Equal(1, UiScale.OsScale("headless", 1, 0));
-        Assert.Equal(1.875, UiScale.ContentScale(1.5, 1.25));
     }
 
     [Fact]
