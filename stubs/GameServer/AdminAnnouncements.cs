@@ -67,7 +67,7 @@ public sealed partial class GameServerApp
             if (announcement.Status == AdminAnnouncementDtoStatus.Withdrawn) return Refuse(409, "CONFLICT", "A withdrawn announcement stays as it was.");
             state.Admin.Announcements[announcement.Id] = announcement;
             announcement.Text = new LocalizedTextDto { En = body.Text.En ?? "", PtBR = body.Text.PtBR ?? "" };
-            announcement.Form = Enum.Parse<AdminAnnouncementDtoForm>(body.Form.ToString());
+            announcement.Form = By<AdminAnnouncementDtoForm>(body.Form);
             (announcement.StartsAt, announcement.EndsAt, announcement.Audience) = (body.StartsAt, body.EndsAt, body.Audience);
             announcement.UpdatedAt = state.Now;
             // A published announcement shows as edited at once.
@@ -97,8 +97,8 @@ public sealed partial class GameServerApp
         state.Announcements.RemoveAll(shown => shown.Id == announcement.Id);
         state.Announcements.Add(new Api.AnnouncementDto
         {
-            Id = announcement.Id, Form = Enum.Parse<Api.AnnouncementDtoForm>(announcement.Form.ToString()),
-            Text = new Api.LocalizedTextDto { En = announcement.Text.En, PtBR = announcement.Text.PtBR },
+            Id = announcement.Id, Form = By<Api.AnnouncementDtoForm>(announcement.Form),
+            Text = Text(announcement.Text),
             StartsAt = announcement.StartsAt, EndsAt = announcement.EndsAt,
         });
     }

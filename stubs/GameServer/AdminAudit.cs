@@ -17,8 +17,7 @@ public sealed partial class GameServerApp
                 var (_, _, refusal) = state.StaffCaller(http);
                 if (refusal is not null) return refusal;
                 // Checked as it is asked for: every row's hash is worked out again from the one before it.
-                var broken = state.Admin.Audit.Select((row, index) => (row, index))
-                    .FirstOrDefault(pair => pair.row.Hash != AdminDesk.Hash(pair.index == 0 ? "" : state.Admin.Audit[pair.index - 1].Hash, pair.row)).row;
+                var broken = state.Admin.FirstBroken();
                 var intactUpTo = state.Admin.Audit.TakeWhile(row => row != broken).LastOrDefault();
                 return Json(new AuditChainDto
                 {
@@ -48,7 +47,7 @@ public sealed partial class GameServerApp
                     Entries = [.. page.Select(row => new AuditEntryDto
                     {
                         Id = row.Id, At = row.At, Ut = row.Ut,
-                        Actor = new AuditActorDto { StaffAccountId = row.Actor.ToString(), Role = Enum.Parse<AuditActorDtoRole>(row.Role.ToString()), Email = row.Email },
+                        Actor = new AuditActorDto { StaffAccountId = row.Actor.ToString(), Role = By<AuditActorDtoRole>(row.Role), Email = row.Email },
                         Action = row.Action, Target = new AuditTargetDto { Type = row.TargetType, Id = row.TargetId },
                         Reason = row.Reason, CaseRef = row.CaseRef, SessionId = row.SessionId?.ToString(), ClientVersion = row.ClientVersion,
                         Result = AuditEntryDtoResult.Succeeded, Hash = row.Hash,

@@ -31,6 +31,10 @@ public sealed partial class AdminDesk
         CheckDue(state);
     }
 
+    /// <summary>The first row whose hash does not follow from the one before it; null while the chain holds.</summary>
+    internal AuditRecord? FirstBroken() =>
+        Audit.Where((row, index) => row.Hash != Hash(index == 0 ? "" : Audit[index - 1].Hash, row)).FirstOrDefault();
+
     /// <summary>The SHA-256 of a row's fields and the hash before it, in lower-case hex.</summary>
     internal static string Hash(string before, AuditRecord row) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('|',
         before, row.Id.ToString(CultureInfo.InvariantCulture), row.At.ToString("O", CultureInfo.InvariantCulture), row.Actor,
@@ -94,7 +98,7 @@ public sealed partial class GameServerApp
 {
     private static readonly TimeSpan DueLookInterval = TimeSpan.FromMilliseconds(250);
 
-    static partial void MapAdmin(WebApplication app, GameState state)
+    private static void MapAdmin(WebApplication app, GameState state)
     {
         // Every signed-in request says which client version sent it, for the online count.
         app.Use(async (http, next) =>

@@ -2,7 +2,6 @@
 // the queue under its filters, one case with the sender's other cases, triage (internal status and note,
 // tags, assignee, duplicate), replies the player sees, pictures, and the team's reply templates. No
 // GitHub stands behind it, so issues are off.
-using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AlteTor.Contracts.Admin;
@@ -269,8 +268,7 @@ public sealed partial class GameServerApp
             Images = [.. item.Images.Select((image, position) => new TeamFeedbackImageDto
             {
                 Position = position, Format = image.Format, SizeBytes = image.Data.Length,
-                Width = IsPng(image.Data) ? System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(image.Data.AsSpan(16)) : 0,
-                Height = IsPng(image.Data) ? System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(image.Data.AsSpan(20)) : 0,
+                Width = PngSize(image.Data).Width, Height = PngSize(image.Data).Height,
             })],
             Timeline = [.. item.Timeline.Select(entry => new TeamTimelineEntryDto
             {

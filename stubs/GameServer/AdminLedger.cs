@@ -1,7 +1,6 @@
 // A stand-in for the game's backend: the item ledger as far as staff write it — grants give goods into a
 // company's container or take them out, each one a balanced double-entry transaction — with its explorer,
 // its export, and its checks: an incremental one over what was written since the last, and one on demand.
-using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using AlteTor.Contracts.Admin;
@@ -179,7 +178,7 @@ public sealed partial class GameServerApp
                 {
                     TransactionId = record.Id, Ut = record.Ut, At = record.At, Direction = give ? GrantRecordDtoDirection.Give : GrantRecordDtoDirection.Take,
                     CompanyId = body.CompanyId, Container = body.Container, Item = body.Item, Quanta = body.Quanta, StaffAccountId = staff.Id.ToString(),
-                    ReasonCategory = Enum.Parse<GrantRecordDtoReasonCategory>(body.ReasonCategory.ToString()), CommandId = record.Command,
+                    ReasonCategory = By<GrantRecordDtoReasonCategory>(body.ReasonCategory), CommandId = record.Command,
                 });
                 state.Record(staff, session, give ? "grant.give" : "grant.take", "company", body.CompanyId, body.Reason, body.CaseRef);
                 return Json(new ItemGrantDto

@@ -155,7 +155,7 @@ public sealed partial class GameServerApp
     private static void Announce(GameState state, MaintenanceRecord window) => state.Maintenance = new Api.MaintenanceWindowDto
     {
         Id = window.Id.ToString(), StartsAt = window.StartsAt, ExpectedEndAt = window.ExpectedEndAt, StartedAt = window.StartedAt,
-        Message = new Api.LocalizedTextDto { En = window.Message.En, PtBR = window.Message.PtBR },
+        Message = Text(window.Message),
     };
 
     // Called under the state's lock, which GameState's own Pause and Resume take again.

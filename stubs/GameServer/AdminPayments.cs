@@ -36,14 +36,7 @@ public sealed partial class GameState
     {
         lock (Gate)
         {
-            var grants = PremiumGrants.TryGetValue(accountId, out var held) ? held : PremiumGrants[accountId] = [];
-            var starts = grants.Select(grant => grant.EndsAt).Where(end => end > Now).DefaultIfEmpty(Now).Max();
-            var grant = new Api.PremiumGrantDto
-            {
-                Id = Guid.NewGuid(), Source = Api.PremiumGrantSource.CardCharge, Days = days, StartsAt = starts, EndsAt = starts.AddDays(days),
-                Status = Api.PremiumGrantStatus.Active, CreatedAt = Now, Amount = amount, Currency = currency,
-            };
-            grants.Add(grant);
+            var grant = AddGrant(accountId, days, Api.PremiumGrantSource.CardCharge, amount, currency);
             var charge = new ChargeRecord("ch_" + Token(12), accountId, amount, currency, Now, grant.Id);
             Admin.Charges[charge.ChargeId] = charge;
             return charge.ChargeId;
@@ -218,8 +211,8 @@ public sealed partial class GameServerApp
     private static List<PaymentGrantDto> PaymentGrants(GameState state, Guid accountId) =>
         [.. state.PremiumGrants.GetValueOrDefault(accountId, []).Select(grant => new PaymentGrantDto
         {
-            GrantId = grant.Id, Source = Enum.Parse<PaymentGrantDtoSource>(grant.Source.ToString()), Days = grant.Days, StartsAt = grant.StartsAt,
-            EndsAt = grant.EndsAt, Status = Enum.Parse<PaymentGrantDtoStatus>(grant.Status.ToString()), Amount = grant.Amount, Currency = grant.Currency,
+            GrantId = grant.Id, Source = By<PaymentGrantDtoSource>(grant.Source), Days = grant.Days, StartsAt = grant.StartsAt,
+            EndsAt = grant.EndsAt, Status = By<PaymentGrantDtoStatus>(grant.Status), Amount = grant.Amount, Currency = grant.Currency,
             EndedAt = grant.Status == Api.PremiumGrantStatus.Refunded ? grant.EndsAt : null,
         })];
 

@@ -101,7 +101,7 @@ public sealed partial class GameServerApp
                     state.SendCode(account.Email, "staff-invitation");
                 }
                 account.Kind = AccountKind.Admin;
-                account.StaffRole = Enum.Parse<StaffRole>(body.Role.ToString());
+                account.StaffRole = By<StaffRole>(body.Role);
                 account.Locale = body.Locale == InviteStaffDtoLocale.Pt_BR ? AccountDtoLocale.PtBR : AccountDtoLocale.En;
                 state.Admin.StaffSince[account.Id] = state.Now;
                 state.Record(staff!, session, "staff.invite", "staff", account.Id, body.Reason);
@@ -117,7 +117,7 @@ public sealed partial class GameServerApp
                 var member = Member(id);
                 if ((refusal ?? (member is null ? NoMember() : null) ?? state.HeavyRefusal(staff!, session!, body.Reason, null, body.TwoFactorCode)) is { } refused)
                     return refused;
-                var role = Enum.Parse<StaffRole>(body.Role.ToString());
+                var role = By<StaffRole>(body.Role);
                 if (member == staff || (role != StaffRole.Owner && state.LastOwner(member!)))
                     return Refuse(409, "STAFF_ROLE_CHANGE_REFUSED", "An owner's own role, or the last owner's, stays.");
                 member!.StaffRole = role;

@@ -43,8 +43,7 @@ public sealed partial class GameServerApp
                         Count = count, Text = text, At = at,
                     });
 
-                var audit = state.Admin.Audit;
-                var broken = audit.Where((row, index) => row.Hash != AdminDesk.Hash(index == 0 ? "" : audit[index - 1].Hash, row)).FirstOrDefault();
+                var broken = state.Admin.FirstBroken();
                 Add("audit.chain", AdminHomeDtoBlock.Alerts, "auditRead", broken?.Id, at: state.Now, attention: broken is not null);
                 if (TransparencyDrafts(state).LastOrDefault(one => one.Status == MonthlySummaryDtoStatus.Draft) is { } waiting)
                     Add("transparency.summary-to-publish", AdminHomeDtoBlock.Alerts, "transparencyPublish", text: waiting.Month);

@@ -62,7 +62,7 @@ public sealed partial class GameServerApp
                     {
                         Items = [.. summary.Numbers.Items.Select(item => new Api.SummaryItemDto
                         {
-                            Item = item.Item, Name = new Api.LocalizedTextDto { En = item.Name.En, PtBR = item.Name.PtBR }, Unit = item.Unit, Quantum = item.Quantum,
+                            Item = item.Item, Name = Text(item.Name), Unit = item.Unit, Quantum = item.Quantum,
                             Given = item.Given, Taken = item.Taken, CorrectionAdded = item.CorrectionAdded, CorrectionRemoved = item.CorrectionRemoved,
                         })],
                         Counts = new Api.SummaryCountsDto

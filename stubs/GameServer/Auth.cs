@@ -1,5 +1,6 @@
 // A stand-in for the game's backend: accounts, sign-up and sign-in, the rotating tokens, the codes a
 // person would get by mail (written to the log) and the second factor.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -125,10 +126,10 @@ public sealed partial class GameState
         var issued = Now.ToUnixTimeSeconds();
         var expires = Now + AccessTokenLifetime;
         var payload = JsonSerializer.Serialize(new { sub = session.AccountId, sid = session.Id, iat = issued, exp = expires.ToUnixTimeSeconds() });
-        var unsigned = $"{Base64Url("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"u8)}.{Base64Url(Encoding.UTF8.GetBytes(payload))}";
+        var unsigned = $"{Base64Url.EncodeToString("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"u8)}.{Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload))}";
         return new AuthTokensDto
         {
-            AccessToken = $"{unsigned}.{Base64Url(HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes(unsigned)))}",
+            AccessToken = $"{unsigned}.{Base64Url.EncodeToString(HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes(unsigned)))}",
             AccessTokenExpiresAt = expires,
             RefreshToken = session.RefreshToken,
             RefreshTokenExpiresAt = session.ExpiresAt,
@@ -144,10 +145,10 @@ public sealed partial class GameState
         var parts = header["Bearer ".Length..].Split('.');
         if (parts.Length == 3
             && CryptographicOperations.FixedTimeEquals(
-                Encoding.ASCII.GetBytes(Base64Url(HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}")))),
+                Encoding.ASCII.GetBytes(Base64Url.EncodeToString(HMACSHA256.HashData(_signingKey, Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}")))),
                 Encoding.ASCII.GetBytes(parts[2])))
         {
-            using var claims = JsonDocument.Parse(Convert.FromBase64String(Padded(parts[1])));
+            using var claims = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
             var sessionId = claims.RootElement.GetProperty("sid").GetGuid();
             if (claims.RootElement.GetProperty("exp").GetInt64() > Now.ToUnixTimeSeconds()
                 && Sessions.FirstOrDefault(one => one.Id == sessionId) is { Ended: false } session && session.ExpiresAt > Now
@@ -216,15 +217,6 @@ public sealed partial class GameState
             if ((bits += 5) >= 8) bytes.Add((byte)(buffer >> (bits -= 8)));
         }
         return [.. bytes];
-    }
-
-    private static string Base64Url(ReadOnlySpan<byte> bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static string Padded(string base64Url)
-    {
-        var text = base64Url.Replace('-', '+').Replace('_', '/');
-        return text.PadRight(text.Length + (4 - text.Length % 4) % 4, '=');
     }
 }
 

@@ -3,7 +3,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AlteTor.Contracts;
 
 namespace AlteTor.Stubs.GameServer;
 
@@ -149,7 +148,7 @@ public sealed partial class GameServerApp
     private static JsonObject Event(string kind, DateTimeOffset at, string? status = null, string? text = null) =>
         new() { ["kind"] = kind, ["at"] = at, ["status"] = status, ["note"] = null, ["text"] = text };
 
-    /// <summary>The item as the player's page shows it; a PNG's size is read from its header.</summary>
+    /// <summary>The item as the player's page shows it.</summary>
     private static JsonObject Detail(FeedbackItem item) => new()
     {
         ["id"] = item.Id, ["kind"] = item.Kind, ["summary"] = item.Summary, ["description"] = item.Description,
@@ -157,12 +156,15 @@ public sealed partial class GameServerApp
         ["images"] = new JsonArray([.. item.Images.Select((image, position) => (JsonNode)new JsonObject
         {
             ["position"] = position, ["format"] = image.Format,
-            ["width"] = IsPng(image.Data) ? BinaryPrimitives.ReadInt32BigEndian(image.Data.AsSpan(16)) : 0,
-            ["height"] = IsPng(image.Data) ? BinaryPrimitives.ReadInt32BigEndian(image.Data.AsSpan(20)) : 0,
+            ["width"] = PngSize(image.Data).Width, ["height"] = PngSize(image.Data).Height,
             ["sizeBytes"] = image.Data.Length,
         })]),
         ["timeline"] = new JsonArray([.. item.Timeline.Select(entry => entry.DeepClone())]),
     };
 
-    private static bool IsPng(byte[] data) => data.Length >= 24 && data.AsSpan(0, 8).SequenceEqual((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+    /// <summary>A PNG's width and height, read from its header; zero for any other picture.</summary>
+    private static (int Width, int Height) PngSize(byte[] data) =>
+        data.Length >= 24 && data.AsSpan(0, 8).SequenceEqual((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A])
+            ? (BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20)))
+            : (0, 0);
 }

@@ -1,6 +1,5 @@
 // A stand-in for the game's backend: the in-memory server that answers the routes the AlteTor.Contracts
 // clients call, for running the client and its tests on this machine.
-using System.Text.Json;
 using AlteTor.Contracts;
 using AlteTor.Core;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -10,8 +9,7 @@ namespace AlteTor.Stubs.GameServer;
 
 /// <summary>
 /// The running stand-in: started on the addresses it is given (port 0 picks a free one), holding its whole
-/// world in <see cref="State"/>. Each area maps its own routes from its own file; realtime and the admin
-/// desks join through <see cref="MapRealtime"/> and <see cref="MapAdmin"/>.
+/// world in <see cref="State"/>. Each area maps its own routes from its own file.
 /// </summary>
 public sealed partial class GameServerApp : IDisposable
 {
@@ -73,12 +71,6 @@ public sealed partial class GameServerApp : IDisposable
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new GameServerApp(app, state, new Uri(address.EndsWith('/') ? address : address + "/"));
     }
-
-    /// <summary>The realtime endpoint's routes, where a file beside this one maps them.</summary>
-    static partial void MapRealtime(WebApplication app, GameState state);
-
-    /// <summary>The admin desks' routes, where files beside this one map them.</summary>
-    static partial void MapAdmin(WebApplication app, GameState state);
 
     public void WaitForShutdown() => _app.WaitForShutdown();
 

@@ -1,5 +1,6 @@
 // A stand-in for the game's backend: the core of its in-memory world. Each area keeps its own part of
 // the state in its own file, beside its routes.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 
 namespace AlteTor.Stubs.GameServer;
@@ -26,8 +27,7 @@ public sealed partial class GameState(TimeProvider time, ILogger log)
     internal DateTimeOffset Now => Time.GetUtcNow();
 
     /// <summary>A random token of the given number of bytes, base64url.</summary>
-    internal static string Token(int bytes = 32) =>
-        Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    internal static string Token(int bytes = 32) => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(bytes));
 
     /// <summary>A random code of digits, as a person would type it from a mail.</summary>
     internal static string Digits(int count) =>

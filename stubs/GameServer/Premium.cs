@@ -12,16 +12,21 @@ public sealed partial class GameState
     /// <summary>Grants an account premium days from now; only a test calls this.</summary>
     public void GrantPremium(Guid accountId, int days)
     {
-        lock (Gate)
+        lock (Gate) AddGrant(accountId, days, PremiumGrantSource.Staff);
+    }
+
+    /// <summary>Adds premium days to an account, starting when the days it holds already end.</summary>
+    internal PremiumGrantDto AddGrant(Guid accountId, int days, PremiumGrantSource source, int? amount = null, string? currency = null)
+    {
+        var grants = PremiumGrants.TryGetValue(accountId, out var held) ? held : PremiumGrants[accountId] = [];
+        var starts = grants.Select(grant => grant.EndsAt).Where(end => end > Now).DefaultIfEmpty(Now).Max();
+        var grant = new PremiumGrantDto
         {
-            var grants = PremiumGrants.TryGetValue(accountId, out var held) ? held : PremiumGrants[accountId] = [];
-            var starts = grants.Select(grant => grant.EndsAt).Where(end => end > Now).DefaultIfEmpty(Now).Max();
-            grants.Add(new PremiumGrantDto
-            {
-                Id = Guid.NewGuid(), Source = PremiumGrantSource.Staff, Days = days, StartsAt = starts, EndsAt = starts.AddDays(days),
-                Status = PremiumGrantStatus.Active, CreatedAt = Now,
-            });
-        }
+            Id = Guid.NewGuid(), Source = source, Days = days, StartsAt = starts, EndsAt = starts.AddDays(days),
+            Status = PremiumGrantStatus.Active, CreatedAt = Now, Amount = amount, Currency = currency,
+        };
+        grants.Add(grant);
+        return grant;
     }
 
     internal PremiumDto Premium(Guid accountId)

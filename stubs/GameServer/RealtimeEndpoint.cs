@@ -13,7 +13,7 @@ namespace AlteTor.Stubs.GameServer;
 
 public sealed partial class GameServerApp
 {
-    static partial void MapRealtime(WebApplication app, GameState state)
+    private static void MapRealtime(WebApplication app, GameState state)
     {
         var hub = new RealtimeHub(state);
         var stopping = app.Lifetime.ApplicationStopping;

@@ -1,6 +1,5 @@
 namespace AlteTor.Api.Planner;
 
-/// <summary>Api is the API's own not-found.</summary>
 public enum PlanRefusalKind { NotFound, Invalid }
 
 public enum PlanPeriod { Hour, Day, Minute }

@@ -1,5 +1,3 @@
-using AlteTor.Api.GameData;
-
 namespace AlteTor.Api.Planner;
 
 /// <summary>One solved plan: the item at its rate, under its environment, the recipe tree that makes it,

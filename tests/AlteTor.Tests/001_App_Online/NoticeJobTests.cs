@@ -71,11 +71,14 @@ public sealed class NoticeJobTests : IDisposable
     [Fact]
     public async Task A_scheduled_update_gives_the_countdown_notice()
     {
-        await _app.Run(_app.Entry.StartAsync());
+        await _app.EnrolledAsync("gil@example.org");
+        await _app.Until(() => _app.Online.Realtime.Status.Value == RealtimeStatus.Connected);
         var now = DateTimeOffset.UtcNow;
-        var scheduled = new ClientUpdateScheduledPayload { Version = "0.6.0", EnforceAt = now.AddMinutes(10), ServerTime = now };
-        // What OnlineServices hands the update level when the channel hears client.update.scheduled.
-        _app.Online.Updates.HandleUpdateScheduled(scheduled.Version, scheduled.EnforceAt, scheduled.ServerTime);
+        var scheduled = new ReleaseRegistration("0.6.0", "", now.AddMinutes(10), now);
+        // Registered as the releases desk registers it; the stand-in sends client.update.scheduled.
+        lock (_server.State.Gate)
+            _server.State.Admin.Registrations.Add(scheduled);
+        await _app.Until(() => UpdateNotice.Banner(_app.Online.Updates, now) is not null);
 
         var banner = UpdateNotice.Banner(_app.Online.Updates, now)!;
         Assert.Equal(("0.6.0", false, true), (banner.Version, banner.LastMinute, banner.CanInstallNow));

@@ -89,20 +89,6 @@ public sealed class GameJobsTests
     }
 
     [Fact]
-    public async Task Premium_stays_unpaid_until_a_grant()
-    {
-        using var online = new OnlineStack();
-        var account = await online.SignedUpAsync("iv@example.org");
-        var premium = new HttpPremiumGateway(online.Api, online.Caller);
-        Assert.False((await premium.GetAsync(CancellationToken.None)).PaymentsAvailable);
-
-        online.Server.State.GrantPremium(Guid.Parse(account.Account.Id), 30);
-        var granted = await premium.GetAsync(CancellationToken.None);
-        Assert.Equal(PremiumPlan.Premium, granted.Plan);
-        Assert.True(granted.EndsAt > DateTimeOffset.UtcNow.AddDays(29));
-    }
-
-    [Fact]
     public async Task A_report_under_a_name_the_wire_lacks_is_refused_without_sending()
     {
         using var online = new OnlineStack();
