@@ -90,12 +90,12 @@ public sealed partial class GameServerApp : IDisposable
 
     internal static IResult Json(object value, int status = 200) => Results.Json(value, Wire.Options, statusCode: status);
 
-    /// <summary>A client that reports a version older than the one required is refused with 426.</summary>
+    /// <summary>A client that reports a version older than the one required is refused with 426 everywhere but the update feed, where it asks for the version it must take.</summary>
     private static IResult? VersionRefusal(HttpContext http, GameState state)
     {
         var required = state.RequiredClientVersion;
         var reported = http.Request.Headers["X-Client-Version"].ToString();
-        if (required is null || reported.Length == 0
+        if (required is null || reported.Length == 0 || http.Request.Path.StartsWithSegments("/v1/client-releases/update")
             || SemVer.Parse(reported) is not { } client || SemVer.Parse(required) is not { } floor
             || SemVer.Compare(client, floor) >= 0)
             return null;

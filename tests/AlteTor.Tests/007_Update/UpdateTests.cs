@@ -69,6 +69,7 @@ public sealed class UpdateTests : IDisposable
     {
         // A package asking for a newer bootstrapper than this one, and bringing none: the installer's job.
         Publish(_key, "0.6.0", minBootstrap: 2, ("game.bin", [1, 2, 3]));
+        _server.State.RequiredClientVersion = "0.6.0";
         var updates = Walk(Updater("0.5.4"));
         Assert.Equal(UpdateFailure.Reinstall, updates.Failure.Value);
 
