@@ -37,7 +37,7 @@ public sealed class Session
 {
     public Guid Id { get; } = Guid.NewGuid();
     public required Guid AccountId { get; init; }
-    public required string UserAgent { get; init; }
+    public required string? UserAgent { get; init; }
     public required DateTimeOffset CreatedAt { get; init; }
     public DateTimeOffset LastActiveAt { get; set; }
     public DateTimeOffset ExpiresAt { get; set; }
@@ -110,7 +110,7 @@ public sealed partial class GameState
     {
         var session = new Session
         {
-            AccountId = account.Id, UserAgent = http.Request.Headers.UserAgent.ToString(), CreatedAt = Now, LastActiveAt = Now,
+            AccountId = account.Id, UserAgent = (string?)http.Request.Headers.UserAgent, CreatedAt = Now, LastActiveAt = Now,
         };
         Sessions.Add(session);
         return new AuthSessionResponseDto { Account = account.Dto(), Tokens = Rotate(session) };

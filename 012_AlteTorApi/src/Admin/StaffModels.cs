@@ -31,7 +31,7 @@ public sealed record StaffMember(
 /// </summary>
 public sealed record StaffSession(
     Guid Id,
-    string UserAgent,
+    string? UserAgent,
     DateTimeOffset CreatedAt,
     DateTimeOffset LastActiveAt,
     DateTimeOffset? ExpiresAt);

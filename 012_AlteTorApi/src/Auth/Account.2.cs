@@ -3,7 +3,7 @@ using System.Globalization;
 namespace AlteTor.Api.Auth;
 
 public sealed record AccountSession(
-    Guid Id, bool Current, string UserAgent, DateTimeOffset CreatedAt,
+    Guid Id, bool Current, string? UserAgent, DateTimeOffset CreatedAt,
     DateTimeOffset LastActiveAt, DateTimeOffset? ExpiresAt);
 
 public sealed record TotpEnrolment(

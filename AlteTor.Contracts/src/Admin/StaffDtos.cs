@@ -30,7 +30,7 @@ public sealed class StaffDetailDto
 public sealed class StaffSessionDto
 {
     public Guid Id { get; set; }
-    public string UserAgent { get; set; } = "";
+    public string? UserAgent { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset LastActiveAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }

@@ -59,7 +59,7 @@ public sealed class SessionDto
 {
     public Guid Id { get; set; }
     public bool Current { get; set; }
-    public string UserAgent { get; set; } = "";
+    public string? UserAgent { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset LastActiveAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }

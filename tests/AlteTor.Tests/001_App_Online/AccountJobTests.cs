@@ -47,6 +47,7 @@ public sealed class AccountJobTests : IDisposable
             .LoginAsync(email, OnlineApp.Password, _server.State.TotpCode(email), CancellationToken.None);
         await _app.Run(sessions.LoadAsync());
         Assert.Equal(2, sessions.List.Value!.Count);
+        Assert.Null(sessions.List.Value![0].UserAgent);
         Assert.Null(await _app.Run(sessions.EndAsync(sessions.List.Value!.Single(session => !session.Current).Id)));
         Assert.Single(sessions.List.Value!);
 
