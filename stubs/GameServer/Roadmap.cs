@@ -1,12 +1,12 @@
-// A stand-in for the game's backend: the public roadmap's latest revision; revision 0 has no phases.
+// A stand-in for the game's backend: the public roadmap's latest revision, seeded from data/roadmap.json.
 using AlteTor.Contracts.Api;
 
 namespace AlteTor.Stubs.GameServer;
 
 public sealed partial class GameState
 {
-    /// <summary>The roadmap as published; each edit raises the revision.</summary>
-    public RoadmapDto Roadmap { get; set; } = new();
+    /// <summary>The roadmap as published, at first as data/roadmap.json holds it; each edit raises the revision.</summary>
+    public RoadmapDto Roadmap { get; set; } = Resource<RoadmapDto>("roadmap.json");
 }
 
 public sealed partial class GameServerApp

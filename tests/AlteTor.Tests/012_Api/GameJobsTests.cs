@@ -77,7 +77,7 @@ public sealed class GameJobsTests
             Text = new LocalizedTextDto { En = "Hello", PtBR = "Olá" },
         });
         Assert.Equal("Olá", (await site.AnnouncementsAsync(CancellationToken.None)).Single().Text.PtBr);
-        Assert.True((await site.RoadmapAsync(CancellationToken.None)).Empty);
+        Assert.Equal(2, (await site.RoadmapAsync(CancellationToken.None)).Phases.Count);
         Assert.Null(await new HttpPublicTransparencyGateway(anonymous, online.Caller).LatestAsync(CancellationToken.None));
 
         var reports = new HttpClientReportGateway(anonymous, online.Caller);
