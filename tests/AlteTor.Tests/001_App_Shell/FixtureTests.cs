@@ -21,7 +21,7 @@ public sealed class FixtureTests : IDisposable
             {"now": "2026-10-26T09:00:00Z", "refreshToken": "refresh-1",
              "responses": [{"method": "GET", "pathAndQuery": "/v1/universe/clock?at=now", "status": 200, "body": {"ut": 5}}]}
             """);
-        var time = new ManualTimers();
+        var time = new TestClock();
         using var log = new ClientLog(time, []);
         string[] args = ["--fixture=signed-in"];
 
@@ -30,7 +30,7 @@ public sealed class FixtureTests : IDisposable
         var fixture = Fixture.ForLaunch(LaunchOptions.Parse(args, developmentBuild: true), _root, time, log)!;
 
         var clock = fixture.CreateClock();
-        time.Ticks += TimeSpan.FromSeconds(5).Ticks;
+        time.Advance(TimeSpan.FromSeconds(5));
         Assert.Equal(new DateTimeOffset(2026, 10, 26, 9, 0, 5, TimeSpan.Zero), clock.GetUtcNow());
         Assert.Equal("refresh-1", await fixture.CreateVault().ReadAsync(CancellationToken.None));
 

@@ -17,9 +17,9 @@ public sealed class LayoutTests : IDisposable
         workspace.Main.Layout.ApplyPreset(LayoutPresets.Trade);
         var store = new WorkspaceStore(_folder, TimeProvider.System);
         var session = new LayoutSession(workspace, store.Load());
-        var timers = new ManualTimers();
+        var clock = new TestClock();
         using var autosave = new LayoutAutosave(new LayoutAutosaveOptions(
-            timers, new InlineMain(), session.Keep, store.Save, error => throw error) { Background = work => work() });
+            clock, new InlineMain(), session.Keep, store.Save, error => throw error) { Background = work => work() });
         workspace.Changed += autosave.Changed;
         session.LibraryChanged += autosave.Changed;
 
@@ -36,8 +36,8 @@ public sealed class LayoutTests : IDisposable
         Assert.Equal(ShareProblem.None, session.Import(shared));
         Assert.Equal(shared, session.Share());
 
-        // The burst of changes waits for one timer; firing it writes the library once.
-        timers.Fire();
+        // The burst of changes waits for one timer; its delay passing writes the library once.
+        clock.Advance(LayoutAutosave.Delay);
         var reopened = new WorkspaceStore(_folder, TimeProvider.System);
         var library = reopened.Load();
         Assert.False(reopened.Recovered);

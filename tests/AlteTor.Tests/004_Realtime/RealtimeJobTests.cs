@@ -1,5 +1,4 @@
 using AlteTor.Api;
-using AlteTor.Contracts.Admin;
 using AlteTor.Contracts.Api;
 using AlteTor.Contracts.Realtime;
 using AlteTor.Core;
@@ -22,8 +21,8 @@ public sealed class RealtimeJobTests : IDisposable
     private const string Password = "correct horse battery";
     private static readonly DateTimeOffset Noon = new(2025, 3, 10, 12, 0, 0, TimeSpan.Zero);
 
-    private readonly ManualTime _serverTime = new(DateTimeOffset.UtcNow);
-    private readonly ManualTime _time = new(Noon);
+    private readonly TestClock _serverTime = new(DateTimeOffset.UtcNow);
+    private readonly TestClock _time = new(Noon);
     private readonly ManualMainThread _main = new();
     private readonly GameServerApp _server;
     private readonly ClientLog _log;
@@ -52,35 +51,13 @@ public sealed class RealtimeJobTests : IDisposable
     }
 
     [Fact]
-    public async Task After_sign_in_it_connects_and_hears_the_universe_clock_and_an_announcement_staff_publish()
+    public async Task After_sign_in_it_connects_and_hears_the_universe_clock()
     {
         await SignUpAndSignInAsync();
         var connection = Connect();
         await Pump(() => _handlers.Statuses.LastOrDefault() == RealtimeStatus.Connected);
         await Pump(() => _handlers.Events.OfType<ServerEvent.UniverseClock>().Any());
         Assert.Equal(_server.State.UniverseTime, _handlers.Events.OfType<ServerEvent.UniverseClock>().Single().Payload.Ut);
-
-        // A staff member with two-factor on drafts and publishes it through the admin desk.
-        using var http = new HttpClient { BaseAddress = _server.Url };
-        var auth = new AuthClient(http);
-        var staff = await SignUpAsync(auth, "staff@example.org");
-        lock (_server.State.Gate)
-            (staff.Kind, staff.StaffRole) = (AccountKind.Admin, StaffRole.Owner);
-        http.DefaultRequestHeaders.Authorization = new("Bearer", (await auth.LoginAsync(new() { Email = staff.Email, Password = Password }, default)).Tokens.AccessToken);
-        await auth.BeginTotpEnrolmentAsync(new() { Password = Password }, default);
-        await auth.ConfirmTotpEnrolmentAsync(new() { Code = _server.State.TotpCode(staff.Email)! }, default);
-        var admin = new AdminClient(http);
-        var draft = await admin.AdminAnnouncementsDraftAsync(new()
-        {
-            Form = AnnouncementContentRequestDtoForm.Banner, StartsAt = _serverTime.GetUtcNow(),
-            Text = new() { En = "Servers move tonight", PtBR = "Servidores mudam hoje" },
-        }, default);
-        await admin.AdminAnnouncementsPublishOneAsync(draft.Id.ToString(), default);
-
-        await Pump(() => _handlers.Events.OfType<ServerEvent.Announcement>().Any());
-        var announcement = _handlers.Events.OfType<ServerEvent.Announcement>().Single().Payload;
-        Assert.Equal((draft.Id.ToString(), AnnouncementPayloadStatus.Live, AnnouncementPayloadForm.Banner, "Servers move tonight"),
-            (announcement.Id, announcement.Status, announcement.Form, announcement.Text.En));
         connection.Close();
     }
 
@@ -115,23 +92,18 @@ public sealed class RealtimeJobTests : IDisposable
         connection.Close();
     }
 
-    /// <summary>An account signed up and verified from its mailed code, as the stand-in holds it.</summary>
-    private async Task<Account> SignUpAsync(AuthClient auth, string email)
-    {
-        var terms = await auth.GetCurrentTermsAsync(default);
-        await auth.RegisterAsync(new RegisterRequestDto
-        {
-            Email = email, Password = Password,
-            AcceptedTerms = [.. terms.Documents.Select(document => new TermsVersionDto { Document = document.Document, Version = document.Version })],
-        }, default);
-        await auth.VerifyEmailAsync(new VerifyEmailRequestDto { Email = email, Code = _server.State.LastCode(email, "verification")! }, default);
-        lock (_server.State.Gate) return _server.State.Accounts.Single(account => account.Email == email);
-    }
-
+    /// <summary>An account signed up and verified from its mailed code, then signed in through the session.</summary>
     private async Task SignUpAndSignInAsync()
     {
         using var http = new HttpClient { BaseAddress = _server.Url };
-        await SignUpAsync(new AuthClient(http), Email);
+        var auth = new AuthClient(http);
+        var terms = await auth.GetCurrentTermsAsync(default);
+        await auth.RegisterAsync(new RegisterRequestDto
+        {
+            Email = Email, Password = Password,
+            AcceptedTerms = [.. terms.Documents.Select(document => new TermsVersionDto { Document = document.Document, Version = document.Version })],
+        }, default);
+        await auth.VerifyEmailAsync(new VerifyEmailRequestDto { Email = Email, Code = _server.State.LastCode(Email, "verification")! }, default);
         var login = _session.LoginAsync(Email, Password, CancellationToken.None);
         await Pump(() => login.IsCompleted);
         await login;

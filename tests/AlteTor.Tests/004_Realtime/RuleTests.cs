@@ -114,10 +114,10 @@ public sealed class RuleTests
         Assert.Equal(3, client.Attempts.Count);
     }
 
-    private static (ManualTime, ManualMainThread, ScriptedClient, RecordedHandlers, CountedTokens) Parts() =>
-        (new ManualTime(Noon), new ManualMainThread(), new ScriptedClient(), new RecordedHandlers(), new CountedTokens());
+    private static (TestClock, ManualMainThread, ScriptedClient, RecordedHandlers, CountedTokens) Parts() =>
+        (new TestClock(Noon), new ManualMainThread(), new ScriptedClient(), new RecordedHandlers(), new CountedTokens());
 
-    private static IRealtimeConnection Connect(ManualTime time, ManualMainThread main, ScriptedClient client, RecordedHandlers handlers, CountedTokens tokens)
+    private static IRealtimeConnection Connect(TestClock time, ManualMainThread main, ScriptedClient client, RecordedHandlers handlers, CountedTokens tokens)
     {
         var connection = new RealtimeConnector(client, main, time, new ClientLog(time, []), () => 0.0)
             .Connect(new RealtimeConnectOptions(new Uri("http://127.0.0.1:1"), "1.0.0", tokens, handlers));

@@ -11,7 +11,7 @@ public sealed class ClockTests
     [Fact]
     public void The_server_clock_follows_a_reading_and_the_watchdog_reports_a_jump()
     {
-        TestTime time = new(Noon);
+        TestClock time = new(Noon);
         ServerClock server = new(time);
         DateTimeOffset serverNow = Noon.AddMinutes(5);
         server.AddSample(serverNow, TimeSpan.FromMilliseconds(200));
@@ -42,7 +42,7 @@ public sealed class ClockTests
     [Fact]
     public void The_median_outvotes_one_outlier_and_the_universe_clock_counts_pauses_and_maintenance()
     {
-        TestTime time = new(Noon);
+        TestClock time = new(Noon);
         ServerClock server = new(time);
         foreach (int offset in new[] { 10, 11, 12, 13, 600 })
         {

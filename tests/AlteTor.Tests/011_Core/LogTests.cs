@@ -18,7 +18,7 @@ public sealed class LogTests : IDisposable
     {
         File.WriteAllText(Day(7), "old\n");
         File.WriteAllText(Day(6), "kept\n");
-        using ClientLog log = new(new TestTime(Noon), [new DailyLogFiles(_folder, maxBytes: 1000)]);
+        using ClientLog log = new(new TestClock(Noon), [new DailyLogFiles(_folder, maxBytes: 1000)]);
 
         log.Debug("test", "below the minimum");
         log.Info("test", "first line", new LogField("count", 3L));
@@ -47,7 +47,7 @@ public sealed class LogTests : IDisposable
     public void Lines_are_scrubbed_dropped_lines_reported_and_errors_kept_apart()
     {
         RecentLogLines recent = new(linesKept: 3, linesSent: 1);
-        using ClientLog log = new(new TestTime(Noon), [recent]);
+        using ClientLog log = new(new TestClock(Noon), [recent]);
 
         log.Info("auth", "signed in as ana@example.com", new LogField("token", "Bearer abc.def"));
         log.Flush();
