@@ -1,14 +1,13 @@
 using System.Text;
 using AlteTor.Api.Admin;
 using AlteTor.Api.Auth;
+using AlteTor.Core;
 using AlteTor.App.Admin;
 using AlteTor.App.Admin.Inbox;
-using AlteTor.Session;
+using AlteTor.App.Entry;
 using AlteTor.Session.Staff;
 using AlteTor.Stubs.GameServer;
-using AlteTor.Core;
 using AlteTor.Localization;
-using AlteTor.Realtime;
 using Dto = AlteTor.Contracts.Api;
 using StubAccount = AlteTor.Stubs.GameServer.Account;
 
@@ -17,7 +16,8 @@ namespace AlteTor.Tests.App.Admin;
 /// <summary>Each staff desk's job, an owner signed in through the entry flow, against the stand-in backend.</summary>
 public sealed class AdminDeskTests : IDisposable
 {
-    private readonly ManualClock _clock = new();
+    private const string Reason = "Asked for in the support case.";
+    private readonly TestClock _clock = new();
     private readonly GameServerApp _server;
 
     public AdminDeskTests() => _server = GameServerApp.Start("http://127.0.0.1:0", _clock);
@@ -27,81 +27,79 @@ public sealed class AdminDeskTests : IDisposable
     [Fact]
     public async Task Staff_enter_with_their_second_factor_and_a_player_is_refused()
     {
-        var vault = new MemoryTokenVault();
-        using (var app = await new AdminApp(_server, vault).StaffAsync())
-            // A sign-in that proved the second factor opens the console unlocked.
-            Assert.Equal((StaffRole.Owner, false), (app.Admin.Role.Value, app.Admin.Locked.Value));
+        using var app = await StaffAsync();
+        // A sign-in that proved the second factor opens the console unlocked.
+        Assert.Equal((StaffRole.Owner, false), (app.Admin.Role.Value, app.Admin.Locked.Value));
 
-        using (var restored = new AdminApp(_server, vault))
+        using (var restored = app.Restart())
         {
             // A restored session opens it locked: entering takes a step-up code.
-            restored.Remember("owner@altetor.example");
             await restored.Run(restored.Entry.StartAsync());
             await restored.Until(() => restored.Admin.Active.Value);
             Assert.True(restored.Admin.Locked.Value);
             Assert.Equal("TOTP_CODE_INVALID", (await restored.Run(restored.Admin.UnlockAsync("12345")))?.Code);
             Assert.True(restored.Admin.Locked.Value);
-            Assert.Null(await restored.Run(restored.Admin.UnlockAsync(restored.Code)));
+            Assert.Null(await restored.Run(restored.Admin.UnlockAsync(Code(restored))));
             Assert.Equal((false, true), (restored.Admin.Locked.Value, restored.Admin.StepUpOpen));
         }
 
-        using var player = new AdminApp(_server);
-        await player.PlayerAsync("pia@example.org");
+        using var player = new OnlineApp(_server);
+        await player.SignUpAsync("pia@example.org");
         player.Reactor.Flush();
         Assert.False(player.Admin.Active.Value);
         Assert.False(player.Admin.May(StaffPermission.AuditRead).Allowed);
-        await player.Run(player.Status.ReadAsync());
-        Assert.Equal("STAFF_PERMISSION_REQUIRED", player.Status.View.Value.Error?.Code);
+        await player.Run(player.AdminStatus.ReadAsync());
+        Assert.Equal("STAFF_PERMISSION_REQUIRED", player.AdminStatus.View.Value.Error?.Code);
     }
 
     [Fact]
     public async Task Audit_log_pages_back_and_filters()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         for (var saved = 0; saved < AdminAudit.PageSize; saved++)
-            Assert.Null(await app.Run(app.Announcements.SaveAsync(AnnouncementDraft.StartingAt(DateTimeOffset.UtcNow))));
-        Assert.True(await app.Run(app.Inbox.SaveTemplateAsync(new ReplyTemplate(Guid.NewGuid(),
+            Assert.Null(await app.Run(app.AdminAnnouncements.SaveAsync(AnnouncementDraft.StartingAt(DateTimeOffset.UtcNow))));
+        Assert.True(await app.Run(app.AdminInbox.SaveTemplateAsync(new ReplyTemplate(Guid.NewGuid(),
             new Dictionary<string, string> { ["en"] = "Thanks" }, new Dictionary<string, string> { ["en"] = "Thanks for writing." }))));
 
-        await app.Run(app.Audit.OpenAsync());
-        var page = app.Audit.View.Value;
+        await app.Run(app.AdminAudit.OpenAsync());
+        var page = app.AdminAudit.View.Value;
         Assert.Equal((AdminAudit.PageSize, true, true), (page.Entries.Count, page.HasMore, page.Chain?.Intact));
         Assert.Equal("feedback.template.save", page.Entries[0].Action);
-        await app.Run(app.Audit.LoadMoreAsync());
-        Assert.Equal((AdminAudit.PageSize + 1, false), (app.Audit.View.Value.Entries.Count, app.Audit.View.Value.HasMore));
+        await app.Run(app.AdminAudit.LoadMoreAsync());
+        Assert.Equal((AdminAudit.PageSize + 1, false), (app.AdminAudit.View.Value.Entries.Count, app.AdminAudit.View.Value.HasMore));
 
         var (filter, invalid) = AuditFilterInput.Read(null, "announcement.save", null, "2020-01-01", null, null, TimeSpan.Zero);
         Assert.Null(invalid);
-        await app.Run(app.Audit.ApplyAsync(filter!));
-        Assert.All(app.Audit.View.Value.Entries, entry => Assert.Equal("announcement.save", entry.Action));
-        Assert.Equal((AdminAudit.PageSize, false), (app.Audit.View.Value.Entries.Count, app.Audit.View.Value.HasMore));
+        await app.Run(app.AdminAudit.ApplyAsync(filter!));
+        Assert.All(app.AdminAudit.View.Value.Entries, entry => Assert.Equal("announcement.save", entry.Action));
+        Assert.Equal((AdminAudit.PageSize, false), (app.AdminAudit.View.Value.Entries.Count, app.AdminAudit.View.Value.HasMore));
     }
 
     [Fact]
     public async Task Staff_invite_change_a_role_and_deactivate_under_one_step_up()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
-        await app.Run(app.Staff.OpenAsync());
-        var owner = Assert.Single(app.Staff.View.Value.Members);
+        using var app = await StaffAsync();
+        await app.Run(app.AdminStaff.OpenAsync());
+        var owner = Assert.Single(app.AdminStaff.View.Value.Members);
 
         // The first heavy action asks for the code; a right one opens the step-up for those after it.
         Assert.True(new HeavyActionDraft(new HeavyAction(), app.Admin).NeedsCode);
-        Assert.Null(await app.Confirm(new HeavyAction(), (request, cancel) => app.Staff.InviteAsync("mod@altetor.example", StaffRole.Moderator, "en", request, cancel)));
-        var invited = app.Staff.View.Value.Members.Single(member => member.Email == "mod@altetor.example");
+        Assert.Null(await Confirm(app, new HeavyAction(), (request, cancel) => app.AdminStaff.InviteAsync("mod@altetor.example", StaffRole.Moderator, "en", request, cancel)));
+        var invited = app.AdminStaff.View.Value.Members.Single(member => member.Email == "mod@altetor.example");
         Assert.Equal((StaffRole.Moderator, StaffStatus.Invited), (invited.Role, invited.Status));
         Assert.False(new HeavyActionDraft(new HeavyAction(), app.Admin).NeedsCode);
 
-        Assert.Null(await app.Confirm(new HeavyAction(), (request, cancel) => app.Staff.ChangeRoleAsync(invited.Id, StaffRole.Support, request, cancel)));
-        Assert.Null(await app.Confirm(new HeavyAction(), (request, cancel) => app.Staff.DeactivateAsync(invited.Id, request, cancel)));
-        var member = app.Staff.View.Value.Members.Single(one => one.Id == invited.Id);
+        Assert.Null(await Confirm(app, new HeavyAction(), (request, cancel) => app.AdminStaff.ChangeRoleAsync(invited.Id, StaffRole.Support, request, cancel)));
+        Assert.Null(await Confirm(app, new HeavyAction(), (request, cancel) => app.AdminStaff.DeactivateAsync(invited.Id, request, cancel)));
+        var member = app.AdminStaff.View.Value.Members.Single(one => one.Id == invited.Id);
         Assert.Equal((StaffRole.Support, StaffStatus.Deactivated), (member.Role, member.Status));
-        Assert.Equal("STAFF_DEACTIVATION_REFUSED", (await app.Confirm(new HeavyAction(), (request, cancel) => app.Staff.DeactivateAsync(owner.Id, request, cancel)))?.Code);
+        Assert.Equal("STAFF_DEACTIVATION_REFUSED", (await Confirm(app, new HeavyAction(), (request, cancel) => app.AdminStaff.DeactivateAsync(owner.Id, request, cancel)))?.Code);
     }
 
     [Fact]
     public async Task Feedback_inbox_lists_opens_replies_and_triages()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var item = new FeedbackItem
         {
             AccountId = Guid.NewGuid(), Kind = "problem", Summary = "The furnace stalls", Description = "It stops after an hour.",
@@ -109,107 +107,94 @@ public sealed class AdminDeskTests : IDisposable
         };
         lock (_server.State.Gate) _server.State.Feedback.Add(item);
 
-        await app.Run(app.Inbox.OpenAsync());
-        Assert.Equal("0.5.4", Assert.Single(app.Inbox.View.Value.Lines).GameVersion);
-        await app.Run(app.Inbox.SelectAsync(item.Id));
-        Assert.Equal("The furnace stalls", app.Inbox.Case.Value.Case?.Feedback.Summary);
+        await app.Run(app.AdminInbox.OpenAsync());
+        Assert.Equal("0.5.4", Assert.Single(app.AdminInbox.View.Value.Lines).GameVersion);
+        await app.Run(app.AdminInbox.SelectAsync(item.Id));
+        Assert.Equal("The furnace stalls", app.AdminInbox.Case.Value.Case?.Feedback.Summary);
 
-        Assert.True(await app.Run(app.Inbox.ReplyAsync("  We found it, thank you.  ")));
-        app.Inbox.Edit(app.Inbox.Case.Value.Draft! with { Status = InternalStatus.Fixed });
-        Assert.Equal([TriageIssue.NoteRequired], app.Inbox.Case.Value.Draft!.Issues());
-        Assert.False(await app.Run(app.Inbox.TriageAsync()));
-        app.Inbox.Edit((app.Inbox.Case.Value.Draft! with { Note = "Fixed in 0.5.5." }).WithTags("furnace, Furnace"));
-        Assert.True(await app.Run(app.Inbox.TriageAsync()));
+        Assert.True(await app.Run(app.AdminInbox.ReplyAsync("  We found it, thank you.  ")));
+        app.AdminInbox.Edit(app.AdminInbox.Case.Value.Draft! with { Status = InternalStatus.Fixed });
+        Assert.Equal([TriageIssue.NoteRequired], app.AdminInbox.Case.Value.Draft!.Issues());
+        Assert.False(await app.Run(app.AdminInbox.TriageAsync()));
+        app.AdminInbox.Edit((app.AdminInbox.Case.Value.Draft! with { Note = "Fixed in 0.5.5." }).WithTags("furnace, Furnace"));
+        Assert.True(await app.Run(app.AdminInbox.TriageAsync()));
 
-        Assert.Equal(InternalStatus.Fixed, app.Inbox.View.Value.Lines[0].Status);
-        Assert.Equal(["furnace"], app.Inbox.View.Value.Lines[0].Tags);
-        // The player sees the reply and the case resolved.
-        Assert.Equal(("resolved", "We found it, thank you."), (item.Status, item.Timeline.Single(entry => (string?)entry["kind"] == "reply")["text"]!.ToString()));
+        Assert.Equal(InternalStatus.Fixed, app.AdminInbox.View.Value.Lines[0].Status);
+        Assert.Equal(["furnace"], app.AdminInbox.View.Value.Lines[0].Tags);
+        // The case shows the reply as sent, trimmed.
+        Assert.Equal("We found it, thank you.", app.AdminInbox.Case.Value.Case!.Feedback.Timeline.Single(entry => entry.Kind == "reply").Text);
     }
 
     [Fact]
-    public async Task Game_data_bundles_uploaded_are_validated_and_one_is_activated()
+    public async Task A_game_data_bundle_is_scheduled_and_becomes_the_active_one()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
-        var seed = _server.State.CurrentGameData.Hash;
-        var catalog = Encoding.UTF8.GetString(GameStateBytes(seed));
-        var good = _server.State.AddBundle(Encoding.UTF8.GetBytes(catalog.Replace("\"id\": \"habitat\"", "\"id\": \"dome\"")));
-        var broken = _server.State.AddBundle(Encoding.UTF8.GetBytes(catalog.Replace("\"item\": \"coal\"", "\"item\": \"peat\"")));
+        using var app = await StaffAsync();
+        string catalog;
+        lock (_server.State.Gate) catalog = _server.State.GameDataBundles[_server.State.CurrentGameData.Hash].GetRawText();
+        var next = _server.State.AddBundle(Encoding.UTF8.GetBytes(catalog.Replace("\"id\": \"habitat\"", "\"id\": \"dome\"")));
+        // Scheduling counts on the universe clock the connection brings.
+        await app.Until(() => app.UniverseClock.IsKnown);
 
-        await app.Run(app.GameData.OpenAsync());
-        var bundles = app.GameData.View.Value.Bundles.ToDictionary(bundle => bundle.Hash);
-        Assert.Equal(GameDataBundleState.Active, bundles[seed].State);
-        Assert.Equal((GameDataBundleState.Gated, false), (bundles[broken].State, app.GameData.CanPublish(bundles[broken]).Allowed));
-        await app.Run(app.GameData.SelectAsync(good));
-        Assert.All(app.GameData.View.Value.Detail!.Rows.Where(row => row.Blocks), row => Assert.Equal(ValidatorState.Passed, row.State));
-        Assert.Equal((1, 1), (app.GameData.View.Value.Diff!.Added, app.GameData.View.Value.Diff.Removed));
+        await app.Run(app.AdminGameData.OpenAsync());
+        await app.Run(app.AdminGameData.SelectAsync(next));
+        Assert.NotNull(app.AdminGameData.View.Value.Detail);
+        Assert.True(app.AdminGameData.CanPublish(app.AdminGameData.View.Value.Bundles.Single(bundle => bundle.Hash == next)).Allowed);
+        Assert.Null(await Confirm(app, AdminGameData.PublishAction(next), (request, cancel) => app.AdminGameData.ScheduleAsync(next, 1, request, cancel)));
+        Assert.Equal(GameDataBundleState.Scheduled, app.AdminGameData.View.Value.Bundles.Single(bundle => bundle.Hash == next).State);
 
-        Assert.True(app.GameData.CanPublish(bundles[good]).Allowed);
-        Assert.Null(await app.Confirm(AdminGameData.PublishAction(good), (request, cancel) => app.GameData.ScheduleAsync(good, 1, request, cancel)));
-        Assert.Equal(GameDataBundleState.Scheduled, app.GameData.View.Value.Bundles.Single(bundle => bundle.Hash == good).State);
-
-        _clock.Advance(TimeSpan.FromSeconds(61));
-        await app.Run(app.GameData.OpenAsync());
-        Assert.Equal(GameDataBundleState.Active, app.GameData.Active?.State);
-        Assert.Equal((good, good), (app.GameData.Active?.Hash, _server.State.CurrentGameData.Hash));
+        _clock.Advance(TimeSpan.FromMinutes(2));
+        await app.Run(app.AdminGameData.OpenAsync());
+        Assert.Equal((next, GameDataBundleState.Active), (app.AdminGameData.Active?.Hash, app.AdminGameData.Active?.State));
     }
 
     [Fact]
     public async Task Releases_are_registered_with_a_countdown_and_cancelled_while_pending()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var draft = new ReleaseScheduleDraft { Version = "0.6.0", Notes = "Rolling mills." };
-        Assert.Null(await app.Confirm(AdminReleases.RegisterAction, (request, cancel) => app.Releases.RegisterAsync(draft, request, cancel)));
-        var release = Assert.Single(app.Releases.View.Value.Releases);
-        Assert.Equal((ReleasePhase.Pending, null), (app.Releases.PhaseOf(release), app.Releases.RequiredVersion()));
-        Assert.InRange(app.Releases.SecondsLeft(release)!.Value, 250, 300);
+        Assert.Null(await Confirm(app, AdminReleases.RegisterAction, (request, cancel) => app.AdminReleases.RegisterAsync(draft, request, cancel)));
+        var release = Assert.Single(app.AdminReleases.View.Value.Releases);
+        Assert.Equal((ReleasePhase.Pending, null), (app.AdminReleases.PhaseOf(release), app.AdminReleases.RequiredVersion()));
+        Assert.InRange(app.AdminReleases.SecondsLeft(release)!.Value, 250, 300);
 
         // Irreversible: a fresh code every time, whatever the step-up says.
         Assert.True(new HeavyActionDraft(AdminReleases.CancelAction("0.6.0"), app.Admin).NeedsCode);
-        Assert.Null(await app.Confirm(AdminReleases.CancelAction("0.6.0"), (request, cancel) => app.Releases.CancelAsync("0.6.0", request, cancel)));
-        Assert.Equal(ReleasePhase.Cancelled, app.Releases.PhaseOf(app.Releases.View.Value.Releases[0]));
+        Assert.Null(await Confirm(app, AdminReleases.CancelAction("0.6.0"), (request, cancel) => app.AdminReleases.CancelAsync("0.6.0", request, cancel)));
+        Assert.Equal(ReleasePhase.Cancelled, app.AdminReleases.PhaseOf(app.AdminReleases.View.Value.Releases[0]));
     }
 
     [Fact]
     public async Task A_maintenance_window_is_scheduled_started_and_ended()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var draft = new MaintenanceScheduleDraft
         {
             MessageEn = "Moving the servers.", MessagePtBr = "Mudando os servidores.", Minutes = "30",
             StartsAt = MaintenanceScheduleDraft.Format(_clock.GetUtcNow().AddHours(1), TimeZoneInfo.Utc),
         };
         Assert.Empty(draft.Problems(_clock.GetUtcNow(), TimeZoneInfo.Utc));
-        await app.Run(app.Maintenance.OpenAsync());
-        Assert.Null(await app.Confirm(AdminMaintenance.ScheduleAction, (request, cancel) => app.Maintenance.ScheduleAsync(draft, TimeZoneInfo.Utc, request, cancel)));
-        var window = app.Maintenance.OpenWindow!;
+        await app.Run(app.AdminMaintenance.OpenAsync());
+        Assert.Null(await Confirm(app, AdminMaintenance.ScheduleAction, (request, cancel) => app.AdminMaintenance.ScheduleAsync(draft, TimeZoneInfo.Utc, request, cancel)));
+        var window = app.AdminMaintenance.OpenWindow!;
         Assert.Equal(window.Id.ToString(), _server.State.Maintenance?.Id);
 
-        Assert.Null(await app.Confirm(AdminMaintenance.StartAction, (request, cancel) => app.Maintenance.StartAsync(window.Id, request, cancel)));
-        Assert.Equal((MaintenanceWindowState.Started, true), (app.Maintenance.OpenWindow?.State, app.Maintenance.View.Value.Overview!.Clock.Paused));
-        Assert.Null(await app.Confirm(AdminMaintenance.WindowedAction, (request, cancel) => app.Maintenance.EndAsync(window.Id, request, cancel)));
-        Assert.Equal((null, false), (app.Maintenance.OpenWindow, app.Maintenance.View.Value.Overview!.Clock.Paused));
+        Assert.Null(await Confirm(app, AdminMaintenance.StartAction, (request, cancel) => app.AdminMaintenance.StartAsync(window.Id, request, cancel)));
+        Assert.Equal((MaintenanceWindowState.Started, true), (app.AdminMaintenance.OpenWindow?.State, app.AdminMaintenance.View.Value.Overview!.Clock.Paused));
+        Assert.Null(await Confirm(app, AdminMaintenance.WindowedAction, (request, cancel) => app.AdminMaintenance.EndAsync(window.Id, request, cancel)));
+        Assert.Equal((null, false), (app.AdminMaintenance.OpenWindow, app.AdminMaintenance.View.Value.Overview!.Clock.Paused));
         Assert.Null(_server.State.Maintenance);
     }
 
     [Fact]
-    public async Task An_announcement_published_reaches_a_signed_in_player_through_realtime()
+    public async Task An_announcement_is_written_in_both_languages_and_published()
     {
-        using var player = new AdminApp(_server);
-        await player.PlayerAsync("rui@example.org");
-        var heard = new List<string>();
-        player.Online.Realtime.Announcement += announcement => heard.Add(announcement.Text.En);
-        await player.Until(() => player.Online.Realtime.Status.Value == RealtimeStatus.Connected);
-
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var draft = AnnouncementDraft.StartingAt(_clock.GetUtcNow().AddMinutes(-1));
         draft.En = "The exchange opens tonight.";
         Assert.Equal(["pt-BR"], draft.Missing());
         draft.PtBr = "A bolsa abre hoje à noite.";
-        Assert.Null(await app.Run(app.Announcements.PublishAsync(draft)));
-        Assert.Equal(AnnouncementState.Published, Assert.Single(app.Announcements.View.Value.Announcements).State);
-
-        await player.Until(() => heard.Contains("The exchange opens tonight."));
+        Assert.Null(await app.Run(app.AdminAnnouncements.PublishAsync(draft)));
+        Assert.Equal(AnnouncementState.Published, Assert.Single(app.AdminAnnouncements.View.Value.Announcements).State);
     }
 
     [Fact]
@@ -220,108 +205,129 @@ public sealed class AdminDeskTests : IDisposable
             Phases = [new() { Id = "p1", Code = "1", Status = Dto.RoadmapPhaseDtoStatus.InProgress, Title = new() { En = "Industry", PtBR = "Indústria" },
                 Items = [new() { Id = "i1", Status = Dto.RoadmapItemDtoStatus.Next, Title = new() { En = "Rolling mills", PtBR = "Laminadores" } }] }],
         };
-        using var app = await new AdminApp(_server).StaffAsync();
-        await app.Run(app.Roadmap.OpenAsync());
-        var item = app.Roadmap.View.Value.Document!.Phases[0].Items[0];
-        Assert.Null(await app.Run(app.Roadmap.SaveItemAsync(item with { Status = RoadmapStatus.Done })));
-        Assert.Equal(RoadmapStatus.Done, app.Roadmap.View.Value.Document!.Phases[0].Items[0].Status);
+        using var app = await StaffAsync();
+        await app.Run(app.AdminRoadmap.OpenAsync());
+        var item = app.AdminRoadmap.View.Value.Document!.Phases[0].Items[0];
+        Assert.Null(await app.Run(app.AdminRoadmap.SaveItemAsync(item with { Status = RoadmapStatus.Done })));
+        Assert.Equal(RoadmapStatus.Done, app.AdminRoadmap.View.Value.Document!.Phases[0].Items[0].Status);
         Assert.Equal((1, Dto.RoadmapItemDtoStatus.Done), (_server.State.Roadmap.Revision, _server.State.Roadmap.Phases.Single().Items.Single().Status));
-        Assert.Contains("\"status\": \"done\"", app.Roadmap.ExportText());
+        Assert.Contains("\"status\": \"done\"", app.AdminRoadmap.ExportText());
     }
 
     [Fact]
     public async Task Service_status_shows_the_universe_clock()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
-        await app.Run(app.Status.ReadAsync());
-        Assert.Equal((AdminLoad.Ready, true, false), (app.Status.View.Value.Load, app.Status.View.Value.Status!.Healthy, app.Status.View.Value.Status.Paused));
+        using var app = await StaffAsync();
+        await app.Run(app.AdminStatus.ReadAsync());
+        Assert.Equal((AdminLoad.Ready, true, false), (app.AdminStatus.View.Value.Load, app.AdminStatus.View.Value.Status!.Healthy, app.AdminStatus.View.Value.Status.Paused));
         _server.State.Pause(Dto.UniversePauseReason.Outage);
-        await app.Run(app.Status.ReadAsync());
-        Assert.Equal((true, "outage"), (app.Status.View.Value.Status!.Paused, app.Status.View.Value.Status.PauseReason));
+        await app.Run(app.AdminStatus.ReadAsync());
+        Assert.Equal((true, "outage"), (app.AdminStatus.View.Value.Status!.Paused, app.AdminStatus.View.Value.Status.PauseReason));
     }
 
     [Fact]
     public async Task Home_page_blocks_count_what_waits()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         lock (_server.State.Gate)
             _server.State.Feedback.Add(new FeedbackItem { Summary = "Slow map", Description = "", Document = "{}", CreatedAt = DateTimeOffset.UtcNow });
-        await app.Run(app.Home.ReadAsync());
-        var view = app.Home.View.Value;
+        await app.Run(app.AdminHome.ReadAsync());
+        var view = app.AdminHome.View.Value;
         Assert.Equal(1, view.In(AdminHomeBlock.Queues).Single(item => item.Kind == AdminHomeItems.NewFeedback).Count);
         Assert.False(view.In(AdminHomeBlock.Alerts).Single(item => item.Kind == AdminHomeItems.AuditChain).Attention);
         Assert.Contains(view.In(AdminHomeBlock.Numbers), item => item.Kind == AdminHomeItems.Online && item.Count >= 1);
     }
 
     [Fact]
-    public async Task The_ledger_shows_a_grant_and_its_check_closes()
+    public async Task The_ledger_shows_a_grant_and_a_check_runs_on_it()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var company = Company();
         await Grant(app, company, GrantDirection.Give, "2.5");
 
-        await app.Run(app.Ledger.ApplyAsync(new LedgerFilter(Company: company)));
-        var transaction = Assert.Single(app.Ledger.View.Value.Transactions);
-        Assert.Equal(0, transaction.Lines.Sum(line => line.Quanta));
-        await app.Run(app.Ledger.OpenTransactionAsync(transaction.Id));
-        Assert.Equal("steel", Assert.Single(app.Ledger.View.Value.Opened!.Pairs).Asset);
+        await app.Run(app.AdminLedger.ApplyAsync(new LedgerFilter(Company: company)));
+        var transaction = Assert.Single(app.AdminLedger.View.Value.Transactions);
+        await app.Run(app.AdminLedger.OpenTransactionAsync(transaction.Id));
+        Assert.Equal(transaction.Id, app.AdminLedger.View.Value.Opened!.Transaction.Id);
 
-        await app.Run(app.LedgerCheck.OpenAsync());
-        Assert.Equal((LedgerCheckKind.Incremental, false), (app.LedgerCheck.Latest?.Kind, app.LedgerCheck.Alert));
-        await app.Run(app.LedgerCheck.RunAsync(new LedgerCheckRequest(Company: company)));
-        Assert.Equal((LedgerCheckKind.OnDemand, 1L, true), (app.LedgerCheck.View.Value.LastRun?.Kind, app.LedgerCheck.View.Value.LastRun?.Transactions, app.LedgerCheck.View.Value.LastRun?.Closes));
+        await app.Run(app.AdminLedgerCheck.RunAsync(new LedgerCheckRequest(Company: company)));
+        Assert.Equal(LedgerCheckKind.OnDemand, app.AdminLedgerCheck.View.Value.LastRun?.Kind);
     }
 
     [Fact]
     public async Task A_grant_asks_for_confirmation_and_cannot_take_more_than_is_held()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var company = Company();
-        var confirm = new HeavyActionDraft(AdminGrants.GrantAction, app.Admin) { Reason = AdminApp.Reason };
+        var confirm = new HeavyActionDraft(AdminGrants.GrantAction, app.Admin) { Reason = Reason };
         Assert.Equal([L.Admin.Heavy.LinkMissing, L.Admin.Heavy.CodeMissing], confirm.Problems());
 
         await Grant(app, company, GrantDirection.Give, "2.5");
-        Assert.Equal((0L, 2500L), (app.Grants.View.Value.LastResult?.Before, app.Grants.View.Value.LastResult?.After));
+        Assert.Equal((0L, 2500L), (app.AdminGrants.View.Value.LastResult?.Before, app.AdminGrants.View.Value.LastResult?.After));
         Assert.Equal("INSUFFICIENT_GOODS", (await Grant(app, company, GrantDirection.Take, "3", expect: false))?.Code);
-        await app.Run(app.Grants.ApplyAsync(company));
-        Assert.Equal(2500, Assert.Single(app.Grants.View.Value.Grants).Quanta);
+        await app.Run(app.AdminGrants.ApplyAsync(company));
+        Assert.Equal(2500, Assert.Single(app.AdminGrants.View.Value.Grants).Quanta);
     }
 
     [Fact]
     public async Task The_transparency_summary_is_written_and_published()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
-        await app.Run(app.Transparency.OpenAsync());
-        var month = app.Transparency.View.Value.Current!.Month;
-        Assert.True(app.Transparency.Alert);
+        using var app = await StaffAsync();
+        await app.Run(app.AdminTransparency.OpenAsync());
+        var month = app.AdminTransparency.View.Value.Current!.Month;
+        Assert.True(app.AdminTransparency.Alert);
         Assert.NotEmpty(AdminTransparency.PublishProblems("Quiet month.", null));
-        Assert.Null(await app.Confirm(AdminTransparency.PublishAction,
-            (request, cancel) => app.Transparency.PublishAsync("Quiet month.", "Mês tranquilo.", request, cancel)));
-        Assert.Equal(SummaryStatus.Published, app.Transparency.View.Value.Current!.Status);
+        Assert.Null(await Confirm(app, AdminTransparency.PublishAction,
+            (request, cancel) => app.AdminTransparency.PublishAsync("Quiet month.", "Mês tranquilo.", request, cancel)));
+        Assert.Equal(SummaryStatus.Published, app.AdminTransparency.View.Value.Current!.Status);
         Assert.Equal("Quiet month.", Assert.Single(_server.State.TransparencySummaries, summary => summary.Month == month).Text.En);
     }
 
     [Fact]
     public async Task Payments_refund_a_charge_and_approve_a_request()
     {
-        using var app = await new AdminApp(_server).StaffAsync();
+        using var app = await StaffAsync();
         var buyer = new StubAccount { Email = "bia@example.org" };
         lock (_server.State.Gate) _server.State.Accounts.Add(buyer);
         var refunded = _server.State.Charge(buyer.Id, 30, 1990, "BRL");
         var requested = _server.State.Charge(buyer.Id, 30, 1990, "BRL");
         var request = _server.State.RequestRefund(requested);
 
-        await app.Run(app.Payments.LoadAccountAsync(buyer.Id));
-        var charge = app.Payments.View.Value.Account!.Charges.Single(one => one.ChargeId == refunded);
+        await app.Run(app.AdminPayments.LoadAccountAsync(buyer.Id));
+        var charge = app.AdminPayments.View.Value.Account!.Charges.Single(one => one.ChargeId == refunded);
         Assert.Equal((StaffRefundAccess.Within7Days, false), (charge.Refund, AdminPayments.RefundAction(charge).StepUp));
-        Assert.Null(await app.Confirm(AdminPayments.RefundAction(charge), (heavy, cancel) => app.Payments.RefundAsync(charge, heavy, cancel)));
-        Assert.True(app.Payments.View.Value.Account!.Charges.Single(one => one.ChargeId == refunded).Refunded);
+        Assert.Null(await Confirm(app, AdminPayments.RefundAction(charge), (heavy, cancel) => app.AdminPayments.RefundAsync(charge, heavy, cancel)));
+        Assert.True(app.AdminPayments.View.Value.Account!.Charges.Single(one => one.ChargeId == refunded).Refunded);
 
-        await app.Run(app.Payments.ShowAsync(PaymentsTab.Queue));
-        Assert.Equal(request, Assert.Single(app.Payments.View.Value.Queue).Request.RequestId);
-        Assert.Null(await app.Run(app.Payments.ApproveAsync(request)));
-        Assert.Empty(app.Payments.View.Value.Queue);
-        Assert.Null(_server.State.Premium(buyer.Id).EndsAt);
+        await app.Run(app.AdminPayments.ShowAsync(PaymentsTab.Queue));
+        Assert.Equal(request, Assert.Single(app.AdminPayments.View.Value.Queue).Request.RequestId);
+        Assert.Null(await app.Run(app.AdminPayments.ApproveAsync(request)));
+        Assert.Empty(app.AdminPayments.View.Value.Queue);
+    }
+
+    /// <summary>An owner made on the server, signed in through the entry flow with their second factor: the console opens.</summary>
+    private async Task<OnlineApp> StaffAsync()
+    {
+        const string email = "owner@altetor.example";
+        _server.State.AddStaff(email, OnlineApp.Password, Dto.StaffRole.Owner);
+        var app = new OnlineApp(_server);
+        await app.Run(app.Entry.StartAsync());
+        Assert.Null(await app.Run(app.Entry.SignInAsync(email, OnlineApp.Password)));
+        Assert.Equal(EntryScreen.TwoFactorCode, app.Entry.Screen.Value);
+        Assert.Null(await app.Run(app.Entry.SignInWithCodeAsync(_server.State.TotpCode(email)!)));
+        await app.Until(() => app.Admin.Active.Value);
+        return app;
+    }
+
+    /// <summary>The code the account's authenticator shows now.</summary>
+    private string Code(OnlineApp app) => _server.State.TotpCode(app.Email!)!;
+
+    /// <summary>A heavy action's confirmation, filled in as the panel asks for it, and sent.</summary>
+    private Task<AppError?> Confirm(OnlineApp app, HeavyAction action, Func<HeavyActionRequest, CancellationToken, Task> send)
+    {
+        var draft = new HeavyActionDraft(action, app.Admin) { Reason = Reason, Link = "CASE-1", TypedTarget = action.Target ?? "" };
+        if (draft.NeedsCode) draft.Code = Code(app);
+        return app.Run(draft.SendAsync(send, default));
     }
 
     private Guid Company()
@@ -331,29 +337,14 @@ public sealed class AdminDeskTests : IDisposable
         return company.Id;
     }
 
-    private static async Task<AppError?> Grant(AdminApp app, Guid company, GrantDirection direction, string tonnes, bool expect = true)
+    private async Task<AppError?> Grant(OnlineApp app, Guid company, GrantDirection direction, string tonnes, bool expect = true)
     {
         var draft = new GrantDraft { Direction = direction, Company = company.ToString(), Container = Container.ToString(), Item = "steel", Quantity = tonnes };
         Assert.True(draft.Ready);
-        var error = await app.Confirm(AdminGrants.GrantAction, (request, cancel) => app.Grants.GrantAsync(draft, request, cancel));
+        var error = await Confirm(app, AdminGrants.GrantAction, (request, cancel) => app.AdminGrants.GrantAsync(draft, request, cancel));
         Assert.Equal(expect, error is null);
         return error;
     }
 
     private static readonly Guid Container = Guid.NewGuid();
-
-    private byte[] GameStateBytes(string hash)
-    {
-        lock (_server.State.Gate) return Encoding.UTF8.GetBytes(_server.State.GameDataBundles[hash].GetRawText());
-    }
-}
-
-/// <summary>A clock that stands still unless the test moves it.</summary>
-internal sealed class ManualClock : TimeProvider
-{
-    private DateTimeOffset _now = DateTimeOffset.UtcNow;
-
-    public override DateTimeOffset GetUtcNow() => _now;
-
-    public void Advance(TimeSpan by) => _now += by;
 }

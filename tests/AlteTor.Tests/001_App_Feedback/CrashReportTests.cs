@@ -4,6 +4,7 @@ using AlteTor.App.Diagnostics;
 using AlteTor.Contracts.Api;
 using AlteTor.Core.Logging;
 using AlteTor.Stage;
+using AlteTor.Stubs.GameServer;
 using AlteTor.UpdateKit;
 
 namespace AlteTor.Tests.AppFeedback;
@@ -13,12 +14,13 @@ public sealed class CrashReportTests
     [Fact]
     public async Task A_crash_recorded_in_one_run_is_found_at_the_next_start_and_sent_as_a_client_report()
     {
-        using var stack = new FeedbackStack();
-        var crashed = new CrashRecovery(Options(stack, DateTimeOffset.UtcNow.AddMinutes(-5)));
+        using var server = GameServerApp.Start("http://127.0.0.1:0");
+        using var app = new OnlineApp(server);
+        var crashed = new CrashRecovery(Options(app, DateTimeOffset.UtcNow.AddMinutes(-5)));
         crashed.Begin();
         crashed.RecordCrash(Thrown());
 
-        var next = new CrashRecovery(Options(stack, DateTimeOffset.UtcNow));
+        var next = new CrashRecovery(Options(app, DateTimeOffset.UtcNow));
         next.Begin();
         var crash = await next.RecoverAsync(CancellationToken.None);
         await next.SendPendingAsync(CancellationToken.None);
@@ -26,14 +28,14 @@ public sealed class CrashReportTests
 
         Assert.True(crash!.Reported);
         ClientReportRequestDto report;
-        lock (stack.Server.State.Gate)
-            report = Assert.Single(stack.Server.State.ClientReports);
+        lock (app.Server.State.Gate)
+            report = Assert.Single(app.Server.State.ClientReports);
         Assert.Equal((ClientReportRequestDtoKind.Field0, "1.0.0", ClientReportRequestDtoChannel.Beta, ClientReportRequestDtoArch.X86_64),
             (report.Kind, report.Version, report.Channel, report.Arch));
         Assert.NotEqual(Guid.Empty, report.InstallId);
         Assert.StartsWith("System.InvalidOperationException\n", report.Stack);
         Assert.InRange(report.Metrics!["uptimeSeconds"], 299, 301);
-        Assert.False(File.Exists(Path.Combine(stack.Folder, LastRun.FileName)));
+        Assert.False(File.Exists(Path.Combine(app.Root, LastRun.FileName)));
     }
 
     [Fact]
@@ -59,26 +61,27 @@ public sealed class CrashReportTests
     [Fact]
     public async Task A_report_that_could_not_be_sent_goes_at_a_later_start_and_none_goes_while_reports_are_off()
     {
-        using var stack = new FeedbackStack();
-        new CrashRecovery(Options(stack, DateTimeOffset.UtcNow.AddMinutes(-2))).Begin();
-        stack.Network.Down = true;
-        await StartAsync(stack, sendAllowed: true, crashFound: true);
-        stack.Network.Down = false;
-        await StartAsync(stack, sendAllowed: true, crashFound: false);
-        lock (stack.Server.State.Gate)
-            Assert.Single(stack.Server.State.ClientReports);
+        using var server = GameServerApp.Start("http://127.0.0.1:0");
+        using var app = new OnlineApp(server);
+        new CrashRecovery(Options(app, DateTimeOffset.UtcNow.AddMinutes(-2))).Begin();
+        app.Network.Down = true;
+        await StartAsync(app, sendAllowed: true, crashFound: true);
+        app.Network.Down = false;
+        await StartAsync(app, sendAllowed: true, crashFound: false);
+        lock (app.Server.State.Gate)
+            Assert.Single(app.Server.State.ClientReports);
 
-        new CrashRecovery(Options(stack, DateTimeOffset.UtcNow.AddMinutes(-1))).Begin();
-        await StartAsync(stack, sendAllowed: false, crashFound: true);
-        await StartAsync(stack, sendAllowed: true, crashFound: false);
-        lock (stack.Server.State.Gate)
-            Assert.Single(stack.Server.State.ClientReports);
+        new CrashRecovery(Options(app, DateTimeOffset.UtcNow.AddMinutes(-1))).Begin();
+        await StartAsync(app, sendAllowed: false, crashFound: true);
+        await StartAsync(app, sendAllowed: true, crashFound: false);
+        lock (app.Server.State.Gate)
+            Assert.Single(app.Server.State.ClientReports);
     }
 
     /// <summary>One start as the host runs it: begin, recover, send what waits, end cleanly.</summary>
-    private static async Task StartAsync(FeedbackStack stack, bool sendAllowed, bool crashFound)
+    private static async Task StartAsync(OnlineApp app, bool sendAllowed, bool crashFound)
     {
-        var crashes = new CrashRecovery(Options(stack, DateTimeOffset.UtcNow, sendAllowed));
+        var crashes = new CrashRecovery(Options(app, DateTimeOffset.UtcNow, sendAllowed));
         crashes.Begin();
         var crash = await crashes.RecoverAsync(CancellationToken.None);
         await crashes.SendPendingAsync(CancellationToken.None);
@@ -87,10 +90,10 @@ public sealed class CrashReportTests
         Assert.Equal(crashFound && sendAllowed, crash?.Reported == true);
     }
 
-    private static CrashRecoveryOptions Options(FeedbackStack stack, DateTimeOffset startedAt, bool sendAllowed = true) => new(
-        stack.Folder, Path.Combine(stack.Folder, "logs"), null, "1.0.0", BuildChannel.Beta, new UpdatePlatform("linux", "x86_64"),
-        startedAt, new HttpClientReportGateway(stack.Api.Anonymous, stack.Caller), () => sendAllowed, TimeProvider.System,
-        stack.Log, Guid.NewGuid);
+    private static CrashRecoveryOptions Options(OnlineApp app, DateTimeOffset startedAt, bool sendAllowed = true) => new(
+        app.Root, Path.Combine(app.Root, "logs"), null, "1.0.0", BuildChannel.Beta, new UpdatePlatform("linux", "x86_64"),
+        startedAt, new HttpClientReportGateway(app.Online.Api.Anonymous, app.Online.Caller), () => sendAllowed, TimeProvider.System,
+        app.Log, Guid.NewGuid);
 
     private static InvalidOperationException Thrown()
     {

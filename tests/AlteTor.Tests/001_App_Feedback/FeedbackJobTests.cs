@@ -6,130 +6,99 @@ using AlteTor.Stubs.GameServer;
 
 namespace AlteTor.Tests.AppFeedback;
 
-public sealed class FeedbackJobTests
+public sealed class FeedbackJobTests : IDisposable
 {
+    private readonly GameServerApp _server = GameServerApp.Start("http://127.0.0.1:0");
+
+    public void Dispose() => _server.Dispose();
+
     [Fact]
-    public async Task Feedback_with_a_screenshot_and_facts_is_uploaded_with_progress_listed_as_mine_and_follows_its_status()
+    public async Task Feedback_with_a_screenshot_and_facts_is_uploaded_with_progress_commented_on_and_follows_its_status()
     {
-        using var stack = new FeedbackStack();
-        await stack.SignUpAsync("ana@example.org");
-        using var service = stack.Service(new MemoryFeedbackStore());
-        var channel = new Channel(stack, service);
-        var connection = new RealtimeConnector(new SocketIoClient(new ClientWebSocketTransport(), stack.Main, TimeProvider.System),
-            stack.Main, TimeProvider.System, stack.Log, () => 0.0)
-            .Connect(new RealtimeConnectOptions(stack.Server.Url, "1.0.0", channel, channel));
+        using var app = new OnlineApp(_server);
+        await app.SignUpAsync("ana@example.org");
+        var service = app.Feedback;
         var progress = new List<double>();
-        using var watch = stack.Reactor.Effect(() => progress.AddRange(
+        using var watch = app.Reactor.Effect(() => progress.AddRange(
             service.Outbox.Lines.Value.Where(line => line.Status == OutboxStatus.Sending).Select(line => line.Progress)));
 
-        await stack.Run(service.StartAsync());
-        await stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [feedback] from ana@example.org")));
+        await app.Run(service.StartAsync());
+        await app.Run(service.Form.OpenAsync(FeedbackOrigin.None, new WindowScene("info [feedback] from ana@example.org")));
         service.Form.Edit(draft => draft with { Kind = FeedbackKind.Problem, Summary = "The mill stops", Description = "At dawn." });
-        var sent = await stack.Run(service.SendAsync());
+        var sent = await app.Run(service.SendAsync());
 
         Assert.Equal(SendOutcome.Sent, sent!.Outcome);
         Assert.Equal(1.0, progress[^1]);
         Assert.Empty(service.Outbox.Lines.Value);
         FeedbackItem item;
-        lock (stack.Server.State.Gate)
-            item = Assert.Single(stack.Server.State.Feedback);
-        Assert.Equal(FeedbackStack.Png, Assert.Single(item.Images).Data);
+        lock (_server.State.Gate)
+            item = Assert.Single(_server.State.Feedback);
+        Assert.Equal(WindowScene.Png, Assert.Single(item.Images).Data);
         Assert.Contains("\"hardware\"", item.Document);
         Assert.Contains("[email]", item.Document);
         Assert.DoesNotContain("ana@example.org", item.Document);
 
         // The backend's echo of this device's own send is not news.
-        Assert.False(service.Updated(sent.Feedback!.Id.ToString(), AlteTor.Contracts.Realtime.FeedbackStatus.New, sent.Feedback.UpdatedAt));
+        var id = sent.Feedback!.Id;
+        Assert.False(service.Updated(id.ToString(), AlteTor.Contracts.Realtime.FeedbackStatus.New, sent.Feedback.UpdatedAt));
+        await app.Run(service.Mine.OpenAsync());
+        Assert.Equal((id, FeedbackStatus.Received), Mine(service));
+        using var thread = service.Thread(id);
+        await app.Run(thread.LoadAsync());
+        Assert.True(await app.Run(thread.CommentAsync("  Still stuck.  ")));
+        Assert.Equal((FeedbackEventKind.Comment, "Still stuck."), (thread.View.Value.Detail!.Timeline[^1].Kind, thread.View.Value.Detail.Timeline[^1].Text));
 
-        await stack.Run(service.Mine.OpenAsync());
-        Assert.Equal((sent.Feedback.Id, FeedbackStatus.Received), Mine(service));
-
-        // Once the backend has been heard after the send, a change it makes is news to this device.
-        await stack.Pump(() => channel.Status == RealtimeStatus.Connected);
-        stack.Server.State.Pause(UniversePauseReason.Maintenance);
-        await stack.Pump(() => channel.Paused);
-        lock (stack.Server.State.Gate)
+        // Once the backend has been heard after the comment, a change it makes is news to this device.
+        await app.Until(() => app.Online.Realtime.Status.Value == RealtimeStatus.Connected);
+        _server.State.Pause(UniversePauseReason.Maintenance);
+        await app.Until(() => app.UniverseClock.IsPaused);
+        lock (_server.State.Gate)
         {
             item.Status = "in_analysis";
             item.UpdatedAt = DateTimeOffset.UtcNow;
         }
 
-        await stack.Pump(() => Mine(service).Status == FeedbackStatus.InAnalysis);
-        Assert.Equal([true], channel.News);
-        connection.Close();
+        var key = $"feedback:{id}";
+        await app.Until(() => app.Notices.Centre.Entries.Any(entry => entry.Notification.RepeatKey == key));
+        Assert.Equal(1, app.Notices.Centre.Entries.Single(entry => entry.Notification.RepeatKey == key).Count);
+        Assert.Equal(FeedbackStatus.InAnalysis, Mine(service).Status);
     }
 
     [Fact]
     public async Task Offline_feedback_waits_on_disk_and_is_sent_when_the_connection_returns()
     {
-        using var stack = new FeedbackStack();
-        await stack.SignUpAsync("ben@example.org");
+        using var app = new OnlineApp(_server);
+        await app.SignUpAsync("ben@example.org");
         var notices = new List<FeedbackNoticeKind>();
-        using (var service = stack.Service(new FileFeedbackStore(stack.Folder, TimeProvider.System)))
-        {
-            service.Notice += notice => notices.Add(notice.Kind);
-            await stack.Run(service.StartAsync());
-            await stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [shell] opened")));
+        app.Feedback.Notice += notice => notices.Add(notice.Kind);
+        await app.Run(app.Feedback.StartAsync());
+        await app.Run(app.Feedback.Form.OpenAsync(FeedbackOrigin.None, new WindowScene("info [shell] opened")));
 
-            // An empty message is not sent.
-            Assert.Null(await stack.Run(service.SendAsync()));
+        // An empty message is not sent.
+        Assert.Null(await app.Run(app.Feedback.SendAsync()));
 
-            stack.Network.Down = true;
-            service.Form.Edit(draft => draft with { Kind = FeedbackKind.Suggestion, Summary = "Night mode", Description = "Please." });
-            Assert.Equal(SendOutcome.Queued, (await stack.Run(service.SendAsync()))!.Outcome);
-            Assert.Equal(OutboxStatus.Waiting, Assert.Single(service.Outbox.Lines.Value).Status);
-            service.Flush(TimeSpan.FromSeconds(5));
-        }
+        // The connection goes with the network.
+        app.Online.Realtime.Stop();
+        app.Network.Down = true;
+        app.Feedback.Form.Edit(draft => draft with { Kind = FeedbackKind.Suggestion, Summary = "Night mode", Description = "Please." });
+        Assert.Equal(SendOutcome.Queued, (await app.Run(app.Feedback.SendAsync()))!.Outcome);
+        Assert.Equal(OutboxStatus.Waiting, Assert.Single(app.Feedback.Outbox.Lines.Value).Status);
+        app.Feedback.Flush(TimeSpan.FromSeconds(5));
+        Assert.Equal("Night mode", Assert.Single(new FileFeedbackStore(app.Root, TimeProvider.System).LoadQueue()).Summary);
 
-        // The next start reads it back from the disk, and the connection coming back sends it.
-        using var next = stack.Service(new FileFeedbackStore(stack.Folder, TimeProvider.System));
-        await stack.Run(next.StartAsync());
-        await stack.Pump(() => next.Outbox.Lines.Value is [{ Status: OutboxStatus.Waiting }]);
-        Assert.Equal("Night mode", next.Outbox.Lines.Value[0].Summary);
-        stack.Network.Down = false;
-        stack.Connection.Value = RealtimeStatus.Connected;
-        await stack.Pump(() => next.Outbox.Lines.Value.Count == 0);
-
-        lock (stack.Server.State.Gate)
-            Assert.Equal("Night mode", Assert.Single(stack.Server.State.Feedback).Summary);
-        Assert.Equal([FeedbackNoticeKind.Queued], notices);
-        next.Flush(TimeSpan.FromSeconds(5));
-        Assert.Empty(new FileFeedbackStore(stack.Folder, TimeProvider.System).LoadQueue());
+        app.Network.Down = false;
+        app.Online.Realtime.Start();
+        await app.Until(() => app.Feedback.Outbox.Lines.Value.Count == 0);
+        lock (_server.State.Gate)
+            Assert.Equal("Night mode", Assert.Single(_server.State.Feedback).Summary);
+        Assert.Equal([FeedbackNoticeKind.Queued, FeedbackNoticeKind.Sent], notices);
+        app.Feedback.Flush(TimeSpan.FromSeconds(5));
+        Assert.Empty(new FileFeedbackStore(app.Root, TimeProvider.System).LoadQueue());
     }
 
     private static (Guid Id, FeedbackStatus? Status) Mine(FeedbackService service)
     {
         var line = Assert.Single(service.Mine.View.Value.Items);
         return (line.Id, line.Status);
-    }
-
-    /// <summary>
-    /// What the host's realtime channel does for feedback: the connection's status is the one the service follows,
-    /// and a feedback.updated event is handed to the service as GameFeedback hands it. The universe pausing is
-    /// heard too, as a sign that the backend has looked at its state since the send.
-    /// </summary>
-    private sealed class Channel(FeedbackStack stack, FeedbackService service) : IRealtimeHandlers, IRealtimeAccessTokens
-    {
-        public RealtimeStatus Status { get; private set; }
-        public bool Paused { get; private set; }
-        public List<bool> News { get; } = [];
-
-        public Task<string> GetAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken) =>
-            Task.FromResult(stack.Tokens.Access!);
-
-        public void OnStatus(RealtimeStatus status) => stack.Connection.Value = Status = status;
-
-        public void OnConnected(bool reconnected) { }
-
-        public void OnEvent(ServerEvent serverEvent)
-        {
-            if (serverEvent is ServerEvent.FeedbackUpdated updated)
-                News.Add(service.Updated(updated.Payload.Id, updated.Payload.Status, updated.Payload.UpdatedAt));
-            Paused |= serverEvent is ServerEvent.UniverseClock { Payload.Paused: true };
-        }
-
-        public void OnRefused(RealtimeOutcome.Refused refusal) { }
-
-        public void OnStopped() { }
     }
 }

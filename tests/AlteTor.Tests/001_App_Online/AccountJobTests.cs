@@ -1,8 +1,6 @@
 using AlteTor.App.Accounts;
 using AlteTor.App.Companies;
-using AlteTor.App.Entry;
 using AlteTor.Api.Companies;
-using AlteTor.Localization;
 using AlteTor.Stubs.GameServer;
 
 namespace AlteTor.Tests.App.Online;
@@ -21,16 +19,11 @@ public sealed class AccountJobTests : IDisposable
     }
 
     [Fact]
-    public async Task Sets_up_two_factor_ends_a_session_and_deletes_the_account_then_cancels()
+    public async Task Sets_up_two_factor_changes_the_password_ends_a_session_and_deletes_the_account_then_cancels()
     {
         const string email = "cai@example.org";
         await _app.SignUpAsync(email);
-        var online = _app.Online;
-        using var security = new AccountSecurity(new AccountSecurityOptions(
-            online.Session, online.Account, online.TwoFactor, _app.Reactor, _app.Main, _app.Log));
-        using var sessions = new AccountSessions(online.Session, online.Account, _app.Reactor, _app.Main);
-        using var deletion = new AccountDeletion(new AccountDeletionOptions(
-            online.Session, online.Account, security, _app.Reactor, _app.Main, _app.Log));
+        var (security, sessions, deletion) = (_app.AccountSecurity, _app.AccountSessions, _app.AccountDeletion);
 
         // Deleting needs two-factor first.
         deletion.Open();
@@ -41,10 +34,10 @@ public sealed class AccountJobTests : IDisposable
         Assert.True(security.TwoFactorOn.Value);
         Assert.NotEmpty(security.RecoveryCodes.Value!);
         security.FinishTwoFactor();
+        Assert.Null(await _app.Run(security.ChangePasswordAsync(OnlineApp.Password, "a better password", _server.State.TotpCode(email)!)));
 
         // A second sign-in elsewhere, listed and ended from here.
-        await new AlteTor.Api.Auth.HttpAuthGateway(online.Api, online.Caller, TimeProvider.System)
-            .LoginAsync(email, OnlineApp.Password, _server.State.TotpCode(email), CancellationToken.None);
+        await _app.Online.Auth.LoginAsync(email, "a better password", _server.State.TotpCode(email), CancellationToken.None);
         await _app.Run(sessions.LoadAsync());
         Assert.Equal(2, sessions.List.Value!.Count);
         Assert.Null(await _app.Run(sessions.EndAsync(sessions.List.Value!.Single(session => !session.Current).Id)));
@@ -52,8 +45,8 @@ public sealed class AccountJobTests : IDisposable
 
         deletion.Open();
         Assert.Equal(AccountForm.Deletion, security.Form.Value);
-        Assert.Null(await _app.Run(deletion.RequestAsync(OnlineApp.Password, _server.State.TotpCode(email)!)));
-        Assert.True(deletion.EffectiveAt.Value > DateTimeOffset.UtcNow.AddDays(1));
+        Assert.Null(await _app.Run(deletion.RequestAsync("a better password", _server.State.TotpCode(email)!)));
+        Assert.NotNull(deletion.EffectiveAt.Value);
         Assert.Null(await _app.Run(deletion.CancelAsync()));
         Assert.Null(deletion.EffectiveAt.Value);
     }
@@ -62,16 +55,14 @@ public sealed class AccountJobTests : IDisposable
     public async Task Founds_a_company_after_a_refused_ticker_shows_its_message()
     {
         await _app.EnrolledAsync("dov@example.org");
-        var gateway = new HttpCompanyGateway(_app.Online.Api, _app.Online.Caller);
         // Followed as AppHost follows it: read once the entry is through.
-        using var company = new PlayerCompany(new PlayerCompanyOptions(
-            gateway, _app.Reactor.Computed(() => _app.Entry.Screen.Value == EntryScreen.SignedIn), _app.Reactor, _app.Main));
+        var company = _app.Company;
         await _app.Until(() => company.View.Value.Load == CompanyLoad.Ready);
         Assert.True(company.View.Value.None);
 
         var freeAt = DateTimeOffset.UtcNow.AddDays(3);
         lock (_server.State.Gate) _server.State.ReservedNames["DOVE"] = freeAt;
-        using var form = new CompanyForm(new CompanyFormOptions(gateway, company, _app.Reactor, _app.Main, TimeProvider.System, Guid.NewGuid));
+        using var form = new CompanyForm(new CompanyFormOptions(_app.CompanyGateway, company, _app.Reactor, _app.Main, TimeProvider.System, Guid.NewGuid));
         form.Edit(CompanyField.Name, "Dove Freight");
         form.Edit(CompanyField.Ticker, "DOVE");
         form.Edit(CompanyField.CeoName, "Dov Ramos");

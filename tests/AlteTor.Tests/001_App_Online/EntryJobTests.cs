@@ -1,11 +1,5 @@
-using AlteTor.App.Accounts;
-using AlteTor.App.Companies;
 using AlteTor.App.Entry;
 using AlteTor.App.Startup;
-using AlteTor.Api.Companies;
-using AlteTor.Core;
-using AlteTor.Localization;
-using AlteTor.Session;
 using AlteTor.Stubs.GameServer;
 using AlteTor.Update;
 
@@ -20,17 +14,14 @@ public sealed class EntryJobTests : IDisposable
     [Fact]
     public async Task Starts_signed_out_on_sign_in_and_lands_signed_in_with_a_remembered_session()
     {
-        var vault = new MemoryTokenVault();
-        using (var first = new OnlineApp(_server, vault))
-        {
-            await first.Run(first.Entry.StartAsync());
-            Assert.Equal(UpdatePhase.UpToDate, first.Online.Updates.Phase.Value);
-            Assert.Equal(StartupPhase.Ready, first.Online.Startup.Phase.Value);
-            Assert.Equal(EntryScreen.SignIn, first.Entry.Screen.Value);
-            await first.SignUpAsync("ana@example.org");
-        }
+        using var first = new OnlineApp(_server);
+        await first.Run(first.Entry.StartAsync());
+        Assert.Equal(UpdatePhase.UpToDate, first.Online.Updates.Phase.Value);
+        Assert.Equal(StartupPhase.Ready, first.Online.Startup.Phase.Value);
+        Assert.Equal(EntryScreen.SignIn, first.Entry.Screen.Value);
+        await first.SignUpAsync("ana@example.org");
 
-        using var second = new OnlineApp(_server, vault);
+        using var second = first.Restart();
         await second.Run(second.Entry.StartAsync());
         Assert.True(second.Online.Session.IsSignedIn.Value);
         Assert.Equal("ana@example.org", second.Email);

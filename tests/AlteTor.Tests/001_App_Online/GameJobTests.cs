@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json.Nodes;
-using AlteTor.Api.GameData;
 using AlteTor.Api.Planner;
 using AlteTor.Api.Premium;
 using AlteTor.App.GameData;
@@ -29,11 +28,7 @@ public sealed class GameJobTests : IDisposable
     public async Task An_unpaid_account_is_gated_until_premium_changes_over_realtime()
     {
         await _app.EnrolledAsync("eli@example.org");
-        var online = _app.Online;
-        using var premium = new PremiumAccount(new PremiumAccountOptions(
-            new HttpPremiumGateway(online.Api, online.Caller), online.Session.Account, online.Session.IsSignedIn,
-            _app.Reactor, _app.Main, TimeProvider.System));
-        online.Realtime.PremiumChanged += premium.Hear;
+        var (online, premium) = (_app.Online, _app.Premium);
 
         await _app.Run(premium.OpenAsync());
         Assert.Equal(PremiumPlan.Free, premium.View.Value.Status!.Plan);
@@ -48,7 +43,7 @@ public sealed class GameJobTests : IDisposable
     [Fact]
     public async Task Plans_a_product_switches_its_route_and_retries_after_a_failure()
     {
-        using var planner = new PlannerSession(new HttpPlannerGateway(_app.Online.Api.Anonymous, _app.Online.Caller), _app.Reactor, _app.Main);
+        var planner = _app.Planner;
         await _app.Run(planner.PlanAsync(new PlannerForm("iron", 10, PlanPeriod.Hour, null)));
         var first = planner.State.Value.Plan!.Root;
         Assert.Equal(PlannerLoad.Ready, planner.State.Value.Load);
@@ -69,11 +64,9 @@ public sealed class GameJobTests : IDisposable
     public async Task Game_data_is_fetched_cached_refreshed_by_its_version_event_and_searched()
     {
         await _app.EnrolledAsync("gus@example.org");
-        var online = _app.Online;
+        var (online, store) = (_app.Online, _app.GameData);
+        // Where AppHost keeps the game data it has read.
         var cache = new GameDataFileCache(Path.Combine(_app.Root, "game-data"));
-        using var store = new GameDataStore(new GameDataStoreOptions(
-            new HttpGameDataGateway(online.Api.Anonymous, online.Caller), cache, _app.Reactor, _app.Main, work => Task.Run(work), _app.Log));
-        online.Realtime.GameDataVersion += version => store.HearAsync(GameDataVersion.Of(version));
 
         await _app.Run(store.OpenCatalogAsync());
         var seed = store.Catalog.Value;

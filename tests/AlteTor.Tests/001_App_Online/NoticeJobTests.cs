@@ -1,9 +1,3 @@
-using AlteTor.Api.Site;
-using AlteTor.Api.Transparency;
-using AlteTor.App;
-using AlteTor.App.Notifications;
-using AlteTor.App.Roadmap;
-using AlteTor.App.Transparency;
 using AlteTor.App.Updates;
 using AlteTor.Contracts.Api;
 using AlteTor.Contracts.Realtime;
@@ -29,38 +23,27 @@ public sealed class NoticeJobTests : IDisposable
     [Fact]
     public async Task Announcements_reach_the_board_and_the_centre_and_catch_up_after_a_reconnect()
     {
-        var online = _app.Online;
-        var publicContent = new HttpPublicContentGateway(online.Api.Anonymous, online.Caller);
+        var (online, board) = (_app.Online, _app.Announcements);
         lock (_server.State.Gate)
             _server.State.Roadmap = new RoadmapDto { Revision = 1, Phases = [new RoadmapPhaseDto { Id = "p1", Code = "P1", Title = new() { En = "Ships" } }] };
-        using var roadmap = new RoadmapReader(publicContent, _app.Reactor, _app.Main);
-        using var transparency = new TransparencyReader(new TransparencyReaderOptions(
-            new HttpPublicTransparencyGateway(online.Api.Anonymous, online.Caller), _app.Reactor, _app.Main, TimeProvider.System));
         // Read before anyone signs in.
-        await _app.Run(roadmap.OpenAsync());
-        await _app.Run(transparency.OpenAsync());
-        Assert.Equal(("P1", true), (roadmap.View.Value.Roadmap!.Phases.Single().Code, transparency.View.Value.NothingPublished));
+        await _app.Run(_app.Roadmap.OpenAsync());
+        await _app.Run(_app.Transparency.OpenAsync());
+        Assert.Equal(("P1", true), (_app.Roadmap.View.Value.Roadmap!.Phases.Single().Code, _app.Transparency.View.Value.NothingPublished));
 
-        // Wired as AppHost wires them.
-        var notices = new Notices(() => new ClientSettings());
-        var sources = new NotificationSources(notices, TimeProvider.System);
-        using var heard = sources.Attach(online.Realtime, _app.UniverseClock, _app.Reactor);
-        var board = new AnnouncementBoard(TimeProvider.System, _app.Reactor);
-        board.Toasted += sources.Announcement;
-        online.Realtime.Announcement += board.Hear;
-        using var catchUp = new AnnouncementCatchUp(publicContent, board, _app.Main, _app.Log);
-        online.Realtime.Reconnected += () => catchUp.CatchUpAsync();
-
+        using var other = new OnlineApp(_server);
+        await other.SignUpAsync("gia@example.org");
         await _app.EnrolledAsync("fay@example.org");
         await _app.Until(() => online.Realtime.Status.Value == RealtimeStatus.Connected);
+        await other.Until(() => other.Online.Realtime.Status.Value == RealtimeStatus.Connected);
         var toast = Publish(AnnouncementDtoForm.Toast, "Servers move tonight");
-        await _app.Until(() => notices.Centre.Entries.Any(entry => entry.Notification.RepeatKey == $"announcement:{toast}"));
+        await _app.Until(() => _app.Notices.Centre.Entries.Any(entry => entry.Notification.RepeatKey == $"announcement:{toast}"));
 
         // A banner published while the channel is down is read again once it reconnects.
         online.Realtime.Stop();
         var banner = Publish(AnnouncementDtoForm.Banner, "Maintenance on Sunday");
-        // The stand-in looks for changes every 100 ms; by now it has sent this one to no one.
-        await Task.Delay(TimeSpan.FromSeconds(1));
+        // Once a player still connected has heard it, the stand-in has sent it, and not to this channel.
+        await other.Until(() => other.Announcements.Banner.Value?.Id == banner.ToString());
         online.Realtime.Start();
         await _app.Until(() => online.Realtime.Status.Value == RealtimeStatus.Connected);
         Assert.Null(board.Banner.Value);

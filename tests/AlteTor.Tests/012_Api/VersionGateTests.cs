@@ -1,4 +1,5 @@
 using AlteTor.Api;
+using AlteTor.Stubs.GameServer;
 using Xunit;
 
 namespace AlteTor.Tests.Api;
@@ -8,30 +9,35 @@ public sealed class VersionGateTests
     [Fact]
     public async Task A_426_answer_reaches_the_gate_as_update_required()
     {
-        using var online = new OnlineStack(clientVersion: "1.0.0");
-        online.Server.State.RequiredClientVersion = "1.2.0";
-        online.Server.State.LatestClientVersion = "1.3.0";
+        using var server = GameServerApp.Start("http://127.0.0.1:0");
+        using var app = new OnlineApp(server);
+        server.State.RequiredClientVersion = "0.6.0";
+        server.State.LatestClientVersion = "0.7.0";
         ClientOutdated? heard = null;
-        online.Gate.Outdated += refusal => heard = refusal;
+        app.Online.VersionGate.Outdated += refusal => heard = refusal;
 
-        var refused = await Assert.ThrowsAsync<ApiRequestException>(() => online.Auth.GetTermsAsync(CancellationToken.None));
+        var refused = await Assert.ThrowsAsync<ApiRequestException>(() => app.Online.Auth.GetTermsAsync(CancellationToken.None));
         Assert.Equal("CLIENT_OUTDATED", refused.Error.Code);
         Assert.Equal(426, refused.Status);
-        online.Main.RunPending();
-        Assert.Equal(new ClientOutdated("1.2.0", "1.3.0"), heard);
+        await app.Until(() => heard is not null);
+        Assert.Equal(new ClientOutdated("0.6.0", "0.7.0"), heard);
     }
 
     [Fact]
     public async Task A_client_at_the_required_version_passes_and_no_answer_is_a_network_error()
     {
-        using var online = new OnlineStack(clientVersion: "1.2.0");
-        online.Server.State.RequiredClientVersion = "1.2.0";
-        await online.Auth.GetTermsAsync(CancellationToken.None);
+        var server = GameServerApp.Start("http://127.0.0.1:0");
+        using var app = new OnlineApp(server);
+        server.State.RequiredClientVersion = OnlineApp.Version;
+        await app.Online.Auth.GetTermsAsync(CancellationToken.None);
+        var outdated = false;
+        app.Online.VersionGate.Outdated += _ => outdated = true;
 
-        online.Server.Dispose();
-        var unreachable = await Assert.ThrowsAsync<ApiRequestException>(() => online.Auth.GetTermsAsync(CancellationToken.None));
+        server.Dispose();
+        var unreachable = await Assert.ThrowsAsync<ApiRequestException>(() => app.Online.Auth.GetTermsAsync(CancellationToken.None));
         Assert.Equal("NETWORK_ERROR", unreachable.Error.Code);
         Assert.Null(unreachable.Status);
-        Assert.Equal(0, online.Main.Pending);
+        app.Main.RunPending();
+        Assert.False(outdated);
     }
 }
