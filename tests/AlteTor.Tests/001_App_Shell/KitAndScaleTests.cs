@@ -2,9 +2,9 @@ using AlteTor.App;
 using AlteTor.App.Kit;
 using AlteTor.Workspace;
 
-namespace AlteTor.Tests.Game;
+namespace AlteTor.Tests.App.Shell;
 
-/// <summary>The engine-free rules under the game's windows and menus: the monitor scale, the menu's keyboard cursor
+/// <summary>The rules under the game's windows and menus: the monitor scale, the menu's keyboard cursor
 /// and its hover timer.</summary>
 public sealed class KitAndScaleTests
 {
@@ -35,30 +35,23 @@ public sealed class KitAndScaleTests
     [Fact]
     public void A_submenu_opens_after_a_rest_stays_open_on_the_way_to_it_and_closes_when_the_pointer_rests_elsewhere()
     {
-        var time = new StepTime();
+        var time = new TestClock();
         var hover = new MenuHover(time);
         // Entry 1 carries a submenu; the entries are 20 high, the submenu opens to the right at x 200.
         hover.Move(new LogicalPoint(50, 30), 1, hasSubmenu: true);
         Assert.Null(hover.Poll());
-        time.Now += MenuHover.Dwell;
+        time.Advance(MenuHover.Dwell);
         Assert.Equal(new MenuHoverAction(MenuHoverKind.Open, 1), hover.Poll());
         hover.Opened(1, new LogicalRect(200, 20, 150, 200));
 
         // Heading for the submenu across entry 2 decides nothing, however long it takes.
         hover.Move(new LogicalPoint(120, 50), 2, hasSubmenu: false);
-        time.Now += MenuHover.Dwell;
+        time.Advance(MenuHover.Dwell);
         Assert.Null(hover.Poll());
 
         // Moving away from it and resting on entry 2 closes it.
         hover.Move(new LogicalPoint(60, 52), 2, hasSubmenu: false);
-        time.Now += MenuHover.Dwell;
+        time.Advance(MenuHover.Dwell);
         Assert.Equal(new MenuHoverAction(MenuHoverKind.Close, 1), hover.Poll());
-    }
-
-    private sealed class StepTime : TimeProvider
-    {
-        public DateTimeOffset Now { get; set; } = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
-
-        public override DateTimeOffset GetUtcNow() => Now;
     }
 }
