@@ -45,6 +45,7 @@ public sealed class FeedbackJobTests : IDisposable
         Assert.Equal((id, FeedbackStatus.Received), Mine(service));
         using var thread = service.Thread(id);
         await app.Run(thread.LoadAsync());
+        Assert.Equal(WindowScene.Png, await app.Run(thread.ImageAsync(0)));
         Assert.True(await app.Run(thread.CommentAsync("  Still stuck.  ")));
         Assert.Equal((FeedbackEventKind.Comment, "Still stuck."), (thread.View.Value.Detail!.Timeline[^1].Kind, thread.View.Value.Detail.Timeline[^1].Text));
 
