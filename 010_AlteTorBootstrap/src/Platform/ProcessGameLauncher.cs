@@ -23,26 +23,24 @@ public sealed class ProcessGameLauncher(TimeProvider time, TimeSpan? helloTimeou
 		}
 
 		using CancellationTokenSource guard = new();
+		// Armed before the wait, so a game that never says hello fails the launch at the hello timeout.
+		await using ITimer timer = time.RegisterTimerAt(guard.Cancel, _timeout);
 		// The read ends on the guard's timer and on the caller's cancellation alike.
 		Task<Hello> hello = HelloPipe.ReadAsync(listener, guard.Token).AsTask().WaitAsync(cancel);
-		Task<string> exit = game.WaitForExitAsync(guard.Token).ContinueWith(_ => $"the game exited with code {game.ExitCode}", TaskScheduler.Default);
+		Task<string> exit = game.WaitForExitAsync(guard.Token).ContinueWith(_ => game.HasExited
+			? $"the game exited with code {game.ExitCode}" : "the game did not say hello in time", TaskScheduler.Default);
 
 		// Nothing leaks: the pipe dies with the game, and exiting loses to a hello at the same instant.
 		Task finished = await Task.WhenAny(hello, exit).ConfigureAwait(false);
-		if (finished == exit)
+		if (finished == exit || hello.IsCanceled && guard.IsCancellationRequested)
 		{
 			return LaunchOutcome.Failed(await exit.ConfigureAwait(false));
 		}
 
-		// Armed only once the hello is in hand.
-		await using (time.RegisterTimerAt(guard.Cancel, _timeout))
+		// The acknowledgement gets five seconds of its own.
+		if (!await HelloPipe.SendAsync(helloPipe, HelloResponse.Accepted, TimeSpan.FromSeconds(5), cancel).ConfigureAwait(false))
 		{
-			// The acknowledgement gets five seconds of its own. The guard timer separately bounds
-			// the whole exchange by the hello timeout.
-			if (!await HelloPipe.SendAsync(helloPipe, HelloResponse.Accepted, TimeSpan.FromSeconds(5), cancel).ConfigureAwait(false))
-			{
-				return LaunchOutcome.Failed("the game left without answering");
-			}
+			return LaunchOutcome.Failed("the game left without answering");
 		}
 
 		// The hello is already complete here, so this await returns at once.

@@ -64,6 +64,7 @@ public sealed class LauncherTests
         Assert.True(records.Of("0.1.0", "vulkan").Hello);
         Assert.Equal(new CurrentPointer("0.1.0", "0.2.0"), root.Pointer);
         Assert.False(File.Exists(root.Layout.CompleteMarker("0.2.0")));
+        Assert.Equal("the game did not say hello in time", (await new AlteTor.Bootstrap.Platform.ProcessGameLauncher(TimeProvider.System, TimeSpan.FromSeconds(1)).LaunchAsync("sleep", ["5"], root.Path, LocalPipe.NewHelloName(), CancellationToken.None)).Failure);
     }
 
     [Fact]
