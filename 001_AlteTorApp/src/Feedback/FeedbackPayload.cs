@@ -15,9 +15,8 @@ public static class FeedbackPayload
     /// <param name="draft">The user's words, as edited.</param>
     /// <param name="snapshot">Every scrubbed technical fact and log, after the editor's one preview.</param>
     /// <param name="anonymous">
-    /// Whether the submission is anonymous. Then an entered reply email leaves the document entirely,
-    /// however optional that email is: it exists to be answered, and an anonymous report receives no answer.
-    /// Otherwise the email travels only if the user entered it.
+    /// Whether the submission is anonymous (signed out). Then the reply email the user entered travels: it is
+    /// the only way back to an anonymous sender. Signed in, the account is the way back and no email is written.
     /// </param>
     /// <returns>
     /// The document as JSON: every text trimmed, and the snapshot nested whole as
@@ -36,7 +35,7 @@ public static class FeedbackPayload
             ["type"] = draft.Kind is { } kind ? FactCodes.Of(kind) : null,
             ["summary"] = draft.Summary.Trim(),
             ["description"] = draft.Description.Trim(),
-            ["replyEmail"] = !anonymous && email.Length > 0 ? email : null,
+            ["replyEmail"] = anonymous && email.Length > 0 ? email : null,
             ["technicalData"] = parsed["technicalData"]!.DeepClone(),
             ["place"] = Place(draft.Origin, parsed["place"]!.AsObject()),
             ["logs"] = parsed["logs"]!.DeepClone(),

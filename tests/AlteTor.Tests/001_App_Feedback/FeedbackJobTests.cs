@@ -25,6 +25,7 @@ public sealed class FeedbackJobTests
         await stack.Run(service.StartAsync());
         await stack.Run(service.Form.OpenAsync(FeedbackOrigin.None, FeedbackStack.Scene("info [feedback] from ana@example.org")));
         service.Form.Edit(draft => draft with { Kind = FeedbackKind.Problem, Summary = "The mill stops", Description = "At dawn." });
+        Assert.Contains("ana.reply@example.org", FeedbackPayload.Write(service.Form.Draft.Value with { ReplyEmail = "ana.reply@example.org" }, service.Form.Snapshot.Value!, anonymous: true));
         var sent = await stack.Run(service.SendAsync());
 
         Assert.Equal(SendOutcome.Sent, sent!.Outcome);
