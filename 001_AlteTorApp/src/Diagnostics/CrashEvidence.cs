@@ -75,7 +75,7 @@ internal static class CrashEvidence
         // Run through the same rule as the hand-typed reports, so a path or token the
         // trace happens to capture is not sent for being an exception rather than a
         // report someone typed.
-        string stack = LogScrubber.Text(parts.Count == 0 ? NoTrace : string.Join("\n\n", parts));
+        string stack = LogScrubber.Report(parts.Count == 0 ? NoTrace : string.Join("\n\n", parts));
 
         // The crashed run's version wins. This run's version is used only when the mark recorded
         // none.

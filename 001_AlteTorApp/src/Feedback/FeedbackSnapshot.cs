@@ -128,7 +128,7 @@ public sealed class FeedbackSnapshot
         // Scrubbing runs before the cut, so a line is measured after scrubbing. A 2,500-character
         // result keeps its first 2,000 characters.
         foreach (var line in lines.Skip(Math.Max(0, lines.Count - count))
-                     .Select(LogScrubber.Text)
+                     .Select(LogScrubber.Report)
                      .Select(line => JsonValue.Create(line.Length <= length ? line : line[..length])))
             values.Add(line);
         return values;
@@ -143,7 +143,7 @@ public sealed class FeedbackSnapshot
             property => KeyValuePair.Create<string, JsonNode?>(property.Key, Scrubbed(property.Value)))),
         JsonArray value => new JsonArray([.. value.Select(Scrubbed)]),
         JsonValue value when value.GetValueKind() is JsonValueKind.String
-            => JsonValue.Create(LogScrubber.Text(value.GetValue<string>())),
+            => JsonValue.Create(LogScrubber.Report(value.GetValue<string>())),
         _ => node.DeepClone(),
     };
 }

@@ -32,6 +32,7 @@ public sealed class CrashReportTests
             (report.Kind, report.Version, report.Channel, report.Arch));
         Assert.NotEqual(Guid.Empty, report.InstallId);
         Assert.StartsWith("System.InvalidOperationException\n", report.Stack);
+        Assert.Contains(" in [path]:line ", report.Stack);
         Assert.InRange(report.Metrics!["uptimeSeconds"], 299, 301);
         Assert.False(File.Exists(Path.Combine(stack.Folder, LastRun.FileName)));
     }
