@@ -248,7 +248,7 @@ public partial class AdminFeedbackPanel : PanelView
         }
         if (view.Lines.Count == 0)
         {
-            _list!.AddChild(Text(() => L.Admin.Feedback.Empty, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+            _list!.AddChild(Text(() => L.Admin.Feedback.Empty, AlteTor.Game.Theme.Variations.TextHint, center: true));
             return;
         }
         foreach (var item in view.Lines)
@@ -350,7 +350,7 @@ public partial class AdminFeedbackPanel : PanelView
             // Three empty states: busy shows a spinner, no selection shows a hint, and a selected
             // case that failed to load shows nothing here because its error is in the errors box.
             if (current.Busy) _case!.AddChild(new KitSpinner { Name = "Loading" });
-            else if (current.Id is null) _case!.AddChild(Text(() => L.Admin.Feedback.Pick, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+            else if (current.Id is null) _case!.AddChild(Text(() => L.Admin.Feedback.Pick, AlteTor.Game.Theme.Variations.TextHint, center: true));
             return;
         }
         var feedback = view.Feedback;
@@ -426,7 +426,7 @@ public partial class AdminFeedbackPanel : PanelView
         { Name = "ViewAs", Off = true, DisabledReason = () => L.Admin.Feedback.Place.ViewAsLater };
         actions.AddChild(ViewAs);
         section.AddChild(actions);
-        section.AddChild(Text(() => L.Admin.Feedback.Place.OpenHint, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+        section.AddChild(Text(() => L.Admin.Feedback.Place.OpenHint, AlteTor.Game.Theme.Variations.TextHint, center: true));
         _case!.AddChild(section);
     }
 
@@ -630,7 +630,7 @@ public partial class AdminFeedbackPanel : PanelView
         _templates.AddChild(Field(() => L.Admin.Feedback.Reply.TemplateTextEn, textEn));
         _templates.AddChild(Field(() => L.Admin.Feedback.Reply.TemplateTitlePt, titlePt));
         _templates.AddChild(Field(() => L.Admin.Feedback.Reply.TemplateTextPt, textPt));
-        _templates.AddChild(Text(() => L.Admin.Feedback.Reply.TemplateHint("{version}"), AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+        _templates.AddChild(Text(() => L.Admin.Feedback.Reply.TemplateHint("{version}"), AlteTor.Game.Theme.Variations.TextHint, center: true));
         var bar = new HBoxContainer { ThemeTypeVariation = AlteTor.Game.Theme.Variations.GapSm };
         var save = new KitButton(ButtonKind.Primary, () => L.Admin.Feedback.Reply.SaveTemplate) { Name = "SaveTemplate" };
         void Validate() => save.Off = !ReplyComposer.Complete(titleEn.Text, titlePt.Text, textEn.Text, textPt.Text);
@@ -710,7 +710,7 @@ public partial class AdminFeedbackPanel : PanelView
         }
         // Off still shows the create button below its hint.
         if (current.IssueStep == IssueStep.Off)
-            _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.Off, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+            _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.Off, AlteTor.Game.Theme.Variations.TextHint, center: true));
         var edit = current.Issue;
         if (edit is null)
         {
@@ -721,7 +721,7 @@ public partial class AdminFeedbackPanel : PanelView
             _issue!.AddChild(IssueButton);
             return;
         }
-        _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.PreviewHint, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+        _issue!.AddChild(Text(() => L.Admin.Feedback.Issue.PreviewHint, AlteTor.Game.Theme.Variations.TextHint, center: true));
         var title = new KitTextInput { Name = "IssueTitle", Text = edit.Title };
         var body = new KitTextArea(null, 10) { Name = "IssueBody", Text = edit.Body };
         _issue!.AddChild(Field(() => L.Admin.Feedback.Issue.IssueTitle, title));
@@ -754,7 +754,7 @@ public partial class AdminFeedbackPanel : PanelView
         // No pictures, no section.
         if (feedback.Images.Count == 0) return;
         var section = Section("Images", () => L.Admin.Feedback.ImagesTitle);
-        section.AddChild(Text(() => L.Admin.Feedback.Zoom, AlteTor.Game.Theme.Variations.TextHint, wrap: true));
+        section.AddChild(Text(() => L.Admin.Feedback.Zoom, AlteTor.Game.Theme.Variations.TextHint, center: true));
         var row = new HFlowContainer { Name = "Thumbnails", ThemeTypeVariation = AlteTor.Game.Theme.Variations.FlowGap };
         _zoom = new TextureRect
         {

@@ -525,9 +525,10 @@ public abstract partial class PanelView : Control
 
     /// <summary>A label over a fixed catalog message (design system §14), re-translated on a language change; wrapping is the panel's own
     /// call where the text must keep the panel as narrow as anything else in it (design system §15.6).</summary>
-    protected Label Text(Func<Msg> message, StringName variation, bool wrap = false)
+    protected Label Text(Func<Msg> message, StringName variation, bool wrap = false, bool center = false)
     {
         Label label = new() { ThemeTypeVariation = variation, AutowrapMode = wrap ? TextServer.AutowrapMode.WordSmart : TextServer.AutowrapMode.Off, MouseFilter = MouseFilterEnum.Pass };
+        if (center) label.HorizontalAlignment = HorizontalAlignment.Center;
         NodeBindings.BindText(label, Shell.Localizer, message);
         return label;
     }
