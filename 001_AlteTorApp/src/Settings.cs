@@ -133,7 +133,7 @@ public sealed class SettingsStore(string folder, TimeProvider time)
             // Camera sensitivities fall back to 1.0 and the invert flags to false, not to
             // fallback, and comfort fields fall back to CameraComfort.Default. FpsCap and
             // FieldOfView must be whole numbers in their fixed lists, so a stored 60.5 takes the
-            // default.
+            // default. A player's tier is Low, Medium or High; a detected tier's name takes the default.
             ClientSettings settings = new()
             {
                 Locale = Text(root, "locale"),
@@ -144,7 +144,7 @@ public sealed class SettingsStore(string folder, TimeProvider time)
                 ReduceTransparency = Flag(root, "reduceTransparency") ?? fallback.ReduceTransparency,
                 ReducedMotion = Flag(root, "reducedMotion"),
                 ColorVision = Choice<ColorVision>(root, "colorVision") ?? fallback.ColorVision,
-                Tier = Choice<QualityTier>(root, "tier") ?? fallback.Tier,
+                Tier = Choice<QualityTier>(root, "tier") is QualityTier tier && tier <= QualityTier.High ? tier : fallback.Tier,
                 Vsync = Flag(root, "vsync") ?? fallback.Vsync,
                 FpsCap = Number(root, "fpsCap") is double cap && cap == (int)cap && ClientSettings.FpsCaps.Contains((int)cap) ? (int)cap : fallback.FpsCap,
                 Camera = new CameraControls

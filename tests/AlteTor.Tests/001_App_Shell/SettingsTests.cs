@@ -54,7 +54,7 @@ public sealed class SettingsTests : IDisposable
     public void One_bad_field_takes_its_default_and_keeps_the_rest()
     {
         File.WriteAllText(Path.Combine(_folder, "settings.v1.json"), """
-            {"schemaVersion": 1, "locale": "en", "uiScale": 1.3, "fpsCap": 60.5, "tier": "ultra", "vsync": false,
+            {"schemaVersion": 1, "locale": "en", "uiScale": 1.3, "fpsCap": 60.5, "tier": "software", "vsync": false,
              "bindings": [{"action": "nextTab", "context": "window", "keys": ["Command+Alt+N", "Hyper+N"]}]}
             """);
         var read = new SettingsStore(_folder, TimeProvider.System).Load();
