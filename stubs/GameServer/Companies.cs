@@ -16,11 +16,11 @@ public sealed partial class GameState
     /// <summary>The company each account's idempotency key founded.</summary>
     internal Dictionary<(Guid Account, string Key), Guid> Foundings { get; } = [];
 
-    /// <summary>How one name or ticker stands: its issues, or another company holding it, or its reservation.</summary>
-    internal FieldAvailabilityDto Availability(string key, IReadOnlyList<NameIssue> issues, Func<CompanyDto, bool> holds) =>
+    /// <summary>How one name or ticker stands: its issues, or another company holding its key, or its reservation.</summary>
+    internal FieldAvailabilityDto Availability(string key, IReadOnlyList<NameIssue> issues, Func<CompanyDto, string> keyOf) =>
         issues.Count > 0
             ? new() { Status = FieldAvailabilityDtoStatus.Invalid, Issues = [.. issues.Select(CompanyNames.WireName)] }
-            : Companies.Values.Any(holds)
+            : Companies.Values.Any(company => keyOf(company) == key)
                 ? new() { Status = FieldAvailabilityDtoStatus.Taken }
                 : ReservedNames.TryGetValue(key, out var freeAt) && freeAt > Now
                     ? new() { Status = FieldAvailabilityDtoStatus.Reserved, FreeAt = freeAt }
@@ -35,11 +35,11 @@ public sealed partial class GameServerApp
 
         FieldAvailabilityDto NameOf(string name) => state.Availability(
             CompanyNames.CompanyNameKey(name), CompanyNames.NameIssues(name, NameKind.CompanyName),
-            company => CompanyNames.CompanyNameKey(company.Name) == CompanyNames.CompanyNameKey(name));
+            company => CompanyNames.CompanyNameKey(company.Name));
 
         FieldAvailabilityDto TickerOf(string ticker) => state.Availability(
             CompanyNames.NormalizeTicker(ticker), CompanyNames.TickerIssues(CompanyNames.NormalizeTicker(ticker)),
-            company => company.Ticker == CompanyNames.NormalizeTicker(ticker));
+            company => company.Ticker);
 
         companies.MapGet("/mine", (HttpContext http) =>
         {
