@@ -68,9 +68,12 @@ public sealed partial class GameServerApp : IDisposable
         MapAdmin(app, state);
 
         app.StartAsync().GetAwaiter().GetResult();
-        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return new GameServerApp(app, state, new Uri(address.EndsWith('/') ? address : address + "/"));
+        return new GameServerApp(app, state, Address(app));
     }
+
+    /// <summary>The address a started app listens on, ending in a slash.</summary>
+    internal static Uri Address(WebApplication app) =>
+        new(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First().TrimEnd('/') + "/");
 
     public void WaitForShutdown() => _app.WaitForShutdown();
 

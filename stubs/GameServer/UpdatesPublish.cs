@@ -3,8 +3,6 @@
 // and the publishing that puts a release on it and on the update feed.
 using System.Security.Cryptography;
 using AlteTor.Contracts.Api;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Net.Http.Headers;
 
 namespace AlteTor.Stubs.GameServer;
@@ -30,8 +28,7 @@ public sealed class ReleaseHost : IDisposable
                     : Results.NotFound();
         });
         _app.StartAsync().GetAwaiter().GetResult();
-        var address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        Url = new Uri(address.TrimEnd('/') + "/");
+        Url = GameServerApp.Address(_app);
     }
 
     /// <summary>Where it listens, e.g. <c>http://127.0.0.1:5081/</c>.</summary>
