@@ -74,7 +74,7 @@ public sealed partial class GameState
         Admin.Refunds.Add((charge.ChargeId, Now));
         foreach (var request in Admin.RefundRequests.Values.Where(one => one.ChargeId == charge.ChargeId && one.Status == RefundRequestDtoStatus.Pending))
             (request.Status, request.DecidedAt) = (RefundRequestDtoStatus.Approved, Now);
-        return new StaffRefundedDto { ChargeId = charge.ChargeId, AccountId = charge.AccountId, RemovedMs = removed, PremiumEndsAt = Premium(charge.AccountId).EndsAt, Late = late };
+        return new StaffRefundedDto { ChargeId = charge.ChargeId, AccountId = charge.AccountId, RemovedMs = removed, PremiumEndsAt = PremiumEndsAt(charge.AccountId), Late = late };
     }
 }
 
@@ -89,7 +89,7 @@ public sealed partial class GameServerApp
                 var (_, _, refusal) = state.StaffCaller(http);
                 if (refusal is not null) return refusal;
                 if (state.Accounts.All(one => one.Id != accountId)) return Refuse(404, "NOT_FOUND", "No such account.");
-                var premium = state.Premium(accountId);
+                var endsAt = state.PremiumEndsAt(accountId);
                 return Json(new AccountPaymentsDto
                 {
                     AccountId = accountId, StripeAvailable = false,
@@ -98,7 +98,7 @@ public sealed partial class GameServerApp
                         ChargeId = one.ChargeId, Amount = one.Amount, Currency = one.Currency, ChargedAt = one.ChargedAt, Paid = true, Refunded = one.Refunded,
                         GrantId = one.GrantId, Refund = state.Admin.RefundAccess(one, state.Now),
                     })],
-                    Premium = new AccountPremiumDto { Active = premium.EndsAt is not null, EndsAt = premium.EndsAt },
+                    Premium = new AccountPremiumDto { Active = endsAt is not null, EndsAt = endsAt },
                     Grants = PaymentGrants(state, accountId),
                     RefundRequests = [.. state.Admin.RefundRequests.Values.Where(one => one.AccountId == accountId)],
                 });

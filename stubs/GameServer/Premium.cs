@@ -29,11 +29,17 @@ public sealed partial class GameState
         return grant;
     }
 
-    internal PremiumDto Premium(Guid accountId)
+    /// <summary>When the account's premium ends; null while it is on the free plan.</summary>
+    internal DateTimeOffset? PremiumEndsAt(Guid accountId)
     {
         var grants = PremiumGrants.GetValueOrDefault(accountId) ?? [];
         // Grants follow one another, so a grant holding now runs on to the last one's end.
-        DateTimeOffset? endsAt = grants.Any(grant => grant.StartsAt <= Now && grant.EndsAt > Now) ? grants.Max(grant => grant.EndsAt) : null;
+        return grants.Any(grant => grant.StartsAt <= Now && grant.EndsAt > Now) ? grants.Max(grant => grant.EndsAt) : null;
+    }
+
+    internal PremiumDto Premium(Guid accountId)
+    {
+        var endsAt = PremiumEndsAt(accountId);
         return new PremiumDto
         {
             Plan = endsAt is null ? PremiumPlan.Free : PremiumPlan.Premium,
@@ -54,7 +60,7 @@ public sealed partial class GameState
                 new() { Limited = PlanLimited.OpenOrders, Free = 5, Premium = 50 },
                 new() { Limited = PlanLimited.OpenContracts, Free = 2, Premium = 20 },
             ],
-            Grants = [.. grants],
+            Grants = [.. PremiumGrants.GetValueOrDefault(accountId) ?? []],
             PaymentsAvailable = false,
             RefundsKnown = true,
         };

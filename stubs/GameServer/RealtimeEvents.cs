@@ -55,8 +55,8 @@ public sealed partial class GameServerApp
                     state.Feedback.ToDictionary(item => item.Id, item => (item.AccountId, item.Status, item.UpdatedAt)),
                     state.Accounts.ToDictionary(account => account.Id, account =>
                     {
-                        var premium = state.Premium(account.Id);
-                        return (premium.Plan == AlteTor.Contracts.Api.PremiumPlan.Premium ? PremiumPlan.Premium : PremiumPlan.Free, premium.EndsAt);
+                        var endsAt = state.PremiumEndsAt(account.Id);
+                        return (endsAt is null ? PremiumPlan.Free : PremiumPlan.Premium, endsAt);
                     }));
             }
         }
