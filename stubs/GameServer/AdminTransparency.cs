@@ -88,11 +88,11 @@ public sealed partial class GameServerApp
         var month = start.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         if (!state.Admin.Summaries.ContainsKey(month))
             state.Admin.Summaries[month] = new MonthlySummaryDto { Month = month, DraftedAt = state.Now, UpdatedAt = state.Now };
+        var catalog = Entries(state.GameDataBundles[state.CurrentGameData.Hash], "items");
         foreach (var summary in state.Admin.Summaries.Values.Where(one => one.Status == MonthlySummaryDtoStatus.Draft))
         {
             var from = DateTimeOffset.ParseExact(summary.Month, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
             bool In(DateTimeOffset at) => at >= from && at < from.AddMonths(1);
-            var catalog = Entries(state.GameDataBundles[state.CurrentGameData.Hash], "items");
             summary.Numbers = new SummaryNumbersDto
             {
                 Items = [.. state.Admin.Grants.Where(grant => In(grant.At)).GroupBy(grant => grant.Item).Select(item =>
