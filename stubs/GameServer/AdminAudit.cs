@@ -39,9 +39,8 @@ public sealed partial class GameServerApp
             {
                 var (_, _, refusal) = state.StaffCaller(http);
                 if (refusal is not null) return refusal;
-                var matches = AuditMatches(state, actorId, action, targetType, targetId, from, to, words)
-                    .Where(row => (before is null || row.Id < before) && (after is null || row.Id > after)).ToList();
-                var page = matches.Take(Math.Clamp(limit ?? 50, 1, 200)).ToList();
+                var (page, more) = Page(AuditMatches(state, actorId, action, targetType, targetId, from, to, words)
+                    .Where(row => (before is null || row.Id < before) && (after is null || row.Id > after)), limit, 50);
                 return Json(new AuditPageDto
                 {
                     Entries = [.. page.Select(row => new AuditEntryDto
@@ -52,7 +51,7 @@ public sealed partial class GameServerApp
                         Reason = row.Reason, CaseRef = row.CaseRef, SessionId = row.SessionId?.ToString(), ClientVersion = row.ClientVersion,
                         Result = AuditEntryDtoResult.Succeeded, Hash = row.Hash,
                     })],
-                    NextBefore = matches.Count > page.Count ? page[^1].Id : null,
+                    NextBefore = more ? page[^1].Id : null,
                 });
             }
         });

@@ -55,7 +55,7 @@ public sealed partial class GameServerApp
                 var (_, _, refusal) = state.StaffCaller(http);
                 if (refusal is not null) return refusal;
                 static bool In(string? list, string? value) => list is null || list.Split(',').Contains(value);
-                var matches = state.Feedback.AsEnumerable().Reverse().Where(item =>
+                var (page, more) = Page(state.Feedback.AsEnumerable().Reverse().Where(item =>
                 {
                     var triage = state.Admin.TriageOf(item);
                     return In(type, item.Kind) && In(status, triage.Status)
@@ -67,12 +67,11 @@ public sealed partial class GameServerApp
                         && (tag is null || triage.Tags.Contains(tag))
                         && (assignee is null || (assignee == "none" ? triage.Assignee is null : triage.Assignee?.ToString() == assignee))
                         && (account is null || item.AccountId == account);
-                }).SkipWhile(item => cursor is not null && item.Id != cursor).Skip(cursor is null ? 0 : 1).ToList();
-                var page = matches.Take(InboxPageSize).ToList();
+                }).SkipWhile(item => cursor is not null && item.Id != cursor).Skip(cursor is null ? 0 : 1), null, InboxPageSize);
                 return Json(new TeamFeedbackPageDto
                 {
                     Items = [.. page.Select(item => Line(state, item))],
-                    NextCursor = matches.Count > page.Count ? page[^1].Id.ToString() : null,
+                    NextCursor = more ? page[^1].Id.ToString() : null,
                 });
             }
         });

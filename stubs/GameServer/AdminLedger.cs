@@ -68,9 +68,8 @@ public sealed partial class GameServerApp
             {
                 var (_, _, refusal) = state.StaffCaller(http);
                 if (refusal is not null) return refusal;
-                var matches = LedgerMatches(state, company, asset, container, kinds, fromUt, toUt, actor, command).Where(one => before is null || one.Id < before).ToList();
-                var page = matches.Take(Math.Clamp(limit ?? 50, 1, 200)).ToList();
-                return Json(new LedgerPageDto { Transactions = [.. page.Select(Transaction)], NextBefore = matches.Count > page.Count ? page[^1].Id : null });
+                var (page, more) = Page(LedgerMatches(state, company, asset, container, kinds, fromUt, toUt, actor, command).Where(one => before is null || one.Id < before), limit, 50);
+                return Json(new LedgerPageDto { Transactions = [.. page.Select(Transaction)], NextBefore = more ? page[^1].Id : null });
             }
         });
 
@@ -117,11 +116,10 @@ public sealed partial class GameServerApp
                 state.Admin.Due(state);
                 // Without a kind only the scheduled runs are listed.
                 var kinds = (kind ?? "incremental,full").Split(',');
-                var matches = state.Admin.Checks.AsEnumerable().Reverse()
+                var (page, more) = Page(state.Admin.Checks.AsEnumerable().Reverse()
                     .Where(run => kinds.Contains(run.Kind switch { LedgerCheckRunDtoKind.Full => "full", LedgerCheckRunDtoKind.OnDemand => "on_demand", _ => "incremental" })
-                        && (before is null || run.Id < before)).ToList();
-                var page = matches.Take(Math.Clamp(limit ?? 20, 1, 200)).ToList();
-                return Json(new LedgerCheckPageDto { Runs = page, NextBefore = matches.Count > page.Count ? page[^1].Id : null });
+                        && (before is null || run.Id < before)), limit, 20);
+                return Json(new LedgerCheckPageDto { Runs = page, NextBefore = more ? page[^1].Id : null });
             }
         });
 
@@ -145,10 +143,9 @@ public sealed partial class GameServerApp
             {
                 var (_, _, refusal) = state.StaffCaller(http);
                 if (refusal is not null) return refusal;
-                var matches = state.Admin.Grants.AsEnumerable().Reverse()
-                    .Where(grant => (company is null || grant.CompanyId == company) && (before is null || grant.TransactionId < before)).ToList();
-                var page = matches.Take(Math.Clamp(limit ?? 50, 1, 200)).ToList();
-                return Json(new GrantPageDto { Grants = page, NextBefore = matches.Count > page.Count ? page[^1].TransactionId : null });
+                var (page, more) = Page(state.Admin.Grants.AsEnumerable().Reverse()
+                    .Where(grant => (company is null || grant.CompanyId == company) && (before is null || grant.TransactionId < before)), limit, 50);
+                return Json(new GrantPageDto { Grants = page, NextBefore = more ? page[^1].TransactionId : null });
             }
         });
 

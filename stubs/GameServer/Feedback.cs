@@ -84,9 +84,8 @@ public sealed partial class GameServerApp
             {
                 var (owner, _, refusal) = state.Caller(http);
                 if (refusal is not null) return refusal;
-                var mine = state.Feedback.Where(item => item.AccountId == owner!.Id).Reverse()
-                    .SkipWhile(item => after is { } cursor && item.Id != cursor).Skip(after is null ? 0 : 1).ToList();
-                var page = mine.Take(FeedbackPageSize).ToList();
+                var (page, more) = Page(state.Feedback.Where(item => item.AccountId == owner!.Id).Reverse()
+                    .SkipWhile(item => after is { } cursor && item.Id != cursor).Skip(after is null ? 0 : 1), null, FeedbackPageSize);
                 return Json(new JsonObject
                 {
                     ["items"] = new JsonArray([.. page.Select(item => (JsonNode)new JsonObject
@@ -95,7 +94,7 @@ public sealed partial class GameServerApp
                         ["createdAt"] = item.CreatedAt, ["updatedAt"] = item.UpdatedAt,
                         ["unreadReplies"] = item.Timeline.Count(entry => entry["kind"]?.GetValue<string>() == "reply"),
                     })]),
-                    ["nextCursor"] = mine.Count > FeedbackPageSize ? page[^1].Id : null,
+                    ["nextCursor"] = more ? page[^1].Id : null,
                 });
             }
         });

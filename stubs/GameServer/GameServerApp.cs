@@ -93,6 +93,16 @@ public sealed partial class GameServerApp : IDisposable
 
     internal static IResult Json(object value, int status = 200) => Results.Json(value, Wire.Options, statusCode: status);
 
+    /// <summary>The first rows of a list: as many as asked (1 to 200; <paramref name="fallback"/> when not asked), and whether more follow.</summary>
+    internal static (List<T> Page, bool More) Page<T>(IEnumerable<T> rows, int? limit, int fallback)
+    {
+        var size = Math.Clamp(limit ?? fallback, 1, 200);
+        var page = rows.Take(size + 1).ToList();
+        if (page.Count <= size) return (page, false);
+        page.RemoveAt(size);
+        return (page, true);
+    }
+
     /// <summary>A client that reports a version older than the one required is refused with 426 everywhere but the update feed, where it asks for the version it must take.</summary>
     private static IResult? VersionRefusal(HttpContext http, GameState state)
     {
