@@ -98,12 +98,13 @@ public sealed partial class GameState
     internal static (byte[] Salt, byte[] Hash) HashPassword(string password)
     {
         var salt = RandomNumberGenerator.GetBytes(16);
-        return (salt, Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32));
+        return (salt, Derive(password, salt));
     }
 
     internal static bool PasswordMatches(Account account, string password) =>
-        CryptographicOperations.FixedTimeEquals(
-            Rfc2898DeriveBytes.Pbkdf2(password, account.Salt, 10_000, HashAlgorithmName.SHA256, 32), account.PasswordHash);
+        CryptographicOperations.FixedTimeEquals(Derive(password, account.Salt), account.PasswordHash);
+
+    private static byte[] Derive(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
 
     /// <summary>A new session with its first pair of tokens.</summary>
     internal AuthSessionResponseDto SignIn(Account account, HttpContext http)
