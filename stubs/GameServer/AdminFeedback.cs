@@ -100,10 +100,7 @@ public sealed partial class GameServerApp
             lock (state.Gate)
             {
                 var (_, _, refusal) = state.StaffCaller(http);
-                if (refusal is not null) return refusal;
-                return state.Feedback.FirstOrDefault(one => one.Id == id) is { } item && position >= 0 && position < item.Images.Count
-                    ? Results.Bytes(item.Images[position].Data, $"image/{item.Images[position].Format}")
-                    : Refuse(404, "NOT_FOUND", "No image at this position.");
+                return refusal ?? Picture(state.Feedback.FirstOrDefault(one => one.Id == id), position);
             }
         });
 

@@ -113,10 +113,7 @@ public sealed partial class GameServerApp
             lock (state.Gate)
             {
                 var (item, refusal) = Own(state, http, id);
-                if (refusal is not null) return refusal;
-                return position >= 0 && position < item!.Images.Count
-                    ? Results.Bytes(item.Images[position].Data, $"image/{item.Images[position].Format}")
-                    : Refuse(404, "NOT_FOUND", "No image at this position.");
+                return refusal ?? Picture(item, position);
             }
         });
 
@@ -143,6 +140,12 @@ public sealed partial class GameServerApp
             ? (item, null)
             : (null, Refuse(404, "NOT_FOUND", "No such feedback of yours."));
     }
+
+    /// <summary>An item's picture at a position, or the refusal when it has none there.</summary>
+    private static IResult Picture(FeedbackItem? item, int position) =>
+        item is not null && position >= 0 && position < item.Images.Count
+            ? Results.Bytes(item.Images[position].Data, $"image/{item.Images[position].Format}")
+            : Refuse(404, "NOT_FOUND", "No image at this position.");
 
     private static JsonObject Event(string kind, DateTimeOffset at, string? status = null, string? text = null) =>
         new() { ["kind"] = kind, ["at"] = at, ["status"] = status, ["note"] = null, ["text"] = text };
