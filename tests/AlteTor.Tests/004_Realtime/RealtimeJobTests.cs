@@ -118,17 +118,8 @@ public sealed class RealtimeJobTests : IDisposable
         return connection;
     }
 
-    /// <summary>Runs the main thread's queue until the condition holds; the deadline only ends a test that would hang.</summary>
-    private async Task Pump(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            _main.RunPending();
-            await Task.Delay(5);
-        }
-    }
+    /// <summary>Runs the main thread's queue until the condition holds.</summary>
+    private Task Pump(Func<bool> done) => Frames.Until(() => _main.RunPending(), done);
 
     /// <summary>The session as the pipeline's token source, set once it exists.</summary>
     private sealed class SessionTokens : IAccessTokenSource

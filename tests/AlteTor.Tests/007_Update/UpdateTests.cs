@@ -65,17 +65,17 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void A_required_update_that_cannot_be_done_here_says_why()
+    public async Task A_required_update_that_cannot_be_done_here_says_why()
     {
         // A package asking for a newer bootstrapper than this one, and bringing none: the installer's job.
         Publish(_key, "0.6.0", minBootstrap: 2, ("game.bin", [1, 2, 3]));
         _server.State.RequiredClientVersion = "0.6.0";
-        var updates = Walk(Updater("0.5.4"));
+        var updates = await Walk(Updater("0.5.4"));
         Assert.Equal(UpdateFailure.Reinstall, updates.Failure.Value);
 
         // A disk short of room says by how much.
         Publish(_key, "0.7.0", minBootstrap: 1, ("game.bin", RandomNumberGenerator.GetBytes(3 * 1024 * 1024)));
-        updates = Walk(new PackageUpdater(Options("0.5.4") with { Disk = new FreeBytes(1024 * 1024) }));
+        updates = await Walk(new PackageUpdater(Options("0.5.4") with { Disk = new FreeBytes(1024 * 1024) }));
         Assert.Equal(UpdateFailure.DiskSpace, updates.Failure.Value);
         Assert.Equal(6, updates.MissingMegabytes.Value);
     }
@@ -91,15 +91,11 @@ public sealed class UpdateTests : IDisposable
     }
 
     /// <summary>The server's order to update, followed by the update level until its walk ends.</summary>
-    private ClientUpdater Walk(IGameUpdater updater)
+    private async Task<ClientUpdater> Walk(IGameUpdater updater)
     {
         var updates = new ClientUpdater(updater, "0.5.4", new Reactor(_ => { }), _main, TimeProvider.System, _log, Random.Shared.NextDouble);
         updates.HandleClientOutdated("0.6.0");
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); updates.Phase.Value != UpdatePhase.Failed && DateTime.UtcNow < deadline;)
-        {
-            _main.RunPending();
-            Thread.Sleep(1);
-        }
+        await Frames.Until(() => _main.RunPending(), () => updates.Phase.Value == UpdatePhase.Failed);
         Assert.Equal(UpdatePhase.Failed, updates.Phase.Value);
         return updates;
     }
