@@ -28,7 +28,7 @@ public sealed class RealtimeJobTests : IDisposable
     private readonly ClientLog _log;
     private readonly ApiPipeline _api;
     private readonly ClientSession _session;
-    private readonly Handlers _handlers = new();
+    private readonly RecordedHandlers _handlers = new();
 
     public RealtimeJobTests()
     {
@@ -136,22 +136,23 @@ public sealed class RealtimeJobTests : IDisposable
         public Task<string> GetAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken) =>
             source.GetValidAccessTokenAsync(forceRefresh, cancellationToken)!;
     }
+}
 
-    private sealed class Handlers : IRealtimeHandlers
-    {
-        public List<RealtimeStatus> Statuses { get; } = [];
-        public List<ServerEvent> Events { get; } = [];
-        public List<RealtimeOutcome.Refused> Refusals { get; } = [];
-        public bool Stopped { get; private set; }
+/// <summary>What a connection told its handlers.</summary>
+internal sealed class RecordedHandlers : IRealtimeHandlers
+{
+    public List<RealtimeStatus> Statuses { get; } = [];
+    public List<ServerEvent> Events { get; } = [];
+    public List<RealtimeOutcome.Refused> Refusals { get; } = [];
+    public bool Stopped { get; private set; }
 
-        public void OnStatus(RealtimeStatus status) => Statuses.Add(status);
+    public void OnStatus(RealtimeStatus status) => Statuses.Add(status);
 
-        public void OnConnected(bool reconnected) { }
+    public void OnConnected(bool reconnected) { }
 
-        public void OnEvent(ServerEvent serverEvent) => Events.Add(serverEvent);
+    public void OnEvent(ServerEvent serverEvent) => Events.Add(serverEvent);
 
-        public void OnRefused(RealtimeOutcome.Refused refusal) => Refusals.Add(refusal);
+    public void OnRefused(RealtimeOutcome.Refused refusal) => Refusals.Add(refusal);
 
-        public void OnStopped() => Stopped = true;
-    }
+    public void OnStopped() => Stopped = true;
 }

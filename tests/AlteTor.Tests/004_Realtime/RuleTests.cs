@@ -151,21 +151,4 @@ public sealed class RuleTests
             return Task.FromResult(Next!);
         }
     }
-
-    private sealed class RecordedHandlers : IRealtimeHandlers
-    {
-        public List<RealtimeStatus> Statuses { get; } = [];
-
-        public bool Stopped { get; private set; }
-
-        public void OnStatus(RealtimeStatus status) => Statuses.Add(status);
-
-        public void OnConnected(bool reconnected) { }
-
-        public void OnEvent(ServerEvent serverEvent) { }
-
-        public void OnRefused(RealtimeOutcome.Refused refusal) { }
-
-        public void OnStopped() => Stopped = true;
-    }
 }
