@@ -1,4 +1,5 @@
 using AlteTor.App.Layouts;
+using AlteTor.Core;
 using AlteTor.Workspace;
 
 namespace AlteTor.Tests.App.Shell;
@@ -18,8 +19,9 @@ public sealed class LayoutTests : IDisposable
         var store = new WorkspaceStore(_folder, TimeProvider.System);
         var session = new LayoutSession(workspace, store.Load());
         var clock = new TestClock();
+        var main = new ManualMainThread();
         using var autosave = new LayoutAutosave(new LayoutAutosaveOptions(
-            clock, new InlineMain(), session.Keep, store.Save, error => throw error) { Background = work => work() });
+            clock, main, session.Keep, store.Save, error => throw error) { Background = work => work() });
         workspace.Changed += autosave.Changed;
         session.LibraryChanged += autosave.Changed;
 
@@ -38,6 +40,7 @@ public sealed class LayoutTests : IDisposable
 
         // The burst of changes waits for one timer; its delay passing writes the library once.
         clock.Advance(LayoutAutosave.Delay);
+        main.RunPending();
         var reopened = new WorkspaceStore(_folder, TimeProvider.System);
         var library = reopened.Load();
         Assert.False(reopened.Recovered);
