@@ -2,6 +2,7 @@ using AlteTor.App.CommandPalette;
 using AlteTor.App.Entry;
 using AlteTor.App.Shell;
 using AlteTor.Localization;
+using AlteTor.Tests.Workspace;
 using AlteTor.Workspace;
 
 namespace AlteTor.Tests.App.Shell;
@@ -22,10 +23,7 @@ public sealed class PaletteTests
     [Fact]
     public void A_search_finds_commands_recency_puts_the_used_one_first_and_choosing_runs_it()
     {
-        var workspace = new WorkspaceModel(TimeProvider.System, null);
-        var layout = workspace.Main.Layout;
-        layout.SetWindowSize(new LogicalSize(1600, 900));
-        layout.ApplyPreset(LayoutPresets.Explore);
+        var layout = WorkspaceTests.Explore().Main.Layout;
         var commands = new Commands();
         var recency = new PaletteRecency();
         var localizer = new Localizer(Languages.Embedded(), "en", _ => { });

@@ -6,20 +6,12 @@ namespace AlteTor.Tests.Workspace;
 /// <summary>The rules the workspace jobs rest on, where a slip would show.</summary>
 public sealed class RuleTests
 {
-    private static WindowLayout Explore(WorkspaceModel workspace)
-    {
-        var layout = workspace.Main.Layout;
-        layout.SetWindowSize(new LogicalSize(1600, 900));
-        layout.ApplyPreset(LayoutPresets.Explore);
-        return layout;
-    }
-
     [Theory]
     [InlineData(SplitEdge.Right)]
     [InlineData(SplitEdge.Bottom)]
     public void A_tab_split_against_an_edge_lands_on_that_edge(SplitEdge edge)
     {
-        var layout = Explore(new WorkspaceModel(TimeProvider.System, null));
+        var layout = WorkspaceTests.Explore().Main.Layout;
         var inspector = layout.Inspector!;
         var list = inspector.Tabs[0].Id;
         layout.SplitTab(list, inspector.Id, edge);
@@ -42,8 +34,7 @@ public sealed class RuleTests
     [Fact]
     public void An_address_open_in_another_window_is_brought_forward_and_inspections_follow_the_target()
     {
-        var workspace = new WorkspaceModel(TimeProvider.System, null);
-        Explore(workspace);
+        var workspace = WorkspaceTests.Explore();
         var form = PanelAddress.Create("feedback.form");
         var other = workspace.Window(workspace.OpenInNewWindow(form, new ScreenRect(0, 0, 800, 600), keepInFront: false))!;
         List<WorkspaceWindow> activated = [];
@@ -65,8 +56,8 @@ public sealed class RuleTests
     [Fact]
     public void A_temporary_window_takes_fresh_group_ids_and_leaves_nothing_behind()
     {
-        var workspace = new WorkspaceModel(TimeProvider.System, null);
-        var layout = Explore(workspace);
+        var workspace = WorkspaceTests.Explore();
+        var layout = workspace.Main.Layout;
         var replayed = new SavedLayout(
             [new SavedZone(ZoneSide.Right, 380, false, new SavedGroup(layout.Inspector!.Id, GroupRole.None,
                 [new SavedTab(PanelAddress.Create("fleet"), false, false)], 0, LinkGroup.None))],
@@ -86,7 +77,7 @@ public sealed class RuleTests
     [Fact]
     public void A_floating_group_dragged_by_its_left_edge_keeps_its_right_edge_and_minimum()
     {
-        var layout = Explore(new WorkspaceModel(TimeProvider.System, null));
+        var layout = WorkspaceTests.Explore().Main.Layout;
         layout.Float(layout.Open(PanelAddress.Create("help.shortcuts")), new LogicalRect(100, 100, 400, 300));
         var group = layout.Floating[0].Group.Id;
 
@@ -100,8 +91,7 @@ public sealed class RuleTests
     [Fact]
     public void A_damaged_workspace_reads_as_nothing()
     {
-        var workspace = new WorkspaceModel(TimeProvider.System, null);
-        Explore(workspace);
+        var workspace = WorkspaceTests.Explore();
         var json = WorkspaceJson.Write(workspace.Snapshot());
 
         Assert.Null(WorkspaceJson.Read("{"));

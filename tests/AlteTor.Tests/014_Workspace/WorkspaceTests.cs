@@ -9,7 +9,8 @@ public sealed class WorkspaceTests
     private static readonly PanelAddress Shortcuts = PanelAddress.Create("help.shortcuts");
     private static readonly PanelAddress Notifications = PanelAddress.Create("notifications");
 
-    private static WorkspaceModel Explore()
+    /// <summary>A workspace on the Explore preset in a 1600x900 window, as the main shell opens it.</summary>
+    internal static WorkspaceModel Explore()
     {
         var workspace = new WorkspaceModel(TimeProvider.System, null);
         workspace.Main.Layout.SetWindowSize(new LogicalSize(1600, 900));
