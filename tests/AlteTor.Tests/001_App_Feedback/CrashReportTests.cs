@@ -20,13 +20,8 @@ public sealed class CrashReportTests
         crashed.Begin();
         crashed.RecordCrash(Thrown());
 
-        var next = new CrashRecovery(Options(app, DateTimeOffset.UtcNow));
-        next.Begin();
-        var crash = await next.RecoverAsync(CancellationToken.None);
-        await next.SendPendingAsync(CancellationToken.None);
-        next.End();
+        await StartAsync(app, sendAllowed: true, crashFound: true);
 
-        Assert.True(crash!.Reported);
         ClientReportRequestDto report;
         lock (app.Server.State.Gate)
             report = Assert.Single(app.Server.State.ClientReports);
