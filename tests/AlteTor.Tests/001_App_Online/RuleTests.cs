@@ -3,7 +3,6 @@ using AlteTor.App.Entry;
 using AlteTor.App.Notifications;
 using AlteTor.App.Startup;
 using AlteTor.App.Updates;
-using AlteTor.Core.Logging;
 using AlteTor.Localization;
 using AlteTor.Session;
 using AlteTor.Stubs.GameServer;
@@ -34,7 +33,6 @@ public sealed class RuleTests
     {
         using var server = GameServerApp.Start("http://127.0.0.1:0");
         using var app = new OnlineApp(server);
-        using var log = new ClientLog(TimeProvider.System, []);
         var layout = new InstallLayout(app.Root);
         var files = new DiskInstallFiles();
         files.CreateFolder(layout.VersionFolder(OnlineApp.Version));
@@ -42,7 +40,7 @@ public sealed class RuleTests
 
         var hello = LocalPipe.NewHelloName();
         var updated = new BootstrapperLink(
-            new GameArguments(app.Root, "production", "AlteTor", 1, Hello: hello, UpdatedFrom: "0.5.3", DriverFallback: "vulkan"), log, null);
+            new GameArguments(app.Root, "production", "AlteTor", 1, Hello: hello, UpdatedFrom: "0.5.3", DriverFallback: "vulkan"), app.Log, null);
         using (var pipe = LocalPipe.Listen(hello))
         {
             var heard = HelloPipe.ReadAsync(pipe, CancellationToken.None);
@@ -56,7 +54,7 @@ public sealed class RuleTests
         Assert.Equal(new BootstrapSettings("pt-BR", "ar-instance"), BootstrapSettings.Load(layout, files));
 
         // A version that never started is the update level's to offer again.
-        var rolledBack = new BootstrapperLink(new GameArguments(app.Root, "production", "AlteTor", 1, UpdateFailed: "0.6.0"), log, null);
+        var rolledBack = new BootstrapperLink(new GameArguments(app.Root, "production", "AlteTor", 1, UpdateFailed: "0.6.0"), app.Log, null);
         Assert.Equal(LaunchNews.None, rolledBack.Report(app.Online.Updates, OnlineApp.Version));
         var overlay = UpdateNotice.Overlay(app.Online.Updates)!;
         Assert.Equal(L.Update.Overlay.Failed.StartFailed("0.6.0").Key, overlay.Status.Key);
