@@ -28,7 +28,7 @@ public sealed class RealtimeJobTests : IDisposable
     private readonly ClientLog _log;
     private readonly ApiPipeline _api;
     private readonly ClientSession _session;
-    private readonly Handlers _handlers = new();
+    private readonly RecordedHandlers _handlers = new();
 
     public RealtimeJobTests()
     {
@@ -118,17 +118,8 @@ public sealed class RealtimeJobTests : IDisposable
         return connection;
     }
 
-    /// <summary>Runs the main thread's queue until the condition holds; the deadline only ends a test that would hang.</summary>
-    private async Task Pump(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            _main.RunPending();
-            await Task.Delay(5);
-        }
-    }
+    /// <summary>Runs the main thread's queue until the condition holds.</summary>
+    private Task Pump(Func<bool> done) => Frames.Until(() => _main.RunPending(), done);
 
     /// <summary>The session as the pipeline's token source, set once it exists.</summary>
     private sealed class SessionTokens : IAccessTokenSource
@@ -145,22 +136,23 @@ public sealed class RealtimeJobTests : IDisposable
         public Task<string> GetAccessTokenAsync(bool forceRefresh, CancellationToken cancellationToken) =>
             source.GetValidAccessTokenAsync(forceRefresh, cancellationToken)!;
     }
+}
 
-    private sealed class Handlers : IRealtimeHandlers
-    {
-        public List<RealtimeStatus> Statuses { get; } = [];
-        public List<ServerEvent> Events { get; } = [];
-        public List<RealtimeOutcome.Refused> Refusals { get; } = [];
-        public bool Stopped { get; private set; }
+/// <summary>What a connection told its handlers.</summary>
+internal sealed class RecordedHandlers : IRealtimeHandlers
+{
+    public List<RealtimeStatus> Statuses { get; } = [];
+    public List<ServerEvent> Events { get; } = [];
+    public List<RealtimeOutcome.Refused> Refusals { get; } = [];
+    public bool Stopped { get; private set; }
 
-        public void OnStatus(RealtimeStatus status) => Statuses.Add(status);
+    public void OnStatus(RealtimeStatus status) => Statuses.Add(status);
 
-        public void OnConnected(bool reconnected) { }
+    public void OnConnected(bool reconnected) { }
 
-        public void OnEvent(ServerEvent serverEvent) => Events.Add(serverEvent);
+    public void OnEvent(ServerEvent serverEvent) => Events.Add(serverEvent);
 
-        public void OnRefused(RealtimeOutcome.Refused refusal) => Refusals.Add(refusal);
+    public void OnRefused(RealtimeOutcome.Refused refusal) => Refusals.Add(refusal);
 
-        public void OnStopped() => Stopped = true;
-    }
+    public void OnStopped() => Stopped = true;
 }
