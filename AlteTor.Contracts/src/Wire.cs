@@ -53,9 +53,7 @@ internal sealed class Wire(HttpClient http)
 
     public async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancel, params (string Name, string Value)[] headers)
     {
-        using var response = await SendRawAsync(method, path, body, headers, cancel).ConfigureAwait(false);
-        if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
-            throw await FailureAsync(response, cancel).ConfigureAwait(false);
+        using var response = await AnswerAsync(method, path, body, cancel, headers).ConfigureAwait(false);
         if (AsString)
         {
             var text = await response.Content.ReadAsStringAsync(cancel).ConfigureAwait(false);
@@ -64,6 +62,14 @@ internal sealed class Wire(HttpClient http)
         }
         return await response.Content.ReadFromJsonAsync<T>(Options, cancel).ConfigureAwait(false)
             ?? throw new ApiException("The answer is null.", (int)response.StatusCode, null, null);
+    }
+
+    /// <summary>A success that carries a body; a 204 is a failure like any refusal.</summary>
+    public async Task<HttpResponseMessage> AnswerAsync(HttpMethod method, string path, object? body, CancellationToken cancel, params (string Name, string Value)[] headers)
+    {
+        var response = await SendRawAsync(method, path, body, headers, cancel).ConfigureAwait(false);
+        if (response.StatusCode != System.Net.HttpStatusCode.NoContent) return response;
+        using (response) throw await FailureAsync(response, cancel).ConfigureAwait(false);
     }
 
     public async Task SendAsync(HttpMethod method, string path, object? body, CancellationToken cancel)
@@ -84,7 +90,7 @@ internal sealed class Wire(HttpClient http)
         HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
     {
         using var request = new HttpRequestMessage(method, new Uri(path, UriKind.Relative));
-        if (body is not null) request.Content = JsonContent.Create(body, body.GetType(), options: Options);
+        if (body is not null) request.Content = body as HttpContent ?? JsonContent.Create(body, body.GetType(), options: Options);
         foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
         var response = await http.SendAsync(request, completion, cancel).ConfigureAwait(false);
         if (response.IsSuccessStatusCode) return response;

@@ -1,9 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
-using AlteTor.Contracts.Api;
+using AlteTor.Contracts;
 
 namespace AlteTor.Api.Feedback;
 
@@ -17,24 +15,14 @@ public sealed class HttpFeedbackGateway : IFeedbackGateway
     /// <summary>How much of the body goes out between two progress reports.</summary>
     private const int Chunk = 64 * 1024;
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        Converters =
-        {
-            new TolerantEnumConverter<FeedbackKind>(),
-            new TolerantEnumConverter<FeedbackStatus>(),
-            new TolerantEnumConverter<FeedbackEventKind>(),
-        },
-    };
-
-    private readonly HttpClient _http;
+    private readonly Wire _wire;
     private readonly ApiCaller _caller;
 
     public HttpFeedbackGateway(ApiPipeline pipeline, ApiCaller caller)
     {
         ArgumentNullException.ThrowIfNull(pipeline);
         ArgumentNullException.ThrowIfNull(caller);
-        _http = pipeline.Authenticated;
+        _wire = new Wire(pipeline.Authenticated);
         _caller = caller;
     }
 
@@ -64,23 +52,23 @@ public sealed class HttpFeedbackGateway : IFeedbackGateway
         var contentType = form.Headers.ContentType!;
 
         return await _caller.CallAsync(
-            token => SendAsync<FeedbackDetail>(HttpMethod.Post, "/v1/feedback", new ProgressContent(body, contentType, progress), token),
+            token => _wire.SendAsync<FeedbackDetail>(HttpMethod.Post, "/v1/feedback", new ProgressContent(body, contentType, progress), token),
             cancel).ConfigureAwait(false);
     }
 
     public Task<FeedbackPage> ListMineAsync(Guid? after, CancellationToken cancel) =>
         _caller.CallAsync(
-            token => SendAsync<FeedbackPage>(
+            token => _wire.SendAsync<FeedbackPage>(
                 HttpMethod.Get, after is { } cursor ? $"/v1/feedback?after={IdOf(cursor)}" : "/v1/feedback", null, token),
             cancel);
 
     public Task<FeedbackDetail> GetAsync(Guid id, CancellationToken cancel) =>
-        _caller.CallAsync(token => SendAsync<FeedbackDetail>(HttpMethod.Get, $"/v1/feedback/{IdOf(id)}", null, token), cancel);
+        _caller.CallAsync(token => _wire.SendAsync<FeedbackDetail>(HttpMethod.Get, $"/v1/feedback/{IdOf(id)}", null, token), cancel);
 
     public Task<byte[]> GetImageAsync(Guid id, int position, CancellationToken cancel) =>
         _caller.CallAsync(async token =>
         {
-            using var response = await AnswerAsync(
+            using var response = await _wire.AnswerAsync(
                 HttpMethod.Get, $"/v1/feedback/{IdOf(id)}/images/{position.ToString(CultureInfo.InvariantCulture)}", null, token)
                 .ConfigureAwait(false);
             return await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
@@ -90,30 +78,8 @@ public sealed class HttpFeedbackGateway : IFeedbackGateway
     {
         ArgumentNullException.ThrowIfNull(text);
         return _caller.CallAsync(
-            token => SendAsync<FeedbackDetail>(
-                HttpMethod.Post, $"/v1/feedback/{IdOf(id)}/comments", JsonContent.Create(new { text }, options: Json), token),
+            token => _wire.SendAsync<FeedbackDetail>(HttpMethod.Post, $"/v1/feedback/{IdOf(id)}/comments", new { text }, token),
             cancel);
-    }
-
-    private async Task<T> SendAsync<T>(HttpMethod method, string path, HttpContent? content, CancellationToken cancel)
-    {
-        using var response = await AnswerAsync(method, path, content, cancel).ConfigureAwait(false);
-        return await response.Content.ReadFromJsonAsync<T>(Json, cancel).ConfigureAwait(false)
-            ?? throw new ApiException("The answer is null.", (int)response.StatusCode, null, null);
-    }
-
-    /// <summary>A success, or the refusal as the <see cref="ApiException"/> the caller translates.</summary>
-    private async Task<HttpResponseMessage> AnswerAsync(HttpMethod method, string path, HttpContent? content, CancellationToken cancel)
-    {
-        using var request = new HttpRequestMessage(method, new Uri(path, UriKind.Relative)) { Content = content };
-        var response = await _http.SendAsync(request, cancel).ConfigureAwait(false);
-        if (response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.NoContent)
-            return response;
-        using (response)
-        {
-            var text = await response.Content.ReadAsStringAsync(cancel).ConfigureAwait(false);
-            throw new ApiException($"The server answered {(int)response.StatusCode}.", (int)response.StatusCode, text, null);
-        }
     }
 
     private static string IdOf(Guid id) => id.ToString("D", CultureInfo.InvariantCulture);
