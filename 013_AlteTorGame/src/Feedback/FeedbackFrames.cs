@@ -3,6 +3,7 @@ using Godot;
 using AlteTor.App.Feedback;
 using AlteTor.App.Performance;
 using AlteTor.Game.Shell;
+using AlteTor.Stage;
 
 namespace AlteTor.Game.Feedback;
 
@@ -79,9 +80,6 @@ public sealed partial class FeedbackFrames : Node
     }
 
     /// <summary>The refresh period of the main window's screen; 60 Hz where the screen does not say.</summary>
-    private double FramePeriodMs()
-    {
-        var hz = DisplayServer.ScreenGetRefreshRate(GetWindow().CurrentScreen);
-        return 1000.0 / (hz > 0 ? hz : 60);
-    }
+    private double FramePeriodMs() =>
+        PresentationDeadline.RefreshPeriodMs(DisplayServer.ScreenGetRefreshRate(GetWindow().CurrentScreen));
 }
