@@ -46,10 +46,14 @@ public sealed partial class FeedbackFrames : Node
         _lastDrawn = drawn;
         _lastPause = pause;
 
-        // The viewports are measured all along, so a report reads a time already taken.
-        foreach (var (_, rid) in Viewports(AppHost.Of(this).Windows))
+        // The windows are measured all along, so a report reads a time already taken. A stage's
+        // viewport is switched on by its StageHost itself, and off while the stage is turned off.
+        foreach (var shell in AppHost.Of(this).Windows.All)
         {
-            RenderingServer.ViewportSetMeasureRenderTime(rid, true);
+            if (shell.IsInsideTree())
+            {
+                RenderingServer.ViewportSetMeasureRenderTime(shell.GetWindow().GetViewportRid(), true);
+            }
         }
         _allocatedAfter = GC.GetAllocatedBytesForCurrentThread();
     }
