@@ -3,6 +3,7 @@ using Godot;
 using AlteTor.App.Feedback;
 using AlteTor.App.Performance;
 using AlteTor.Game.Shell;
+using AlteTor.Stage;
 
 namespace AlteTor.Game.Feedback;
 
@@ -45,10 +46,14 @@ public sealed partial class FeedbackFrames : Node
         _lastDrawn = drawn;
         _lastPause = pause;
 
-        // The viewports are measured all along, so a report reads a time already taken.
-        foreach (var (_, rid) in Viewports(AppHost.Of(this).Windows))
+        // The windows are measured all along, so a report reads a time already taken. A stage's
+        // viewport is switched on by its StageHost itself, and off while the stage is turned off.
+        foreach (var shell in AppHost.Of(this).Windows.All)
         {
-            RenderingServer.ViewportSetMeasureRenderTime(rid, true);
+            if (shell.IsInsideTree())
+            {
+                RenderingServer.ViewportSetMeasureRenderTime(shell.GetWindow().GetViewportRid(), true);
+            }
         }
         _allocatedAfter = GC.GetAllocatedBytesForCurrentThread();
     }
@@ -79,9 +84,6 @@ public sealed partial class FeedbackFrames : Node
     }
 
     /// <summary>The refresh period of the main window's screen; 60 Hz where the screen does not say.</summary>
-    private double FramePeriodMs()
-    {
-        var hz = DisplayServer.ScreenGetRefreshRate(GetWindow().CurrentScreen);
-        return 1000.0 / (hz > 0 ? hz : 60);
-    }
+    private double FramePeriodMs() =>
+        PresentationDeadline.RefreshPeriodMs(DisplayServer.ScreenGetRefreshRate(GetWindow().CurrentScreen));
 }
