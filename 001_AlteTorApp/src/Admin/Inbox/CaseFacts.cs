@@ -1,4 +1,6 @@
 using System.Text.Json;
+using AlteTor.App.Diagnostics;
+using AlteTor.Core;
 
 namespace AlteTor.App.Admin.Inbox;
 
@@ -19,10 +21,9 @@ public sealed record CaseFacts(string? ReplyLocale, string? GameVersion, string 
         {
             using var facts = JsonDocument.Parse(technicalData);
             var game = facts.RootElement.ValueKind == JsonValueKind.Object && facts.RootElement.TryGetProperty("game", out var found) ? found : default;
-            string? Text(string name) => game.ValueKind == JsonValueKind.Object && game.TryGetProperty(name, out var value)
-                && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+            string? Text(string name) => game.ValueKind == JsonValueKind.Object ? JsonFields.Text(game, name) : null;
             var language = Text("language");
-            return new(language is null ? null : language.StartsWith("pt", StringComparison.OrdinalIgnoreCase) ? "pt-BR" : "en",
+            return new(language is null ? null : Locales.Match([language]),
                 Text("version"), JsonSerializer.Serialize(facts.RootElement, Indented));
         }
         catch (JsonException)
