@@ -423,7 +423,7 @@ public sealed class LayoutLibrary
     private static WorkspaceSnapshot ReadWorkspace(JsonElement element) =>
         WorkspaceJson.Read(element) ?? throw new FormatException("Not a workspace.");
 
-    private static JsonElement Property(JsonElement element, string name)
+    internal static JsonElement Property(JsonElement element, string name)
     {
         // A non-object element counts as a missing property, so a wrongly shaped file gives a
         // FormatException instead of an exception from JsonElement.
@@ -434,7 +434,7 @@ public sealed class LayoutLibrary
         return value;
     }
 
-    private static IEnumerable<JsonElement> Elements(JsonElement element)
+    internal static IEnumerable<JsonElement> Elements(JsonElement element)
     {
         Require(element.ValueKind == JsonValueKind.Array);
         return element.EnumerateArray().ToList();
@@ -444,7 +444,7 @@ public sealed class LayoutLibrary
     /// TryGetInt32 rejects fractions and numbers outside int range, so 1.5 and 3000000000 both
     /// fail.
     /// </summary>
-    private static int Whole(JsonElement element) =>
+    internal static int Whole(JsonElement element) =>
         element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var value) ? value
             : throw new FormatException("Not a whole number.");
 

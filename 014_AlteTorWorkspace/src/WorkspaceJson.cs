@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using static AlteTor.Workspace.LayoutLibrary;
 
 namespace AlteTor.Workspace;
 
@@ -360,17 +361,6 @@ public static class WorkspaceJson
         return Enum.Parse<T>(text, ignoreCase: true);
     }
 
-    private static JsonElement Property(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value)
-            ? value
-            : throw new FormatException($"No '{name}'.");
-
-    private static IEnumerable<JsonElement> Elements(JsonElement element)
-    {
-        Require(element.ValueKind == JsonValueKind.Array);
-        return element.EnumerateArray().ToList();
-    }
-
     private static string Text(JsonElement element) =>
         element.ValueKind == JsonValueKind.String ? element.GetString()! : throw new FormatException("Not a string.");
 
@@ -380,10 +370,6 @@ public static class WorkspaceJson
         JsonValueKind.False => false,
         _ => throw new FormatException("Not true or false."),
     };
-
-    private static int Whole(JsonElement element) =>
-        element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var value) ? value
-            : throw new FormatException("Not a whole number.");
 
     /// <summary>JSON has no NaN or infinity, so every number read is finite.</summary>
     private static double Number(JsonElement element) =>
