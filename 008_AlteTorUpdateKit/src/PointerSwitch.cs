@@ -23,15 +23,14 @@ public sealed class PointerSwitch
 
     /// <summary>The pointer, or its copy when the pointer is missing or damaged. Before the first switch there is
     /// neither, and the newest complete version stands in; null when no version is complete.</summary>
-    public CurrentPointer? Read() => ReadFrom(_layout.CurrentPointer) ?? ReadFrom(_layout.CurrentPointerBackup)
-        ?? (Marked() is [var newest, ..] ? new CurrentPointer(newest, null) : null);
+    public CurrentPointer? Read() => Written() ?? (Marked() is [var newest, ..] ? new CurrentPointer(newest, null) : null);
 
     /// <summary>The installed versions, newest first: every version folder with its complete marker, and the
     /// version the pointer names.</summary>
     public IReadOnlyList<string> CompleteVersions()
     {
         List<string> versions = Marked();
-        if (Read()?.Version is { } current && PackageVersion.IsValid(current) && !versions.Contains(current))
+        if (Written()?.Version is { } current && PackageVersion.IsValid(current) && !versions.Contains(current))
         {
             versions.Add(current);
             versions.Sort((a, b) => PackageVersion.Compare(b, a));
@@ -76,6 +75,9 @@ public sealed class PointerSwitch
         // PointerSwitchStep.Replaced.
         _files.Move(temporary, _layout.CurrentPointer);
     }
+
+    /// <summary>The pointer, or its copy when the pointer is missing or damaged; null when neither reads.</summary>
+    private CurrentPointer? Written() => ReadFrom(_layout.CurrentPointer) ?? ReadFrom(_layout.CurrentPointerBackup);
 
     private CurrentPointer? ReadFrom(string path)
     {
