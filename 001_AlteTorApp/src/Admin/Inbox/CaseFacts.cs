@@ -11,6 +11,9 @@ namespace AlteTor.App.Admin.Inbox;
 /// </summary>
 public sealed record CaseFacts(string? ReplyLocale, string? GameVersion, string Readable)
 {
+    /// <summary>The sender's language, or the default one when the case names none.</summary>
+    public string ReplyLocale { get; } = ReplyLocale ?? Locales.Default;
+
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
     /// <summary>The facts of a case's technical data; text that is not JSON is shown as it came.</summary>
