@@ -226,6 +226,11 @@ public sealed class AdminAnnouncements : IDisposable
     {
       error = failure.Error;
     }
+    catch when (!_disposed)
+    {
+      _view.Value = _view.Value with { Sending = false };
+      throw;
+    }
     if (_disposed) { return null; }
     _view.Value = _view.Value with { Sending = false, Error = error };
     // Reads back what the server holds either way, so a save that landed is already in the list.
