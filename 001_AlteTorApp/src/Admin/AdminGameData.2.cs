@@ -184,12 +184,13 @@ public sealed class AdminGameData : IDisposable
         // The product is long because the constant is long, so large minute counts do not overflow
         // int. For example, 10 minutes adds 600_000 ms.
         long atUt = now.Value + minutes * MillisecondsPerMinute;
+        int generation = _generation;
         await MainThreadHop.OnMainAsync(_options.Main,
             _options.Gateway.ScheduleAsync(hash, atUt,
                 ReasonOf(request), cancel));
-        // Reloads under whatever generation is current, so an Open or Clear that happens during
+        // Reloads under the generation read before the call, so an Open or Clear that happens during
         // the call makes this reload a no-op. The scheduled hash stays selected.
-        await ReadAsync(_generation, hash);
+        await ReadAsync(generation, hash);
     }
     public async Task CancelAsync(string hash, HeavyActionRequest request,
         CancellationToken cancel)
@@ -203,9 +204,10 @@ public sealed class AdminGameData : IDisposable
             throw new InvalidOperationException(
                 "The bundle may not be cancelled now.");
         }
+        int generation = _generation;
         await MainThreadHop.OnMainAsync(_options.Main,
             _options.Gateway.CancelAsync(hash, ReasonOf(request), cancel));
-        await ReadAsync(_generation, hash);
+        await ReadAsync(generation, hash);
     }
     private IReadOnlyList<string> FailedValidators(GameDataBundleInfo bundle) =>
         _view.Value.Detail is { } detail && detail.Bundle.Hash == bundle.Hash
