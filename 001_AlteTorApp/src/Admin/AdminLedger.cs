@@ -77,6 +77,7 @@ public sealed class AdminLedger : IDisposable
             HasMore = false,
             Opened = null,
             Opening = null,
+            Exporting = false,
             Error = null
         };
         // The typed user is remembered across the filters applied afterwards, so the next
