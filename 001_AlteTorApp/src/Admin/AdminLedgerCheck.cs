@@ -160,6 +160,10 @@ public sealed class AdminLedgerCheck : IDisposable
             _options.Ledger.RunCheckAsync(request, _stop.Token));
         if (generation != _generation || _disposed)
         {
+            if (!_disposed)
+            {
+                _view.Value = _view.Value with { Running = false };
+            }
             return;
         }
         // Running is lowered before any reload, so the reload below does not hold the lock.
