@@ -115,7 +115,7 @@ public sealed class AdminPayments : IDisposable
         switch (tab)
         {
             // The Account tab loads nothing here, because it needs an id through LoadAccountAsync.
-            case PaymentsTab.Account: break;
+            case PaymentsTab.Account: _view.Value = _view.Value with { Load = AdminLoad.Ready }; break;
             case PaymentsTab.Queue: await ReadAsync(generation, token => _options.Gateway.RefundQueueAsync(token), (view, queue) => view with { Queue = queue }); return;
             case PaymentsTab.Events: await ReadAsync(generation, token => _options.Gateway.FailingEventsAsync(token), (view, events) => view with { Events = events }); return;
             default: _view.Value = PaymentsView.Idle with { Load = AdminLoad.Ready }; return;
@@ -152,6 +152,8 @@ public sealed class AdminPayments : IDisposable
         var (decided, error) = await AttemptAsync(_options.Gateway.ApproveAsync(requestId, _stop.Token));
         if (generation == _generation && !_disposed)
             _view.Value = decided is null ? _view.Value with { Busy = null, Error = error } : Decided(_view.Value with { Busy = null }, decided);
+        else if (!_disposed && _view.Value.Busy == requestId.ToString("D"))
+            _view.Value = _view.Value with { Busy = null };
         return error;
     }
 
@@ -212,7 +214,11 @@ public sealed class AdminPayments : IDisposable
         try { await MainThreadHop.OnMainAsync(_options.Main, _options.Gateway.RetryAsync(eventId, _stop.Token)); }
         catch (OperationCanceledException) when (_disposed) { return null; }
         catch (ApiRequestException failure) { error = failure.Error; }
-        if (generation != _generation || _disposed) return error;
+        if (generation != _generation || _disposed)
+        {
+            if (!_disposed && _view.Value.Busy == eventId) _view.Value = _view.Value with { Busy = null };
+            return error;
+        }
         _view.Value = _view.Value with { Busy = null, Error = error, Retried = error is null ? [.. _view.Value.Retried, eventId] : _view.Value.Retried };
         return error;
     }
