@@ -257,8 +257,9 @@ public sealed class AdminReleases : IDisposable
     {
         // The online count is fetched even when the list fetch failed. The two calls run one after
         // the other, not side by side.
-        var (releases, fetchError) = await AttemptAsync(_options.Gateway.ListAsync(_stop.Token));
-        var (online, onlineError) = await AttemptAsync(_options.Gateway.OnlineAsync(_stop.Token));
+        var stop = _stop.Token;
+        var (releases, fetchError) = await AttemptAsync(_options.Gateway.ListAsync(stop));
+        var (online, onlineError) = await AttemptAsync(_options.Gateway.OnlineAsync(stop));
 
         // OpenAsync and Clear both bump _generation, so a read that started before a reopen or a
         // logout finds its number stale and drops its result rather than painting over the newer
