@@ -249,7 +249,7 @@ public sealed class TeamInbox : IDisposable
         var (answer, error) = await CallAsync(
             token => _gateway.RequestIssueAsync(id, false, title, body, token));
 
-        if (_case.Value.Id != id)
+        if (_case.Value.Id != id || _case.Value.Case is null)
         {
             return false;
         }
@@ -390,10 +390,10 @@ public sealed class TeamInbox : IDisposable
         _case.Value = _case.Value with { Busy = true, Error = null };
         var (feedback, error) = await CallAsync(call);
 
-        if (_case.Value.Id != id)
+        if (_case.Value.Id != id || _case.Value.Case is null)
         {
-            // The Inbox moved to another case while this was in flight: that case does not show the
-            // old one's answer.
+            // The Inbox moved to another case while this was in flight, or is still re-reading
+            // this one: the case shown now does not take the old answer.
             return false;
         }
 
