@@ -39,12 +39,16 @@ internal static class ExceptionTrace
     }
 
     /// <summary>
-    /// Writes the type name, the inner exceptions, and the stack the runtime recorded, if any.
+    /// Writes the type name, the message, the inner exceptions, and the stack the runtime recorded, if any.
     /// </summary>
     private static void Append(StringBuilder text, Exception error)
     {
         // FullName is nullable, so Name is the fallback.
         text.Append(error.GetType().FullName ?? error.GetType().Name);
+        if (!string.IsNullOrEmpty(error.Message))
+        {
+            text.Append(": ").Append(error.Message);
+        }
         if (error is AggregateException aggregate)
         {
             // Each inner exception is numbered. The else branch is skipped here, so the first

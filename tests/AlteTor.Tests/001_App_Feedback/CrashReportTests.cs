@@ -28,7 +28,7 @@ public sealed class CrashReportTests
         Assert.Equal((ClientReportRequestDtoKind.Field0, "1.0.0", ClientReportRequestDtoChannel.Beta, ClientReportRequestDtoArch.X86_64),
             (report.Kind, report.Version, report.Channel, report.Arch));
         Assert.NotEqual(Guid.Empty, report.InstallId);
-        Assert.StartsWith("System.InvalidOperationException\n", report.Stack);
+        Assert.StartsWith("System.InvalidOperationException: The mill stopped.\n", report.Stack);
         Assert.Contains(" in [path]:line ", report.Stack);
         Assert.InRange(report.Metrics!["uptimeSeconds"], 299, 301);
         Assert.False(File.Exists(Path.Combine(app.Root, LastRun.FileName)));
