@@ -24,7 +24,8 @@ public sealed record FeedbackDraft(
 
     /// <summary>مسودة فارغة محضًا يمكن استبدالها دون استئذان.</summary>
     public bool IsBlank => Kind is null && Summary.Trim().Length == 0
-                        && Description.Trim().Length == 0 && ReplyEmail.Trim().Length == 0;
+                        && Description.Trim().Length == 0 && ReplyEmail.Trim().Length == 0
+                        && !Shots.Any(shot => !shot.Edits.Equals(ShotEdits.None));
 
     /// <summary>انطباع واحدٍ يستبدل ما سبقه ولا يُمزج؛ الفارغ لا يكتب فوق عملٍ من مسودة محفوظة (قرار ‎2‎ في <c>tasks/plan/FEEDBACK.md</c>).</summary>
     public FeedbackDraft From(FeedbackOrigin origin)
