@@ -88,7 +88,6 @@ public sealed class MyFeedbacks : IDisposable
         // Taken before the await: if the account changes while the page is out, the page belongs
         // to the old account and is dropped.
         int generation = _generation;
-        HashSet<Guid> known = [.. current.Items.Select(line => line.Id)];
         (FeedbackPage? page, AppError? error) = await ReadAsync(cursor);
         if (generation != _generation)
         {
@@ -98,6 +97,7 @@ public sealed class MyFeedbacks : IDisposable
         // Read again after the await, since pushes or a fresh newest page may have changed the
         // view meanwhile.
         current = _view.Value;
+        HashSet<Guid> known = [.. current.Items.Select(line => line.Id)];
         if (page is null)
         {
             // The pages already there stay; the failed page says so inline.
