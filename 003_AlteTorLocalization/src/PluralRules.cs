@@ -101,23 +101,38 @@ public sealed class PluralRules
     {
         /// <summary>
         /// n shares the integer part with i. Relation keeps n from matching its integer ranges when
-        /// the count has fraction digits.
+        /// the count has a nonzero fraction.
         /// </summary>
         public BigInteger Value(char operand) => operand switch
         {
             'i' or 'n' => Integer,
-            'v' or 'w' => shown.FractionDigits.Length,
-            'f' or 't' => shown.Fraction,
+            'v' => shown.FractionDigits.Length,
+            'w' => Trimmed().Digits,
+            'f' => shown.Fraction,
+            't' => Trimmed().Fraction,
             // Compact notation is not supported; these exist so a rule that
             // uses them still parses.
             'c' or 'e' => BigInteger.Zero,
             _ => throw new InvalidOperationException($"Unknown operand {operand}.")
         };
 
+        private (BigInteger Fraction, int Digits) Trimmed()
+        {
+            BigInteger fraction = shown.Fraction;
+            int digits = shown.FractionDigits.Length;
+            while (digits > 0 && fraction % 10 == 0)
+            {
+                fraction /= 10;
+                digits--;
+            }
+
+            return (fraction, digits);
+        }
+
         public bool HasFraction
         {
             get;
-        } = shown.FractionDigits.Length > 0;
+        } = shown.Fraction != 0;
 
         public BigInteger Integer
         {
@@ -131,8 +146,8 @@ public sealed class PluralRules
     {
         public bool Matches(Operands operands)
         {
-            // The ranges of `n` hold integers, so a count with fraction digits
-            // never lies in them (1.0 must not hit n = 1).
+            // The ranges of `n` hold integers, so a count with a nonzero fraction
+            // never lies in them (1.5 must not hit n = 1, while 1.0 does).
             bool satisfied = (Operand != 'n' || !operands.HasFraction) && Ranges.Any(range =>
             {
                 BigInteger value = operands.Value(Operand);
