@@ -79,11 +79,13 @@ internal sealed class VaultQueue(ITokenVault vault, TimeProvider time, ClientLog
 
       // The wait for a turn has no deadline. Limit starts only once the operation runs.
       await _turn.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+      Task? running = null;
       try
       {
          using var deadline = new CancellationTokenSource(Limit, time);
+         running = operation(deadline.Token);
          // WaitAsync stops waiting at the deadline even if the vault ignores the token.
-         await operation(deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
+         await running.WaitAsync(deadline.Token).ConfigureAwait(false);
       }
       catch (Exception error)
       {
@@ -91,13 +93,27 @@ internal sealed class VaultQueue(ITokenVault vault, TimeProvider time, ClientLog
       }
       finally
       {
-         _turn.Release();
-         lock (_gate)
+         if (running is null || running.IsCompleted)
          {
-            if (--_pending == 0)
-            {
-               _idle.Set();
-            }
+            Finish();
+         }
+         else
+         {
+            // The turn is held until a late operation ends, so the next one cannot overlap it.
+            _ = running.ContinueWith(_ => Finish(), CancellationToken.None,
+               TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+         }
+      }
+   }
+
+   private void Finish()
+   {
+      _turn.Release();
+      lock (_gate)
+      {
+         if (--_pending == 0)
+         {
+            _idle.Set();
          }
       }
    }
