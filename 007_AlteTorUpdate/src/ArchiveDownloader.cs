@@ -267,6 +267,7 @@ public sealed class ArchiveDownloader
         string hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(file, cancel).ConfigureAwait(false));
         if (!string.Equals(hash, archive.Sha256, StringComparison.OrdinalIgnoreCase))
         {
+            await file.DisposeAsync().ConfigureAwait(false);
             Discard(partial);
             throw new PackageRejectedException(PackageProblem.Hash,
                 "The archive's SHA-256 is not the manifest's: a captive portal, a proxy's page or a broken download.");
