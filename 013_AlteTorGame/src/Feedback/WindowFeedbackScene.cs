@@ -60,7 +60,9 @@ internal sealed class WindowFeedbackScene(GameFeedback feedback, ShellContext sh
         // the pool.
         var place = feedback.Place();
         var log = shell.Host.RecentLog;
+        var lines = log.Lines();
+        var errors = log.Errors();
 
-        return Task.Run<FeedbackSnapshot>(() => FeedbackSnapshot.Take(facts, place, log.Lines(), log.Errors()));
+        return Task.Run<FeedbackSnapshot>(() => FeedbackSnapshot.Take(facts, place, lines, errors));
     }
 }
