@@ -42,8 +42,8 @@ public partial class KitSkeleton : Control
         // Left runs from -width to Size.X, so the band enters and leaves fully hidden. Width 300
         // at phase 0.5 gives -100 + 0.5 * 400 = 100.
         var left = -width + phase * (Size.X + width);
-        var light = new Color(slab, slab.A * 0.6f);
-        var clear = new Color(slab, 0f);
+        var light = new Color(Colors.White, slab.A * 0.6f);
+        var clear = new Color(Colors.White, 0f);
         _band[0] = new Vector2(left, 0); _band[1] = new Vector2(left + width, 0);
         _band[2] = new Vector2(left + width, Size.Y); _band[3] = new Vector2(left, Size.Y);
         // Clear edges fading to a lighter centre.
