@@ -162,6 +162,7 @@ public sealed class TooltipHost
     {
         // Cut the timing short only where a hover is in flight; where nothing was hovering it is left as it stands.
         if (_hovered is not null) _timing.Pressed();
+        _pinned = null;
         Place(null);
     }
 
