@@ -55,9 +55,12 @@ public sealed class GameWindows {
 	}
 
 	public StageShell Front() {
-		foreach (var id in _focus) {
-			if (_shells.TryGetValue(id, out var shell) && shell.IsVisibleInTree() && shell.GetWindow().Visible) {
-				return shell;
+		foreach (var kept in KeptInFrontFirst) {
+			foreach (var id in _focus) {
+				if (_shells.TryGetValue(id, out var shell) && shell.Window.KeepInFront == kept &&
+				    shell.IsVisibleInTree() && shell.GetWindow().Visible) {
+					return shell;
+				}
 			}
 		}
 
