@@ -63,6 +63,7 @@ public partial class AdminFeedbackPanel : PanelView
     private IReadOnlyList<ReplyTemplate>? _shownTemplates;
     private AppError? _shownError;
     private Guid? _editingTemplate;
+    private string? _keptReply;
     /// <summary>
     /// Empty until a case is shown.
     /// </summary>
@@ -129,10 +130,18 @@ public partial class AdminFeedbackPanel : PanelView
         // below.
         if (current.Id != _shownCase.Id || !ReferenceEquals(current.Case, _shownCase.Case))
         {
+            // The same case reported again keeps the reply being typed across the rebuild, also
+            // through a reload's empty state, which has no reply box.
+            _keptReply = current.Id == _shownCase.Id ? ReplyBox?.Text ?? _keptReply : null;
             _shownCase = (current.Id, current.Case);
             _shownIssue = default;
             _shownTemplates = null;
             BuildCase(current);
+            if (_keptReply is not null && ReplyBox is not null)
+            {
+                ReplyBox.Text = _keptReply;
+                ReplyChanged();
+            }
         }
         // The issue and template sections exist only inside a shown case, so nothing is built for
         // them while no case is open.
@@ -563,8 +572,17 @@ public partial class AdminFeedbackPanel : PanelView
     private async Task ReplyAsync()
     {
         if (ReplyBox is not { } input) return;
-        if (await Inbox.ReplyAsync(input.Text) && IsInstanceValid(this))
+        var text = input.Text;
+        if (await Inbox.ReplyAsync(text) && IsInstanceValid(this))
+        {
+            // The sent text leaves the box, so a kept reply is not sent twice.
+            if (ReplyBox is not null && ReplyBox.Text == text)
+            {
+                ReplyBox.Text = "";
+                ReplyChanged();
+            }
             Shell.Toasts?.Show(Shell.Text(L.Admin.Feedback.Reply.Sent));
+        }
     }
 
     private void BuildTemplates(IReadOnlyList<ReplyTemplate> templates)
