@@ -60,8 +60,9 @@ public partial class GraphicsSettings : SettingsSection
         // Runs once now so the notices match the current state before any GraphicsChanged event
         // arrives.
         Sync(stage);
-        NodeBindings.Bind(this, () => stage.GraphicsChanged += () => Sync(stage),
-            () => stage.GraphicsChanged -= () => Sync(stage));
+        void OnGraphicsChanged() => Sync(stage);
+        NodeBindings.Bind(this, () => stage.GraphicsChanged += OnGraphicsChanged,
+            () => stage.GraphicsChanged -= OnGraphicsChanged);
 
         Switch("Vsync", () => L.Panels.Settings.Graphics.Vsync,
             () => L.Panels.Settings.Graphics.VsyncHint,
