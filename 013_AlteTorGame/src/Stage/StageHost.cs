@@ -425,10 +425,10 @@ public partial class StageHost : Control
             case ShellAction.FlyToSelection:
                 if (Selection is not null) FlyTo(Selection.Value);
                 return true;
-            case ShellAction.OrbitUp: Turn(OrbitStep, 0.0); return true;
-            case ShellAction.OrbitDown: Turn(-OrbitStep, 0.0); return true;
-            case ShellAction.OrbitRight: Turn(0.0, OrbitStep); return true;
-            case ShellAction.OrbitLeft: Turn(0.0, -OrbitStep); return true;
+            case ShellAction.OrbitUp: Turn(0.0, OrbitStep); return true;
+            case ShellAction.OrbitDown: Turn(0.0, -OrbitStep); return true;
+            case ShellAction.OrbitRight: Turn(OrbitStep, 0.0); return true;
+            case ShellAction.OrbitLeft: Turn(-OrbitStep, 0.0); return true;
             case ShellAction.PanForward: Move(0.0, PanStep); return true;
             case ShellAction.PanBack: Move(0.0, -PanStep); return true;
             case ShellAction.PanLeft: Move(-PanStep, 0.0); return true;
