@@ -372,11 +372,9 @@ public sealed class LayoutGeometry
         // A maximised Stage is the view's own presentation, not the window arrangement the majority rule measures (9.9).
         var windowArea = window.Area;
         // A window with zero area counts as fully visible instead of dividing by zero.
-        var visibleStageShare = maximized is not null
-            ? 0
-            : windowArea <= 0
-                ? 1
-                : 1 - UnionArea(obstructions) / windowArea;
+        var visibleStageShare = windowArea <= 0
+            ? 1
+            : 1 - UnionArea(obstructions) / windowArea;
 
         return new LayoutGeometry
         {
