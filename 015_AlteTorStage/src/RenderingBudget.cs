@@ -98,10 +98,10 @@ public static class StageBudget
         var fit = Math.Min(1.0, Math.Sqrt(pixels / ((double)width * height)));
         // Never below the coarsest scale, even where the doubled budget still does not fit.
         var top = Math.Max(MinimumScale, OnGrid(fit));
-        // This counts the spacing intervals between top and minimum, plus one. The 1e-9 keeps an
-        // exact multiple from rounding up a step. For a top of 0.75 this gives 4 steps; for a top
+        // This counts the whole spacing intervals between top and minimum, plus one. The 1e-9 keeps an
+        // exact multiple from rounding down a step. For a top of 0.75 this gives 3 steps; for a top
         // of 0.5 it gives 1.
-        var count = Math.Min(MaxSteps, (int)Math.Ceiling((top - MinimumScale) / StepSpacing - 1e-9) + 1);
+        var count = Math.Min(MaxSteps, (int)Math.Floor((top - MinimumScale) / StepSpacing + 1e-9) + 1);
         var steps = new double[count];
         for (var i = 0; i < count; i++)
             steps[i] = count == 1 ? top : OnGrid(top - (top - MinimumScale) * i / (count - 1));
