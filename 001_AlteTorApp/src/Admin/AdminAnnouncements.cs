@@ -212,6 +212,7 @@ public sealed class AdminAnnouncements : IDisposable
   {
     // Only one write runs at a time; a second one while sending returns no error and does nothing.
     if (_view.Value.Sending) { return null; }
+    var generation = _generation;
     _view.Value = _view.Value with { Sending = true, Error = null };
     AppError? error = null;
     try
@@ -234,7 +235,7 @@ public sealed class AdminAnnouncements : IDisposable
     if (_disposed) { return null; }
     _view.Value = _view.Value with { Sending = false, Error = error };
     // Reads back what the server holds either way, so a save that landed is already in the list.
-    await ReadAsync(_generation);
+    await ReadAsync(generation);
     return error;
   }
 
