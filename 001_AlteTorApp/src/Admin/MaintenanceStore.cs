@@ -248,12 +248,13 @@ public sealed class AdminMaintenance : IDisposable
         Func<AdminReason, Task> call, HeavyActionRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
+        var generation = _generation;
         // The gateway call starts on this line. If it throws, the exception propagates and the
         // board is not re-read.
         await _options.Main.OnMainAsync(call(new AdminReason(
             request.Reason, request.Link, request.TwoFactorCode)));
         // Re-read the board rather than inventing the page's new state.
-        await ReadAsync(_generation);
+        await ReadAsync(generation);
     }
 
     private async Task ReadAsync(int generation)
