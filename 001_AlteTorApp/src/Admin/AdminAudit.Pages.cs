@@ -22,6 +22,7 @@ public sealed partial class AdminAudit
             Entries = [],
             HasMore = false,
             LoadingMore = false,
+            Exporting = false,
             Error = null,
         };
 
