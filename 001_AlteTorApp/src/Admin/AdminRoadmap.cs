@@ -75,6 +75,7 @@ public sealed class AdminRoadmap : IDisposable
         _view.Value = _view.Value with
         {
             Load = AdminLoad.Loading,
+            Sending = false,
             Error = null,
         };
 
