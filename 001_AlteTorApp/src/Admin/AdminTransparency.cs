@@ -119,7 +119,7 @@ public sealed class AdminTransparency : IDisposable
         int generation = ++_generation;
         // A refused viewer gets an empty, ready view and no request is sent.
         if (Refusal is not null) { _view.Value = TransparencyView.Idle with { Load = AdminLoad.Ready }; return; }
-        _view.Value = _view.Value with { Load = AdminLoad.Loading, Error = null };
+        _view.Value = _view.Value with { Load = AdminLoad.Loading, Saving = false, Error = null };
         (IReadOnlyList<MonthlySummary>? listed, AppError? error) = await AttemptAsync(_options.Gateway.MonthsAsync(_stop.Token));
         if (generation != _generation || _disposed) return;
         if (listed is null) { _view.Value = _view.Value with { Load = AdminLoad.Failed, Error = error }; return; }
