@@ -347,4 +347,23 @@ public sealed class AdminDeskTests : IDisposable
     }
 
     private static readonly Guid Container = Guid.NewGuid();
+
+    [Fact]
+    public async Task A_lock_while_a_bundle_is_scheduled_leaves_the_desk_cleared()
+    {
+        using var app = await StaffAsync();
+        string catalog;
+        lock (_server.State.Gate) catalog = _server.State.GameDataBundles[_server.State.CurrentGameData.Hash].GetRawText();
+        var next = _server.State.AddBundle(Encoding.UTF8.GetBytes(catalog.Replace("\"id\": \"habitat\"", "\"id\": \"dome\"")));
+        await app.Until(() => app.UniverseClock.IsKnown);
+        await app.Run(app.AdminGameData.OpenAsync());
+
+        Assert.Null(await Confirm(app, AdminGameData.PublishAction(next), (request, cancel) =>
+        {
+            var scheduled = app.AdminGameData.ScheduleAsync(next, 1, request, cancel);
+            app.Admin.Lock();
+            return scheduled;
+        }));
+        Assert.Empty(app.AdminGameData.View.Value.Bundles);
+    }
 }
