@@ -366,4 +366,16 @@ public sealed class AdminDeskTests : IDisposable
         }));
         Assert.Empty(app.AdminGameData.View.Value.Bundles);
     }
+
+    [Fact]
+    public async Task A_new_filter_during_an_export_lets_the_next_export_run()
+    {
+        using var app = await StaffAsync();
+        var company = Company();
+        await app.Run(app.AdminLedger.ApplyAsync(new LedgerFilter(Company: company)));
+        var export = app.AdminLedger.ExportAsync();
+        await app.Run(app.AdminLedger.ApplyAsync(new LedgerFilter(Company: company, Asset: "steel")));
+        Assert.Null(await app.Run(export));
+        Assert.False(app.AdminLedger.View.Value.Exporting);
+    }
 }
