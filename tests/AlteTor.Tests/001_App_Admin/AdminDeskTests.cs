@@ -378,4 +378,16 @@ public sealed class AdminDeskTests : IDisposable
         Assert.Null(await app.Run(export));
         Assert.False(app.AdminLedger.View.Value.Exporting);
     }
+
+    [Fact]
+    public async Task A_reopen_during_a_check_lets_the_next_check_run()
+    {
+        using var app = await StaffAsync();
+        var company = Company();
+        var run = app.AdminLedgerCheck.RunAsync(new LedgerCheckRequest(Company: company));
+        await app.Run(app.AdminLedgerCheck.OpenAsync());
+        await app.Run(run);
+        await app.Run(app.AdminLedgerCheck.RunAsync(new LedgerCheckRequest(Company: company)));
+        Assert.Equal(LedgerCheckKind.OnDemand, app.AdminLedgerCheck.View.Value.LastRun?.Kind);
+    }
 }
