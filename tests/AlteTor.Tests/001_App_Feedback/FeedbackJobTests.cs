@@ -98,6 +98,21 @@ public sealed class FeedbackJobTests : IDisposable
         Assert.Empty(new FileFeedbackStore(app.Root, TimeProvider.System).LoadQueue());
     }
 
+    [Fact]
+    public async Task Older_feedback_asked_for_twice_before_it_comes_is_listed_once()
+    {
+        using var app = new OnlineApp(_server);
+        await app.SignUpAsync("cai@example.org");
+        var account = Guid.Parse(app.Online.Session.Account.Value!.Id);
+        lock (_server.State.Gate)
+            for (var i = 0; i < 25; i++)
+                _server.State.Feedback.Add(new FeedbackItem { AccountId = account, Summary = $"Report {i}", Description = "", Document = "{}", CreatedAt = DateTimeOffset.UtcNow });
+        await app.Run(app.Feedback.Mine.OpenAsync());
+
+        await app.Run(Task.WhenAll(app.Feedback.Mine.LoadMoreAsync(), app.Feedback.Mine.LoadMoreAsync()));
+        Assert.Equal(25, app.Feedback.Mine.View.Value.Items.Count);
+    }
+
     private static (Guid Id, FeedbackStatus? Status) Mine(FeedbackService service)
     {
         var line = Assert.Single(service.Mine.View.Value.Items);
