@@ -56,8 +56,44 @@ public sealed class SessionTests : IDisposable
         Assert.Equal(SessionEndReason.EndedForSecurity, ended?.Reason);
     }
 
+    [Fact]
+    public void A_store_that_outlives_its_deadline_is_not_overtaken_by_the_next_one()
+    {
+        var time = new TestClock();
+        var vault = new SlowVault();
+        var queue = new VaultQueue(vault, time, _log);
+        queue.Write("older");
+        time.Advance(VaultQueue.Limit);
+        queue.Write("newer");
+        // The older store still runs, so the newer one waits its turn.
+        Assert.False(queue.WaitUntilIdle(TimeSpan.FromMilliseconds(200)));
+        vault.FirstStore.SetResult();
+        Assert.True(queue.WaitUntilIdle(TimeSpan.FromSeconds(30)));
+        Assert.Equal("newer", vault.Stored);
+    }
+
     /// <summary>One start of the game with AppHost's vault for this system.</summary>
     private OnlineApp Start() => new(_server, TokenVaults.ForThisSystem(_userData, "AlteTor.Tests", "AlteTor", _log, TimeProvider.System));
+
+    /// <summary>A vault whose first store ignores its deadline and ends only when the test lets it.</summary>
+    private sealed class SlowVault : ITokenVault
+    {
+        private int _stores;
+
+        public TaskCompletionSource FirstStore { get; } = new();
+
+        public string? Stored { get; private set; }
+
+        public Task<string?> ReadAsync(CancellationToken cancellationToken) => Task.FromResult(Stored);
+
+        public async Task WriteAsync(string refreshToken, CancellationToken cancellationToken)
+        {
+            if (Interlocked.Increment(ref _stores) == 1) await FirstStore.Task;
+            Stored = refreshToken;
+        }
+
+        public Task ClearAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
 
     public void Dispose()
     {
