@@ -89,6 +89,16 @@ public sealed class RuleTests
     }
 
     [Fact]
+    public void A_maximized_group_leaves_the_side_zones_their_size()
+    {
+        var layout = WorkspaceTests.Explore().Main.Layout;
+        var right = layout.Geometry.Zones[ZoneSide.Right];
+
+        layout.ToggleMaximize(layout.Inspector!.Id);
+        Assert.Equal(right, layout.Geometry.Zones[ZoneSide.Right]);
+    }
+
+    [Fact]
     public void A_damaged_workspace_reads_as_nothing()
     {
         var workspace = WorkspaceTests.Explore();
