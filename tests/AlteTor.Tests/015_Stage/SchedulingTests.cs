@@ -66,6 +66,15 @@ public sealed class SchedulingTests
     }
 
     [Fact]
+    public void Resolution_steps_keep_the_smallest_spacing_below_an_uneven_top()
+    {
+        // Medium at 1400x845 gives a top of 0.65, not a whole number of spacings above 0.5.
+        var steps = StageBudget.Resolution(QualityTier.Medium, 1400, 845).Steps;
+        Assert.Equal(0.65, steps[0], 1e-9);
+        Assert.All(steps.Zip(steps.Skip(1)), pair => Assert.True(pair.First - pair.Second >= StageBudget.StepSpacing - 1e-9));
+    }
+
+    [Fact]
     public void A_quality_change_shows_its_notice_before_it_applies()
     {
         var preparation = new GraphicsPreparation();
