@@ -26,10 +26,11 @@ public sealed partial class AdminAudit
             Error = null,
         };
 
+        CancellationToken stop = _stop.Token;
         (AuditPage? page, AppError? error) = await AttemptAsync(
-            _options.Gateway.EntriesAsync(filter, before: null, after: null, PageSize, _stop.Token));
+            _options.Gateway.EntriesAsync(filter, before: null, after: null, PageSize, stop));
         // No check recorded yet reads as null, and a failed read keeps the state already shown.
-        (AuditChainState? chain, _) = await AttemptAsync(_options.Gateway.ChainAsync(_stop.Token));
+        (AuditChainState? chain, _) = await AttemptAsync(_options.Gateway.ChainAsync(stop));
         if (generation != _generation || _disposed)
         {
             return;
