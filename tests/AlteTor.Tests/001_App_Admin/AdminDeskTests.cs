@@ -390,4 +390,20 @@ public sealed class AdminDeskTests : IDisposable
         await app.Run(app.AdminLedgerCheck.RunAsync(new LedgerCheckRequest(Company: company)));
         Assert.Equal(LedgerCheckKind.OnDemand, app.AdminLedgerCheck.View.Value.LastRun?.Kind);
     }
+
+    [Fact]
+    public async Task Payments_switching_tab_during_an_approval_settles_both()
+    {
+        using var app = await StaffAsync();
+        var buyer = new StubAccount { Email = "bia@example.org" };
+        lock (_server.State.Gate) _server.State.Accounts.Add(buyer);
+        var request = _server.State.RequestRefund(_server.State.Charge(buyer.Id, 30, 1990, "BRL"));
+        await app.Run(app.AdminPayments.ShowAsync(PaymentsTab.Queue));
+
+        var approving = app.AdminPayments.ApproveAsync(request);
+        await app.Run(app.AdminPayments.ShowAsync(PaymentsTab.Account));
+        Assert.Equal(AdminLoad.Ready, app.AdminPayments.View.Value.Load);
+        Assert.Null(await app.Run(approving));
+        Assert.Null(app.AdminPayments.View.Value.Busy);
+    }
 }
