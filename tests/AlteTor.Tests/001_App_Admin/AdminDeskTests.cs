@@ -406,4 +406,29 @@ public sealed class AdminDeskTests : IDisposable
         Assert.Null(await app.Run(approving));
         Assert.Null(app.AdminPayments.View.Value.Busy);
     }
+
+    [Fact]
+    public async Task Feedback_case_reloaded_while_a_reply_is_sent_stays_open()
+    {
+        using var app = await StaffAsync();
+        var item = new FeedbackItem { Summary = "Slow map", Description = "", Document = "{}", CreatedAt = DateTimeOffset.UtcNow };
+        lock (_server.State.Gate) _server.State.Feedback.Add(item);
+        await app.Run(app.AdminInbox.SelectAsync(item.Id));
+
+        // The frame turns only until the server holds the reply, so its answer is not taken in yet;
+        // then the case is read again, with the network gone.
+        var replying = app.AdminInbox.ReplyAsync("We are looking into it.");
+        for (var turns = 0; turns < 1000 && item.Timeline.Count == 0; turns++)
+        {
+            app.Main.RunPending();
+            await Task.Delay(5);
+        }
+        app.Network.Down = true;
+        var reloading = app.AdminInbox.ReloadAsync();
+        Assert.False(await app.Run(replying));
+        app.Network.Down = false;
+        await app.Run(reloading);
+        await app.Run(app.AdminInbox.ReloadAsync());
+        Assert.Equal("We are looking into it.", app.AdminInbox.Case.Value.Case!.Feedback.Timeline.Single(entry => entry.Kind == "reply").Text);
+    }
 }
