@@ -263,12 +263,13 @@ public sealed class AdminGameData : IDisposable
         // The active hash is read before any await so the diff uses the list as it was when the
         // call started. A bundle diffed against itself sends null instead.
         string? active = Active?.Hash;
+        var stop = _stop.Token;
         (GameDataBundleDetail? detail, AppError? bundleError) =
             await AttemptAsync(_options.Gateway.ShowAsync(hash,
-                _stop.Token));
+                stop));
         (GameDataDiff? diff, AppError? diffError) =
             await AttemptAsync(_options.Gateway.DiffAsync(hash,
-                active == hash ? null : active, _stop.Token));
+                active == hash ? null : active, stop));
         if (generation != _generation || selection != _selection || _disposed)
         {
             return;
