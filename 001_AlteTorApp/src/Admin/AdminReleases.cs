@@ -216,6 +216,7 @@ public sealed class AdminReleases : IDisposable
 
         // The values are trimmed the same way VersionProblem trims them, so what was validated is
         // what is sent.
+        int generation = _generation;
         await MainThreadHop.OnMainAsync(_options.Main, _options.Gateway.RegisterAsync(
             JsText.Trim(draft.Version),
             JsText.Trim(draft.Notes),
@@ -225,7 +226,7 @@ public sealed class AdminReleases : IDisposable
 
         // This line is reached only if registering did not throw. A failed register leaves the
         // list as it was.
-        await ReadAsync(_generation);
+        await ReadAsync(generation);
     }
 
     /// <summary>
@@ -235,9 +236,10 @@ public sealed class AdminReleases : IDisposable
     {
         ArgumentNullException.ThrowIfNull(request);
 
+        int generation = _generation;
         await MainThreadHop.OnMainAsync(_options.Main, _options.Gateway.CancelAsync(version, ReasonOf(request), cancel));
 
-        await ReadAsync(_generation);
+        await ReadAsync(generation);
     }
 
     public void Dispose()
