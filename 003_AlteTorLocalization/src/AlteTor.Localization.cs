@@ -20,7 +20,7 @@ public static partial class L
         /// The version string is passed as given under the name "version". Nothing here parses,
         /// trims or prefixes it.
         /// </summary>
-        public static Msg Version(string version) => new Msg("app.version", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+        public static Msg Version(string version) => new Msg("app.version", [new MsgArg("version", version)]);
 
         /// <summary>
         /// Each release channel has its own key under "app.channel.", so each can be labelled
@@ -43,11 +43,11 @@ public static partial class L
         public static Msg Back => new Msg("common.back", null);
         public static Msg SignOut => new Msg("common.signOut", null);
         /// <summary>
-        /// Two values are carried in an array wrapper, while single-value messages use SingleArgs.
+        /// Two values are carried in one two-element list, while single-value messages carry a one-element list.
         /// Both values are strings the caller has already prepared, for example an action label and
         /// a key combination. They are named "action" and "shortcut" in that order.
         /// </summary>
-        public static Msg WithShortcut(string action, string shortcut) => new Msg("common.withShortcut", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("action", action), new MsgArg("shortcut", shortcut) }));
+        public static Msg WithShortcut(string action, string shortcut) => new Msg("common.withShortcut", [new MsgArg("action", action), new MsgArg("shortcut", shortcut)]);
         /// <summary>
         /// This key is separate from Bootstrap.Close ("bootstrap.close"), so the two buttons can be
         /// worded differently.
@@ -117,11 +117,11 @@ public static partial class L
         /// All five installer messages with values take the same single value, "name", passed
         /// unchanged.
         /// </summary>
-        public static Msg Installed(string name) => new Msg("installer.installed", new SingleArgs<MsgArg>(new MsgArg("name", name)));
-        public static Msg Uninstalled(string name) => new Msg("installer.uninstalled", new SingleArgs<MsgArg>(new MsgArg("name", name)));
-        public static Msg RemoveData(string name) => new Msg("installer.removeData", new SingleArgs<MsgArg>(new MsgArg("name", name)));
-        public static Msg Unsupported(string name) => new Msg("installer.unsupported", new SingleArgs<MsgArg>(new MsgArg("name", name)));
-        public static Msg Damaged(string name) => new Msg("installer.damaged", new SingleArgs<MsgArg>(new MsgArg("name", name)));
+        public static Msg Installed(string name) => new Msg("installer.installed", [new MsgArg("name", name)]);
+        public static Msg Uninstalled(string name) => new Msg("installer.uninstalled", [new MsgArg("name", name)]);
+        public static Msg RemoveData(string name) => new Msg("installer.removeData", [new MsgArg("name", name)]);
+        public static Msg Unsupported(string name) => new Msg("installer.unsupported", [new MsgArg("name", name)]);
+        public static Msg Damaged(string name) => new Msg("installer.damaged", [new MsgArg("name", name)]);
         /// <summary>
         /// AnswerPrompt and AnswerYes take no values, so the text cannot refer to the installed
         /// name.
@@ -158,7 +158,7 @@ public static partial class L
             /// The minimum is a double, so an int argument is widened. For example, PasswordHint(8)
             /// carries "min" as 8.0. How it is formatted is up to whatever renders the Msg.
             /// </summary>
-            public static Msg PasswordHint(double min) => new Msg("auth.register.passwordHint", new SingleArgs<MsgArg>(new MsgArg("min", min)));
+            public static Msg PasswordHint(double min) => new Msg("auth.register.passwordHint", [new MsgArg("min", min)]);
             public static Msg AccessCodeHint => new Msg("auth.register.accessCodeHint", null);
             public static Msg AcceptTerms => new Msg("auth.register.acceptTerms", null);
             public static Msg AgeNote => new Msg("auth.register.ageNote", null);
@@ -177,8 +177,8 @@ public static partial class L
             /// Subtitle and SubtitleNoCode take the same "email" value and differ only in key. The
             /// caller picks which text applies.
             /// </summary>
-            public static Msg Subtitle(string email) => new Msg("auth.verify.subtitle", new SingleArgs<MsgArg>(new MsgArg("email", email)));
-            public static Msg SubtitleNoCode(string email) => new Msg("auth.verify.subtitleNoCode", new SingleArgs<MsgArg>(new MsgArg("email", email)));
+            public static Msg Subtitle(string email) => new Msg("auth.verify.subtitle", [new MsgArg("email", email)]);
+            public static Msg SubtitleNoCode(string email) => new Msg("auth.verify.subtitleNoCode", [new MsgArg("email", email)]);
             public static Msg Submit => new Msg("auth.verify.submit", null);
             public static Msg Resend => new Msg("auth.verify.resend", null);
             /// <summary>
@@ -186,7 +186,7 @@ public static partial class L
             /// for every displayed value, for example ResendIn(30) and then ResendIn(29). Seconds
             /// is a double, so fractional values pass through unchanged.
             /// </summary>
-            public static Msg ResendIn(double seconds) => new Msg("auth.verify.resendIn", new SingleArgs<MsgArg>(new MsgArg("seconds", seconds)));
+            public static Msg ResendIn(double seconds) => new Msg("auth.verify.resendIn", [new MsgArg("seconds", seconds)]);
             public static Msg Resent => new Msg("auth.verify.resent", null);
             public static Msg UseAnotherEmail => new Msg("auth.verify.useAnotherEmail", null);
 
@@ -207,7 +207,7 @@ public static partial class L
             /// <summary>
             /// The email is passed as given. No masking or trimming happens here.
             /// </summary>
-            public static Msg Subtitle(string email) => new Msg("auth.reset.subtitle", new SingleArgs<MsgArg>(new MsgArg("email", email)));
+            public static Msg Subtitle(string email) => new Msg("auth.reset.subtitle", [new MsgArg("email", email)]);
             public static Msg NewPassword => new Msg("auth.reset.newPassword", null);
             public static Msg Submit => new Msg("auth.reset.submit", null);
             public static Msg Success => new Msg("auth.reset.success", null);
@@ -284,7 +284,7 @@ public static partial class L
         /// The order is "min" then "max". This method does not check that min is at most max, so
         /// PasswordLength(64, 8) builds a message without complaint.
         /// </summary>
-        public static Msg PasswordLength(double min, double max) => new Msg("validation.passwordLength", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("min", min), new MsgArg("max", max) }));
+        public static Msg PasswordLength(double min, double max) => new Msg("validation.passwordLength", [new MsgArg("min", min), new MsgArg("max", max)]);
         public static Msg PasswordMismatch => new Msg("validation.passwordMismatch", null);
         public static Msg CodeInvalid => new Msg("validation.codeInvalid", null);
         /// <summary>
@@ -868,24 +868,24 @@ public static partial class L
         /// <summary>
         /// The version is passed as given, the same as in App.Version and Overlay.TargetVersion.
         /// </summary>
-        public static Msg UpdatedTo(string version) => new Msg("update.updatedTo", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+        public static Msg UpdatedTo(string version) => new Msg("update.updatedTo", [new MsgArg("version", version)]);
         /// <summary>
         /// The driver name is passed as given. This method does not check it against any list.
         /// </summary>
-        public static Msg DriverFallback(string driver) => new Msg("update.driverFallback", new SingleArgs<MsgArg>(new MsgArg("driver", driver)));
+        public static Msg DriverFallback(string driver) => new Msg("update.driverFallback", [new MsgArg("driver", driver)]);
 
         public static class Overlay
         {
             public static Msg Title => new Msg("update.overlay.title", null);
             public static Msg Description => new Msg("update.overlay.description", null);
-            public static Msg TargetVersion(string version) => new Msg("update.overlay.targetVersion", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg TargetVersion(string version) => new Msg("update.overlay.targetVersion", [new MsgArg("version", version)]);
             public static Msg Checking => new Msg("update.overlay.checking", null);
             /// <summary>
             /// The percent is a string, so the caller does the rounding and adds any sign. For
             /// example, Downloading("42") carries exactly "42". DownloadingUnknown is the variant
             /// with no value.
             /// </summary>
-            public static Msg Downloading(string percent) => new Msg("update.overlay.downloading", new SingleArgs<MsgArg>(new MsgArg("percent", percent)));
+            public static Msg Downloading(string percent) => new Msg("update.overlay.downloading", [new MsgArg("percent", percent)]);
             public static Msg DownloadingUnknown => new Msg("update.overlay.downloadingUnknown", null);
             public static Msg Installing => new Msg("update.overlay.installing", null);
             public static Msg Restarting => new Msg("update.overlay.restarting", null);
@@ -894,8 +894,8 @@ public static partial class L
             /// DevBuild and CannotUpdateHere both take the version under the same name "version".
             /// They differ only in key.
             /// </summary>
-            public static Msg DevBuild(string version) => new Msg("update.overlay.devBuild", new SingleArgs<MsgArg>(new MsgArg("version", version)));
-            public static Msg CannotUpdateHere(string version) => new Msg("update.overlay.cannotUpdateHere", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg DevBuild(string version) => new Msg("update.overlay.devBuild", [new MsgArg("version", version)]);
+            public static Msg CannotUpdateHere(string version) => new Msg("update.overlay.cannotUpdateHere", [new MsgArg("version", version)]);
             public static Msg DownloadPage => new Msg("update.overlay.downloadPage", null);
 
             public static class Failed
@@ -908,13 +908,13 @@ public static partial class L
                 /// The size is a double, so fractional values such as 512.5 pass through unchanged.
                 /// Whether and how they are rounded is decided wherever the Msg is rendered.
                 /// </summary>
-                public static Msg DiskSpace(double megabytes) => new Msg("update.overlay.failed.diskSpace", new SingleArgs<MsgArg>(new MsgArg("megabytes", megabytes)));
+                public static Msg DiskSpace(double megabytes) => new Msg("update.overlay.failed.diskSpace", [new MsgArg("megabytes", megabytes)]);
                 public static Msg Reinstall => new Msg("update.overlay.failed.reinstall", null);
                 /// <summary>
                 /// This is the only failure message that carries a value other than a size, namely
                 /// the version that failed to start.
                 /// </summary>
-                public static Msg StartFailed(string version) => new Msg("update.overlay.failed.startFailed", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+                public static Msg StartFailed(string version) => new Msg("update.overlay.failed.startFailed", [new MsgArg("version", version)]);
 
             }
 
@@ -927,7 +927,7 @@ public static partial class L
             /// already-formatted text, not a number of seconds, so any ticking display has to build
             /// a new Msg for each value.
             /// </summary>
-            public static Msg Scheduled(string version, string countdown) => new Msg("update.banner.scheduled", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("version", version), new MsgArg("countdown", countdown) }));
+            public static Msg Scheduled(string version, string countdown) => new Msg("update.banner.scheduled", [new MsgArg("version", version), new MsgArg("countdown", countdown)]);
 
         }
 

@@ -113,6 +113,6 @@ public static class Languages
         ordered.AddRange(languages
             .OrderBy(language => language.Tag == "en" ? 0 : 1)
             .ThenBy(language => language.Tag, StringComparer.Ordinal));
-        return new ReadOnlyListWrapper<Language>(ordered);
+        return ordered.AsReadOnly();
     }
 }

@@ -88,13 +88,13 @@ public static partial class L
             
             public static Msg Channel => new Msg("admin.releases.channel");
             
-            public static Msg Required(string version) => new Msg("admin.releases.required", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg Required(string version) => new Msg("admin.releases.required", [new MsgArg("version", version)]);
             
             public static Msg RequiredNone => new Msg("admin.releases.requiredNone");
             
-            public static Msg Online(double count) => new Msg("admin.releases.online", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg Online(double count) => new Msg("admin.releases.online", [new MsgArg("count", count)]);
             
-            public static Msg OnlineVersion(string version, double count) => new Msg("admin.releases.onlineVersion", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("version", version), new MsgArg("count", count)));
+            public static Msg OnlineVersion(string version, double count) => new Msg("admin.releases.onlineVersion", [new MsgArg("version", version), new MsgArg("count", count)]);
             
             public static Msg OnlineUnknown => new Msg("admin.releases.onlineUnknown");
             
@@ -114,31 +114,31 @@ public static partial class L
             
             public static Msg ScheduleTitle => new Msg("admin.releases.scheduleTitle");
             
-            public static Msg ScheduleEffect(string version, double seconds) => new Msg("admin.releases.scheduleEffect", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("version", version), new MsgArg("seconds", seconds)));
+            public static Msg ScheduleEffect(string version, double seconds) => new Msg("admin.releases.scheduleEffect", [new MsgArg("version", version), new MsgArg("seconds", seconds)]);
             
-            public static Msg ScheduleAction(string version) => new Msg("admin.releases.scheduleAction", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg ScheduleAction(string version) => new Msg("admin.releases.scheduleAction", [new MsgArg("version", version)]);
             
             public static Msg Empty => new Msg("admin.releases.empty");
             
-            public static Msg Line(string version, DateTimeOffset at) => new Msg("admin.releases.line", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("version", version), new MsgArg("at", at)));
+            public static Msg Line(string version, DateTimeOffset at) => new Msg("admin.releases.line", [new MsgArg("version", version), new MsgArg("at", at)]);
             
-            public static Msg Pending(double seconds) => new Msg("admin.releases.pending", new SingleArgs<MsgArg>(new MsgArg("seconds", seconds)));
+            public static Msg Pending(double seconds) => new Msg("admin.releases.pending", [new MsgArg("seconds", seconds)]);
             
-            public static Msg Enforced(DateTimeOffset at) => new Msg("admin.releases.enforced", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg Enforced(DateTimeOffset at) => new Msg("admin.releases.enforced", [new MsgArg("at", at)]);
             
-            public static Msg Cancelled(DateTimeOffset at) => new Msg("admin.releases.cancelled", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg Cancelled(DateTimeOffset at) => new Msg("admin.releases.cancelled", [new MsgArg("at", at)]);
             
-            public static Msg PackageSigned(string platform, string kind, double megabytes) => new Msg("admin.releases.packageSigned", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("platform", platform), new MsgArg("kind", kind), new MsgArg("megabytes", megabytes)));
+            public static Msg PackageSigned(string platform, string kind, double megabytes) => new Msg("admin.releases.packageSigned", [new MsgArg("platform", platform), new MsgArg("kind", kind), new MsgArg("megabytes", megabytes)]);
             
-            public static Msg PackageUnsigned(string platform, string kind, double megabytes) => new Msg("admin.releases.packageUnsigned", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("platform", platform), new MsgArg("kind", kind), new MsgArg("megabytes", megabytes)));
+            public static Msg PackageUnsigned(string platform, string kind, double megabytes) => new Msg("admin.releases.packageUnsigned", [new MsgArg("platform", platform), new MsgArg("kind", kind), new MsgArg("megabytes", megabytes)]);
             
             public static Msg Cancel => new Msg("admin.releases.cancel");
             
             public static Msg CancelTitle => new Msg("admin.releases.cancelTitle");
             
-            public static Msg CancelEffect(string version) => new Msg("admin.releases.cancelEffect", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg CancelEffect(string version) => new Msg("admin.releases.cancelEffect", [new MsgArg("version", version)]);
             
-            public static Msg CancelAction(string version) => new Msg("admin.releases.cancelAction", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg CancelAction(string version) => new Msg("admin.releases.cancelAction", [new MsgArg("version", version)]);
         }
         
         
@@ -169,7 +169,7 @@ public static partial class L
             
             public static Msg Preview => new Msg("admin.announcements.preview");
             
-            public static Msg Missing(string languages) => new Msg("admin.announcements.missing", new SingleArgs<MsgArg>(new MsgArg("languages", languages)));
+            public static Msg Missing(string languages) => new Msg("admin.announcements.missing", [new MsgArg("languages", languages)]);
             
             public static Msg Save => new Msg("admin.announcements.save");
             
@@ -189,7 +189,7 @@ public static partial class L
             
             public static Msg Withdrawn => new Msg("admin.announcements.withdrawn");
             
-            public static Msg From(DateTimeOffset at) => new Msg("admin.announcements.from", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg From(DateTimeOffset at) => new Msg("admin.announcements.from", [new MsgArg("at", at)]);
             
             public static Msg Edit => new Msg("admin.announcements.edit");
             
@@ -250,9 +250,9 @@ public static partial class L
             
             public static Msg Degraded => new Msg("admin.status.degraded");
             
-            public static Msg Build(string build) => new Msg("admin.status.build", new SingleArgs<MsgArg>(new MsgArg("build", build)));
+            public static Msg Build(string build) => new Msg("admin.status.build", [new MsgArg("build", build)]);
             
-            public static Msg ServerTime(DateTimeOffset at) => new Msg("admin.status.serverTime", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg ServerTime(DateTimeOffset at) => new Msg("admin.status.serverTime", [new MsgArg("at", at)]);
             
             public static Msg DatabaseUp => new Msg("admin.status.databaseUp");
             
@@ -262,9 +262,9 @@ public static partial class L
             
             public static Msg RedisDown => new Msg("admin.status.redisDown");
             
-            public static Msg UniverseRunning(DateTimeOffset at) => new Msg("admin.status.universeRunning", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg UniverseRunning(DateTimeOffset at) => new Msg("admin.status.universeRunning", [new MsgArg("at", at)]);
             
-            public static Msg UniversePaused(DateTimeOffset at, string reason) => new Msg("admin.status.universePaused", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("at", at), new MsgArg("reason", reason)));
+            public static Msg UniversePaused(DateTimeOffset at, string reason) => new Msg("admin.status.universePaused", [new MsgArg("at", at), new MsgArg("reason", reason)]);
         }
         
         
@@ -297,9 +297,9 @@ public static partial class L
             
             public static Msg Export => new Msg("admin.ledger.export");
             
-            public static Msg ExportTruncated(double count) => new Msg("admin.ledger.exportTruncated", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg ExportTruncated(double count) => new Msg("admin.ledger.exportTruncated", [new MsgArg("count", count)]);
             
-            public static Msg BadOwner(string processes) => new Msg("admin.ledger.badOwner", new SingleArgs<MsgArg>(new MsgArg("processes", processes)));
+            public static Msg BadOwner(string processes) => new Msg("admin.ledger.badOwner", [new MsgArg("processes", processes)]);
             
             public static Msg BadId => new Msg("admin.ledger.badId");
             
@@ -313,35 +313,35 @@ public static partial class L
             
             public static Msg LoadMore => new Msg("admin.ledger.loadMore");
             
-            public static Msg Line(double id, string kind, DateTimeOffset at) => new Msg("admin.ledger.line", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("id", id), new MsgArg("kind", kind), new MsgArg("at", at)));
+            public static Msg Line(double id, string kind, DateTimeOffset at) => new Msg("admin.ledger.line", [new MsgArg("id", id), new MsgArg("kind", kind), new MsgArg("at", at)]);
             
-            public static Msg LineWho(string actor, string cause) => new Msg("admin.ledger.lineWho", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("actor", actor), new MsgArg("cause", cause)));
+            public static Msg LineWho(string actor, string cause) => new Msg("admin.ledger.lineWho", [new MsgArg("actor", actor), new MsgArg("cause", cause)]);
             
-            public static Msg LinePart(double quanta, string asset, string owner, string kind) => new Msg("admin.ledger.linePart", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("quanta", quanta), new MsgArg("asset", asset), new MsgArg("owner", owner), new MsgArg("kind", kind)));
+            public static Msg LinePart(double quanta, string asset, string owner, string kind) => new Msg("admin.ledger.linePart", [new MsgArg("quanta", quanta), new MsgArg("asset", asset), new MsgArg("owner", owner), new MsgArg("kind", kind)]);
             
             public static Msg Open => new Msg("admin.ledger.open");
             
-            public static Msg DetailTitle(double id) => new Msg("admin.ledger.detailTitle", new SingleArgs<MsgArg>(new MsgArg("id", id)));
+            public static Msg DetailTitle(double id) => new Msg("admin.ledger.detailTitle", [new MsgArg("id", id)]);
             
             public static Msg Close => new Msg("admin.ledger.close");
             
-            public static Msg Universe(DateTimeOffset at) => new Msg("admin.ledger.universe", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg Universe(DateTimeOffset at) => new Msg("admin.ledger.universe", [new MsgArg("at", at)]);
             
             public static Msg Lines => new Msg("admin.ledger.lines");
             
             public static Msg Pairs => new Msg("admin.ledger.pairs");
             
-            public static Msg Pair(string asset, string from, string to) => new Msg("admin.ledger.pair", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("asset", asset), new MsgArg("from", from), new MsgArg("to", to)));
+            public static Msg Pair(string asset, string from, string to) => new Msg("admin.ledger.pair", [new MsgArg("asset", asset), new MsgArg("from", from), new MsgArg("to", to)]);
             
             public static Msg PairNone => new Msg("admin.ledger.pairNone");
             
             public static Msg Provenance => new Msg("admin.ledger.provenance");
             
-            public static Msg Node(double id, string kind) => new Msg("admin.ledger.node", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("id", id), new MsgArg("kind", kind)));
+            public static Msg Node(double id, string kind) => new Msg("admin.ledger.node", [new MsgArg("id", id), new MsgArg("kind", kind)]);
             
-            public static Msg NodeAt(double id, string kind, DateTimeOffset at) => new Msg("admin.ledger.nodeAt", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("id", id), new MsgArg("kind", kind), new MsgArg("at", at)));
+            public static Msg NodeAt(double id, string kind, DateTimeOffset at) => new Msg("admin.ledger.nodeAt", [new MsgArg("id", id), new MsgArg("kind", kind), new MsgArg("at", at)]);
             
-            public static Msg NodeMissing(double id) => new Msg("admin.ledger.nodeMissing", new SingleArgs<MsgArg>(new MsgArg("id", id)));
+            public static Msg NodeMissing(double id) => new Msg("admin.ledger.nodeMissing", [new MsgArg("id", id)]);
             
             public static Msg Repeated => new Msg("admin.ledger.repeated");
             
@@ -349,7 +349,7 @@ public static partial class L
             
             public static Msg NoParents => new Msg("admin.ledger.noParents");
             
-            public static Msg Metadata(string json) => new Msg("admin.ledger.metadata", new SingleArgs<MsgArg>(new MsgArg("json", json)));
+            public static Msg Metadata(string json) => new Msg("admin.ledger.metadata", [new MsgArg("json", json)]);
             
             public static Msg FixLater => new Msg("admin.ledger.fixLater");
         }
@@ -362,35 +362,35 @@ public static partial class L
             
             public static Msg About => new Msg("admin.ledgerCheck.about");
             
-            public static Msg Latest(string state) => new Msg("admin.ledgerCheck.latest", new SingleArgs<MsgArg>(new MsgArg("state", state)));
+            public static Msg Latest(string state) => new Msg("admin.ledgerCheck.latest", [new MsgArg("state", state)]);
             
             public static Msg LatestNone => new Msg("admin.ledgerCheck.latestNone");
             
             public static Msg Closes => new Msg("admin.ledgerCheck.closes");
             
-            public static Msg NotCloses(double count) => new Msg("admin.ledgerCheck.notCloses", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg NotCloses(double count) => new Msg("admin.ledgerCheck.notCloses", [new MsgArg("count", count)]);
             
-            public static Msg Line(DateTimeOffset at, string kind, string state) => new Msg("admin.ledgerCheck.line", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("at", at), new MsgArg("kind", kind), new MsgArg("state", state)));
+            public static Msg Line(DateTimeOffset at, string kind, string state) => new Msg("admin.ledgerCheck.line", [new MsgArg("at", at), new MsgArg("kind", kind), new MsgArg("state", state)]);
             
-            public static Msg Counts(double transactions, double accounts) => new Msg("admin.ledgerCheck.counts", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("transactions", transactions), new MsgArg("accounts", accounts)));
+            public static Msg Counts(double transactions, double accounts) => new Msg("admin.ledgerCheck.counts", [new MsgArg("transactions", transactions), new MsgArg("accounts", accounts)]);
             
-            public static Msg Scope(string scope) => new Msg("admin.ledgerCheck.scope", new SingleArgs<MsgArg>(new MsgArg("scope", scope)));
+            public static Msg Scope(string scope) => new Msg("admin.ledgerCheck.scope", [new MsgArg("scope", scope)]);
             
             public static Msg ScopeAll => new Msg("admin.ledgerCheck.scopeAll");
             
-            public static Msg ScopeAsset(string asset) => new Msg("admin.ledgerCheck.scopeAsset", new SingleArgs<MsgArg>(new MsgArg("asset", asset)));
+            public static Msg ScopeAsset(string asset) => new Msg("admin.ledgerCheck.scopeAsset", [new MsgArg("asset", asset)]);
             
-            public static Msg ScopeOwner(string owner) => new Msg("admin.ledgerCheck.scopeOwner", new SingleArgs<MsgArg>(new MsgArg("owner", owner)));
+            public static Msg ScopeOwner(string owner) => new Msg("admin.ledgerCheck.scopeOwner", [new MsgArg("owner", owner)]);
             
-            public static Msg ScopeWindow(DateTimeOffset from, DateTimeOffset to) => new Msg("admin.ledgerCheck.scopeWindow", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("from", from), new MsgArg("to", to)));
+            public static Msg ScopeWindow(DateTimeOffset from, DateTimeOffset to) => new Msg("admin.ledgerCheck.scopeWindow", [new MsgArg("from", from), new MsgArg("to", to)]);
             
-            public static Msg Finding(string asset, string rule, double expected, double found, double difference) => new Msg("admin.ledgerCheck.finding", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("asset", asset), new MsgArg("rule", rule), new MsgArg("expected", expected), new MsgArg("found", found), new MsgArg("difference", difference)));
+            public static Msg Finding(string asset, string rule, double expected, double found, double difference) => new Msg("admin.ledgerCheck.finding", [new MsgArg("asset", asset), new MsgArg("rule", rule), new MsgArg("expected", expected), new MsgArg("found", found), new MsgArg("difference", difference)]);
             
-            public static Msg FindingAt(double tx) => new Msg("admin.ledgerCheck.findingAt", new SingleArgs<MsgArg>(new MsgArg("tx", tx)));
+            public static Msg FindingAt(double tx) => new Msg("admin.ledgerCheck.findingAt", [new MsgArg("tx", tx)]);
             
-            public static Msg FindingAccount(double account) => new Msg("admin.ledgerCheck.findingAccount", new SingleArgs<MsgArg>(new MsgArg("account", account)));
+            public static Msg FindingAccount(double account) => new Msg("admin.ledgerCheck.findingAccount", [new MsgArg("account", account)]);
             
-            public static Msg More(double count) => new Msg("admin.ledgerCheck.more", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg More(double count) => new Msg("admin.ledgerCheck.more", [new MsgArg("count", count)]);
             
             public static Msg WithOnDemand => new Msg("admin.ledgerCheck.withOnDemand");
             
@@ -408,13 +408,13 @@ public static partial class L
             
             public static Msg Run => new Msg("admin.ledgerCheck.run");
             
-            public static Msg LastRun(string state) => new Msg("admin.ledgerCheck.lastRun", new SingleArgs<MsgArg>(new MsgArg("state", state)));
+            public static Msg LastRun(string state) => new Msg("admin.ledgerCheck.lastRun", [new MsgArg("state", state)]);
             
             public static Msg Empty => new Msg("admin.ledgerCheck.empty");
             
             public static Msg LoadMore => new Msg("admin.ledgerCheck.loadMore");
             
-            public static Msg Alert(double count) => new Msg("admin.ledgerCheck.alert", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg Alert(double count) => new Msg("admin.ledgerCheck.alert", [new MsgArg("count", count)]);
             
             public static Msg OpenCheck => new Msg("admin.ledgerCheck.openCheck");
             
@@ -481,23 +481,23 @@ public static partial class L
             
             public static Msg BadQuantity => new Msg("admin.grants.badQuantity");
             
-            public static Msg AmountTonnes(double amount) => new Msg("admin.grants.amountTonnes", new SingleArgs<MsgArg>(new MsgArg("amount", amount)));
+            public static Msg AmountTonnes(double amount) => new Msg("admin.grants.amountTonnes", [new MsgArg("amount", amount)]);
             
-            public static Msg AmountUnits(double amount) => new Msg("admin.grants.amountUnits", new SingleArgs<MsgArg>(new MsgArg("amount", amount)));
+            public static Msg AmountUnits(double amount) => new Msg("admin.grants.amountUnits", [new MsgArg("amount", amount)]);
             
             public static Msg GiveTitle => new Msg("admin.grants.giveTitle");
             
             public static Msg TakeTitle => new Msg("admin.grants.takeTitle");
             
-            public static Msg GiveEffect(string amount, string item, double quanta, string company, string container, string category) => new Msg("admin.grants.giveEffect", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("amount", amount), new MsgArg("item", item), new MsgArg("quanta", quanta), new MsgArg("company", company), new MsgArg("container", container), new MsgArg("category", category)));
+            public static Msg GiveEffect(string amount, string item, double quanta, string company, string container, string category) => new Msg("admin.grants.giveEffect", [new MsgArg("amount", amount), new MsgArg("item", item), new MsgArg("quanta", quanta), new MsgArg("company", company), new MsgArg("container", container), new MsgArg("category", category)]);
             
-            public static Msg TakeEffect(string company, string amount, string item, double quanta, string container, string category) => new Msg("admin.grants.takeEffect", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("company", company), new MsgArg("amount", amount), new MsgArg("item", item), new MsgArg("quanta", quanta), new MsgArg("container", container), new MsgArg("category", category)));
+            public static Msg TakeEffect(string company, string amount, string item, double quanta, string container, string category) => new Msg("admin.grants.takeEffect", [new MsgArg("company", company), new MsgArg("amount", amount), new MsgArg("item", item), new MsgArg("quanta", quanta), new MsgArg("container", container), new MsgArg("category", category)]);
             
-            public static Msg GiveAction(string amount, string item) => new Msg("admin.grants.giveAction", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("amount", amount), new MsgArg("item", item)));
+            public static Msg GiveAction(string amount, string item) => new Msg("admin.grants.giveAction", [new MsgArg("amount", amount), new MsgArg("item", item)]);
             
-            public static Msg TakeAction(string amount, string item) => new Msg("admin.grants.takeAction", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("amount", amount), new MsgArg("item", item)));
+            public static Msg TakeAction(string amount, string item) => new Msg("admin.grants.takeAction", [new MsgArg("amount", amount), new MsgArg("item", item)]);
             
-            public static Msg Done(string item, string place, double before, double after, double id) => new Msg("admin.grants.done", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("item", item), new MsgArg("place", place), new MsgArg("before", before), new MsgArg("after", after), new MsgArg("id", id)));
+            public static Msg Done(string item, string place, double before, double after, double id) => new Msg("admin.grants.done", [new MsgArg("item", item), new MsgArg("place", place), new MsgArg("before", before), new MsgArg("after", after), new MsgArg("id", id)]);
             
             public static Msg MailLater => new Msg("admin.grants.mailLater");
             
@@ -511,11 +511,11 @@ public static partial class L
             
             public static Msg LoadMore => new Msg("admin.grants.loadMore");
             
-            public static Msg LineGive(DateTimeOffset at, double quanta, string item, string company) => new Msg("admin.grants.lineGive", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("at", at), new MsgArg("quanta", quanta), new MsgArg("item", item), new MsgArg("company", company)));
+            public static Msg LineGive(DateTimeOffset at, double quanta, string item, string company) => new Msg("admin.grants.lineGive", [new MsgArg("at", at), new MsgArg("quanta", quanta), new MsgArg("item", item), new MsgArg("company", company)]);
             
-            public static Msg LineTake(DateTimeOffset at, double quanta, string item, string company) => new Msg("admin.grants.lineTake", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("at", at), new MsgArg("quanta", quanta), new MsgArg("item", item), new MsgArg("company", company)));
+            public static Msg LineTake(DateTimeOffset at, double quanta, string item, string company) => new Msg("admin.grants.lineTake", [new MsgArg("at", at), new MsgArg("quanta", quanta), new MsgArg("item", item), new MsgArg("company", company)]);
             
-            public static Msg LineDetail(string container, string staff, string category, double id) => new Msg("admin.grants.lineDetail", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("container", container), new MsgArg("staff", staff), new MsgArg("category", category), new MsgArg("id", id)));
+            public static Msg LineDetail(string container, string staff, string category, double id) => new Msg("admin.grants.lineDetail", [new MsgArg("container", container), new MsgArg("staff", staff), new MsgArg("category", category), new MsgArg("id", id)]);
             
             /// <summary>
             /// The measure namespace.
@@ -558,23 +558,23 @@ public static partial class L
             
             public static Msg Empty => new Msg("admin.transparency.empty");
             
-            public static Msg Draft(string month) => new Msg("admin.transparency.draft", new SingleArgs<MsgArg>(new MsgArg("month", month)));
+            public static Msg Draft(string month) => new Msg("admin.transparency.draft", [new MsgArg("month", month)]);
             
-            public static Msg Published(string month, DateTimeOffset at) => new Msg("admin.transparency.published", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("month", month), new MsgArg("at", at)));
+            public static Msg Published(string month, DateTimeOffset at) => new Msg("admin.transparency.published", [new MsgArg("month", month), new MsgArg("at", at)]);
             
             public static Msg NumbersTitle => new Msg("admin.transparency.numbersTitle");
             
-            public static Msg NumbersHint(DateTimeOffset at) => new Msg("admin.transparency.numbersHint", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg NumbersHint(DateTimeOffset at) => new Msg("admin.transparency.numbersHint", [new MsgArg("at", at)]);
             
             public static Msg NoItems => new Msg("admin.transparency.noItems");
             
-            public static Msg Item(string name, string item, string given, string taken, string added, string removed) => new Msg("admin.transparency.item", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("name", name), new MsgArg("item", item), new MsgArg("given", given), new MsgArg("taken", taken), new MsgArg("added", added), new MsgArg("removed", removed)));
+            public static Msg Item(string name, string item, string given, string taken, string added, string removed) => new Msg("admin.transparency.item", [new MsgArg("name", name), new MsgArg("item", item), new MsgArg("given", given), new MsgArg("taken", taken), new MsgArg("added", added), new MsgArg("removed", removed)]);
             
-            public static Msg AmountTonnes(double amount) => new Msg("admin.transparency.amountTonnes", new SingleArgs<MsgArg>(new MsgArg("amount", amount)));
+            public static Msg AmountTonnes(double amount) => new Msg("admin.transparency.amountTonnes", [new MsgArg("amount", amount)]);
             
-            public static Msg AmountUnits(double amount) => new Msg("admin.transparency.amountUnits", new SingleArgs<MsgArg>(new MsgArg("amount", amount)));
+            public static Msg AmountUnits(double amount) => new Msg("admin.transparency.amountUnits", [new MsgArg("amount", amount)]);
             
-            public static Msg Counts(double corrections, double freezes, double bans, double suspensions, double refunds) => new Msg("admin.transparency.counts", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("corrections", corrections), new MsgArg("freezes", freezes), new MsgArg("bans", bans), new MsgArg("suspensions", suspensions), new MsgArg("refunds", refunds)));
+            public static Msg Counts(double corrections, double freezes, double bans, double suspensions, double refunds) => new Msg("admin.transparency.counts", [new MsgArg("corrections", corrections), new MsgArg("freezes", freezes), new MsgArg("bans", bans), new MsgArg("suspensions", suspensions), new MsgArg("refunds", refunds)]);
             
             public static Msg TextTitle => new Msg("admin.transparency.textTitle");
             
@@ -590,17 +590,17 @@ public static partial class L
             
             public static Msg MissingText => new Msg("admin.transparency.missingText");
             
-            public static Msg TextTooLong(double max) => new Msg("admin.transparency.textTooLong", new SingleArgs<MsgArg>(new MsgArg("max", max)));
+            public static Msg TextTooLong(double max) => new Msg("admin.transparency.textTooLong", [new MsgArg("max", max)]);
             
             public static Msg Final => new Msg("admin.transparency.final");
             
-            public static Msg PublishTitle(string month) => new Msg("admin.transparency.publishTitle", new SingleArgs<MsgArg>(new MsgArg("month", month)));
+            public static Msg PublishTitle(string month) => new Msg("admin.transparency.publishTitle", [new MsgArg("month", month)]);
             
-            public static Msg PublishEffect(string month) => new Msg("admin.transparency.publishEffect", new SingleArgs<MsgArg>(new MsgArg("month", month)));
+            public static Msg PublishEffect(string month) => new Msg("admin.transparency.publishEffect", [new MsgArg("month", month)]);
             
-            public static Msg PublishAction(string month) => new Msg("admin.transparency.publishAction", new SingleArgs<MsgArg>(new MsgArg("month", month)));
+            public static Msg PublishAction(string month) => new Msg("admin.transparency.publishAction", [new MsgArg("month", month)]);
             
-            public static Msg Alert(string month) => new Msg("admin.transparency.alert", new SingleArgs<MsgArg>(new MsgArg("month", month)));
+            public static Msg Alert(string month) => new Msg("admin.transparency.alert", [new MsgArg("month", month)]);
         }
         
         
@@ -611,13 +611,13 @@ public static partial class L
             
             public static Msg About => new Msg("admin.maintenance.about");
             
-            public static Msg UniverseRunning(DateTimeOffset at) => new Msg("admin.maintenance.universeRunning", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg UniverseRunning(DateTimeOffset at) => new Msg("admin.maintenance.universeRunning", [new MsgArg("at", at)]);
             
-            public static Msg UniversePaused(DateTimeOffset at, DateTimeOffset since, string reason) => new Msg("admin.maintenance.universePaused", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg("at", at), new MsgArg("since", since), new MsgArg("reason", reason)));
+            public static Msg UniversePaused(DateTimeOffset at, DateTimeOffset since, string reason) => new Msg("admin.maintenance.universePaused", [new MsgArg("at", at), new MsgArg("since", since), new MsgArg("reason", reason)]);
             
-            public static Msg Real(DateTimeOffset at) => new Msg("admin.maintenance.real", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg Real(DateTimeOffset at) => new Msg("admin.maintenance.real", [new MsgArg("at", at)]);
             
-            public static Msg Consecutive(double count) => new Msg("admin.maintenance.consecutive", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg Consecutive(double count) => new Msg("admin.maintenance.consecutive", [new MsgArg("count", count)]);
             
             public static Msg Pause => new Msg("admin.maintenance.pause");
             

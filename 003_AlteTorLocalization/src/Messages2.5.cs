@@ -24,27 +24,27 @@ public static partial class L
         public static class Heading
         {
             /// <summary>
-            /// With two or more arguments, a new array is built in parameter order on every call
-            /// and handed to ReadOnlyArrayWrapper. No two messages share argument storage.
+            /// With two or more arguments, a new list is built in parameter order on every call.
+            /// No two messages share argument storage.
             /// </summary>
-            public static Msg TonnesDay(double qty, string name) => new Msg("planner.heading.tonnesDay", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("qty", qty), new MsgArg("name", name) }));
-            public static Msg TonnesHour(double qty, string name) => new Msg("planner.heading.tonnesHour", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("qty", qty), new MsgArg("name", name) }));
-            public static Msg UnitsDay(double qty, string name) => new Msg("planner.heading.unitsDay", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("qty", qty), new MsgArg("name", name) }));
-            public static Msg UnitsHour(double qty, string name) => new Msg("planner.heading.unitsHour", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("qty", qty), new MsgArg("name", name) }));
+            public static Msg TonnesDay(double qty, string name) => new Msg("planner.heading.tonnesDay", [new MsgArg("qty", qty), new MsgArg("name", name)]);
+            public static Msg TonnesHour(double qty, string name) => new Msg("planner.heading.tonnesHour", [new MsgArg("qty", qty), new MsgArg("name", name)]);
+            public static Msg UnitsDay(double qty, string name) => new Msg("planner.heading.unitsDay", [new MsgArg("qty", qty), new MsgArg("name", name)]);
+            public static Msg UnitsHour(double qty, string name) => new Msg("planner.heading.unitsHour", [new MsgArg("qty", qty), new MsgArg("name", name)]);
         }
 
         public static class Amount
         {
             /// <summary>
-            /// A single argument goes through SingleArgs rather than a one-element array.
+            /// A single argument goes into a one-element list of its own.
             /// </summary>
-            public static Msg Tonnes(double qty) => new Msg("planner.amount.tonnes", new SingleArgs<MsgArg>(new MsgArg("qty", qty)));
-            public static Msg Units(double qty) => new Msg("planner.amount.units", new SingleArgs<MsgArg>(new MsgArg("qty", qty)));
+            public static Msg Tonnes(double qty) => new Msg("planner.amount.tonnes", [new MsgArg("qty", qty)]);
+            public static Msg Units(double qty) => new Msg("planner.amount.units", [new MsgArg("qty", qty)]);
         }
 
         public static class Error
         {
-            public static Msg NotFound(string item) => new Msg("planner.error.notFound", new SingleArgs<MsgArg>(new MsgArg("item", item)));
+            public static Msg NotFound(string item) => new Msg("planner.error.notFound", [new MsgArg("item", item)]);
             /// <summary>
             /// Messages without arguments pass null, never an empty collection. Anything that reads
             /// the arguments of a Msg must therefore accept null.
@@ -61,27 +61,27 @@ public static partial class L
             /// </summary>
             public static Msg Title => new Msg("planner.bottleneck.title", null);
             public static Msg None => new Msg("planner.bottleneck.none", null);
-            public static Msg Energy(string name, double percent) => new Msg("planner.bottleneck.energy", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("name", name), new MsgArg("percent", percent) }));
-            public static Msg Workers(string name, double percent) => new Msg("planner.bottleneck.workers", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("name", name), new MsgArg("percent", percent) }));
+            public static Msg Energy(string name, double percent) => new Msg("planner.bottleneck.energy", [new MsgArg("name", name), new MsgArg("percent", percent)]);
+            public static Msg Workers(string name, double percent) => new Msg("planner.bottleneck.workers", [new MsgArg("name", name), new MsgArg("percent", percent)]);
             /// <summary>
             /// This method has the same name as the Planner.Environment class. Inside Bottleneck
             /// the simple name Environment resolves to this method, so code there reaches the
             /// environment names as Planner.Environment.
             /// </summary>
-            public static Msg Environment(string name, string environments) => new Msg("planner.bottleneck.environment", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("name", name), new MsgArg("environments", environments) }));
-            public static Msg NoRecipe(string name) => new Msg("planner.bottleneck.noRecipe", new SingleArgs<MsgArg>(new MsgArg("name", name)));
-            public static Msg Unknown(string name) => new Msg("planner.bottleneck.unknown", new SingleArgs<MsgArg>(new MsgArg("name", name)));
+            public static Msg Environment(string name, string environments) => new Msg("planner.bottleneck.environment", [new MsgArg("name", name), new MsgArg("environments", environments)]);
+            public static Msg NoRecipe(string name) => new Msg("planner.bottleneck.noRecipe", [new MsgArg("name", name)]);
+            public static Msg Unknown(string name) => new Msg("planner.bottleneck.unknown", [new MsgArg("name", name)]);
         }
 
         public static class Totals
         {
             public static Msg Title => new Msg("planner.totals.title", null);
-            public static Msg WorkerHours(double op, double tec) => new Msg("planner.totals.workerHours", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("op", op), new MsgArg("tec", tec) }));
-            public static Msg Power(double mw) => new Msg("planner.totals.power", new SingleArgs<MsgArg>(new MsgArg("mw", mw)));
-            public static Msg Energy(double mwh) => new Msg("planner.totals.energy", new SingleArgs<MsgArg>(new MsgArg("mwh", mwh)));
+            public static Msg WorkerHours(double op, double tec) => new Msg("planner.totals.workerHours", [new MsgArg("op", op), new MsgArg("tec", tec)]);
+            public static Msg Power(double mw) => new Msg("planner.totals.power", [new MsgArg("mw", mw)]);
+            public static Msg Energy(double mwh) => new Msg("planner.totals.energy", [new MsgArg("mwh", mwh)]);
             public static Msg Raw => new Msg("planner.totals.raw", null);
             public static Msg Buildings => new Msg("planner.totals.buildings", null);
-            public static Msg Copies(double copies, string name) => new Msg("planner.totals.copies", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("copies", copies), new MsgArg("name", name) }));
+            public static Msg Copies(double copies, string name) => new Msg("planner.totals.copies", [new MsgArg("copies", copies), new MsgArg("name", name)]);
         }
 
         public static class Money
@@ -94,9 +94,9 @@ public static partial class L
         {
             public static Msg TitleDay => new Msg("planner.tree.titleDay", null);
             public static Msg TitleHour => new Msg("planner.tree.titleHour", null);
-            public static Msg Made(string recipe, double copies, string building) => new Msg("planner.tree.made", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("recipe", recipe), new MsgArg("copies", copies), new MsgArg("building", building) }));
-            public static Msg Power(double mw, double mwh) => new Msg("planner.tree.power", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("mw", mw), new MsgArg("mwh", mwh) }));
-            public static Msg ByProducts(string list) => new Msg("planner.tree.byProducts", new SingleArgs<MsgArg>(new MsgArg("list", list)));
+            public static Msg Made(string recipe, double copies, string building) => new Msg("planner.tree.made", [new MsgArg("recipe", recipe), new MsgArg("copies", copies), new MsgArg("building", building)]);
+            public static Msg Power(double mw, double mwh) => new Msg("planner.tree.power", [new MsgArg("mw", mw), new MsgArg("mwh", mwh)]);
+            public static Msg ByProducts(string list) => new Msg("planner.tree.byProducts", [new MsgArg("list", list)]);
             public static Msg Source => new Msg("planner.tree.source", null);
             public static Msg NoRecipe => new Msg("planner.tree.noRecipe", null);
             public static Msg Cycle => new Msg("planner.tree.cycle", null);
@@ -115,24 +115,24 @@ public static partial class L
     {
         public static class Duration
         {
-            public static Msg Seconds(double seconds) => new Msg("time.duration.seconds", new SingleArgs<MsgArg>(new MsgArg("seconds", seconds)));
-            public static Msg Minutes(double minutes) => new Msg("time.duration.minutes", new SingleArgs<MsgArg>(new MsgArg("minutes", minutes)));
+            public static Msg Seconds(double seconds) => new Msg("time.duration.seconds", [new MsgArg("seconds", seconds)]);
+            public static Msg Minutes(double minutes) => new Msg("time.duration.minutes", [new MsgArg("minutes", minutes)]);
             /// <summary>
             /// The two parts arrive as separate values, and the caller does the split. For example,
             /// 125 seconds arrives as minutes 2 and seconds 5, while a bare 125 belongs to Seconds.
             /// </summary>
-            public static Msg MinutesSeconds(double minutes, double seconds) => new Msg("time.duration.minutesSeconds", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("minutes", minutes), new MsgArg("seconds", seconds) }));
-            public static Msg Hours(double hours) => new Msg("time.duration.hours", new SingleArgs<MsgArg>(new MsgArg("hours", hours)));
+            public static Msg MinutesSeconds(double minutes, double seconds) => new Msg("time.duration.minutesSeconds", [new MsgArg("minutes", minutes), new MsgArg("seconds", seconds)]);
+            public static Msg Hours(double hours) => new Msg("time.duration.hours", [new MsgArg("hours", hours)]);
             /// <summary>
             /// Likewise, 90 minutes arrives as hours 1 and minutes 30.
             /// </summary>
-            public static Msg HoursMinutes(double hours, double minutes) => new Msg("time.duration.hoursMinutes", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("hours", hours), new MsgArg("minutes", minutes) }));
-            public static Msg Days(double days) => new Msg("time.duration.days", new SingleArgs<MsgArg>(new MsgArg("days", days)));
+            public static Msg HoursMinutes(double hours, double minutes) => new Msg("time.duration.hoursMinutes", [new MsgArg("hours", hours), new MsgArg("minutes", minutes)]);
+            public static Msg Days(double days) => new Msg("time.duration.days", [new MsgArg("days", days)]);
             /// <summary>
             /// This uses the same split as MinutesSeconds. For example, 26 hours arrives as days 1
             /// and hours 2.
             /// </summary>
-            public static Msg DaysHours(double days, double hours) => new Msg("time.duration.daysHours", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("days", days), new MsgArg("hours", hours) }));
+            public static Msg DaysHours(double days, double hours) => new Msg("time.duration.daysHours", [new MsgArg("days", days), new MsgArg("hours", hours)]);
         }
 
         public static class Relative
@@ -142,13 +142,13 @@ public static partial class L
             /// Past and future forms use separate keys with the same argument name, count. The
             /// direction comes from which method is called, and count is passed exactly as given.
             /// </summary>
-            public static Msg MinutesAgo(double count) => new Msg("time.relative.minutesAgo", new SingleArgs<MsgArg>(new MsgArg("count", count)));
-            public static Msg HoursAgo(double count) => new Msg("time.relative.hoursAgo", new SingleArgs<MsgArg>(new MsgArg("count", count)));
-            public static Msg DaysAgo(double count) => new Msg("time.relative.daysAgo", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg MinutesAgo(double count) => new Msg("time.relative.minutesAgo", [new MsgArg("count", count)]);
+            public static Msg HoursAgo(double count) => new Msg("time.relative.hoursAgo", [new MsgArg("count", count)]);
+            public static Msg DaysAgo(double count) => new Msg("time.relative.daysAgo", [new MsgArg("count", count)]);
             public static Msg Soon => new Msg("time.relative.soon", null);
-            public static Msg InMinutes(double count) => new Msg("time.relative.inMinutes", new SingleArgs<MsgArg>(new MsgArg("count", count)));
-            public static Msg InHours(double count) => new Msg("time.relative.inHours", new SingleArgs<MsgArg>(new MsgArg("count", count)));
-            public static Msg InDays(double count) => new Msg("time.relative.inDays", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg InMinutes(double count) => new Msg("time.relative.inMinutes", [new MsgArg("count", count)]);
+            public static Msg InHours(double count) => new Msg("time.relative.inHours", [new MsgArg("count", count)]);
+            public static Msg InDays(double count) => new Msg("time.relative.inDays", [new MsgArg("count", count)]);
         }
     }
 
@@ -156,7 +156,7 @@ public static partial class L
     {
         public static class Field
         {
-            public static Msg Described(string name, string hint) => new Msg("kit.field.described", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("name", name), new MsgArg("hint", hint) }));
+            public static Msg Described(string name, string hint) => new Msg("kit.field.described", [new MsgArg("name", name), new MsgArg("hint", hint)]);
         }
 
         /// <summary>
@@ -165,16 +165,16 @@ public static partial class L
         /// </summary>
         public static class Number
         {
-            public static Msg NotANumber(string example) => new Msg("kit.number.notANumber", new SingleArgs<MsgArg>(new MsgArg("example", example)));
-            public static Msg WholeNumber(string example) => new Msg("kit.number.wholeNumber", new SingleArgs<MsgArg>(new MsgArg("example", example)));
-            public static Msg TooManyDecimals(double count) => new Msg("kit.number.tooManyDecimals", new SingleArgs<MsgArg>(new MsgArg("count", count)));
-            public static Msg BelowMinimum(string minimum) => new Msg("kit.number.belowMinimum", new SingleArgs<MsgArg>(new MsgArg("minimum", minimum)));
-            public static Msg AboveMaximum(string maximum) => new Msg("kit.number.aboveMaximum", new SingleArgs<MsgArg>(new MsgArg("maximum", maximum)));
-            public static Msg Range(string minimum, string maximum) => new Msg("kit.number.range", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("minimum", minimum), new MsgArg("maximum", maximum) }));
-            public static Msg AtLeast(string minimum) => new Msg("kit.number.atLeast", new SingleArgs<MsgArg>(new MsgArg("minimum", minimum)));
-            public static Msg AtMost(string maximum) => new Msg("kit.number.atMost", new SingleArgs<MsgArg>(new MsgArg("maximum", maximum)));
+            public static Msg NotANumber(string example) => new Msg("kit.number.notANumber", [new MsgArg("example", example)]);
+            public static Msg WholeNumber(string example) => new Msg("kit.number.wholeNumber", [new MsgArg("example", example)]);
+            public static Msg TooManyDecimals(double count) => new Msg("kit.number.tooManyDecimals", [new MsgArg("count", count)]);
+            public static Msg BelowMinimum(string minimum) => new Msg("kit.number.belowMinimum", [new MsgArg("minimum", minimum)]);
+            public static Msg AboveMaximum(string maximum) => new Msg("kit.number.aboveMaximum", [new MsgArg("maximum", maximum)]);
+            public static Msg Range(string minimum, string maximum) => new Msg("kit.number.range", [new MsgArg("minimum", minimum), new MsgArg("maximum", maximum)]);
+            public static Msg AtLeast(string minimum) => new Msg("kit.number.atLeast", [new MsgArg("minimum", minimum)]);
+            public static Msg AtMost(string maximum) => new Msg("kit.number.atMost", [new MsgArg("maximum", maximum)]);
             public static Msg Maximum => new Msg("kit.number.maximum", null);
-            public static Msg FillMaximum(string maximum) => new Msg("kit.number.fillMaximum", new SingleArgs<MsgArg>(new MsgArg("maximum", maximum)));
+            public static Msg FillMaximum(string maximum) => new Msg("kit.number.fillMaximum", [new MsgArg("maximum", maximum)]);
         }
 
         public static class Edit
@@ -204,7 +204,7 @@ public static partial class L
         {
             public static Msg Choose => new Msg("kit.select.choose", null);
             public static Msg Search => new Msg("kit.select.search", null);
-            public static Msg NoMatch(string query) => new Msg("kit.select.noMatch", new SingleArgs<MsgArg>(new MsgArg("query", query)));
+            public static Msg NoMatch(string query) => new Msg("kit.select.noMatch", [new MsgArg("query", query)]);
         }
 
         public static class Code
@@ -213,7 +213,7 @@ public static partial class L
             /// Both values arrive as text, for example position "3" and count "6". Nothing here
             /// converts them.
             /// </summary>
-            public static Msg Digit(string position, string count) => new Msg("kit.code.digit", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("position", position), new MsgArg("count", count) }));
+            public static Msg Digit(string position, string count) => new Msg("kit.code.digit", [new MsgArg("position", position), new MsgArg("count", count)]);
         }
 
         public static class Dialog
@@ -231,7 +231,7 @@ public static partial class L
 
         public static class Connection
         {
-            public static Msg Label(string state) => new Msg("kit.connection.label", new SingleArgs<MsgArg>(new MsgArg("state", state)));
+            public static Msg Label(string state) => new Msg("kit.connection.label", [new MsgArg("state", state)]);
         }
 
         public static class Progress
@@ -240,14 +240,14 @@ public static partial class L
             /// Here percent is a string, but in Planner.Bottleneck it is a double, so a caller
             /// cannot reuse one value for both without converting it.
             /// </summary>
-            public static Msg Done(string percent) => new Msg("kit.progress.done", new SingleArgs<MsgArg>(new MsgArg("percent", percent)));
+            public static Msg Done(string percent) => new Msg("kit.progress.done", [new MsgArg("percent", percent)]);
             public static Msg Working => new Msg("kit.progress.working", null);
         }
 
         public static class Slider
         {
             public static Msg Exact => new Msg("kit.slider.exact", null);
-            public static Msg ExactOf(string label) => new Msg("kit.slider.exactOf", new SingleArgs<MsgArg>(new MsgArg("label", label)));
+            public static Msg ExactOf(string label) => new Msg("kit.slider.exactOf", [new MsgArg("label", label)]);
         }
 
         public static class Link
@@ -257,7 +257,7 @@ public static partial class L
 
         public static class Tag
         {
-            public static Msg Remove(string tag) => new Msg("kit.tag.remove", new SingleArgs<MsgArg>(new MsgArg("tag", tag)));
+            public static Msg Remove(string tag) => new Msg("kit.tag.remove", [new MsgArg("tag", tag)]);
         }
 
         public static class Badge
@@ -265,7 +265,7 @@ public static partial class L
             /// <summary>
             /// The count is a string, so the caller formats it first.
             /// </summary>
-            public static Msg More(string count) => new Msg("kit.badge.more", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg More(string count) => new Msg("kit.badge.more", [new MsgArg("count", count)]);
         }
 
         public static class Menu
@@ -280,8 +280,8 @@ public static partial class L
         {
             public static Msg Title => new Msg("art.viewer.title", null);
             public static Msg Provisional => new Msg("art.viewer.provisional", null);
-            public static Msg Level(string level, double count) => new Msg("art.viewer.level", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("level", level), new MsgArg("count", count) }));
-            public static Msg Impostor(double count) => new Msg("art.viewer.impostor", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg Level(string level, double count) => new Msg("art.viewer.level", [new MsgArg("level", level), new MsgArg("count", count)]);
+            public static Msg Impostor(double count) => new Msg("art.viewer.impostor", [new MsgArg("count", count)]);
             public static Msg NoImpostor => new Msg("art.viewer.noImpostor", null);
         }
     }
@@ -299,18 +299,18 @@ public static partial class L
             public static Msg Description => new Msg("feedback.form.description", null);
             public static Msg DescriptionHint => new Msg("feedback.form.descriptionHint", null);
             public static Msg DescriptionRequired => new Msg("feedback.form.descriptionRequired", null);
-            public static Msg Counter(double count, double max) => new Msg("feedback.form.counter", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("count", count), new MsgArg("max", max) }));
+            public static Msg Counter(double count, double max) => new Msg("feedback.form.counter", [new MsgArg("count", count), new MsgArg("max", max)]);
             /// <summary>
             /// The argument order here is max then over, whereas Counter takes count then max.
             /// </summary>
-            public static Msg TooLong(double max, double over) => new Msg("feedback.form.tooLong", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("max", max), new MsgArg("over", over) }));
+            public static Msg TooLong(double max, double over) => new Msg("feedback.form.tooLong", [new MsgArg("max", max), new MsgArg("over", over)]);
             public static Msg ReplyEmail => new Msg("feedback.form.replyEmail", null);
             public static Msg NoReply => new Msg("feedback.form.noReply", null);
             public static Msg WithReply => new Msg("feedback.form.withReply", null);
             public static Msg Images => new Msg("feedback.form.images", null);
             public static Msg NoImages => new Msg("feedback.form.noImages", null);
             public static Msg ImagesWarning => new Msg("feedback.form.imagesWarning", null);
-            public static Msg ImageOf(double position, double count) => new Msg("feedback.form.imageOf", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("position", position), new MsgArg("count", count) }));
+            public static Msg ImageOf(double position, double count) => new Msg("feedback.form.imageOf", [new MsgArg("position", position), new MsgArg("count", count)]);
             /// <summary>
             /// This property is distinct from the Kit.Edit class. Inside Form, the simple name Edit
             /// means this property.
@@ -321,7 +321,7 @@ public static partial class L
             public static Msg Remove => new Msg("feedback.form.remove", null);
             public static Msg RetakeHint => new Msg("feedback.form.retakeHint", null);
             public static Msg AfterCrash => new Msg("feedback.form.afterCrash", null);
-            public static Msg ErrorCode(string code) => new Msg("feedback.form.errorCode", new SingleArgs<MsgArg>(new MsgArg("code", code)));
+            public static Msg ErrorCode(string code) => new Msg("feedback.form.errorCode", [new MsgArg("code", code)]);
             public static Msg Technical => new Msg("feedback.form.technical", null);
             public static Msg ShowPayload => new Msg("feedback.form.showPayload", null);
             public static Msg Send => new Msg("feedback.form.send", null);
@@ -331,7 +331,7 @@ public static partial class L
             public static Msg DraftRestored => new Msg("feedback.form.draftRestored", null);
             public static Msg SignedOut => new Msg("feedback.form.signedOut", null);
             public static Msg Preparing => new Msg("feedback.form.preparing", null);
-            public static Msg Refused(string reason) => new Msg("feedback.form.refused", new SingleArgs<MsgArg>(new MsgArg("reason", reason)));
+            public static Msg Refused(string reason) => new Msg("feedback.form.refused", [new MsgArg("reason", reason)]);
 
             /// <summary>
             /// Because Kinds sits inside Form, its keys gain an extra segment, as in
@@ -365,7 +365,7 @@ public static partial class L
         {
             public static Msg Title => new Msg("feedback.payload.title", null);
             public static Msg Body => new Msg("feedback.payload.body", null);
-            public static Msg Images(double count) => new Msg("feedback.payload.images", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg Images(double count) => new Msg("feedback.payload.images", [new MsgArg("count", count)]);
             public static Msg Copy => new Msg("feedback.payload.copy", null);
             public static Msg Copied => new Msg("feedback.payload.copied", null);
         }
@@ -379,7 +379,7 @@ public static partial class L
             /// The moment is passed as a DateTimeOffset, which keeps its offset. Turning it into
             /// date or time text is left to whoever renders the message.
             /// </summary>
-            public static Msg RateLimited(System.DateTimeOffset at) => new Msg("feedback.toast.rateLimited", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg RateLimited(System.DateTimeOffset at) => new Msg("feedback.toast.rateLimited", [new MsgArg("at", at)]);
             public static Msg Refused => new Msg("feedback.toast.refused", null);
         }
 
@@ -393,11 +393,11 @@ public static partial class L
             /// <summary>
             /// As with RateLimited, the raw DateTimeOffset is passed rather than formatted text.
             /// </summary>
-            public static Msg SentAt(System.DateTimeOffset at) => new Msg("feedback.mine.sentAt", new SingleArgs<MsgArg>(new MsgArg("at", at)));
-            public static Msg Replies(double count) => new Msg("feedback.mine.replies", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg SentAt(System.DateTimeOffset at) => new Msg("feedback.mine.sentAt", [new MsgArg("at", at)]);
+            public static Msg Replies(double count) => new Msg("feedback.mine.replies", [new MsgArg("count", count)]);
             public static Msg Pending => new Msg("feedback.mine.pending", null);
             public static Msg Waiting => new Msg("feedback.mine.waiting", null);
-            public static Msg WaitingUntil(System.DateTimeOffset at) => new Msg("feedback.mine.waitingUntil", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg WaitingUntil(System.DateTimeOffset at) => new Msg("feedback.mine.waitingUntil", [new MsgArg("at", at)]);
             public static Msg WaitingSignIn => new Msg("feedback.mine.waitingSignIn", null);
             public static Msg SendingNow => new Msg("feedback.mine.sendingNow", null);
             public static Msg Discard => new Msg("feedback.mine.discard", null);
@@ -418,7 +418,7 @@ public static partial class L
             public static Msg About => new Msg("feedback.detail.about", null);
             public static Msg Timeline => new Msg("feedback.detail.timeline", null);
             public static Msg Sent => new Msg("feedback.detail.sent", null);
-            public static Msg StatusChanged(string status) => new Msg("feedback.detail.statusChanged", new SingleArgs<MsgArg>(new MsgArg("status", status)));
+            public static Msg StatusChanged(string status) => new Msg("feedback.detail.statusChanged", [new MsgArg("status", status)]);
             public static Msg Reply => new Msg("feedback.detail.reply", null);
             public static Msg Comment => new Msg("feedback.detail.comment", null);
             public static Msg CommentLabel => new Msg("feedback.detail.commentLabel", null);
@@ -438,7 +438,7 @@ public static partial class L
             /// The countdown arrives as text under the name time, so any splitting into units
             /// happens before this call.
             /// </summary>
-            public static Msg Countdown(string time) => new Msg("maintenance.banner.countdown", new SingleArgs<MsgArg>(new MsgArg("time", time)));
+            public static Msg Countdown(string time) => new Msg("maintenance.banner.countdown", [new MsgArg("time", time)]);
             public static Msg Starting => new Msg("maintenance.banner.starting", null);
             public static Msg Collapse => new Msg("maintenance.banner.collapse", null);
             public static Msg CollapseHint => new Msg("maintenance.banner.collapseHint", null);
@@ -446,24 +446,24 @@ public static partial class L
 
         public static class Duration
         {
-            public static Msg Seconds(double seconds) => new Msg("maintenance.duration.seconds", new SingleArgs<MsgArg>(new MsgArg("seconds", seconds)));
-            public static Msg Minutes(double minutes) => new Msg("maintenance.duration.minutes", new SingleArgs<MsgArg>(new MsgArg("minutes", minutes)));
+            public static Msg Seconds(double seconds) => new Msg("maintenance.duration.seconds", [new MsgArg("seconds", seconds)]);
+            public static Msg Minutes(double minutes) => new Msg("maintenance.duration.minutes", [new MsgArg("minutes", minutes)]);
             /// <summary>
             /// Despite its name, this entry carries both hours and minutes. For example, 90 minutes
             /// arrives as hours 1 and minutes 30.
             /// </summary>
-            public static Msg Hours(double hours, double minutes) => new Msg("maintenance.duration.hours", new ReadOnlyArrayWrapper<MsgArg>(new[] { new MsgArg("hours", hours), new MsgArg("minutes", minutes) }));
+            public static Msg Hours(double hours, double minutes) => new Msg("maintenance.duration.hours", [new MsgArg("hours", hours), new MsgArg("minutes", minutes)]);
         }
 
         public static class Screen
         {
             public static Msg Title => new Msg("maintenance.screen.title", null);
-            public static Msg Until(System.DateTimeOffset at) => new Msg("maintenance.screen.until", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg Until(System.DateTimeOffset at) => new Msg("maintenance.screen.until", [new MsgArg("at", at)]);
             /// <summary>
             /// Unlike Until, this takes a ready-made string under the name utc, not a
             /// DateTimeOffset.
             /// </summary>
-            public static Msg UntilHint(string utc) => new Msg("maintenance.screen.untilHint", new SingleArgs<MsgArg>(new MsgArg("utc", utc)));
+            public static Msg UntilHint(string utc) => new Msg("maintenance.screen.untilHint", [new MsgArg("utc", utc)]);
             public static Msg Waiting => new Msg("maintenance.screen.waiting", null);
         }
     }

@@ -105,7 +105,7 @@ public static partial class L
             /// role arrives as a string, not as a Role message. A Role entry must be rendered to
             /// text before it is passed in.
             /// </summary>
-            public static Msg SignedInAs(string role) => new("admin.home.signedInAs", new SingleArgs<MsgArg>(new MsgArg("role", role)));
+            public static Msg SignedInAs(string role) => new("admin.home.signedInAs", [new MsgArg("role", role)]);
 
             public static Msg TwoFactorOn => new("admin.home.twoFactorOn");
 
@@ -136,7 +136,7 @@ public static partial class L
             /// exactness: 9007199254740993 becomes 9007199254740992. Nothing here switches to
             /// GrantsNone when count is 0, so picking between the two is up to the caller.
             /// </summary>
-            public static Msg GrantsLive(double count, global::System.DateTimeOffset at) => new("admin.home.grantsLive", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("count", count), new MsgArg("at", at) }));
+            public static Msg GrantsLive(double count, global::System.DateTimeOffset at) => new("admin.home.grantsLive", [new MsgArg("count", count), new MsgArg("at", at)]);
 
             public static Msg FeedbackNew => new("admin.home.feedbackNew");
 
@@ -146,7 +146,7 @@ public static partial class L
             /// FeedbackCount(0) is still accepted. Nothing here redirects zero to FeedbackNone, and
             /// the same holds for the other Count entries.
             /// </summary>
-            public static Msg FeedbackCount(double count) => new("admin.home.feedbackCount", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg FeedbackCount(double count) => new("admin.home.feedbackCount", [new MsgArg("count", count)]);
 
             public static Msg Summary => new("admin.home.summary");
 
@@ -154,11 +154,11 @@ public static partial class L
 
             public static Msg Online => new("admin.home.online");
 
-            public static Msg OnlineCount(double count) => new("admin.home.onlineCount", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg OnlineCount(double count) => new("admin.home.onlineCount", [new MsgArg("count", count)]);
 
             public static Msg Signups => new("admin.home.signups");
 
-            public static Msg SignupsCount(double count) => new("admin.home.signupsCount", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg SignupsCount(double count) => new("admin.home.signupsCount", [new MsgArg("count", count)]);
 
             public static Msg RequiredVersion => new("admin.home.requiredVersion");
 
@@ -168,9 +168,9 @@ public static partial class L
             /// version passes through as a string in whatever format the caller gives.
             /// RequiredPending adds the instant in "at".
             /// </summary>
-            public static Msg RequiredIs(string version) => new("admin.home.requiredIs", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+            public static Msg RequiredIs(string version) => new("admin.home.requiredIs", [new MsgArg("version", version)]);
 
-            public static Msg RequiredPending(string version, global::System.DateTimeOffset at) => new("admin.home.requiredPending", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("version", version), new MsgArg("at", at) }));
+            public static Msg RequiredPending(string version, global::System.DateTimeOffset at) => new("admin.home.requiredPending", [new MsgArg("version", version), new MsgArg("at", at)]);
 
             public static Msg Reconciliation => new("admin.home.reconciliation");
 
@@ -178,9 +178,9 @@ public static partial class L
             /// Each reconciliation state is its own key. The alert carries a count, the clean state
             /// a time, and ReconciliationNone nothing.
             /// </summary>
-            public static Msg ReconciliationAlert(double count) => new("admin.home.reconciliationAlert", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg ReconciliationAlert(double count) => new("admin.home.reconciliationAlert", [new MsgArg("count", count)]);
 
-            public static Msg ReconciliationClean(global::System.DateTimeOffset at) => new("admin.home.reconciliationClean", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg ReconciliationClean(global::System.DateTimeOffset at) => new("admin.home.reconciliationClean", [new MsgArg("at", at)]);
 
             public static Msg ReconciliationNone => new("admin.home.reconciliationNone");
 
@@ -192,9 +192,9 @@ public static partial class L
             /// Unknown and UnknownValue share the "kind" name. UnknownValue adds "value" as the
             /// second entry of its array.
             /// </summary>
-            public static Msg Unknown(string kind) => new("admin.home.unknown", new SingleArgs<MsgArg>(new MsgArg("kind", kind)));
+            public static Msg Unknown(string kind) => new("admin.home.unknown", [new MsgArg("kind", kind)]);
 
-            public static Msg UnknownValue(string kind, string value) => new("admin.home.unknownValue", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("kind", kind), new MsgArg("value", value) }));
+            public static Msg UnknownValue(string kind, string value) => new("admin.home.unknownValue", [new MsgArg("kind", kind), new MsgArg("value", value)]);
 
             public static Msg Open => new("admin.home.open");
 
@@ -205,7 +205,7 @@ public static partial class L
             /// <summary>
             /// The array holds count first and at second, each under its own name.
             /// </summary>
-            public static Msg RefundRequestsCount(double count, global::System.DateTimeOffset at) => new("admin.home.refundRequestsCount", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("count", count), new MsgArg("at", at) }));
+            public static Msg RefundRequestsCount(double count, global::System.DateTimeOffset at) => new("admin.home.refundRequestsCount", [new MsgArg("count", count), new MsgArg("at", at)]);
 
             public static Msg Unapplied => new("admin.home.unapplied");
 

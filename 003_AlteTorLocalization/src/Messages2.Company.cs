@@ -19,16 +19,16 @@ public static partial class L
         /// <summary>
         /// The instant goes in as the DateTimeOffset itself, not as formatted text.
         /// </summary>
-        public static Msg Since(global::System.DateTimeOffset at) => new("company.since", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+        public static Msg Since(global::System.DateTimeOffset at) => new("company.since", [new MsgArg("at", at)]);
 
-        public static Msg Ceo(string name) => new("company.ceo", new SingleArgs<MsgArg>(new MsgArg("name", name)));
+        public static Msg Ceo(string name) => new("company.ceo", [new MsgArg("name", name)]);
 
         /// <summary>
         /// BranchPending takes no value. Branch carries the branch as a string under "branch".
         /// </summary>
         public static Msg BranchPending => new("company.branchPending");
 
-        public static Msg Branch(string branch) => new("company.branch", new SingleArgs<MsgArg>(new MsgArg("branch", branch)));
+        public static Msg Branch(string branch) => new("company.branch", [new MsgArg("branch", branch)]);
 
         public static class None
         {
@@ -77,9 +77,9 @@ public static partial class L
             /// The Reserved variants carry a time in "at". The Taken and Available variants carry
             /// nothing.
             /// </summary>
-            public static Msg NameReserved(global::System.DateTimeOffset at) => new("company.new.nameReserved", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg NameReserved(global::System.DateTimeOffset at) => new("company.new.nameReserved", [new MsgArg("at", at)]);
 
-            public static Msg TickerReserved(global::System.DateTimeOffset at) => new("company.new.tickerReserved", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg TickerReserved(global::System.DateTimeOffset at) => new("company.new.tickerReserved", [new MsgArg("at", at)]);
 
             public static Msg Unchecked => new("company.new.unchecked");
 
@@ -108,9 +108,9 @@ public static partial class L
             /// caller keeps min no greater than max, and integer limits widen to double without
             /// loss.
             /// </summary>
-            public static Msg Length(double min, double max) => new("company.issues.length", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("min", min), new MsgArg("max", max) }));
+            public static Msg Length(double min, double max) => new("company.issues.length", [new MsgArg("min", min), new MsgArg("max", max)]);
 
-            public static Msg TickerLength(double min, double max) => new("company.issues.tickerLength", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("min", min), new MsgArg("max", max) }));
+            public static Msg TickerLength(double min, double max) => new("company.issues.tickerLength", [new MsgArg("min", min), new MsgArg("max", max)]);
 
             public static Msg Characters => new("company.issues.characters");
 

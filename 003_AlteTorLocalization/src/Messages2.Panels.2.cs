@@ -32,7 +32,7 @@ public static partial class L
             /// The string "code" has to match the placeholder name used in the text for this key.
             /// Renaming the C# parameter changes nothing, but editing that string does.
             /// </summary>
-            public static Msg Title(string code) => new("panels.body.title", new SingleArgs<MsgArg>(new MsgArg("code", code)));
+            public static Msg Title(string code) => new("panels.body.title", [new MsgArg("code", code)]);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ public static partial class L
         /// </summary>
         public static class System
         {
-            public static Msg Title(string code) => new("panels.system.title", new SingleArgs<MsgArg>(new MsgArg("code", code)));
+            public static Msg Title(string code) => new("panels.system.title", [new MsgArg("code", code)]);
 
             public static Msg About => new("panels.system.about");
 
@@ -56,7 +56,7 @@ public static partial class L
             /// <summary>
             /// The star class arrives as a ready string in "name". Nothing here maps or checks it.
             /// </summary>
-            public static Msg StarClass(string name) => new("panels.system.starClass", new SingleArgs<MsgArg>(new MsgArg("name", name)));
+            public static Msg StarClass(string name) => new("panels.system.starClass", [new MsgArg("name", name)]);
 
             public static Msg FromHome => new("panels.system.fromHome");
 
@@ -88,10 +88,10 @@ public static partial class L
             public static Msg About => new("panels.transparency.about");
 
             /// <summary>
-            /// With two values the arguments go in an array wrapper instead of SingleArgs. The time
+            /// With two values both arguments go in one two-element list. The time
             /// is passed as the DateTimeOffset itself, not as preformatted text.
             /// </summary>
-            public static Msg Heading(string month, global::System.DateTimeOffset at) => new("panels.transparency.heading", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("month", month), new MsgArg("at", at) }));
+            public static Msg Heading(string month, global::System.DateTimeOffset at) => new("panels.transparency.heading", [new MsgArg("month", month), new MsgArg("at", at)]);
 
             public static Msg Previous => new("panels.transparency.previous");
 
@@ -105,7 +105,7 @@ public static partial class L
             /// Only the title takes the month. EmptyMonthBody and the None pair take no values at
             /// all.
             /// </summary>
-            public static Msg EmptyMonthTitle(string month) => new("panels.transparency.emptyMonthTitle", new SingleArgs<MsgArg>(new MsgArg("month", month)));
+            public static Msg EmptyMonthTitle(string month) => new("panels.transparency.emptyMonthTitle", [new MsgArg("month", month)]);
 
             public static Msg EmptyMonthBody => new("panels.transparency.emptyMonthBody");
 

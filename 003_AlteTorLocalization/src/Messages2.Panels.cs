@@ -80,18 +80,18 @@ public static partial class L
             public static Msg Restore => new Msg("panels.settings.restore", null);
 
             /// <summary>
-            /// A message with one value wraps a single MsgArg in SingleArgs. A message with two or
-            /// more puts them in an array inside ReadOnlyArrayWrapper. The value is named by the
+            /// A message with one value carries a one-element list of MsgArg. A message with two or
+            /// more carries them all in one list, in parameter order. The value is named by the
             /// string "seconds", not by the C# parameter name, so the parameter can be renamed
             /// without touching the message. The number is taken as a double, so RestoreHint(5)
             /// stores 5.0, and an int argument converts implicitly.
             /// </summary>
-            public static Msg RestoreHint(double seconds) => new Msg("panels.settings.restoreHint", new SingleArgs<MsgArg>(new MsgArg("seconds", seconds)));
+            public static Msg RestoreHint(double seconds) => new Msg("panels.settings.restoreHint", [new MsgArg("seconds", seconds)]);
 
             /// <summary>
             /// The section name is stored as given under "section".
             /// </summary>
-            public static Msg Restored(string section) => new Msg("panels.settings.restored", new SingleArgs<MsgArg>(new MsgArg("section", section)));
+            public static Msg Restored(string section) => new Msg("panels.settings.restored", [new MsgArg("section", section)]);
 
             public static Msg AtDefaults => new Msg("panels.settings.atDefaults", null);
 
@@ -103,11 +103,11 @@ public static partial class L
                 /// Language, H24 and H12 all take one string under the same name "example". Any
                 /// formatting of the sample happens before the call.
                 /// </summary>
-                public static Msg Language(string example) => new Msg("panels.settings.clock.language", new SingleArgs<MsgArg>(new MsgArg("example", example)));
+                public static Msg Language(string example) => new Msg("panels.settings.clock.language", [new MsgArg("example", example)]);
 
-                public static Msg H24(string example) => new Msg("panels.settings.clock.h24", new SingleArgs<MsgArg>(new MsgArg("example", example)));
+                public static Msg H24(string example) => new Msg("panels.settings.clock.h24", [new MsgArg("example", example)]);
 
-                public static Msg H12(string example) => new Msg("panels.settings.clock.h12", new SingleArgs<MsgArg>(new MsgArg("example", example)));
+                public static Msg H12(string example) => new Msg("panels.settings.clock.h12", [new MsgArg("example", example)]);
             }
 
             public static class TimeZone
@@ -117,7 +117,7 @@ public static partial class L
                 /// <summary>
                 /// The zone arrives as a string, so nothing here converts or checks it.
                 /// </summary>
-                public static Msg Value(string zone) => new Msg("panels.settings.timeZone.value", new SingleArgs<MsgArg>(new MsgArg("zone", zone)));
+                public static Msg Value(string zone) => new Msg("panels.settings.timeZone.value", [new MsgArg("zone", zone)]);
             }
 
             public static class Interface
@@ -130,7 +130,7 @@ public static partial class L
                 /// The percent passes through unchanged, so ScaleValue(125) stores 125.0. No
                 /// scaling or rounding happens here.
                 /// </summary>
-                public static Msg ScaleValue(double percent) => new Msg("panels.settings.interface.scaleValue", new SingleArgs<MsgArg>(new MsgArg("percent", percent)));
+                public static Msg ScaleValue(double percent) => new Msg("panels.settings.interface.scaleValue", [new MsgArg("percent", percent)]);
 
                 public static Msg Density => new Msg("panels.settings.interface.density", null);
 
@@ -191,7 +191,7 @@ public static partial class L
                 /// FieldOfViewValue(90) stores 90.0 under "degrees". No clamping happens in this
                 /// method.
                 /// </summary>
-                public static Msg FieldOfViewValue(double degrees) => new Msg("panels.settings.accessibility.fieldOfViewValue", new SingleArgs<MsgArg>(new MsgArg("degrees", degrees)));
+                public static Msg FieldOfViewValue(double degrees) => new Msg("panels.settings.accessibility.fieldOfViewValue", [new MsgArg("degrees", degrees)]);
 
                 public static Msg FieldOfViewHint => new Msg("panels.settings.accessibility.fieldOfViewHint", null);
             }
@@ -225,7 +225,7 @@ public static partial class L
                 /// FpsValue(60) stores 60.0 under "fps". The uncapped case uses the separate
                 /// FpsNone key with no value, and the caller chooses between the two.
                 /// </summary>
-                public static Msg FpsValue(double fps) => new Msg("panels.settings.graphics.fpsValue", new SingleArgs<MsgArg>(new MsgArg("fps", fps)));
+                public static Msg FpsValue(double fps) => new Msg("panels.settings.graphics.fpsValue", [new MsgArg("fps", fps)]);
 
                 public static Msg FpsHint => new Msg("panels.settings.graphics.fpsHint", null);
 
@@ -254,7 +254,7 @@ public static partial class L
                 /// The same rule holds as for ScaleValue: the number is stored as given under
                 /// "percent", and SensitivityValue(80) stores 80.0.
                 /// </summary>
-                public static Msg SensitivityValue(double percent) => new Msg("panels.settings.controls.sensitivityValue", new SingleArgs<MsgArg>(new MsgArg("percent", percent)));
+                public static Msg SensitivityValue(double percent) => new Msg("panels.settings.controls.sensitivityValue", [new MsgArg("percent", percent)]);
 
                 public static Msg InvertVertical => new Msg("panels.settings.controls.invertVertical", null);
 
@@ -277,7 +277,7 @@ public static partial class L
                 /// <summary>
                 /// ChangeHint and SwapHint both name their value "action". Each keeps its own key.
                 /// </summary>
-                public static Msg ChangeHint(string action) => new Msg("panels.settings.controls.changeHint", new SingleArgs<MsgArg>(new MsgArg("action", action)));
+                public static Msg ChangeHint(string action) => new Msg("panels.settings.controls.changeHint", [new MsgArg("action", action)]);
 
                 public static Msg Recording => new Msg("panels.settings.controls.recording", null);
 
@@ -287,14 +287,14 @@ public static partial class L
                 /// with keys = "Ctrl+W" and action = "Close tab". Every call allocates a fresh
                 /// two-element array.
                 /// </summary>
-                public static Msg Conflict(string keys, string action) => new Msg("panels.settings.controls.conflict", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("keys", keys), new MsgArg("action", action) }));
+                public static Msg Conflict(string keys, string action) => new Msg("panels.settings.controls.conflict", [new MsgArg("keys", keys), new MsgArg("action", action)]);
 
                 public static Msg Swap => new Msg("panels.settings.controls.swap", null);
 
                 /// <summary>
                 /// The value name here matches ChangeHint and Conflict.
                 /// </summary>
-                public static Msg SwapHint(string action) => new Msg("panels.settings.controls.swapHint", new SingleArgs<MsgArg>(new MsgArg("action", action)));
+                public static Msg SwapHint(string action) => new Msg("panels.settings.controls.swapHint", [new MsgArg("action", action)]);
 
                 /// <summary>
                 /// Controls, Account and Deletion each declare Cancel with their own key. Changing
@@ -306,15 +306,15 @@ public static partial class L
                 /// Reserved, NeedsModifier and NeedsModifierMac all carry the key combination under
                 /// "keys".
                 /// </summary>
-                public static Msg Reserved(string keys) => new Msg("panels.settings.controls.reserved", new SingleArgs<MsgArg>(new MsgArg("keys", keys)));
+                public static Msg Reserved(string keys) => new Msg("panels.settings.controls.reserved", [new MsgArg("keys", keys)]);
 
-                public static Msg NeedsModifier(string keys) => new Msg("panels.settings.controls.needsModifier", new SingleArgs<MsgArg>(new MsgArg("keys", keys)));
+                public static Msg NeedsModifier(string keys) => new Msg("panels.settings.controls.needsModifier", [new MsgArg("keys", keys)]);
 
                 /// <summary>
                 /// This shares its single "keys" value with NeedsModifier but uses a separate key.
                 /// Nothing in this class picks between the two; the caller does.
                 /// </summary>
-                public static Msg NeedsModifierMac(string keys) => new Msg("panels.settings.controls.needsModifierMac", new SingleArgs<MsgArg>(new MsgArg("keys", keys)));
+                public static Msg NeedsModifierMac(string keys) => new Msg("panels.settings.controls.needsModifierMac", [new MsgArg("keys", keys)]);
 
                 public static Msg RestoreOne => new Msg("panels.settings.controls.restoreOne", null);
 
@@ -322,7 +322,7 @@ public static partial class L
                 /// The value name matches Reserved. RestoreOneUnbound covers the case with no keys
                 /// to show and takes no value.
                 /// </summary>
-                public static Msg RestoreOneHint(string keys) => new Msg("panels.settings.controls.restoreOneHint", new SingleArgs<MsgArg>(new MsgArg("keys", keys)));
+                public static Msg RestoreOneHint(string keys) => new Msg("panels.settings.controls.restoreOneHint", [new MsgArg("keys", keys)]);
 
                 public static Msg RestoreOneUnbound => new Msg("panels.settings.controls.restoreOneUnbound", null);
 
@@ -423,7 +423,7 @@ public static partial class L
                 /// The array order is category, then column. Cell("Updates", "Toast") stores
                 /// category = "Updates" and column = "Toast".
                 /// </summary>
-                public static Msg Cell(string category, string column) => new Msg("panels.settings.notices.cell", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("category", category), new MsgArg("column", column) }));
+                public static Msg Cell(string category, string column) => new Msg("panels.settings.notices.cell", [new MsgArg("category", category), new MsgArg("column", column)]);
 
                 public static Msg Category => new Msg("panels.settings.notices.category", null);
 
@@ -526,7 +526,7 @@ public static partial class L
                     /// The address is stored as given under "email". Nothing in this method checks
                     /// or masks it.
                     /// </summary>
-                    public static Msg Waiting(string email) => new Msg("panels.settings.account.changeEmail.waiting", new SingleArgs<MsgArg>(new MsgArg("email", email)));
+                    public static Msg Waiting(string email) => new Msg("panels.settings.account.changeEmail.waiting", [new MsgArg("email", email)]);
 
                     public static Msg Code => new Msg("panels.settings.account.changeEmail.code", null);
 
@@ -578,7 +578,7 @@ public static partial class L
                     /// as DateTimeOffset rather than formatted text, so no date formatting happens
                     /// in this method.
                     /// </summary>
-                    public static Msg Row(string agent, DateTimeOffset at, DateTimeOffset last) => new Msg("panels.settings.account.sessions.row", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("agent", agent), new MsgArg("at", at), new MsgArg("last", last) }));
+                    public static Msg Row(string agent, DateTimeOffset at, DateTimeOffset last) => new Msg("panels.settings.account.sessions.row", [new MsgArg("agent", agent), new MsgArg("at", at), new MsgArg("last", last)]);
 
                     public static Msg Unknown => new Msg("panels.settings.account.sessions.unknown", null);
 
@@ -625,9 +625,9 @@ public static partial class L
                     /// WordLabel and WordInvalid both carry the same value under "word". The caller
                     /// passes the same string to each.
                     /// </summary>
-                    public static Msg WordLabel(string word) => new Msg("panels.settings.account.deletion.wordLabel", new SingleArgs<MsgArg>(new MsgArg("word", word)));
+                    public static Msg WordLabel(string word) => new Msg("panels.settings.account.deletion.wordLabel", [new MsgArg("word", word)]);
 
-                    public static Msg WordInvalid(string word) => new Msg("panels.settings.account.deletion.wordInvalid", new SingleArgs<MsgArg>(new MsgArg("word", word)));
+                    public static Msg WordInvalid(string word) => new Msg("panels.settings.account.deletion.wordInvalid", [new MsgArg("word", word)]);
 
                     public static Msg Word => new Msg("panels.settings.account.deletion.word", null);
 
@@ -641,7 +641,7 @@ public static partial class L
                     /// The time is kept as a DateTimeOffset, as with the other time-valued messages
                     /// in this class.
                     /// </summary>
-                    public static Msg Pending(DateTimeOffset at) => new Msg("panels.settings.account.deletion.pending", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+                    public static Msg Pending(DateTimeOffset at) => new Msg("panels.settings.account.deletion.pending", [new MsgArg("at", at)]);
 
                     /// <summary>
                     /// This is separate from Account.Cancel and Controls.Cancel, even though the
@@ -671,7 +671,7 @@ public static partial class L
                 /// The build time is stored as a DateTimeOffset. When it is not known, the separate
                 /// BuiltUnknown key is used instead, since this method takes no nullable value.
                 /// </summary>
-                public static Msg BuiltOn(DateTimeOffset at) => new Msg("panels.settings.aboutGame.builtOn", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+                public static Msg BuiltOn(DateTimeOffset at) => new Msg("panels.settings.aboutGame.builtOn", [new MsgArg("at", at)]);
 
                 public static Msg BuiltUnknown => new Msg("panels.settings.aboutGame.builtUnknown", null);
 
@@ -686,12 +686,12 @@ public static partial class L
                 /// <summary>
                 /// The line count is a double, so DiagnosticsHint(40) stores 40.0 under "lines".
                 /// </summary>
-                public static Msg DiagnosticsHint(double lines) => new Msg("panels.settings.aboutGame.diagnosticsHint", new SingleArgs<MsgArg>(new MsgArg("lines", lines)));
+                public static Msg DiagnosticsHint(double lines) => new Msg("panels.settings.aboutGame.diagnosticsHint", [new MsgArg("lines", lines)]);
 
                 /// <summary>
                 /// The version arrives as a string, not as a parsed version.
                 /// </summary>
-                public static Msg WhatsNew(string version) => new Msg("panels.settings.aboutGame.whatsNew", new SingleArgs<MsgArg>(new MsgArg("version", version)));
+                public static Msg WhatsNew(string version) => new Msg("panels.settings.aboutGame.whatsNew", [new MsgArg("version", version)]);
 
                 public static Msg NoNews => new Msg("panels.settings.aboutGame.noNews", null);
 
@@ -706,7 +706,7 @@ public static partial class L
                 /// <summary>
                 /// The order is name, then licence. Each call allocates a new two-element array.
                 /// </summary>
-                public static Msg Licence(string name, string licence) => new Msg("panels.settings.aboutGame.licence", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("name", name), new MsgArg("licence", licence) }));
+                public static Msg Licence(string name, string licence) => new Msg("panels.settings.aboutGame.licence", [new MsgArg("name", name), new MsgArg("licence", licence)]);
 
                 public static Msg GodotParts => new Msg("panels.settings.aboutGame.godotParts", null);
 
@@ -733,26 +733,26 @@ public static partial class L
             /// The "at" value is a DateTimeOffset, the same type Sessions.Row and Deletion.Pending
             /// use.
             /// </summary>
-            public static Msg Updated(DateTimeOffset at) => new Msg("panels.roadmap.updated", new SingleArgs<MsgArg>(new MsgArg("at", at)));
+            public static Msg Updated(DateTimeOffset at) => new Msg("panels.roadmap.updated", [new MsgArg("at", at)]);
 
             /// <summary>
             /// The order is code, then title. Phase("P1", "Launch") stores code = "P1" and title =
             /// "Launch".
             /// </summary>
-            public static Msg Phase(string code, string title) => new Msg("panels.roadmap.phase", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("code", code), new MsgArg("title", title) }));
+            public static Msg Phase(string code, string title) => new Msg("panels.roadmap.phase", [new MsgArg("code", code), new MsgArg("title", title)]);
 
             /// <summary>
             /// Status and area arrive as plain strings, not as Msg. A Roadmap.Status or
             /// Roadmap.Area message therefore has to become text before it is passed in. The array
             /// keeps the order status, then area.
             /// </summary>
-            public static Msg ItemMeta(string status, string area) => new Msg("panels.roadmap.itemMeta", new ReadOnlyArrayWrapper<MsgArg>(new MsgArg[] { new MsgArg("status", status), new MsgArg("area", area) }));
+            public static Msg ItemMeta(string status, string area) => new Msg("panels.roadmap.itemMeta", [new MsgArg("status", status), new MsgArg("area", area)]);
 
             /// <summary>
             /// The count is a double, so ShowItems(12) stores 12.0 under "count". HideItems takes
             /// no count, so its text stays the same whatever number was shown.
             /// </summary>
-            public static Msg ShowItems(double count) => new Msg("panels.roadmap.showItems", new SingleArgs<MsgArg>(new MsgArg("count", count)));
+            public static Msg ShowItems(double count) => new Msg("panels.roadmap.showItems", [new MsgArg("count", count)]);
 
             public static Msg HideItems => new Msg("panels.roadmap.hideItems", null);
 

@@ -34,7 +34,7 @@ public sealed class PluralRules
         {
             Other
         };
-        Categories = new ReadOnlyListWrapper<string>(categories);
+        Categories = categories.AsReadOnly();
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ public sealed class PluralRules
             .Where(rules.ContainsKey)
             .Select(category => (category, new RuleParser(rules[category]).Parse()))
             .ToList();
-        return new PluralRules(new ReadOnlyListWrapper<(string Category, Condition Condition)>(parsed));
+        return new PluralRules(parsed.AsReadOnly());
     }
 
     /// <summary>Every form this one may answer with, in CLDR order and ending in <c>other</c>.</summary>
