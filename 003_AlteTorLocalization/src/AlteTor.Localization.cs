@@ -416,448 +416,360 @@ public static partial class L
                     {
                         // Each case reads a property, and every property read builds a new Msg.
                         // Nothing returned from this method is cached or shared between calls.
-                        var x = ValidationFailed;
-                        return x;
+                        return ValidationFailed;
                     }
                 case "UNAUTHORIZED":
                     {
-                        var x = Unauthorized;
-                        return x;
+                        return Unauthorized;
                     }
                 case "FORBIDDEN":
                     {
-                        var x = Forbidden;
-                        return x;
+                        return Forbidden;
                     }
                 case "NOT_FOUND":
                     {
-                        var x = NotFound;
-                        return x;
+                        return NotFound;
                     }
                 case "CONFLICT":
                     {
-                        var x = Conflict;
-                        return x;
+                        return Conflict;
                     }
                 case "PAYLOAD_TOO_LARGE":
                     {
-                        var x = PayloadTooLarge;
-                        return x;
+                        return PayloadTooLarge;
                     }
                 case "RATE_LIMITED":
                     {
-                        var x = RateLimited;
-                        return x;
+                        return RateLimited;
                     }
                 case "INTERNAL_ERROR":
                     {
-                        var x = InternalError;
-                        return x;
+                        return InternalError;
                     }
                 case "CLIENT_OUTDATED":
                     {
-                        var x = ClientOutdated;
-                        return x;
+                        return ClientOutdated;
                     }
                 case "UNIVERSE_PAUSED":
                     {
-                        var x = UniversePaused;
-                        return x;
+                        return UniversePaused;
                     }
                 case "UNIVERSE_ALREADY_PAUSED":
                     {
-                        var x = UniverseAlreadyPaused;
-                        return x;
+                        return UniverseAlreadyPaused;
                     }
                 case "UNIVERSE_NOT_PAUSED":
                     {
-                        var x = UniverseNotPaused;
-                        return x;
+                        return UniverseNotPaused;
                     }
                 case "MAINTENANCE_ALREADY_SCHEDULED":
                     {
-                        var x = MaintenanceAlreadyScheduled;
-                        return x;
+                        return MaintenanceAlreadyScheduled;
                     }
                 case "MAINTENANCE_WINDOW_CHANGED":
                     {
-                        var x = MaintenanceWindowChanged;
-                        return x;
+                        return MaintenanceWindowChanged;
                     }
                 case "IDEMPOTENCY_KEY_REUSED":
                     {
-                        var x = IdempotencyKeyReused;
-                        return x;
+                        return IdempotencyKeyReused;
                     }
                 case "APPROVAL_REQUIRED":
                     {
-                        var x = ApprovalRequired;
-                        return x;
+                        return ApprovalRequired;
                     }
                 case "APPROVAL_NOT_PENDING":
                     {
-                        var x = ApprovalNotPending;
-                        return x;
+                        return ApprovalNotPending;
                     }
                 case "APPROVAL_OWN_ACTION":
                     {
-                        var x = ApprovalOwnAction;
-                        return x;
+                        return ApprovalOwnAction;
                     }
                 case "APPROVAL_PREVIEW_STALE":
                     {
-                        var x = ApprovalPreviewStale;
-                        return x;
+                        return ApprovalPreviewStale;
                     }
                 case "SECRET_DATA_GRANT_LIMIT":
                     {
-                        var x = SecretDataGrantLimit;
-                        return x;
+                        return SecretDataGrantLimit;
                     }
                 case "SECRET_DATA_GRANT_LIVE":
                     {
-                        var x = SecretDataGrantLive;
-                        return x;
+                        return SecretDataGrantLive;
                     }
                 case "SECRET_DATA_GRANTEE_INVALID":
                     {
-                        var x = SecretDataGranteeInvalid;
-                        return x;
+                        return SecretDataGranteeInvalid;
                     }
                 case "FEEDBACK_GITHUB_ISSUES_OFF":
                     {
-                        var x = FeedbackGithubIssuesOff;
-                        return x;
+                        return FeedbackGithubIssuesOff;
                     }
                 case "ANNOUNCEMENT_TRANSLATION_MISSING":
                     {
-                        var x = AnnouncementTranslationMissing;
-                        return x;
+                        return AnnouncementTranslationMissing;
                     }
                 case "ANNOUNCEMENT_CHANGED":
                     {
-                        var x = AnnouncementChanged;
-                        return x;
+                        return AnnouncementChanged;
                     }
                 case "INSUFFICIENT_GOODS":
                     {
-                        var x = InsufficientGoods;
-                        return x;
+                        return InsufficientGoods;
                     }
                 case "CONTAINER_FULL":
                     {
-                        var x = ContainerFull;
-                        return x;
+                        return ContainerFull;
                     }
                 case "STORAGE_CATEGORY_MISMATCH":
                     {
-                        var x = StorageCategoryMismatch;
-                        return x;
+                        return StorageCategoryMismatch;
                     }
                 case "GOODS_BOUND":
                     {
-                        var x = GoodsBound;
-                        return x;
+                        return GoodsBound;
                     }
                 case "PLAN_LIMIT_REACHED":
                     {
-                        var x = PlanLimitReached;
-                        return x;
+                        return PlanLimitReached;
                     }
                 case "PREMIUM_REQUIRED":
                     {
-                        var x = PremiumRequired;
-                        return x;
+                        return PremiumRequired;
                     }
                 case "PAYMENTS_UNAVAILABLE":
                     {
-                        var x = PaymentsUnavailable;
-                        return x;
+                        return PaymentsUnavailable;
                     }
                 case "SITE_LINK_INVALID":
                     {
-                        var x = SiteLinkInvalid;
-                        return x;
+                        return SiteLinkInvalid;
                     }
                 case "COMPANY_ALREADY_EXISTS":
                     {
-                        var x = CompanyAlreadyExists;
-                        return x;
+                        return CompanyAlreadyExists;
                     }
                 case "COMPANY_NOT_FOUND":
                     {
-                        var x = CompanyNotFound;
-                        return x;
+                        return CompanyNotFound;
                     }
                 case "COMPANY_NAME_INVALID":
                     {
-                        var x = CompanyNameInvalid;
-                        return x;
+                        return CompanyNameInvalid;
                     }
                 case "COMPANY_NAME_TAKEN":
                     {
-                        var x = CompanyNameTaken;
-                        return x;
+                        return CompanyNameTaken;
                     }
                 case "COMPANY_TICKER_TAKEN":
                     {
-                        var x = CompanyTickerTaken;
-                        return x;
+                        return CompanyTickerTaken;
                     }
                 case "COMPANY_BRANCH_INVALID":
                     {
-                        var x = CompanyBranchInvalid;
-                        return x;
+                        return CompanyBranchInvalid;
                     }
                 case "COMPANY_BRANCH_ALREADY_CHOSEN":
                     {
-                        var x = CompanyBranchAlreadyChosen;
-                        return x;
+                        return CompanyBranchAlreadyChosen;
                     }
                 case "REFUND_IN_REVIEW":
                     {
-                        var x = RefundInReview;
-                        return x;
+                        return RefundInReview;
                     }
                 case "ACCOUNT_DELETION_PENDING":
                     {
-                        var x = AccountDeletionPending;
-                        return x;
+                        return AccountDeletionPending;
                     }
                 case "ACCOUNT_DELETION_NOT_FOUND":
                     {
-                        var x = AccountDeletionNotFound;
-                        return x;
+                        return AccountDeletionNotFound;
                     }
                 case "CONTRACT_NOT_FOUND":
                     {
-                        var x = ContractNotFound;
-                        return x;
+                        return ContractNotFound;
                     }
                 case "CONTRACT_TERMS_INVALID":
                     {
-                        var x = ContractTermsInvalid;
-                        return x;
+                        return ContractTermsInvalid;
                     }
                 case "CONTRACT_STATE_INVALID":
                     {
-                        var x = ContractStateInvalid;
-                        return x;
+                        return ContractStateInvalid;
                     }
                 case "CONTRACT_PARTY_INVALID":
                     {
-                        var x = ContractPartyInvalid;
-                        return x;
+                        return ContractPartyInvalid;
                     }
                 case "CHANNEL_NOT_FOUND":
                     {
-                        var x = ChannelNotFound;
-                        return x;
+                        return ChannelNotFound;
                     }
                 case "MESSAGE_INVALID":
                     {
-                        var x = MessageInvalid;
-                        return x;
+                        return MessageInvalid;
                     }
                 case "RECIPIENT_NOT_FOUND":
                     {
-                        var x = RecipientNotFound;
-                        return x;
+                        return RecipientNotFound;
                     }
                 case "GROUP_NAME_INVALID":
                     {
-                        var x = GroupNameInvalid;
-                        return x;
+                        return GroupNameInvalid;
                     }
                 case "GROUP_FULL":
                     {
-                        var x = GroupFull;
-                        return x;
+                        return GroupFull;
                     }
                 case "AUTH_EMAIL_ALREADY_REGISTERED":
                     {
-                        var x = AuthEmailAlreadyRegistered;
-                        return x;
+                        return AuthEmailAlreadyRegistered;
                     }
                 case "AUTH_TERMS_NOT_ACCEPTED":
                     {
-                        var x = AuthTermsNotAccepted;
-                        return x;
+                        return AuthTermsNotAccepted;
                     }
                 case "AUTH_INVALID_CREDENTIALS":
                     {
-                        var x = AuthInvalidCredentials;
-                        return x;
+                        return AuthInvalidCredentials;
                     }
                 case "AUTH_EMAIL_NOT_VERIFIED":
                     {
-                        var x = AuthEmailNotVerified;
-                        return x;
+                        return AuthEmailNotVerified;
                     }
                 case "AUTH_EMAIL_ALREADY_VERIFIED":
                     {
-                        var x = AuthEmailAlreadyVerified;
-                        return x;
+                        return AuthEmailAlreadyVerified;
                     }
                 case "AUTH_INVALID_CODE":
                     {
-                        var x = AuthInvalidCode;
-                        return x;
+                        return AuthInvalidCode;
                     }
                 case "AUTH_CODE_EXPIRED":
                     {
-                        var x = AuthCodeExpired;
-                        return x;
+                        return AuthCodeExpired;
                     }
                 case "AUTH_TOO_MANY_CODE_ATTEMPTS":
                     {
-                        var x = AuthTooManyCodeAttempts;
-                        return x;
+                        return AuthTooManyCodeAttempts;
                     }
                 case "AUTH_CODE_RESEND_TOO_SOON":
                     {
-                        var x = AuthCodeResendTooSoon;
-                        return x;
+                        return AuthCodeResendTooSoon;
                     }
                 case "AUTH_INVALID_REFRESH_TOKEN":
                     {
-                        var x = AuthInvalidRefreshToken;
-                        return x;
+                        return AuthInvalidRefreshToken;
                     }
                 case "AUTH_REFRESH_TOKEN_REUSED":
                     {
-                        var x = AuthRefreshTokenReused;
-                        return x;
+                        return AuthRefreshTokenReused;
                     }
                 case "AUTH_INVALID_ACCESS_TOKEN":
                     {
-                        var x = AuthInvalidAccessToken;
-                        return x;
+                        return AuthInvalidAccessToken;
                     }
                 case "AUTH_INVALID_ACCESS_CODE":
                     {
-                        var x = AuthInvalidAccessCode;
-                        return x;
+                        return AuthInvalidAccessCode;
                     }
                 case "STAFF_PERMISSION_REQUIRED":
                     {
-                        var x = StaffPermissionRequired;
-                        return x;
+                        return StaffPermissionRequired;
                     }
                 case "TOTP_ENROLMENT_REQUIRED":
                     {
-                        var x = TotpEnrolmentRequired;
-                        return x;
+                        return TotpEnrolmentRequired;
                     }
                 case "TOTP_CODE_REQUIRED":
                     {
-                        var x = TotpCodeRequired;
-                        return x;
+                        return TotpCodeRequired;
                     }
                 case "STEP_UP_REQUIRED":
                     {
-                        var x = StepUpRequired;
-                        return x;
+                        return StepUpRequired;
                     }
                 case "TOTP_CODE_INVALID":
                     {
-                        var x = TotpCodeInvalid;
-                        return x;
+                        return TotpCodeInvalid;
                     }
                 case "TWO_FACTOR_UNAVAILABLE":
                     {
-                        var x = TwoFactorUnavailable;
-                        return x;
+                        return TwoFactorUnavailable;
                     }
                 case "AUTH_ACCOUNT_DEACTIVATED":
                     {
-                        var x = AuthAccountDeactivated;
-                        return x;
+                        return AuthAccountDeactivated;
                     }
                 case "STAFF_DEACTIVATION_REFUSED":
                     {
-                        var x = StaffDeactivationRefused;
-                        return x;
+                        return StaffDeactivationRefused;
                     }
                 case "STAFF_ROLE_CHANGE_REFUSED":
                     {
-                        var x = StaffRoleChangeRefused;
-                        return x;
+                        return StaffRoleChangeRefused;
                     }
                 case "SCRIPT_TOKEN_EXPIRED":
                     {
-                        var x = ScriptTokenExpired;
-                        return x;
+                        return ScriptTokenExpired;
                     }
                 case "SCRIPT_TOKEN_REVOKED":
                     {
-                        var x = ScriptTokenRevoked;
-                        return x;
+                        return ScriptTokenRevoked;
                     }
                 case "SCRIPT_TOKEN_SCOPE_REQUIRED":
                     {
-                        var x = ScriptTokenScopeRequired;
-                        return x;
+                        return ScriptTokenScopeRequired;
                     }
                 case "RELEASE_INVALID_VERSION":
                     {
-                        var x = ReleaseInvalidVersion;
-                        return x;
+                        return ReleaseInvalidVersion;
                     }
                 case "RELEASE_ALREADY_EXISTS":
                     {
-                        var x = ReleaseAlreadyExists;
-                        return x;
+                        return ReleaseAlreadyExists;
                     }
                 case "RELEASE_VERSION_NOT_NEWER":
                     {
-                        var x = ReleaseVersionNotNewer;
-                        return x;
+                        return ReleaseVersionNotNewer;
                     }
                 case "RELEASE_ARTIFACTS_MISSING":
                     {
-                        var x = ReleaseArtifactsMissing;
-                        return x;
+                        return ReleaseArtifactsMissing;
                     }
                 case "RELEASE_ARTIFACT_NOT_FOUND":
                     {
-                        var x = ReleaseArtifactNotFound;
-                        return x;
+                        return ReleaseArtifactNotFound;
                     }
                 case "RELEASE_NOT_FOUND":
                     {
-                        var x = ReleaseNotFound;
-                        return x;
+                        return ReleaseNotFound;
                     }
                 case "RELEASE_NOT_PENDING":
                     {
-                        var x = ReleaseNotPending;
-                        return x;
+                        return ReleaseNotPending;
                     }
                 case "RANGE_NOT_SATISFIABLE":
                     {
-                        var x = RangeNotSatisfiable;
-                        return x;
+                        return RangeNotSatisfiable;
                     }
                 case "NETWORK_ERROR":
                     {
-                        var x = NetworkError;
-                        return x;
+                        return NetworkError;
                     }
                 // "UNKNOWN" is listed even though the default returns the same message. A server
                 // that sends it explicitly and a code this switch does not recognise render alike.
                 case "UNKNOWN":
                     {
-                        var x = Unknown;
-                        return x;
+                        return Unknown;
                     }
                 // Any code not listed, including codes the server adds later, yields Unknown
                 // instead of throwing. Callers therefore always get a displayable message and need
                 // no fallback of their own.
                 default:
                     {
-                        var x = Unknown;
-                        return x;
+                        return Unknown;
                     }
             }
         }
