@@ -9,7 +9,7 @@ public static partial class L
     {
         public static partial class Banner
         {
-            // N3 — a line whose parent is the numbers bar: counter + install button
+            // A line whose parent is the numbers bar: counter + install button
             // + chevron. Reads as one unit of progress; not three cards stacked.
 
             public static Msg LastMinute(string version) => new("update.banner.lastMinute",
@@ -117,10 +117,10 @@ public static partial class L
 
         public static Msg Undo => new("shell.undo");
 
-        /// <summary>Snackbar — a click closed several at once; what restoring brings back (N5).</summary>
+        /// <summary>Snackbar — a click closed several at once; what restoring brings back.</summary>
         public static Msg TabsClosed(double count) => new("shell.tabsClosed", [new MsgArg("count", count)]);
 
-        /// <summary>Deletion banner — nobody knows it scheduled itself (G2-C10); the actions
+        /// <summary>Deletion banner — nobody knows it scheduled itself; the actions
         /// reuse settings.account (deletionCancel / deletionCancelled).</summary>
         public static class DeletionBanner
         {
@@ -142,16 +142,16 @@ public static partial class L
         }
 
         /// <summary>Banner that finds her where the harvest did — always a direct person,
-        /// never a same-person-as-she-left-it (S4-45, H-P6; H-P7-06 honest and direct).</summary>
+        /// never a same-person-as-she-left-it (honest and direct).</summary>
         public static class CrashRecovery
         {
             /// <summary>"The app closed itself. It&#39;s running again." — the honest
-            /// one-liner (S7-13). The sanitised error stays in Details.</summary>
+            /// one-liner. The sanitised error stays in Details.</summary>
             public static Msg Title => new("shell.crashRecovery.title");
-            /// <summary>The technical details went through (S6-25) — said once, under
-            /// Details, so she knows WHICH is true (S7-13).</summary>
+            /// <summary>The technical details went through — said once, under
+            /// Details, so she knows WHICH is true.</summary>
             public static Msg Sent => new("shell.crashRecovery.sent");
-            /// <summary>Nothing went anywhere (S6-25) — the hook is unset.</summary>
+            /// <summary>Nothing went anywhere — the hook is unset.</summary>
             public static Msg NotSent => new("shell.crashRecovery.notSent");
             /// <summary>The one ask every crash has carried.</summary>
             public static Msg Tell => new("shell.crashRecovery.tell");
@@ -265,14 +265,14 @@ public static partial class L
         public static Msg Recent => new("palette.recent");
         public static Msg Common => new("palette.common");
 
-        /// <summary>One entry, line 1 only: the answer, then its context (G3/G4). Line 2
+        /// <summary>One entry, line 1 only: the answer, then its context. Line 2
         /// was near-verbatim to whatever she had already; where it was not, line 1 and 2
         /// began with the same words, which is why the palette read as heavier than the
-        /// equally structured hover tooltip (S15-3).</summary>
+        /// equally structured hover tooltip.</summary>
         public static Msg Spoken(string title, string context) => new("palette.spoken",
             [new MsgArg("title", title), new MsgArg("context", context)]);
 
-        /// <summary>The kind words shown on tabs (G4-15) — G4-26, built once for drift:
+        /// <summary>The kind words shown on tabs — built once for drift:
         /// panel was shown by tabs and palette before this.</summary>
         public static class Kind
         {
@@ -302,7 +302,7 @@ public static partial class L
             public static Msg OpenInNewWindow => new("palette.command.openInNewWindow");
         }
 
-        /// <summary>Why a command is greyed (G3/G4: one cause per condition).</summary>
+        /// <summary>Why a command is greyed (one cause per condition).</summary>
         public static class Unavailable
         {
             /// <summary>
@@ -314,7 +314,7 @@ public static partial class L
             public static Msg OneTabInWindow => new("palette.unavailable.oneTabInWindow");
         }
 
-        /// <summary>Address-as-a-result (G3/G4 mockup-06): it types like a URL, so it is
+        /// <summary>Address-as-a-result: it types like a URL, so it is
         /// found and opened like one — the stem is what to fix, the portal names her way out.</summary>
         public static class Address
         {
@@ -324,11 +324,11 @@ public static partial class L
             public static Msg Invalid(string text) => new("palette.address.invalid", [new MsgArg("text", text)]);
             public static Msg Example => new("palette.address.example");
             /// <summary>She typed an address that parses but names nothing — the address
-            /// itself is shown above it, so the word leads (G3/G4 mockup-06).</summary>
+            /// itself is shown above it, so the word leads.</summary>
             public static Msg Unknown => new("palette.address.unknown");
         }
 
-        /// <summary>Empty state (G3/G4 mockup-06/07): a MISS names what missed — the made-up
+        /// <summary>Empty state: a MISS names what missed — the made-up
         /// name is not news to her; no portal repeats the empty-state hint. SECO is found as
         /// "SE-CO" from the C→A section; SE-FI the same way from I→A.</summary>
         public static class Empty
@@ -347,7 +347,7 @@ public static partial class L
         /// Today and Yesterday carry no date at all. Only Day and Exact take the instant.
         /// </summary>
         public static Msg Today => new("notifications.today");
-        /// <summary>Catch-up's threshold is dated death, not 23h59m (S6-24 §7, S8-11).</summary>
+        /// <summary>Catch-up's threshold is dated death, not 23h59m.</summary>
         public static Msg Yesterday => new("notifications.yesterday");
         /// <summary>
         /// Day and Exact take the same DateTimeOffset. How precisely it is shown follows from which
@@ -389,9 +389,9 @@ public static partial class L
         public static Msg Resumed => new("notifications.resumed");
         public static Msg ConnectionBack => new("notifications.connectionBack");
 
-        /// <summary>Pause is conditions (G3/G4 mockup-18): filtered view, never toasts
+        /// <summary>Pause is conditions: filtered view, never toasts
         /// and never auto-marks; ending clears toasts + posts the ONE summary (report mode).
-        /// The reason in which-case words (G4-26) — chip, banner, toast share the mapping.</summary>
+        /// The reason in which-case words — chip, banner, toast share the mapping.</summary>
         public static class Category
         {
             public static Msg Conditions => new("notifications.category.conditions");
@@ -406,17 +406,17 @@ public static partial class L
             public static Msg Server => new("notifications.category.server");
         }
 
-        /// <summary>The three idle products, one toned body each (H-N7/N9/N10) — the
+        /// <summary>The three idle products, one toned body each — the
         /// SHIPPED forms (2026-09-15).</summary>
         public static class Feedback
         {
-            /// <summary>Our own affordance and name (H-N9) — no "your"; the delivery
+            /// <summary>Our own affordance and name — no "your"; the delivery
             /// said it twice.</summary>
             public static Msg Title => new("notifications.feedback.title");
             public static Msg Body => new("notifications.feedback.body");
         }
 
-        /// <summary>Version from the manifest, time from the envelope (H-N7). "close"
+        /// <summary>Version from the manifest, time from the envelope. "close"
         /// as the dismiss target — restart is the restart banner's one job.</summary>
         public static class Update
         {
@@ -434,14 +434,14 @@ public static partial class L
 
         public static class Paused
         {
-            /// <summary>S4-50 Z → D: server words reach the player verbatim, and no
+            /// <summary>Server words reach the player verbatim, and no
             /// reason was not knowable until now. An unknown category says so rather
-            /// than silently reading as something else (H-P7-31a).</summary>
+            /// than silently reading as something else.</summary>
             public static Msg Maintenance => new("notifications.paused.maintenance");
             public static Msg Outage => new("notifications.paused.outage");
             public static Msg Other => new("notifications.paused.other");
 
-            /// <summary>The summary of what waited (H-P2-08) — hopes, never promises.</summary>
+            /// <summary>The summary of what waited — hopes, never promises.</summary>
             public static Msg Body => new("notifications.paused.body");
         }
 
@@ -460,23 +460,23 @@ public static partial class L
             public static Msg Body(string text) => new("notifications.announcement.body", [new MsgArg("text", text)]);
         }
         public static Msg Open => new("notifications.open");
-        /// <summary>Title attention while the bell is still unread (G3/G4 mockup-20) — says what
+        /// <summary>Title attention while the bell is still unread — says what
         /// is there, so a glance at the tab tells her whether to come back.</summary>
         public static Msg Bell(double count) => new("notifications.bell", [new MsgArg("count", count)]);
     }
 
     // Two words only — open the TERM sheet (dogfood 2026-09-26): Label and Group were
-    // first-response vocabulary (G3-1, G4-24), and "Copy link" listed a URL under
+    // first-response vocabulary, and "Copy link" listed a URL under
     // "Open" where she never sees it. The mechanism is what it does: LINK.
     public static class Link
     {
         /// <summary>Plural — this window only (dogfood 2026-10-21, continuing the
         /// stage-as-surface line): WHAT it shows is the window's, and the one above
         /// follows WHERE she is looking right now. Tab colour still is not here —
-        /// navigating elsewhere does not stop that panel mattering (S11-16).</summary>
+        /// navigating elsewhere does not stop that panel mattering.</summary>
         public static Msg Group => new("link.group");
-        /// <summary>Singular — one stage, which can hold two links at once (H-Z7).
-        /// Same mechanics; the words follow the seam (G3-2f).</summary>
+        /// <summary>Singular — one stage, which can hold two links at once.
+        /// Same mechanics; the words follow the seam.</summary>
         public static Msg StageGroup => new("link.stageGroup");
         /// <summary>
         /// Letter is a string, not a char, so nothing here limits it to one character or rejects an
@@ -492,11 +492,11 @@ public static partial class L
         public static Msg HintNone => new("link.hintNone");
         public static Msg StageHint(string letter) => new("link.stageHint", [new MsgArg("letter", letter)]);
         public static Msg StageHintNone => new("link.stageHintNone");
-        /// <summary>Food request not played yet (S5-40, H-M6): passive barter is the
+        /// <summary>Food request not played yet: passive barter is the
         /// late track, so the row stays dead with its why rather than grey silence.</summary>
         public static Msg NotApplicable(string what) => new("link.notApplicable", [new MsgArg("what", what)]);
 
-        /// <summary>The copy-link codes (G3/G4 mockup-19): visibly opaque, never guessable.</summary>
+        /// <summary>The copy-link codes: visibly opaque, never guessable.</summary>
         public static class Entity
         {
             /// <summary>
@@ -521,7 +521,7 @@ public static partial class L
     /// </summary>
     public static class Object
     {
-        /// <summary>G2-07 — inspect is the PRIMARY verb; show on stage is the
+        /// <summary>Inspect is the PRIMARY verb; show on stage is the
         /// secondary, worded well: it is about orienting, not looking.</summary>
         public static Msg Inspect => new("object.inspect");
         public static Msg OpenNewTab => new("object.openNewTab");
@@ -533,7 +533,7 @@ public static partial class L
 
     public static partial class Panels
     {
-        /// <summary>N15 - the dot's hover verbs; one low-key paragraph each,
+        /// <summary>The dot's hover verbs; one low-key paragraph each,
         /// consumed by the shell's topic popups.</summary>
         public static Msg About => new("panels.about");
 
@@ -577,7 +577,7 @@ public static partial class L
             public static Msg Title => new("panels.shortcuts.title");
             public static Msg About => new("panels.shortcuts.about");
 
-            /// <summary>Section headers (N12) — structure for glancing, not prose.</summary>
+            /// <summary>Section headers — structure for glancing, not prose.</summary>
             public static Msg Stage => new("panels.shortcuts.stage");
             /// <summary>
             /// Inside Shortcuts, Panels names this property and hides the enclosing Panels class.
@@ -586,27 +586,27 @@ public static partial class L
             /// </summary>
             public static Msg Panels => new("panels.shortcuts.panels");
 
-            /// <summary>Camera (N12) — after S11-22 the wheel is the one zoom; "Pan and
+            /// <summary>Camera — the wheel is the one zoom; "Pan and
             /// zoom" was the table's vocabulary, not hers.</summary>
             public static Msg Orbit => new("panels.shortcuts.orbit");
             public static Msg Pan => new("panels.shortcuts.pan");
             public static Msg Zoom => new("panels.shortcuts.zoom");
 
-            /// <summary>Selection (N12) — clicking is not yet common knowledge (H-P1).</summary>
+            /// <summary>Selection — clicking is not yet common knowledge.</summary>
             public static Msg Select => new("panels.shortcuts.select");
             public static Msg ToggleSelection => new("panels.shortcuts.toggleSelection");
 
-            /// <summary>Actions (N12) — what acting on a selection looks like as words.</summary>
+            /// <summary>Actions — what acting on a selection looks like as words.</summary>
             public static Msg ObjectMenu => new("panels.shortcuts.objectMenu");
             public static Msg OpenNew => new("panels.shortcuts.openNew");
             public static Msg Fly => new("panels.shortcuts.fly");
             public static Msg Overview => new("panels.shortcuts.overview");
             public static Msg Frame => new("panels.shortcuts.frame");
 
-            /// <summary>Scale (N12) — the Tab chord stepping the hierarchy.</summary>
+            /// <summary>Scale — the Tab chord stepping the hierarchy.</summary>
             public static Msg LevelUp => new("panels.shortcuts.levelUp");
 
-            /// <summary>Panels (N12) — previous moved to Navigation next to
+            /// <summary>Panels — previous moved to Navigation next to
             /// back/forward (one spatial gesture: orbit zooms in, wide intent zooms
             /// out).</summary>
             public static Msg Back => new("panels.shortcuts.back");
@@ -619,9 +619,9 @@ public static partial class L
             public static Msg Escape => new("panels.shortcuts.escape");
             public static Msg Regions => new("panels.shortcuts.regions");
 
-            /// <summary>Action verbs for the command reference (S11-24 language split) —
+            /// <summary>Action verbs for the command reference —
             /// the app's own "navigate" was used before its page existed, so reference.md
-            /// shipped words the app crate never defined (audit T5).</summary>
+            /// shipped words the app crate never defined.</summary>
             public static Msg Drag => new("panels.shortcuts.drag");
             public static Msg Arrows => new("panels.shortcuts.arrows");
             public static Msg ShiftDrag => new("panels.shortcuts.shiftDrag");
@@ -629,7 +629,7 @@ public static partial class L
             public static Msg Wheel => new("panels.shortcuts.wheel");
 
             /// <summary>Mouse forms follow the cross-platform line — honest names on both
-            /// operating systems (G3 mockup-09), the user page out of script (G4-24).</summary>
+            /// operating systems, the user page out of script.</summary>
             public static Msg Click => new("panels.shortcuts.click");
             /// <summary>
             /// CtrlClick and CmdClick are separate keys. Showing the right one for the platform is
@@ -652,24 +652,24 @@ public static partial class L
         public static Msg Frame => new("stage.frame");
         public static Msg ClearSelection => new("stage.clearSelection");
 
-        /// <summary>Wheel zoom (S11-22) — the buttons step the same continuous travel;
+        /// <summary>Wheel zoom — the buttons step the same continuous travel;
         /// they walk the stages instead.</summary>
         public static Msg ZoomIn => new("stage.zoomIn");
         public static Msg ZoomOut => new("stage.zoomOut");
 
-        /// <summary>Default hint — shortcuts are the Settings panel's table (G3-4),
+        /// <summary>Default hint — shortcuts are the Settings panel's table,
         /// so this teaches gestures only: zoom is the dragged rail's hover, what names
-        /// an object is the name popup's own (G4-26: "Ctrl-click adds" doubled both).</summary>
+        /// an object is the name popup's own ("Ctrl-click adds" doubled both).</summary>
         public static Msg Hint => new("stage.hint");
 
-        /// <summary>Focus hint (G3/G4 mockup-17): what carries her 3D while a tab has focus,
+        /// <summary>Focus hint: what carries her 3D while a tab has focus,
         /// spelled with the bindings as she has them (ⵔ = the platform's primary key).</summary>
         public static Msg FocusKeys(string orbit, string pan, string zoomIn, string zoomOut,
             string frame, string regions) => new("stage.focusKeys",
             [new MsgArg("orbit", orbit), new MsgArg("pan", pan), new MsgArg("zoomIn", zoomIn),
             new MsgArg("zoomOut", zoomOut), new MsgArg("frame", frame), new MsgArg("regions", regions)]);
 
-        /// <summary>Prototype kind words shown on hover (G5b-16 §3.2) — designer diction,
+        /// <summary>Prototype kind words shown on hover — designer diction,
         /// never the catalog's prefix codes.</summary>
         public static class Kind
         {
@@ -690,7 +690,7 @@ public static partial class L
         /// <summary>The topmost level's legend, one toned paragraph per pixel: the
         /// "load new" / "load copy" columns of the card (§"Stage level B"). No key
         /// prompts here — the general stage hint below carries those. Also the one
-        /// level saying "top-down" rather than "overview" (G4-24).</summary>
+        /// level saying "top-down" rather than "overview".</summary>
         public static class GalaxyLevel
         {
             /// <summary>
@@ -752,18 +752,18 @@ public static partial class L
     }
 
     /// <summary>
-    /// Consumed by tab-host components (SHELL-9); routing, animation and
+    /// Consumed by tab-host components; routing, animation and
     /// navigation surfaces are separate panels under it.
     /// </summary>
     public static class Tab
     {
-        /// <summary>S18-245 — labels/tooltips: confirming this tab's direct close / a fixed-tab +
+        /// <summary>Labels/tooltips: confirming this tab's direct close / a fixed-tab +
         /// preview). Wording was dogfood-polished 2026-08-26 on advice from
         /// the two strongest models: what a tab is is already there (two of
         /// them named in the menu itself), so the words say what to DO —
-        /// tied rather than made stale (S18-42 H), own affordance, about
-        /// her, names her file (S18-47 B), pick it back up (S18-43), and
-        /// impossible is rephrased operationally (S18-44).</summary>
+        /// tied rather than made stale, own affordance, about
+        /// her, names her file, pick it back up, and
+        /// impossible is rephrased operationally.</summary>
         public static Msg Close => new("tab.close");
         public static Msg CloseOthers => new("tab.closeOthers");
         public static Msg CloseRight => new("tab.closeRight");
@@ -790,21 +790,21 @@ public static partial class L
         public static Msg Float => new("tab.float");
         public static Msg MoveTo => new("tab.moveTo");
         /// <summary>Hides the OTHER tabs in this panel group without touching them — one switch,
-        /// not many, and nothing is closed (S18-97) — alongside the zone maximiser. Restore sits
+        /// not many, and nothing is closed — alongside the zone maximiser. Restore sits
         /// where its toggle stands.</summary>
         public static Msg Maximize => new("tab.maximize");
         public static Msg Restore => new("tab.restore");
-        /// <summary>List-all affordance (G3/G4 mockup-08) at the window edge — every tab,
+        /// <summary>List-all affordance at the window edge — every tab,
         /// not just the pinned; the strip stays "most recent".</summary>
         public static Msg AllTabs => new("tab.allTabs");
-        /// <summary>Scroll affordances at the strip's overflow edges (G3/G4 mockup-08 (e)) —
+        /// <summary>Scroll affordances at the strip's overflow edges —
         /// ONLY when the strip actually overflows; tooltips only.</summary>
         public static Msg ScrollLeft => new("tab.scrollLeft");
         public static Msg ScrollRight => new("tab.scrollRight");
         public static Msg More => new("tab.more");
 
         /// <summary>Tearoff title rail — full in a maximised window, icon-only here, still
-        /// hoverable and spoken by label (G4 mockup-08/Q4).</summary>
+        /// hoverable and spoken by label.</summary>
         public static Msg MoveToNewWindow => new("tab.moveToNewWindow");
         /// <summary>All tabs of the kind, pinned or not.</summary>
         public static Msg CloseOfType => new("tab.closeOfType");
@@ -820,12 +820,12 @@ public static partial class L
         public static Msg SplitRight => new("tab.splitRight");
         public static Msg SplitDown => new("tab.splitDown");
 
-        /// <summary>Universal link (G3/G4 mockup-19) — same address as the palette entry.</summary>
+        /// <summary>Universal link — same address as the palette entry.</summary>
         public static Msg CopyLink => new("tab.copyLink");
         public static Msg LinkCopied => new("tab.linkCopied");
         public static Msg SearchTabs => new("tab.searchTabs");
         public static Msg NoTabsFound => new("tab.noTabsFound");
-        /// <summary>Recents group in the all-tabs popover and palette (N5).</summary>
+        /// <summary>Recents group in the all-tabs popover and palette.</summary>
         public static Msg Recent => new("tab.recent");
         public static Msg UnsentHint => new("tab.unsentHint");
     }
@@ -837,13 +837,13 @@ public static partial class L
         public static Msg Top => new("zone.top");
         public static Msg Bottom => new("zone.bottom");
 
-        /// <summary>Each pin group's own row button (G3/G4 mockup-10): one click,
+        /// <summary>Each pin group's own row button: one click,
         /// in place — no scroll up to the brand button. Promoted from the rail's
-        /// "Collapse zone" (S18-164 C3).</summary>
+        /// "Collapse zone".</summary>
         public static Msg Collapse => new("zone.collapse");
         public static Msg KeepOpen => new("zone.keepOpen");
 
-        /// <summary>Folded tabs read the same everywhere (G3/G4 mockup-10): the handle,
+        /// <summary>Folded tabs read the same everywhere: the handle,
         /// the popover group, the window summary, the close message.</summary>
         public static Msg Handle(double count) => new("zone.handle", [new MsgArg("count", count)]);
         public static Msg Resize => new("zone.resize");

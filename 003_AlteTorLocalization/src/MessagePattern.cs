@@ -227,7 +227,7 @@ public sealed class MessagePattern
     };
 
     // The arguments a translation must reach: every placeholder, and every placeholder of a plural branch because the translation's branches
-    // need the same set the base has (doc2#40).
+    // need the same set the base has.
     //
     // Several branches can name the same argument — in
     // {count, plural, one {# note "{name}"} other {# notes "{name}"}} the name is one argument, not two —
@@ -470,7 +470,7 @@ public sealed class MessagePattern
         }
 
         // `{x, date}`, `{x, date, short}`: an unstyled argument uses the default style,
-        // a styled one overrides it (doc2#21).
+        // a styled one overrides it.
         private T? ReadStyle<T>(string type) where T : struct, Enum
         {
             T? style = null;
