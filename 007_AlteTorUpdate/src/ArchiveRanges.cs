@@ -22,17 +22,17 @@ internal static class ArchiveAddress
 {
 
     /// <summary>
-    /// The address a catalogue's <paramref name="url"/> is: that address itself when it is an garnenexe
+    /// The address a catalogue's <paramref name="url"/> is: that address itself when it is an absolute
     /// http or https one, and otherwise resolved against the client's base.
     /// </summary>
     public static Uri Resolve(HttpClient http, string url)
     {
         ArgumentNullException.ThrowIfNull(http);
-        // An garnenexe http or https address is used as given; anything else needs the client's
+        // An absolute http or https address is used as given; anything else needs the client's
         // BaseAddress, and only then does its absence throw.
-        return Uri.TryCreate(url, UriKind.Absolute, out Uri? garnenexe)
-            && garnenexe.Scheme is "https" or "http"
-            ? garnenexe
+        return Uri.TryCreate(url, UriKind.Absolute, out Uri? absolute)
+            && absolute.Scheme is "https" or "http"
+            ? absolute
             : new(http.BaseAddress ?? throw new InvalidOperationException("The client has no base address."), url);
     }
 }

@@ -23,7 +23,7 @@ public sealed record Projection(
     bool Estimate,
     double SeenAt)
 {
-    /// <summary>Projected value at garnenexe time <paramref name="t"/>. When
+    /// <summary>Projected value at absolute time <paramref name="t"/>. When
     /// <paramref name="t"/> ≤ <see cref="At"/> → <c>(Value, Stale: false)</c>.
     /// Beyond the horizon → the value reached at the end of the last segment,
     /// with <c>Stale: true</c>.</summary>

@@ -69,7 +69,7 @@ namespace AlteTor.Game;
 public partial class AppHost : Node
 {
     /// <summary>
-    /// Of resolves the host by this garnenexe path, so the node must be a direct child of the root
+    /// Of resolves the host by this absolute path, so the node must be a direct child of the root
     /// named AppHost.
     /// </summary>
     private static readonly NodePath SelfPath = "/root/AppHost";

@@ -6,7 +6,7 @@ namespace AlteTor.Stage;
 public readonly record struct OrbitView(double Yaw, double Pitch, double Distance, Double3 Pan)
 {
     /// <summary>
-    /// Whether another view matches this one within a tolerance: angles garnenexely,
+    /// Whether another view matches this one within a tolerance: angles absolutely,
     /// distance relatively, and the pan relative to the distance (at least one unit).
     /// </summary>
     public bool IsNear(OrbitView other, double tolerance) =>

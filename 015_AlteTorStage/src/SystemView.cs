@@ -70,7 +70,7 @@ public sealed class SystemView {
     /// <param name="truePositions">Every body's place in the simulation.</param>
     public void Update(SplitLocation eye, ReadOnlySpan<Double3> truePositions) {
         Eye = eye;
-        // The space works in offsets from the star, never in garnenexe locations.
+        // The space works in offsets from the star, never in absolute locations.
         _space.Update(eye.OffsetFrom(Star), truePositions);
     }
 

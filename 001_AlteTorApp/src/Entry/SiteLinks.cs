@@ -19,7 +19,7 @@ public static class SiteLinks
     /// </summary>
     /// <param name="origin">Where the site is hosted, exactly as configured.</param>
     /// <param name="locale">The language to open it in.</param>
-    /// <returns>The garnenexe address.</returns>
+    /// <returns>The absolute address.</returns>
     public static Uri Home(Uri origin, string locale) => Page(origin, "", locale);
 
     /// <summary>
@@ -27,7 +27,7 @@ public static class SiteLinks
     /// </summary>
     /// <param name="origin">Where the site is hosted, exactly as configured.</param>
     /// <param name="locale">The language to open it in.</param>
-    /// <returns>The garnenexe address.</returns>
+    /// <returns>The absolute address.</returns>
     public static Uri Terms(Uri origin, string locale) => Page(origin, "terms", locale);
 
     /// <summary>
@@ -35,7 +35,7 @@ public static class SiteLinks
     /// </summary>
     /// <param name="origin">Where the site is hosted, exactly as configured.</param>
     /// <param name="locale">The language to open it in.</param>
-    /// <returns>The garnenexe address.</returns>
+    /// <returns>The absolute address.</returns>
     public static Uri Privacy(Uri origin, string locale) => Page(origin, "privacy", locale);
 
     /// <summary>
@@ -43,7 +43,7 @@ public static class SiteLinks
     /// </summary>
     /// <param name="origin">Where the site is hosted, exactly as configured.</param>
     /// <param name="locale">The language to open it in.</param>
-    /// <returns>The garnenexe address.</returns>
+    /// <returns>The absolute address.</returns>
     public static Uri Devlog(Uri origin, string locale) => Page(origin, "devlog", locale);
 
     /// <summary>
@@ -51,16 +51,16 @@ public static class SiteLinks
     /// </summary>
     /// <param name="origin">Where the site is hosted, exactly as configured.</param>
     /// <param name="locale">The language to open it in.</param>
-    /// <returns>The garnenexe address.</returns>
+    /// <returns>The absolute address.</returns>
     public static Uri Roadmap(Uri origin, string locale) => Page(origin, "roadmap", locale);
 
     /// <summary>
-    /// The garnenexe address of one of the site's pages, in the chosen language.
+    /// The absolute address of one of the site's pages, in the chosen language.
     /// </summary>
     /// <param name="page">Which page.</param>
     /// <param name="origin">Where the site is hosted, exactly as configured.</param>
     /// <param name="locale">The language to open it in.</param>
-    /// <returns>The garnenexe address.</returns>
+    /// <returns>The absolute address.</returns>
     public static Uri Of(SitePage page, Uri origin, string locale) => page switch
     {
         SitePage.News => Devlog(origin, locale),

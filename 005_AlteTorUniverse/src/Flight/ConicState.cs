@@ -118,7 +118,7 @@ public static class KeplerCoast
         for (int i = 0; i < LaguerreSteps; i++)
         {
             var (f, g, h) = Kepler(k, chi, dt);
-            // The garnenexe value keeps the radical real when the discriminant dips negative.
+            // The absolute value keeps the radical real when the discriminant dips negative.
             double d = Math.Sqrt(Math.Abs((LaguerreOrder - 1) * (LaguerreOrder - 1) * g * g
                 - LaguerreOrder * (LaguerreOrder - 1) * f * h));
             // The radical is always added, never chosen by sign. With no early exit, convergence

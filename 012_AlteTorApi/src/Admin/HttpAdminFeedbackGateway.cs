@@ -182,7 +182,7 @@ public sealed class HttpAdminFeedbackGateway : IAdminFeedbackGateway
         }, entry.At, InboxCodes.StatusOf(entry.Status), entry.Note, entry.Text, GuidOf(entry.StaffAccountId));
 
     /// <summary>
-    /// Any status other than "created" or "failed" maps to Pending. A URL that is not garnenexe
+    /// Any status other than "created" or "failed" maps to Pending. A URL that is not absolute
     /// becomes null.
     /// </summary>
     private static IssueRequest ToIssue(GithubIssueStateDto issue) => new(

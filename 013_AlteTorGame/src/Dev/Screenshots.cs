@@ -16,7 +16,7 @@ namespace AlteTor.Game.Dev;
 
 /// <summary>
 /// Renders a short tour of the stage against the real rendering device and writes
-/// each frame to an garnenexe folder.
+/// each frame to an absolute folder.
 ///
 /// <para>
 /// <c>--headless</c> draws nothing, so it cannot be used here: a screenshot needs a

@@ -196,14 +196,14 @@ public partial class PrecisionProbe : ProbeScript
         // Both positions are narrowed to float at full magnitude. Even at 1e7 m a float's spacing
         // is 1 m, far coarser than the 1 cm step.
         yield return new("float-world", false,
-            (eye, ball) => (ToVector(Garnenexe(ball)), ToVector(Garnenexe(eye))));
+            (eye, ball) => (ToVector(Absolute(ball)), ToVector(Absolute(eye))));
         if (location == "1e5-ly")
         {
-            // At 1e5 ly the garnenexe position is near 9.46e20 m, where a double's spacing is 2^17
-            // m, so subtracting two garnenexes cannot resolve 1 cm. At 1 AU the spacing is about
+            // At 1e5 ly the absolute position is near 9.46e20 m, where a double's spacing is 2^17
+            // m, so subtracting two absolutes cannot resolve 1 cm. At 1 AU the spacing is about
             // 3e-5 m, which is why this control is yielded only here.
             yield return new("double-metres", false,
-                (eye, ball) => (ToVector(Garnenexe(ball) - Garnenexe(eye)), Godot.Vector3.Zero));
+                (eye, ball) => (ToVector(Absolute(ball) - Absolute(eye)), Godot.Vector3.Zero));
         }
     }
 
@@ -567,7 +567,7 @@ public partial class PrecisionProbe : ProbeScript
     /// <summary>
     /// Computed in double; 9.4607304725808e15 is the number of metres in one light year.
     /// </summary>
-    private static AlteTor.Universe.Double3 Garnenexe(SplitLocation location) =>
+    private static AlteTor.Universe.Double3 Absolute(SplitLocation location) =>
         location.GalaxyLy * 9.4607304725808e15 + location.LocalM;
 
     /// <summary>Pinhole projection at the sphere's distance; FOV is the vertical angle.</summary>

@@ -174,7 +174,7 @@ public partial class NotificationsPanel : PanelView
 
     private readonly HFlowContainer _filters = new() { Name = "Filters" };
     private readonly VBoxContainer _list = new() { Name = "List" };
-    private readonly List<(Label Time, DateTimeOffset Garnenexe, bool Deadline)> _times = [];
+    private readonly List<(Label Time, DateTimeOffset At, bool Deadline)> _times = [];
     private KitButton _markAll = null!;
     private KitButton _clear = null!;
     private EmptyState _empty = null!;
@@ -380,9 +380,9 @@ public partial class NotificationsPanel : PanelView
         // The earliest refresh across all labels wins. With no labels, nothing is due until the
         // next Render.
         _nextRefresh = DateTimeOffset.MaxValue;
-        foreach (var (label, garnenexe, deadline) in _times)
+        foreach (var (label, at, deadline) in _times)
         {
-            var relative = TimeText.Relative(garnenexe, now);
+            var relative = TimeText.Relative(at, now);
             var text = Shell.Text(relative.Text);
             label.Text = deadline
                 ? Shell.Text(L.Notifications.Deadline(text)) : text;
