@@ -102,12 +102,12 @@ public sealed class TabDragging
 		}
 		// These are read before End, because End sets _drag to null.
 		bool result = _drag.Dragging;
-		PanelId tab2 = _drag.Tab;
+		PanelId dragged = _drag.Tab;
 		DropTarget target = _drag.Drop();
 		End();
 		if (target != null)
 		{
-			Apply(tab2, target);
+			Apply(dragged, target);
 		}
 		return result;
 	}
@@ -150,10 +150,10 @@ public sealed class TabDragging
 			return;
 		}
 		windowId = target.Window;
-		WindowId valueOrDefault = windowId.GetValueOrDefault();
+		WindowId window = windowId.GetValueOrDefault();
 		place = target.Place;
-		workspace.MoveTab(id, valueOrDefault, place);
-		WindowLayout windowLayout = workspace.Window(valueOrDefault)?.Layout;
+		workspace.MoveTab(id, window, place);
+		WindowLayout windowLayout = workspace.Window(window)?.Layout;
 		if (windowLayout != null)
 		{
 			// Focuses the group that now holds the tab in the destination window.
@@ -168,10 +168,9 @@ public sealed class TabDragging
 	private void Begin(TabView tab)
 	{
 		_shell.Drags.Begin(tab, Cancel);
-		TabView tabView = tab;
 		Color modulate = tab.Modulate;
 		modulate.A = DraggedOpacity;
-		tabView.Modulate = modulate;
+		tab.Modulate = modulate;
 		tab.MouseDefaultCursorShape = Control.CursorShape.Drag;
 	}
 
@@ -202,10 +201,9 @@ public sealed class TabDragging
 		TabView tabView = _tab;
 		if (tabView != null && GodotObject.IsInstanceValid(tabView))
 		{
-			TabView tabView2 = tabView;
 			Color modulate = tabView.Modulate;
 			modulate.A = 1f;
-			tabView2.Modulate = modulate;
+			tabView.Modulate = modulate;
 			tabView.MouseDefaultCursorShape = Control.CursorShape.Arrow;
 		}
 	}
@@ -220,8 +218,8 @@ public sealed class TabDragging
 		}
 		else
 		{
-			WindowId valueOrDefault = windowId.GetValueOrDefault();
-			preview = _shell.Host.Windows.Shell(valueOrDefault)?.Drops;
+			WindowId window = windowId.GetValueOrDefault();
+			preview = _shell.Host.Windows.Shell(window)?.Drops;
 		}
 		// Clears the old window's preview when the target leaves that window or disappears.
 		if (_preview != preview && _preview != null && GodotObject.IsInstanceValid(_preview))
