@@ -158,16 +158,16 @@ public sealed class HexGrid
 
 		for (var index = 0; index < cells.Length; index++)
 		{
-			var number1 = index + 1;
-			var around1 = orderedAround[index];
-			var corners1 = new Double3[around1.Length];
+			var cellNumber = index + 1;
+			var cellAround = orderedAround[index];
+			var cellCorners = new Double3[cellAround.Length];
 
-			for (var k = 0; k < around1.Length; k++)
-				corners1[k] = Corner(number1, around1[k], around1[(k + 1) % around1.Length], corners, centreOf);
+			for (var k = 0; k < cellAround.Length; k++)
+				cellCorners[k] = Corner(cellNumber, cellAround[k], cellAround[(k + 1) % cellAround.Length], corners, centreOf);
 
 			cells[index] = new HexCell(
-				number1, centreOf[index],
-				Array.AsReadOnly(around1), Array.AsReadOnly(corners1));
+				cellNumber, centreOf[index],
+				Array.AsReadOnly(cellAround), Array.AsReadOnly(cellCorners));
 		}
 
 		return new HexGrid(t, Array.AsReadOnly(cells));

@@ -62,8 +62,8 @@ public sealed partial class StarSystem
         var belt = Belt;
         if (belt is null) return Array.Empty<BeltParticle>();
         var rng = new Mulberry32(belt.ParticleSeed);
-        var arr = new BeltParticle[belt.ParticleCount];
-        for (var i = 0; i < arr.Length; i++)
+        var particles = new BeltParticle[belt.ParticleCount];
+        for (var i = 0; i < particles.Length; i++)
         {
             // Exactly eight draws per particle in this order. Reordering them or adding one shifts
             // every later particle.
@@ -73,11 +73,11 @@ public sealed partial class StarSystem
             // 0.6, a is 2.4.
             var a = belt.Inner + (belt.Outer - belt.Inner) * ((ru1 + ru2) / 2);
             var periodDays = YearDays(a, Star.Mass);
-            arr[i] = new BeltParticle(
+            particles[i] = new BeltParticle(
                 new Orbit(a, 0.06 * ru3, 5 * ru4, 360 * ru5, 360 * ru6, 360 * ru7, periodDays * SecondsPerDay),
                 0.4 + 0.6 * ru8);
         }
-        return arr;
+        return particles;
     }
 
     private static (Planet Planet, int MoonCount) DrawPlanet(
@@ -244,7 +244,7 @@ public sealed partial class StarSystem
     /// </summary>
     private static Moon[] DrawMoons(Planet planet, int count, Mulberry32 rng)
     {
-        var arr = new Moon[count];
+        var moons = new Moon[count];
         double prev = 0;
         var gmm = GmEarth * planet.MassEarth;
         var radiusM = planet.RadiusEarth * EarthRadiusM;
@@ -263,14 +263,14 @@ public sealed partial class StarSystem
             var aM = a * radiusM;
             // For an Earth-like host with a at 3 radii, the period is about 26,300 s (7.3 h).
             var periodS = 2 * Math.PI * Math.Sqrt(aM * aM * aM / gmm);
-            arr[m] = new Moon(
+            moons[m] = new Moon(
                 m, planet.Name + " " + Roman[m],
                 planet.Teq < IcyMoonsBelowTeq ? PlanetType.Ice : PlanetType.Rocky,
                 radiusEarth,
                 new Orbit(a, 0, planet.TiltDeg + 4 * tiltInh * tiltInh, planet.EquatorNodeDeg + (node - 0.5) * 30,
                     0, 360 * qp, periodS));
         }
-        return arr;
+        return moons;
     }
 
     private static readonly string[] Roman = { "I", "II", "III", "IV", "V", "VI" };

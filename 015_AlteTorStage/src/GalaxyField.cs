@@ -77,19 +77,19 @@ public sealed class GalaxyField
             for (int iz = -1; iz <= 1; iz++)
                 for (int ix = -1; ix <= 1; ix++)
                 {
-                    var index2 = new SectorIndex(index.Sx + ix, index.Sy + iy, index.Sz + iz);
+                    var neighbour = new SectorIndex(index.Sx + ix, index.Sy + iy, index.Sz + iz);
                     // Neighbours outside the cuboid are dropped, so a corner sector gets as few as
                     // 8 candidates.
-                    if (!Exists(index2))
+                    if (!Exists(neighbour))
                         continue;
 
                     // Distance to the sector's centre.
-                    var corner = Galaxy.CornerOf(index2);
+                    var corner = Galaxy.CornerOf(neighbour);
                     // The corner plus 32 light-years on each axis is taken as the sector's centre.
-                    var centre2 = new Double3(corner.X + 32,
-                                              corner.Y + 32,
-                                              corner.Z + 32);
-                    candidates.Add(((centre2 - focusLy).Length, index2));
+                    var sectorCentre = new Double3(corner.X + 32,
+                                                   corner.Y + 32,
+                                                   corner.Z + 32);
+                    candidates.Add(((sectorCentre - focusLy).Length, neighbour));
                 }
         // List.Sort is not stable, so sectors at equal distances may come out in either order.
         candidates.Sort((a, b) => a.Distance.CompareTo(b.Distance));

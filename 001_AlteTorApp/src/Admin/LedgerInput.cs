@@ -192,7 +192,7 @@ public static class LedgerInput
 		// The window is half-open: the end day is included up to its last
 		// millisecond.
 		long? fromMs = start?.Ms;
-		long? toMs = end is { Ok: true } end2 ? end2.Ms + DayMs : null;
+		long? toMs = end is { Ok: true } endDay ? endDay.Ms + DayMs : null;
 
 		// The same day at both ends gives a one-day window; only a from day after the to day
 		// fails.

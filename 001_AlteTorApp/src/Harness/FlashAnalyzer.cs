@@ -264,12 +264,12 @@ public sealed class FlashAnalyzer
     private bool Redness(int pixel, double r, double g, double b)
     {
         var (u, v, red) = Chromaticity(r, g, b);
-        var u0 = u - _redU[pixel];
-        var v0 = v - _redV[pixel];
+        var du = u - _redU[pixel];
+        var dv = v - _redV[pixel];
         // Squares are compared to spare a root, and a move of exactly 0.2 does not count. The
         // reference is where the pixel last moved past the step, not the previous frame, so slow
         // drift adds up.
-        if (u0 * u0 + v0 * v0 <= ChromaticityStep * ChromaticityStep)
+        if (du * du + dv * dv <= ChromaticityStep * ChromaticityStep)
         {
             return false;
         }

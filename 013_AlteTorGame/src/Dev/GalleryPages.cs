@@ -116,14 +116,14 @@ public static class GalleryPages {
         keys.AddChild(new KitKbd(() => UiText.Verbatim("Esc")));
         keys.AddChild(new KitKbd(() => L.Panels.Shortcuts.Wheel));
         column.AddChild(keys);
-        HFlowContainer flow2 = Flow();
+        HFlowContainer linkFlow = Flow();
         // The links cover an action with no address, an address with no action, the focused look,
         // and the disabled one with its reason.
-        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }));
-        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Site, url: "https://studio.example", action: null));
-        flow2.AddChild(GalleryStates.Show(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }), GalleryState.Focus));
-        flow2.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }) { Off = true, DisabledReason = () => L.Gallery.Sample.DisabledReason });
-        column.AddChild(flow2);
+        linkFlow.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }));
+        linkFlow.AddChild(new KitLink(() => L.Gallery.Sample.Site, url: "https://studio.example", action: null));
+        linkFlow.AddChild(GalleryStates.Show(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }), GalleryState.Focus));
+        linkFlow.AddChild(new KitLink(() => L.Gallery.Sample.Guide, url: null, action: () => { }) { Off = true, DisabledReason = () => L.Gallery.Sample.DisabledReason });
+        column.AddChild(linkFlow);
         return column;
     }
 
@@ -340,12 +340,12 @@ public static class GalleryPages {
         KitSlider focused = Slider();
         GalleryStates.Show(focused, GalleryState.Focus);
         radios.AddChild(focused);
-        KitSlider off2 = Slider();
-        Disable(off2);
-        radios.AddChild(off2);
+        KitSlider disabledSlider = Slider();
+        Disable(disabledSlider);
+        radios.AddChild(disabledSlider);
         // Every control carries the name its kind answers to, even while its cell types it apart: the kind column owns
         // the visible caption, and the name is what a screen reader reads back from the control itself.
-        foreach (IKitField slider in new IKitField[] { focused, off2 }) {
+        foreach (IKitField slider in new IKitField[] { focused, disabledSlider }) {
             // foreach gives each iteration its own variable, so each binding names its own slider.
             KitBindings.BindLocale((Control)slider, localizer => slider.Describe(localizer.Text(L.Gallery.Kind.Slider), ""));
         }

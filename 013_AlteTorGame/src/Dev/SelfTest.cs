@@ -480,7 +480,7 @@ public partial class SelfTest : Node
         LabelLayer labels = _shell!.Labels;
         Vector2 origin = labels.GetGlobalRect().Position;
         // For the labels, the HUD plates join the floating groups as areas to stay clear of.
-        List<Rect2> plates2 = plates.Select(plate => plate.GetGlobalRect()).ToList();
+        List<Rect2> plateRects = plates.Select(plate => plate.GetGlobalRect()).ToList();
         List<string> stageProblems = [];
         foreach (ViewRect label in labels.LabelPlates)
         {
@@ -488,7 +488,7 @@ public partial class SelfTest : Node
             // added.
             Rect2 rect = new(origin + new Vector2((float)label.X, (float)label.Y),
                 new Vector2((float)label.Width, (float)label.Height));
-            ReportWhereOutOfTheOpen("a label", rect, openRect, floating, plates2, stageProblems);
+            ReportWhereOutOfTheOpen("a label", rect, openRect, floating, plateRects, stageProblems);
         }
 
         Check("the stage's labels stay in the open too, clear of the floating groups and the HUD (PLC-25)",

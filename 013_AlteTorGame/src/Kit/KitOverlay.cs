@@ -224,7 +224,7 @@ public partial class KitOverlay : CanvasLayer
         Tooltips.Hide();
 
         // Read before the new layer goes in, so this is the focus to return to on close.
-        Control? ret = GetViewport().GuiGetFocusOwner();
+        Control? returnFocus = GetViewport().GuiGetFocusOwner();
 
         Control wrapper = new()
         {
@@ -250,7 +250,7 @@ public partial class KitOverlay : CanvasLayer
             wrapper.ThemeChanged += () => scrim.Color = scrim.GetThemeColor(ThemeKeys.Scrim, ThemeKeys.Palette);
         }
 
-        Entry entry = new(wrapper, content, kind, dismissed, ret);
+        Entry entry = new(wrapper, content, kind, dismissed, returnFocus);
         wrapper.GuiInput += (input) => Outside(entry, input);
 
         wrapper.AddChild(content);

@@ -1472,8 +1472,8 @@ public partial class StageHost : Control
         bool visible = Double3.Dot(rel, pose.Forward) > 0.0;
         // The projection is linear, so the spacing that makes depth read is applied to
         // the offset here rather than handed to Godot as metres it will clamp.
-        var shown3 = DistanceMap.Mapped(rel);
-        var projection = new Vector3((float)shown3.X, (float)shown3.Y, (float)shown3.Z);
+        var mapped = DistanceMap.Mapped(rel);
+        var projection = new Vector3((float)mapped.X, (float)mapped.Y, (float)mapped.Z);
         // A point behind the eye gets the zero vector rather than a position, so callers must
         // check Visible before using At.
         var at = visible ? World.Camera.UnprojectPosition(projection) * (float)scale : Vector2.Zero;

@@ -165,11 +165,11 @@ public static class ShotEditorDialog
                     view.AcceptEvent();
                 }
             }
-            else if (input is InputEventMouseMotion { } move && from is { } press2)
+            else if (input is InputEventMouseMotion { } move && from is { } start)
             {
                 (int x, int y) end = view.ToShownPixels(move.Position);
                 view.ShowDrag(
-                    PixelRect.FromCorners(press2.x, press2.y, end.x, end.y),
+                    PixelRect.FromCorners(start.x, start.y, end.x, end.y),
                     editor.Tool == ShotTool.Cover);
                 view.AcceptEvent();
             }
