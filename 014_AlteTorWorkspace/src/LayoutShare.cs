@@ -97,11 +97,10 @@ public static class LayoutShare
     {
         // Clears stage view and camera on every window; only the panel arrangement travels in a
         // code.
-        var shared = workspace.WithoutClosed() with
+        return workspace.WithoutClosed() with
         {
             Windows = [.. workspace.Windows.Select(window => window with { StageView = null, StageCamera = null })],
         };
-        return shared;
     }
 
     private static byte[] Inflate(byte[] deflated)

@@ -133,12 +133,11 @@ public sealed class MonitorSetup : System.IEquatable<MonitorSetup>
             var step = Cascade * lost++;
             // The result is clamped into the usable area of the monitor under the main window, or
             // the first monitor if it is under none.
-            var area = Within(bounds with
+            return Within(bounds with
             {
                 X = anchor.X + ((anchor.Width - bounds.Width) / 2) + step,
                 Y = anchor.Y + ((anchor.Height - bounds.Height) / 2) + step,
             }, (Home(main.IsEmpty ? monitors[0].Bounds : main, monitors) ?? monitors[0]).Usable);
-            return area;
         }
 
         var windows = new List<SavedWindow>();

@@ -15,7 +15,6 @@ public readonly record struct CameraPose(SplitLocation Focus, SplitLocation Eye,
     {
         // Both places take the same offset, so Distance and the three directions come out
         // unchanged.
-        var moved = this with { Focus = Focus.Plus(offset), Eye = Eye.Plus(offset) };
-        return moved;
+        return this with { Focus = Focus.Plus(offset), Eye = Eye.Plus(offset) };
     }
 }

@@ -101,8 +101,7 @@ public sealed class GalaxyField
         stars.Clear();
         foreach ((double _, SectorIndex candidateIndex) in candidates)
         {
-            SectorIndex sectorIndex = candidateIndex;
-            var sector = cache.Get(sectorIndex);
+            var sector = cache.Get(candidateIndex);
             // The first sector is always taken. The loop then stops at the first overflow instead
             // of skipping ahead. Budget 12000 with sectors of 5000, 6000 and 3000 takes two
             // (11000) and stops.

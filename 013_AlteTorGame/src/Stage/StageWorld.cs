@@ -514,7 +514,7 @@ public partial class StageWorld : Node3D
 
     private MeshInstance3D Impostor(string name, ShaderMaterial material)
     {
-        var mesh = new MeshInstance3D
+        return new MeshInstance3D
         {
             Name = name,
             Mesh = _resources.ImpostorQuad,
@@ -522,7 +522,6 @@ public partial class StageWorld : Node3D
             CustomAabb = Everywhere,
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         };
-        return mesh;
     }
 
     /// <summary>

@@ -114,8 +114,7 @@ public sealed class RealtimeJobTests : IDisposable
     {
         var connector = new RealtimeConnector(
             new SocketIoClient(new ClientWebSocketTransport(), _main, _time), _main, _time, _log, () => 0.0);
-        var connection = connector.Connect(new RealtimeConnectOptions(_server.Url, "1.0.0", new RealtimeTokens(_session), _handlers));
-        return connection;
+        return connector.Connect(new RealtimeConnectOptions(_server.Url, "1.0.0", new RealtimeTokens(_session), _handlers));
     }
 
     /// <summary>Runs the main thread's queue until the condition holds.</summary>

@@ -96,14 +96,12 @@ public sealed partial class GameDataDeskView : VBoxContainer
 
 		AddChild(KitText.Make(TextStyle.Heading, () => L.Admin.Data.ListTitle));
 
-		VBoxContainer list = new() { Name = "List", ThemeTypeVariation = Variations.GapSm };
-		_list = list;
+		_list = new() { Name = "List", ThemeTypeVariation = Variations.GapSm };
 		AddChild(_list);
 
 		AddChild(KitDivider.Horizontal());
 
-		VBoxContainer detail = new() { Name = "Detail", ThemeTypeVariation = Variations.GapSm };
-		_detail = detail;
+		_detail = new() { Name = "Detail", ThemeTypeVariation = Variations.GapSm };
 		AddChild(_detail);
 
 		// The effect lives only while the desk is in the tree, and each entry reloads through
