@@ -107,7 +107,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
                 // copy below must finish first.
                 using var file = await _client.AdminLedgerExportAsync(
                         filter.Company,
-                        WorldOf<World2>(filter.World),
+                        WorldOf<World>(filter.World),
                         filter.Asset,
                         filter.Container,
                         filter.Kinds,

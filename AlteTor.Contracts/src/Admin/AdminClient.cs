@@ -136,7 +136,7 @@ public sealed class AdminClient(HttpClient http)
         Get<LedgerTransactionViewDto>(Wire.Path($"/v1/admin/ledger/transactions/{S(id)}", ("company", company)), cancel);
 
     public Task<FileResponse> AdminLedgerExportAsync(
-        Guid? company, World2? world, string? asset, Guid? container, string? kinds, long? fromUt, long? toUt, string? actor,
+        Guid? company, World? world, string? asset, Guid? container, string? kinds, long? fromUt, long? toUt, string? actor,
         string? command, string? cause, long? parent, CancellationToken cancel) =>
         _wire.FileAsync(Wire.Path("/v1/admin/ledger/export", ("company", company), ("world", world), ("asset", asset),
             ("container", container), ("kinds", kinds), ("fromUt", fromUt), ("toUt", toUt), ("actor", actor), ("command", command),

@@ -1,10 +1,7 @@
 namespace AlteTor.Contracts.Admin;
 
-/// <summary>The universes a ledger line can belong to, for the transaction list.</summary>
+/// <summary>The universes a ledger line can belong to, for the transaction list and the export.</summary>
 public enum World { Live, Test }
-
-/// <summary>The same universes, for the export.</summary>
-public enum World2 { Live, Test }
 
 public enum LedgerActorDtoType { Player, Staff, System }
 
