@@ -4,7 +4,7 @@ using AlteTor.Game.Stage;
 using AlteTor.Workspace;
 using Godot;
 
-using Lx = AlteTor.Localization.L;
+using L = AlteTor.Localization.L;
 
 namespace AlteTor.Game.Shell;
 
@@ -47,8 +47,8 @@ public partial class StageFocusRing : Control
         _keys.ThemeTypeVariation = AlteTor.Game.Theme.Variations.TextLabel;
         _keys.MouseFilter = MouseFilterEnum.Ignore;
         _keys.Position = new Vector2(12, 6);
-        NodeBindings.BindText(_keys, shell, () => Lx.Stage.FocusKeys(
-            CameraKeys.Turn(shell.Shortcuts) ?? shell.Text(Lx.Panels.Shortcuts.Arrows),
+        NodeBindings.BindText(_keys, shell, () => L.Stage.FocusKeys(
+            CameraKeys.Turn(shell.Shortcuts) ?? shell.Text(L.Panels.Shortcuts.Arrows),
             CameraKeys.Move(shell.Shortcuts),
             shell.Shortcuts.Label(ShellAction.ZoomIn, ShortcutScope.Stage),
             shell.Shortcuts.Label(ShellAction.ZoomOut, ShortcutScope.Stage),

@@ -2,7 +2,6 @@ using Godot;
 using AlteTor.App.Shell;
 using AlteTor.Localization;
 using AlteTor.Workspace;
-using Localized = AlteTor.Localization.L;
 
 namespace AlteTor.Game.Shell;
 
@@ -254,14 +253,14 @@ public partial class TabView : Control
         string tip = title + "\n" + _tab.Address;
         if (_tab.Preview)
         {
-            tip += "\n\n" + _shell.Text(Localized.Tab.PreviewHint);
+            tip += "\n\n" + _shell.Text(L.Tab.PreviewHint);
         }
         if (_tab.Dirty)
         {
-            tip += "\n\n" + _shell.Text(Localized.Tab.UnsentHint);
+            tip += "\n\n" + _shell.Text(L.Tab.UnsentHint);
         }
         TooltipText = tip;
-        _close.TooltipText = _shell.WithKeys(_shell.Text(Localized.Tab.Close), ShellAction.CloseTab);
+        _close.TooltipText = _shell.WithKeys(_shell.Text(L.Tab.Close), ShellAction.CloseTab);
 
         Font font = _tab.Preview ? _shell.ItalicFont : _shell.TabFont;
         float textWidth = font.GetStringSize(title, HorizontalAlignment.Left, -1f, _shell.TabFontSize).X;
