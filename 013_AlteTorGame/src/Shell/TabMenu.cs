@@ -159,23 +159,23 @@ namespace AlteTor.Game.Shell
 		{
 			_tab = tab;
 			WindowLayout layout = _shell.Layout;
-			Tab tab2 = layout.Tab(tab);
+			Tab openTab = layout.Tab(tab);
 			TabGroup tabGroup = layout.GroupOf(tab);
-			if (tab2 == null || tabGroup == null)
+			if (openTab == null || tabGroup == null)
 			{
 				return false;
 			}
 			_menu.Clear();
 			// Pinned tabs cannot be closed from here.
 			_menu.AddItem(_shell.Text(L.Tab.Close), 1, (Key)KeyModifierMask.MaskCmdOrCtrl | Key.W);
-			_menu.SetItemDisabled(_menu.GetItemIndex(1), tab2.Pinned);
+			_menu.SetItemDisabled(_menu.GetItemIndex(1), openTab.Pinned);
 			_menu.AddItem(_shell.Text(L.Tab.CloseOthers), 2);
 			_menu.AddItem(_shell.Text(L.Tab.CloseRight), 3);
 			_menu.AddItem(_shell.Text(L.Tab.CloseOfType), 8);
 			_menu.AddItem(_shell.Text(L.Tab.CloseAll), 4);
 			_menu.AddSeparator();
-			_menu.AddItem(_shell.Text(tab2.Pinned ? L.Tab.Unpin : L.Tab.Pin), 5);
-			if (tab2.Preview)
+			_menu.AddItem(_shell.Text(openTab.Pinned ? L.Tab.Unpin : L.Tab.Pin), 5);
+			if (openTab.Preview)
 			{
 				// A preview tab shows Keep under id 5, and Run branches on Preview for that id.
 				_menu.SetItemText(_menu.GetItemIndex(5), _shell.Text(L.Tab.Keep));
@@ -198,7 +198,7 @@ namespace AlteTor.Game.Shell
 			_menu.AddSeparator();
 			_menu.AddItem(_shell.Text((layout.MaximizedGroupId == tabGroup.Id) ? L.Tab.Restore : L.Tab.Maximize), 7);
 			_menu.AddItem(_shell.Text(L.Tab.CopyLink), 21);
-			if (PanelCatalog.Follows(tab2.Address).Linkable)
+			if (PanelCatalog.Follows(openTab.Address).Linkable)
 			{
 				LinkItems.Fill(_links, _shell, 30, tabGroup.LinkGroup);
 				_menu.AddSubmenuNodeItem(_shell.Text(L.Link.Group), _links);
@@ -233,7 +233,7 @@ namespace AlteTor.Game.Shell
 				PanelId? activeId = group.ActiveId;
 				if (activeId.HasValue)
 				{
-					PanelId valueOrDefault = activeId.GetValueOrDefault();
+					PanelId active = activeId.GetValueOrDefault();
 					// The separator is added only before the first other group.
 					if (_groups.Count == 0)
 					{
@@ -241,7 +241,7 @@ namespace AlteTor.Game.Shell
 					}
 					// id - 100 indexes _groups. Both lists are rebuilt on every Fill, so ids only
 					// hold for the menu filled last.
-					_zones.AddItem(_shell.Text(L.Tab.IntoGroup(_shell.TitleOf(_shell.Layout, valueOrDefault))), 100 + _groups.Count);
+					_zones.AddItem(_shell.Text(L.Tab.IntoGroup(_shell.TitleOf(_shell.Layout, active))), 100 + _groups.Count);
 					_groups.Add(group.Id);
 				}
 			}
