@@ -13,27 +13,27 @@ namespace AlteTor.Game.Shell
 		/// </summary>
 		public static class Items
 		{
-			public const int Close = 1;
+			public const int Close = CloseId;
 
-			public const int CloseOthers = 2;
+			public const int CloseOthers = CloseOthersId;
 
-			public const int CloseOfType = 8;
+			public const int CloseOfType = CloseOfTypeId;
 
-			public const int Pin = 5;
+			public const int Pin = PinId;
 
-			public const int Float = 6;
+			public const int Float = FloatId;
 
-			public const int NewWindow = 9;
+			public const int NewWindow = NewWindowId;
 
-			public const int ReturnToMain = 20;
+			public const int ReturnToMain = ReturnId;
 
-			public const int SplitRight = 22;
+			public const int SplitRight = SplitRightId;
 
-			public const int CopyLink = 21;
+			public const int CopyLink = CopyLinkId;
 
-			public const int MoveLeft = 10;
+			public const int MoveLeft = ZoneBase;
 
-			public const int MoveBottom = 13;
+			public const int MoveBottom = ZoneBase + 3;
 
 			/// <summary>
 			/// Run accepts only 30 to 34, so a LinkGroup value above 4 does nothing. Value 2 gives
@@ -41,7 +41,7 @@ namespace AlteTor.Game.Shell
 			/// </summary>
 			public static int Link(LinkGroup link)
 			{
-				return 30 + (int)link;
+				return LinkBase + (int)link;
 			}
 
 			/// <summary>
@@ -50,12 +50,12 @@ namespace AlteTor.Game.Shell
 			/// </summary>
 			public static int IntoGroup(int index)
 			{
-				return 100 + index;
+				return GroupBase + index;
 			}
 
 			public static int IntoWindow(int index)
 			{
-				return 1000 + index;
+				return WindowBase + index;
 			}
 		}
 
@@ -167,40 +167,40 @@ namespace AlteTor.Game.Shell
 			}
 			_menu.Clear();
 			// Pinned tabs cannot be closed from here.
-			_menu.AddItem(_shell.Text(L.Tab.Close), 1, (Key)KeyModifierMask.MaskCmdOrCtrl | Key.W);
-			_menu.SetItemDisabled(_menu.GetItemIndex(1), openTab.Pinned);
-			_menu.AddItem(_shell.Text(L.Tab.CloseOthers), 2);
-			_menu.AddItem(_shell.Text(L.Tab.CloseRight), 3);
-			_menu.AddItem(_shell.Text(L.Tab.CloseOfType), 8);
-			_menu.AddItem(_shell.Text(L.Tab.CloseAll), 4);
+			_menu.AddItem(_shell.Text(L.Tab.Close), CloseId, (Key)KeyModifierMask.MaskCmdOrCtrl | Key.W);
+			_menu.SetItemDisabled(_menu.GetItemIndex(CloseId), openTab.Pinned);
+			_menu.AddItem(_shell.Text(L.Tab.CloseOthers), CloseOthersId);
+			_menu.AddItem(_shell.Text(L.Tab.CloseRight), CloseRightId);
+			_menu.AddItem(_shell.Text(L.Tab.CloseOfType), CloseOfTypeId);
+			_menu.AddItem(_shell.Text(L.Tab.CloseAll), CloseAllId);
 			_menu.AddSeparator();
-			_menu.AddItem(_shell.Text(openTab.Pinned ? L.Tab.Unpin : L.Tab.Pin), 5);
+			_menu.AddItem(_shell.Text(openTab.Pinned ? L.Tab.Unpin : L.Tab.Pin), PinId);
 			if (openTab.Preview)
 			{
 				// A preview tab shows Keep under id 5, and Run branches on Preview for that id.
-				_menu.SetItemText(_menu.GetItemIndex(5), _shell.Text(L.Tab.Keep));
+				_menu.SetItemText(_menu.GetItemIndex(PinId), _shell.Text(L.Tab.Keep));
 			}
-			_menu.AddItem(_shell.Text(L.Tab.Float), 6);
-			_menu.AddItem(_shell.Text(L.Tab.MoveToNewWindow), 9);
+			_menu.AddItem(_shell.Text(L.Tab.Float), FloatId);
+			_menu.AddItem(_shell.Text(L.Tab.MoveToNewWindow), NewWindowId);
 			if (!_shell.IsMain)
 			{
-				_menu.AddItem(_shell.Text(L.Window.ReturnToMain), 20);
+				_menu.AddItem(_shell.Text(L.Window.ReturnToMain), ReturnId);
 			}
 			FillMoveTo(tabGroup.Id);
 			_menu.AddSubmenuNodeItem(_shell.Text(L.Tab.MoveTo), _zones);
 			_split.Clear();
-			_split.AddItem(_shell.Text(L.Tab.SplitRight), 22);
-			_split.AddItem(_shell.Text(L.Tab.SplitDown), 23);
+			_split.AddItem(_shell.Text(L.Tab.SplitRight), SplitRightId);
+			_split.AddItem(_shell.Text(L.Tab.SplitDown), SplitDownId);
 			_menu.AddSubmenuNodeItem(_shell.Text(L.Tab.Split), _split);
 			// ItemCount - 1 is the Split submenu just added. It is disabled for a lone tab or a
 			// floating group.
 			_menu.SetItemDisabled(_menu.ItemCount - 1, tabGroup.Tabs.Count < 2 || layout.FloatingOf(tabGroup.Id) != null);
 			_menu.AddSeparator();
-			_menu.AddItem(_shell.Text((layout.MaximizedGroupId == tabGroup.Id) ? L.Tab.Restore : L.Tab.Maximize), 7);
-			_menu.AddItem(_shell.Text(L.Tab.CopyLink), 21);
+			_menu.AddItem(_shell.Text((layout.MaximizedGroupId == tabGroup.Id) ? L.Tab.Restore : L.Tab.Maximize), MaximizeId);
+			_menu.AddItem(_shell.Text(L.Tab.CopyLink), CopyLinkId);
 			if (PanelCatalog.Follows(openTab.Address).Linkable)
 			{
-				LinkItems.Fill(_links, _shell, 30, tabGroup.LinkGroup);
+				LinkItems.Fill(_links, _shell, LinkBase, tabGroup.LinkGroup);
 				_menu.AddSubmenuNodeItem(_shell.Text(L.Link.Group), _links);
 			}
 			return true;
@@ -219,10 +219,10 @@ namespace AlteTor.Game.Shell
 		private void FillMoveTo(GroupId own)
 		{
 			_zones.Clear();
-			_zones.AddItem(_shell.Text(L.Zone.Left), 10);
-			_zones.AddItem(_shell.Text(L.Zone.Right), 11);
-			_zones.AddItem(_shell.Text(L.Zone.Top), 12);
-			_zones.AddItem(_shell.Text(L.Zone.Bottom), 13);
+			_zones.AddItem(_shell.Text(L.Zone.Left), ZoneBase);
+			_zones.AddItem(_shell.Text(L.Zone.Right), ZoneBase + 1);
+			_zones.AddItem(_shell.Text(L.Zone.Top), ZoneBase + 2);
+			_zones.AddItem(_shell.Text(L.Zone.Bottom), ZoneBase + 3);
 			_groups.Clear();
 			foreach (TabGroup group in _shell.Layout.Groups)
 			{
@@ -241,7 +241,7 @@ namespace AlteTor.Game.Shell
 					}
 					// id - 100 indexes _groups. Both lists are rebuilt on every Fill, so ids only
 					// hold for the menu filled last.
-					_zones.AddItem(_shell.Text(L.Tab.IntoGroup(_shell.TitleOf(_shell.Layout, active))), 100 + _groups.Count);
+					_zones.AddItem(_shell.Text(L.Tab.IntoGroup(_shell.TitleOf(_shell.Layout, active))), GroupBase + _groups.Count);
 					_groups.Add(group.Id);
 				}
 			}
@@ -252,12 +252,12 @@ namespace AlteTor.Game.Shell
 				if (!(window.Id == _shell.Window.Id))
 				{
 					string text = ((!window.IsMain) ? _shell.Text(L.Tab.IntoWindow(_shell.WindowName(window))) : _shell.Text(L.Tab.MainWindow));
-					_zones.AddItem(text, 1000 + _windows.Count);
+					_zones.AddItem(text, WindowBase + _windows.Count);
 					_windows.Add(window.Id);
 				}
 			}
 			// Reuses id 9, so this runs the same action as the main menu's new-window item.
-			_zones.AddItem(_shell.Text(L.Tab.NewWindow), 9);
+			_zones.AddItem(_shell.Text(L.Tab.NewWindow), NewWindowId);
 		}
 
 		public void Run(int id)
@@ -305,19 +305,19 @@ namespace AlteTor.Game.Shell
 			}
 			switch (id)
 			{
-			case 1:
+			case CloseId:
 				_shell.Close(_tab);
 				return;
-			case 2:
+			case CloseOthersId:
 				_shell.CloseOthers(_tab);
 				return;
-			case 3:
+			case CloseRightId:
 				_shell.CloseToRight(_tab);
 				return;
-			case 8:
+			case CloseOfTypeId:
 				_shell.CloseOfType(_tab);
 				return;
-			case 4:
+			case CloseAllId:
 			{
 				TabGroup tabGroup = layout.GroupOf(_tab);
 				if (tabGroup != null)
@@ -326,7 +326,7 @@ namespace AlteTor.Game.Shell
 				}
 				return;
 			}
-			case 5:
+			case PinId:
 				if (tab.Preview)
 				{
 					layout.KeepPreview(_tab);
@@ -336,31 +336,31 @@ namespace AlteTor.Game.Shell
 					layout.SetPinned(_tab, !tab.Pinned);
 				}
 				return;
-			case 6:
+			case FloatId:
 				// Every floated tab opens at the same logical rectangle: 48, 72, width 360, height
 				// 420.
 				layout.Float(_tab, new LogicalRect(48.0, 72.0, 360.0, 420.0));
 				return;
-			case 9:
+			case NewWindowId:
 				_shell.MoveToNewWindow(_tab);
 				return;
-			case 7:
+			case MaximizeId:
 				_shell.ToggleMaximizeOf(_tab);
 				return;
-			case 20:
+			case ReturnId:
 				_shell.Workspace.MoveTab(_tab, WindowId.Main, ReturnPlace());
 				return;
-			case 21:
+			case CopyLinkId:
 				DisplayServer.ClipboardSet(tab.Address.ToString());
 				_shell.Toasts?.Show(_shell.Text(L.Tab.LinkCopied));
 				return;
-			case 22:
-			case 23:
+			case SplitRightId:
+			case SplitDownId:
 			{
 				TabGroup splitGroup = layout.GroupOf(_tab);
 				if (splitGroup != null)
 				{
-					layout.SplitTab(_tab, splitGroup.Id, (id == 22) ? SplitEdge.Right : SplitEdge.Bottom);
+					layout.SplitTab(_tab, splitGroup.Id, (id == SplitRightId) ? SplitEdge.Right : SplitEdge.Bottom);
 				}
 				return;
 			}
