@@ -162,8 +162,7 @@ namespace AlteTor.Universe
             // Numbers follow list order: inner, captured, majors, mid-sized, then irregulars. Mass
             // is density × (r/6371)³, so 637.1 km at 0.6 gives 0.0006 Earth masses.
             var moons = drafts.Select(Build).ToArray();
-            var set2 = new MoonSet(moons, cbrtRy);
-            return set2;
+            return new MoonSet(moons, cbrtRy);
         }
 
         /// <summary>The largest bodies of the system's belt — three to eight, uniform in
