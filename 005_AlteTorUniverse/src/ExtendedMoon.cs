@@ -48,10 +48,10 @@ namespace AlteTor.Universe
             double nInner = set.Next(), nCaptured = set.Next(), nIrregular = set.Next(), _ = set.Next();
 
             var world = planet.Orbit;
-            double rpM = planet.RadiusEarth * 6.371e6;
+            double rpM = planet.RadiusEarth * StarSystem.EarthRadiusM;
             // Periapsis distance in planet radii: A in AU converted to metres, times (1 - E),
             // divided by the planet radius in metres.
-            double my = world.A * 1.495978707e11 * (1 - world.E) / rpM;
+            double my = world.A * Units.MetersPerAstronomicalUnit * (1 - world.E) / rpM;
             // This is the Hill radius cubed, in planet radii. The code compares cubes against it,
             // so no cube root is taken per test.
             double ry = my * my * my * (planet.MassEarth / (3 * system.Star.Mass * SunEarthMasses));
@@ -76,7 +76,7 @@ namespace AlteTor.Universe
             }
 
             // Earth's GM scaled by planet mass, in m³/s², so Period returns seconds.
-            double gm = 3.986004418e14 * planet.MassEarth;
+            double gm = StarSystem.GmEarth * planet.MassEarth;
             double tilt = planet.TiltDeg, node = planet.EquatorNodeDeg;
             IReadOnlyList<Moon> mMajors = planet.Moons;
             // In planet radii: the first major's orbit if there is one, else 0.8 beyond the ring,
@@ -88,7 +88,7 @@ namespace AlteTor.Universe
                 double rKm = draft.RadiusKm;
                 double density = planet.Teq < 170 ? 0.35 : 0.6;
                 return new ExtendedMoon(i + 1, $"{systemCode} {planet.Letter}{(i + 1).ToString(CultureInfo.InvariantCulture)}",
-                    draft.Kind, rKm, density * (rKm / 6371.0) * (rKm / 6371.0) * (rKm / 6371.0),
+                    draft.Kind, rKm, density * (rKm / StarSystem.EarthRadiusKm) * (rKm / StarSystem.EarthRadiusKm) * (rKm / StarSystem.EarthRadiusKm),
                     draft.Orbit, draft.Look);
             }
 
@@ -115,7 +115,7 @@ namespace AlteTor.Universe
                     new Orbit(aRm, 0.02 * u[2], tilt + 2 * u[3] * u[3], node + (u[4] - 0.5) * 10, 360 * u[5], 360 * u[6], Period(aRm)), u[7]));
             }
             foreach (var m in mMajors) {
-                drafts.Add(new Draft(MoonKind.Major, m.RadiusEarth * 6371.0, m.Orbit, MajorLook));
+                drafts.Add(new Draft(MoonKind.Major, m.RadiusEarth * StarSystem.EarthRadiusKm, m.Orbit, MajorLook));
             }
 
             // ─── 2. Mid-sized moons, stepping outward from the outermost major. ──────────────────
@@ -182,7 +182,7 @@ namespace AlteTor.Universe
                 double a = belt.Inner + (belt.Outer - belt.Inner) * u[0];
                 double period = StarSystem.YearDays(a, system.Star.Mass);
                 bodies.Add((u[1], 20 + 480 * u[1] * u[1] * u[1] * u[1],
-                    new Orbit(a, 0.02 + 0.12 * u[2], 12 * u[3] * u[3], 360 * u[4], 360 * u[5], 360 * u[6], period * 86400), u[7]));
+                    new Orbit(a, 0.02 + 0.12 * u[2], 12 * u[3] * u[3], 360 * u[4], 360 * u[5], 360 * u[6], period * StarSystem.SecondsPerDay), u[7]));
             }
             // The diameter rises with u[1], so the largest body comes first and is named A1.
             return bodies.OrderByDescending(b => b.R).Select((b, i) => new SystemBeltBody(

@@ -60,9 +60,9 @@ public static class Galaxy
     /// Positions outside the sector grid clamp to its edge sectors.
     /// </remarks>
     public static SectorIndex SectorOf(double x, double y, double z) => new(
-        IndexOf(x, SectorOriginX, 2048),
-        IndexOf(y, SectorOriginY, 256),
-        IndexOf(z, SectorOriginZ, 2048));
+        IndexOf(x, SectorOriginX, Codes.SectorsAcross),
+        IndexOf(y, SectorOriginY, Codes.SectorLayers),
+        IndexOf(z, SectorOriginZ, Codes.SectorsAcross));
 
     /// <summary>The sector's origin corner, in parsecs.</summary>
     public static Double3 CornerOf(SectorIndex index) => new(

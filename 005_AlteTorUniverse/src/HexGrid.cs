@@ -112,7 +112,7 @@ public sealed class HexGrid
 	{
 		// Radius 3185.5 km gives r = 0.5 and a target of 49 · 0.25 = 12.25, so T = 12. Radius 0
 		// gives T = 1.
-		var r = radiusKm / 6371.0;
+		var r = radiusKm / StarSystem.EarthRadiusKm;
 
 		return NearestAllowedT(EarthT * (r * r));
 	}

@@ -99,7 +99,7 @@ public sealed class PlanetarySystem
             planet.Pressure,
             planet.Tsurf,
             planet.Gravity,
-            planet.RadiusEarth * 6371.0,
+            planet.RadiusEarth * StarSystem.EarthRadiusKm,
             false,
             starClass);
         return BodyEnvironment.Of(input);

@@ -11,7 +11,7 @@ public static class SurfaceInputs
     /// (surface.md §1.2): a body whose year is shorter than twenty days spins
     /// round as often as it goes round.
     /// </summary>
-    public static bool IsTidallyLocked(double a, double starMass) => StarSystem.YearDays(a, starMass) < 20;
+    public static bool IsTidallyLocked(double a, double starMass) => StarSystem.YearDays(a, starMass) < StarSystem.TidalLockDays;
 
     /// <summary>
     /// Body → its climate inputs — exactly the bodies that could ship a GRID

@@ -84,5 +84,5 @@ public sealed record SystemPlanet
     public bool HasHexes => BodyEnvironment.HasHexGrid(Environment);
 
     /// <summary>Equatorial radius in kilometres, from <see cref="RadiusEarth"/>.</summary>
-    public double RadiusKm => RadiusEarth * 6371.0;
+    public double RadiusKm => RadiusEarth * StarSystem.EarthRadiusKm;
 }
