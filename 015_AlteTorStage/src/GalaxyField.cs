@@ -47,9 +47,9 @@ public sealed class GalaxyField
 
     /// <summary>Whether a sector's cell exists at all - inside the cuboid.</summary>
     public static bool Exists(SectorIndex index) =>
-        index.Sx is >= 0 and < 2048 &&
-        index.Sy is >= 0 and < 256 &&
-        index.Sz is >= 0 and < 2048;
+        index.Sx is >= 0 and < Codes.SectorsAcross &&
+        index.Sy is >= 0 and < Codes.SectorLayers &&
+        index.Sz is >= 0 and < Codes.SectorsAcross;
 
     /// <summary>
     /// Re-centre the set at a point and fill it up to the budget.

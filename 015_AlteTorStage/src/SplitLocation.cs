@@ -12,7 +12,7 @@ public readonly record struct SplitLocation(Double3 GalaxyLy, Double3 LocalM)
 {
     /// <summary>This position as a displacement from <paramref name="origin"/>, in metres.</summary>
     public Double3 OffsetFrom(SplitLocation origin) =>
-        (GalaxyLy - origin.GalaxyLy) * 9.4607304725808e15 + (LocalM - origin.LocalM);
+        (GalaxyLy - origin.GalaxyLy) * Units.MetersPerLightYear + (LocalM - origin.LocalM);
 
     /// <summary>This position, pushed by a displacement in metres and not yet folded back into whole light-years.</summary>
     public SplitLocation Plus(Double3 offset) => this with { LocalM = LocalM + offset };
@@ -42,7 +42,7 @@ public readonly record struct SplitLocation(Double3 GalaxyLy, Double3 LocalM)
         // Folding first keeps the metre part small before it is divided, so the whole part carries
         // most of the value.
         var n = Normalized();
-        var at = n.GalaxyLy + n.LocalM / 9.4607304725808e15;
+        var at = n.GalaxyLy + n.LocalM / Units.MetersPerLightYear;
         // The metre part is dropped entirely, so the result sits on a whole light-year.
         return new SplitLocation(new Double3(Math.Round(at.X), Math.Round(at.Y), Math.Round(at.Z)), Double3.Zero);
     }
@@ -53,12 +53,12 @@ public readonly record struct SplitLocation(Double3 GalaxyLy, Double3 LocalM)
         // For example, 2.3 light-years' worth of metres moves 2 into the whole part and leaves 0.3
         // in metres.
         var slack = new Double3(
-            Math.Round(LocalM.X / 9.4607304725808e15),
-            Math.Round(LocalM.Y / 9.4607304725808e15),
-            Math.Round(LocalM.Z / 9.4607304725808e15));
+            Math.Round(LocalM.X / Units.MetersPerLightYear),
+            Math.Round(LocalM.Y / Units.MetersPerLightYear),
+            Math.Round(LocalM.Z / Units.MetersPerLightYear));
         // With nothing to move, the position is returned untouched.
         return slack == Double3.Zero
             ? this
-            : new SplitLocation(GalaxyLy + slack, LocalM - slack * 9.4607304725808e15);
+            : new SplitLocation(GalaxyLy + slack, LocalM - slack * Units.MetersPerLightYear);
     }
 }
