@@ -759,7 +759,7 @@ public partial class StageHost : Control
 
     /// <summary>How close the eye may come, in metres: a lightyear for a galaxy star, no limit otherwise.</summary>
     private static double ClosestTo(StageObject target) =>
-        target.IsGalaxyStar ? 9.4607304725808e15 : 0.0;
+        target.IsGalaxyStar ? Units.MetersPerLightYear : 0.0;
 
     /// <summary>
     /// The address code each handle carries, for the provenance rows of the body the
@@ -1276,7 +1276,7 @@ public partial class StageHost : Control
         var focus = pose.Focus;
         // The focus is kept as whole lightyears plus a local offset in metres. Dividing the metres
         // by one lightyear folds them in, so 4.7e15 m adds about half a lightyear.
-        var sun = focus.GalaxyLy + focus.LocalM / 9.4607304725808e15;
+        var sun = focus.GalaxyLy + focus.LocalM / Units.MetersPerLightYear;
         bool changed = Galaxy.Update(sun, budget.Stars);
 
         double pixelsPerRadian = PixelsPerRadian();
@@ -1400,7 +1400,7 @@ public partial class StageHost : Control
         double corePx = CoreHighlight.HaloPixels(toCore.Length, pixelsPerRadian);
         // The core's radius is given in lightyears, and one lightyear in metres turns it into the
         // metres the projection expects.
-        AddProjection(StageObject.Core, toCore, CoreHighlight.RadiusLy * 9.4607304725808e15,
+        AddProjection(StageObject.Core, toCore, CoreHighlight.RadiusLy * Units.MetersPerLightYear,
             shown: Level is StageLevel.Galaxy
                 && corePx < 0.25 * Math.Max(1, Viewport3D.Size.Y), pose);
     }

@@ -1,5 +1,6 @@
 using AlteTor.Localization;
 using AlteTor.Stage.Placeholder;
+using AlteTor.Universe;
 namespace AlteTor.Game.Stage;
 
 /// <summary>Turns the values of the stage into catalog parameters.</summary>
@@ -31,7 +32,7 @@ public static class StageText
         ArgumentNullException.ThrowIfNull(body);
         return body.IsMoon
             ? L.Units.Km(Math.Round(body.OrbitRadiusM / 1000d / 100d) * 100d)
-            : L.Units.Au(Math.Round(body.OrbitRadiusM / 1.495978707e11, 2));
+            : L.Units.Au(Math.Round(body.OrbitRadiusM / Units.MetersPerAstronomicalUnit, 2));
     }
 
     /// <summary>The length of a year, in days or hours</summary>

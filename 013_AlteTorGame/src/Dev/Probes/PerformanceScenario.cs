@@ -252,7 +252,7 @@ public partial class PerformanceScenario : ProbeScript
         // The click sets the distance to the observer's own, which zooming out races, so the
         // observer only has to be back next to the galaxy rather than stepping out early.
         QueueWheel(target: null, factor: 1.19, done: () =>
-            Stage.Rig.TargetDistance >= 1.608324180338736e+21);
+            Stage.Rig.TargetDistance >= StageHost.GalaxyOverviewDistance);
         // A move that does nothing just waits, for at most MoveTimeoutSeconds, for the rig to stop
         // before the phase ends.
         QueueMove(() => { });

@@ -568,7 +568,7 @@ public partial class PrecisionProbe : ProbeScript
     /// Computed in double; 9.4607304725808e15 is the number of metres in one light year.
     /// </summary>
     private static AlteTor.Universe.Double3 Absolute(SplitLocation location) =>
-        location.GalaxyLy * 9.4607304725808e15 + location.LocalM;
+        location.GalaxyLy * Units.MetersPerLightYear + location.LocalM;
 
     /// <summary>Pinhole projection at the sphere's distance; FOV is the vertical angle.</summary>
     private static (double X, double Y) Project(AlteTor.Universe.Double3 relative)
