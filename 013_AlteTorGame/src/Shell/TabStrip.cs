@@ -236,8 +236,8 @@ public partial class TabStrip : Control
         for (var i = 0; i < _order.Count; i++)
         {
             var tab = _order[i];
-            tab.Position = new(x, Size.Y - 34);
-            tab.Size = new(widths[i], 34);
+            tab.Position = new(x, Size.Y - TabView.TabHeight);
+            tab.Size = new(widths[i], TabView.TabHeight);
             x += widths[i];
         }
         // Only a layout made while not frozen becomes the snapshot that a later freeze reuses.
