@@ -104,7 +104,7 @@ internal static class CrashEvidence
         DateOnly last = DateOnly.FromDateTime(until.UtcDateTime);
         // Reads at most seven files, and takes no new day once 500 lines are in. The last day
         // taken can still push the count past 500.
-        for (int step = 0; last >= day && step < 7 && lines.Count < 500; last = last.AddDays(-1), step++)
+        for (int step = 0; last >= day && step < 7 && lines.Count < CrashRecord.MaxLogLines; last = last.AddDays(-1), step++)
         {
             string path = Path.Combine(folder, DailyLogFiles.FileName(last));
             try
@@ -126,7 +126,7 @@ internal static class CrashEvidence
         }
 
         // Keeps the newest 500.
-        return lines.Count > 500 ? lines[^500..] : lines;
+        return lines.Count > CrashRecord.MaxLogLines ? lines[^CrashRecord.MaxLogLines..] : lines;
     }
 
     /// <summary>

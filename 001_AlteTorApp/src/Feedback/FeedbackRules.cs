@@ -16,14 +16,14 @@ public static class FeedbackRules
 
     public static Msg? Kind(FeedbackKind? kind) => kind is null ? KindRequired : null;
 
-    public static Msg? Summary(string value) => Text(value, 120, SummaryRequired);
+    public static Msg? Summary(string value) => Text(value, FeedbackLimits.SummaryMax, SummaryRequired);
 
-    public static Msg? Description(string value) => Text(value, 5000, DescriptionRequired);
+    public static Msg? Description(string value) => Text(value, FeedbackLimits.DescriptionMax, DescriptionRequired);
 
     /// <summary>
     /// تعليق الطلب؛ حدّه كحدّ الوصف لا كحدّ العنوان.
     /// </summary>
-    public static Msg? Comment(string value) => Text(value, 5000, L.Feedback.Detail.CommentRequired);
+    public static Msg? Comment(string value) => Text(value, FeedbackLimits.CommentMax, L.Feedback.Detail.CommentRequired);
 
     /// <summary>بريد الردّ اختياريّ، لكن حين يُدوَّن يصدُق شكله — وإلّا وصل الردّ إلى صندوق لا يفتحه أحد.</summary>
     public static Msg? ReplyEmail(string value)
@@ -43,7 +43,7 @@ public static class FeedbackRules
 
         // Shown from 80% of max: with 120 the counter appears at 96 characters, and with 5000 at
         // 4000.
-        return length < max * 0.8 ? null : L.Feedback.Form.Counter(length, max);
+        return length < max * CounterFrom ? null : L.Feedback.Form.Counter(length, max);
     }
 
     /// <summary>يبقى الزرّ منقوصًا من النيّة لا من الحالة؛ الخادم هو الحَكَم، فهذا حدٌّ يسبق شبكة زائرٍ ربّما أخطأ لا أكثر.</summary>

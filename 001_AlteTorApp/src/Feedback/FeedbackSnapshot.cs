@@ -64,8 +64,8 @@ public sealed class FeedbackSnapshot
             ["place"] = Scrubbed(Node(place, FeedbackJson.Default.FeedbackPlace)),
             ["logs"] = new JsonObject
             {
-                ["lines"] = Lines(logLines, 500, 2_000),
-                ["recentErrors"] = Lines(recentErrors, 50, 4_000),
+                ["lines"] = Lines(logLines, FeedbackLimits.LogLinesMax, FeedbackLimits.LogLineMaxLength),
+                ["recentErrors"] = Lines(recentErrors, FeedbackLimits.RecentErrorsMax, FeedbackLimits.RecentErrorMaxLength),
             },
         };
         // This single compact string is what both the preview renders and the payload parses, so
@@ -110,7 +110,7 @@ public sealed class FeedbackSnapshot
         // The casts hold because every instance has the shape Take writes. Only logs.lines is
         // replaced, and recentErrors keeps its earlier bounds.
         var value = (JsonObject)JsonNode.Parse(Json)!;
-        ((JsonObject)value[LogsKey]!)["lines"] = Lines(lines, 500, 2_000);
+        ((JsonObject)value[LogsKey]!)["lines"] = Lines(lines, FeedbackLimits.LogLinesMax, FeedbackLimits.LogLineMaxLength);
         return new FeedbackSnapshot(value.ToJsonString(FeedbackJson.Compact));
     }
 
