@@ -396,7 +396,7 @@ public partial class GalaxyRenderer : Node3D
         // This gives 129 × 129 vertices and 128 × 128 × 2 triangles, spanning ±65536 light-years
         // on X and Z at height zero.
         const int n = 128;
-        float extent = 131072f;
+        float extent = (float)GalaxyImpostor.SizeLy;
         float half = extent / 2f;
 
         Vector3[] vertices = new Vector3[(n + 1) * (n + 1)];

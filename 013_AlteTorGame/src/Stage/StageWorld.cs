@@ -96,7 +96,7 @@ public partial class StageWorld : Node3D
         {
             Name = "Camera",
             Near = 1f,
-            Far = 1e6f,
+            Far = (float)DistanceMap.Far,
             Fov = FieldOfView,
             Current = true,
         };

@@ -100,7 +100,7 @@ public partial class PrecisionProbe : ProbeScript
                 ReflectedLightSource = Godot.Environment.ReflectionSource.Disabled,
             },
         });
-        _camera = new Camera3D { Fov = FieldOfView, Near = 0.05f, Far = 1e6f, Current = true };
+        _camera = new Camera3D { Fov = FieldOfView, Near = 0.05f, Far = (float)DistanceMap.Far, Current = true };
         _view.AddChild(_camera);
         _ball = new MeshInstance3D
         {
@@ -225,7 +225,7 @@ public partial class PrecisionProbe : ProbeScript
             _measured.Clear();
             _expected.Clear();
             _camera.Near = 0.05f;
-            _camera.Far = 1e6f;
+            _camera.Far = (float)DistanceMap.Far;
             _ball.Visible = true;
             // Planes left visible would add pixels to the centroid.
             HidePlanes();
@@ -463,9 +463,9 @@ public partial class PrecisionProbe : ProbeScript
 
     private static double Model(DepthBuffer buffer, double distance, double near)
     {
-        // Returns NaN when the mapped distance falls inside the near plane. The 1e6 matches the
-        // camera's far plane.
-        return DistanceMap.Map(distance) < near ? double.NaN : DepthPrecision.ResolvableRelative(buffer, distance, near, 1e6);
+        // Returns NaN when the mapped distance falls inside the near plane. The far distance is
+        // the camera's far plane.
+        return DistanceMap.Map(distance) < near ? double.NaN : DepthPrecision.ResolvableRelative(buffer, distance, near, DistanceMap.Far);
     }
 
     /// <summary>One column's reading, combined from the cell of each separation row.</summary>
@@ -530,7 +530,7 @@ public partial class PrecisionProbe : ProbeScript
         // scenes.
         _camera.Transform = Godot.Transform3D.Identity;
         _camera.Near = (float)near;
-        _camera.Far = 1e6f;
+        _camera.Far = (float)DistanceMap.Far;
         // 1.5 × near always lies past the near plane, e.g. 1.5 m for a near plane of 1 m.
         _materials["fragment"].SetShaderParameter("quad_distance", (float)(near * 1.5));
     }
