@@ -73,7 +73,7 @@ public sealed class AdminTransparency : IDisposable
         ArgumentNullException.ThrowIfNull(item);
         // Multiplied in decimal before converting, so a quantum of 0.001 stays exact: 2500 quanta
         // give 2.5.
-        double each = (double)((decimal)quanta * (decimal)item.Quantum);
+        double each = (double)(quanta * (decimal)item.Quantum);
         return item.Unit == "t" ? L.Admin.Transparency.AmountTonnes(each) : L.Admin.Transparency.AmountUnits(each);
     }
 

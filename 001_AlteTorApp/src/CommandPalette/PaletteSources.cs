@@ -53,7 +53,7 @@ public static class PaletteSources
         // which tabs may take a panel key below.
         var types = staff
             ? [.. PanelCatalog.ByName, .. PanelCatalog.AdminByName]
-            : (IReadOnlyList<string>)PanelCatalog.ByName;
+            : PanelCatalog.ByName;
         foreach (var type in types)
         {
             var address = PanelAddress.Create(type);

@@ -107,10 +107,10 @@ public sealed class FeedbackSnapshot
     {
         ArgumentNullException.ThrowIfNull(lines);
 
-        // The casts hold because every instance has the shape Take writes. Only logs.lines is
+        // The cast holds because every instance has the shape Take writes. Only logs.lines is
         // replaced, and recentErrors keeps its earlier bounds.
         var value = (JsonObject)JsonNode.Parse(Json)!;
-        ((JsonObject)value[LogsKey]!)["lines"] = Lines(lines, FeedbackLimits.LogLinesMax, FeedbackLimits.LogLineMaxLength);
+        value[LogsKey]!["lines"] = Lines(lines, FeedbackLimits.LogLinesMax, FeedbackLimits.LogLineMaxLength);
         return new FeedbackSnapshot(value.ToJsonString(FeedbackJson.Compact));
     }
 

@@ -206,7 +206,7 @@ public static class PerformanceBudget
 
         // The scale applies to both axes. For example, 0.7 at 1366x768 is 956.2 x 537.6, about
         // 0.51 Mpx.
-        double Pixels(double scale) => (double)window.Width * scale * window.Height * scale / 1e6;
+        double Pixels(double scale) => window.Width * scale * window.Height * scale / 1e6;
     }
 
     /// <summary>A thing the game decided about its own frames, the same on any machine.</summary>
