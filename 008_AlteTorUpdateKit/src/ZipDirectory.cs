@@ -209,7 +209,7 @@ public static class ZipDirectory
                 throw Unsupported($"lists '{name}' twice");
             }
 
-            records.Add((name, (long)header, compressed, size, method, nameLength));
+            records.Add((name, header, compressed, size, method, nameLength));
             at = next;
         }
 

@@ -262,7 +262,7 @@ public static partial class JsText
 
         // kept may reach 2^53 after rounding up, which is still exact in long and double. From
         // 1025 bits on, ScaleB overflows to PositiveInfinity.
-        return Math.ScaleB((double)(long)kept, dropped);
+        return Math.ScaleB((long)kept, dropped);
     }
 
     /// <summary>
