@@ -92,8 +92,8 @@ public sealed class HttpAdminAuditGateway : IAdminAuditGateway
                 Text(filter.From),
                 Text(filter.To),
                 filter.Words,
-                before is null ? (int?)null : checked((int)before.Value),
-                after is null ? (int?)null : checked((int)after.Value),
+                before is null ? null : checked((int)before.Value),
+                after is null ? null : checked((int)after.Value),
                 limit,
                 token),
             cancel).ConfigureAwait(false);

@@ -67,7 +67,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
         // argument to continue.
         return new LedgerPage(
             [.. page.Transactions.Select(ToTransaction)],
-            page.NextBefore is { } next ? (long)next : null);
+            page.NextBefore is { } next ? next : null);
     }
 
     /// <inheritdoc />
@@ -84,8 +84,8 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
             .Select(
                 pair => new LedgerPair(
                     pair.Asset,
-                    [.. pair.From.Select(line => (int)line)],
-                    [.. pair.To.Select(line => (int)line)]))
+                    [.. pair.From],
+                    [.. pair.To]))
             .ToArray();
         return new LedgerTransactionView(
             ToTransaction(view.Transaction),
@@ -149,7 +149,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
             .ConfigureAwait(false);
         return new LedgerCheckPage(
             [.. page.Runs.Select(ToRun)],
-            page.NextBefore is { } next ? (long)next : null);
+            page.NextBefore is { } next ? next : null);
     }
 
     /// <inheritdoc />
@@ -198,7 +198,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
                 grant.CompanyId,
                 grant.Container,
                 grant.Item,
-                (long)grant.Quanta,
+                grant.Quanta,
                 grant.StaffAccountId,
                 grant.ReasonCategory switch
                 {
@@ -206,10 +206,10 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
                     GrantRecordDtoReasonCategory.Correction => GrantReasonCategory.Correction,
                     GrantRecordDtoReasonCategory.Test => GrantReasonCategory.Test,
                     GrantRecordDtoReasonCategory.Other => GrantReasonCategory.Other,
-                    _ => (GrantReasonCategory?)null,
+                    _ => null,
                 },
                 grant.CommandId)).ToArray(),
-            page.NextBefore is { } next ? (long)next : null);
+            page.NextBefore is { } next ? next : null);
     }
 
     /// <inheritdoc />
@@ -253,9 +253,9 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
             result.Container,
             result.Place,
             result.Item,
-            (long)result.Quanta,
-            (long)result.Before,
-            (long)result.After,
+            result.Quanta,
+            result.Before,
+            result.After,
             result.TransactionId);
     }
 
@@ -287,7 +287,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
             transaction.At,
             Wire(transaction.Actor.Type) + ":" + transaction.Actor.Id,
             Wire(transaction.Cause.Type) + ":" + transaction.Cause.Id,
-            [.. transaction.Parents.Select(parent => (long)parent)],
+            [.. transaction.Parents],
             transaction.Metadata,
             transaction.Lines
                 .Select(line => new LedgerLine(
@@ -297,7 +297,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
                         line.Account.Asset,
                         line.Account.Container,
                         Wire(line.Account.Kind)),
-                    (long)line.Quanta))
+                    line.Quanta))
                 .ToArray());
 
     /// <summary>
@@ -307,7 +307,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
     private static ProvenanceNode ToNode(LedgerProvenanceNodeDto node) =>
         new(
             node.Id,
-            node.Ut is { } ut ? (long)ut : null,
+            node.Ut is { } ut ? ut : null,
             node.Kind,
             node.Parents.Select(ToNode).ToArray(),
             node.Repeated,
@@ -319,7 +319,7 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
     /// </summary>
     private static LedgerCheckRun ToRun(LedgerCheckRunDto run) =>
         new(
-            run.Id is { } id ? (long)id : null,
+            run.Id is { } id ? id : null,
             run.Kind switch
             {
                 LedgerCheckRunDtoKind.Full => LedgerCheckKind.Full,
@@ -328,9 +328,9 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
             },
             run.CheckedAt,
             run.Ut,
-            (long)run.Transactions,
-            (long)run.Accounts,
-            (long)run.FindingCount,
+            run.Transactions,
+            run.Accounts,
+            run.FindingCount,
             run.Findings.Select(
                 finding => new LedgerCheckFinding(
                     finding.Rule switch
@@ -342,16 +342,16 @@ public sealed class HttpAdminLedgerGateway : IAdminLedgerGateway, IAdminGrantsGa
                         _ => "unknown",
                     },
                     finding.Asset,
-                    finding.TxId is { } tx ? (long)tx : null,
-                    finding.AccountId is { } account ? (long)account : null,
+                    finding.TxId is { } tx ? tx : null,
+                    finding.AccountId is { } account ? account : null,
                     finding.Expected,
                     finding.Found)).ToArray(),
             run.Scope is { } scope
                 ? new LedgerCheckScope(
                     scope.Asset,
                     scope.Owner,
-                    scope.FromUt is { } from ? (long)from : null,
-                    scope.ToUt is { } through ? (long)through : null)
+                    scope.FromUt is { } from ? from : null,
+                    scope.ToUt is { } through ? through : null)
                 : null);
 
     /// <summary>True when the response carries X-Export-Truncated: true.</summary>

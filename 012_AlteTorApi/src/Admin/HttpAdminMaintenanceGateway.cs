@@ -35,7 +35,7 @@ public sealed class HttpAdminMaintenanceGateway : IAdminMaintenanceGateway
         // rather than failing.
         return new MaintenanceOverview(
             new MaintenanceClock(
-                (long)clock.Ut,
+                clock.Ut,
                 clock.ServerTime,
                 clock.Paused,
                 clock.Reason is { } reason ? reason.ToString().ToLowerInvariant() : null,

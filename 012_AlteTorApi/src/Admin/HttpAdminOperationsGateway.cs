@@ -44,7 +44,7 @@ public sealed class HttpAdminOperationsGateway : IAdminReleasesGateway, IAdminAn
                 artifact.Arch.ToString().ToLowerInvariant(),
                 KindOf(artifact.Kind),
                 artifact.FileName,
-                (long)artifact.SizeBytes,
+                artifact.SizeBytes,
                 artifact.Signed))]))];
     }
 
@@ -109,8 +109,7 @@ public sealed class HttpAdminOperationsGateway : IAdminReleasesGateway, IAdminAn
     {
         AdminAnnouncementsDto list = await _caller.CallAsync(
             token => _client.AdminAnnouncementsLatestAsync(token), cancel).ConfigureAwait(false);
-        // The cast picks ToAnnouncement as the selector delegate for Select.
-        return [.. list.Announcements.Select((Func<AdminAnnouncementDto, AnnouncementInfo>)ToAnnouncement)];
+        return [.. list.Announcements.Select(ToAnnouncement)];
     }
 
     public async Task<AnnouncementInfo> CreateAsync(AnnouncementContent content, CancellationToken cancel)
@@ -147,14 +146,14 @@ public sealed class HttpAdminOperationsGateway : IAdminReleasesGateway, IAdminAn
         RoadmapExportDto document = await _caller.CallAsync(
             token => _client.AdminRoadmapExportAsync(token), cancel).ConfigureAwait(false);
         return new RoadmapDocument(
-            (int)document.SchemaVersion,
-            [.. document.Phases.Select((Func<RoadmapPhaseDto, RoadmapPhaseInfo>)(phase => new RoadmapPhaseInfo(
+            document.SchemaVersion,
+            [.. document.Phases.Select(phase => new RoadmapPhaseInfo(
                 phase.Id,
                 phase.Code,
                 By<RoadmapStatus>(phase.Status),
                 TextOf(phase.Title),
                 TextOf(phase.Summary),
-                [.. phase.Items.Select((Func<RoadmapItemDto, RoadmapItemInfo>)ToItem)])))]);
+                [.. phase.Items.Select(ToItem)]))]);
     }
 
     public async Task<RoadmapPhaseInfo> UpdatePhaseAsync(string phaseId, RoadmapPhaseEdit edit, CancellationToken cancel)
@@ -232,7 +231,7 @@ public sealed class HttpAdminOperationsGateway : IAdminReleasesGateway, IAdminAn
             status.ServerTime,
             status.Database == AdminStatusDtoDatabase.Ok,
             status.Redis == AdminStatusDtoRedis.Ok,
-            (long)status.UniverseClock.Ut,
+            status.UniverseClock.Ut,
             status.UniverseClock.Paused,
             status.UniverseClock.Reason);
     }

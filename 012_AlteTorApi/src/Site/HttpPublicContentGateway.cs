@@ -49,7 +49,7 @@ public sealed class HttpPublicContentGateway : IPublicContentGateway
     {
         var roadmap = await _caller.CallAsync(token => _roadmap.GetRoadmapAsync(token), cancel).ConfigureAwait(false);
 
-        int revision = (int)roadmap.Revision;
+        int revision = roadmap.Revision;
         DateTimeOffset? updatedAt = roadmap.UpdatedAt;
 
         var phases = new List<RoadmapPhaseInfo>();
