@@ -179,9 +179,9 @@ public static class GalleryPages {
         // Whole numbers from 0 to 5000 in steps of 1, shared by every amount cell.
         NumberRules integer = new() { Minimum = 0, Maximum = 5000, Step = 1, OffersMaximum = true };
         (System.Func<Msg> kind, System.Func<int, Control> make)[] kinds = [
-            (() => L.Gallery.Kind.Text, row => (Control)TextCell(row)),
-            (() => L.Gallery.Sample.Password, row => (Control)PasswordCell(row)),
-            (() => L.Gallery.Sample.Amount, row => (Control)NumberCell(row, integer)),
+            (() => L.Gallery.Kind.Text, row => TextCell(row)),
+            (() => L.Gallery.Sample.Password, row => PasswordCell(row)),
+            (() => L.Gallery.Sample.Amount, row => NumberCell(row, integer)),
         ];
         System.Func<Msg>[] states = [
             () => L.Gallery.State.Empty,
@@ -234,9 +234,8 @@ public static class GalleryPages {
     }
 
     private static KitNumberInput NumberCell(int row, NumberRules rules) {
-        // Rows 0 (empty) and 4 (error) start with no value. The cast gives the conditional the
-        // type double?, which a bare int and null can't share.
-        KitNumberInput number = new(rules, row == 0 || row == 4 ? null : (double?)1200);
+        // Rows 0 (empty) and 4 (error) start with no value.
+        KitNumberInput number = new(rules, row == 0 || row == 4 ? null : 1200);
         if (row == 4) {
             // Row 4's text goes in on Ready, once the control is in the tree. It is written
             // straight into the field, because the constructor's value is null for this row.
@@ -328,7 +327,7 @@ public static class GalleryPages {
                 GalleryStates.Show(group, state);
             }
             if (invalid) {
-                group.Ready += () => ((IKitField)group).ShowInvalid(true);
+                group.Ready += () => group.ShowInvalid(true);
             }
             if (off) {
                 Disable(group);

@@ -1316,7 +1316,7 @@ public partial class SelfTest : Node
 
         const string includeTextServerData = "internationalization/locale/include_text_server_data";
         Check("exports carry the text server's ICU data, so the no-break space holds there too (NUM-17)",
-            ((Variant)ProjectSettings.GetSetting(includeTextServerData)).AsBool(),
+            ProjectSettings.GetSetting(includeTextServerData).AsBool(),
             "internationalization/locale/include_text_server_data is off");
     }
 

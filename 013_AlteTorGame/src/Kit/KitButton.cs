@@ -102,7 +102,7 @@ public partial class KitButton : Button
     public override void _Notification(int what)
     {
         // Theme changes can change the heights and the font colour the spinner copies.
-        if ((long)what == NotificationThemeChanged)
+        if (what == NotificationThemeChanged)
             UpdateSize();
     }
 
@@ -133,7 +133,7 @@ public partial class KitButton : Button
         if (_glyph is { } icon)
             Icon = Icons.Get(icon, Kind == ButtonKind.Icon && !_small ? 20 : 16);
         else
-            Icon = (Texture2D?)null!;
+            Icon = null!;
         this.AccessibilityName = resolved;
         // A loading button is disabled too, so it cannot be clicked again while its work runs.
         Disabled = _disabled || _loading;

@@ -59,7 +59,7 @@ public partial class KitCheckbox : CheckBox, IKitField
 
     public override void _Notification(int what)
     {
-        if ((long)what == NotificationThemeChanged)
+        if (what == NotificationThemeChanged)
             KitHeight.Hold(this);
     }
 

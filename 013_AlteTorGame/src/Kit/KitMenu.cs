@@ -253,7 +253,7 @@ public partial class KitMenu : PanelContainer
         }
 
         // Space and control characters are left out, and so are chords with a modifier.
-        if (key.Unicode > (uint)' ' && !key.CtrlPressed && !key.AltPressed && !key.MetaPressed)
+        if (key.Unicode > ' ' && !key.CtrlPressed && !key.AltPressed && !key.MetaPressed)
         {
             // Rebuilt on each keystroke; a separator adds an empty label so positions match
             // entries.

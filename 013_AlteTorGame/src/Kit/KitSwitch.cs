@@ -82,7 +82,7 @@ public partial class KitSwitch : CheckButton, IKitField
     public override void _Notification(int what)
     {
         // Each theme change holds the height again, so a larger font can grow the switch.
-        if ((long)what == NotificationThemeChanged)
+        if (what == NotificationThemeChanged)
             KitHeight.Hold(this);
     }
 

@@ -77,7 +77,7 @@ public partial class KitTextInput : LineEdit, IKitField
         KitBindings.BindLocale(this, Refresh);
     }
 
-    public KitTextInput() : this((Func<UiText>?)null)
+    public KitTextInput() : this(null)
     {
     }
 

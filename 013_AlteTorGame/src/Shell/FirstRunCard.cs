@@ -77,7 +77,7 @@ public partial class FirstRunCard : Control
 		Mark = new TextureRect
 		{
 			Name = "Mark",
-			Texture = (Texture2D)Brand.Scalable("res://assets/brand/altetor-mark-dark.svg", 96),
+			Texture = Brand.Scalable("res://assets/brand/altetor-mark-dark.svg", 96),
 			ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
 			StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
 			CustomMinimumSize = new Vector2(96f, 96f),

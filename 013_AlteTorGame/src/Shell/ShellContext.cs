@@ -390,7 +390,7 @@ public sealed partial class ShellContext : IPaletteCommands
     public void ToggleFullscreen()
     {
         // The stage's window is the one toggled, so a pop-out's stage toggles its own window.
-        var window = (Window)Stage.GetWindow();
+        var window = Stage.GetWindow();
         var full = window.Mode == Godot.Window.ModeEnum.Fullscreen;
         // The mode to return to is saved only when entering fullscreen. Any mode other than
         // Maximized is remembered as Windowed.

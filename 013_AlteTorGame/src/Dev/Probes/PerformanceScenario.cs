@@ -94,7 +94,7 @@ public partial class PerformanceScenario : ProbeScript
         Report.Set("tier", Stage.Tier.ToString());
         Report.Set("vsync", DisplayServer.WindowGetVsyncMode(0).ToString());
 
-        Report.Set("threadModel", (int)ProjectSettings.GetSetting(
+        Report.Set("threadModel", ProjectSettings.GetSetting(
             "rendering/driver/threads/thread_model", default).AsInt32());
 
         Soak(Busy);

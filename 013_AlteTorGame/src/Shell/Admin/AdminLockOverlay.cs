@@ -99,7 +99,7 @@ public partial class AdminLockOverlay : CanvasLayer
         _column.AddChild(signOut);
 
         // The effect lives only while bound and is disposed and cleared on unbind.
-        this.Bind(() => _follow = admin.Reactor.Effect((System.Action)Sync),
+        this.Bind(() => _follow = admin.Reactor.Effect(Sync),
             () => {
                 _follow?.Dispose();
                 _follow = null;

@@ -216,8 +216,8 @@ public sealed partial class AnnouncementDeskView : VBoxContainer
 
         // The times are read in the localizer's zone before anything is sent; an empty start begins now and
         // an empty end is "until withdrawn". A time that can't be read is marked and refused.
-        var starts = Starts.Text.Trim().Length == 0 ? (DateTimeOffset?)_now() : AnnouncementDraft.ParseTime(Starts.Text, Zone);
-        var ends = Ends.Text.Trim().Length == 0 ? (DateTimeOffset?)null : AnnouncementDraft.ParseTime(Ends.Text, Zone);
+        var starts = Starts.Text.Trim().Length == 0 ? _now() : AnnouncementDraft.ParseTime(Starts.Text, Zone);
+        var ends = Ends.Text.Trim().Length == 0 ? null : AnnouncementDraft.ParseTime(Ends.Text, Zone);
         Starts.Invalid = starts is null;
         // An empty end stays valid and means "until withdrawn". Only text that fails to parse
         // marks the field.

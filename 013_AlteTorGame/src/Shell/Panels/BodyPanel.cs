@@ -26,7 +26,7 @@ public partial class BodyPanel : PanelView
         // Assumes the body's index is valid in this system's bodies.
         PlaceholderBody body = system.Bodies[target.Index];
 
-        SetHeading(() => L.Panels.Body.Title(body.Code), () => (Msg)StageText.KindOf(body));
+        SetHeading(() => L.Panels.Body.Title(body.Code), () => StageText.KindOf(body));
         GridContainer rows = new()
         {
             Columns = 2,

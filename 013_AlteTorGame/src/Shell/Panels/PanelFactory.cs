@@ -99,7 +99,7 @@ public static class PanelFactory
                 "admin.transparency" when shell.Host.Admin.Active.Value => new AdminTransparencyPanel(),
                 "transparency" => new TransparencyPanel(),
                 "admin.payments" when shell.Host.Admin.Active.Value => new AdminPaymentsPanel(),
-                _ => (PanelView)new UnavailablePanel()
+                _ => new UnavailablePanel()
             };
         }
 

@@ -380,7 +380,7 @@ public sealed partial class PlannerView : VBoxContainer
         Links(box, "Raw", totals.Raw.Select(raw => (new CatalogEntry(CatalogEntryKind.Item, raw.Item), new Func<UiText>(() => PlanTexts.AmountOf(plan, Index, raw, Locale)))));
 
         box.AddChild(KitText.Make(TextStyle.Caption, () => L.Planner.Totals.Buildings, false));
-        Links(box, "Buildings", totals.Buildings.Select(copies => (new CatalogEntry(CatalogEntryKind.Building, copies.Building), new Func<UiText>(() => L.Planner.Totals.Copies((double)copies.Copies, PlanTexts.BuildingName(Index, copies.Building, Locale))))));
+        Links(box, "Buildings", totals.Buildings.Select(copies => (new CatalogEntry(CatalogEntryKind.Building, copies.Building), new Func<UiText>(() => L.Planner.Totals.Copies(copies.Copies, PlanTexts.BuildingName(Index, copies.Building, Locale))))));
     }
 
     private void Tree(ProductionPlan plan)
@@ -436,7 +436,7 @@ public sealed partial class PlannerView : VBoxContainer
         if (row.ShowsWork && node is { Recipe: { } recipe, Building: { } building })
         {
             var made = new HFlowContainer { ThemeTypeVariation = Variations.FlowGapSm };
-            made.AddChild(CatalogLink(new CatalogEntry(CatalogEntryKind.Recipe, recipe), () => L.Planner.Tree.Made(PlanTexts.RecipeName(Index, recipe, Locale), (double)node.Copies, PlanTexts.BuildingName(Index, building, Locale))));
+            made.AddChild(CatalogLink(new CatalogEntry(CatalogEntryKind.Recipe, recipe), () => L.Planner.Tree.Made(PlanTexts.RecipeName(Index, recipe, Locale), node.Copies, PlanTexts.BuildingName(Index, building, Locale))));
 
             body.AddChild(made);
 

@@ -184,7 +184,7 @@ public partial class ShortcutRowView : VBoxContainer
     private void Record(InputEventKey key)
     {
         // Escape always cancels, so it can never be recorded as a shortcut.
-        if ((Key)key.Keycode == Key.Escape)
+        if (key.Keycode == Key.Escape)
         {
             StopRecording();
             Dismiss();
