@@ -115,7 +115,7 @@ public sealed partial class GameServerApp
                 string? Text(string name) => body[name]?.GetValue<string>();
                 var status = Text("status");
                 var note = Text("statusNote")?.Trim();
-                var duplicateOf = body.ContainsKey("duplicateOf") ? (Guid.TryParse(Text("duplicateOf"), out var original) ? original : (Guid?)null) : triage.DuplicateOf;
+                var duplicateOf = body.ContainsKey("duplicateOf") ? (Guid.TryParse(Text("duplicateOf"), out var original) ? original : null) : triage.DuplicateOf;
                 var tags = body["tags"]?.AsArray().Select(tag => tag!.GetValue<string>()).ToList();
                 if (status is not null && !InternalStatuses.Contains(status))
                     return Refuse(400, "VALIDATION_FAILED", "No such status.");
