@@ -27,7 +27,7 @@ public sealed record FeedbackDraft(
                         && Description.Trim().Length == 0 && ReplyEmail.Trim().Length == 0
                         && !Shots.Any(shot => !shot.Edits.Equals(ShotEdits.None));
 
-    /// <summary>انطباع واحدٍ يستبدل ما سبقه ولا يُمزج؛ الفارغ لا يكتب فوق عملٍ من مسودة محفوظة (قرار ‎2‎ في <c>tasks/plan/FEEDBACK.md</c>).</summary>
+    /// <summary>انطباع واحدٍ يستبدل ما سبقه ولا يُمزج؛ الفارغ لا يكتب فوق عملٍ من مسودة محفوظة.</summary>
     public FeedbackDraft From(FeedbackOrigin origin)
     {
         ArgumentNullException.ThrowIfNull(origin);

@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace AlteTor.App.Kit;
 
-// One box per digit (VIS-03.4.8) — shared by Connect (CON-06.7.1) and
-// Settings -> Common (VIS-07.8.6) so the one layout is one control.
+// One box per digit — shared by Connect and
+// Settings -> Common so the one layout is one control.
 public sealed class CodeEntry
 {
     readonly char?[] _boxes;
@@ -26,10 +26,10 @@ public sealed class CodeEntry
     /// </summary>
     public string Code => new([.. _boxes.TakeWhile(digit => digit != null).Select(digit => digit!.Value)]);
 
-    // PAR-06: `complete`. A code short of the box count never approves.
+    // A code short of the box count never approves.
     public bool Complete => _boxes.All(digit => digit != null);
 
-    // VIS-03.4.9: a focused code reads as selected, so Select all / cut / copy
+    // A focused code reads as selected, so Select all / cut / copy
     // apply to it and the next keystroke replaces it.
     public bool AllSelected { get; private set; }
 
@@ -56,7 +56,7 @@ public sealed class CodeEntry
         Focus(Cursor + 1);
     }
 
-    // VIS-03.4.10. A paste with fewer digits lands where the cursor is; a
+    // A paste with fewer digits lands where the cursor is; a
     // full one replaces the whole code.
     public void Paste(string text)
     {

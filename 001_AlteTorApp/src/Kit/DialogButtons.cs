@@ -4,12 +4,12 @@ using System.Linq;
 
 namespace AlteTor.App.Kit;
 
-// VIS-03.4: the decision-affecting rules of the button row that KitDialog
+// The decision-affecting rules of the button row that KitDialog
 // cannot prove by drawing. Kept separate so the MAUI level stays
 // dependency-free (ADR-044) and the rules run on the gate.
 public static class DialogButtons
 {
-    // The display order of a dialog's buttons (VIS-03.4.3).
+    // The display order of a dialog's buttons.
     public static IReadOnlyList<T> Order<T>(IEnumerable<(T Button, DialogRole Role)> buttons)
     {
         ArgumentNullException.ThrowIfNull(buttons);
@@ -25,7 +25,7 @@ public static class DialogButtons
         return [.. list.OrderBy(b => Rank(b.Role)).Select(b => b.Button)];
     }
 
-    // VIS-03.4.6: when the row holds one of these main actions, focus starts
+    // When the row holds one of these main actions, focus starts
     // on Cancel rather than on the action.
     public static bool FocusStartsOnCancel(IEnumerable<DialogRole> roles)
     {
@@ -37,7 +37,7 @@ public static class DialogButtons
     static bool IsMain(DialogRole role) =>
         role is DialogRole.Primary or DialogRole.Costly or DialogRole.Danger;
 
-    // Cancel first, then the non-main actions, the main action last (VIS-03.4.3).
+    // Cancel first, then the non-main actions, the main action last.
     static int Rank(DialogRole role) => role switch
     {
         DialogRole.Cancel => 0,

@@ -3,12 +3,12 @@ using System;
 
 namespace AlteTor.App.Kit;
 
-// VIS-03.4.4 / .4.5 / .4.7: one timing model for the inline validation message.
+// One timing model for the inline validation message.
 // Typing adds nothing and an untouched empty field is not an error; problems
 // surface on blur or on submit. Once an error is up it follows the value as
 // it changes.
 //
-// No row height changes are permitted (VIS-03.4.5): the message occupies its
+// No row height changes are permitted: the message occupies its
 // own fixed row whether or not there is one, so the dialog never resizes
 // under the pointer when a message appears or clears.
 public sealed class FieldValidation(Func<string, Msg?> validate)
@@ -22,7 +22,7 @@ public sealed class FieldValidation(Func<string, Msg?> validate)
 
     public event Action ShownChanged;
 
-    // VIS-03.4.4: typing shows nothing new, but an error already up follows the
+    // Typing shows nothing new, but an error already up follows the
     // value as it changes, so a corrected field stops being reported.
     public void Changed(string value)
     {
@@ -46,7 +46,7 @@ public sealed class FieldValidation(Func<string, Msg?> validate)
     }
 
     // OK: every field is evaluated, so one submit reports all the problems, and
-    // the caller moves focus to the first invalid one (VIS-03.4.7).
+    // the caller moves focus to the first invalid one.
     public bool Submit(string value)
     {
         // Submit validates whether or not the field was edited. An error here makes later changes
@@ -56,7 +56,7 @@ public sealed class FieldValidation(Func<string, Msg?> validate)
     }
 
     // An error the field cannot see — IC's Rename's taken-name row is server
-    // policy — takes the same row the others do (VIS-03.4.5). The row
+    // policy — takes the same row the others do. The row
     // revalidates on the next change.
     public void Report(Msg error) => Show(error);
 

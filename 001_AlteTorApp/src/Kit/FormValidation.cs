@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace AlteTor.App.Kit;
 
-// VIS-03.4.7: form errors and their focus are one operation. The caller's OK
+// Form errors and their focus are one operation. The caller's OK
 // handler asks for the first invalid field only after every field has been
 // evaluated, so a single attempt reports all problems and focus comes to rest
 // on the first invalid one.
@@ -18,7 +18,7 @@ public sealed class FormValidation
         _fields.Add((field, value));
     }
 
-    // Every field validates (VIS-03.4.7), then the FIRST invalid one to the
+    // Every field validates, then the FIRST invalid one to the
     // caller, so a submit reports all problems at once.
     public FieldValidation FirstInvalid()
     {

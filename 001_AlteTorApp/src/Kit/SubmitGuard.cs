@@ -2,16 +2,16 @@ using System;
 
 namespace AlteTor.App.Kit;
 
-// VIS-03.4.11, VIS-04.4.3.8: Login and Connect do not respond a second time to
+// Login and Connect do not respond a second time to
 // Enter, or to the caption close, while attempt N is open. Closing while BUSY
-// remains possible (VIS-04.4.3).
+// remains possible.
 public sealed class SubmitGuard
 {
     public bool Busy { get; private set; }
 
     public event Action BusyChanged;
 
-    // false while an attempt is already open (VIS-03.4.11). Call from the UI thread.
+    // false while an attempt is already open. Call from the UI thread.
     public bool TryBegin()
     {
         // A second attempt is refused without raising BusyChanged.

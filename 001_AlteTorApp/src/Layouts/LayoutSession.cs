@@ -6,7 +6,7 @@ using Monitor = AlteTor.Workspace.Monitor;
 
 namespace AlteTor.App.Layouts;
 
-// A layout the SHELL put on a window (VIS-11, VIS-15, VIS-16, VIS-17).
+// A layout the SHELL put on a window.
 //
 // The shell, not the origin server, is the authority on the monitor set:
 //     "the shell ... fits into the monitors the machine HAS" (REPORT VIS §1.4.1)
@@ -30,8 +30,8 @@ public sealed class LayoutSession
         Setup = MonitorSetup.Of([]);
     }
 
-    // Everything the session puts down is restricted to one account's slots
-    // (VIS-17.3). No account is signed in until Sign in (VIS-17.4.2).
+    // Everything the session puts down is restricted to one account's slots.
+    // No account is signed in until Sign in.
     public LayoutLibrary Library { get; private set; }
     public string Account { get; private set; }
 
@@ -42,17 +42,17 @@ public sealed class LayoutSession
 
     public IReadOnlyList<LayoutPreset> Presets => Staff ? LayoutPresets.Admin : LayoutPresets.All;
 
-    // Owns START's placement too (VIS-16.3.1), once monitors are known.
+    // Owns START's placement too, once monitors are known.
     public MonitorSetup Setup { get; private set; }
 
     // The wiring captures the live windows before anything that will REPLACE
-    // them (VIS-11.4.3).
+    // them.
     public Action Capture { get; set; }
 
     public event Action Applied;
     public event Action LibraryChanged;
 
-    // The named layouts the signed-in account has (VIS-17.3.1).
+    // The named layouts the signed-in account has.
     public IReadOnlyList<NamedLayout> Named => Account == null ? [] : Library.Named(Account);
 
     public bool HasLast => Account != null && Library.Last(Account) != null;
@@ -66,7 +66,7 @@ public sealed class LayoutSession
     }
 
     // The monitor set changed: fit what just opened, AND put down what is
-    // already open where those windows now fit (VIS-15.3.6, VIS-16.2.6).
+    // already open where those windows now fit.
     //
     // Placing the current window changes what the NEXT save writes down, so
     // the unsaved change is marked every time it actually moves.
@@ -98,8 +98,8 @@ public sealed class LayoutSession
         return moved;
     }
 
-    // The window START opens (VIS-16.2.2), or null to start empty. It LOOKS
-    // where it opens (VIS-16.2.3) while intent keeps the monitor it was saved
+    // The window START opens, or null to start empty. It LOOKS
+    // where it opens while intent keeps the monitor it was saved
     // for, so quitting here still saves the layout the account wanted.
     public SavedWindow StartWindow()
     {
@@ -109,7 +109,7 @@ public sealed class LayoutSession
             : MonitorSetup.Place(new WorkspaceSnapshot([window], []), _monitors).Main;
     }
 
-    // Signing in makes the account's last layout the start (VIS-11.8.2).
+    // Signing in makes the account's last layout the start.
     // A staff account with nothing saved starts on the staff default.
     public bool SignIn(string account, bool staff = false)
     {
@@ -150,7 +150,7 @@ public sealed class LayoutSession
         return true;
     }
 
-    // Back to the shell default (VIS-11.9.1): the account's layout is kept
+    // Back to the shell default: the account's layout is kept
     // for the account before the default is put down.
     public void SignOut()
     {
@@ -167,8 +167,8 @@ public sealed class LayoutSession
         LibraryChanged?.Invoke();
     }
 
-    // The account's CURRENT slot (VIS-17.1). This is what EXIT saves and what
-    // logging in restores (VIS-11.8.2).
+    // The account's CURRENT slot. This is what EXIT saves and what
+    // logging in restores.
     public LayoutLibrary Keep()
     {
         var account = Account;
@@ -198,8 +198,8 @@ public sealed class LayoutSession
         Switch(named.Workspace);
     }
 
-    // Both directions, and each one reopens where its own start is (VIS-16.5.3,
-    // VIS-16.5.6). False when there is no other layout to go back to.
+    // Both directions, and each one reopens where its own start is.
+    // False when there is no other layout to go back to.
     public bool ReopenLast()
     {
         var last = Account == null ? null : Library.Last(Account);
@@ -213,7 +213,7 @@ public sealed class LayoutSession
         return true;
     }
 
-    // --- the account's layouts (VIS-17.3) ------------------------------------
+    // --- the account's layouts -----------------------------------------------
 
     public LayoutNameProblem Check(string name, string renaming = null) =>
         Library.Check(Required(), name, renaming);
@@ -237,7 +237,7 @@ public sealed class LayoutSession
         Change(library => library.Delete(Required(), name));
 
     // Logged out, Restore default puts the default down but leaves "Reopen last
-    // layout" alone (VIS-17.3.4): the last layout belongs to an account that is
+    // layout" alone: the last layout belongs to an account that is
     // no longer connected.
     public LayoutUndo RestoreDefault()
     {
@@ -275,12 +275,12 @@ public sealed class LayoutSession
         }
     }
 
-    // --- import & export (VIS-18) --------------------------------------------
+    // --- import & export -----------------------------------------------------
 
     public string Share() => LayoutShare.Write(Snapshot());
 
     // `null` when there is nothing to read. A layout that does not fit reads as
-    // wall-only (VIS-19.3.2), so a malformed one is already caught here.
+    // wall-only, so a malformed one is already caught here.
     public ShareProblem Import(string text)
     {
         var shared = LayoutShare.Read(text);
@@ -295,7 +295,7 @@ public sealed class LayoutSession
 
     // --- helpers -------------------------------------------------------------
 
-    // VIS-11.4.3: capture the window BEFORE the state is replaced.
+    // Capture the window BEFORE the state is replaced.
     WorkspaceSnapshot Snapshot()
     {
         Capture?.Invoke();
@@ -319,7 +319,7 @@ public sealed class LayoutSession
         }
     }
 
-    // The account's name slots change through here (VIS-17.3.2).
+    // The account's name slots change through here.
     void Change(Func<LayoutLibrary, LayoutLibrary> change)
     {
         // If the change throws, Library stays as it was and no event fires.
@@ -327,12 +327,12 @@ public sealed class LayoutSession
         LibraryChanged?.Invoke();
     }
 
-    // There is no "no account" slot (VIS-17.4).
+    // There is no "no account" slot.
     string Required() => Account
         ?? throw new InvalidOperationException("Named layouts need an account signed in.");
 
     // The live (focused) window's on-screen rectangle and mode win over the saved
-    // snapshot's; frames and z-order are untouched (VIS-16, VIS-11).
+    // snapshot's; frames and z-order are untouched.
     WorkspaceSnapshot Fit(WorkspaceSnapshot saved)
     {
         var live = _workspace.Main;

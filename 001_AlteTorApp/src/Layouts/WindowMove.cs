@@ -2,5 +2,5 @@ using AlteTor.Workspace;
 
 namespace AlteTor.App.Layouts;
 
-// A window the shell moved because the monitor set changed (VIS-15.3.6).
+// A window the shell moved because the monitor set changed.
 public sealed record WindowMove(WindowId Id, ScreenRect Bounds);

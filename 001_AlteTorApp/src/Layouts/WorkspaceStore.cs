@@ -5,8 +5,8 @@ using System;
 namespace AlteTor.App.Layouts;
 
 // `Data/workspace.json`: every account's slots, their last layouts, their
-// named layouts, and which account is signed in (VIS-17). Saved on Refresh and
-// Exit (VIS-01.10.1, VIS-11.3.4), never while the user is typing into a window.
+// named layouts, and which account is signed in. Saved on Refresh and
+// Exit, never while the user is typing into a window.
 public sealed class WorkspaceStore
 {
     readonly VersionedFile _file;
@@ -27,7 +27,7 @@ public sealed class WorkspaceStore
     }
 
     // A file that cannot be saved right now keeps the exact last-good layout:
-    // losing a position beats blocking logout (VIS-11.3.4, VIS-11.9).
+    // losing a position beats blocking logout.
     public void Save(LayoutLibrary library)
     {
         ArgumentNullException.ThrowIfNull(library);

@@ -28,7 +28,7 @@ public sealed record UpdateBanner(
     bool LastMinute = false);
 
 /// <summary>
-/// Pure presentation for the update UI (RB310 §14.2, FB-USIA-035 §17.3) —
+/// Pure presentation for the update UI —
 /// the whole mapping lives here, host-testable; the overlays are dumb.
 /// </summary>
 public static class UpdateNotice
@@ -95,7 +95,7 @@ public static class UpdateNotice
     /// <summary>The scheduled-window banner, or null outside one (a
     /// mandatory update included — its outcome is the overlay).
     /// <paramref name="now"/> anchors the countdown to the same instant the
-    /// app used to arm the window (RB310 §3.2).</summary>
+    /// app used to arm the window.</summary>
     public static UpdateBanner? Banner(ClientUpdater updates, DateTimeOffset now)
     {
         ArgumentNullException.ThrowIfNull(updates);
