@@ -1,7 +1,7 @@
 namespace AlteTor.Update;
 
 /// <summary>
-/// The manifest needs a bootstrapper this installation does not have (AR2-011): the version goes
+/// The manifest needs a bootstrapper this installation does not have: the version goes
 /// to the installer, and the installed copy is left as it is.
 /// </summary>
 public sealed class BootstrapperTooOldException : Exception

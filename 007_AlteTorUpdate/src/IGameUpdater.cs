@@ -18,15 +18,15 @@ public enum UpdateSupport
     /// <summary>Not started by an installed bootstrapper of this channel.</summary>
     NotInstalled,
 
-    /// <summary>The installation cannot be written: updating it is reinstalling (AR2-009).</summary>
+    /// <summary>The installation cannot be written: updating it is reinstalling.</summary>
     ReadOnlyInstall,
 
-    /// <summary>A platform this copy knows no update for (AR2-018).</summary>
+    /// <summary>A platform this copy knows no update for.</summary>
     UnknownPlatform,
 }
 
 /// <summary>
-/// The game client's own updater (AR2-021): check, download and install, then hand the next
+/// The game client's own updater: check, download and install, then hand the next
 /// launch over to the installed bootstrapper.
 /// </summary>
 public interface IGameUpdater
@@ -38,13 +38,13 @@ public interface IGameUpdater
 
     /// <summary>
     /// The newest package the feed offers for this one, or none if it offers none newer than
-    /// the running version (AR2-013.5). The package is not fetched until the pending update's
+    /// the running version. The package is not fetched until the pending update's
     /// download.
     /// </summary>
     Task<IPendingUpdate?> CheckAsync(CancellationToken cancel);
 
     /// <summary>
-    /// AR2-021: the installed bootstrapper gives the next launch — the new version — and this
+    /// The installed bootstrapper gives the next launch — the new version — and this
     /// process closes, so the restart is built into the flow rather than asked for as a second click.
     /// </summary>
     Task RelaunchAsync(string version, CancellationToken cancel);
@@ -65,13 +65,13 @@ public interface IPendingUpdate
     Task DownloadAsync(Action<DownloadProgress> progress, CancellationToken cancel);
 
     /// <summary>
-    /// Verification first and extraction after it (AR2-021): a bad archive never reaches
+    /// Verification first and extraction after it: a bad archive never reaches
     /// versions\. The running copy stays the one that runs until the relaunch.
     /// </summary>
     Task InstallAsync(CancellationToken cancel);
 }
 
-/// <summary>Where an update failed (AR2-021).</summary>
+/// <summary>Where an update failed.</summary>
 public enum UpdateFailure
 {
     /// <summary>The feed or the manifest could not be fetched or their evidence does not hold.</summary>

@@ -1,13 +1,13 @@
 namespace AlteTor.Update;
 
 /// <summary>
-/// AR2-021's hand-over: the game's own process starts the installed bootstrapper with the
+/// The hand-over: the game's own process starts the installed bootstrapper with the
 /// arguments for the next launch and then closes. It is a seam, so the real one — which starts
 /// a process — stays out of reach of a test run.
 /// </summary>
 public interface IUpdateHandOver
 {
-    /// <summary>Starts the installed bootstrapper with the given arguments (AR2-017).</summary>
+    /// <summary>Starts the installed bootstrapper with the given arguments.</summary>
     void StartBootstrapper(string executable, IReadOnlyList<string> arguments);
 
     /// <summary>

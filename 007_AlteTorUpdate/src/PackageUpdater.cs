@@ -5,10 +5,10 @@ using AlteTor.UpdateKit;
 namespace AlteTor.Update;
 
 /// <summary>
-/// The package updater (AR2-021). Checks the feed for what is newer than what is installed,
-/// downloads the archive (AR2-020) into <c>Downloads\</c> and verifies it — manifest,
+/// The package updater. Checks the feed for what is newer than what is installed,
+/// downloads the archive into <c>Downloads\</c> and verifies it — manifest,
 /// signature, feed agreement, bootstrapper, archive — then puts it in <c>versions\</c>, starts
-/// the bootstrapper (AR2-016) and closes the game. Starting a process and closing the game go
+/// the bootstrapper and closes the game. Starting a process and closing the game go
 /// through <see cref="IUpdateHandOver"/>, so the updater runs under test without starting anything.
 /// </summary>
 public sealed class PackageUpdater : IGameUpdater
@@ -98,7 +98,7 @@ public sealed class PackageUpdater : IGameUpdater
         // reached and the running game stays up.
         _options.Log.Info(LogCategory, $"Handing {version} over to the bootstrapper {launch.Bootstrapper}.");
         _options.HandOver.StartBootstrapper(launch.Bootstrapper, command.ToArguments());
-        // AR2-021: closing the game is how the restart is built into the flow — the bootstrapper
+        // Closing the game is how the restart is built into the flow — the bootstrapper
         // is told this process and waits for it to go.
         _options.HandOver.CloseGame();
         return Task.CompletedTask;
@@ -181,7 +181,7 @@ public sealed class PackageUpdater : IGameUpdater
     }
 
     /// <summary>
-    /// The manifest named by the feed offer, downloaded and verified against the key (AR2-051),
+    /// The manifest named by the feed offer, downloaded and verified against the key,
     /// and only then used: it must meet the expected channel, platform and version, its version
     /// must be the one offered, and its bootstrapper requirement must be met.
     /// </summary>
@@ -216,9 +216,9 @@ public sealed class PackageUpdater : IGameUpdater
     }
 
     /// <summary>
-    /// One version, found and announced by the feed (AR2-059): the manifest is fetched and verified
-    /// when the download asks for it (AR2-051) and then acted on, and what lay in Downloads from an
-    /// earlier attempt (AR2-020) or in versions\ from an interrupted install is taken into account.
+    /// One version, found and announced by the feed: the manifest is fetched and verified
+    /// when the download asks for it and then acted on, and what lay in Downloads from an
+    /// earlier attempt or in versions\ from an interrupted install is taken into account.
     /// </summary>
     sealed class PendingPackage : IPendingUpdate
     {
@@ -305,8 +305,8 @@ public sealed class PackageUpdater : IGameUpdater
                 }
                 throw;
             }
-            // A finished install has no further use for the archive in Downloads\ (AR2-020),
-            // nor for the state that settles a diff (AR2-091).
+            // A finished install has no further use for the archive in Downloads\,
+            // nor for the state that settles a diff.
             File.Delete(partial);
             // Forget swallows I/O and access errors, so leftovers never fail an install that has
             // finished.
@@ -316,7 +316,7 @@ public sealed class PackageUpdater : IGameUpdater
         }
 
         /// <summary>
-        /// Whether the download can take on only the files that changed (AR2-091). Not tried where a
+        /// Whether the download can take on only the files that changed. Not tried where a
         /// whole archive is already being downloaded or the whole archive has been settled on; every
         /// refusal falls back to the whole archive, and files fetched by range that are not the
         /// manifest's settle the rest on it.
@@ -383,7 +383,7 @@ public sealed class PackageUpdater : IGameUpdater
         }
 
         /// <summary>
-        /// Settles the rest on the whole archive (AR2-091): the files fetched by range are dropped and
+        /// Settles the rest on the whole archive: the files fetched by range are dropped and
         /// the decision is stored in Downloads\, so that no later attempt at this archive tries the
         /// diff again.
         /// </summary>

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace AlteTor.Update;
 
 /// <summary>
-/// Gives the installed bootstrapper the next launch and closes this process (AR2-021): the
+/// Gives the installed bootstrapper the next launch and closes this process: the
 /// bootstrapper is started with the arguments it reads, and closing the game is left to the
 /// action the game hands in.
 /// </summary>

@@ -8,7 +8,7 @@ namespace AlteTor.Update;
 public static class UpdateCountdown
 {
     /// <summary>
-    /// The longest an update is ever delayed before it is downloaded (AR2-060): a ceiling on a
+    /// The longest an update is ever delayed before it is downloaded: a ceiling on a
     /// delay, never a time to be there.
     /// </summary>
     public static readonly TimeSpan MaximumDownloadStartDelay = TimeSpan.FromSeconds(60);
@@ -35,7 +35,7 @@ public static class UpdateCountdown
 
     /// <summary>
     /// How long the download of a version waits after it is announced: the given random value in
-    /// [0, 1) spread over the whole of the maximum delay (AR2-060), so that not every install
+    /// [0, 1) spread over the whole of the maximum delay, so that not every install
     /// downloads at the same moment.
     /// </summary>
     public static TimeSpan DownloadStartDelay(double random)
