@@ -74,7 +74,7 @@ public sealed class Bootstrapper
 
         // The one shape to undo here is already in the current pointer: the previous game died
         // between its launch and its Hello (a few seconds), killed by the OS with the version
-        // still on trial (updates-plan.md, put II, 9.2). Everything else the pointer may have
+        // still on trial. Everything else the pointer may have
         // been left in is undone at the moment the game is observed working.
         string? updatedFrom = null;
         var marked = _pointer.CompleteVersions();
@@ -203,7 +203,7 @@ public sealed class Bootstrapper
         RenderingDriver? FallbackFrom = null);
 
     /// <summary>
-    /// Start, observe, react. Bounded by C4 (updates-plan.md, put II, 6): each failing pair
+    /// Start, observe, react. Bounded: each failing pair
     /// settles one decision and records one attempt, and the driver list is finite.
     ///
     /// The field names of the next launch do not outlive the launch that consumed them:
