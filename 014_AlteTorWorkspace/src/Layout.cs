@@ -90,7 +90,7 @@ public sealed class Zone
     /// The size along the zone's axis: width for left and right, height for bottom.
     public double Size { get; internal set; }
 
-    /// A collapsed zone is reduced to its rail; its panels stay mounted (plan.md part 3.16).
+    /// A collapsed zone is reduced to its rail; its panels stay mounted.
     public bool Collapsed { get; internal set; }
 
     public bool Sticky { get; internal set; }

@@ -363,7 +363,7 @@ public sealed class LayoutLibrary
         Require(account.ValueKind == JsonValueKind.String);
         var name = account.GetString();
         // An empty account name rejects the file, just as Find refuses an empty account.
-        Require(name.Length > 0);  // plan.md part 4.8 redesign, point 8
+        Require(name.Length > 0);
 
         var workspaces = Elements(Property(element, "workspaces")).Select(ReadSetupWorkspace).ToList();
         // Keep never stores two equal setups, so two equal setups by MonitorSetup equality reject
@@ -405,7 +405,7 @@ public sealed class LayoutLibrary
         // A stored name must already meet Check's rules: not empty, already cleaned, and at most
         // 40 text elements. A name with a leading space rejects the whole file.
         Require(text.Length > 0 && Clean(text) == text
-            && new StringInfo(text).LengthInTextElements <= NameLimit);  // plan.md part 4.8 redesign, point 8
+            && new StringInfo(text).LengthInTextElements <= NameLimit);
         // Only JSON true or false is accepted; a string "true" or a number is a format error.
         var camera = Property(element, "camera").ValueKind switch
         {

@@ -819,7 +819,7 @@ public sealed class WindowLayout
 
     /// <summary>
     /// Esc's answer to overlays over the Stage: a peek ends, a sticky zone goes back to
-    /// hidden; true when something was up (DDO6; hot.md).
+    /// hidden; true when something was up (hot.md).
     /// </summary>
     public bool HideOverStage() => EndPeek() || DismissSticky();
 
