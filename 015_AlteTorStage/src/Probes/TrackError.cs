@@ -1,6 +1,6 @@
 namespace AlteTor.Stage.Probes;
 
-/// <summary>GP-2's follow-the-station test: how far a ship's track strayed once the station's drift is taken out.</summary>
+/// <summary>The follow-the-station test: how far a ship's track strayed once the station's drift is taken out.</summary>
 public static class TrackError
 {
     /// <summary>
