@@ -7,7 +7,7 @@ using Godot;
 namespace AlteTor.Game.Shell;
 
 /// <summary>
-/// The windows workspace tabs popped out onto their own monitors (WP-25): one for
+/// The windows workspace tabs popped out onto their own monitors: one for
 /// every window the <see cref="WorkspaceModel"/> opens beside the main one, all of
 /// them hidden while the main window is covered.
 /// </summary>

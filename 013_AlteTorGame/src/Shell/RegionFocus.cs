@@ -9,7 +9,7 @@ using Godot;
 namespace AlteTor.Game.Shell;
 
 /// <summary>
-/// F6 Keyboard Navigation (UI-45): reads and moves the window's focused regions, shared
+/// F6 Keyboard Navigation: reads and moves the window's focused regions, shared
 /// with the command palette, held aside from <see cref="StageShell"/>. At a window's
 /// edge the cycle continues into the next visible window.
 /// </summary>
@@ -120,7 +120,7 @@ public sealed class RegionFocus
             // If the group is unknown, no case matches and nothing happens.
             case FocusRegionKind.Group when region.Group is { } groupId && _workspace.Groups.TryGetValue(groupId, out var group):
                 _shell.Layout.FocusGroup(groupId);
-                // The focused tab's focusable control when it has one, the strip otherwise (UI-58).
+                // The focused tab's focusable control when it has one, the strip otherwise.
                 ((group.ActivePanel is { } panel
                     ? KitOverlay.Focusable(panel).FirstOrDefault()
                     : null)

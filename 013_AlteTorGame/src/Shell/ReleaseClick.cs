@@ -5,8 +5,8 @@ using AlteTor.Game.Input;
 namespace AlteTor.Game.Shell;
 
 /// <summary>
-/// WP-33 UI-54's press-and-release activation, one decision for every branch that owns
-/// its own button: tabs (UI-168), the top bar's menu buttons, the clock's tiles (UI-211)
+/// The press-and-release activation, one decision for every branch that owns
+/// its own button: tabs, the top bar's menu buttons, the clock's tiles
 /// and any other surface finishing in <see cref="AlteTor.Game.Kit.KitOverlay"/>.
 /// A left click fires once released inside the control's bounds, and the accept action
 /// fires it from the keyboard.

@@ -16,7 +16,7 @@ using RealtimeStatus = AlteTor.Realtime.RealtimeStatus;
 
 namespace AlteTor.Game.Shell;
 
-// The bar along the window's foot (PROMPT 126), with its own top rule; a
+// The bar along the window's foot, with its own top rule; a
 // quiet glass surface. The server clocks sit here because a universe is
 // governed by stardates while a bank is governed by 24:00 -
 // ▸ `logic/shell/shell-foot-surfaces.md`. The connection indicator is
@@ -24,7 +24,7 @@ namespace AlteTor.Game.Shell;
 // a word, never a colour alone.
 //
 // The bell carries its own command and shows the unread count
-// (`rules/shell/notifications.md`, PROMPT 138).
+// (`rules/shell/notifications.md`).
 
 public partial class StatusBar : Control
 {
@@ -43,7 +43,7 @@ public partial class StatusBar : Control
     private Effect? _followCompany;
 
     // The edit menu's launcher - rebadged Settings now that it carries every
-    // globe action (PROMPT 139 §2a) - sits at the bar's leading edge
+    // globe action - sits at the bar's leading edge
     // ('context/top-bar/top-bar-menu.md'). It opens the shell's popup, not one
     // of its own.
     public Button MenuButton { get; } = new();
@@ -51,7 +51,7 @@ public partial class StatusBar : Control
     /// <summary>The foot's company chip: the company, or a prompt to found one.</summary>
     public KitButton CompanyChip { get; private set; } = null!;
 
-    /// <summary>The chip that owns the paid plan (PROMPT 123 §16). It hides on the free plan.</summary>
+    /// <summary>The chip that owns the paid plan. It hides on the free plan.</summary>
     public KitButton PlanBadge { get; private set; } = null!;
     public KitConnectionIndicator Connection { get; private set; } = null!;
     public Label RetryIn { get; private set; } = null!;
@@ -61,13 +61,13 @@ public partial class StatusBar : Control
     public Label UniverseClock { get; private set; } = null!;
     public Label RealClock { get; private set; } = null!;
 
-    /// <summary>Appears only once a banner has been minimised (PROMPT 165 §6); it reopens it.</summary>
+    /// <summary>Appears only once a banner has been minimised; it reopens it.</summary>
     public KitButton UpdateIndicator { get; private set; } = null!;
 
     /// <summary>Opens a prepared report. Shown only where a build can take one.</summary>
     public KitButton FeedbackButton { get; private set; } = null!;
 
-    /// <summary>The bell (PROMPT 138). It opens the notifications panel.</summary>
+    /// <summary>The bell. It opens the notifications panel.</summary>
     public Button Bell { get; } = new();
     public KitBadge Unread { get; private set; } = null!;
     public KitTag ChannelTag { get; private set; } = null!;
@@ -86,8 +86,7 @@ public partial class StatusBar : Control
         // The bar sits on a container flush to the window's foot corners -
         // Root hands the foot its full width, the same contract the top bar
         // lives under. The sheet is the container's own panel
-        // (`shell-foot-surfaces.md`), so the two bars never drift:
-        // PROMPT 164 §6a.
+        // (`shell-foot-surfaces.md`), so the two bars never drift.
         MouseFilter = MouseFilterEnum.Stop;
         _surface.Layer = SurfaceLayer.DockZone;
         _surface.Cut = Corners.None;
@@ -133,7 +132,7 @@ public partial class StatusBar : Control
         BuildClocks();
         Separate();
 
-        // Every foot element is ShrinkCenter (PROMPT 136 §8); the note takes
+        // Every foot element is ShrinkCenter; the note takes
         // the row's leftover width.
         var note = new Label
         {
@@ -141,8 +140,7 @@ public partial class StatusBar : Control
             ThemeTypeVariation = Variations.TextLabel,
             VerticalAlignment = VerticalAlignment.Center,
             // No padding overrides: a label carries no background or border in
-            // this theme, so Godot asserts on a non-zero padding
-            // (PROMPT 66 §2).
+            // this theme, so Godot asserts on a non-zero padding.
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis,
             ClipText = true,
@@ -168,13 +166,13 @@ public partial class StatusBar : Control
         UpdateIndicator.Pressed += _fold.Expand;
         _row.AddChild(UpdateIndicator);
 
-        // PROMPT 111 §4.1: the chip asks for feedback on a preview build and on
+        // The chip asks for feedback on a preview build and on
         // nothing else. Opens the same drafting window the Help menu owns.
         var channel = BuildChannel.Beta;
         // Without this the button is never created and FeedbackButton stays unassigned.
         if (StatusLine.AsksForFeedback(channel))
         {
-            // The shorter, action-first phrasing (PROMPT 120 §8a). The chip text
+            // The shorter, action-first phrasing. The chip text
             // is tied to its tooltip, which names the same action.
             FeedbackButton = new KitButton(ButtonKind.Secondary, () => L.StatusBar.Feedback)
             {
@@ -190,15 +188,14 @@ public partial class StatusBar : Control
 
         BuildBell();
 
-        // The build tag belongs to the main window only (PROMPT 82 §7): a
+        // The build tag belongs to the main window only: a
         // satellite is the main window's instrument, not a second vehicle.
         if (shell.IsMain) BuildVersion(shell, channel);
 
-        // The bar reads the same bond on every platform - PROMPT 137 (release
-        // platform smoothing).
+        // The bar reads the same bond on every platform.
         ApplySpacing();
 
-        // PROMPT 165 §6: an optional banner may be minimised; the indicator
+        // An optional banner may be minimised; the indicator
         // reappears exactly when it is gone, and the arrow is the way back.
         NodeBindings.Bind(this, () => fold.Changed += ShowUpdate, () => fold.Changed -= ShowUpdate);
         // The effect handle is disposed when the binding ends, so the connection is no longer
@@ -216,7 +213,7 @@ public partial class StatusBar : Control
         ShowUpdate();
     }
 
-    // The build's release channel and version tag (PROMPT 82 §6a, §7).
+    // The build's release channel and version tag.
     private void BuildVersion(ShellContext shell, BuildChannel channel)
     {
         Separate();
@@ -238,7 +235,7 @@ public partial class StatusBar : Control
         }
     }
 
-    // The one recurring timer this shell keeps (PROMPT 93 §6d): the
+    // The one recurring timer this shell keeps: the
     // server-derived clocks advance on wall time, not on a command, and no
     // realtime stream ships server time (realtime-notification-contract.md §2).
     // The tick reads the clock, never the network, so it never rechecks
@@ -266,7 +263,7 @@ public partial class StatusBar : Control
     }
 
     // The status bar shows only when objectively valid information belongs in it
-    // (PROMPT 123 §16 - the company chip's rule). On the free plan the chip is
+    // (the company chip's rule). On the free plan the chip is
     // gone, not empty; the separator sheds with it.
     private void BuildPlanBadge()
     {
@@ -301,7 +298,7 @@ public partial class StatusBar : Control
         }), () => { follow?.Dispose(); follow = null; });
     }
 
-    // The bell (PROMPT 138). The badge shows only while unread: a settled bell
+    // The bell. The badge shows only while unread: a settled bell
     // carries no mark (`ellipsis-overflow.md` §2 - no decorative marks at rest).
     private void BuildBell()
     {
@@ -331,7 +328,7 @@ public partial class StatusBar : Control
         _row.AddChild(cluster);
 
         // The tooltip reads the count when it opens, so the then-current count
-        // is what it shows (PROMPT 155 §5).
+        // is what it shows.
         KitTooltip.Set(Bell, () => L.Notifications.Bell(centre.Unread));
 
         void Update()
@@ -356,7 +353,7 @@ public partial class StatusBar : Control
             () => _shell.Localizer.LocaleChanged -= Update);
     }
 
-    // The company name and live share price, at rest (PROMPT 141 §7). Opens
+    // The company name and live share price, at rest. Opens
     // the Company task; hides on a dev chapter, where there is no company.
     private void BuildCompany()
     {
@@ -460,7 +457,7 @@ public partial class StatusBar : Control
         UniverseClock = ClockLabel("Universe");
         KitTooltip.Set(UniverseClock, () => StatusLine.UniverseHint(_shell!.Host.UniverseClock, _shell.Localizer));
 
-        // The wall clock (PROMPT 38).
+        // The wall clock.
         RealClock = ClockLabel("Real");
         KitTooltip.Set(RealClock, () => StatusLine.RealHint(_shell!.Host.ServerClock.Now, _shell.Localizer));
     }
@@ -482,7 +479,7 @@ public partial class StatusBar : Control
     private void Separate() =>
         _row.AddChild(new VSeparator { MouseFilter = MouseFilterEnum.Ignore });
 
-    // The foot's one inset, server clocks included (PROMPT 151 §5). The gap
+    // The foot's one inset, server clocks included. The gap
     // between clock readouts is interface scale, so it follows the theme.
     private void ApplySpacing()
     {
@@ -506,7 +503,7 @@ public partial class StatusBar : Control
         ShowRetry();
     }
 
-    // A countdown only while the wire is not connected (PROMPT 90 §4(f)).
+    // A countdown only while the wire is not connected.
     private void ShowRetry()
     {
         RealtimeChannel realtime = _shell!.Host.Online.Realtime;
@@ -521,7 +518,7 @@ public partial class StatusBar : Control
     }
 
     // The readable text for each clock. Stardates and epoch days derive - the
-    // real clock unit is never persisted (PROMPT 33 §5c.2). The clocks only
+    // real clock unit is never persisted. The clocks only
     // move once a second, so the strings are formed there.
     private void ShowClocks()
     {
@@ -539,7 +536,7 @@ public partial class StatusBar : Control
     }
 
     // The indicator rides every banner state; hiding it while it holds focus
-    // hands the focus to the menu button (PROMPT 165 §6c).
+    // hands the focus to the menu button.
     private void ShowUpdate()
     {
         // Set in Build, and ShowUpdate is only wired from there.

@@ -12,7 +12,7 @@ using Godot;
 
 namespace AlteTor.Game.Shell.Admin;
 
-/// <summary>O livro público (ISSUE-071): o resumo por mês, com os números a partir dos fatos
+/// <summary>O livro público: o resumo por mês, com os números a partir dos fatos
 /// do JOGO e o próprio texto.
 /// O servidor resume o que o administrador validou, <b>nunca redige</b>: o texto aqui é do
 /// administrador, em português e em inglês, e publicar é uma ação pesada como as outras

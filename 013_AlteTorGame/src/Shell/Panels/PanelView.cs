@@ -16,7 +16,7 @@ namespace AlteTor.Game.Shell.Panels;
 /// The shell of every panel (design system §3.4, §8.1): a heading (§4.3), the local/linked mark (§8.2),
 /// the *!* button opening «Об окне» (§7.3), then a rule and the panel's own
 /// <see cref="Body"/> inside a scroll container. Godot holds the nodes, the language and the lifetime;
-/// readings and records come from the Rust application layer through the adapters (CLAUDE.md §3, §11).
+/// readings and records come from the application layer through the adapters.
 /// </summary>
 public abstract partial class PanelView : Control
 {
@@ -56,8 +56,7 @@ public abstract partial class PanelView : Control
     /// <summary>The heading line as it currently reads. A test reader (design system §18.1); empty until <see cref="Build"/> runs.</summary>
     public string HeadingText => _heading.Text;
 
-    /// <summary>The panel's link mark (design system §8.2); <c>null</c> when the panel kind is not linkable. The channel mapping itself is
-    /// pinned by the Rust application layer's catalog coverage tests (CLAUDE.md §3), which are not ported.</summary>
+    /// <summary>The panel's link mark (design system §8.2); <c>null</c> when the panel kind is not linkable.</summary>
     public LinkChip? LinkMark { get; private set; }
 
     /// <summary>The "Show on stage" affordance of a panel over an object; <c>null</c> in a panel not about one. A test reader (design system
@@ -151,8 +150,7 @@ public abstract partial class PanelView : Control
         titles.AddChild(_subtitle);
 
         // "Show on stage" (design system §12.2): the panel's object, framed by the shell's own operation. A panel over nothing (a list, a
-        // catalog, a dialog) publishes nothing; that it yields none is pinned by the Rust application layer's catalog coverage
-        // tests (CLAUDE.md §3).
+        // catalog, a dialog) publishes nothing.
         EntityRef? showing = PanelCatalog.EntityOf(tab.Address);
         if (showing is { } entity)
         {
