@@ -187,7 +187,7 @@ public partial class SelfTest : Node
         if (!_entered)
         {
             // The stored-session start must land on the workspace every
-            // time (AUT-08, EST-07) — sitting on the entry screen past the
+            // time — sitting on the entry screen past the
             // patience period fails the run instead of burning frames
             // against an absent session.
             if (_host!.Entry.Screen.Value == EntryScreen.SignedIn)
@@ -244,7 +244,7 @@ public partial class SelfTest : Node
         SetProcess(false);
     }
 
-    /// <summary>AUT-17: each install has its own window title, user data and local store.</summary>
+    /// <summary>Each install has its own window title, user data and local store.</summary>
     private void CheckIdentity()
     {
         Window window = GetTree().Root;
@@ -258,10 +258,10 @@ public partial class SelfTest : Node
             // carries its parent's title plus its own program name: the
             // windows fall together, each still naming the app first and
             // the program last (architecture 7.13), and the pop-outs stay
-            // apart for being different roots (JAN-03).
+            // apart for being different roots.
             || window.Title.StartsWith(AppIdentity.WindowTitle(channel) + " · ",
                 StringComparison.Ordinal), window.Title);
-        // The data and the logs are segregated per channel (NF-42); the test
+        // The data and the logs are segregated per channel; the test
         // checks the directory by name so it passes in the editor and in the
         // exported build alike.
         string userData = OS.GetUserDataDir().Replace('\\', '/').TrimEnd('/');
@@ -277,12 +277,12 @@ public partial class SelfTest : Node
         Check("boot splash is the logo on the theme's background, never Godot's",
             splashed, ProjectSettings.GetSetting(splashColor).ToString()!);
 
-        // The UI font and its spacing come from the tokens (TXT-14).
+        // The UI font and its spacing come from the tokens.
         Check("theme built from the tokens", window.Theme?.DefaultFont is FontVariation,
             window.Theme?.DefaultFont?.GetType().Name ?? "no theme");
 
         // An engine feature must never expose text to a locale that never
-        // saw it (Q552..Q554, architecture 5.6): the root opts out, and
+        // saw it (architecture 5.6): the root opts out, and
         // every translatable control below it inherits the mode.
         Check("engine auto-translation off",
             window.AutoTranslateMode == Node.AutoTranslateModeEnum.Disabled, window.AutoTranslateMode.ToString());
@@ -296,7 +296,7 @@ public partial class SelfTest : Node
         // Architecture 7.2: the stage renders into its own full-window
         // SubViewport — its camera and picking live on the world and are
         // kept deliberately — and the tier's scale decides at what share
-        // of the window it renders, never dropping below half (Q503).
+        // of the window it renders, never dropping below half.
         StageHost stage = _shell!.Stage;
         Check("the stage is a full-window SubViewport at the window's physical pixels, with its own world and no input of its own",
             stage.Viewport3D.OwnWorld3D && stage.Viewport3D.GuiDisableInput
@@ -309,9 +309,9 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// EST-07: the first screen after the boot is the stage, and a stored
+    /// The first screen after the boot is the stage, and a stored
     /// session goes straight there, without the sign-in screen ever
-    /// showing (AUT-08, Q528).
+    /// showing.
     /// </summary>
     private void CheckTheEntry()
     {
@@ -324,7 +324,7 @@ public partial class SelfTest : Node
             $"drift {_shell.Stage.Drift.Active}, workspace {_shell.Workspace.Visible}, status bar {_shell.StatusBar.Visible}");
     }
 
-    /// <summary>TXT-15: every weight the theme uses covers Portuguese.</summary>
+    /// <summary>Every weight the theme uses covers Portuguese.</summary>
     private void CheckFonts()
     {
         foreach (int weight in GameFonts.Weights)
@@ -396,7 +396,7 @@ public partial class SelfTest : Node
                 : Layout.Floating.Count == 0),
             $"{Layout.Floating.Count} floating, free width {geometry.Unobstructed.Width:0}");
 
-        // Every group has its view where the layout says it is (ABA-43),
+        // Every group has its view where the layout says it is,
         // and the camera keeps away from the open area.
         IReadOnlyDictionary<GroupId, GroupView> views = _shell!.Workspace.Groups;
         Check("every group has its view where the layout puts it",
@@ -408,9 +408,9 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// EST-07: the bar's right side holds no language switch — it reads
+    /// The bar's right side holds no language switch — it reads
     /// Feedback, the update, the connection, the universe clock and the
-    /// real clock, and its menu starts with Settings (ATU-08, Q555).
+    /// real clock, and its menu starts with Settings.
     /// </summary>
     private void CheckTheStatusBar()
     {
@@ -419,10 +419,10 @@ public partial class SelfTest : Node
         int switches = bar.FindChildren("*", "", true, false).OfType<LanguageChoice>().Count();
         Check("the status bar holds no language switch (Q555)", switches == 0, $"{switches} language switches");
 
-        // The two clocks are what the status bar reads for real (EST-07,
-        // Q110): the universe clock from the simulation's projection, the
+        // The two clocks are what the status bar reads for real:
+        // the universe clock from the simulation's projection, the
         // real one from the server's time and the machine's offset from
-        // it — which the settings don't edit (Q340), so the figure on the
+        // it — which the settings don't edit, so the figure on the
         // bar is the server's clock as this machine sees it.
         bar.Refresh();
         string expectedUniverse = _host!.UniverseClock.NowUt is { } nowUt
@@ -434,7 +434,7 @@ public partial class SelfTest : Node
             && bar.RealClock.Text == _host.Localizer.Text(L.StatusBar.Real(_host.ServerClock.Now)),
             $"{bar.Connection.Status}, universe \"{bar.UniverseClock.Text}\" (expected \"{expectedUniverse}\"), real \"{bar.RealClock.Text}\"");
 
-        // The two things only the test build shows (ATU-08): Feedback and
+        // The two things only the test build shows: Feedback and
         // the channel's mark. The production preset keeps both hidden.
         BuildChannel channel = AppIdentity.Channel;
         bool test = StatusLine.AsksForFeedback(channel);
@@ -474,7 +474,7 @@ public partial class SelfTest : Node
             hud.BreadcrumbPlate.IsVisibleInTree() && hud.ControlsPlate.IsVisibleInTree() && problems.Count == 0,
             $"{plates.Count} plates; {string.Join("; ", problems)}");
 
-        // TXT-16: the drawn labels are a drawn overlay like the zone
+        // The drawn labels are a drawn overlay like the zone
         // handles — the same open area keeps them off the floating groups,
         // and each one is inside it, wherever the layout keeps the stage.
         LabelLayer labels = _shell!.Labels;
@@ -521,10 +521,10 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// EST-07: the first start shows the discreet first-run card over
+    /// The first start shows the discreet first-run card over
     /// everything — logo, language choice and continue — with the focus
     /// on its button, and while it is open the window's shortcuts wait so
-    /// an accelerator cannot close a panel behind it (Q505).
+    /// an accelerator cannot close a panel behind it.
     /// </summary>
     private void OpenTheFirstRun()
     {
@@ -548,7 +548,7 @@ public partial class SelfTest : Node
             $"{tabsBefore} tabs before, {Layout.Groups.Sum(group => group.Tabs.Count)} after");
     }
 
-    /// <summary>TXT-20: a click changes the interface's language at once, and shows which one is in use.</summary>
+    /// <summary>A click changes the interface's language at once, and shows which one is in use.</summary>
     private void PickALanguageOnTheFirstRun()
     {
         FirstRunCard card = _shell!.FirstRun;
@@ -573,7 +573,7 @@ public partial class SelfTest : Node
             $"{other}: \"{label}\", back to {localizer.Locale}: \"{card.ContinueButton.Text}\"");
     }
 
-    /// <summary>EST-07: Continue closes the card, hands the focus to the stage, and the mark is shown once.</summary>
+    /// <summary>Continue closes the card, hands the focus to the stage, and the mark is shown once.</summary>
     private void ContinueFromTheFirstRun()
     {
         FirstRunCard card = _shell!.FirstRun;
@@ -585,7 +585,7 @@ public partial class SelfTest : Node
             $"visible {card.Visible}, pending {_host!.FirstRunPending}, focus {GetViewport().GuiGetFocusOwner()?.Name}");
     }
 
-    /// <summary>ABA-01/-14: every closable tab has an X and a title and a tooltip.</summary>
+    /// <summary>Every closable tab has an X and a title and a tooltip.</summary>
     private void CheckEveryTabShowsItsX()
     {
         List<string> problems = [];
@@ -612,7 +612,7 @@ public partial class SelfTest : Node
                 }
 
                 // A tab under the pointer reads fully — nothing of it is
-                // cut off (ABA-02).
+                // cut off.
                 if (string.IsNullOrWhiteSpace(view.Title) || view.TooltipText.Length == 0)
                 {
                     problems.Add($"{tab.Address}: no title or tooltip");
@@ -624,7 +624,7 @@ public partial class SelfTest : Node
             problems.Count == 0, string.Join("; ", problems));
     }
 
-    /// <summary>ABA-03: its X closes that tab.</summary>
+    /// <summary>Its X closes that tab.</summary>
     private void CloseByX()
     {
         Tab tab = Layout!.FindOpen(PanelAddress.Create("attention"))!;
@@ -636,7 +636,7 @@ public partial class SelfTest : Node
             && Layout.Closed[0].Address.Type == "attention", $"closed: {Layout.Closed.Count}");
     }
 
-    /// <summary>ABA-06: Ctrl+Shift+T brings it back, where it stood.</summary>
+    /// <summary>Ctrl+Shift+T brings it back, where it stood.</summary>
     private void ReopenWithShortcut()
     {
         Key(global::Godot.Key.T, ctrl: true, shift: true);
@@ -647,7 +647,7 @@ public partial class SelfTest : Node
             string.Join(", ", inspector.Tabs.Select(tab => tab.Address.ToString())));
     }
 
-    /// <summary>ABA-04: a middle click on a tab closes it.</summary>
+    /// <summary>A middle click on a tab closes it.</summary>
     private void CloseByMiddleClick()
     {
         Tab tab = Layout!.FindOpen(PanelAddress.Create("stage.list"))!;
@@ -665,7 +665,7 @@ public partial class SelfTest : Node
             Layout!.Inspector!.Tabs[0].Address.Type == "stage.list", $"{Layout.Inspector.Tabs[0].Address}");
     }
 
-    /// <summary>ABA-05/-10: Ctrl+W closes the focused group's active tab, and the active one stands in neighbour's place.</summary>
+    /// <summary>Ctrl+W closes the focused group's active tab, and the active one stands in neighbour's place.</summary>
     private void CloseWithCtrlW()
     {
         TabGroup inspector = Layout!.Inspector!;
@@ -687,11 +687,11 @@ public partial class SelfTest : Node
             $"closed {closedActive}, neighbour {neighbourRemains}");
     }
 
-    /// <summary>ABA-02/-12: with 12 tabs in 380 px, none lose its X, no tab is cut without an ellipsis, and the active tab stays in view.</summary>
+    /// <summary>With 12 tabs in 380 px, none lose its X, no tab is cut without an ellipsis, and the active tab stays in view.</summary>
     private void SqueezeTheStrip()
     {
         // Several tabs per group — one tab each would never shrink, the
-        // controller keeps a single tab at its width (ABA-36).
+        // controller keeps a single tab at its width.
         foreach (PlaceholderBody body in _shell!.Stage.StarSystem.Bodies)
         {
             // Each body opens outside the active group, so all of them pile into the group whose
@@ -751,7 +751,7 @@ public partial class SelfTest : Node
             closed >= 11, $"{closed}, toast {suggested}");
     }
 
-    /// <summary>ATE-01: clicking a planet opens its preview and takes the keyboard focus.</summary>
+    /// <summary>Clicking a planet opens its preview and takes the keyboard focus.</summary>
     private void PickAPlanet()
     {
         StageHost stage = _shell!.Stage;
@@ -782,7 +782,7 @@ public partial class SelfTest : Node
             stage.Selection == body && preview is not null && preview.Preview
             && preview.Address.Equals(stage.AddressOf(body)), $"selection {stage.Selection}, active {preview?.Address}");
 
-        // PLC-13: with the focus elsewhere, Z and Esc would collapse the
+        // With the focus elsewhere, Z and Esc would collapse the
         // panels and clear the selection instead of the camera.
         Check("the stage took the keyboard focus (PLC-13)", stage.HasFocus(),
             GetViewport().GuiGetFocusOwner()?.Name ?? "nothing");
@@ -793,7 +793,7 @@ public partial class SelfTest : Node
             panel?.HeadingText == stage.CodeOf(body), panel?.HeadingText ?? "no panel");
     }
 
-    /// <summary>ATE-05: Esc with the cursor outside any panel clears the selection.</summary>
+    /// <summary>Esc with the cursor outside any panel clears the selection.</summary>
     private void EscapeClearsTheSelection()
     {
         Key(global::Godot.Key.Escape);
@@ -801,7 +801,7 @@ public partial class SelfTest : Node
             _shell!.Stage.Selection is null, "still selected");
     }
 
-    /// <summary>PLC-05: Ctrl+Shift+H collapses every zone and floating group, at once, leaving only the stage.</summary>
+    /// <summary>Ctrl+Shift+H collapses every zone and floating group, at once, leaving only the stage.</summary>
     private void CollapseAll()
     {
         // The geometry is saved before collapsing, so the restore step can compare against it.
@@ -819,7 +819,7 @@ public partial class SelfTest : Node
             _shell.Hud.CollapseButton.Text);
     }
 
-    /// <summary>PLC-05: the same command restores the layout exactly as it was.</summary>
+    /// <summary>The same command restores the layout exactly as it was.</summary>
     private void RestoreAll()
     {
         Key(global::Godot.Key.H, ctrl: true, shift: true);
@@ -831,7 +831,7 @@ public partial class SelfTest : Node
             && _before.Floating.SequenceEqual(restored.Floating), $"{restored.Unobstructed}");
     }
 
-    /// <summary>PLC-04: Z collapses the panels like the HUD's button when the stage has the focus.</summary>
+    /// <summary>Z collapses the panels like the HUD's button when the stage has the focus.</summary>
     private void CollapseWithZ()
     {
         StageHost stage = _shell!.Stage;
@@ -853,7 +853,7 @@ public partial class SelfTest : Node
         Check("and Z restores them", !Layout!.CollapsedAll, "still collapsed");
     }
 
-    /// <summary>PLC-04: dragging a zone's edge resizes it, and the map always keeps at least its floor (Q366).</summary>
+    /// <summary>Dragging a zone's edge resizes it, and the map always keeps at least its floor.</summary>
     private void DragTheSash()
     {
         Vector2 sash = _shell!.Workspace.SashOf(ZoneSide.Right)!.GetGlobalRect().GetCenter();
@@ -873,7 +873,7 @@ public partial class SelfTest : Node
         Layout.ResizeZone(ZoneSide.Right, 380);
     }
 
-    /// <summary>PLC-15: a floating group moves by its header, and the shortcuts panel is floating in this layout. If it was not, it floats now: its window is wide enough and its tabs are free.</summary>
+    /// <summary>A floating group moves by its header, and the shortcuts panel is floating in this layout. If it was not, it floats now: its window is wide enough and its tabs are free.</summary>
     private void MoveTheFloatingGroup()
     {
         if (Layout!.Floating.Count == 0)
@@ -903,7 +903,7 @@ public partial class SelfTest : Node
             $"{from.Position} to {moved.Position}");
     }
 
-    /// <summary>ABA-21/PLC-17: a double click on a tab maximizes its group, and the stage stops.</summary>
+    /// <summary>A double click on a tab maximizes its group, and the stage stops.</summary>
     private void MaximizeByDoubleClick()
     {
         TabGroup inspector = Layout!.Inspector!;
@@ -921,7 +921,7 @@ public partial class SelfTest : Node
             $"maximized {Layout.MaximizedGroupId}, view {view.Size}");
     }
 
-    /// <summary>ABA-26: Esc restores it.</summary>
+    /// <summary>Esc restores it.</summary>
     private void RestoreMaximizeWithEscape()
     {
         Key(global::Godot.Key.Escape);
@@ -929,7 +929,7 @@ public partial class SelfTest : Node
             $"{Layout?.MaximizedGroupId}");
     }
 
-    /// <summary>ABA-08/-37: a tab moves to another zone from its menu, without a drag (Q316).</summary>
+    /// <summary>A tab moves to another zone from its menu, without a drag.</summary>
     private void MoveATabWithItsMenu()
     {
         Tab tab = Layout!.FindOpen(PanelAddress.Create("attention"))!;
@@ -960,7 +960,7 @@ public partial class SelfTest : Node
             $"menu for {menu.Tab}, moved {moved}, share {share:P0}");
     }
 
-    /// <summary>JAN-04: the controller opens the same panel in a window of its own; the group is unstacked and floats there (architecture 7.13).</summary>
+    /// <summary>The controller opens the same panel in a window of its own; the group is unstacked and floats there (architecture 7.13).</summary>
     private PopOutWindows PopOuts => GetTree().Root.GetNode<Main>("Main").PopOuts;
 
     private void PopOutATab()
@@ -976,7 +976,7 @@ public partial class SelfTest : Node
             $"window {sheet?.Id.ToString() ?? "none"}, pop-outs {PopOuts.Windows.Count}");
     }
 
-    /// <summary>JAN-03/-04/-16/-17: the pop-out has its own shell and stage on the shared world; its title says what it holds; its title bar is dark, and its taskbar identity is the game's.</summary>
+    /// <summary>The pop-out has its own shell and stage on the shared world; its title says what it holds; its title bar is dark, and its taskbar identity is the game's.</summary>
     private void CheckThePopOut()
     {
         PopOutWindow? window = PopOuts.Windows.Values.FirstOrDefault();
@@ -1011,7 +1011,7 @@ public partial class SelfTest : Node
         }
     }
 
-    /// <summary>JAN-05: its X closes the window and its panels go onto "reopen closed" as one entry.</summary>
+    /// <summary>Its X closes the window and its panels go onto "reopen closed" as one entry.</summary>
     private void CloseThePopOut()
     {
         WorkspaceWindow? window = _host!.Workspace.Windows.FirstOrDefault(window => !window.IsMain);
@@ -1026,7 +1026,7 @@ public partial class SelfTest : Node
             $"pop-outs {PopOuts.Windows.Count}, last closed {_host.Workspace.Closed.FirstOrDefault()?.GetType().Name ?? "none"}");
     }
 
-    /// <summary>JAN-05: Ctrl+Shift+T reopens the whole window with its tab.</summary>
+    /// <summary>Ctrl+Shift+T reopens the whole window with its tab.</summary>
     private void ReopenThePopOut()
     {
         Key(global::Godot.Key.T, ctrl: true, shift: true);
@@ -1036,7 +1036,7 @@ public partial class SelfTest : Node
             $"pop-outs {PopOuts.Windows.Count}");
     }
 
-    /// <summary>JAN-05: "Devolver à janela principal" brings them back and closes the window.</summary>
+    /// <summary>"Devolver à janela principal" brings them back and closes the window.</summary>
     private void ReturnThePopOut()
     {
         PopOutWindow? window = PopOuts.Windows.Values.FirstOrDefault();
@@ -1047,7 +1047,7 @@ public partial class SelfTest : Node
             $"pop-outs {PopOuts.Windows.Count}");
     }
 
-    /// <summary>ACE-06, ATU-06: Settings from the main menu and Ctrl+, — General first.</summary>
+    /// <summary>Settings from the main menu and Ctrl+, — General first.</summary>
     private void OpenTheSettings()
     {
         Key(global::Godot.Key.Comma, ctrl: true);
@@ -1062,7 +1062,7 @@ public partial class SelfTest : Node
             opened is not null && group?.ActiveId == opened.Id && panel is SettingsPanel,
             $"tab {opened?.Address}, active {group?.Active?.Address}, panel {panel?.GetType().Name ?? "none"}");
 
-        // The main menu holds no language switch (Q555), and its first
+        // The main menu holds no language switch, and its first
         // item is Settings with its gear.
         MainMenu mainMenu = _shell!.MainMenu;
         Click(_shell.StatusBar.MenuButton.GetGlobalRect().GetCenter(), button: MouseButton.Left);
@@ -1086,7 +1086,7 @@ public partial class SelfTest : Node
             $"opened {open}, first item {first} \"{firstLabel}\", icon {firstHasGear}, language menus {languages}");
     }
 
-    /// <summary>TXT-20: a language picked in Settings switches the whole interface at once — its own header included.</summary>
+    /// <summary>A language picked in Settings switches the whole interface at once — its own header included.</summary>
     private void PickALanguageInTheSettings()
     {
         Localizer localizer = _host!.Localizer;
@@ -1101,7 +1101,7 @@ public partial class SelfTest : Node
             return;
         }
 
-        // A shell tab is retitled too: its title is shared state (ABA-23).
+        // A shell tab is retitled too: its title is shared state.
         Tab attention = Layout!.FindOpen(PanelAddress.Create("attention"))!;
         // FullTitle is read rather than the shown title, so a truncated tab still compares whole.
         string Title(PanelId tab) => _shell!.Workspace.TabOf(tab)!.FullTitle;
@@ -1121,7 +1121,7 @@ public partial class SelfTest : Node
             $"{other}: \"{shown.Attention}\", \"{shown.Settings}\", pressed {pressed}; {localizer.Locale}: \"{back}\"");
     }
 
-    /// <summary>ACE-06: the settings tab closes like any other.</summary>
+    /// <summary>The settings tab closes like any other.</summary>
     private void CloseTheSettings()
     {
         if (_settings is { } tab)
@@ -1134,10 +1134,9 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// TXT-19: the pseudo-locale swaps every rendered message between
+    /// The pseudo-locale swaps every rendered message between
     /// braces, so a string that stays as it was is one the interface
-    /// never passed through the translator to render (architecture 5.6,
-    /// TXT-01).
+    /// never passed through the translator to render (architecture 5.6).
     /// </summary>
     private void SwitchToThePseudoLocale()
     {
@@ -1148,11 +1147,11 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// TXT-19: with the pseudo-locale on, every text the player can see —
+    /// With the pseudo-locale on, every text the player can see —
     /// on the stage, the shell and up to a click in from it — is between
     /// braces. A text that stays as it was is one the interface never
-    /// passed through the translator to render (architecture 5.6,
-    /// TXT-01). Then the locale goes back.
+    /// passed through the translator to render (architecture 5.6).
+    /// Then the locale goes back.
     /// </summary>
     private void CheckEveryTextIsTranslated()
     {
@@ -1286,8 +1285,8 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// TXT-23: a no-break space holds a measure together with its unit on
-    /// one line (NUM-17), on the theme's own font — and the exports ship
+    /// A no-break space holds a measure together with its unit on
+    /// one line, on the theme's own font — and the exports ship
     /// the text server's ICU data, which gives the no-break space its
     /// place in a line.
     /// </summary>
@@ -1320,7 +1319,7 @@ public partial class SelfTest : Node
             "internationalization/locale/include_text_server_data is off");
     }
 
-    /// <summary>ABA-33: with nothing open the stage stays, with a card that offers a way back.</summary>
+    /// <summary>With nothing open the stage stays, with a card that offers a way back.</summary>
     private void CloseEverything()
     {
         // Both collections are copied, because closing tabs changes them. Each tab is unpinned
@@ -1342,16 +1341,16 @@ public partial class SelfTest : Node
 
     private void RestoreTheDefaultLayout()
     {
-        // The card's button gives back exactly the default set (ABA-33).
+        // The card's button gives back exactly the default set.
         Click(_shell!.AllClosed.RestoreButton.GetGlobalRect().GetCenter());
         Check("its button restores the default layout", Layout!.Inspector is not null && !_shell.AllClosed.Visible,
             $"inspector {Layout.Inspector is not null}");
     }
 
-    /// <summary>The layout menu's presets (LAY-02, Q366): each keeps at least half of the window, the default included.</summary>
+    /// <summary>The layout menu's presets: each keeps at least half of the window, the default included.</summary>
     private void ApplyEveryPreset()
     {
-        // Through the main menu, as a player does (ABA-20): the four
+        // Through the main menu, as a player does: the four
         // presets, then back to the first, the default set the steps
         // after them expect.
         MainMenu menu = _shell!.MainMenu;
@@ -1374,7 +1373,7 @@ public partial class SelfTest : Node
         menu.Run(FirstPresetItem);
     }
 
-    /// <summary>Layouts / Tab (LAY-01): the menu offers the four presets, Último layout, the default layout, and its tools — saving, sharing and importing.</summary>
+    /// <summary>Layouts / Tab: the menu offers the four presets, Último layout, the default layout, and its tools — saving, sharing and importing.</summary>
     private void CheckTheLayoutsMenu()
     {
         Click(_shell!.StatusBar.MenuButton.GetGlobalRect().GetCenter());
@@ -1397,7 +1396,7 @@ public partial class SelfTest : Node
             "items " + string.Join(", ", ids));
     }
 
-    /// <summary>LAY-03/-11: a layout saves under its name, opens from its menu item, and the Último layout brings the one it replaced back.</summary>
+    /// <summary>A layout saves under its name, opens from its menu item, and the Último layout brings the one it replaced back.</summary>
     private void SaveAndSwitchANamedLayout()
     {
         LayoutSession session = _host!.Layouts;
@@ -1421,7 +1420,7 @@ public partial class SelfTest : Node
             $"Bolsa opened the exchange {switched}, Último layout brought Logística back {backAgain}");
     }
 
-    /// <summary>LAY-05: a layout copies as text and imports back (replacing the current layout), and a text that is not one changes nothing.</summary>
+    /// <summary>A layout copies as text and imports back (replacing the current layout), and a text that is not one changes nothing.</summary>
     private void ShareAndImportTheLayout()
     {
         LayoutSession session = _host!.Layouts;
@@ -1446,7 +1445,7 @@ public partial class SelfTest : Node
             $"{shared.Length} characters, bad text {bad}, good text {good}");
     }
 
-    /// <summary>LAY-07/-12: restoring the default layout asks nothing and offers Undo, and Undo brings the layout back.</summary>
+    /// <summary>Restoring the default layout asks nothing and offers Undo, and Undo brings the layout back.</summary>
     private void RestoreTheDefaultAndUndo()
     {
         // Leave Negociar on screen first: the default layout takes its
@@ -1469,7 +1468,7 @@ public partial class SelfTest : Node
             back && undo is not null && undone, $"Explorar {back}, undo button {undo is not null}, back to Negociar {undone}");
     }
 
-    /// <summary>PLC-16: the settings are OS windows.</summary>
+    /// <summary>The settings are OS windows.</summary>
     private void CheckWindow()
     {
         Window window = GetTree().Root;
@@ -1477,7 +1476,7 @@ public partial class SelfTest : Node
 
         if (native && OS.GetName() == "Windows")
         {
-            // ADR-0008, V-28: the running process's taskbar identity is the
+            // ADR-0008: the running process's taskbar identity is the
             // GAME's, not the engine's — the exported exe's identity rides
             // its resource, the editor binary's is a runtime call the shell
             // makes for itself.
@@ -1543,7 +1542,7 @@ public partial class SelfTest : Node
         _probeEffect?.Dispose();
     }
 
-    /// <summary>FBK-01/-04: Ctrl+Shift+F opens the form floating over the stage, with no origin carried from before.</summary>
+    /// <summary>Ctrl+Shift+F opens the form floating over the stage, with no origin carried from before.</summary>
     private void OpenTheFeedbackForm()
     {
         Key(global::Godot.Key.F, ctrl: true, shift: true);
@@ -1565,7 +1564,7 @@ public partial class SelfTest : Node
     }
 
     /// <summary>
-    /// FBK-01 through the product path (Q501): before the sign-in a
+    /// The feedback shortcut through the product path: before the sign-in a
     /// shortcut has no shell, so the same form opens over the entry with
     /// the reply e-mail the shortcut claims — not silently nowhere.
     /// </summary>
@@ -1599,7 +1598,7 @@ public partial class SelfTest : Node
     /// </summary>
     private string? _email;
 
-    /// <summary>AUT-09/ACE-03: the button Settings → Conta offers — the account section, and what it opens.</summary>
+    /// <summary>The button Settings → Conta offers — the account section, and what it opens.</summary>
     private void OpenTheAccount()
     {
         _shell!.Context.OpenSettings("account");
@@ -1610,7 +1609,7 @@ public partial class SelfTest : Node
             $"tab {tab?.Address}, panel {panel?.GetType().Name ?? "none"}");
     }
 
-    /// <summary>AUT-09: "Sair" is on screen, and pressing it signs out.</summary>
+    /// <summary>"Sair" is on screen, and pressing it signs out.</summary>
     private void SignOutFromTheAccount()
     {
         // The e-mail is captured before the sign-out clears the session.
@@ -1625,7 +1624,7 @@ public partial class SelfTest : Node
         account?.SignOut.EmitSignal(BaseButton.SignalName.Pressed);
     }
 
-    /// <summary>AUT-09: sign-in comes back with the previous e-mail, and the store is gone.</summary>
+    /// <summary>Sign-in comes back with the previous e-mail, and the store is gone.</summary>
     private void CheckTheSignInCameBack()
     {
         EntryLayer entry = _shell!.Entry;
