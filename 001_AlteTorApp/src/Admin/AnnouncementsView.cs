@@ -4,7 +4,7 @@ using AlteTor.Core;
 namespace AlteTor.App.Admin;
 
 /// <summary>
-/// The announcements view's state (D-0170, D-0180): the load, the page when it
+/// The announcements view's state: the load, the page when it
 /// holds, whether a send is flying. Deliberately free of composer state — typed
 /// text is the view's own and lost when it closes.
 /// </summary>

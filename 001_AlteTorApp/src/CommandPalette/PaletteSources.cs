@@ -7,14 +7,14 @@ using L = AlteTor.Localization.L;
 namespace AlteTor.App.CommandPalette;
 
 /// <summary>
-/// Every catalogue entry the palette can find (D-0111), built the moment it opens
+/// Every catalogue entry the palette can find, built the moment it opens
 /// from what the window holds right now. Commands carry the reason they are off
 /// from <c>WhyNot</c>; settings come from <see cref="PaletteSettings"/>; deep
 /// panels from <see cref="PanelCatalog"/>.
 /// </summary>
 public static class PaletteSources
 {
-    /// <summary>The commands always worth a key — a deliberately short list (D-0178):
+    /// <summary>The commands always worth a key — a deliberately short list:
     /// thirty bare rows is what a catalogue looks like, not what a surface is.</summary>
     public static IReadOnlyList<string> Common { get; } =
     [
@@ -28,7 +28,7 @@ public static class PaletteSources
     ];
 
     /// <param name="staff">Whether the admin panel types and layouts belong here —
-    /// a staff account only (D-0170, D-0174).</param>
+    /// a staff account only.</param>
     public static IReadOnlyList<PaletteEntry> Of(WindowLayout layout, bool staff = false)
     {
         // Every row below reads the layout, so a null one is rejected before anything is built.
@@ -59,7 +59,7 @@ public static class PaletteSources
             var address = PanelAddress.Create(type);
 
             // A panel already open is reachable as a tab; two rows for one place
-            // was noise (D-0178).
+            // was noise.
             if (openTabs.Exists(tab => tab.Address.Equals(address))) continue;
             entries.Add(new PaletteEntry(PanelKey(type), PaletteKind.Panel, PanelCatalog.Title(address),
                 new PaletteTarget.Open(address))

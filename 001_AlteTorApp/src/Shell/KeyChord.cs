@@ -3,7 +3,7 @@ using System.Text;
 namespace AlteTor.App.Shell;
 
 /// <summary>
-/// A key chord descriptor (ARD-L-003, ARD-L-020): a key's name and the modifiers held with it.
+/// A key chord descriptor: a key's name and the modifiers held with it.
 /// </summary>
 /// <param name="Key">The key's name.</param>
 /// <param name="Command">Whether the platform command modifier is held.</param>
@@ -44,9 +44,9 @@ public readonly record struct KeyChord(string Key, bool Command = false, bool Sh
         return text.ToString();
     }
 
-    /// <summary>The storage-map key (ARD-L-054): modifiers in the fixed
+    /// <summary>The storage-map key: modifiers in the fixed
     /// order command, alt, shift, then the key's name, <c>+</c>-joined. The stored keys
-    /// are protocol data (ARD-I-006), so this spelling stays stable.</summary>
+    /// are protocol data, so this spelling stays stable.</summary>
     public string ToText()
     {
         var text = new StringBuilder();
@@ -58,7 +58,7 @@ public readonly record struct KeyChord(string Key, bool Command = false, bool Sh
 
     /// <summary>Parses the storage-map key back to its chord; false for
     /// text that does not parse: an unknown modifier word, a repeated modifier, an empty key,
-    /// or a key that is itself a modifier word. Never an exception (ARD-I-006).</summary>
+    /// or a key that is itself a modifier word. Never an exception.</summary>
     public static bool TryParse(string text, out KeyChord chord)
     {
         chord = default;

@@ -5,7 +5,7 @@ namespace AlteTor.App.Shell;
 public static partial class PanelCatalog
 {
     /// <summary>
-    /// Whether a known kind parses the address's arguments (ARD-L-058): a body or system page takes
+    /// Whether a known kind parses the address's arguments: a body or system page takes
     /// its one code, a settings page one of the <see cref="SettingsSections"/>, a feedback page its
     /// id, and the catalog either nothing or one entry's kind and id. Every other kind takes none.
     /// </summary>

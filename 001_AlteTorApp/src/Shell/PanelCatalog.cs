@@ -6,29 +6,29 @@ using AlteTor.Workspace;
 namespace AlteTor.App.Shell;
 
 /// <summary>
-/// The catalog of inner panel kinds (ARD-L-016, ARD-L-017). It holds the closed set of kind names
+/// The catalog of inner panel kinds. It holds the closed set of kind names
 /// a group tab can name, each with its icon and About text. It builds addresses as domain
 /// <see cref="PanelAddress"/> values and reads them back. It gives each address its title and
-/// kind name, and the entities each panel's data follows (ARD-L-019).
+/// kind name, and the entities each panel's data follows.
 /// <para>
-/// This is pure, Avalonia-free logic the tests cover on its own (ARD-L-029).
+/// This is pure, Avalonia-free logic the tests cover on its own.
 /// </para>
 /// </summary>
 public static partial class PanelCatalog
 {
-    /// <summary>Window-level attention list panel kind, from ordinary navigation (ARD-L-029).</summary>
+    /// <summary>Window-level attention list panel kind, from ordinary navigation.</summary>
     public const string Attention = "attention";
-    /// <summary>Stages, archived, draft and public, as one list (ARD-L-013, ARD-L-024).</summary>
+    /// <summary>Stages, archived, draft and public, as one list.</summary>
     public const string StageList = "stage.list";
-    /// <summary>One panel listing the server's notices (ARD-L-031, ARD-L-033).</summary>
+    /// <summary>One panel listing the server's notices.</summary>
     public const string Notifications = "notifications";
-    /// <summary>The keyboard shortcuts help panel (ARD-L-041).</summary>
+    /// <summary>The keyboard shortcuts help panel.</summary>
     public const string Shortcuts = "help.shortcuts";
-    /// <summary>A body page about one body of a system, held by catalogue code (ARD-L-012).</summary>
+    /// <summary>A body page about one body of a system, held by catalogue code.</summary>
     public const string Body = "body";
-    /// <summary>A system page for one system, held by its stable code (ARD-L-042).</summary>
+    /// <summary>A system page for one system, held by its stable code.</summary>
     public const string System = "system";
-    /// <summary>Global settings, on one section per address (ARD-L-038).</summary>
+    /// <summary>Global settings, on one section per address.</summary>
     public const string Settings = "settings";
     /// <summary>
     /// Each kind constant is the type segment of its addresses. Kinds and the switches below key on
@@ -68,7 +68,7 @@ public static partial class PanelCatalog
     public static IReadOnlyList<string> ByName { get; } =
         [Notifications, Attention, StageList, Shortcuts, Roadmap, Branches, Catalog, Transparency, Planner];
 
-    /// <summary>The argument-free admin kinds, in the order they are offered (ARD-L-045).</summary>
+    /// <summary>The argument-free admin kinds, in the order they are offered.</summary>
     public static IReadOnlyList<string> AdminByName { get; } =
         [AdminHome, AdminAudit, AdminStaff, AdminData, AdminReleases, AdminAnnouncements,
          AdminRoadmap, AdminStatus, AdminMaintenance, AdminLedger, AdminLedgerCheck, AdminGrants,
@@ -116,7 +116,7 @@ public static partial class PanelCatalog
         [AdminPayments] = new(AdminPayments, PanelIcon.List, L.Admin.Payments.About, true),
     };
 
-    /// <summary>The entities an open payload's tab follows (ARD-L-019): systems for the system
+    /// <summary>The entities an open payload's tab follows: systems for the system
     /// panel, bodies for the body panel, and both, showing everything, for the stage list.</summary>
     private static readonly PanelFollow SystemFollows = new(new HashSet<EntityKind> { EntityKind.System },
         false);
@@ -130,7 +130,7 @@ public static partial class PanelCatalog
 
     /// <summary>
     /// Whether this kind is offered at all, and the icon it is tabbed under when offered. An address
-    /// whose arguments the kind does not parse is <b>not</b> available (ARD-L-058).
+    /// whose arguments the kind does not parse is <b>not</b> available.
     /// </summary>
     /// <exception cref="ArgumentNullException">When <paramref name="address"/> is null.</exception>
     public static PanelKind KindOf(PanelAddress address)
@@ -142,7 +142,7 @@ public static partial class PanelCatalog
             ? kind : new PanelKind(address.Type, PanelIcon.Unavailable, L.Panels.Unavailable.Body, false);
     }
 
-    /// <summary>The localized name an address's tab opens with (ARD-L-060): the title of an
+    /// <summary>The localized name an address's tab opens with: the title of an
     /// available panel, or the generic "Unavailable" title for a kind that names no page or an
     /// address that does not parse.
     /// </summary>
@@ -199,7 +199,7 @@ public static partial class PanelCatalog
     }
 
     /// <summary>
-    /// The localized name of an address's kind, for a tab's hover card (ARD-L-047). An unavailable
+    /// The localized name of an address's kind, for a tab's hover card. An unavailable
     /// address reads the generic "Unavailable" title.
     /// </summary>
     public static Msg KindName(PanelAddress address)
@@ -221,7 +221,7 @@ public static partial class PanelCatalog
         };
     }
 
-    /// <summary>An address argument's display code (ARD-L-012). A code with more than one dash
+    /// <summary>An address argument's display code. A code with more than one dash
     /// reads with its last dash as a space. A code with one dash or none stays as it is.</summary>
     /// <exception cref="ArgumentNullException">When <paramref name="arg"/> is null.</exception>
     public static string CodeOf(string arg)
@@ -235,20 +235,20 @@ public static partial class PanelCatalog
             : arg;
     }
 
-    /// <summary>A body page address for one body, held by its catalogue code (ARD-L-012).</summary>
+    /// <summary>A body page address for one body, held by its catalogue code.</summary>
     public static PanelAddress BodyAddress(string addressArg) =>
         PanelAddress.Create(Body, [addressArg]);
 
-    /// <summary>A system page address for one system, held by its stable code (ARD-L-042).</summary>
+    /// <summary>A system page address for one system, held by its stable code.</summary>
     public static PanelAddress SystemAddress(string code) =>
         PanelAddress.Create(System, [code]);
 
-    /// <summary>The settings page address (<c>settings/{section}</c>, ARD-L-037) for the section
+    /// <summary>The settings page address (<c>settings/{section}</c>) for the section
     /// a settings page lands on.</summary>
     public static PanelAddress SettingsAddress(string section) =>
         PanelAddress.Create(Settings, [section]);
 
-    /// <summary>A catalog page address for one catalogue entry (ARD-L-048): the flat
+    /// <summary>A catalog page address for one catalogue entry: the flat
     /// <c>catalog/{kind}/{id}</c> shape, or null when that text does not parse into exactly
     /// two arguments.</summary>
     /// <exception cref="ArgumentNullException">When <paramref name="entry"/> is null.</exception>
@@ -265,7 +265,7 @@ public static partial class PanelCatalog
     }
 
     /// <summary>The catalog entry a catalog page addresses, or null for any address not
-    /// carrying a catalog entry (ARD-L-048).</summary>
+    /// carrying a catalog entry.</summary>
     /// <exception cref="ArgumentNullException">When <paramref name="address"/> is null.</exception>
     public static CatalogEntry CatalogEntryOf(PanelAddress address)
     {
@@ -278,11 +278,11 @@ public static partial class PanelCatalog
                 : null!;
     }
 
-    /// <summary>Whether an address is an available settings page (ARD-L-038).</summary>
+    /// <summary>Whether an address is an available settings page.</summary>
     public static bool IsSettings(PanelAddress address) =>
         address.Type == Settings && KindOf(address).Available;
 
-    /// <summary>A catalog entry kind's address argument (ARD-L-048).</summary>
+    /// <summary>A catalog entry kind's address argument.</summary>
     private static string CatalogKindArg(CatalogEntryKind kind) => kind switch
     {
         CatalogEntryKind.Item => "item",
@@ -291,7 +291,7 @@ public static partial class PanelCatalog
     };
 
     /// <summary>
-    /// The entities an open payload's tab follows (ARD-L-019): nothing for the
+    /// The entities an open payload's tab follows: nothing for the
     /// account-global panels, systems for the system panel, bodies for the body
     /// panel, and both for the stage list.
     /// </summary>
@@ -315,7 +315,7 @@ public static partial class PanelCatalog
     }
 
     /// <summary>
-    /// The single entity an open payload identifies (ARD-L-054): the one system
+    /// The single entity an open payload identifies: the one system
     /// or body a system or body panel addresses, or null for the other panels and unavailable
     /// payloads. Read from the address's own arguments.
     /// </summary>
@@ -338,7 +338,7 @@ public static partial class PanelCatalog
     }
 
     /// <summary>
-    /// The panel address naming one entity (ARD-L-054), for the tab that identifies it. The inverse of
+    /// The panel address naming one entity, for the tab that identifies it. The inverse of
     /// <see cref="EntityOf"/> for the two kinds that name an entity; any other kind has no panel of
     /// its own, so the result is null.
     /// </summary>
@@ -355,7 +355,7 @@ public static partial class PanelCatalog
     }
 
     /// <summary>The closed set of catalogue entry kinds a catalog address's first argument can
-    /// hold (ARD-L-048); null for any other segment.</summary>
+    /// hold; null for any other segment.</summary>
     private static CatalogEntryKind? CatalogKindOf(string arg) => arg switch
     {
         "item" => CatalogEntryKind.Item,

@@ -1,9 +1,8 @@
 namespace AlteTor.App.Shell;
 
 /// <summary>
-/// Login email display (ARD-L-070): the address is private by default and shown hidden, unless
-/// the Settings privacy choice (ARD-L-050) reveals it. Pure logic the tests cover on their own
-/// (ARD-L-029).
+/// Login email display: the address is private by default and shown hidden, unless
+/// the Settings privacy choice reveals it. Pure logic the tests cover on their own.
 /// </summary>
 public static class PrivateEmail
 {

@@ -4,7 +4,7 @@ using AlteTor.Workspace;
 namespace AlteTor.App.Shell;
 
 /// <summary>
-/// The closed set of settings sections (ARD-L-043). The sidebar, the command chips and the
+/// The closed set of settings sections. The sidebar, the command chips and the
 /// address validator all share this one vocabulary.
 /// </summary>
 public static class SettingsSections
@@ -19,11 +19,11 @@ public static class SettingsSections
     public const string Graphics = "graphics";
     /// <summary>Reserved shortcuts (the one shortcut convention), camera, pointer.</summary>
     public const string Controls = "controls";
-    /// <summary>Notices: the server's announcements (ARD-L-031).</summary>
+    /// <summary>Notices: the server's announcements.</summary>
     public const string Notices = "notices";
     /// <summary>A login address is hidden by default; the choice is local and revealable.</summary>
     public const string Privacy = "privacy";
-    /// <summary>The account's own data (ARD-L-055, ARD-L-073).</summary>
+    /// <summary>The account's own data.</summary>
     public const string Account = "account";
     /// <summary>Names, version and runtimes.</summary>
     public const string About = "about";
@@ -31,7 +31,7 @@ public static class SettingsSections
     public const string Help = "help";
 
     /// <summary>Whether a section has locally-defaultable settings to restore, so its command
-    /// group offers Set to default (ARD-L-043).</summary>
+    /// group offers Set to default.</summary>
     public static bool HasDefaults(string section) => section is General or Interface
         or Accessibility or Graphics or Controls or Notices or Privacy;
 
