@@ -86,7 +86,7 @@ namespace AlteTor.Universe
             double Period(double aRp) { double a = aRp * rpM; return Math.PI * 2 * Math.Sqrt(a * a * a / gm); }
             ExtendedMoon Build(Draft draft, int i) {
                 double rKm = draft.RadiusKm;
-                double density = planet.Teq < 170 ? 0.35 : 0.6;
+                double density = planet.Teq < StarSystem.IcyMoonsBelowTeq ? 0.35 : 0.6;
                 return new ExtendedMoon(i + 1, $"{systemCode} {planet.Letter}{(i + 1).ToString(CultureInfo.InvariantCulture)}",
                     draft.Kind, rKm, density * (rKm / StarSystem.EarthRadiusKm) * (rKm / StarSystem.EarthRadiusKm) * (rKm / StarSystem.EarthRadiusKm),
                     draft.Orbit, draft.Look);

@@ -56,7 +56,7 @@ public static class FeedbackRules
         return Kind(draft.Kind) is null && Summary(draft.Summary) is null
             && Description(draft.Description) is null
             && (!anonymous || ReplyEmail(draft.ReplyEmail) is null)
-            && draft.Shots.Count <= 3;
+            && draft.Shots.Count <= FeedbackLimits.ImagesMax;
     }
 
     private static Msg? Text(string value, int max, Msg required)
