@@ -126,6 +126,25 @@ public sealed class AdminDeskTests : IDisposable
     }
 
     [Fact]
+    public async Task A_triaged_row_keeps_its_status_after_load_more()
+    {
+        using var app = await StaffAsync();
+        var items = Enumerable.Range(0, 26).Select(at => new FeedbackItem
+        {
+            Summary = $"Case {at}", Description = "", Document = "{}", CreatedAt = DateTimeOffset.UtcNow,
+        }).ToList();
+        lock (_server.State.Gate) _server.State.Feedback.AddRange(items);
+        await app.Run(app.AdminInbox.OpenAsync());
+        await app.Run(app.AdminInbox.SelectAsync(items[^1].Id));
+        app.AdminInbox.Edit(app.AdminInbox.Case.Value.Draft! with { Status = InternalStatus.Fixed, Note = "Fixed in 0.5.5." });
+        Assert.True(await app.Run(app.AdminInbox.TriageAsync()));
+
+        await app.Run(app.AdminInbox.LoadMoreAsync());
+        Assert.Equal(26, app.AdminInbox.View.Value.Lines.Count);
+        Assert.Equal(InternalStatus.Fixed, app.AdminInbox.View.Value.Lines[0].Status);
+    }
+
+    [Fact]
     public async Task A_game_data_bundle_is_scheduled_and_becomes_the_active_one()
     {
         using var app = await StaffAsync();

@@ -45,6 +45,14 @@ public sealed class InboxList
         Cursor = page.NextCursor;
     }
 
+    /// <summary>Troca a linha de mesmo id onde ela está; uma que não está na lista fica de fora.</summary>
+    public void Replace(TeamFeedbackLine line)
+    {
+        var at = _lines.FindIndex(shown => shown.Id == line.Id);
+        if (at >= 0)
+            _lines[at] = line;
+    }
+
     /// <summary>
     /// Poll do topo: a página 1 troca o começo da lista e o que já
     /// veio abaixo dela fica. Nada mudou, false e a tela fica quieta.

@@ -437,6 +437,8 @@ public sealed class TeamInbox : IDisposable
             UpdatedAt = feedback.UpdatedAt,
         };
 
+        // The list is patched too, so the next publish, after Load more or a poll, keeps the row.
+        _list.Replace(updated);
         _view.Value = _view.Value with
         {
             Lines = _view.Value.Lines
