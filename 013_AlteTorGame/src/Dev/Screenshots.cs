@@ -26,7 +26,7 @@ namespace AlteTor.Game.Dev;
 /// </para>
 ///
 /// <para>
-/// The whole script is built at once, when the entry screen is reached.
+/// The whole script is built at once, when the workspace is reached.
 /// <see cref="Until"/> marks a step that holds until its condition comes true, for
 /// anything that happens between frames.
 /// </para>
@@ -72,9 +72,9 @@ public partial class Screenshots : Node
     {
         if (!_started)
         {
-            // The script is built only once the entry screen is first reached, so the shell and
+            // The script is built only once the workspace is first reached, so the shell and
             // stage it looks up already exist.
-            if (_host.Entry.Screen.Value == EntryScreen.Boot)
+            if (_host.Entry.Screen.Value == EntryScreen.SignedIn)
             {
                 _started = true;
                 Start();
