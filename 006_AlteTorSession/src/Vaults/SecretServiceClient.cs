@@ -174,10 +174,6 @@ public sealed class SecretServiceClient : ISecretService
 			{
 				throw new SecretServiceUnavailableException($"The system Secret Service turned the request down: {error.ErrorName}", error);
 			}
-			finally
-			{
-				bus.Dispose();
-			}
 		}
 		catch (DBusConnectionException connection)
 		{
@@ -188,6 +184,11 @@ public sealed class SecretServiceClient : ISecretService
 		{
 			// Opening the session is refused where the bus has no Secret Service at all.
 			throw new SecretServiceUnavailableException($"The system Secret Service turned the request down: {error.ErrorName}", error);
+		}
+		finally
+		{
+			// Here, so a connection that failed to connect or to open its session is closed too.
+			bus.Dispose();
 		}
 	}
 
