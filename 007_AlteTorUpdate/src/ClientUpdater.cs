@@ -346,6 +346,13 @@ public sealed partial class ClientUpdater : IDisposable
   /// </summary>
   private async Task InstallMandatoryAsync()
   {
+    // One walk at a time: a press or an order that comes while a walk runs is taken by that walk.
+    if (_installing)
+    {
+      return;
+    }
+
+    _installing = true;
     // Read once: a later order that changes the required version does not change what this walk
     // relaunches into.
     var version = _requiredVersion.Value;
@@ -376,6 +383,10 @@ public sealed partial class ClientUpdater : IDisposable
       _failure.Value = step?.Failure;
       _missingMegabytes.Value = step?.MissingMegabytes;
       _phase.Value = UpdatePhase.Failed;
+    }
+    finally
+    {
+      _installing = false;
     }
   }
 

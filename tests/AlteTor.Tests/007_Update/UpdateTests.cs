@@ -48,7 +48,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(Path.Combine(_layout.Root, "AlteTor"), _handOver.Executable);
         Assert.Equal(["--apply", "0.7.0", "--wait-pid", $"{Environment.ProcessId}", "--relaunch",
             "--install-root=" + _layout.Root, "--update-key=" + _key.Key.Line], _handOver.Arguments);
-        Assert.True(_handOver.Closed);
+        Assert.Equal(1, _handOver.Closed);
     }
 
     [Fact]
@@ -78,6 +78,21 @@ public sealed class UpdateTests : IDisposable
         updates = await Walk(new PackageUpdater(Options("0.5.4") with { Disk = new FreeBytes(1024 * 1024) }));
         Assert.Equal(UpdateFailure.DiskSpace, updates.Failure.Value);
         Assert.Equal(6, updates.MissingMegabytes.Value);
+    }
+
+    [Fact]
+    public async Task Install_now_then_the_deadline_during_the_walk_installs_and_relaunches_once()
+    {
+        Publish(_key, "0.6.0", ("game.bin", RandomNumberGenerator.GetBytes(64 * 1024)));
+        var updates = new ClientUpdater(Updater("0.5.4"), "0.5.4", new Reactor(_ => { }), _main, TimeProvider.System, _log, Random.Shared.NextDouble);
+        updates.HandleUpdateScheduled("0.6.0", DateTimeOffset.UtcNow.AddHours(1), DateTimeOffset.UtcNow);
+        updates.InstallNow();
+        updates.HandleUpdateEnforced("0.6.0");
+        await Frames.Until(() => _main.RunPending(), () => _handOver.Closed > 0 || updates.Phase.Value == UpdatePhase.Failed);
+        // A second walk would relaunch within the next frames.
+        var quiet = DateTime.UtcNow.AddMilliseconds(500);
+        await Frames.Until(() => _main.RunPending(), () => DateTime.UtcNow > quiet);
+        Assert.Equal((1, UpdatePhase.Installing), (_handOver.Closed, updates.Phase.Value));
     }
 
     private async Task<DownloadProgress> DownloadAndInstallAsync(string running, string expected)
@@ -164,11 +179,11 @@ public sealed class UpdateTests : IDisposable
     {
         public string? Executable { get; private set; }
         public IReadOnlyList<string> Arguments { get; private set; } = [];
-        public bool Closed { get; private set; }
+        public int Closed { get; private set; }
 
         public void StartBootstrapper(string executable, IReadOnlyList<string> arguments) => (Executable, Arguments) = (executable, arguments);
 
-        public void CloseGame() => Closed = true;
+        public void CloseGame() => Closed++;
     }
 
     private sealed class FreeBytes(long bytes) : IDiskSpace
