@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using AlteTor.Core.Logging;
 using AlteTor.Session;
 using AlteTor.Session.Vaults;
@@ -70,6 +71,29 @@ public sealed class SessionTests : IDisposable
         vault.FirstStore.SetResult();
         Assert.True(queue.WaitUntilIdle(TimeSpan.FromSeconds(30)));
         Assert.Equal("newer", vault.Stored);
+    }
+
+    [Fact]
+    public async Task A_session_bus_with_no_keyring_on_it_is_left_with_no_connection_open()
+    {
+        using var bus = Process.Start(new ProcessStartInfo("dbus-daemon", ["--session", "--nofork", "--print-address=1"]) { RedirectStandardOutput = true })!;
+        try
+        {
+            var address = (await bus.StandardOutput.ReadLineAsync())!;
+            var keyring = new SecretServiceClient(address, new Dictionary<string, string> { ["test"] = "bus" }, "AlteTor", TimeProvider.System);
+            for (var read = 0; read < 3; read++)
+                await Assert.ThrowsAsync<SecretServiceUnavailableException>(() => keyring.ReadAsync(default));
+
+            // The bus lists each connection still open by its unique name, the asking one included.
+            using var names = Process.Start(new ProcessStartInfo("dbus-send",
+                [$"--bus={address}", "--print-reply", "--dest=org.freedesktop.DBus", "/org/freedesktop/DBus", "org.freedesktop.DBus.ListNames"])
+                { RedirectStandardOutput = true })!;
+            Assert.Single((await names.StandardOutput.ReadToEndAsync()).Split('\n'), line => line.Contains("\":1."));
+        }
+        finally
+        {
+            bus.Kill();
+        }
     }
 
     /// <summary>One start of the game with AppHost's vault for this system.</summary>
