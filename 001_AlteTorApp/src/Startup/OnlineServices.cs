@@ -145,7 +145,7 @@ public sealed class OnlineServices : IDisposable
         /// level's check on the main thread.
         /// </summary>
         public async Task<StartupUpdateCheckResult> CheckOnStartupAsync()
-            => await MainThreadHop.OnMainAsync(main, main.RunOnMainAsync(updates.CheckOnStartupAsync)) ? StartupUpdateCheckResult.Blocked : StartupUpdateCheckResult.Continue;
+            => await main.RunOnMainAsync(updates.CheckOnStartupAsync) ? StartupUpdateCheckResult.Blocked : StartupUpdateCheckResult.Continue;
     }
 
     /// <summary>
