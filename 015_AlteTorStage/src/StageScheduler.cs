@@ -152,7 +152,7 @@ public sealed class StageScheduler(QualityTier tier) {
 
         // Only a stage that is actually moving advances it, so an orbit never
         // speeds up or slows down as the frame rate does.
-        if (rate is StageRate.Idle or StageRate.Slow or StageRate.MostlyCovered) {
+        if (rate is StageRate.Full or StageRate.Idle or StageRate.Slow or StageRate.MostlyCovered) {
             _animation += input.DeltaSeconds;
         }
 
@@ -258,7 +258,7 @@ public sealed class StageScheduler(QualityTier tier) {
         // A fixed scale has no estimate that warm-up could fit, and therefore no
         // step to advance.
         if (FixedScale is not null || _resolution is null
-            || rate is not (StageRate.Idle or StageRate.Slow or StageRate.MostlyCovered)
+            || rate is not (StageRate.Full or StageRate.Idle or StageRate.Slow or StageRate.MostlyCovered)
             || _lastRenderedRate != rate || !double.IsFinite(_sinceRender)
             || engineMaxFps > 0 && engineMaxFps < StageBudget.TargetFps(rate, cap)) {
             // Only a second consecutive render at the same moving rate is measured. An engine

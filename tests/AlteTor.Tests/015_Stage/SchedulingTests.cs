@@ -21,10 +21,16 @@ public sealed class SchedulingTests
         var plan = Enumerable.Range(0, 4).Select(_ => Tick(scheduler, Moving)).ToArray();
         Assert.All(plan, tick => Assert.Equal((StageRate.Full, true, (StageUpdate?)StageUpdate.Once, 60), (tick.Rate, tick.Render, tick.Update, tick.FpsCap)));
         Assert.Equal(scheduler.Plan!.Steps.Reverse(), plan.Select(tick => tick.Scale));
+        // The camera moving keeps the stage's motion running.
+        Assert.Equal(4 * Frame, plan[^1].AnimationSeconds, 1e-9);
         Assert.False(scheduler.WarmingUp);
         // Moving at full rate the output presents continuously, asked once.
         Assert.Equal(StageUpdate.Always, Tick(scheduler, Moving).Update);
         Assert.Null(Tick(scheduler, Moving).Update);
+        // Frames late at full rate step the resolution down.
+        var late = Enumerable.Range(0, DynamicResolution.Window + 1)
+            .Select(_ => scheduler.Tick(new StageFrameInput(0.05, Moving, 1920, 1080, false, 60, 40, 0))).ToArray()[^1];
+        Assert.True(late.Scale < plan[^1].Scale);
 
         // Still, the stage draws at the quiet 10 fps, each drawn frame presented once.
         var quiet = Enumerable.Range(0, 60).Select(_ => Tick(scheduler, Still)).ToArray();
